@@ -1,0 +1,15 @@
+using UnityEngine;
+
+public class LoadCharacterMovesList : MonoBehaviour
+{
+    void Start()
+    {
+
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+        
+    }
+}

@@ -1,0 +1,8 @@
+namespace Melvorio;
+
+/// <summary>
+/// Int instance of the shared value.
+/// </summary>
+public class MenuIntSource : MenuValueSource<int>
+{
+}

@@ -1,0 +1,83 @@
+using UnityEngine;
+
+namespace Melvorio
+{
+    /// <summary>
+    /// Pulls other movable agents toward this agent's center plus an offset, only within a ring
+    /// between the min and max radius.
+    /// </summary>
+    public class SuckCC : CustomCallMB
+    {
+        [SerializeField]
+        private float suckMinRadius = 5f;
+
+        [SerializeField]
+        private float suckMaxRadius = 25f;
+
+        [SerializeField]
+        private float suckStrength = 30f;
+
+        private string[] idarr;
+
+        [SerializeField]
+        private Vector2 suckOffset;
+
+        public override string[] GetIdArray()
+        {
+            if (idarr == null)
+            {
+                idarr = new string[1]
+                {
+                "suck_active"
+                };
+            }
+            return idarr;
+        }
+
+        public override void CallIndex(int i, GameAgent agent, GameInstance context)
+        {
+            switch (i)
+            {
+                case 0:
+                    SuckUpAgents(agent, context);
+                    break;
+            }
+        }
+
+        private void SuckUpAgents(GameAgent agent, GameInstance context)
+        {
+            AABB2D aABB2D = AABB2D.Default;
+            Vector2 vector = (Vector2)agent.GetCenter() + suckOffset;
+            // The box is the square of half-size suckMaxRadius around the origin, not around the
+            // pull center, so only agents near the world origin pass the test below.
+            Vector2 p = Vector2.one * suckMaxRadius;
+            aABB2D.Include(p, -p);
+            int copiedAgents = context.CopiedAgents;
+            for (int j = 0; j < copiedAgents; j++)
+            {
+                GameAgent agent2 = context.GetAgent(j);
+                // Skips the pulling agent itself and any agent whose movement is disabled.
+                if (agent2.addedToContextOrder != agent.addedToContextOrder && agent2.TryGetMovement(out var agentMovement) && !agentMovement.liveconfig.disableMovement)
+                {
+                    Vector2 vector2 = (Vector2)agent2.GetCenter();
+                    if (aABB2D.Inside(vector2))
+                    {
+                        Vector2 vector3 = vector - vector2;
+                        float magnitude = vector3.magnitude;
+                        if (magnitude < suckMaxRadius && magnitude > suckMinRadius)
+                        {
+                            // Strength grows as the agent gets closer: at the max radius it is 0,
+                            // at the min radius it is suckStrength. With 5/25/30, a distance of 15
+                            // gives 15.
+                            float num = Mathf.Lerp(0f, suckStrength, Mathf.InverseLerp(suckMaxRadius, suckMinRadius, magnitude));
+                            // Scales by 1/60 and the target's own step time, so the pull is
+                            // per-step at a 60 Hz baseline.
+                            Vector2 force = vector3.normalized * num * 0.016666668f * agent2.state_dt;
+                            agentMovement.AddForcedMovement(force);
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Melvorio;
+
+/// <summary>
+/// Empty placeholder; it adds nothing to MenuUpdatable.
+/// </summary>
+public class OnlineLobbyContentObsolete : MenuUpdatable
+{
+}
