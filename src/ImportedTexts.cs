@@ -1,5 +1,3 @@
-using Melvorio.LocalizationSerializer;
-using Smash.Localization.Context;
 using Smash.Localization.Strings;
 using System;
 using System.Collections.Generic;

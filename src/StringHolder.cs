@@ -27,7 +27,7 @@ public class StringHolder
     }
     StringMeta GetBaseMeta()
     {
-        return new StringMeta();
+        return new StringMeta(new string[0]);
     }
     IStringHolderContext savedDummyCtx; // save if it's going to be used multiple times (data never changes)
     /// <summary>

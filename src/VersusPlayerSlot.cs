@@ -54,7 +54,7 @@ public class VersusPlayerSlot : MonoBehaviour
         if (!onlineMatchInfoList.currUser.IsLocal)
         {
             statusText.gameObject.SetActive(true);
-            statusText.SetString(Melvorio.OnlineLobby.OnlineLobby.LocalStatusToString(onlineMatchInfoList.currUser.LocalStatus));
+            statusText.SetString(Melvorio.OnlineLobby.LocalStatusToString(onlineMatchInfoList.currUser.LocalStatus));
         }
     }
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CombatFate;
+using static Melvorio.CombatFate;
 
 using UnityEngine;
 

@@ -170,6 +170,11 @@ namespace Melvorio
 			return default(T);
 		}
 
+		public static bool ArrayContains<T>(T obj, T[] inArray)
+		{
+			return inArray != null && Array.IndexOf(inArray, obj) >= 0;
+		}
+
 		public static bool Contains<T>(T obj, T[] inArray, IEqualityComparer<T> comparer)
 		{
 			int max = inArray.Length;

@@ -1,4 +1,3 @@
-using UnityEngine.AI;
 using UnityEngine;
 
 namespace Melvorio {

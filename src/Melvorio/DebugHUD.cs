@@ -1,4 +1,3 @@
-using Melvorio.BalanceTweaker;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-using MenuSystem;
+using static Melvorio.MenuSystem;
 using UnityEngine;
 
 namespace Melvorio {
@@ -35,7 +35,7 @@ else {
 			rematchedInputLock = false;
 		}
 
-        void Fallback(MenuSystem.MenuSystem.UpdContext upd) {
+        void Fallback(MenuSystem.UpdContext upd) {
         bool rematch;
         string screenid;
         FallbackMode(_mode, out rematch, out screenid);
@@ -59,7 +59,7 @@ else {
     }
 
 
-        public override void Happen(MenuSystem.MenuSystem.UpdContext upd) {
+        public override void Happen(MenuSystem.UpdContext upd) {
 				// Acts only once per instance so repeated presses cannot return results or restart
 				// twice.
 				if(rematchedInputLock == false){;

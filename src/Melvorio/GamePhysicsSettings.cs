@@ -1,5 +1,4 @@
 using UnityEngine;
-using MovementEffects;
 using System;
 
 namespace Melvorio

@@ -1,5 +1,4 @@
 using UnityEngine;
-using X404;
 
 namespace Melvorio {
     public class GameResultsRunner : MonoBehaviour {

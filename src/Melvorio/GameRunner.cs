@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using X404;
 
 namespace Melvorio {
     public class GameRunner : MonoBehaviour {

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using GameStats;
+using static Melvorio.GameStats;
 
 namespace Melvorio
 {

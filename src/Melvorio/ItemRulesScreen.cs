@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Quatevik.Async;
-using UI.Dom;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using Quatevik.Async;
-using SlapWraith;
 using System;
 using System.Threading.Tasks;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using TrueSync;
 using UnityEngine;
 using UnityEngine.UI;
 using System;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using BufferHelp;
+using static Melvorio.BufferHelp;
 
 namespace Melvorio
 {

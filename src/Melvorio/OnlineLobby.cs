@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Quatevik.Async;
-using Quatevik.DataStructures.Other;
 using SlapNetwork;
 using Tvg.CharacterNative;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using System;
-using Platform = DebugMenu.Platform;
+using Platform = Melvorio.DebugMenu.Platform;
 
 namespace Melvorio
 {

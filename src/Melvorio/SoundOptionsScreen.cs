@@ -1,5 +1,5 @@
 using UnityEngine;
-using MenuSystem;
+using static Melvorio.MenuSystem;
 using Melvorio;
 using Text = TMPro.TextMeshProUGUI;
 
@@ -26,7 +26,7 @@ public class SoundOptionsScreen : MenuUpdatable
     }
     OptionsSystem.SoundOptions sndSys;
     // initial setup, push ui value from saved settings
-    public override void MenuOpen(MenuSystem.MenuSystem sys, MenuSharedState sharedState)
+    public override void MenuOpen(MenuSystem sys, MenuSharedState sharedState)
     {
         // Reset on open so that a reopened screen without edits does not save.
         changed = false;

@@ -1,4 +1,4 @@
-using BufferHelp;
+using static Melvorio.BufferHelp;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -77,6 +77,18 @@ namespace FileSystem.Impl
 			}
 		}
 
+		private void OnApplicationQuit()
+		{
+			// Last chance for listeners to write what changed in the final frame.
+			lock (listeners) {
+				foreach (var listener in listeners) {
+					if (listener != null) {
+						listener.Destroyed ();
+					}
+				}
+			}
+		}
+
 		public interface IListener
 		{
 			bool WantsUpdate { get; }

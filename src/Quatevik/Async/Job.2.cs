@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 
 namespace Quatevik.Async
@@ -236,6 +237,11 @@ namespace Quatevik.Async
             );
         }
         
+        public IEnumerator WaitCoroutine(Action<T> onDone, Action<Exception> onError = null)
+        {
+            return Job.Wait(this, onDone, onError);
+        }
+
         // ASYNC HANDLING
         
         /** async exec of resolve/reject */

@@ -271,6 +271,9 @@ namespace Quatevik.Async {
 			while (state == 0) yield return null; // wait till done
 			if (state == 2 && onError != null) onError(error);
 		}
+		public IEnumerator WaitCoroutine (Action<Exception> onError = null) {
+			return Wait(this, onError);
+		}
 		public static IEnumerator Wait<T> (Job<T> job, Action<T> onDone, Action<Exception> onError = null) {
 			int state = 0;
 			T value = default(T);

@@ -52,9 +52,9 @@ namespace Quatevik.HTTP {
 			Action act = () => {
 				DoSend();
 			};
-			// Runs DoSend on a thread-pool delegate, so OnDone fires on that worker thread, not on
+			// Runs DoSend on a thread-pool thread, so OnDone fires on that worker thread, not on
 			// Unity's main thread.
-			act.BeginInvoke(DoneInvoke, act);
+			System.Threading.Tasks.Task.Run(act);
 		}
 
 		public bool Done { get { return response != null || sysExcept != null; } }
@@ -109,15 +109,6 @@ namespace Quatevik.HTTP {
 			// Exactly one of response or sysExcept is set here, except when an exception escapes
 			// after a response was built.
 			SendOnDone(response, sysExcept);
-		}
-
-		/// <summary>
-		/// EndInvoke is required to finish the asynchronous delegate call and rethrow anything
-		/// DoSend let escape.
-		/// </summary>
-		static void DoneInvoke(IAsyncResult result) {
-			Action act = (Action)result.AsyncState;
-			act.EndInvoke(result);
 		}
 	}
 

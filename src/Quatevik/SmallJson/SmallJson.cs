@@ -389,8 +389,8 @@ namespace Quatevik.SmallJson
 
 		private static bool IsNumeric(string str)
 		{
-			double i32;
-			return Double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out i32);
+			// Only text in JSON's number form: "1,000" or "NaN" would not read back.
+			return System.Text.RegularExpressions.Regex.IsMatch(str, @"^-?(0|[1-9][0-9]*)(\.[0-9]+)?([eE][+-]?[0-9]+)?$");
 		}
 
 		public override string Print(bool indent, int level)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using ExitGames.Client.Photon;
-using SlapNetwork.Enet;
 using SlapNetwork;
 
 namespace Melvorio.Stats.Impl

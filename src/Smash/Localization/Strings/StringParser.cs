@@ -97,6 +97,11 @@ namespace Smash.Localization.Strings
             builder.Length = 0;
             // Brackets mean nothing in values, so they and ':' are copied as written.
             ReadLineUntilToken(reader, '\n', builder, true);
+            // A file with CRLF line ends leaves the '\r' before the '\n'.
+            if (builder.Length > 0 && builder[builder.Length - 1] == '\r')
+            {
+                builder.Length--;
+            }
             // With the default '|', the value a|b becomes two lines.
             builder.Replace(ctx.newline, '\n');
             

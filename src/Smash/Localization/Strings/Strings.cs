@@ -26,7 +26,7 @@ namespace Smash.Localization.Strings
         /// conditional entry leaves the scale unchanged. With s:2 in metadata and this entry at
         /// sx:0.5, the result is x 1, y 2.
         /// </summary>
-        public string GetValue(string key, IStringHolderContext ctx, ref StringMeta metadata)
+        public virtual string GetValue(string key, IStringHolderContext ctx, ref StringMeta metadata)
         {
             var match = GetMatch(key, ctx);
             if (match != null)
@@ -127,6 +127,21 @@ namespace Smash.Localization.Strings
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The definition that matches applies its own scale.
+        /// </summary>
+        public override string GetValue(string key, IStringHolderContext ctx, ref StringMeta metadata)
+        {
+            foreach (var match in matches)
+            {
+                if (match.GetMatch(key, ctx) != null)
+                {
+                    return match.GetValue(key, ctx, ref metadata);
+                }
+            }
+            return "";
         }
     }
 

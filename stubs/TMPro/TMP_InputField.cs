@@ -1,0 +1,92 @@
+// Stand-in for TextMesh Pro's input field and dropdown (Unity is not available here): they hold their values and raise
+// their change events when the value changes.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_InputField : Selectable
+    {
+        private string m_Text = "";
+
+        public TMP_Text textComponent;
+        public UnityEvent<string> onValueChanged = new UnityEvent<string>();
+
+        public string text
+        {
+            get => m_Text;
+            set
+            {
+                value = value ?? "";
+                if (m_Text != value)
+                {
+                    m_Text = value;
+                    if (textComponent != null)
+                    {
+                        textComponent.text = value;
+                    }
+                    onValueChanged.Invoke(value);
+                }
+            }
+        }
+
+        // There is no keyboard focus here.
+        public void ActivateInputField()
+        {
+        }
+    }
+
+    public class TMP_Dropdown : Selectable
+    {
+        public class OptionData
+        {
+            public string text;
+
+            public OptionData(string text)
+            {
+                this.text = text;
+            }
+        }
+
+        private int m_Value;
+
+        public List<OptionData> options = new List<OptionData>();
+        public UnityEvent<int> onValueChanged = new UnityEvent<int>();
+
+        public int value
+        {
+            get => m_Value;
+            set
+            {
+                int v = Clamp(value);
+                if (v != m_Value)
+                {
+                    m_Value = v;
+                    onValueChanged.Invoke(v);
+                }
+            }
+        }
+
+        public void SetValueWithoutNotify(int input)
+        {
+            m_Value = Clamp(input);
+        }
+
+        public void AddOptions(List<string> optionTexts)
+        {
+            foreach (string t in optionTexts)
+            {
+                options.Add(new OptionData(t));
+            }
+        }
+
+        public void ClearOptions()
+        {
+            options.Clear();
+        }
+
+        private int Clamp(int v) => Mathf.Clamp(v, 0, Mathf.Max(0, options.Count - 1));
+    }
+}

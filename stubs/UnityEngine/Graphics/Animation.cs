@@ -1,0 +1,169 @@
+// Stand-in for UnityEngine's Animation, AnimationState, AnimationClip, Animator and RotationConstraint (Unity is not available here):
+// nothing is animated; clips, states, parameters and the state asked for hold what the code sets. A played legacy
+// clip counts as playing until its length has passed in game time.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum WrapMode
+    {
+        Default = 0,
+        Once = 1,
+        Clamp = 1,
+        Loop = 2,
+        PingPong = 4,
+        ClampForever = 8
+    }
+
+    public enum AnimationCullingType
+    {
+        AlwaysAnimate,
+        BasedOnRenderers
+    }
+
+    public class AnimationClip : Object
+    {
+        public float length;
+        public float frameRate = 60f;
+    }
+
+    public class AnimationState
+    {
+        public string name;
+        public AnimationClip clip;
+        public bool enabled;
+        public WrapMode wrapMode;
+        public float weight;
+        public float time;
+        public float speed = 1f;
+        internal float playedAt = float.NaN;
+
+        public float length => clip != null ? clip.length : 0f;
+        public float normalizedTime => length > 0f ? time / length : 0f;
+    }
+
+    public class Animation : Behaviour, IEnumerable
+    {
+        readonly List<AnimationState> states = new List<AnimationState>();
+
+        public bool playAutomatically = true;
+        public AnimationCullingType cullingType;
+
+        public AnimationState this[string name] => states.Find(s => s.name == name);
+
+        public bool isPlaying
+        {
+            get
+            {
+                foreach (AnimationState s in states)
+                {
+                    if (!float.IsNaN(s.playedAt) && (s.wrapMode == WrapMode.Loop || s.wrapMode == WrapMode.PingPong
+                        || s.wrapMode == WrapMode.ClampForever || (Time.time - s.playedAt) * s.speed < s.length))
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
+        }
+
+        public void AddClip(AnimationClip clip, string newName)
+        {
+            RemoveClip(newName);
+            states.Add(new AnimationState { name = newName, clip = clip });
+        }
+
+        public void RemoveClip(string clipName) => states.RemoveAll(s => s.name == clipName);
+
+        public AnimationClip GetClip(string name) => this[name]?.clip;
+
+        // Plays the named clip alone, from its start.
+        public bool Play(string animation)
+        {
+            AnimationState played = this[animation];
+            if (played == null)
+            {
+                return false;
+            }
+            foreach (AnimationState s in states)
+            {
+                s.enabled = false;
+                s.playedAt = float.NaN;
+            }
+            played.enabled = true;
+            played.weight = 1f;
+            played.time = 0f;
+            played.playedAt = Time.time;
+            return true;
+        }
+
+        public void Sample()
+        {
+        }
+
+        public IEnumerator GetEnumerator() => states.ToArray().GetEnumerator();
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal string stateName;
+
+        public bool IsName(string name) => name == stateName || (stateName != null && name.EndsWith("." + stateName));
+    }
+
+    public class Animator : Behaviour
+    {
+        // Lists and arrays, not dictionaries, so that Instantiate gives a copy its own values.
+        readonly List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
+        string[] layerStates = new string[1];
+
+        public void Play(string stateName) => Play(stateName, -1, 0f);
+
+        public void Play(string stateName, int layer, float normalizedTime)
+        {
+            layer = Mathf.Max(layer, 0);
+            if (layer >= layerStates.Length)
+            {
+                System.Array.Resize(ref layerStates, layer + 1);
+            }
+            layerStates[layer] = stateName;
+        }
+
+        public void PlayInFixedTime(string stateName, int layer) => Play(stateName, layer, 0f);
+
+        public void PlayInFixedTime(string stateName, int layer, float fixedTime) => Play(stateName, layer, 0f);
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            return new AnimatorStateInfo { stateName = layerIndex < layerStates.Length ? layerStates[layerIndex] : null };
+        }
+
+        void Set(string name, object value)
+        {
+            parameters.RemoveAll(p => p.Key == name);
+            parameters.Add(new KeyValuePair<string, object>(name, value));
+        }
+
+        public void SetBool(string name, bool value) => Set(name, value);
+
+        public void SetTrigger(string name) => Set(name, true);
+
+        public void ResetTrigger(string name) => Set(name, false);
+    }
+}
+
+namespace UnityEngine.Animations
+{
+    public class RotationConstraint : Behaviour
+    {
+        public Vector3 rotationAtRest;
+        public Vector3 rotationOffset;
+        public bool constraintActive;
+        public float weight = 1f;
+    }
+}

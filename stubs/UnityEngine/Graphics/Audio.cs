@@ -1,0 +1,114 @@
+// Stand-in for UnityEngine's AudioSource, AudioClip, AudioMixer and AudioMixerGroup (Unity is not available here):
+// nothing is heard. A source keeps what the code sets, and its play position follows game time (Time.time), so
+// time, timeSamples and isPlaying end with the clip as they would in Unity.
+using System.Collections.Generic;
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public class AudioClip : Object
+    {
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+        }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1f;
+        public float pitch = 1f;
+        public bool loop;
+        public AudioMixerGroup outputAudioMixerGroup;
+
+        bool playing;
+        float startPosition;
+        float startClock;
+        float oneShotEnd = float.NegativeInfinity;
+
+        float Position
+        {
+            get
+            {
+                if (!playing)
+                {
+                    return startPosition;
+                }
+                float p = startPosition + Mathf.Max(0f, Time.time - startClock) * Mathf.Abs(pitch);
+                float length = clip != null ? clip.length : 0f;
+                return length <= 0f ? 0f : loop ? p % length : Mathf.Min(p, length);
+            }
+        }
+
+        public bool isPlaying => Time.time < oneShotEnd
+            || (playing && clip != null && (loop || Time.time < startClock || Position < clip.length));
+
+        public float time
+        {
+            get => Position;
+            set
+            {
+                startPosition = value;
+                startClock = Time.time;
+            }
+        }
+
+        public int timeSamples => clip != null ? (int)(Position * clip.frequency) : 0;
+
+        public void Play() => PlayDelayed(0f);
+
+        public void PlayDelayed(float delay)
+        {
+            playing = true;
+            startPosition = 0f;
+            startClock = Time.time + delay;
+        }
+
+        public void PlayOneShot(AudioClip clip)
+        {
+            if (clip != null && pitch != 0f)
+            {
+                oneShotEnd = Mathf.Max(oneShotEnd, Time.time + clip.length / Mathf.Abs(pitch));
+            }
+        }
+
+        public void Stop()
+        {
+            playing = false;
+            startPosition = 0f;
+            oneShotEnd = float.NegativeInfinity;
+        }
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object
+    {
+    }
+
+    // The mixer has every group that the code asks for: a group is made the first time its name is matched.
+    public class AudioMixer : Object
+    {
+        readonly List<AudioMixerGroup> groups = new List<AudioMixerGroup>();
+
+        public AudioMixerGroup[] FindMatchingGroups(string subPath)
+        {
+            List<AudioMixerGroup> found = groups.FindAll(g => g.name.Contains(subPath));
+            if (found.Count == 0)
+            {
+                var group = new AudioMixerGroup { name = subPath };
+                groups.Add(group);
+                found.Add(group);
+            }
+            return found.ToArray();
+        }
+    }
+}

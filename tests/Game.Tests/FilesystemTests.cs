@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Text;
+using FileSystem;
+using UnityStandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class FilesystemTests
+    {
+        static string NewFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void CurrentWritesToDiskAndRaisesEvents()
+        {
+            Player.Reset();
+            Player.PersistentDataPath = NewFolder();
+            var events = new StringBuilder();
+            Action<EventType> listen = ev => events.Append(ev).Append(' ');
+            Filesystem.OnFilesystemEvent += listen;
+            try
+            {
+                Filesystem.Current.WriteFileText("replays/a.replay", "one");
+                Filesystem.Current.WriteFileBytes("/replays/b.txt", new byte[] { 1 });
+            }
+            finally
+            {
+                Filesystem.OnFilesystemEvent -= listen;
+            }
+            Assert.Equal("WriteStart WriteEnd WriteStart WriteEnd ", events.ToString());
+            Assert.Equal(EventType.WriteBegin, EventType.WriteStart);
+
+            var restarted = Filesystem.Open(Player.PersistentDataPath, false);
+            Assert.Equal("one", restarted.ReadFileText("/replays/a.replay"));
+            var replays = Filesystem.FilterFilenames(restarted.GetFilesInFolder("replays"), "*.replay");
+            Assert.Single(replays);
+            Assert.EndsWith("a.replay", replays[0]);
+        }
+
+        [Fact]
+        public void VirtualContainerIsWrittenByThePumpAndReadAfterRestart()
+        {
+            Player.Reset();
+            var dir = NewFolder();
+            var fs = Filesystem.Open(dir, true);
+            fs.WriteFileText("/saves/save.json", "{\"saves\":[]}");
+            Assert.False(File.Exists(Path.Combine(dir, "filesystem.dat")));
+
+            Player.Frame();
+            Assert.Equal(1, File.ReadAllBytes(Path.Combine(dir, "filesystem.dat"))[0] & 1); // LZMA-compressed
+
+            Player.Reset();
+            var restarted = Filesystem.Open(dir, true);
+            Assert.Equal("{\"saves\":[]}", restarted.ReadFileText("/saves/save.json"));
+            Assert.False(restarted.Exists("/saves/other.json"));
+        }
+
+        [Fact]
+        public void ChangeInTheLastFrameIsWrittenOnQuit()
+        {
+            Player.Reset();
+            var dir = NewFolder();
+            Filesystem.Open(dir, true).WriteFileText("last.txt", "x");
+            UnityEngine.Application.Quit();
+
+            Player.Reset();
+            Assert.Equal("x", Filesystem.Open(dir, true).ReadFileText("last.txt"));
+        }
+
+        [Fact]
+        public void MissingFileOnDiskThrows()
+        {
+            var fs = Filesystem.Open(NewFolder(), false);
+            Assert.False(fs.Exists("none.json"));
+            Assert.Throws<FileNotFoundException>(() => fs.ReadFileBytes("none.json"));
+        }
+    }
+}
