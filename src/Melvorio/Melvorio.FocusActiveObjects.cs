@@ -1,7 +1,8 @@
 using System;
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusActiveObjects : MenuFocusable
 {
@@ -49,4 +50,5 @@ public class FocusActiveObjects : MenuFocusable
 			Debug.LogException(exception, this);
 		}
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusAnim : MenuFocusable
 {
@@ -53,4 +54,5 @@ public class FocusAnim : MenuFocusable
 			_anim.SetTrigger(_unfocusTrigger);
 		}
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusPunchScale : MenuFocusable
 {
@@ -33,4 +34,5 @@ public class FocusPunchScale : MenuFocusable
 			base.transform.localScale = Vector3.Lerp(scale, punchScale, EliasEase.Evaluate(0f, 1f, 1f - Mathf.Max(0f, punchTimer / punchTime), EliasEase.Ease.Punch));
 		}
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusScale : MenuFocusable
 {
@@ -54,4 +55,5 @@ public class FocusScale : MenuFocusable
 			base.transform.localScale = Vector3.Lerp(startScale, targetScale, num);
 		}
 	}
+}
 }

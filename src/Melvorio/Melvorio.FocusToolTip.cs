@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusToolTip : MenuFocusable
 {
@@ -24,4 +25,5 @@ public class FocusToolTip : MenuFocusable
 		}
 		_toolTip.ApplyTip(_tipStr);
 	}
+}
 }

@@ -1,7 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusUIColor : MenuFocusable
 {
@@ -38,4 +39,5 @@ public class FocusUIColor : MenuFocusable
 		Setup();
 		_target.color = baseColor;
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class FocusSendAction : MenuFocusable
 {
@@ -23,4 +24,5 @@ public class FocusSendAction : MenuFocusable
 		}
 		_action.Happen(new MenuSystem.UpdContext(sys, sys.sharedState));
 	}
+}
 }

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class ToggleSlotState : MonoBehaviour, ICursorEvent
 {
@@ -82,4 +83,5 @@ public class ToggleSlotState : MonoBehaviour, ICursorEvent
 			SwitchPlayerState(cursor);
 		}
 	}
+}
 }

@@ -1,8 +1,10 @@
-namespace Melvorio;
+namespace Melvorio
+{
 
 /// <summary>
 /// Float instance of the shared value.
 /// </summary>
 public class MenuFloatSource : MenuValueSource<float>
 {
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuFloatStringContent : MonoBehaviour
 {
@@ -45,4 +46,5 @@ public class MenuFloatStringContent : MonoBehaviour
 		v = Mathf.Round(v * _multiplier * num2) / num2;
 		_text.SetString(v.ToString());
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuIntStringContent : MonoBehaviour
 {
@@ -94,4 +95,5 @@ public class MenuIntStringContent : MonoBehaviour
 			_text.SetInt(v, GetString(_prefix, _localizePrefix), GetString(_suffix, _localizeSuffix));
 		}
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuIntStringListContent : MonoBehaviour
 {
@@ -61,4 +62,5 @@ public class MenuIntStringListContent : MonoBehaviour
 			Debug.LogWarning("String list out of range " + v, this);
 		}
 	}
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 /// <summary>
 /// Keeps an int and a bool source in sync: any positive int is true, and true writes back as 1.
@@ -63,4 +64,5 @@ public class MenuIntToBoolContent : MonoBehaviour
 			boolTag.Value = IntToBool(value);
 		}
 	}
+}
 }

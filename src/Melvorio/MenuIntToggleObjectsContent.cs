@@ -1,7 +1,8 @@
 using System;
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 /// <summary>
 /// Shows the objects listed for the current value and hides the objects of every other entry.
@@ -57,4 +58,5 @@ public class MenuIntToggleObjectsContent : MonoBehaviour
 			}
 		}
 	}
+}
 }

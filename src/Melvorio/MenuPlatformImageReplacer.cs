@@ -2,7 +2,8 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuPlatformImageReplacer : MonoBehaviour
 {
@@ -84,4 +85,5 @@ public class MenuPlatformImageReplacer : MonoBehaviour
 			_image.enabled = false;
 		}
 	}
+}
 }

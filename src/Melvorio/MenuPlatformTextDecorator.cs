@@ -3,7 +3,8 @@ using SlapNetwork;
 using TMPro;
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuPlatformTextDecorator : MonoBehaviour
 {
@@ -111,4 +112,5 @@ public class MenuPlatformTextDecorator : MonoBehaviour
 		Revert();
 		_text.SetText(str, true);
 	}
+}
 }

@@ -1,7 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuResTexture : MonoBehaviour
 {
@@ -59,4 +60,5 @@ public class MenuResTexture : MonoBehaviour
 			base.enabled = false;
 		}
 	}
+}
 }

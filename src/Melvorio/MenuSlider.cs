@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuSlider : MonoBehaviour
 {
@@ -41,4 +42,5 @@ public class MenuSlider : MonoBehaviour
 	{
 		DoSetValue(newValue);
 	}
+}
 }

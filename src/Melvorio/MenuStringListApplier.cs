@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class MenuStringListApplier : MonoBehaviour
 {
@@ -21,4 +22,5 @@ public class MenuStringListApplier : MonoBehaviour
 			_updater.SetRange(0, list.Length - 1);
 		}
 	}
+}
 }

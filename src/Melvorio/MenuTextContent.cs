@@ -3,7 +3,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 /// <summary>
 /// Writes the same text to every assigned text component at once.
@@ -115,4 +116,5 @@ public class MenuTextContent : MonoBehaviour
 	{
 		SetCharArray(IntBuffer, TextUtility.FormatInteger(value, prefix, suffix, IntBuffer));
 	}
+}
 }

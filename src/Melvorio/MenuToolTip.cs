@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 /// <summary>
 /// Last tooltip to wake becomes the one returned by Current.
@@ -21,4 +22,5 @@ public class MenuToolTip : MonoBehaviour
 	{
 		_text.SetLocalizedString(msg);
 	}
+}
 }

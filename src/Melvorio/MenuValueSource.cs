@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 /// <summary>
 /// Shared value that pushes every change to all registered callbacks except the one that made it.
@@ -119,4 +120,5 @@ public abstract class MenuValueSource<T> : MonoBehaviour
 			}
 		}
 	}
+}
 }

@@ -8,6 +8,7 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
+    [System.Serializable]
     public class UnityEvent
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
@@ -36,6 +37,7 @@ namespace UnityEngine.Events
         }
     }
 
+    [System.Serializable]
     public class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();

@@ -140,7 +140,7 @@ namespace UnityStandIn
             {
                 Resources.registry[key] = assets = new List<Object>();
             }
-            assets.Add(asset);
+            assets.Add(go != null ? go : asset);
         }
 
         // Scenes get build indices in the order they are registered.

@@ -14,7 +14,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
-        public static Object Load(string path, Type systemTypeInstance)
+        static Object Load(string path, Type systemTypeInstance)
         {
             if (path == null || !registry.TryGetValue(Key(path), out List<Object> assets))
             {

@@ -36,7 +36,6 @@ namespace UnityEngine
         public WrapMode wrapMode;
         public float weight;
         public float time;
-        public float speed = 1f;
         internal float playedAt = float.NaN;
 
         public float length => clip != null ? clip.length : 0f;
@@ -59,7 +58,7 @@ namespace UnityEngine
                 foreach (AnimationState s in states)
                 {
                     if (!float.IsNaN(s.playedAt) && (s.wrapMode == WrapMode.Loop || s.wrapMode == WrapMode.PingPong
-                        || s.wrapMode == WrapMode.ClampForever || (Time.time - s.playedAt) * s.speed < s.length))
+                        || s.wrapMode == WrapMode.ClampForever || Time.time - s.playedAt < s.length))
                     {
                         return true;
                     }

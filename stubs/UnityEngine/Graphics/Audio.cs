@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's AudioSource, AudioClip, AudioMixer and AudioMixerGroup (Unity is not available here):
-// nothing is heard. A source keeps what the code sets, and its play position follows game time (Time.time), so
+// nothing is heard. A source keeps what the code sets, and its play position follows the unscaled game clock, so
 // time, timeSamples and isPlaying end with the clip as they would in Unity.
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -8,15 +8,14 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        int samples;
+        internal int frequency;
 
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 
@@ -33,6 +32,9 @@ namespace UnityEngine
         float startClock;
         float oneShotEnd = float.NegativeInfinity;
 
+        // Audio plays on in real time whatever the time scale.
+        static float Clock => (float)Time.unscaledNow;
+
         float Position
         {
             get
@@ -41,14 +43,14 @@ namespace UnityEngine
                 {
                     return startPosition;
                 }
-                float p = startPosition + Mathf.Max(0f, Time.time - startClock) * Mathf.Abs(pitch);
+                float p = startPosition + Mathf.Max(0f, Clock - startClock) * Mathf.Abs(pitch);
                 float length = clip != null ? clip.length : 0f;
                 return length <= 0f ? 0f : loop ? p % length : Mathf.Min(p, length);
             }
         }
 
-        public bool isPlaying => Time.time < oneShotEnd
-            || (playing && clip != null && (loop || Time.time < startClock || Position < clip.length));
+        public bool isPlaying => Clock < oneShotEnd
+            || (playing && clip != null && (loop || Clock < startClock || Position < clip.length));
 
         public float time
         {
@@ -56,7 +58,7 @@ namespace UnityEngine
             set
             {
                 startPosition = value;
-                startClock = Time.time;
+                startClock = Clock;
             }
         }
 
@@ -68,14 +70,14 @@ namespace UnityEngine
         {
             playing = true;
             startPosition = 0f;
-            startClock = Time.time + delay;
+            startClock = Clock + delay;
         }
 
         public void PlayOneShot(AudioClip clip)
         {
             if (clip != null && pitch != 0f)
             {
-                oneShotEnd = Mathf.Max(oneShotEnd, Time.time + clip.length / Mathf.Abs(pitch));
+                oneShotEnd = Mathf.Max(oneShotEnd, Clock + clip.length / Mathf.Abs(pitch));
             }
         }
 

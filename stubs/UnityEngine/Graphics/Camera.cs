@@ -27,7 +27,7 @@ namespace UnityEngine
         // Set only while a camera renders, and nothing renders here.
         public static Camera current => null;
 
-        public Rect pixelRect
+        Rect pixelRect
         {
             get
             {

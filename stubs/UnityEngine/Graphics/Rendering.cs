@@ -25,6 +25,7 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, Vector2> offsets = new Dictionary<string, Vector2>();
+        internal Renderer owner;
 
         public Material(Shader shader)
         {
@@ -38,11 +39,9 @@ namespace UnityEngine
 
         public Vector2 mainTextureOffset
         {
-            get => GetTextureOffset("_MainTex");
+            get => offsets.TryGetValue("_MainTex", out Vector2 v) ? v : Vector2.zero;
             set => SetTextureOffset("_MainTex", value);
         }
-
-        public Vector2 GetTextureOffset(string name) => offsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
 
         public void SetTextureOffset(string name, Vector2 value) => offsets[name] = value;
     }
@@ -74,28 +73,22 @@ namespace UnityEngine
         public Bounds localBounds;
 
         Material assigned;
-        bool instanced;
         // Per material index + 1 (slot 0 for the whole renderer); entries are replaced, never changed, so copies made by
         // Instantiate stay apart.
         Dictionary<string, object>[] blocks = new Dictionary<string, object>[1];
 
-        // As in Unity, reading gives this renderer its own copy of the material it was given.
+        // As in Unity, reading gives this renderer its own copy of the material it was given (also after Instantiate).
         public Material material
         {
             get
             {
-                if (!instanced && assigned != null)
+                if (assigned != null && assigned.owner != this)
                 {
-                    assigned = new Material(assigned);
-                    instanced = true;
+                    assigned = new Material(assigned) { owner = this };
                 }
                 return assigned;
             }
-            set
-            {
-                assigned = value;
-                instanced = false;
-            }
+            set => assigned = value;
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);

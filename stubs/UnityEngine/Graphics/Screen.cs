@@ -8,14 +8,12 @@ namespace UnityEngine
         public int height;
         public int refreshRate;
 
-        public Resolution(int width, int height, int refreshRate)
+        internal Resolution(int width, int height, int refreshRate)
         {
             this.width = width;
             this.height = height;
             this.refreshRate = refreshRate;
         }
-
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 
     public enum FullScreenMode
@@ -29,8 +27,6 @@ namespace UnityEngine
     public static class Screen
     {
         static Resolution current = new Resolution(1920, 1080, 60);
-
-        public static FullScreenMode fullScreenMode = FullScreenMode.FullScreenWindow;
 
         public static int width => current.width;
         public static int height => current.height;
@@ -49,7 +45,6 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, int preferredRefreshRate)
         {
             current = new Resolution(width, height, preferredRefreshRate > 0 ? preferredRefreshRate : current.refreshRate);
-            fullScreenMode = fullscreenMode;
         }
     }
 

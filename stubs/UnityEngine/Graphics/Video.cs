@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Video's VideoPlayer and VideoClip (Unity is not available here): nothing is shown;
-// the player holds its clip and whether the code asked it to play.
+// the player holds its clip.
 namespace UnityEngine.Video
 {
     public class VideoClip : Object
@@ -9,10 +9,12 @@ namespace UnityEngine.Video
     public class VideoPlayer : Behaviour
     {
         public VideoClip clip;
-        public bool isPlaying { get; private set; }
+        public void Play()
+        {
+        }
 
-        public void Play() => isPlaying = true;
-
-        public void Stop() => isPlaying = false;
+        public void Stop()
+        {
+        }
     }
 }
