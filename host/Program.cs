@@ -1,12 +1,15 @@
 // The start: plays the Unity player's part for the game's scripts and no more.
 using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
 using UnityStandIn;
 
 namespace Host
 {
     public static class Program
     {
-        const string Usage = "usage: Host [--frames N] [--data DIR]";
+        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE]";
 
         public static int Main(string[] args)
         {
@@ -16,6 +19,7 @@ namespace Host
         public static int Run(string[] args)
         {
             int frames = -1;
+            var keys = new List<(int frame, KeyCode key, bool down)>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--frames" && i + 1 < args.Length && int.TryParse(args[i + 1], out frames))
@@ -26,6 +30,13 @@ namespace Host
                 {
                     Player.PersistentDataPath = args[++i];
                 }
+                else if (args[i] == "--keys" && i + 1 < args.Length)
+                {
+                    if (!ReadKeys(args[++i], keys))
+                    {
+                        return 2;
+                    }
+                }
                 else
                 {
                     Console.Error.WriteLine(Usage);
@@ -35,8 +46,17 @@ namespace Host
 
             var game = typeof(FileSystem.Filesystem).Assembly;
             Player.RunInitializeOnLoadMethods(game);
+            MenuScene.Register();
+            UnityEngine.SceneManagement.SceneManager.LoadScene(MenuScene.Name);
             for (int frame = 0; frame != frames && !Player.QuitRequested; frame++)
             {
+                foreach (var k in keys)
+                {
+                    if (k.frame == frame)
+                    {
+                        InputFeed.SetKey(k.key, k.down);
+                    }
+                }
                 Player.Frame();
             }
             if (!Player.QuitRequested)
@@ -44,6 +64,33 @@ namespace Host
                 UnityEngine.Application.Quit();
             }
             return 0;
+        }
+
+        // A key script: one "frame key down|up" a line (frame from 0, key a KeyCode name), applied
+        // before that frame runs.
+        static bool ReadKeys(string path, List<(int frame, KeyCode key, bool down)> keys)
+        {
+            if (!File.Exists(path))
+            {
+                Console.Error.WriteLine("no key script " + path);
+                return false;
+            }
+            foreach (var line in File.ReadAllLines(path))
+            {
+                var f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length == 0)
+                {
+                    continue;
+                }
+                if (f.Length != 3 || !int.TryParse(f[0], out int frame) || !Enum.TryParse(f[1], out KeyCode key)
+                    || (f[2] != "down" && f[2] != "up"))
+                {
+                    Console.Error.WriteLine("bad key script line: " + line);
+                    return false;
+                }
+                keys.Add((frame, key, f[2] == "down"));
+            }
+            return true;
         }
     }
 }

@@ -74,8 +74,7 @@ public class BackButtonFiller : MonoBehaviour
     private void Drain()
     {
         float x = maskRectTransform.rect.width;
-        // Draining uses fillSpeed as well, so drainSpeed has no effect here.
-        x -= fillSpeed * Time.deltaTime;
+        x -= drainSpeed * Time.deltaTime;
         // Clamped at zero so the width never goes negative.
         if (x < 0)
         {

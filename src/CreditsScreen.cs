@@ -1,3 +1,4 @@
+using Melvorio;
 using UnityEngine;
 using UnityEngine.UI;
 

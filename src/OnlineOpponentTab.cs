@@ -2,8 +2,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using Melvorio;
-using Melvorio.OnlineConnections;
-using Melvorio.OnlineLobby;
+using static Melvorio.OnlineConnections;
+using static Melvorio.OnlineLobby;
 
 /// <summary>
 /// Lobby tab for one opponent; while a user is set, the ping text refreshes once per second.

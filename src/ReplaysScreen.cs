@@ -177,7 +177,7 @@ public class ReplaysScreen : MenuUpdatable {
             CharacterMetaData characterMetaData = GameMetaData.GetCharacterById(playerSetup.CharacterID);
             // The controller slot is null because the load screen only needs character, skin,
             // color and team.
-            GameSetup.PlayerData playerData = new(null, characterMetaData, playerSetup.SkinID, playerSetup.color, playerSetup.team);
+            GameSetup.PlayerData playerData = new(null, characterMetaData, playerSetup.SkinID, playerSetup.color, playerSetup.team, null);
             playerDataList[i] = playerData;
         }
         return playerDataList;

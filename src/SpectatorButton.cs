@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using Melvorio;
-using Melvorio.OnlineLobby;
+using static Melvorio.OnlineLobby;
 
 public class SpectatorButton : MonoBehaviour
 {

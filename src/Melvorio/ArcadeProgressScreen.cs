@@ -397,7 +397,7 @@ namespace Melvorio
                         Debug.LogException(err);
                     }
                     
-                    if (OnlineMenuContent.ShouldHandleError(sys, err))
+                    if (OnlineMenuContent.ShouldHandleError(sys, err, null))
                     {
                         sys.RequestSwitchScreen("mainmenu");
                     }
@@ -625,8 +625,8 @@ namespace Melvorio
                 new GameSetup.StageData(stageMD),
                 new GameSetup.PlayerData[]
                 {
-                    new GameSetup.PlayerData(player, charMD0, battle.playerSkin, battle.playerColor, 0),
-                    new GameSetup.PlayerData(cpuController, charMD1, battle.opponentSkin, battle.opponentColor, 1)
+                    new GameSetup.PlayerData(player, charMD0, battle.playerSkin, battle.playerColor, 0, null),
+                    new GameSetup.PlayerData(cpuController, charMD1, battle.opponentSkin, battle.opponentColor, 1, null)
                 }, this);
 
             // Get rid of marks
@@ -660,7 +660,7 @@ namespace Melvorio
 		{
 			Debug.Log("Arcade ended: " + results.EndMode);
 
-			if (results.EndMode == GameRunner.EndMode.BattleResults)
+			if (results.EndMode == GameRunner.EndMode.Normal)
 			{
 				// KOs and self-destructs suffered by the player count toward this total. The
 				// no-death achievement needs the total to still be 0 when the run is cleared.

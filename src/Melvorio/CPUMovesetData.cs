@@ -107,7 +107,7 @@ namespace Melvorio
 			public int GetTags(){
 				int i = 0;
 				foreach(Tag tag in tags)
-					i |= (short)tag;
+					i |= (int)tag;
 				return i;
 			}
 
@@ -749,6 +749,7 @@ namespace Melvorio
 			public GameAgentStandardInput.StandardInputTrigger.Config.CheckMoves standardMove;
 			public bool stateLocked;
 			public int dataReqs;
+			public int inputs;
 
 			public fixed int inputAtFrame[maxNumInputs];
 
@@ -781,6 +782,33 @@ namespace Melvorio
 			public bool HasTags(int mask){
 				return (tags & mask) == mask;
 			}
+
+			/// <summary>
+			/// The frame of the last input; 0 for a move without inputs.
+			/// </summary>
+			public int GetNumFrames(){
+				return inputs > 0 ? inputAtFrame[inputs - 1] : 0;
+			}
+
+			/// <summary>
+			/// The packed input of the latest entry at or before frame; 0 (no input) before the
+			/// first.
+			/// </summary>
+			public int GetMostRecentInputAtFrame(float frame){
+				int found = 0;
+				for(int i = 0; i < inputs && inputAtFrame[i] <= frame; i++)
+					found = input[i];
+				return found;
+			}
+
+			public DataRequisite GetDataRequisite(int i){
+				return new DataRequisite{
+					data = dataReqsData[i],
+					timer = dataReqsTimer[i],
+					compare = (DataCompare)dataReqsCompare[i],
+					value = dataReqsValue[i]
+				};
+			}
 			#endregion
 
 
@@ -803,7 +831,7 @@ namespace Melvorio
 		}
 
 		[Flags]
-		public enum Tag : short
+		public enum Tag
 		{
 			NONE		= 0,
 
@@ -828,22 +856,85 @@ namespace Melvorio
 			CheckSafety	= 1 << 13,
 
 			/// <summary>
-			/// LAST names Evasion before it is declared, which C# allows for enum members;
+			/// LAST names ShieldBreak before it is declared, which C# allows for enum members;
 			/// BuildTags stops after adding the tag that reaches LAST, so a new highest tag needs
 			/// LAST moved with it.
 			/// </summary>
-			LAST		= Evasion,
+			LAST		= ShieldBreak,
 			Evasion		= 1 << 14,
+			Boost		= 1 << 15,
+			HoldInPlace	= 1 << 16,
+			ShieldBreak	= 1 << 17,
 			/// <summary>
-			/// Fifteen set bits, covering Normal through Evasion.
+			/// Eighteen set bits, covering Normal through ShieldBreak.
 			/// </summary>
-			ALL			= 0b0111111111111111
+			ALL			= (1 << 18) - 1
 		}
 
 		public class BuiltMoveset{
 			public Move[] AllMoves { get; private set; }
 			public Dictionary<int, MoveFromState[]> MovesFromState { get; private set; }
 			public Dictionary<Tag, int[]> MovesFromTags { get; private set; }
+
+			/// <summary>
+			/// Packs the authored moves for one agent: states and data resolved to its ids, inputs
+			/// in frame order (at most maxNumInputs), moves listed by the state they may follow and
+			/// by each tag they carry.
+			/// </summary>
+			public unsafe BuiltMoveset(List<_Move> moves, GameAgentStateMachine state, GameAgentData data){
+				AllMoves = new Move[moves.Count];
+				var fromState = new Dictionary<int, List<MoveFromState>>();
+				var fromTag = new Dictionary<Tag, List<int>>();
+				for(int i = 0; i < moves.Count; i++){
+					_Move src = moves[i];
+					Move m = new Move{
+						id = i,
+						tags = src.GetTags(),
+						skillgate = src.skillgate,
+						repeatPreventionId = GameIDs.GetId(src.repeatPreventionId),
+						hitboxStartup = src.hitboxStartup,
+						standardMove = src.standardMove,
+						stateLocked = src.fromStates.Count > 0,
+						dataReqs = Math.Min(src.dataRequisites.Count, maxNumDataReqs),
+						inputs = Math.Min(src.inputs.Count, maxNumInputs),
+						move = src.move,
+						attackArea = src.attackArea,
+						attackSend = src.attackSend,
+						reversed = src.reversable,
+						allowDirectionInputInfluence = src.allowDirectionInputInfluence
+					};
+					int[] packed = src.GetInputs();
+					for(int j = 0; j < m.inputs; j++){
+						m.inputAtFrame[j] = src.inputs[j].atFrame;
+						m.input[j] = packed[j];
+					}
+					for(int j = 0; j < m.dataReqs; j++){
+						var dr = src.dataRequisites[j];
+						m.dataReqsData[j] = dr.timer ? data.GetTimerId(dr.data) : data.GetFloatId(dr.data);
+						m.dataReqsTimer[j] = dr.timer;
+						m.dataReqsCompare[j] = (int)dr.compare;
+						m.dataReqsValue[j] = dr.value;
+					}
+					AllMoves[i] = m;
+					foreach(var fs in src.fromStates){
+						int sid = state.GetStateId(fs.state);
+						if(!fromState.TryGetValue(sid, out var list))
+							fromState[sid] = list = new List<MoveFromState>();
+						list.Add(new MoveFromState{ moveid = i, fromFrameOfState = fs.fromFrame, untilFrameOfState = fs.untilFrame });
+					}
+					foreach(Tag tag in src.tags){
+						if(!fromTag.TryGetValue(tag, out var list))
+							fromTag[tag] = list = new List<int>();
+						list.Add(i);
+					}
+				}
+				MovesFromState = new Dictionary<int, MoveFromState[]>();
+				foreach(var kv in fromState)
+					MovesFromState[kv.Key] = kv.Value.ToArray();
+				MovesFromTags = new Dictionary<Tag, int[]>();
+				foreach(var kv in fromTag)
+					MovesFromTags[kv.Key] = kv.Value.ToArray();
+			}
 		}
         #endregion
 

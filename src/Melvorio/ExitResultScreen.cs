@@ -9,11 +9,11 @@ public class ExitResultScreen : MenuAction {
     bool rematchedInputLock;
 
 	/// <summary>
-	/// Mode to outcome: MainMenu goes to "mainmenu", Rematch restarts with no screen id, anything
+	/// Mode to outcome: GoToMenu goes to "mainmenu", Rematch restarts with no screen id, anything
 	/// else goes to "charselect".
 	/// </summary>
 	static void FallbackMode(ResultsReturnMode mode, out bool rematch, out string screenid) {
-		if ( mode == ResultsReturnMode.MainMenu ) {
+		if ( mode == ResultsReturnMode.GoToMenu ) {
 		{
 			rematch = false;
 			screenid = "mainmenu";

@@ -415,45 +415,44 @@ namespace Melvorio
                     case CheckInput.ctrlY:
                         return gif.state.Vertical;
                     case CheckInput.attack:
-                        // Only press states ordered strictly above hold count. Hold itself reads
-                        // 0, so the ControllerPress order matters.
-                        if (gif.state.attack > ControllerPress.hold)
+                        // A button counts while it is down or held: every state above UP.
+                        if (gif.state.attack > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }
                         return 0.0f;
                     case CheckInput.strong:
-                        if (gif.state.strong > ControllerPress.hold)
+                        if (gif.state.strong > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }
                         return 0.0f;
                     case CheckInput.special:
-                        if (gif.state.special > ControllerPress.hold)
+                        if (gif.state.special > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }
                         return 0.0f;
                     case CheckInput.jump:
-                        if (gif.state.jump > ControllerPress.hold)
+                        if (gif.state.jump > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }
                         return 0.0f;
                     case CheckInput.defend:
-                        if (gif.state.defend > ControllerPress.hold)
+                        if (gif.state.defend > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }
                         return 0.0f;
                     case CheckInput.fun:
-                        if (gif.state.fun > ControllerPress.hold)
+                        if (gif.state.fun > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }
                         return 0.0f;
                     case CheckInput.grabmacro:
-                        if (gif.state.grabmacro > ControllerPress.hold)
+                        if (gif.state.grabmacro > GameInputState.btnState.UP)
                         {
                             return 1.0f;
                         }

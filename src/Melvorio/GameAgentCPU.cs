@@ -613,7 +613,7 @@ namespace Melvorio
                         {
                             var movesFromState = bmoves.MovesFromState[curStateId];
                             bool foundMoveFromState = false;
-                            for (int sid = 0; sid < movesFromState.Count; sid++)
+                            for (int sid = 0; sid < movesFromState.Length; sid++)
                             {
                                 var mfs = movesFromState[sid];
                                 if (mfs.moveid != m.id) continue; // not this move
@@ -3640,7 +3640,7 @@ namespace Melvorio
                 {
                     var movesFromState = bmoves.MovesFromState[curStateId];
                     bool foundMoveFromState = false;
-                    for (int sid = 0; sid < movesFromState.Count; sid++)
+                    for (int sid = 0; sid < movesFromState.Length; sid++)
                     {
                         var mfs = movesFromState[sid];
                         if (mfs.moveid != move.id) continue; // not this move

@@ -276,6 +276,7 @@ namespace Melvorio {
         public virtual void RunGameFrame() {
             spawnedGame.allowControl = mode.AllowControl;
             spawnedGame.DoFrame(1.0f);
+            EnvironmentFXSystem.UpdateEnvironmentFX();
             mode.UpdateMode(this, spawnedGame);
             
             if (mode.Done(this, spawnedGame)) {

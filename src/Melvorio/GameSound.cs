@@ -40,9 +40,50 @@ namespace Melvorio
             }
         }
 
+        /// <summary>
+        /// Raised from Start, once the mixer is loaded and the volumes are applied.
+        /// </summary>
+        public static event System.Action<GameSound> OnInited;
+
         private void Start()
         {
             GameSound.RefreshMixerVolumes();
+            GameSound.OnInited?.Invoke(this);
+        }
+
+        /// <summary>
+        /// Levels from 0 to 1; each change is applied to the mixer through getDb.
+        /// </summary>
+        public float MasterVolume
+        {
+            get { return this.masterVolume; }
+            set { this.masterVolume = value; GameSound.RefreshMixerVolumes(); }
+        }
+
+        public float MusicVolume
+        {
+            get { return this.musicVolume; }
+            set { this.musicVolume = value; GameSound.RefreshMixerVolumes(); }
+        }
+
+        public float SoundVolume
+        {
+            get { return this.soundVolume; }
+            set { this.soundVolume = value; GameSound.RefreshMixerVolumes(); }
+        }
+
+        public float AnnouncerVolume
+        {
+            get { return this.announcerVolume; }
+            set { this.announcerVolume = value; GameSound.RefreshMixerVolumes(); }
+        }
+
+        /// <summary>
+        /// The listener is this object: it follows the given position.
+        /// </summary>
+        public void SetListenerPosition(Vector3 position)
+        {
+            base.transform.position = position;
         }
 
         /// <summary>
@@ -70,13 +111,21 @@ namespace Melvorio
         }
 
         /// <summary>
-        /// Loads the mixer asset only once and keeps it for later calls.
+        /// Loads the mixer asset only once and keeps it for later calls, then sets its exposed
+        /// volume parameters from the instance's levels.
         /// </summary>
         public static void RefreshMixerVolumes()
         {
             if (GameSound.mixer == null)
             {
                 GameSound.mixer = Resources.Load<AudioMixer>("Sound/Mixer");
+            }
+            if (GameSound.mixer != null && GameSound._instance != null)
+            {
+                GameSound.mixer.SetFloat("MasterVolume", GameSound.getDb(GameSound._instance.masterVolume));
+                GameSound.mixer.SetFloat("MusicVolume", GameSound.getDb(GameSound._instance.musicVolume));
+                GameSound.mixer.SetFloat("SoundVolume", GameSound.getDb(GameSound._instance.soundVolume));
+                GameSound.mixer.SetFloat("AnnouncerVolume", GameSound.getDb(GameSound._instance.announcerVolume));
             }
         }
 
@@ -194,5 +243,13 @@ namespace Melvorio
         private static AudioMixer mixer;
 
         private static uint sfxPlays;
+
+        private float masterVolume = 1f;
+
+        private float musicVolume = 1f;
+
+        private float soundVolume = 1f;
+
+        private float announcerVolume = 1f;
     }
 }

@@ -304,7 +304,8 @@ namespace Melvorio
                         p.selCharacter.cmd,
                         p.skin,
                         p.color,
-                        p.team));
+                        p.team,
+                        null));
                 }
             }
 
@@ -342,7 +343,7 @@ namespace Melvorio
                 for (int i = 0; i < spawnUIarr.Length; i++)
                     currentRunner.AddUI(spawnUIarr[i]);
 
-                if (currentRunner.SpawnedModeType == GameMode.ModeType.Training && spawnTrainingModeUI != null)
+                if (this.menushared.retrieveCharacterSelectMode() == CharacterSelectScreen.Mode.Training && spawnTrainingModeUI != null)
                     currentRunner.AddUI(spawnTrainingModeUI);
             }
 

@@ -19,7 +19,7 @@ namespace Melvorio
         private const int     MAX_SOURCES                       = 8;
         private const string  METADATA_PATH                     = "UISFX/UISoundMetadata";
         /// <summary>
-        /// A busy source is only taken over once its playback position, read in samples, is past
+        /// A busy source is only taken over once its playback position, in seconds, is past
         /// this value.
         /// </summary>
         private const float   MIN_TIME_TO_INTERRUPT             = 0.3f;
@@ -236,9 +236,9 @@ namespace Melvorio
             float curTimeSamples = MIN_TIME_TO_INTERRUPT;
             for(int i = 0; i < sources.Length; i ++)
             {
-                if(sources[i].source.timeSamples > curTimeSamples && sources[i].CanBeInterrupted)
+                if(sources[i].source.time > curTimeSamples && sources[i].CanBeInterrupted)
                 {
-                    curTimeSamples = sources[i].source.timeSamples;
+                    curTimeSamples = sources[i].source.time;
                     bestSource     = i;
                 }
             }

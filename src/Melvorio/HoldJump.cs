@@ -85,7 +85,7 @@ namespace Melvorio {
       if (agent.TryGetControls(out var inp)) {
         // A button already below Down on the first frame counts as released, so a tap gives the
         // short hop.
-        if (inp.LastBuffer[0].state.jump<AnimInput.Button.Down) {
+        if (inp.LastBuffer[0].state.jump<GameInputState.btnState.DOWN) {
           released = true;
         }
       }
@@ -98,7 +98,7 @@ namespace Melvorio {
       // Release is only polled in Auto. Letting go after that never clamps.
       if (state==State.Auto && !released) {
         if (agent.TryGetControls(out var inp)) {
-          if (inp.LastBuffer[0].state.jump < AnimInput.Button.Down) {
+          if (inp.LastBuffer[0].state.jump < GameInputState.btnState.DOWN) {
             released = true;
           }
         }
@@ -141,8 +141,8 @@ namespace Melvorio {
     /// The field order must match ReadSerial.
     /// </summary>
     public override void WriteSerial(BulkSerialize.Writer w) {
-      w.AddInt(2); // version
-      w.AddInt(0); // type
+      w.AddInt(2); // type
+      w.AddInt(0); // version
       EnsureFSC();
       height.WriteSerial(w);
       autoHoldFrames.WriteSerial(w);
@@ -150,8 +150,8 @@ namespace Melvorio {
     }
 
     public static HoldJump ReadSerial(BulkSerialize.Reader r) {
-      r.GetNextInt();//version
       r.GetNextInt();//type
+      r.GetNextInt();//version
       return new HoldJump {
         height = FloatSourceContainer.ReadSerial(r),
         autoHoldFrames = FloatSourceContainer.ReadSerial(r),

@@ -309,8 +309,8 @@ namespace Melvorio {
     /// The field order must match ReadSerial.
     /// </summary>
     public override void WriteSerial(BulkSerialize.Writer w) {
-      w.AddInt(4); // version
-      w.AddInt(0); // type
+      w.AddInt(4); // type
+      w.AddInt(0); // version
       EnsureFSC();
       xDir.WriteSerial(w);
       yDir.WriteSerial(w);
@@ -322,8 +322,8 @@ namespace Melvorio {
     }
 
     public static KnockbackJump ReadSerial(BulkSerialize.Reader r) {
-      r.GetNextInt();//version
       r.GetNextInt();//type
+      r.GetNextInt();//version
       return new KnockbackJump {
         xDir = FloatSourceContainer.ReadSerial(r),
         yDir = FloatSourceContainer.ReadSerial(r),

@@ -5,7 +5,7 @@ namespace Melvorio
 	/// active language array. The index is the only link between a key and its text, so the array
 	/// must keep the same layout for every language.
 	/// </summary>
-	public class Localization
+	public partial class Localization
 	{
 		/// <summary>
 		/// Read on every property access, never cached. A read before this is assigned throws

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Melvorio;
+namespace Melvorio {
 
 /// <summary>
 /// Only holds settings; no behaviour is defined in this class.
@@ -60,4 +60,5 @@ public class GenerateKeyboardMenuTextures : MonoBehaviour
 	public Texture2D[] generated;
 
 	public MenuKeyboardGraphics keyboard;
+}
 }

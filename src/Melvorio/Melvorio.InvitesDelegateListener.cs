@@ -2,7 +2,8 @@ using System;
 using SlapNetwork;
 using UnityEngine;
 
-namespace Melvorio;
+namespace Melvorio
+{
 
 public class InvitesDelegateListener : MonoBehaviour
 {
@@ -133,4 +134,5 @@ public class InvitesDelegateListener : MonoBehaviour
 		invitesDelegateListener.Setup(listener, onHasInvite);
 		return new Tag(invitesDelegateListener);
 	}
+}
 }

@@ -245,18 +245,14 @@ namespace Melvorio {
 						return this;
 					}
 
-					// Messages sent before the connection resolved are moved into the incoming
-					// messageQueue, not sent to the peer. So GetMessage can return data this side
-					// queued for sending.
+					// Messages sent before the connection resolved go out now, in order, and
+					// their pooled copies go back to the pool.
 					lock (sendQueue) {
-						if (sendQueue.Count > 0) {
-							lock (messageQueue) {
-								foreach(var msg in sendQueue) {
-									messageQueue.Enqueue(msg);
-								}
-								sendQueue.Clear();
-							}
+						foreach(var msg in sendQueue) {
+							conn.Send(msg, true);
+							ByteArrayPool.PutBytes(msg);
 						}
+						sendQueue.Clear();
 					}
 
 					conn.OnDisconnect += Disconnect;

@@ -35,7 +35,7 @@ namespace Melvorio
         /// With consume true the press is taken, so later checks this frame miss it; Peek leaves it
         /// available for others.
         /// </summary>
-        public static bool CheckButton(ActionButton btn, MenuInputEvent ev, bool consume)
+        public static bool CheckButton(ActionButton btn, MenuInputEvent ev, bool consume = true)
         {
             if (consume)
             {

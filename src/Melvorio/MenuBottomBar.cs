@@ -32,6 +32,14 @@ namespace Melvorio
         private Stack<MenuBottomBarItem> itempool = new Stack<MenuBottomBarItem>();
 
 
+        // The icon for each StandardMenuAction.MenuButton, in that enum's order.
+        private static readonly MenuButtonGraphics.RequestButton[] requestButtons = {
+            MenuButtonGraphics.RequestButton.yes, MenuButtonGraphics.RequestButton.no,
+            MenuButtonGraphics.RequestButton.opt0, MenuButtonGraphics.RequestButton.opt1,
+            MenuButtonGraphics.RequestButton.opt2, MenuButtonGraphics.RequestButton.opt3,
+            MenuButtonGraphics.RequestButton.start, MenuButtonGraphics.RequestButton.none
+        };
+
         private bool displayBar;
         private bool currentlyDisplayingBar;
 
@@ -83,7 +91,7 @@ namespace Melvorio
                 if (!d.hide) {
                     var controller = MenuSystem.CurrentSystem.LastController;
                     if (controller != null) {
-                        item.SetTexture(buttonGraphics.GetButton(controller.type, MenuButtonGraphics.RequestButton.yes, controller.ControllerSubType()));
+                        item.SetTexture(buttonGraphics.GetButton(controller.type, requestButtons[(int)d.btn], controller.ControllerSubType()));
                     }
                     item.SetText(Localization.GetText(d.loc_name));
                     item.LayoutItem();

@@ -19,7 +19,7 @@ namespace Melvorio
         {
             // The press visuals play whenever the button matches, even when act is null. Input is
             // consumed only if an action ran.
-            if (MenuAction.CheckButton(button, ev, isMenuInput: true))
+            if (MenuAction.CheckButton(button, ev, consume: true))
             {
                 for (int i = 0; i < onPressVis.Length; i++)
                 {

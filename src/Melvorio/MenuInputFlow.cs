@@ -551,7 +551,7 @@ namespace Melvorio
             }
             if (mouseList.Count > 0)
             {
-                var ev = new MenuInputEvent(isMouse: true);
+                var ev = new MenuInputEvent(any: true);
                 for (int i = mouseList.Count - 1; i >= 0; i--)
                 {
                     if (mouseList[i].ConsumeInput(upd, ev))

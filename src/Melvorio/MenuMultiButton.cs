@@ -17,7 +17,7 @@ namespace Melvorio
 
             public bool UpdateState(MenuSystem.UpdContext upd, MenuInputEvent ev)
             {
-                if (MenuAction.CheckButton(button, ev, isMenuInput: true))
+                if (MenuAction.CheckButton(button, ev, consume: true))
                 {
                     for (int i = 0; i < onPressVis.Length; i++)
                     {

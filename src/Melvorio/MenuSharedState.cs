@@ -160,7 +160,7 @@ namespace Melvorio
 		private GameStartScript rememberGameStart = null;
 		public void StoreGameStartScript( GameStartScript gameStart )
 		{
-			rememberGameStart = gameStart;
+			rememberGameStart = gameStartScript = gameStart;
 		}
 		public GameStartScript retrieveGameStartScript()
 		{
@@ -180,7 +180,7 @@ namespace Melvorio
 
 		[HideInInspector]
 		public OnlineMenuOption LastSelectedOnlineMenuOption = OnlineMenuOption.Lobby;
-		public enum OnlineMenuOption { Competitive, Quickplay, Lobby }
+		public enum OnlineMenuOption { Competitive, Quickplay, Lobby, QuickMatch = Quickplay, QuickplayLobby = Quickplay }
 
 		private CharacterSelectScreen.Mode rememberCharSelMode;
 		public void StoreCharacterSelectMode( CharacterSelectScreen.Mode mode )

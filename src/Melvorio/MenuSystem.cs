@@ -371,6 +371,7 @@ namespace Melvorio
             for (int i = screenStack.Count - 1; i > -1; i--)
             {
                 var state = screenStack[i];
+                screenLoader.DecrementHolder(state.loaderIndex);
                 if (state.instance != null)
                 {
                     state.instance.MenuClose(true);
@@ -388,6 +389,11 @@ namespace Melvorio
 
         private void SwitchToScreen(string screen, Action<MenuScreen> onSwitched, bool ignoreSlimeInTransition = false)
         {
+            if (screenLoader.GetScreenIndex(screen) == -1)
+            {
+                Debug.LogWarning("Screen not found: " + screen);
+                return;
+            }
             // Old screen determines the focus layer; the screen that's currently focused.
             int focusLayerBeforeFocusing = focusLayer;
             // Disable these last, the previous interfacing layers.
@@ -413,8 +419,6 @@ namespace Melvorio
             // Set next screen to the top layer
             ScreenState newState = new ScreenState();
             newState.view = true;
-            // GetScreenIndex returns -1 for an unknown id; the two reads below index screens with
-            // it before the warning further down is reached.
             newState.loaderIndex = screenLoader.GetScreenIndex(screen);
             newState.usesSlimeInTransition = screenLoader.screens[newState.loaderIndex].usesSlimeInTransition;
             newState.usesSlimeOutTransition = screenLoader.screens[newState.loaderIndex].usesSlimeOutTransition;
@@ -434,15 +438,15 @@ namespace Melvorio
             {
                 PlaySlimeOutTransition();
             }
-
-            if (newState.loaderIndex == -1)
-            {
-                Debug.LogWarning("Screen not found: " + screen);
-            }
         }
 
         private void PopupScreen(string screen, Action<MenuScreen> onSwitched)
         {
+            if (screenLoader.GetScreenIndex(screen) == -1)
+            {
+                Debug.LogWarning("Screen not found: " + screen);
+                return;
+            }
             // Each popup gets its own new layer one above the previous focus, so nested popups
             // stack, e.g. focus 0 → popup at 1 → popup at 2.
             focusLayer++;
@@ -456,11 +460,6 @@ namespace Melvorio
             newState.layer = focusLayer;
             newState.onswitch = onSwitched;
             screenStack.Add(newState);
-
-            if (newState.loaderIndex == -1)
-            {
-                Debug.LogWarning("Screen not found: " + screen);
-            }
         }
 
         private void ClosePopup()
@@ -848,6 +847,7 @@ namespace Melvorio
                                     readyToCreateScreen = true;
                                 }
                                 Destroy(screen.gameObject);
+                                screenLoader.DecrementHolder(state.loaderIndex);
                                 screenStack.RemoveAt(i);
                                 doSortDepth = true;
                                 break;
@@ -857,6 +857,7 @@ namespace Melvorio
                     {
                         // A hidden state that was never instantiated has nothing to animate and is
                         // dropped at once.
+                        screenLoader.DecrementHolder(state.loaderIndex);
                         screenStack.RemoveAt(i);
                     }
                 }

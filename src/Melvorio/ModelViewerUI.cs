@@ -597,7 +597,7 @@ namespace Melvorio
 			main.movement.TeleportTo(down);
 			helper.movement.TeleportTo(helperwait);
 
-			// The zero-angle launcher with a Tech end result drops main straight onto the ground
+			// The zero-angle launcher with a Launched end result drops main straight onto the ground
 			// in the down state. hitlagself is taken from this prop for both lag values.
 			AtkProp prop = new AtkProp()
 			{
@@ -608,7 +608,7 @@ namespace Melvorio
 			};
 			Dictionary<string, object> message = new Dictionary<string, object>
 			{
-				{ "CmbRes", CombatFate.EndResult.Tech },
+				{ "CmbRes", CombatFate.EndResult.Launched },
 			};
 			CombatFate.HitInWorld hiw = new CombatFate.HitInWorld()
 			{

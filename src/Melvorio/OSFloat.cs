@@ -21,8 +21,8 @@ namespace Melvorio {
     }
 
     public override void WriteSerial(BulkSerialize.Writer w) {
-      w.AddInt(1); // version
-      w.AddInt(0); // type
+      w.AddInt(1); // type
+      w.AddInt(0); // version
       // An empty container is written so the reader always finds one.
       if (fsc == null) {
         fsc = new FloatSourceContainer();
@@ -31,8 +31,8 @@ namespace Melvorio {
     }
 
     public static OSFloat ReadSerial(BulkSerialize.Reader r) {
-      r.GetNextInt();//version
       r.GetNextInt();//type
+      r.GetNextInt();//version
       return new OSFloat {
         fsc = FloatSourceContainer.ReadSerial(r)
       };

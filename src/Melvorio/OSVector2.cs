@@ -29,8 +29,8 @@ namespace Melvorio {
     }
 
     public override void WriteSerial(BulkSerialize.Writer w) {
-      w.AddInt(2); // version
-      w.AddInt(0); // type
+      w.AddInt(2); // type
+      w.AddInt(0); // version
       // Both axes are always written, x before y, matching the read order in ReadSerial.
       if (x == null) {
         x = new FloatSourceContainer();
@@ -43,8 +43,8 @@ namespace Melvorio {
     }
 
     public static OSVector2 ReadSerial(BulkSerialize.Reader r) {
-      r.GetNextInt();//version
       r.GetNextInt();//type
+      r.GetNextInt();//version
       return new OSVector2 {
         x = FloatSourceContainer.ReadSerial(r),
         y = FloatSourceContainer.ReadSerial(r)

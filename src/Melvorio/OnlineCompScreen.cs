@@ -7,8 +7,6 @@ using Quatevik.Async;
 using SlapNetwork;
 
 using OnlineMenuContent = Melvorio.OnlineMenuContent;
-using SelectNumberContent = Melvorio.SelectNumberContent;
-using RefreshSound = Melvorio.RefreshSound;
 
 namespace Melvorio {
 	/// <summary>

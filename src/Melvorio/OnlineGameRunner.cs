@@ -365,12 +365,12 @@ namespace Melvorio
 			// Only the confirmed copy records replays, since the predicted copy contains guessed
 			// input.
 			delaySpawnedGame.replay.recordInput = recordReplay;
-			spawnedGame.fxspawn = enableRollbacks ? FXHandler.SpawnType.SpawnRollback : FXHandler.SpawnType.Nothing;
+			spawnedGame.fxspawn = enableRollbacks ? FXHandler.SpawnType.SpawnEverything : FXHandler.SpawnType.SpawnUnimportant;
 			spawnedGame.fx.spawn = spawnedGame.fxspawn;
 			spawnedGame.sfxhandler.mute = !enableRollbacks;
 			spawnedGame.stats.SuppressImpacts();
 			spawnedGame.envfx.preventEffects = true;
-			delaySpawnedGame.fxspawn = enableRollbacks ? FXHandler.SpawnType.SpawnPlayback : FXHandler.SpawnType.Nothing;
+			delaySpawnedGame.fxspawn = enableRollbacks ? FXHandler.SpawnType.SpawnImportant : FXHandler.SpawnType.SpawnUnimportant;
 			delaySpawnedGame.fx.spawn = delaySpawnedGame.fxspawn;
 			delaySpawnedGame.sfxhandler.mute = enableRollbacks;
 			if (enableRollbacks) {
@@ -738,7 +738,7 @@ namespace Melvorio
 					}
 					//update inputs
 					for (int i = delayctrls.Count-1; i >= 0; --i) {
-						GameInputState read = bfr.GetInputState (i, nextFrame);
+						GameInputState.StateP2P read = bfr.GetInputState (i, nextFrame);
 						delayctrls [i].pollsis.FromP2P (read);
 					}
 					delaySpawnedGame.allowControl = delaySpawnedMode.AllowControl;
@@ -808,7 +808,7 @@ namespace Melvorio
 					// past the confirmed frame.
 					while (rollBackLimit > 0 && nextRollbackFrame < frameStartedAt + 1 && nextRollbackFrame < polledNextFrame && nextRollbackFrame < nextFrame + rollbackMaxFrames) {
 						for (int i = ctrls.Count - 1; i >= 0; --i) {
-							GameInputState read = bfr.GetInputState (i, nextRollbackFrame);
+							GameInputState.StateP2P read = bfr.GetInputState (i, nextRollbackFrame);
 							ctrls [i].pollsis.FromP2P (read);
 						}
 						spawnedGame.allowControl = delaySpawnedGame.allowControl;
@@ -837,7 +837,7 @@ namespace Melvorio
 							}
 						}
 						for (int i = ctrls.Count-1; i >= 0; --i) {
-							GameInputState read = bfr.GetInputState (i, nextRollbackFrame);
+							GameInputState.StateP2P read = bfr.GetInputState (i, nextRollbackFrame);
 							ctrls[i].pollsis.FromP2P (read);
 						}
 						spawnedGame.allowControl = delaySpawnedGame.allowControl;

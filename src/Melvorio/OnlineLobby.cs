@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Quatevik.Async;
 using SlapNetwork;
-using Tvg.CharacterNative;
 using UnityEngine;
 
 namespace Melvorio

@@ -8,8 +8,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
-using static GGPopup;
-using static Melvorio.MenuOptionsController;
 
 namespace Melvorio
 {

@@ -1,4 +1,3 @@
-using SteamNetwork;
 using Quatevik.Async;
 using UnityEngine;
 using System;

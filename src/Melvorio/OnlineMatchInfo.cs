@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using SlapNetwork;
-using SlapUtilities;
 
 namespace Melvorio
 {

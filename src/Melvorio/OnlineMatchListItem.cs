@@ -3,7 +3,6 @@ using UnityEngine;
 using Quatevik.Async;
 using System;
 using SlapNetwork;
-using SlapUtilities;
 
 namespace Melvorio
 {

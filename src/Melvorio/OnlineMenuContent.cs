@@ -757,7 +757,7 @@ namespace Melvorio
                 sys.ToggleLoadingIcon(false);
 
                 // Joining waits for any pending lobby close first.
-                return WaitForLobbyClose().Then(() => client.JoinLobby(lobby))
+                return WaitForLobbyClose().Then(() => client.JoinLobby(lobby, new LobbyJoinParams()))
                 .Then(l =>
                 {
                     lobbyObj = l;

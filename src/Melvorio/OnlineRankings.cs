@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static OnlineRankingSystem;
+using static Melvorio.OnlineRankingSystem;
 
 namespace Melvorio {
     /// <summary>

@@ -109,7 +109,7 @@ namespace Melvorio
 					MenuSystem.FindObjectOfType<MenuSystem>().DeletePreloads();
 					// Holds the loading state for at least 0.5 s and 8 frames before the game
 					// starts.
-					return om.RunCoroutineJob(() => WaitTimeMinFrames(0.5f, 8, sys));
+					return SlapNetwork.Impl.SlapNetMessagePump.RunCoroutineJob(() => WaitTimeMinFrames(0.5f, 8, sys)).Then(() => om);
 				});
 				start.Then((om) => {
 					// canceled is set by Cancel, which can run while the wait above is in

@@ -158,9 +158,9 @@ public class OptionsSystem {
 
 		class RealSoundSystem : SoundSystem {
 
-    		GameSoundSystem system;
+    		GameSound system;
 
-			public RealSoundSystem(GameSoundSystem sys) {
+			public RealSoundSystem(GameSound sys) {
 				system = sys;
 			}
 
@@ -245,14 +245,14 @@ public class OptionsSystem {
 			}
 
 			public SoundOptions(OptionsSystem sys) : base(sys, "snd") {
-				var snd = GameSoundSystem.Instance;
+				var snd = GameSound.Instance;
 				if ( snd != null ) {
 					sound = new RealSoundSystem(snd);
 				}
 				else {
 					sound = new DummySoundSystem();
 					// Only subscribed while on the dummy; the handler swaps to the real system.
-					GameSoundSystem.OnInited += GotRealSoundSystem;
+					GameSound.OnInited += GotRealSoundSystem;
 				}
 
 
@@ -290,7 +290,7 @@ public class OptionsSystem {
 			}
 
 
-			void GotRealSoundSystem( GameSoundSystem sys ) {
+			void GotRealSoundSystem( GameSound sys ) {
 
 				var newSoundSys = new RealSoundSystem(sys);
 				

@@ -97,7 +97,7 @@ namespace Melvorio
                 quitToMainIdx = 1;
                 cancelIdx    = 3;
 
-                if (currentRunner.IsOnlineQuickMatch || menuSys.sharedState.LastSelectedOnlineMenuOption == OnlineMenuOptions.QuickMatch)
+                if (currentRunner.IsOnlineQuickMatch || menuSys.sharedState.LastSelectedOnlineMenuOption == MenuSharedState.OnlineMenuOption.QuickMatch)
                 {
                     _quitMenuText.SetText(Localization.menu_header_main, wordWrap: true);
                 }
@@ -188,7 +188,7 @@ namespace Melvorio
                     menuSys.ClearMenu();
                 }
 
-                if (currentRunner.IsOnlineQuickMatch || menuSys.sharedState.LastSelectedOnlineMenuOption == OnlineMenuOptions.QuickMatch)
+                if (currentRunner.IsOnlineQuickMatch || menuSys.sharedState.LastSelectedOnlineMenuOption == MenuSharedState.OnlineMenuOption.QuickMatch)
                 {
                     currentRunner.EndGame(GameRunner.EndMode.ToMainMenu, GameRunner.ErrorMode.None);
                 }

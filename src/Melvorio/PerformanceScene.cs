@@ -304,7 +304,7 @@ namespace Melvorio {
 		IEnumerator EndGameRoutine() {
 			yield return new WaitForSeconds(2.0f);
 			runner.ClearUI();
-			results.DisplayResults(new GameResults(runner, runner.ResultsCalcGame(), modesetup.modeCfg), runner);
+			results.DisplayResults(new GameResults(runner, runner.ResultsCalcGame(), modesetup.modeCfg), runner, false);
 		}
 
 

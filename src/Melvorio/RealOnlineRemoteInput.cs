@@ -369,11 +369,11 @@ namespace Melvorio {
             // pool at the end of the using block.
             using (var data = ByteArrayPool.GetCopy(outStream)) {
                 for (int i = players.Count - 1; i >= 0; i--) {
-                    players[i].Send(data.Buffer, ensureDelivery: true);
+                    players[i].Send(data.Buffer, reliable: true);
                 }
 
                 for (int i = spectators.Count - 1; i >= 0; i--) {
-                    spectators[i].Send(data.Buffer, ensureDelivery: true);
+                    spectators[i].Send(data.Buffer, reliable: true);
                 }
             }
         }

@@ -1105,5 +1105,190 @@ namespace Melvorio
             hiw.spHurt = hurt.specialCase;
             hurts.Add(hiw);
         }
+
+        /// <summary>
+        /// One frame of combat between up to 64 agents: attack against attack (clangs, rebounds,
+        /// redirects), grabs, then every enemy hitbox against every hurt set. Each result goes into
+        /// the agents' fates, delivered by CombatFate.FinishFates; a hit target is ignored by that
+        /// attack until its ignore timer runs out.
+        /// </summary>
+        public void ResolveCombatLinear(GameAgent[] agents, GameInstance context)
+        {
+            var fates = context.fates;
+            fates.BeginFates();
+            potentialGrabs.Clear();
+            int n = Math.Min(agents.Length, combatData.Length);
+            for (int i = 0; i < n; i++)
+                FillCombatData(agents[i], i, ref combatData[i]);
+
+            // Attack against attack, from each side in turn: the outcome is read from the first
+            // agent's hitboxes, so each agent gets the result of its own attack. An attack that
+            // clashed lands no hit this frame (combatGeneralUseful marks it spent).
+            for (int f = 0; f < n; f++)
+            {
+                ref CombatData cf = ref combatData[f];
+                combatGeneralUseful[f] = false;
+                if (!cf.hasAttack || cf.hitboxCount == 0 || !cf.hasInteractingHitbox)
+                    continue;
+                for (int i = 0; i < n; i++)
+                {
+                    ref CombatData ci = ref combatData[i];
+                    if (i == f || !ci.hasAttack || ci.hitboxCount == 0 || !GameRules.EnemyTeams(cf.attackTeam, ci.defendTeam)
+                        || cf.atk.Ignores(ci.contextOrder))
+                        continue;
+                    Vector3 pt;
+                    bool did, rev;
+                    AtkProp.Direction redir;
+                    var res = cf.isProjectile
+                        ? AttackInteractionProjectile(cf.atk, ci.atk, cf.hitboxCount, ci.hitboxCount, cf.projectileLevel, ci.projectileLevel, out pt, out did, out redir, out rev)
+                        : AttackInteraction(cf.atk, ci.atk, cf.hitboxCount, ci.hitboxCount, cf.projectileLevel, ci.projectileLevel, out pt, out did, out redir, out rev);
+                    CombatFate.EndResult r = CombatFate.EndResult.Nothing;
+                    int fx = -1, sfx = -1;
+                    switch (res)
+                    {
+                        case ATKINTERACT.NO_INTERACTION: continue;
+                        case ATKINTERACT.CLANG: r = CombatFate.EndResult.Clang; fx = clangFX; sfx = clangSFX; break;
+                        case ATKINTERACT.CLANGPOWER: r = CombatFate.EndResult.Clang; fx = powerClangFX; sfx = powerClangSFX; break;
+                        case ATKINTERACT.REBOUND: r = CombatFate.EndResult.Rebound; fx = reboundFX; sfx = reboundSFX; break;
+                        case ATKINTERACT.IGNORE_OPPONENT: r = CombatFate.EndResult.IgnoreOpponent; break;
+                        case ATKINTERACT.REDIRECT: r = CombatFate.EndResult.Redirected; sfx = redirectSFX; break;
+                        case ATKINTERACT.SPINOUT: r = CombatFate.EndResult.Spinout; fx = spinoutFX; sfx = spinoutSFX; break;
+                        case ATKINTERACT.STUN: r = CombatFate.EndResult.Stun; fx = stunFX; sfx = stunSFX; break;
+                        case ATKINTERACT.STUNTURN: r = CombatFate.EndResult.Stun | CombatFate.EndResult.Turn; fx = stunTurnFX; sfx = stunTurnSFX; break;
+                        case ATKINTERACT.DESTROYED: r = CombatFate.EndResult.Destroyed; break;
+                    }
+                    AddResult(fates, cf.agent, r);
+                    cf.atk.ReadyIgnore(ci.contextOrder);
+                    combatGeneralUseful[f] |= res != ATKINTERACT.IGNORE_OPPONENT;
+                    if (fx >= 0)
+                        context.fx.SpawnFX(fx, pt, Vector3.forward);
+                    if (sfx >= 0)
+                        context.sfxhandler.PlaySFX(sfx, context.NextFrameIndex);
+                }
+            }
+
+            for (int a = 0; a < n; a++)
+            {
+                ref CombatData ca = ref combatData[a];
+                if (!ca.hasAttack || ca.hitboxCount == 0 || combatGeneralUseful[a])
+                    continue;
+                for (int d = 0; d < n; d++)
+                {
+                    ref CombatData cd = ref combatData[d];
+                    if (a == d || !cd.hasHurtset || cd.hurtboxCount == 0 || !GameRules.EnemyTeams(ca.attackTeam, cd.defendTeam)
+                        || ca.atk.Ignores(cd.contextOrder))
+                        continue;
+                    HitBox hb;
+                    HurtBox hurt;
+                    int hbnum;
+                    if (ca.atk.HasGrabbingHitbox() && cd.getGrabbed && cd.grabInvulnerability <= 0 && !context.grabindex.InGrab(cd.contextOrder)
+                        && AttackOnHurtSet(ca.atk, cd.hrt, cd.invincible, ca.hitboxCount, cd.hurtboxCount, out hb, out hurt, out hbnum, ca.direction,
+                            ca.position, cd.position, cd.grounded, true, 0, cd.grabType) == ATKHIT.NORMAL)
+                    {
+                        int pg;
+                        if (!TryGetPotentialGrab(d, out pg))
+                            potentialGrabs.Add(new PotentialGrab { grabbing = a, grabbed = d });
+                        continue;
+                    }
+                    var hit = AttackOnHurtSet(ca.atk, cd.hrt, cd.invincible, ca.hitboxCount, cd.hurtboxCount, out hb, out hurt, out hbnum, ca.direction,
+                        ca.position, cd.position, cd.grounded);
+                    if (hit == ATKHIT.NOHIT || hit == ATKHIT.GRABARMORED)
+                        continue;
+                    bool well = false, perfect = false;
+                    if (hit == ATKHIT.BLOCK)
+                    {
+                        var q = GetBlockQuality(context.gpSettings.blockTimingWindow, cd.blockTimingFrames, cd.blockHoldVertical, cd.blockHoldHorizontal,
+                            hb.prop.dir, cd.center, ca.center, (int)ca.direction);
+                        well = q >= BlockQuality.Good || WellBlocked(cd.blockHoldVertical, cd.blockHoldHorizontal, hb.prop.dir, cd.center, ca.center, (int)ca.direction);
+                        perfect = q == BlockQuality.Perfect;
+                        int bfx = perfect ? perfectBlockFX : well ? wellBlockFX : blockFX;
+                        if (bfx >= 0)
+                            context.fx.SpawnFX(bfx, hb.cb.IntersectPointAccurateOnRadius(hurt.cb, hurt.cb.Radius), Vector3.forward);
+                    }
+                    else if (hit == ATKHIT.INVINCIBLE)
+                    {
+                        if (invincibleFX >= 0)
+                            context.fx.SpawnFX(invincibleFX, hb.cb.IntersectPointAccurateOnRadius(hurt.cb, hurt.cb.Radius), Vector3.forward);
+                        if (invincibleSFX >= 0)
+                            context.sfxhandler.PlaySFX(invincibleSFX, context.NextFrameIndex);
+                    }
+                    int fa, fd;
+                    var atkFate = fates.GetFate(ca.agent, out fa);
+                    AddHit(atkFate.hitlist, hit, well, perfect, hb, hurt, ca.position, cd.position, ca.direction, ref ca, ref cd);
+                    atkFate.result |= CombatFate.EndResult.Attacker;
+                    fates.ReturnFate(atkFate, fa);
+                    var hrtFate = fates.GetFate(cd.agent, out fd);
+                    AddHurt(hrtFate.hurtlist, hit, well, perfect, hb, hurt, ca.position, cd.position, ca.direction, ref ca, ref cd);
+                    hrtFate.result |= CombatFate.EndResult.Hit;
+                    fates.ReturnFate(hrtFate, fd);
+                    ca.atk.ReadyIgnore(cd.contextOrder);
+                }
+            }
+
+            foreach (var g in potentialGrabs)
+            {
+                ref CombatData grabbing = ref combatData[g.grabbing];
+                ref CombatData grabbed = ref combatData[g.grabbed];
+                if (context.grabindex.InGrab(grabbing.contextOrder) || context.grabindex.InGrab(grabbed.contextOrder))
+                    continue;
+                context.grabindex.RegisterGrab(grabbing.contextOrder, grabbed.contextOrder);
+                AddResult(fates, grabbing.agent, CombatFate.EndResult.Grabbing);
+                AddResult(fates, grabbed.agent, CombatFate.EndResult.Grabbed);
+                grabbing.atk.ReadyIgnore(grabbed.contextOrder);
+            }
+
+            for (int i = 0; i < n; i++)
+            {
+                if (combatData[i].hasAttack)
+                    combatData[i].atk.EffectIgnore();
+            }
+            fates.FinishFates();
+        }
+
+        static void AddResult(CombatFate fates, GameAgent ga, CombatFate.EndResult r)
+        {
+            if (r == CombatFate.EndResult.Nothing)
+                return;
+            int index;
+            var fate = fates.GetFate(ga, out index);
+            fate.result |= r;
+            fates.ReturnFate(fate, index);
+        }
+
+        static void FillCombatData(GameAgent ga, int index, ref CombatData cd)
+        {
+            cd.agent = ga;
+            cd.contextOrder = ga.addedToContextOrder;
+            cd.combatIndex = index;
+            cd.gameTeam = ga.gameteam;
+            cd.attackTeam = ga.attackteam;
+            cd.defendTeam = ga.defendteam;
+            cd.playerIndex = ga.playerIndex;
+            cd.isPlayer = ga.IsPlayerCharacter;
+            cd.isItem = ga.TryGetItemInfo(out _);
+            cd.position = ga.GetPosition();
+            cd.center = ga.GetCenter();
+            cd.direction = ga.ForwardDir;
+            cd.grounded = ga.Grounded;
+            GameAgentMovement move;
+            cd.velocity = ga.TryGetMovement(out move) ? move.moveVel : Vector2.zero;
+            cd.hasCombat = ga.TryGetCombat(out cd.cmb);
+            cd.isProjectile = cd.hasCombat && cd.cmb.IsProjectile;
+            cd.projectileLevel = cd.hasCombat ? cd.cmb.projectilelevel : 0;
+            cd.invincible = cd.hasCombat && cd.cmb.Invincible;
+            cd.getGrabbed = cd.hasCombat && cd.cmb.liveconfig.getgrabbed;
+            cd.grabInvulnerability = cd.hasCombat ? cd.cmb.liveconfig.grabinvulnerability : 0;
+            cd.grabType = AtkProp.GrabType.Normal | AtkProp.GrabType.Command | AtkProp.GrabType.Forced;
+            cd.blockTimingFrames = cd.hasCombat ? cd.cmb.blockTimingFrames : -1;
+            cd.blockHoldVertical = cd.hasCombat ? cd.cmb.liveconfig.blockHoldVertical : 0;
+            cd.blockHoldHorizontal = cd.hasCombat ? cd.cmb.liveconfig.blockHoldHorizontal : 0;
+            cd.damage = cd.hasCombat ? cd.cmb.DamageTaken : 0f;
+            cd.weight = ga.Weight;
+            cd.hasAttack = ga.TryGetAttack(out cd.atk);
+            cd.hitboxCount = cd.hasAttack ? cd.atk.HitBoxCount : 0;
+            cd.hasInteractingHitbox = cd.hasAttack && cd.atk.HasInteractingHitbox();
+            cd.hasHurtset = ga.TryGetHurtset(out cd.hrt);
+            cd.hurtboxCount = cd.hasHurtset ? cd.hrt.HurtBoxCount : 0;
+        }
     }
 }

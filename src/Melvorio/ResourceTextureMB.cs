@@ -47,6 +47,17 @@ namespace Melvorio
 		}
 
 		/// <summary>
+		/// Loading of the shared textures advances while a holder waits for its texture.
+		/// </summary>
+		private void Update()
+		{
+			if (handle != null && handle.Value == null)
+			{
+				ResourceTextureHandles.UpdateLoad();
+			}
+		}
+
+		/// <summary>
 		/// Releases this holder's reference so the texture can unload once no holders remain.
 		/// </summary>
 		private void OnDestroy()

@@ -5,9 +5,6 @@ using SlapNetwork;
 
 using Quatevik.Async;
 
-using UI;
-using UI.Components;
-
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

@@ -13,7 +13,9 @@ namespace Melvorio
 
         Rematch,
 
-        SelectCharacter
+        SelectCharacter,
+
+        GoToMenu
 
     }
 

@@ -89,7 +89,7 @@ namespace Melvorio {
 			changed = false;
 			invitesTag = InvitesDelegateListener.Activate(gameObject, null, GotInvite);
 			Data data = (sharedState.GetData(DataKey) as Data);
-			if (sharedState.retrieveCharacterSelectMode() == CharacterSelectScreen.Mode.Local
+			if (sharedState.retrieveCharacterSelectMode() == CharacterSelectScreen.Mode.LocalBattle
 				|| sharedState.retrieveCharacterSelectMode() == CharacterSelectScreen.Mode.ArcadeBattle
 				|| sharedState.retrieveCharacterSelectMode() == CharacterSelectScreen.Mode.Training) {
 				// Local, arcade and training flows don't need an online connection check.
@@ -195,7 +195,7 @@ namespace Melvorio {
 			// Timed mode with a zero time limit would never end, so the limit is raised to one
 			// minute.
 			if (currMode.mode == GameModeSetup.Mode.Timed && _timeLimit.CurrentValue == 0) {
-				_timeLimit.PushAndRegister(1, TimeUpdated);
+				_timeLimit.PushValue(1);
 			}
 			// Sports mode always plays in teams regardless of the teams toggle.
 			if (currMode.mode == GameModeSetup.Mode.Sports) {
@@ -249,7 +249,7 @@ namespace Melvorio {
 			changed = true;
 			if (forceZeroForce) {
 				// Pushes the corrected value back so the picker doesn't keep showing zero.
-				_timeLimit.PushAndRegister(currMode.timeFrames / minute, TimeUpdated);
+				_timeLimit.PushValue(currMode.timeFrames / minute);
 			}
 			_onSettingChangeSound.PlaySound();
 		}

@@ -310,11 +310,11 @@ namespace Melvorio
                     {
                         ed.Vertical(100f, (rrr)=>
                         {
-                            localoffset = ed.Vector3Field("Local offset", localoffset, addFoldout: false);
+                            localoffset = ed.Vector3Field("Local offset", localoffset, false);
                         });
                         ed.Vertical(100f, (rrr) =>
                         {
-                            worldoffset = ed.Vector3Field("World offset", worldoffset, addFoldout: false);
+                            worldoffset = ed.Vector3Field("World offset", worldoffset, false);
                         });
                     });
                 }

@@ -219,7 +219,7 @@ namespace Melvorio
                     }
                 }
             }
-            else
+            else if (data == null)
             {
                 // Didn't find save file or save parse failed. 
                 data = new Dictionary<string, object>();
@@ -306,7 +306,10 @@ namespace Melvorio
                 {
                     saves = new List<object>();
                 }
-                saves.Add(fileid);
+                if (!saves.Contains(fileid))
+                {
+                    saves.Add(fileid);
+                }
                 WriteObject(SavefilesId, saves);
                 // This write reaches the disk at once, unlike writes to an existing sub-file,
                 // which wait for CommitSave.

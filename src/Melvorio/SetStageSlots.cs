@@ -110,6 +110,7 @@ namespace Melvorio
 
         public override void MenuOpen(MenuSystem sys, MenuSharedState sharedState)
         {
+            menuSys = sys;
             menuShared = sharedState;
             stageSelected = false;
             //reset all the large sprites & names

@@ -288,7 +288,7 @@ namespace Melvorio
             modesetup.SetupRunner(runner);
             // GameStart and GameEnd are invoked by the runner, and state switches to Running
             // immediately so Update stops polling the menu.
-            runner.StartRun(GameStart, GameEnd);
+            runner.StartRun(GameStart, GameEnd, false);
 
             state = State.Running;
         }

@@ -1673,7 +1673,7 @@ namespace Melvorio
             setupinput.ClearFrames();
 
             // Show results!
-            GameResults.CalcResults calcResults = runner.ResultsCalcGame();
+            GameInstance calcResults = runner.ResultsCalcGame();
             runner.ClearUI();
 
             // Results are built from the mode config that was handed to modesetup for this match.

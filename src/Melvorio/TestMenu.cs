@@ -20,11 +20,11 @@ public class TestMenu : MonoBehaviour {
 		ControlSave.Instance.TryGetSavedControls("", out object control);
 
 		//if we didn't have any comeFrom we want to start in the beginning screen
-		if( menu.sharedState.state == default( MenuSystem.MenuComeFrom ) ) {
+		if( menu.sharedState.state == default( ScreenLoader.LoadingState ) ) {
 			if( startFromMainMenu )
-				menu.RequestSwitchScreen( mainmenu, cache:true );
+				menu.RequestSwitchScreen( mainmenu );
 			else
-				menu.RequestSwitchScreen( beginscreen, cache: true );
+				menu.RequestSwitchScreen( beginscreen );
 		}
 	}
 }

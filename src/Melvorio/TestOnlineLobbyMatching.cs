@@ -28,13 +28,13 @@ namespace Melvorio
 		public static void MatchMake(TestOnlineLobby.RulesSetup rules, bool[] matchChanged, TestOnlineLobby.MatchSetup[] matches,
 										Dictionary<SlapNetwork.IUser, TestOnlineLobby.ConnectedPlayerSetup> userData)
 		{
-			// Players whose first status is NotPlaying take no part, so any slot only they held
+			// Players whose first status is Idle take no part, so any slot only they held
 			// gets reset at the end.
 			Dictionary<SlapNetwork.IUser, PlayerMatchState> pms = new Dictionary<SlapNetwork.IUser, PlayerMatchState>();
 			foreach (var kv in userData)
 			{
 				var cps = kv.Value;
-				if (cps.status1 != TestOnlineLobby.PlayerStatus.NotPlaying)
+				if (cps.status1 != TestOnlineLobby.PlayerStatus.Idle)
 					pms[kv.Key] = new PlayerMatchState(cps);
 			}
 			// A slot nobody is in or asks for stays false here and is wiped to Default in the

@@ -60,7 +60,7 @@ namespace Melvorio
 
                 // PerformMovement works on the state by ref, so worldPos read after the loop is
                 // the position where movement stopped.
-                gs.PerformMovement(ref moveState);
+                gs.PerformMovement(ref moveState, null);
 
                 move -= forward;
             }

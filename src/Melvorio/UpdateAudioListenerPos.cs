@@ -11,7 +11,7 @@ namespace Melvorio
     {
         void Update()
         {
-            GameSoundSystem.Instance.SetListenerPosition(transform.position);
+            GameSound.Instance.SetListenerPosition(transform.position);
         }
     }
 }

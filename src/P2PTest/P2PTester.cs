@@ -164,7 +164,7 @@ namespace P2PTest
 			done = true;
 		}
 
-		static string testAddress = "http://testserver.example/api/debugserver/server.php";
+		static string testAddress = NetworkSettings.Get("p2p-test-server", "http://127.0.0.1:8080/api/debugserver/server.php");
 
 		private static void Sleep(int ms)
 		{

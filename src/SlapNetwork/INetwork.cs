@@ -5,43 +5,6 @@ using Quatevik.Async;
 namespace SlapNetwork
 
 {
-    /// <summary>
-    /// One region offered by the master server, with its code, display name and ping.
-    /// </summary>
-    public struct RegionData
-
-    {
-
-        /// <summary>
-
-        /// The region as converted to ASCII string that is the
-
-        /// actual region.
-
-        /// </summary>
-
-        public string code;
-
-        /// <summary>
-
-        /// Human readable name of region.
-
-        /// </summary>
-
-        public string name;
-
-        /// <summary>
-
-        /// Ping value of region...
-
-        /// </summary>
-
-        public double ping;
-
-    }
-
-
-
     public interface INetwork
 
     {

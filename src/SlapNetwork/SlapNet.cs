@@ -3,7 +3,6 @@ using UnityEngine;
 using Quatevik.Async;
 using SlapNetwork.Impl.Steam;
 using SlapNetwork.Impl;
-using SlapNetwork.Impl.Platforms;
 using SlapNetwork.Impl.Photon;
 
 namespace SlapNetwork
@@ -102,7 +101,7 @@ namespace SlapNetwork
 
             public IPlatformInterface MakePlatformInterface()
             {
-                return new SteamPlatformImpl(true);
+                return new SteamPlatformInterfaceImpl(true);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using FileSystem;
 using UnityStandIn;
@@ -16,11 +17,19 @@ namespace Game.Tests
             return dir;
         }
 
+        // A restart of the program: Filesystem.Current is built anew on its next use.
+        static void Restart(string dataFolder)
+        {
+            Player.Reset();
+            Player.PersistentDataPath = dataFolder;
+            typeof(Filesystem).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
         [Fact]
         public void CurrentWritesToDiskAndRaisesEvents()
         {
-            Player.Reset();
-            Player.PersistentDataPath = NewFolder();
+            var dir = NewFolder();
+            Restart(dir);
             var events = new StringBuilder();
             Action<EventType> listen = ev => events.Append(ev).Append(' ');
             Filesystem.OnFilesystemEvent += listen;
@@ -36,9 +45,9 @@ namespace Game.Tests
             Assert.Equal("WriteStart WriteEnd WriteStart WriteEnd ", events.ToString());
             Assert.Equal(EventType.WriteBegin, EventType.WriteStart);
 
-            var restarted = Filesystem.Open(Player.PersistentDataPath, false);
-            Assert.Equal("one", restarted.ReadFileText("/replays/a.replay"));
-            var replays = Filesystem.FilterFilenames(restarted.GetFilesInFolder("replays"), "*.replay");
+            Restart(dir);
+            Assert.Equal("one", Filesystem.Current.ReadFileText("/replays/a.replay"));
+            var replays = Filesystem.FilterFilenames(Filesystem.Current.GetFilesInFolder("replays"), "*.replay");
             Assert.Single(replays);
             Assert.EndsWith("a.replay", replays[0]);
         }

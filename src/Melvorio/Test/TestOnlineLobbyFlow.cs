@@ -338,7 +338,7 @@ namespace Melvorio.Test {
 			});
 
 			tests.Add("lock match", () => {
-				return Job.Race(TimeoutFail(1), match.Lock().Then(om => {
+				return Race(TimeoutFail(1), match.Lock().Then(om => {
 				}));
 			});
 
@@ -349,7 +349,7 @@ namespace Melvorio.Test {
 			});
 
 			tests.Add("recreate match local", () => {
-				return Job.Race(TimeoutFail(3), match.Recreate().Then(m => {
+				return Race(TimeoutFail(3), match.Recreate().Then(m => {
 					match = m;
 					if (!m.HasUser(remoteUser)) {
 						throw new Exception("Remote user was not in recreated match");
@@ -362,7 +362,7 @@ namespace Melvorio.Test {
 				var f1 = SendCommand(ctrl, "lockmatch");
 				var remote = Both(f0, f1);
 
-				var f2 = Job.Race(TimeoutFail(1), match.Lock().Then(om => {
+				var f2 = Race(TimeoutFail(1), match.Lock().Then(om => {
 				}));
 
 				return Both(remote, f2);
@@ -498,7 +498,7 @@ namespace Melvorio.Test {
 			tests.Add("lock spectate match", () => {
 				var remote = SendCommand(ctrl, "lockmatch");
 				// this will fail on timeout
-				var local = Job.Race(TimeoutFail(4), match.Lock().Then(om => {
+				var local = Race(TimeoutFail(4), match.Lock().Then(om => {
 				}));
 
 				return Both(local, remote);

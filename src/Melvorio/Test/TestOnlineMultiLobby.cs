@@ -1,5 +1,6 @@
 using Quatevik.Async;
-using RemoteControlTest;
+using static Melvorio.Test.RemoteControlTest;
+using IResponder = Melvorio.Test.RemoteControlTest.IResponder;
 using SlapNetwork;
 using SlapNetwork.Impl;
 using System;
@@ -211,14 +212,19 @@ namespace Melvorio.Test
 		void Start()
 		{
 			if(!Application.isEditor)
-				Application.logMessageReceivedThreaded += GotLog;
+			{
+				if(IsServer())
+					Application.logMessageReceivedThreaded += ServerGotLog;
+				else
+					Application.logMessageReceivedThreaded += GotLog;
+			}
 
 			// Stays at 15 frames per second except while SendMatchFrames raises it.
 			Application.targetFrameRate = 15;
 
 			Print("Connecting...");
 
-			SlapNet.GetNetwork().Connect(SlapNet.GetPlatform())
+			SlapNet.GetNetwork().Connect(SlapNet.GetPlatform(), new ConnectParams())
 			.Then(SlapNet.PushToUnityThread).Then(c =>
 			{
 				Print("Connected");
@@ -266,7 +272,7 @@ namespace Melvorio.Test
 			if(!Application.isEditor)
 			{
 				if(IsServer())
-					Application.logMessageReceivedThreaded += ServerGotLog;
+					Application.logMessageReceivedThreaded -= ServerGotLog;
 				else
 					Application.logMessageReceivedThreaded -= GotLog;
 			}
@@ -1061,8 +1067,8 @@ namespace Melvorio.Test
 				}
 
 				// Each client waits, under its own TimeoutTime, until every match user reports
-				// Running.
-				yield return Job.Wait(SendCommands("waitstatus", clients, ((byte)OnlineLobby.LocalStatus.Running).ToString()), err => { failMsg = err.Message; });
+				// Loaded.
+				yield return Job.Wait(SendCommands("waitstatus", clients, ((byte)OnlineLobby.LocalStatus.Loaded).ToString()), err => { failMsg = err.Message; });
 				if(failMsg != null)
 				{
 					onFail(failMsg);

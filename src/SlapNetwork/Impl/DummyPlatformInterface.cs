@@ -195,7 +195,7 @@ namespace SlapNetwork.Impl
 			this.AllowThreading = threaded;
 
 			this.serverEndpoint = new ServerEndpointGetter(
-				infoAddr: "https://solvonor.com/api/serverinfo/info",
+				infoAddr: NetworkSettings.Get("server-info", "http://" + serverIp + ":" + serverPort + "/api/serverinfo/info"),
 				platform: PlatformName,
 				fallbackIp: serverIp,
 				fallbackPort: serverPort,

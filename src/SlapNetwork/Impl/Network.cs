@@ -425,7 +425,7 @@ namespace SlapNetwork.Impl
             // Tags the connection with the cryptor before sending, so the verify message and its
             // reply go through the encrypted path.
             conn.Tag = new ConnectionData(MessageTranslationPath.Num, cryptor);
-            return clientData.transactions.Send(new VerifyUserMessage(acceptSecret, encDecNumber), conn, (msg, z) =>
+            return clientData.transactions.Send<VerifyUserResponse, VerifyUserMessage>(new VerifyUserMessage(acceptSecret, encDecNumber), conn, (msg, z) =>
             {
                 return Serialization.DeserializeType<VerifyUserResponse>(msg, conn);
             }, null);

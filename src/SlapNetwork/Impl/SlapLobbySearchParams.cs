@@ -1,5 +1,4 @@
 using ExitGames.Client.Photon;
-using SlapNetwork.Common;
 using System;
 using System.Collections.Generic;
 using System.Text;

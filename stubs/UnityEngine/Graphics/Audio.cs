@@ -112,5 +112,11 @@ namespace UnityEngine.Audio
             }
             return found.ToArray();
         }
+
+        // Every exposed parameter the code names exists; nothing is heard, so the value has no further effect.
+        public bool SetFloat(string name, float value)
+        {
+            return true;
+        }
     }
 }

@@ -2,13 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using MNet;
 using Quatevik.Async;
 using Photon.Pun;
 using Photon.Realtime;
 using PhotonDisconnectCause = Photon.Realtime.DisconnectCause;
 using ExitGames.Client.Photon;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
+using PPlayer = Photon.Realtime.Player;
 
 namespace SlapNetwork.Impl.Photon
 {

@@ -68,9 +68,9 @@ namespace SlapNetwork.Impl.Photon
 		private bool isClosed;
 
 		/// <summary>
-		/// A stack, so reads return the newest queued message first, not arrival order.
+		/// A queue, so reads return messages in arrival order.
 		/// </summary>
-		private Stack<byte[]> receivedData = new Stack<byte[]>();
+		private Queue<byte[]> receivedData = new Queue<byte[]>();
 
 		public SlapnetPhotonPeerConn(IUser peer, UserId player, Network network)
 		{
@@ -92,7 +92,7 @@ namespace SlapNetwork.Impl.Photon
 		{
 			lock (receivedData)
 			{
-				receivedData.Push(data);
+				receivedData.Enqueue(data);
 			}
 
 			// The handler runs on the caller's thread after the lock is released.
@@ -142,8 +142,8 @@ namespace SlapNetwork.Impl.Photon
 				if (receivedData.Count > 0)
 				{
 					// The buffer must be at least the peeked length, or the copy throws after the
-					// message is already popped and lost.
-					byte[] msg = receivedData.Pop();
+					// message is already dequeued and lost.
+					byte[] msg = receivedData.Dequeue();
 					length = msg.Length;
 					Array.Copy(msg, buffer, msg.Length);
 					return;

@@ -235,7 +235,7 @@ namespace SlapNetwork.Impl.Steam
 
         public ILobbySearchParams CreateLobbySearchParams()
         {
-            return new SteamLobbySearchParams();
+            return new SlapLobbySearchParams();
         }
 
         public Job<IPeerConnection> RequestConnection(IUser toUser)

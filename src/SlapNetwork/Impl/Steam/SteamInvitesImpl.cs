@@ -191,10 +191,10 @@ namespace SlapNetwork.Impl.Steam
 
                             var mp = SlapNetMessagePump.Instance;
 
-                            // The invite lobby is left once the real lobby is no longer in the
-                            // Lobby state, so late invites stop resolving.
+                            // The invite lobby is left once the real lobby is no longer active,
+                            // so late invites stop resolving.
                             mp.WaitUntil(()=> {
-                                return lobby.Status != LobbyStatus.Lobby;
+                                return lobby.Status != LobbyStatus.Active;
                             })
                                 .Then(()=> {
                                     SteamMatchmaking.LeaveLobby(pd.steamLobby);
@@ -372,8 +372,8 @@ namespace SlapNetwork.Impl.Steam
 
         public void ActivateInviteMenu(IUser user, ILobby lobby, string region)
         {
-            // Requires the lobby to be a SteamLobbyId; the cast throws otherwise.
-            SteamFriends.ActivateGameOverlayInviteDialog(((SteamLobbyId)lobby).SteamId);
+            // Requires the lobby's id to be a SteamLobbyId; the cast throws otherwise.
+            SteamFriends.ActivateGameOverlayInviteDialog(((SteamLobbyId)lobby.LobbyId).SteamId);
         }
 
 

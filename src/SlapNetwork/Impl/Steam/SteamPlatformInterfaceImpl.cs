@@ -13,7 +13,7 @@ namespace SlapNetwork.Impl.Steam
 
         public SteamPlatformInterfaceImpl(bool threaded)
         {
-            serverEndpoint = new ServerEndpointGetter("http://gamestudio.example/api/serverinfo/info", PlatformName, "127.0.0.1", 6060);
+            serverEndpoint = new ServerEndpointGetter("http://gamestudio.example/api/serverinfo/info", PlatformName, "127.0.0.1", 6060, null);
             AllowThreading = threaded;
         }
         public Job<string> GetAccessToken()

@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Melvorio;
+using Photon.Pun;
+using Quatevik.Async;
+using SlapNetwork;
+using SlapNetwork.Impl.Photon;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class OnlinePlayTests
+    {
+        static IClient lastClient;
+
+        static void PumpUntil(Func<bool> done, double seconds = 15)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+                UnityStandIn.Player.Frame();
+                Thread.Sleep(1);
+            }
+        }
+
+        static T Await<T>(Job<T> job)
+        {
+            T result = default(T);
+            Exception error = null;
+            bool done = false;
+            job.Then(value => { result = value; done = true; }, err => { error = err; done = true; });
+            PumpUntil(() => done);
+            if (error != null)
+            {
+                throw error;
+            }
+            return result;
+        }
+
+        // Logs in through SlapNet's default back end, after logging out a client an earlier test left.
+        static IClient Login()
+        {
+            UnityStandIn.Player.Reset();
+            if (lastClient != null)
+            {
+                lastClient.Disconnect();
+                lastClient = null;
+                PumpUntil(() => !PhotonNetwork.IsConnected);
+            }
+            return lastClient = Await(SlapNet.GetNetwork().Connect(SlapNet.GetPlatform(), new ConnectParams()));
+        }
+
+        static string Read(IPeerConnection conn)
+        {
+            if (!conn.PeekMessage(out PeerMessageData next))
+            {
+                return null;
+            }
+            var buffer = new byte[next.length];
+            conn.ReadMessage(buffer, out int length);
+            return Encoding.UTF8.GetString(buffer, 0, length);
+        }
+
+        static List<LobbyListResult> Search(IClient client, string version)
+        {
+            var search = client.CreateLobbySearchParams();
+            search.AddStringFilter("version", version, LobbySearchParams.StringComparison.Equal);
+            search.AddIntFilter("prio", 5, LobbySearchParams.NumComparison.Greater);
+            return Await(client.ListLobbies(search));
+        }
+
+        [Fact]
+        public void DefaultBackEndIsPhotonAndLogsIn()
+        {
+            var client = Login();
+            Assert.IsType<SlapNetwork.Impl.Photon.Network>(SlapNet.GetNetwork());
+            Assert.Equal("dummy", SlapNet.GetPlatform().PlatformName);
+            Assert.Equal(ConnectionStatus.Connected, client.ConnectionStatus);
+            Assert.Equal(PhotonNetwork.LocalPlayer.UserId, client.User.UserId);
+            Assert.Same(client.User, SlapNet.GetNetwork().GetUserForId(client.User.UserId));
+            Assert.Equal("dummy:1337", Await(client.User.GetFullUserId()));
+            Assert.True(client.CurrentRegion(out RegionData region));
+            Assert.Equal("local", region.token);
+        }
+
+        [Fact]
+        public void StartedLobbyIsListedWithItsDataAndReadBack()
+        {
+            var client = Login();
+            var lobby = Await(client.StartLobby(new LobbyStartParams(4, "")));
+            lobby.SetLobbyData(new List<LobbyDataPair> { new LobbyDataPair("version", "v-test"), new LobbyDataPair("title", "Room A"), LobbyDataPair.Int("prio", 7) });
+            lobby.SetUserData(new List<LobbyDataPair> { new LobbyDataPair("ready", "1") });
+
+            List<LobbyListResult> found = null;
+            for (int i = 0; i < 20 && (found == null || found.Count == 0); i++)
+            {
+                found = Search(client, "v-test");
+            }
+            Assert.Single(found);
+            Assert.Equal(lobby.LobbyId.Id, found[0].lobbyId.Id);
+            Assert.Equal(LobbyListResult.Flags.IsOwner, found[0].flags);
+            Assert.Empty(Search(client, "v-other"));
+
+            var data = Await(found[0].lobbyId.RequestFullData());
+            Assert.Same(client.User, data.owner);
+            Assert.Equal(new[] { client.User }, data.members);
+            Assert.Equal(4, data.maxMembers);
+            Assert.Contains(new LobbyDataPair("title", "Room A"), data.lobbyData);
+            Assert.DoesNotContain(data.lobbyData, pair => pair.key.Contains("ready"));
+            Assert.Equal("Room A", lobby.GetLobbyData("title"));
+            Assert.Equal("1", lobby.GetUserData(client.User, "ready"));
+        }
+
+        [Fact]
+        public void JoiningALobbyThatIsGoneFailsWithTheClosedLobbyMessage()
+        {
+            var client = Login();
+            var gone = SlapNet.GetNetwork().GetLobbyForId("no-such-room");
+            var error = Assert.Throws<UserException>(() => Await(client.JoinLobby(gone, new LobbyJoinParams(""))));
+            Assert.Equal("online_error_lobbyclosed", error.UserMessage);
+            Assert.ThrowsAny<Exception>(() => Await(client.RequestConnection(client.User)));
+        }
+
+        [Fact]
+        public void SearcherStartsALobbyWhenNoneIsFoundAndTheOwnersRulesAndSettingsAreReadBack()
+        {
+            var client = Login();
+            var searcher = new OnlineLobbySearcher(client, new OnlineConnections(client), new OnlineBlockList());
+            searcher.SetExclusiveId("rules-test");
+            Assert.Empty(Await(searcher.SearchLobbies(OnlineLobbySearcher.SearchModeAll)));
+            var start = new OnlineLobbySearcher.StartParams(new OnlineLobbySearcher.StartParamsBuilder { title = "Owner", maxMembers = 4 });
+            var lobby = Await(searcher.JoinBestOrStart(OnlineLobbySearcher.SearchModeAll, start));
+            Assert.True(lobby.IsOwner);
+
+            var rules = lobby.Rules;
+            rules.players = 4;
+            rules.spectators = false;
+            lobby.SetRules(rules);
+            lobby.SetLobbySettings(new OnlineLobby.BasicSettings { title = "Renamed", pass = "" });
+
+            OnlineLobbySearcher.LobbyResult[] found = null;
+            for (int i = 0; i < 20 && (found == null || found.Length == 0 || found[0].Title != "Renamed"); i++)
+            {
+                found = Await(searcher.SearchLobbies(OnlineLobbySearcher.SearchModeAll));
+            }
+            Assert.Single(found);
+            Assert.Equal(lobby.LobbyId.Id, found[0].Id);
+            Assert.Equal("Renamed", found[0].Title);
+            Assert.False(found[0].IsClosed);
+            Assert.Equal(4, found[0].MaxMembers);
+            Assert.Equal(1, found[0].CurrMembers);
+            var readBack = new OnlineLobby.MatchRules();
+            readBack.Read(FastInStream.FromBase64(found[0].GetData(OnlineLobby.Keys.LobbyRules)));
+            Assert.Equal(4, readBack.players);
+            Assert.False(readBack.spectators);
+
+            OnlineBlockListLoader.LocalBlockList.BlockUser(lobby.LocalUser);
+            OnlineBlockListLoader.ReloadBlockListFromFile();
+            Assert.True(OnlineBlockListLoader.LocalBlockList.IsBlocked(lobby.LocalUser));
+            OnlineBlockListLoader.LocalBlockList.UnblockUser(lobby.LocalUser);
+            OnlineBlockListLoader.ReloadBlockListFromFile();
+            Assert.False(OnlineBlockListLoader.LocalBlockList.IsBlocked(lobby.LocalUser));
+        }
+
+        [Fact]
+        public void LocalRankingRecordsAWinAndKeepsItAcrossAReload()
+        {
+            var client = Login();
+            UnityStandIn.Player.RegisterResource("Ranking/LocalRankingData", UnityEngine.ScriptableObject.CreateInstance<Melvorio.Online.Impl.LocalRankingSystemData>());
+            var before = Await(OnlineRankingSystem.RequestRankings(client.User));
+            long score = before.OwnScore;
+            int matches = before.MatchCount;
+            before.IncrementOwnScore(before.SystemData.winAddScore);
+            for (int i = 0; i < 3; i++)
+            {
+                UnityStandIn.Player.Frame();
+            }
+            var after = Await(OnlineRankingSystem.RequestRankings(client.User));
+            Assert.Equal(score + 100, after.OwnScore);
+            Assert.Equal(matches + 1, after.MatchCount);
+        }
+
+        // The stand-in's room holds this process's player only: a Photon peer link to it loops back.
+        [Fact]
+        public void PeerConnectionDeliversMessagesInArrivalOrder()
+        {
+            var client = Login();
+            Await(client.StartLobby(new LobbyStartParams(2, "")));
+            var network = (SlapNetwork.Impl.Photon.Network)SlapNet.GetNetwork();
+            IPeerConnection conn = network.GetOrStartPeerConn((SlapnetPhotonUser)client.User);
+            conn.Send(Encoding.UTF8.GetBytes("first"));
+            conn.Send(Encoding.UTF8.GetBytes("second"));
+            PumpUntil(() => conn.PeekMessage(out PeerMessageData _));
+            UnityStandIn.Player.Frame();
+            Assert.Equal("first", Read(conn));
+            Assert.Equal("second", Read(conn));
+            Assert.Null(Read(conn));
+        }
+
+        // A user standing for another player, seated on this process's player: its requests go out as Photon
+        // events and are answered by this client's network from its stats and platform.
+        [Fact]
+        public void AnotherPlayersDataComesThroughPhotonTransactions()
+        {
+            var client = Login();
+            Await(client.StartLobby(new LobbyStartParams(2, "")));
+            var other = SlapnetUserLookup.Get("other-player", (SlapNetwork.Impl.Photon.Network)SlapNet.GetNetwork());
+            other.SetPlayer(PhotonNetwork.LocalPlayer);
+            Await(client.SetUserData(new UserData().AddInt("wins", 3).AddFloat("rate", 0.5f)));
+            var request = new UserDataRequest();
+            request.AddInt("wins");
+            request.AddFloat("rate");
+
+            var data = Await(other.GetUserData(request));
+            Assert.Equal(3, data.GetInt("wins"));
+            Assert.Equal(0.5f, data.GetFloat("rate"));
+            Assert.Equal("dummy:1337", Await(other.GetFullUserId()));
+            other.SetPlayer(null);
+            Assert.ThrowsAny<Exception>(() => Await(other.GetUsername()));
+        }
+
+        // An IClient whose peer link resolves when the test says so; the link records what is sent.
+        class FakeNet : DispatchProxy
+        {
+            public Func<string, object> Answer;
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                return Answer(method.Name == "Send" ? "Send:" + Encoding.UTF8.GetString((byte[])args[0]) : method.Name);
+            }
+
+            public static T Make<T>(Func<string, object> answer)
+            {
+                object proxy = Create<T, FakeNet>();
+                ((FakeNet)proxy).Answer = answer;
+                return (T)proxy;
+            }
+        }
+
+        [Fact]
+        public void OnlineConnectionSendsWhatWasQueuedBeforeItConnected()
+        {
+            UnityStandIn.Player.Reset();
+            var sent = new List<string>();
+            var link = FakeNet.Make<IPeerConnection>(call =>
+            {
+                if (call.StartsWith("Send:"))
+                {
+                    sent.Add(call.Substring(5));
+                }
+                return call == "get_Status" ? (object)ConnectionStatus.Connected : null;
+            });
+            var pending = new JobTag<IPeerConnection>();
+            var client = FakeNet.Make<IClient>(call => call == "RequestConnection" ? pending.Job : null);
+            var peer = SlapNet.GetNetwork().GetUserForId("peer");
+
+            var conn = new OnlineConnections(client).GetConnection(peer);
+            conn.Send(Encoding.UTF8.GetBytes("early"), true);
+            pending.Resolve(link);
+            conn.Send(Encoding.UTF8.GetBytes("late"), true);
+
+            Assert.Equal(new[] { "early", "late" }, sent);
+            Assert.False(conn.GetMessage(out byte[] _));
+            Assert.Equal(OnlineConnections.Status.Connected, conn.ConnectionStatus);
+        }
+
+        [Fact]
+        public void InputBufferHandsOutRemoteInputsByFrameAndReportsAMissingFrame()
+        {
+            var held = new GameInputState { attack = GameInputState.btnState.HOLD, Horizontal = 1 };
+            var buffer = new OnlineInputBuffer(2);
+            for (int frame = 0; frame < 3; frame++)
+            {
+                buffer.ValidInputFrame(0, frame, held.GetP2P());
+            }
+            buffer.ValidInputFrame(1, 0, GameInputState.empty.GetP2P());
+            buffer.ValidInputFrame(1, 2, held.GetP2P());
+
+            var ctrl = new OnlineController();
+            ctrl.pollsis.FromP2P(buffer.GetInputState(0, 1));
+            var polled = new GameInputState();
+            ctrl.PollIntoState(ref polled);
+            Assert.Equal(GameInputState.btnState.HOLD, polled.attack);
+            Assert.Equal(1, polled.Horizontal);
+
+            Assert.True(buffer.AllValid(0));
+            Assert.False(buffer.AllValid(1));
+            Assert.Equal(0, buffer.LastValidFrame(1));
+            Assert.Equal(2, buffer.LastValidFrame(0));
+            Assert.Equal(0b101u, buffer.GetBufferStatus(0, 3).playerHasFrames1);
+
+            buffer.PredictInputFrame(1, 1, held.GetP2P());
+            buffer.ValidInputFrame(1, 1, GameInputState.empty.GetP2P());
+            Assert.True(buffer.RollbackPoint(1));
+            Assert.Equal(2, buffer.LastValidFrame(1));
+        }
+    }
+}
