@@ -55,6 +55,47 @@ namespace UnityEngine.Rendering.PostProcessing
         AfterStack
     }
 
+    public abstract class PostProcessEffectRenderer<T> where T : PostProcessEffectSettings
+    {
+        public T settings;
+
+        public abstract void Render(PostProcessRenderContext context);
+    }
+
+    public sealed class PostProcessRenderContext
+    {
+        public CommandBuffer command = new CommandBuffer();
+        public PropertySheetFactory propertySheets = new PropertySheetFactory();
+        public RenderTargetIdentifier source;
+        public RenderTargetIdentifier destination;
+    }
+
+    public struct RenderTargetIdentifier
+    {
+    }
+
+    public static class RuntimeUtilities
+    {
+        // Nothing is drawn here.
+        public static void BlitFullscreenTriangle(this CommandBuffer command, RenderTargetIdentifier source,
+            RenderTargetIdentifier destination, PropertySheet sheet, int pass)
+        {
+        }
+    }
+
+    public sealed class PropertySheetFactory
+    {
+        public PropertySheet Get(Shader shader)
+        {
+            return new PropertySheet();
+        }
+    }
+
+    public sealed class PropertySheet
+    {
+        public MaterialPropertyBlock properties = new MaterialPropertyBlock();
+    }
+
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public sealed class PostProcessAttribute : Attribute
     {

@@ -20,6 +20,8 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) => globalFloats[nameID] = value;
+
+        public static Shader Find(string name) => new Shader { name = name };
     }
 
     public class Material : Object
