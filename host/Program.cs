@@ -46,6 +46,7 @@ namespace Host
 
             var game = typeof(FileSystem.Filesystem).Assembly;
             Player.RunInitializeOnLoadMethods(game);
+            GameData.Register();
             MenuScene.Register();
             UnityEngine.SceneManagement.SceneManager.LoadScene(MenuScene.Name);
             for (int frame = 0; frame != frames && !Player.QuitRequested; frame++)
