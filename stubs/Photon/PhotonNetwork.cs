@@ -290,6 +290,18 @@ namespace Photon.Pun
             return true;
         }
 
+        // Test-facing (one client per process): the room server seats another client's player in the current room.
+        public static Player SeatOtherPlayer(string userId)
+        {
+            Room room = CurrentRoom;
+            var player = new Player(userId) { ActorNumber = ++room.lastActor };
+            room.Players[player.ActorNumber] = player;
+            room.PlayerCount = room.Players.Count;
+            Listed(room);
+            Post(() => Callbacks(c => c.OnPlayerEnteredRoom(player)));
+            return player;
+        }
+
         // Properties travel to the room server and come back to everyone in the room, the setter too, as a property
         // update; outside a room the local player's own properties change at once.
         internal static bool SetProperties(Room room, Player player, Hashtable propertiesToSet)

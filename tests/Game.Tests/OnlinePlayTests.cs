@@ -66,6 +66,15 @@ namespace Game.Tests
             return Encoding.UTF8.GetString(buffer, 0, length);
         }
 
+        // What another client's OnlineLobby posts to the room: key "/u/<its id>/<key>", value a four-hex-digit version
+        // and the data in base64.
+        static void PostAs(Photon.Realtime.Player player, string key, int version, string base64)
+        {
+            var props = new ExitGames.Client.Photon.Hashtable();
+            props["/u/" + player.UserId + "/" + key] = version.ToString("x4") + base64;
+            PhotonNetwork.CurrentRoom.SetCustomProperties(props);
+        }
+
         static List<LobbyListResult> Search(IClient client, string version)
         {
             var search = client.CreateLobbySearchParams();
@@ -165,6 +174,43 @@ namespace Game.Tests
             OnlineBlockListLoader.LocalBlockList.UnblockUser(lobby.LocalUser);
             OnlineBlockListLoader.ReloadBlockListFromFile();
             Assert.False(OnlineBlockListLoader.LocalBlockList.IsBlocked(lobby.LocalUser));
+        }
+
+        // The game keeps blocked users apart where the lobby owner makes matches (OnlineLobby.MatchData.ShouldJoin); its
+        // lobby search hands the block list to the lobby and filters nothing by it. A second client's player is seated
+        // in the room and posts a match request and a block list naming the local user, later an empty one.
+        [Fact]
+        public void MatchOfAUserWhoBlockedUsIsRefusedUntilTheyUnblock()
+        {
+            var client = Login();
+            var searcher = new OnlineLobbySearcher(client, new OnlineConnections(client), new OnlineBlockList());
+            searcher.SetExclusiveId("block-test");
+            var start = new OnlineLobbySearcher.StartParams(new OnlineLobbySearcher.StartParamsBuilder { title = "Owner", maxMembers = 4 });
+            var lobby = Await(searcher.JoinBestOrStart(OnlineLobbySearcher.SearchModeAll, start));
+            OnlineLobby.Match rivalMatch = null;
+            lobby.OnMatchOpened += match => rivalMatch = match;
+            PumpUntil(() => lobby.LocalUser.UserHash != null);
+
+            var rival = PhotonNetwork.SeatOtherPlayer("rival");
+            var rivalBlocks = new OnlineBlockList();
+            rivalBlocks.BlockUser(lobby.LocalUser);
+            var request = new FastOutStream(32);
+            new OnlineLobby.Match.RequestData { requestMode = OnlineLobby.Match.RequestMode.Requesting }.Write(request);
+            PostAs(rival, OnlineLobby.Keys.UserBlockList, 1, rivalBlocks.Serialize());
+            PostAs(rival, OnlineLobby.Keys.UserMatchRequest, 1, request.ToBase64String());
+            PumpUntil(() => rivalMatch != null);
+
+            var join = new OnlineLobby.MatchRequestBuilder().SpecificMatch(rivalMatch.MatchId);
+            var refused = Assert.Throws<OnlineLobby.MatchException>(() => Await(lobby.RequestMatch(join).Job));
+            Assert.Equal(OnlineLobby.JoinErrorMode.Blocked, refused.Error);
+            Assert.Equal(1, rivalMatch.NumUsers);
+
+            PostAs(rival, OnlineLobby.Keys.UserBlockList, 2, new OnlineBlockList().Serialize());
+            var rivalUser = SlapNet.GetNetwork().GetUserForId("rival");
+            PumpUntil(() => lobby.BaseLobby.GetUserData(rivalUser, OnlineLobby.Keys.UserBlockList).StartsWith("0002"));
+            Assert.Same(rivalMatch, Await(lobby.RequestMatch(join).Job));
+            Assert.Equal(2, rivalMatch.NumUsers);
+            PhotonNetwork.CurrentRoom.Players.Remove(rival.ActorNumber);
         }
 
         [Fact]
