@@ -17,39 +17,47 @@ namespace Game.Tests
             return dir;
         }
 
+        static readonly FieldInfo CurrentField = typeof(Filesystem).GetField("current", BindingFlags.NonPublic | BindingFlags.Static);
+
         // A restart of the program: Filesystem.Current is built anew on its next use.
         static void Restart(string dataFolder)
         {
             Player.Reset();
             Player.PersistentDataPath = dataFolder;
-            typeof(Filesystem).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            CurrentField.SetValue(null, null);
         }
 
         [Fact]
         public void CurrentWritesToDiskAndRaisesEvents()
         {
+            // Other tests' classes hold on to this process's Filesystem.Current: it is put back at the end.
+            var processCurrent = Filesystem.Current;
+            var processFolder = Player.PersistentDataPath;
             var dir = NewFolder();
-            Restart(dir);
             var events = new StringBuilder();
             Action<EventType> listen = ev => events.Append(ev).Append(' ');
-            Filesystem.OnFilesystemEvent += listen;
             try
             {
+                Restart(dir);
+                Filesystem.OnFilesystemEvent += listen;
                 Filesystem.Current.WriteFileText("replays/a.replay", "one");
                 Filesystem.Current.WriteFileBytes("/replays/b.txt", new byte[] { 1 });
+                Filesystem.OnFilesystemEvent -= listen;
+                Assert.Equal("WriteStart WriteEnd WriteStart WriteEnd ", events.ToString());
+                Assert.Equal(EventType.WriteBegin, EventType.WriteStart);
+
+                Restart(dir);
+                Assert.Equal("one", Filesystem.Current.ReadFileText("/replays/a.replay"));
+                var replays = Filesystem.FilterFilenames(Filesystem.Current.GetFilesInFolder("replays"), "*.replay");
+                Assert.Single(replays);
+                Assert.EndsWith("a.replay", replays[0]);
             }
             finally
             {
                 Filesystem.OnFilesystemEvent -= listen;
+                Player.PersistentDataPath = processFolder;
+                CurrentField.SetValue(null, processCurrent);
             }
-            Assert.Equal("WriteStart WriteEnd WriteStart WriteEnd ", events.ToString());
-            Assert.Equal(EventType.WriteBegin, EventType.WriteStart);
-
-            Restart(dir);
-            Assert.Equal("one", Filesystem.Current.ReadFileText("/replays/a.replay"));
-            var replays = Filesystem.FilterFilenames(Filesystem.Current.GetFilesInFolder("replays"), "*.replay");
-            Assert.Single(replays);
-            Assert.EndsWith("a.replay", replays[0]);
         }
 
         [Fact]
