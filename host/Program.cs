@@ -49,8 +49,15 @@ namespace Host
             GameData.Register();
             MenuScene.Register();
             UnityEngine.SceneManagement.SceneManager.LoadScene(MenuScene.Name);
+            // Frames run at 60 a second of real time, as the player shows them; the game paces its match by a clock.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int frame = 0; frame != frames && !Player.QuitRequested; frame++)
             {
+                var due = TimeSpan.FromSeconds(frame / 60.0) - clock.Elapsed;
+                if (due > TimeSpan.Zero)
+                {
+                    System.Threading.Thread.Sleep(due);
+                }
                 foreach (var k in keys)
                 {
                     if (k.frame == frame)

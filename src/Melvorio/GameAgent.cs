@@ -209,6 +209,12 @@ namespace Melvorio
 			lastEnvPos = GetPosition();
 		}
 
+		// GameMode reaches bones, controls and colors between Instantiate and Initiate.
+		void Awake()
+		{
+			FindComponents();
+		}
+
 		private void FindComponents()
 		{
 			movement = GetComponent<GameAgentMovement>();

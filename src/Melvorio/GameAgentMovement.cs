@@ -342,6 +342,16 @@ namespace Melvorio
 			pushMovement = 0f;
 			slideX = 0f;
 
+			// The parent is a copy taken on landing; the stage holds where the line is this frame,
+			// and a line switched off since then drops the agent.
+			if (MovementState.grounded)
+			{
+				StageLine live = context.stage.GetStageLine(MovementState.parent.order_added);
+				if (live.Active)
+					MovementState.parent = live;
+				else
+					LeaveParent();
+			}
 			MovementState.TrackParent(context.stage, this);
 			if (MovementState.grounded && travel.y > 0f)
 				LeaveParent();
