@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Host;
 using Melvorio;
 using UnityEngine;
@@ -31,13 +32,19 @@ namespace Game.Tests
 
         static MenuSystem sys;
 
-        // The host's menu scene plus test screens: each has a probe and a flow of Yes buttons at the given places.
-        static void Scene(params (string id, bool popup, Vector2[] buttons)[] screens)
+        // A fresh player with no keys held and no controllers or key choice left from other tests.
+        static void Fresh()
         {
             Player.Reset();
             InputFeed.Reset();
             Controllers.ClearControllers();
             KeyboardController.controlKeysChosen = 0;
+        }
+
+        // The host's menu scene plus test screens: each has a probe and a flow of Yes buttons at the given places.
+        static void Scene(params (string id, bool popup, Vector2[] buttons)[] screens)
+        {
+            Fresh();
             log.Clear();
             var holder = new GameObject("TestPrefabs");
             holder.SetActive(false);
@@ -110,15 +117,113 @@ namespace Game.Tests
             Frames(2);
         }
 
-        [Fact]
-        public void HostStartBuildsTheMenuSceneAndTestMenuOpensTheMainMenu()
+        // Focuses the named item of the screen's flow, as the arrow keys would.
+        static void Focus(MenuScreen screen, string item)
         {
-            Player.Reset();
+            screen.GetComponentInChildren<MenuInputFlow>().SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+        }
+
+        [Fact]
+        public void HostStartOpensTheMainMenuAndQuitConfirmedEndsTheFrameLoop()
+        {
+            Fresh();
             var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
-            Assert.Equal(0, Host.Program.Run(new[] { "--frames", "60", "--data", dir }));
-            var menu = UnityEngine.Object.FindObjectOfType<MenuSystem>();
-            Assert.Equal("mainmenu", menu.CurrentScreen());
-            Assert.Equal(MenuScreen.State.Present, menu.GetPresentScreen().CurrentState);
+            System.IO.Directory.CreateDirectory(dir);
+            // Five times down from the first item to Quit, Yes; in the popup down to Confirm, Yes.
+            var keys = new List<string>();
+            foreach (var (frame, key) in new[] { (60, "DownArrow"), (63, "DownArrow"), (66, "DownArrow"), (69, "DownArrow"),
+                (72, "DownArrow"), (75, "Space"), (120, "DownArrow"), (123, "Space") })
+            {
+                keys.Add(frame + " " + key + " down");
+                keys.Add(frame + 1 + " " + key + " up");
+            }
+            var script = System.IO.Path.Combine(dir, "keys.txt");
+            System.IO.File.WriteAllLines(script, keys);
+            Assert.Equal(0, Host.Program.Run(new[] { "--frames", "1000", "--data", dir, "--keys", script }));
+            Assert.InRange(Time.frameCount, 124, 200);
+            Assert.Equal("mainmenu", UnityEngine.Object.FindObjectOfType<MenuSystem>().CurrentScreen());
+        }
+
+        [Fact]
+        public void QuitCancelledClosesThePopupAndKeepsTheMainMenu()
+        {
+            Scene();
+            Focus(Present("mainmenu"), "Quit");
+            Press(KeyCode.Space);
+            Present("confirmationpopup");
+            Press(KeyCode.Space);
+            Present("mainmenu");
+            Assert.False(sys.IsPopupActive());
+            Assert.False(Player.QuitRequested);
+        }
+
+        [Fact]
+        public void BattleMenuTimedSetsTheModeSetupAndGoesToCharacterSelect()
+        {
+            Scene();
+            Press(KeyCode.Space);
+            Focus(Present("battlemenu"), "Timed");
+            Press(KeyCode.Space);
+            Present("charselect");
+            Assert.Equal(GameModeSetup.Mode.Timed, sys.sharedState.gameStartScript.modesetup.modeCfg.mode);
+            Assert.Equal(CharacterSelectScreen.Mode.LocalBattle, sys.sharedState.retrieveCharacterSelectMode());
+        }
+
+        [Fact]
+        public void RulesScreenWritesTheChangedStocksAndTeamsIntoTheSetup()
+        {
+            Scene();
+            sys.sharedState.StoreCharacterSelectMode(CharacterSelectScreen.Mode.LocalBattle);
+            sys.RequestSwitchScreen("battlerules");
+            var rules = Present("battlerules");
+            Focus(rules, "Stocks");
+            Press(KeyCode.RightArrow);
+            Focus(rules, "Teams");
+            Press(KeyCode.RightArrow);
+            Focus(rules, "Done");
+            Press(KeyCode.Space);
+            Present("mainmenu");
+            Assert.Equal(4, sys.sharedState.gameStartScript.modesetup.modeCfg.stockLimit);
+            Assert.True(sys.sharedState.gameStartScript.modesetup.modeCfg.teams);
+        }
+
+        [Fact]
+        public void RulesShowJobResolvesWithTheEditedTimeAndItemRules()
+        {
+            Scene();
+            sys.sharedState.StoreCharacterSelectMode(CharacterSelectScreen.Mode.LocalBattle);
+            RulesScreen.Result? result = null;
+            RulesScreen.Show(sys, GameModeSetup.ModeConfig.Default, GameModeSetup.ItemConfig.Default).Then(r => { result = r; });
+            Focus(Present("battlerules"), "Time");
+            Press(KeyCode.RightArrow);
+            Focus(Present("battlerules"), "Items");
+            Press(KeyCode.Space);
+            var items = Present("itemrules");
+            Focus(items, "ToggleAll");
+            Press(KeyCode.Space);
+            Focus(items, "Done");
+            Press(KeyCode.Space);
+            Focus(Present("battlerules"), "Done");
+            Press(KeyCode.Space);
+            Until(() => result.HasValue);
+            Assert.True(result.Value.changed);
+            Assert.Equal(7 * 60 * 60, result.Value.mode.timeFrames);
+            Assert.True(result.Value.items.GetItem((int)GameModeSetup.Items.Helicopter));
+            Assert.Equal(GameModeSetup.ModeConfig.Default.stockLimit, sys.sharedState.gameStartScript.modesetup.modeCfg.stockLimit);
+        }
+
+        [Fact]
+        public void ErrorPopupShowsTheMessageAndIsDismissed()
+        {
+            Scene();
+            ErrorPopup.DisplayError(sys, "game_error_none");
+            var popup = Present("errorpopup");
+            Assert.Equal("game_error_none", popup.GetComponentInChildren<TMPro.TMP_Text>().text);
+            Assert.True(popup.transform.Find("Error").gameObject.activeSelf);
+            Assert.False(popup.transform.Find("Inform").gameObject.activeSelf);
+            Press(KeyCode.Space);
+            Present("mainmenu");
+            Assert.False(sys.IsPopupActive());
         }
 
         [Fact]
