@@ -31,20 +31,6 @@ namespace Game.Tests
             public void GameEnded(IGameResult results) { ended = results; }
         }
 
-        static void Set(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null)
-                {
-                    f.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
-
         static GameObject Child(GameObject parent, string name, Vector3 at = default)
         {
             var go = new GameObject(name);
@@ -98,15 +84,15 @@ namespace Game.Tests
             var agent = go.AddComponent<GameAgent>();
             agent.GameUniqueIdentifier = CharId;
             // Walks off ledges instead of stopping at them.
-            Set(go.AddComponent<GameAgentMovement>(), "moveConfig", new GameStage.MovementConfig { getParented = true, leaveEdges = true });
+            MatchTests.Set(go.AddComponent<GameAgentMovement>(), "moveConfig", new GameStage.MovementConfig { getParented = true, leaveEdges = true });
             var bones = go.AddComponent<GameAgentBones>();
             bones.posBone = pos;
             bones.rotateBone = rotate;
             bones.centerBone = body;
             bones.lookBone = body;
-            Set(bones, "bones", new[] { body });
+            MatchTests.Set(bones, "bones", new[] { body });
             go.AddComponent<GameAgentControls>();
-            Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", new[] { Moveset() });
+            MatchTests.Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", new[] { Moveset() });
             go.AddComponent<GameAgentAttack>();
             go.AddComponent<GameAgentHurtset>();
             go.AddComponent<GameAgentCombat>();
@@ -133,8 +119,8 @@ namespace Game.Tests
             var agent = go.AddComponent<GameAgent>();
             agent.GameUniqueIdentifier = StageId;
             var stage = go.AddComponent<GameAgentStage>();
-            Set(stage, "stageSources", new MonoStageSource[] { block });
-            Set(stage, "parts", new[] { new GameAgentStage.StagePart { id = "platform", sources = new MonoStageSource[] { plat } } });
+            MatchTests.Set(stage, "stageSources", new MonoStageSource[] { block });
+            MatchTests.Set(stage, "parts", new[] { new GameAgentStage.StagePart { id = "platform", sources = new MonoStageSource[] { plat } } });
             stage.SpawnPoints = new[]
             {
                 new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 0, spawns = new[] { Child(go, "spawn0", new Vector3(-6f, 0.5f, 0f)).transform } },
@@ -152,15 +138,15 @@ namespace Game.Tests
         {
             var go = Child(holder, "game");
             var game = go.AddComponent<GameInstance>();
-            Set(game.fx, "localFX", go.AddComponent<GameFXBank>());
-            Set(game.fx, "spawnFXLayers", new GameFXBank[0]);
+            MatchTests.Set(game.fx, "localFX", go.AddComponent<GameFXBank>());
+            MatchTests.Set(game.fx, "spawnFXLayers", new GameFXBank[0]);
             game.sfxhandler.sfx = go.AddComponent<GameSFXBank>();
             game.items.itemMeta = ScriptableObject.CreateInstance<ItemMetaData>();
             var cam = Child(go, "camera").AddComponent<GameCameraPoint>();
             cam.cam = cam.transform;
             cam.punchPt = Child(cam.gameObject, "punch").transform;
             cam.renderCam = cam.punchPt.gameObject.AddComponent<Camera>();
-            Set(game.camerasystem, "camPt", cam);
+            MatchTests.Set(game.camerasystem, "camPt", cam);
             game.agentrecycling.hideAgents = Child(go, "hidden").transform;
             return game;
         }
@@ -202,7 +188,7 @@ namespace Game.Tests
             Player.RegisterResource("UISFX/UISoundMetadata", ScriptableObject.CreateInstance<GameUISoundMetadata>());
             // The achievements asset, on Steam (not running here), which counts the local match.
             var achievements = ScriptableObject.CreateInstance<AchievementTracking>();
-            Set(achievements, "achSteam", ScriptableObject.CreateInstance<AchievementDataSteam>());
+            MatchTests.Set(achievements, "achSteam", ScriptableObject.CreateInstance<AchievementDataSteam>());
             Player.RegisterResource("Achievements", achievements);
             var fighter = FighterPrefab(holder);
             var stageAgent = StagePrefab(holder);
@@ -238,8 +224,8 @@ namespace Game.Tests
             var runnerGo = new GameObject("GameRunner");
             runnerGo.SetActive(false);
             m.runner = runnerGo.AddComponent<GameRunner>();
-            Set(m.runner, "spawnGame", gamePrefab);
-            Set(m.runner, "setup", runnerGo.AddComponent<GameSetup>());
+            MatchTests.Set(m.runner, "spawnGame", gamePrefab);
+            MatchTests.Set(m.runner, "setup", runnerGo.AddComponent<GameSetup>());
             m.runner.ui = Child(runnerGo, "GameUI").AddComponent<GameUI>();
             m.runner.gameSettings = ScriptableObject.CreateInstance<GPSHolder>();
             runnerGo.SetActive(true);
@@ -250,7 +236,7 @@ namespace Game.Tests
             modes.stocks = new GameObject("stocks").AddComponent<GameModeStocks>();
 
             var colors = ScriptableObject.CreateInstance<UIColorsData>();
-            Set(colors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
+            MatchTests.Set(colors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             var gmd = ScriptableObject.CreateInstance<GameMetaData>();
             gmd.characterMetas = new[] { m.character };
             gmd.stageMetas = new[] { m.stage };

@@ -14,7 +14,7 @@ namespace Game.Tests
     /// </summary>
     public class MatchTests
     {
-        static void Set(object target, string field, object value)
+        internal static void Set(object target, string field, object value)
         {
             for (var t = target.GetType(); t != null; t = t.BaseType)
             {
