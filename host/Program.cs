@@ -9,7 +9,7 @@ namespace Host
 {
     public static class Program
     {
-        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE]";
+        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [key value ...]";
 
         public static int Main(string[] args)
         {
@@ -36,6 +36,11 @@ namespace Host
                     {
                         return 2;
                     }
+                }
+                else if (!args[i].StartsWith("--") && i + 1 < args.Length)
+                {
+                    // A game setting, "key value", that the game reads from the command line itself.
+                    i++;
                 }
                 else
                 {

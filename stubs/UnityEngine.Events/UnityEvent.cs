@@ -23,11 +23,6 @@ namespace UnityEngine.Events
             listeners.Remove(call);
         }
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         public void Invoke()
         {
             foreach (UnityAction call in listeners.ToArray())
@@ -50,11 +45,6 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call)
         {
             listeners.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
         }
 
         public void Invoke(T0 arg0)
