@@ -49,11 +49,7 @@ namespace Host
                 }
             }
 
-            var game = typeof(FileSystem.Filesystem).Assembly;
-            Player.RunInitializeOnLoadMethods(game);
-            GameData.Register();
-            MenuScene.Register();
-            UnityEngine.SceneManagement.SceneManager.LoadScene(MenuScene.Name);
+            Start();
             // Frames run at 60 a second of real time, as the player shows them; the game paces its match by a clock.
             var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int frame = 0; frame != frames && !Player.QuitRequested; frame++)
@@ -77,6 +73,16 @@ namespace Host
                 UnityEngine.Application.Quit();
             }
             return 0;
+        }
+
+        // What the player does at the start: the game's load-time methods, its data, then the first scene.
+        public static void Start()
+        {
+            Player.RunInitializeOnLoadMethods(typeof(FileSystem.Filesystem).Assembly);
+            GameData.Register();
+            MenuScene.Register();
+            MatchData.Register();
+            UnityEngine.SceneManagement.SceneManager.LoadScene(MenuScene.Name);
         }
 
         // A key script: one "frame key down|up" a line (frame from 0, key a KeyCode name), applied

@@ -14,20 +14,6 @@ namespace Game.Tests
     /// </summary>
     public class MatchTests
     {
-        internal static void Set(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null)
-                {
-                    f.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
-
         /// <summary>
         /// What the GameInstance prefab holds in the scene: FX and SFX banks, a camera point, the
         /// item list and a place for recycled agents.
@@ -42,8 +28,8 @@ namespace Game.Tests
             UnityStandIn.Player.RegisterResource("Sound/VO_AS", vo);
             var go = new GameObject("game");
             var game = go.AddComponent<GameInstance>();
-            Set(game.fx, "localFX", go.AddComponent<GameFXBank>());
-            Set(game.fx, "spawnFXLayers", new GameFXBank[0]);
+            Host.MenuScene.Set(game.fx, "localFX", go.AddComponent<GameFXBank>());
+            Host.MenuScene.Set(game.fx, "spawnFXLayers", new GameFXBank[0]);
             game.sfxhandler.sfx = go.AddComponent<GameSFXBank>();
             game.items.itemMeta = ScriptableObject.CreateInstance<ItemMetaData>();
             var cam = new GameObject("camera").AddComponent<GameCameraPoint>();
@@ -51,7 +37,7 @@ namespace Game.Tests
             cam.punchPt = new GameObject("punch").transform;
             cam.punchPt.SetParent(cam.transform, false);
             cam.renderCam = cam.punchPt.gameObject.AddComponent<Camera>();
-            Set(game.camerasystem, "camPt", cam);
+            Host.MenuScene.Set(game.camerasystem, "camPt", cam);
             game.agentrecycling.hideAgents = new GameObject("hidden").transform;
             game.PrepareInstance(7);
             game.stockindex.SetAllStocks(3);
@@ -70,20 +56,12 @@ namespace Game.Tests
             var source = go.AddComponent<PolygonStageSource>();
             source.pcss = new PolygonColliderStageSource { type = StageLine.WallType.ANY };
             var agent = go.AddComponent<GameAgent>();
-            Set(go.AddComponent<GameAgentStage>(), "stageSources", new MonoStageSource[] { source });
+            Host.MenuScene.Set(go.AddComponent<GameAgentStage>(), "stageSources", new MonoStageSource[] { source });
             agent.attackteam = -1;
             agent.defendteam = -1;
             agent.AssignContext(game);
             agent.Initiate(false, false);
             return agent;
-        }
-
-        static AgentState State(params StateAction[] atFrame0)
-        {
-            var s = new AgentState { timeline = new AgentState.TimedAction[atFrame0.Length] };
-            for (int i = 0; i < atFrame0.Length; i++)
-                s.timeline[i] = new AgentState.TimedAction { frame = 0f, action = atFrame0[i] };
-            return s;
         }
 
         static FloatSourceContainer Fs(FloatSource fs)
@@ -113,13 +91,13 @@ namespace Game.Tests
             };
             var states = new[]
             {
-                ("idle", State(new SASetupHurtboxes { hss = hurt }, new SAStandardInput { cfg = open })),
-                ("attack", State(new SASetHitboxCount { hitboxes = 1 },
+                ("idle", Host.MatchData.State(new SASetupHurtboxes { hss = hurt }, new SAStandardInput { cfg = open })),
+                ("attack", Host.MatchData.State(new SASetHitboxCount { hitboxes = 1 },
                     new SAConfigHitbox { hitbox = 0, prop = attackProp, bone = "body", radius = 0.6f, worldoffset = new Vector3(1f, 0f, 0f) })),
-                (GameAgentStateMachine.FlinchMoveID, State()),
-                (GameAgentStateMachine.FlyMoveID, State(new SAJump { jumpid = "kb", jump = knockback })),
-                (GameAgentStateMachine.DieBottomMoveID, State(new SAEventKO { ko = SAEventKO.KO.bottom })),
-                (GameAgentStateMachine.RespawnMoveId, State()),
+                (GameAgentStateMachine.FlinchMoveID, Host.MatchData.State()),
+                (GameAgentStateMachine.FlyMoveID, Host.MatchData.State(new SAJump { jumpid = "kb", jump = knockback })),
+                (GameAgentStateMachine.DieBottomMoveID, Host.MatchData.State(new SAEventKO { ko = SAEventKO.KO.bottom })),
+                (GameAgentStateMachine.RespawnMoveId, Host.MatchData.State()),
             };
             var w = new Writer();
             w.AddInt(states.Length);
@@ -155,23 +133,23 @@ namespace Game.Tests
             bones.rotateBone = rotate;
             bones.centerBone = body;
             bones.lookBone = body;
-            Set(bones, "bones", new[] { body });
+            Host.MenuScene.Set(bones, "bones", new[] { body });
             go.AddComponent<GameAgentControls>().controller = ctrl;
-            Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", new[] { Moveset(hurtType, attackProp) });
+            Host.MenuScene.Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", new[] { Moveset(hurtType, attackProp) });
             var props = ScriptableObject.CreateInstance<AtkPropBank>();
             props.props = new[]
             {
                 new AtkPropBank.IdProp { id = "jab", prop = Jab() },
                 new AtkPropBank.IdProp { id = "grab", prop = new AtkProp { type = AtkProp.AtkType.Grab } },
             };
-            Set(go.AddComponent<GameAgentAttack>(), "atkPropLayers", new[] { props });
+            Host.MenuScene.Set(go.AddComponent<GameAgentAttack>(), "atkPropLayers", new[] { props });
             go.AddComponent<GameAgentHurtset>();
             go.AddComponent<GameAgentCombat>();
             var data = ScriptableObject.CreateInstance<AgentDataLayer>();
             data.floatData = new[] { new AgentDataLayer.FloatData { id = GameRules.Keys.Stun } };
-            Set(go.AddComponent<GameAgentData>(), "dataLayers", new[] { data });
+            Host.MenuScene.Set(go.AddComponent<GameAgentData>(), "dataLayers", new[] { data });
             go.AddComponent<GameAgentJumps>();
-            Set(go.AddComponent<GameAgentStandardInput>(), "moveStates", new[]
+            Host.MenuScene.Set(go.AddComponent<GameAgentStandardInput>(), "moveStates", new[]
             {
                 new GameAgentStandardInput.MoveState { move = GameAgentStandardInput.StandardInputTrigger.Config.CheckMoves.AttackMid, state = "attack" }
             });
@@ -306,7 +284,7 @@ namespace Game.Tests
             var a = AddFighter(game, 0, new Vector2(-2f, 0f), new ComputerController(0));
             var b = AddFighter(game, 1, new Vector2(2f, 0f), new ComputerController(1));
             var mode = new GameObject("mode").AddComponent<GameModeStocks>();
-            Set(mode, "playerAgents", new[] { a, b });
+            Host.MenuScene.Set(mode, "playerAgents", new[] { a, b });
             Run(game, 2);
             a.TryGetCombat(out var combat);
             combat.DamageTaken = 80f;
