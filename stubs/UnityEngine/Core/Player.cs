@@ -62,8 +62,8 @@ namespace UnityStandIn
         }
 
         // One frame in Unity's order: operations due (scene loads, resource loads), AfterSceneLoad methods still queued,
-        // Start, the fixed step (2D triggers), Update, Invoke timers, coroutines, LateUpdate, destroys, WaitForEndOfFrame,
-        // destroys again; then Time advances by 1/60 s (scaled by timeScale).
+        // Start, the fixed step (2D triggers), Update, Invoke timers, coroutines, animators, LateUpdate, destroys,
+        // WaitForEndOfFrame, destroys again; then Time advances by 1/60 s (scaled by timeScale).
         public static void Frame()
         {
             inFrame = true;
@@ -85,6 +85,7 @@ namespace UnityStandIn
                 Loop.RunUpdates(false);
                 Invoker.Tick();
                 Coroutines.Tick();
+                Animator.Step();
                 Loop.RunUpdates(true);
                 Loop.FlushDestroys();
                 Coroutines.EndOfFrame();

@@ -1,6 +1,8 @@
-// Stand-in for UnityEngine's Animation, AnimationState, AnimationClip, Animator and RotationConstraint (Unity is not available here):
-// nothing is animated; clips, states, parameters and the state asked for hold what the code sets. A played legacy
-// clip counts as playing until its length has passed in game time.
+// Stand-in for UnityEngine's Animation, AnimationState, AnimationClip, AnimationEvent, Animator and RotationConstraint
+// (Unity is not available here): nothing is animated; clips, states, parameters and the state asked for hold what the
+// code sets. A played legacy clip counts as playing until its length has passed in game time. An Animator state whose
+// clip (one of its controller's clips, named as the state) has events runs in game time, and each event is sent by
+// name to the object's components when the clip time passes it, as Unity's animation events are.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -26,6 +28,14 @@ namespace UnityEngine
     {
         public float length;
         public float frameRate = 60f;
+        public AnimationEvent[] events = new AnimationEvent[0];
+    }
+
+    // A method to call by name at a time of a clip.
+    public class AnimationEvent
+    {
+        public float time;
+        public string functionName;
     }
 
     public class AnimationState
@@ -104,8 +114,10 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => states.ToArray().GetEnumerator();
     }
 
+    // The controller's states play the clip of their own name.
     public class RuntimeAnimatorController : Object
     {
+        public AnimationClip[] animationClips = new AnimationClip[0];
     }
 
     public struct AnimatorStateInfo
@@ -117,11 +129,20 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
+        // The animators whose current state has a clip: the player steps them each frame.
+        static readonly List<Animator> running = new List<Animator>();
+
         // Lists and arrays, not dictionaries, so that Instantiate gives a copy its own values.
         readonly List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
         string[] layerStates = new string[1];
+        float[] layerTimes = new float[1];
+        bool[] layerStarted = new bool[1];
 
-        public void Play(string stateName) => Play(stateName, -1, 0f);
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public float speed = 1f;
+
+        // As in Unity, Play without a time starts the state from the beginning unless it is the state playing already.
+        public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
 
         public void Play(string stateName, int layer, float normalizedTime)
         {
@@ -129,8 +150,21 @@ namespace UnityEngine
             if (layer >= layerStates.Length)
             {
                 System.Array.Resize(ref layerStates, layer + 1);
+                System.Array.Resize(ref layerTimes, layer + 1);
+                System.Array.Resize(ref layerStarted, layer + 1);
+            }
+            if (float.IsNegativeInfinity(normalizedTime) && layerStates[layer] == stateName)
+            {
+                return;
             }
             layerStates[layer] = stateName;
+            AnimationClip clip = Clip(stateName);
+            layerTimes[layer] = float.IsNegativeInfinity(normalizedTime) || clip == null ? 0f : normalizedTime * clip.length;
+            layerStarted[layer] = false;
+            if (clip != null && !running.Contains(this))
+            {
+                running.Add(this);
+            }
         }
 
         public void PlayInFixedTime(string stateName, int layer) => Play(stateName, layer, 0f);
@@ -153,6 +187,55 @@ namespace UnityEngine
         public void SetTrigger(string name) => Set(name, true);
 
         public void ResetTrigger(string name) => Set(name, false);
+
+        AnimationClip Clip(string stateName)
+        {
+            return runtimeAnimatorController == null ? null
+                : System.Array.Find(runtimeAnimatorController.animationClips, c => c != null && c.name == stateName);
+        }
+
+        // One frame of the animators that run, after Update and coroutines as in Unity: each active one moves its
+        // states on by the frame's game time and sends the events passed on the way (those at the clip's start on its
+        // first step).
+        internal static void Step()
+        {
+            foreach (Animator a in running.ToArray())
+            {
+                if (a.dead || a.gameObject == null)
+                {
+                    running.Remove(a);
+                    continue;
+                }
+                if (!a.isActiveAndEnabled)
+                {
+                    continue;
+                }
+                for (int layer = 0; layer < a.layerStates.Length; layer++)
+                {
+                    string state = a.layerStates[layer];
+                    AnimationClip clip = a.Clip(state);
+                    if (clip == null)
+                    {
+                        continue;
+                    }
+                    float from = a.layerTimes[layer], to = from + Time.deltaTime * a.speed;
+                    bool first = !a.layerStarted[layer];
+                    a.layerTimes[layer] = to;
+                    a.layerStarted[layer] = true;
+                    foreach (AnimationEvent e in clip.events)
+                    {
+                        if ((e.time > from || (first && e.time == from)) && e.time <= to)
+                        {
+                            a.gameObject.SendMessage(e.functionName);
+                            if (a.layerStates[layer] != state || a.layerTimes[layer] != to)
+                            {
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+        }
     }
 }
 
