@@ -1,9 +1,13 @@
 // The game's data assets that Unity would load from its Resources folder, built here from the files that the game
-// ships under src/Resources: one LocalizationLanguage and its text a file of src/Resources/Languages.
+// ships under src/Resources: one LocalizationLanguage and its text a file of src/Resources/Languages; and the
+// plainest data that the systems load at the start: the shop's item list and the local rankings' settings; and the
+// UI sounds and announcer lines that the scene's metadata names, each with a blank clip (no sound ships here).
 using System;
 using System.IO;
 using System.Linq;
 using Melvorio;
+using Melvorio.Online.Impl;
+using Melvorio.Unlocks;
 using UnityEngine;
 using UnityStandIn;
 
@@ -11,6 +15,8 @@ namespace Host
 {
     public static class GameData
     {
+        static int soundIds;
+
         public static void Register()
         {
             var folder = Path.Combine(AppContext.BaseDirectory, "Resources", "Languages");
@@ -26,6 +32,43 @@ namespace Host
                 };
             }).ToArray();
             Player.RegisterResource("LocalizeFiles", files);
+
+            // Every item sold in the shop, the one place that lists them (the shop stand-in owns none of them).
+            var shopItems = ScriptableObject.CreateInstance<ShopItemList>();
+            MenuScene.Set(shopItems, "_items", new ShopItem[0]);
+            Player.RegisterResource("Unlocks/AllShopItems", shopItems);
+            // The local rankings' scores, at their defaults.
+            Player.RegisterResource("Ranking/LocalRankingData", ScriptableObject.CreateInstance<LocalRankingSystemData>());
+        }
+
+        // The UI sounds of these ids: a UISoundItem each at UISFX/<id>, its clip blank.
+        public static UISoundResItem[] UISounds(params string[] ids)
+        {
+            return Array.ConvertAll(ids, id =>
+            {
+                var item = ScriptableObject.CreateInstance<UISoundItem>();
+                item.UniqueId = ++soundIds;
+                item.clipPath = "UISFX/Clips/" + id;
+                Player.RegisterResource(item.clipPath, AudioClip.Create(id, 0, 1, 44100, false));
+                Player.RegisterResource("UISFX/" + id, item);
+                return new UISoundResItem { id = id, resPath = "UISFX/" + id, NumericId = item.UniqueId };
+            });
+        }
+
+        // The announcer's lines of these ids: a GameVO each at VoiceOver/<id>, its one clip blank.
+        public static VoiceOverItem[] VoiceLines(params string[] ids)
+        {
+            return Array.ConvertAll(ids, id =>
+            {
+                var line = ScriptableObject.CreateInstance<GameVO>();
+                line.UniqueId = ++soundIds;
+                line.volume = 1f;
+                line.clipsPath = new[] { "VoiceOver/Clips/" + id };
+                line.clips = new AudioClip[1];
+                Player.RegisterResource(line.clipsPath[0], AudioClip.Create(id, 0, 1, 44100, false));
+                Player.RegisterResource("VoiceOver/" + id, line);
+                return new VoiceOverItem { id = id, resPath = "VoiceOver/" + id, NumericId = line.UniqueId };
+            });
         }
     }
 }

@@ -41,10 +41,13 @@ namespace Game.Tests
             KeyboardController.controlKeysChosen = 0;
         }
 
-        // The host's menu scene plus test screens: each has a probe and a flow of Yes buttons at the given places.
+        // The host's menu scene, with the data that the start registers, plus test screens: each has a probe and a flow
+        // of Yes buttons at the given places.
         static void Scene(params (string id, bool popup, Vector2[] buttons)[] screens)
         {
             Fresh();
+            GameData.Register();
+            MatchData.Register();
             log.Clear();
             var holder = new GameObject("TestPrefabs");
             holder.SetActive(false);
@@ -238,6 +241,27 @@ namespace Game.Tests
             Present("a");
             Assert.Equal(new[] { "open a", "close a", "open b", "close b", "open a" }, log);
             Assert.Equal("a", sys.CurrentScreen());
+        }
+
+        // The scene's slime transition: switching to a screen that opens behind it plays the slime-out, creates the
+        // screen when its clip is done, and plays the slime-in, whose clip ends the transition.
+        [Fact]
+        public void AScreenBehindTheSlimeTransitionOpensWhenTheSlimeOutIsDoneAndTheSlimeInFinishes()
+        {
+            Scene(("a", false, new Vector2[0]));
+            int last = sys.screenLoader.screens.Length - 1;
+            sys.screenLoader.screens[last].usesSlimeInTransition = true;
+            sys.RequestSwitchScreen("a");
+            Until(() => sys.PlayingSlimeOutTransition);
+            Assert.True(sys.slimeTransition.GetCurrentAnimatorStateInfo(0).IsName("SlimeOut"));
+            Assert.Empty(log);
+            Present("a");
+            Assert.True(sys.slimeTransition.GetCurrentAnimatorStateInfo(0).IsName("SlimeIn"));
+            Until(() => sys.FinishedSlimeTransition);
+            Assert.False(sys.PlayingSlimeOutTransition);
+            sys.RequestBack();
+            Present("mainmenu");
+            Assert.Equal(new[] { "open a", "close a" }, log);
         }
 
         [Fact]

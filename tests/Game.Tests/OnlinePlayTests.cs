@@ -217,7 +217,7 @@ namespace Game.Tests
         public void LocalRankingRecordsAWinAndKeepsItAcrossAReload()
         {
             var client = Login();
-            UnityStandIn.Player.RegisterResource("Ranking/LocalRankingData", UnityEngine.ScriptableObject.CreateInstance<Melvorio.Online.Impl.LocalRankingSystemData>());
+            Host.GameData.Register();
             var before = Await(OnlineRankingSystem.RequestRankings(client.User));
             long score = before.OwnScore;
             int matches = before.MatchCount;

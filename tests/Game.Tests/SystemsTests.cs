@@ -121,6 +121,38 @@ namespace Game.Tests
             Assert.False(opts.HasChanges);
         }
 
+        // The program started afresh, as a new process starts it: no options loaded yet.
+        static void Restart(string dir)
+        {
+            Player.Reset();
+            Player.PersistentDataPath = dir;
+            typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+            Host.Program.Start();
+            for (int i = 0; i < 3; i++)
+            {
+                Player.Frame();
+            }
+        }
+
+        // The start's OptionsLoader loads the options, then localizes the loading texts; a change that the options
+        // write reads back when the program starts again.
+        [Fact]
+        public void TheStartLoadsTheOptionsAndAWrittenChangeReadsBackAfterARestart()
+        {
+            string dir = Fresh("opts.dat");
+            Restart(dir);
+            var opts = OptionsSystem.Instance;
+            Assert.NotNull(opts);
+            Assert.Equal(Localization.loading, GameObject.Find("MenuBG").GetComponentInChildren<TMPro.TMP_Text>().text);
+            opts.Sound.MusicVolume = 0.25f;
+            opts.Flush();
+
+            Restart(dir);
+            Assert.NotSame(opts, OptionsSystem.Instance);
+            Assert.Equal(0.25f, OptionsSystem.Instance.Sound.MusicVolume);
+            Assert.Equal(0.25f, GameSound.Instance.MusicVolume);
+        }
+
         [Fact]
         public void OlderOptionsFileKeepsDefaultsForWhatItLacks()
         {
@@ -209,7 +241,7 @@ namespace Game.Tests
         public void UnlocksPersistAndTheShopOwnsNothing()
         {
             string dir = Fresh();
-            Player.RegisterResource("Unlocks/AllShopItems", ScriptableObject.CreateInstance<ShopItemList>());
+            Host.GameData.Register();
             IShop shop = Shop.Current;
             Exception refused = null;
             shop.BuyItem(ScriptableObject.CreateInstance<ShopItem>()).Then(() => { }, e => refused = e);
