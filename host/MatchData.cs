@@ -58,7 +58,7 @@ namespace Host
 
             var character = ScriptableObject.CreateInstance<CharacterMetaData>();
             character.id = CharId;
-            character.skins = new[] { new CharacterMetaData.CharacterSkinMetaData { id = SkinId } };
+            character.skins = new[] { new CharacterMetaData.CharacterSkinMetaData { id = SkinId, resMiniPortraits = new string[4] } };
             var stage = ScriptableObject.CreateInstance<StageMetaData>();
             stage.id = StageId;
             stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
@@ -69,6 +69,7 @@ namespace Host
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
+            MenuScene.MatchUI(start);
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at = default)

@@ -192,5 +192,86 @@ namespace Game.Tests
                 Assert.False(results.FullResults.draw);
             });
         }
+
+        /// <summary>Runs the part of a test and returns the errors and exceptions that it logged.</summary>
+        static System.Collections.Generic.List<string> Errors(Action run)
+        {
+            var errors = new System.Collections.Generic.List<string>();
+            Application.LogCallback onLog = (text, stack, type) =>
+            {
+                if (type == LogType.Error || type == LogType.Exception)
+                    errors.Add(text);
+            };
+            Application.logMessageReceivedThreaded += onLog;
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Application.logMessageReceivedThreaded -= onLog;
+            }
+            return errors;
+        }
+
+        // The UI sounds, the announcer's events and lines, the sound pools and the music player that a match uses are
+        // all there: nothing is missing, nothing throws.
+        [Fact]
+        public void AMatchPlaysItsSoundsOnTheScenesSourcesWithoutErrors()
+        {
+            var m = NewMatch();
+            var mode = GameModeSetup.ModeConfig.Default;
+            mode.mode = GameModeSetup.Mode.Timed;
+            mode.timeFrames = 60;
+            var errors = Errors(() => Play(m, mode, () => RunUntil(() => m.events.ended != null, 400)));
+            Assert.Empty(errors);
+            Assert.True(GameMusicSystem.TryGetInstance(out var music));
+            Assert.Equal(3, music.GetComponentsInChildren<AudioSource>().Length);
+        }
+
+        static void Press(KeyCode key)
+        {
+            InputFeed.SetKey(key, true);
+            Frame();
+            Frame();
+            InputFeed.SetKey(key, false);
+            Frame();
+            Frame();
+        }
+
+        [Fact]
+        public void ReturnPausesTheMatchAndThePauseMenuQuitsToTheMainMenu()
+        {
+            var m = NewMatch();
+            var errors = Errors(() =>
+            {
+                var players = new[]
+                {
+                    new GameSetup.PlayerData(m.keyboard, m.character, 0, 0, 0, null),
+                    new GameSetup.PlayerData(ComputerController.GetCPUCtrl(1, 1), m.character, Host.MatchData.SkinId, 1, 1, null),
+                };
+                // With no IGameEvents the start script itself leaves the match for the menu.
+                m.start.StartGame(new GameStartScript.Config(GameModeSetup.ModeConfig.Default, default, 42, true), new GameSetup.StageData(m.stage), players);
+                RunUntil(() => m.start.menushared.isIngame && m.runner.SpawnedMode.AllowControl, 600);
+                var hud = m.runner.ui.GetComponentInChildren<InGameUIScript>();
+                Assert.Equal("0%", hud.transform.Find("Player1/Damage").GetComponent<TMPro.TMP_Text>().text);
+
+                Press(KeyCode.Return);
+                var pause = m.runner.SpawnedGame.GetComponentInChildren<PauseMenu>();
+                Assert.True(pause.transform.Find("Menu").gameObject.activeInHierarchy);
+                Assert.Equal(0f, Time.timeScale);
+                // Down twice to Quit to menu, Yes; then Yes on Confirm.
+                Press(KeyCode.DownArrow);
+                Press(KeyCode.DownArrow);
+                Press(KeyCode.Space);
+                Assert.True(pause.transform.Find("Menu/Flow/Confirmation").gameObject.activeInHierarchy);
+                Press(KeyCode.Space);
+                var menu = m.start.menusys;
+                RunUntil(() => menu.CurrentScreen() == "mainmenu" && menu.GetPresentScreen() != null, 300);
+                Assert.Equal(1f, Time.timeScale);
+                Assert.True(m.runner.SpawnedGame == null);
+            });
+            Assert.Empty(errors);
+        }
     }
 }
