@@ -152,6 +152,8 @@ namespace Host
         static TrainingUI TrainingUIPrefab(GameObject holder)
         {
             var training = Child(holder, "TrainingUI").AddComponent<TrainingUI>();
+            // Placed beside the middle anchor, which holds the match UI that the open menu hides.
+            training.anchor = GameUI.Anchor.topLeft;
             var menu = Child(training.gameObject, "Menu");
             menu.SetActive(false);
             var flow = Child(menu, "Flow").AddComponent<MenuInputFlow>();

@@ -273,5 +273,31 @@ namespace Game.Tests
             });
             Assert.Empty(errors);
         }
+
+        [Fact]
+        public void InTrainingReturnOpensTheTrainingMenuWhoseQuitGoesToCharacterSelect()
+        {
+            var m = NewMatch();
+            var errors = Errors(() =>
+            {
+                m.start.menushared.StoreCharacterSelectMode(CharacterSelectScreen.Mode.Training);
+                var players = new[] { new GameSetup.PlayerData(m.keyboard, m.character, 0, 0, 0, null) };
+                var mode = GameModeSetup.ModeConfig.Default;
+                mode.mode = GameModeSetup.Mode.Endless;
+                m.start.StartGame(new GameStartScript.Config(mode, default, 42, false), new GameSetup.StageData(m.stage), players);
+                RunUntil(() => m.start.menushared.isIngame && m.runner.SpawnedMode.AllowControl, 600);
+                var training = m.runner.ui.GetComponentInChildren<TrainingUI>();
+                Press(KeyCode.Return);
+                Assert.True(training.transform.Find("Menu").gameObject.activeInHierarchy);
+                Assert.False(m.runner.ui.Mid.gameObject.activeSelf);
+                // Down to Quit, the last item, and Yes.
+                for (int i = 0; i < 7; i++)
+                    Press(KeyCode.DownArrow);
+                Press(KeyCode.Space);
+                RunUntil(() => m.start.menusys.CurrentScreen() == "charselect", 300);
+                Assert.False(m.start.menushared.isIngame);
+            });
+            Assert.Empty(errors);
+        }
     }
 }
