@@ -139,7 +139,6 @@ namespace UnityEngine
         bool[] layerStarted = new bool[1];
 
         public RuntimeAnimatorController runtimeAnimatorController;
-        public float speed = 1f;
 
         // As in Unity, Play without a time starts the state from the beginning unless it is the state playing already.
         public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
@@ -218,7 +217,7 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    float from = a.layerTimes[layer], to = from + Time.deltaTime * a.speed;
+                    float from = a.layerTimes[layer], to = from + Time.deltaTime;
                     bool first = !a.layerStarted[layer];
                     a.layerTimes[layer] = to;
                     a.layerStarted[layer] = true;
