@@ -122,12 +122,13 @@ namespace Host
             return ui;
         }
 
-        // The scene's arcade objects: the arcade mode beside the others; what the host's fighter unlocks by clearing
-        // the arcade; and, now that the scene's metadata exists, the arcade screen's roster and a render of each
-        // stage on its ladder cards.
+        // The scene's arcade objects: the arcade mode beside the others; the match UI, which the dialogue UI adds once
+        // it is done; what the host's fighter unlocks by clearing the arcade; and, now that the scene's metadata
+        // exists, the arcade screen's roster and a render of each stage on its ladder cards.
         public static void AddTo(MenuSystem menu, GameStartScript start)
         {
             start.modesetup.arcade = new GameObject("arcade").AddComponent<GameModeArcade>();
+            Resources.Load<ArcadeDialogueUI>("Prefabs/ArcadeDialogueUI").spawnUIarr = start.spawnUIarr;
             start.gmd.characterMetas[0].arcadeUnlocks = new[] { UnlockKey };
             var screen = Resources.Load<ArcadeProgressScreen>("Menus/arcade");
             MenuScene.Set(screen, "_metadata", Roster(start.gmd));

@@ -87,10 +87,11 @@ namespace Host
                     Player.RegisterResource("Prefabs/ArcadeReward", reward);
                     Set(results, "arcadeRewardPrefab", reward);
                     Set(results, "arcadeRewardsParent", Child(content, "Rewards").transform);
-                    foreach (var field in new[] { "allBadgeUnlocks", "allShopItems", "allSnapshotUnlocks", "allMusicUnlocks" })
+                    foreach (var field in new[] { "allBadgeUnlocks", "allSnapshotUnlocks", "allMusicUnlocks" })
                     {
                         Set(results, field, ScriptableObject.CreateInstance<Melvorio.Unlocks.ShopItemList>());
                     }
+                    Set(results, "allShopItems", Resources.Load<Melvorio.Unlocks.ShopItemList>("Unlocks/AllShopItems"));
                     Set(results, "allRenderUnlocks", ArcadeData.Renders());
                     Set(results, "resultsAudioManager", ResultsAudio(go));
                     Set(results, "_onCharacterSelect", Button<MenuActionFunc>(Flow(screen), "CharacterSelect"));
