@@ -51,6 +51,8 @@ namespace Melvorio
             switch (id)
             {
                 case 0: return ReadSerialBase(r);
+                case 1: return SAStateCancel.ReadSerial(r);
+                case 2: return SASetFloat.ReadSerial(r);
                 case 5: return SAStandardInput.ReadSerial(r);
                 case 7: return SADeactivateInputAction.ReadSerial(r);
                 case 8: return SAAddInputEventFromFrame.ReadSerial(r);
