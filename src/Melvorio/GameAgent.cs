@@ -206,6 +206,8 @@ namespace Melvorio
 			if (cameraInfo != null) cameraInfo.Prepare();
 			if (cpu != null) cpu.PrepareCPU();
 			if (decor != null) decor.Prepare();
+			// The moveset's OnInitiate auto move puts an agent that nothing else starts (items, spawns) in its state.
+			if (stateMachine != null) stateMachine.DoAllActionsInState(stateMachine.GetStateId(GameAgentStateMachine.OnInitiateKey));
 			lastEnvPos = GetPosition();
 		}
 
