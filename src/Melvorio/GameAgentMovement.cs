@@ -323,7 +323,9 @@ namespace Melvorio
 			}
 
 			Vector2 jumpVel = hasJumps ? jumps.JumpVel : Vector2.zero;
-			if (!grounded && !(hasJumps && jumps.JumpActive))
+			// A jump that flies by its own velocity (a launch) carries its own gravity; one that sets moveVel (a held
+			// jump) rises against gravity, which ends it at its height.
+			if (!grounded && jumpVel == Vector2.zero)
 			{
 				float g = moveVel.y > 0f ? Mathf.Max(liveconfig.gravity - liveconfig.antigravity, 0f) : liveconfig.gravity;
 				moveVel.y = Mathf.MoveTowards(moveVel.y, -liveconfig.fallSpeed * liveconfig.fallSpeedMultiplier, g * dt_f);
@@ -355,6 +357,10 @@ namespace Melvorio
 			MovementState.TrackParent(context.stage, this);
 			if (MovementState.grounded && travel.y > 0f)
 				LeaveParent();
+			// The line just left is ignored for landing only for some frames (prevparentcounter counts them), so a
+			// jump lands back on the floor it left.
+			if (!MovementState.grounded && MovementState.prevparent.order_added >= 0 && ++MovementState.prevparentcounter > 10)
+				MovementState.prevparent = StageLine.Default;
 			SetQuad();
 			if (liveconfig.disableCollision)
 			{
