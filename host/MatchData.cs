@@ -1,9 +1,9 @@
-// The game data a local match loads, in its plainest working form with no art: one fighter (a moveset TextAsset
-// written with BulkSerialize) and its skin, one stage, the GameInstance and game-end UI prefabs, the scenes that
-// AgentLoading loads for their ids; and the match objects that the menu scene holds beside its GameStartScript.
+// The game data a local match loads, in its plainest working form with no art: one fighter (its moveset and data in
+// host/FighterData.cs) and its skin, one stage, the prop that every item and ball is, the GameInstance and game-end
+// UI prefabs, the CPU tactics, the scenes that AgentLoading loads for their ids; and the match objects that the
+// menu scene holds beside its GameStartScript.
 using System;
 using Melvorio;
-using Melvorio.BulkSerialize;
 using UnityEngine;
 using UnityStandIn;
 
@@ -13,8 +13,12 @@ namespace Host
     {
         public const string CharId = "char_test", SkinId = "skin_test_default", StageId = "stage_test";
 
-        // The assets, registered at the start: prefabs, the id scenes, and the achievements asset (on Steam, not
-        // running here) which counts the local match.
+        // The item table: every item is the plain prop. The game instance and the item rules screen read it.
+        public static ItemMetaData Items { get; private set; }
+
+        // The assets, registered at the start: prefabs (the item and the ball too, as assets that outlive the scene),
+        // the CPU tactics, the id scenes, and the achievements asset (on Steam, not running here) which counts the
+        // local match.
         public static void Register()
         {
             var holder = new GameObject("Prefabs");
@@ -24,9 +28,15 @@ namespace Host
             Player.RegisterResource("Achievements", achievements);
             var fighter = FighterPrefab(holder);
             var stage = StagePrefab(holder);
+            var item = PropPrefab(holder, "item_test", false);
+            var ball = PropPrefab(holder, "ball_test", true);
+            Items = ItemTable(item);
             Player.RegisterResource("Agents/" + CharId, fighter);
             Player.RegisterResource("Agents/" + StageId, stage);
-            Player.RegisterResource("Prefabs/game", GamePrefab(holder));
+            Player.RegisterResource("Agents/item_test", item);
+            Player.RegisterResource("Agents/ball_test", ball);
+            Player.RegisterResource("Prefabs/game", GamePrefab(holder, ball));
+            Player.RegisterResource("cpustandardtactics", FighterData.Tactics());
             Player.RegisterResource("Prefabs/GameEndUI", Child(holder, "GameEndUI").AddComponent<GameUIObject>());
             var skin = ScriptableObject.CreateInstance<SkinData>();
             Player.RegisterScene(CharId, () => Inactive<LoadedAgent>("LoadedAgent", la => { la.agentId = CharId; la.agentPrefab = fighter; }));
@@ -35,7 +45,7 @@ namespace Host
         }
 
         // The scene's match objects: AgentLoading with the id → scene table, the runner with its setup and UI, the
-        // mode setup with one object per mode, the metadata, slot colours, and the menu's transition.
+        // mode setup with one object per mode, the metadata, slot and team colours, and the menu's transition.
         public static void AddTo(MenuSystem menu, GameStartScript start)
         {
             var ids = ScriptableObject.CreateInstance<AgentIdsToScene>();
@@ -55,6 +65,7 @@ namespace Host
             start.modesetup.endless = new GameObject("endless").AddComponent<GameMode>();
             start.modesetup.timed = new GameObject("timed").AddComponent<GameModeTimed>();
             start.modesetup.stocks = new GameObject("stocks").AddComponent<GameModeStocks>();
+            start.modesetup.sports = new GameObject("sports").AddComponent<GameModeSports>();
 
             var character = ScriptableObject.CreateInstance<CharacterMetaData>();
             character.id = CharId;
@@ -65,8 +76,10 @@ namespace Host
             start.gmd = ScriptableObject.CreateInstance<GameMetaData>();
             start.gmd.characterMetas = new[] { character };
             start.gmd.stageMetas = new[] { stage };
+            start.gmd.itemMeta = Items;
             start.uiColors = ScriptableObject.CreateInstance<UIColorsData>();
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
+            MenuScene.Set(start.uiColors, "teamcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
         }
@@ -90,63 +103,83 @@ namespace Host
             return c;
         }
 
-        public static AgentState State(params StateAction[] atFrame0)
-        {
-            var s = new AgentState { timeline = new AgentState.TimedAction[atFrame0.Length] };
-            for (int i = 0; i < atFrame0.Length; i++)
-            {
-                s.timeline[i] = new AgentState.TimedAction { frame = 0f, action = atFrame0[i] };
-            }
-            return s;
-        }
-
-        static TextAsset Moveset()
-        {
-            var states = new[]
-            {
-                ("entrance", State()),
-                ("idle", State()),
-                (GameAgentStateMachine.DieBottomMoveID, State(new SAEventKO { ko = SAEventKO.KO.bottom })),
-                (GameAgentStateMachine.RespawnMoveId, State()),
-            };
-            var w = new Writer();
-            w.AddInt(states.Length);
-            foreach (var (id, state) in states)
-            {
-                new GameAgentStateMachine.IdState { id = id, state = state }.WriteSerial(w);
-            }
-            return new TextAsset(w.GetString());
-        }
-
-        // The fighter: bones, movement (walks off ledges instead of stopping at them), controls, state machine, combat.
+        // The fighter: bones (the hand holds what it grabs), movement (walks off ledges instead of stopping at them),
+        // controls, the standard moves, grabs, jumps, skins, and the CPU that drives it in a CPU slot.
         static GameAgent FighterPrefab(GameObject holder)
         {
             var go = Child(holder, CharId);
+            var agent = Agent(go, CharId, 1f, new[] { FighterData.FighterMoveset() });
+            var bones = go.GetComponent<GameAgentBones>();
+            bones.syncBone = Child(bones.rotateBone.gameObject, "hand", new Vector3(0.8f, 1f, 0f)).transform;
+            go.AddComponent<GameAgentControls>();
+            MenuScene.Set(go.AddComponent<GameAgentStandardInput>(), "moveStates",
+                Array.ConvertAll(FighterData.MoveStates, m => new GameAgentStandardInput.MoveState { move = m.move, state = m.state }));
+            go.AddComponent<GameAgentGrabs>();
+            go.AddComponent<GameAgentSkins>();
+            MenuScene.Set(go.AddComponent<GameAgentCPU>(), "moveset", FighterData.CPUMoves());
+            return agent;
+        }
+
+        // The prop that every item and the sports ball are (its moves in host/FighterData.cs); an item tells the CPU
+        // what it is, a ball is the sports mode's.
+        static GameAgent PropPrefab(GameObject holder, string id, bool ball)
+        {
+            var go = Child(holder, id);
+            var agent = Agent(go, id, 0.4f, ball ? new[] { FighterData.PropMoveset(), FighterData.BallLayer() } : new[] { FighterData.PropMoveset() });
+            MenuScene.Set(go.GetComponent<GameAgentMovement>(), "config", new GameAgentMovement.Config { minColH = 0.8f, minColW = 0.8f });
+            MenuScene.Set(go.GetComponent<GameAgentCombat>(), "config", new GameAgentCombat.Config { weight = 40f });
+            if (ball)
+            {
+                go.AddComponent<GameAgentSports>().isBall = true;
+            }
+            else
+            {
+                go.AddComponent<GameAgentItemInfo>().info = new GameCPUInfo.ItemInfo { activatedByThrow = true, weapon = true, interestWeight = 1f };
+            }
+            return agent;
+        }
+
+        // What fighter and prop share: bones (pos; rotate, mirrored by facing; the body at the given height, where
+        // boxes sit), movement, the state machine over the moveset layers, attack props, hurt set, combat, data, jumps.
+        static GameAgent Agent(GameObject go, string id, float height, TextAsset[] moveset)
+        {
             var pos = Child(go, "pos").transform;
             var rotate = Child(pos.gameObject, "rotate").transform;
-            var body = Child(rotate.gameObject, "body", new Vector3(0f, 1f, 0f)).transform;
+            var body = Child(rotate.gameObject, "body", new Vector3(0f, height, 0f)).transform;
             var agent = go.AddComponent<GameAgent>();
-            agent.GameUniqueIdentifier = CharId;
+            agent.GameUniqueIdentifier = id;
             MenuScene.Set(go.AddComponent<GameAgentMovement>(), "moveConfig", new GameStage.MovementConfig { getParented = true, leaveEdges = true });
             var bones = go.AddComponent<GameAgentBones>();
             bones.posBone = pos;
             bones.rotateBone = rotate;
             bones.centerBone = body;
             bones.lookBone = body;
+            bones.syncBone = body;
             MenuScene.Set(bones, "bones", new[] { body });
-            go.AddComponent<GameAgentControls>();
-            MenuScene.Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", new[] { Moveset() });
-            go.AddComponent<GameAgentAttack>();
+            MenuScene.Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", moveset);
+            MenuScene.Set(go.AddComponent<GameAgentAttack>(), "atkPropLayers", new[] { FighterData.AttackProps() });
             go.AddComponent<GameAgentHurtset>();
             go.AddComponent<GameAgentCombat>();
-            go.AddComponent<GameAgentData>();
+            MenuScene.Set(go.AddComponent<GameAgentData>(), "dataLayers", new[] { FighterData.DataFloats() });
             go.AddComponent<GameAgentJumps>();
-            go.AddComponent<GameAgentSkins>();
             return agent;
         }
 
+        // One entry per item of the rules, each spawning the prop.
+        static ItemMetaData ItemTable(GameAgent prop)
+        {
+            var table = ScriptableObject.CreateInstance<ItemMetaData>();
+            table.items = new ItemMetaData.Item[(int)GameModeSetup.Items._ItemCount];
+            for (int i = 0; i < table.items.Length; i++)
+            {
+                var item = (GameModeSetup.Items)i;
+                table.items[i] = new ItemMetaData.Item { agent = prop, item = item, active = true, locName = "item_" + item, dontSpawnWhenSpawned = new GameModeSetup.Items[0] };
+            }
+            return table;
+        }
+
         // The stage: a solid block whose top, x -10..10 at y 0, is the floor; a platform at y 4 over x -2..2; spawn
-        // points left on the floor and above the platform.
+        // points left on the floor and above the platform; the ground and platform as the CPU sees them.
         static GameAgent StagePrefab(GameObject holder)
         {
             var go = Child(holder, StageId);
@@ -168,18 +201,29 @@ namespace Host
                 new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 1, spawns = new[] { Child(go, "spawn1", new Vector3(0f, 5f, 0f)).transform } },
                 new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Respawn, spawns = new[] { Child(go, "respawn", new Vector3(0f, 2f, 0f)).transform } },
             };
+            MenuScene.Set(stage, "cpuInfos", new[] { CPUInfo(go, StageCPUInfo.Type.Ground, -10f, 0f, 10f, -2f), CPUInfo(platform, StageCPUInfo.Type.Platform, -2f, 0f, 2f, 0f) });
             return agent;
         }
 
-        // The GameInstance: FX and SFX banks, a camera point, the item list, a place for recycled agents.
-        static GameInstance GamePrefab(GameObject holder)
+        static StageCPUInfo CPUInfo(GameObject part, StageCPUInfo.Type type, float left, float top, float right, float bottom)
+        {
+            var info = Child(part, type.ToString()).AddComponent<StageCPUInfo>();
+            info.type = type;
+            info.extents = new[] { Child(info.gameObject, "a", new Vector3(left, top, 0f)).transform, Child(info.gameObject, "b", new Vector3(right, bottom, 0f)).transform };
+            return info;
+        }
+
+        // The GameInstance: FX and SFX banks, a camera point, the item table, the ball of every sport, a place for
+        // recycled agents.
+        static GameInstance GamePrefab(GameObject holder, GameAgent ball)
         {
             var go = Child(holder, "game");
             var game = go.AddComponent<GameInstance>();
             MenuScene.Set(game.fx, "localFX", go.AddComponent<GameFXBank>());
             MenuScene.Set(game.fx, "spawnFXLayers", new GameFXBank[0]);
             game.sfxhandler.sfx = go.AddComponent<GameSFXBank>();
-            game.items.itemMeta = ScriptableObject.CreateInstance<ItemMetaData>();
+            game.items.itemMeta = Items;
+            game.sports.soccerBall = game.sports.rugbyBall = game.sports.basketBall = game.sports.dodgeBall = game.sports.medicineBall = ball;
             var cam = Child(go, "camera").AddComponent<GameCameraPoint>();
             cam.cam = cam.transform;
             cam.punchPt = Child(cam.gameObject, "punch").transform;

@@ -83,12 +83,15 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>
+        /// The keyboard's player against a level 0 CPU, which stands still on the ground.
+        /// </summary>
         static void Start(Match m, GameModeSetup.ModeConfig mode)
         {
             var players = new[]
             {
                 new GameSetup.PlayerData(m.keyboard, m.character, 0, 0, 0, null),
-                new GameSetup.PlayerData(ComputerController.GetCPUCtrl(1, 1), m.character, Host.MatchData.SkinId, 1, 1, null),
+                new GameSetup.PlayerData(ComputerController.GetCPUCtrl(1, 0), m.character, Host.MatchData.SkinId, 1, 1, null),
             };
             m.start.StartGame(new GameStartScript.Config(mode, default, 42, true), new GameSetup.StageData(m.stage), players, m.events);
             RunUntil(() => m.events.started != null && m.runner.SpawnedMode.AllowControl, 600);
@@ -171,25 +174,52 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AStockMatchEndsWhenAFighterWalksOffTheStageWithItsLastStock()
+        public void AThreeStockMatchEndsWithAWinnerWhenAFighterHasWalkedOffThreeTimes()
         {
             var m = NewMatch();
             var mode = GameModeSetup.ModeConfig.Default;
-            mode.stockLimit = 1;
+            mode.stockLimit = 3;
             InputFeed.SetKey(KeyCode.RightArrow, true);
             Play(m, mode, () =>
             {
                 GameInstance game = m.runner.SpawnedGame;
+                GameAgent walker = m.runner.SpawnedMode.GetPlayerAgent(0);
 
-                RunUntil(() => m.events.ended != null, 600);
+                // Each KO respawns the walker above the stage, and it walks off again.
+                RunUntil(() => game.stockindex.GetStockCount(0) == 2, 600);
+                RunUntil(() => walker.GetPosition().y > 0f && walker.GetPosition().x < 1f, 120);
+                RunUntil(() => m.events.ended != null, 900);
 
                 Assert.Equal(0, game.stockindex.GetStockCount(0));
-                Assert.Equal(1, game.stockindex.GetStockCount(1));
+                Assert.Equal(3, game.stockindex.GetStockCount(1));
                 var results = m.events.ended;
                 Assert.Equal(GameRunner.EndMode.Normal, results.EndMode);
                 Assert.Equal(1, results.WinnerIndex());
                 Assert.Equal(0, results.FullResults.players[0].stocksLeft);
                 Assert.False(results.FullResults.draw);
+            });
+        }
+
+        [Fact]
+        public void ASportsMatchRunsWithItsBallUntilItsTimeIsUp()
+        {
+            var m = NewMatch();
+            var mode = GameModeSetup.ModeConfig.Default;
+            mode.mode = GameModeSetup.Mode.Sports;
+            mode.sportsEndCondition = GameModeSports.EndCondition.Timed;
+            mode.timeFrames = 120;
+            Play(m, mode, () =>
+            {
+                GameInstance game = m.runner.SpawnedGame;
+                var ball = game.GetComponentInChildren<GameAgentSports>();
+                Assert.NotNull(ball);
+                Assert.True(ball.isBall);
+                RunUntil(() => m.events.ended != null, 600);
+
+                ball.Agent.TryGetMovement(out var move);
+                Assert.True(move.MovementState.grounded);
+                Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
+                Assert.Equal(GameModeSetup.Mode.Sports, m.events.ended.FullResults.mode.mode);
             });
         }
     }

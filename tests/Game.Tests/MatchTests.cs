@@ -1,44 +1,33 @@
 using System;
-using System.Reflection;
 using Melvorio;
-using Melvorio.BulkSerialize;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
     /// <summary>
-    /// A local match stepped through GameInstance.DoFrame as GameRunner.RunGameFrame steps it: a
-    /// stage agent and fighters built from the game's own components, their moves read from a
-    /// moveset written with BulkSerialize.
+    /// A local match stepped through GameInstance.DoFrame as GameRunner.RunGameFrame steps it, with
+    /// the host's data (Host.MatchData): its GameInstance, stage, fighter and item, the fighter's
+    /// moveset written with BulkSerialize. A pad (a ComputerController the test sets) drives a
+    /// fighter whose CPU part is taken off; a CPU slot keeps it.
     /// </summary>
     public class MatchTests
     {
         /// <summary>
-        /// What the GameInstance prefab holds in the scene: FX and SFX banks, a camera point, the
-        /// item list and a place for recycled agents.
+        /// The host's GameInstance prefab, prepared as GameRunner prepares it, with 3 stocks each.
         /// </summary>
-        static GameInstance NewGame()
+        static GameInstance NewGame(GameModeSetup.ItemConfig items = default)
         {
             UnityStandIn.Player.Reset();
+            Host.MatchData.Register();
             // The voice-over source prefab a KO's announcer line plays through.
             var vo = new GameObject("VO_AS");
             vo.AddComponent<AudioSource>();
             vo.AddComponent<GameVOSource>();
             UnityStandIn.Player.RegisterResource("Sound/VO_AS", vo);
-            var go = new GameObject("game");
-            var game = go.AddComponent<GameInstance>();
-            Host.MenuScene.Set(game.fx, "localFX", go.AddComponent<GameFXBank>());
-            Host.MenuScene.Set(game.fx, "spawnFXLayers", new GameFXBank[0]);
-            game.sfxhandler.sfx = go.AddComponent<GameSFXBank>();
-            game.items.itemMeta = ScriptableObject.CreateInstance<ItemMetaData>();
-            var cam = new GameObject("camera").AddComponent<GameCameraPoint>();
-            cam.cam = cam.transform;
-            cam.punchPt = new GameObject("punch").transform;
-            cam.punchPt.SetParent(cam.transform, false);
-            cam.renderCam = cam.punchPt.gameObject.AddComponent<Camera>();
-            Host.MenuScene.Set(game.camerasystem, "camPt", cam);
-            game.agentrecycling.hideAgents = new GameObject("hidden").transform;
+            var game = Object.Instantiate(Resources.Load<GameInstance>("Prefabs/game"));
+            game.items.itemcfg = items;
             game.PrepareInstance(7);
             game.stockindex.SetAllStocks(3);
             game.blastzones.AutoSetupBlastzones(game, new AABB2D(20f, -20f, -30f, 30f), 0f, 0f, 0f);
@@ -46,115 +35,37 @@ namespace Game.Tests
         }
 
         /// <summary>
-        /// A solid block whose top, from x -10 to 10 at y 0, is the floor.
+        /// The host's stage, as GameMode prepares it: the floor from x -10 to 10 at y 0, a platform
+        /// at y 4 over x -2 to 2, and the parts the CPU reads.
         /// </summary>
         static GameAgent AddStage(GameInstance game)
         {
-            var go = new GameObject("stage");
-            var poly = go.AddComponent<PolygonCollider2D>();
-            poly.points = new[] { new Vector2(-10f, 0f), new Vector2(10f, 0f), new Vector2(10f, -2f), new Vector2(-10f, -2f) };
-            var source = go.AddComponent<PolygonStageSource>();
-            source.pcss = new PolygonColliderStageSource { type = StageLine.WallType.ANY };
-            var agent = go.AddComponent<GameAgent>();
-            Host.MenuScene.Set(go.AddComponent<GameAgentStage>(), "stageSources", new MonoStageSource[] { source });
+            var agent = Object.Instantiate(Resources.Load<GameAgent>("Agents/" + Host.MatchData.StageId));
             agent.attackteam = -1;
             agent.defendteam = -1;
             agent.AssignContext(game);
             agent.Initiate(false, false);
+            agent.TryGetStage(out var stage);
+            game.stage.cpuInfos = stage.GetStageCpuInfos();
             return agent;
         }
 
-        static FloatSourceContainer Fs(FloatSource fs)
-        {
-            return new FloatSourceContainer(fs);
-        }
-
         /// <summary>
-        /// idle opens the standard attack; attack puts a hitbox a unit in front of the body;
-        /// launch flies by the knockback the combat component worked out; diebottom KOs.
+        /// The host's fighter as GameMode spawns one: placed by its position bone, given its player
+        /// and teams and a controller, then Initiate, facing the middle and idle. A pad's fighter
+        /// has no CPU part.
         /// </summary>
-        static TextAsset Moveset(HurtBox.HurtType hurtType, string attackProp)
+        static GameAgent AddFighter(GameInstance game, int player, Vector2 at, ComputerController ctrl, int cpuLevel = -1)
         {
-            var hurt = new HurtSetSetup { hurtbones = new[] { new HurtSetSetup.HurtBone { bone_a = "body", type = hurtType, radius = 0.6f } } };
-            var open = new GameAgentStandardInput.StandardInputTrigger.Config();
-            open.moves = (1 << (int)GameAgentStandardInput.StandardInputTrigger.Config.CheckMoves.Attack)
-                | (1 << (int)GameAgentStandardInput.StandardInputTrigger.Config.CheckMoves.AttackMid);
-            var knockback = new KnockbackJump
-            {
-                xDir = Fs(new FSCombat { attr = FSCombat.Attributes.lastRedirectX }),
-                yDir = Fs(new FSCombat { attr = FSCombat.Attributes.lastRedirectY }),
-                launchDist = Fs(new FSOnHit { param = FSOnHit.OnHitParam.hurtknockback }),
-                frames = Fs(new FSData { id = GameRules.Keys.Stun }),
-                diType = Fs(new FloatSource()),
-                diAngleIn = Fs(new FloatSource()),
-                diAngleOut = Fs(new FloatSource()),
-            };
-            var states = new[]
-            {
-                ("idle", Host.MatchData.State(new SASetupHurtboxes { hss = hurt }, new SAStandardInput { cfg = open })),
-                ("attack", Host.MatchData.State(new SASetHitboxCount { hitboxes = 1 },
-                    new SAConfigHitbox { hitbox = 0, prop = attackProp, bone = "body", radius = 0.6f, worldoffset = new Vector3(1f, 0f, 0f) })),
-                (GameAgentStateMachine.FlinchMoveID, Host.MatchData.State()),
-                (GameAgentStateMachine.FlyMoveID, Host.MatchData.State(new SAJump { jumpid = "kb", jump = knockback })),
-                (GameAgentStateMachine.DieBottomMoveID, Host.MatchData.State(new SAEventKO { ko = SAEventKO.KO.bottom })),
-                (GameAgentStateMachine.RespawnMoveId, Host.MatchData.State()),
-            };
-            var w = new Writer();
-            w.AddInt(states.Length);
-            foreach (var (id, state) in states)
-                new GameAgentStateMachine.IdState { id = id, state = state }.WriteSerial(w);
-            return new TextAsset(w.GetString());
-        }
-
-        static AtkProp Jab()
-        {
-            return new AtkProp { dmg = 12f, angle = 45f, knockback = 60f, kbgain = 100f, launcher = true, stun = 20 };
-        }
-
-        /// <summary>
-        /// A fighter as GameMode spawns one: placed by its position bone, given its player and
-        /// teams and a controller, then Initiate, facing and its first move.
-        /// </summary>
-        static GameAgent AddFighter(GameInstance game, int player, Vector2 at, ComputerController ctrl,
-            HurtBox.HurtType hurtType = HurtBox.HurtType.Normal, string attackProp = "jab")
-        {
-            var go = new GameObject("fighter" + player);
-            var pos = new GameObject("pos").transform;
-            pos.SetParent(go.transform, false);
-            var rotate = new GameObject("rotate").transform;
-            rotate.SetParent(pos, false);
-            var body = new GameObject("body").transform;
-            body.SetParent(rotate, false);
-            body.localPosition = new Vector3(0f, 1f, 0f);
-            var agent = go.AddComponent<GameAgent>();
-            go.AddComponent<GameAgentMovement>();
-            var bones = go.AddComponent<GameAgentBones>();
-            bones.posBone = pos;
-            bones.rotateBone = rotate;
-            bones.centerBone = body;
-            bones.lookBone = body;
-            Host.MenuScene.Set(bones, "bones", new[] { body });
-            go.AddComponent<GameAgentControls>().controller = ctrl;
-            Host.MenuScene.Set(go.AddComponent<GameAgentStateMachine>(), "stateLayers", new[] { Moveset(hurtType, attackProp) });
-            var props = ScriptableObject.CreateInstance<AtkPropBank>();
-            props.props = new[]
-            {
-                new AtkPropBank.IdProp { id = "jab", prop = Jab() },
-                new AtkPropBank.IdProp { id = "grab", prop = new AtkProp { type = AtkProp.AtkType.Grab } },
-            };
-            Host.MenuScene.Set(go.AddComponent<GameAgentAttack>(), "atkPropLayers", new[] { props });
-            go.AddComponent<GameAgentHurtset>();
-            go.AddComponent<GameAgentCombat>();
-            var data = ScriptableObject.CreateInstance<AgentDataLayer>();
-            data.floatData = new[] { new AgentDataLayer.FloatData { id = GameRules.Keys.Stun } };
-            Host.MenuScene.Set(go.AddComponent<GameAgentData>(), "dataLayers", new[] { data });
-            go.AddComponent<GameAgentJumps>();
-            Host.MenuScene.Set(go.AddComponent<GameAgentStandardInput>(), "moveStates", new[]
-            {
-                new GameAgentStandardInput.MoveState { move = GameAgentStandardInput.StandardInputTrigger.Config.CheckMoves.AttackMid, state = "attack" }
-            });
-
-            pos.position = at;
+            var agent = Object.Instantiate(Resources.Load<GameAgent>("Agents/" + Host.MatchData.CharId));
+            if (cpuLevel < 0)
+                Object.DestroyImmediate(agent.GetComponent<GameAgentCPU>());
+            else
+                agent.GetComponent<GameAgentCPU>().skillLevel = cpuLevel;
+            agent.TryGetBones(out var bones);
+            bones.posBone.position = at;
+            agent.TryGetControls(out var controls);
+            controls.controller = ctrl;
             agent.playerIndex = player;
             agent.gameteam = agent.attackteam = agent.defendteam = player;
             agent.AssignContext(game);
@@ -175,16 +86,41 @@ namespace Game.Tests
             }
         }
 
+        static void Press(GameInstance game, ComputerController pad, ComputerController.State state, int frames = 1)
+        {
+            pad.Set(state);
+            Run(game, frames);
+            pad.Set(new ComputerController.State());
+        }
+
+        static string State(GameAgent agent)
+        {
+            agent.TryGetStateMachine(out var sm);
+            return sm.GetStateName(sm.CurrentStateId);
+        }
+
+        static float Damage(GameAgent agent)
+        {
+            agent.TryGetCombat(out var combat);
+            return combat.DamageTaken;
+        }
+
+        static float PropDamage(GameAgent agent, string prop)
+        {
+            agent.TryGetAttack(out var attack);
+            return attack.GetProp(attack.GetPropId(prop)).dmgtot(agent.Context);
+        }
+
         [Fact]
-        public void HoldingRightWalksRightAndLandsOnTheFloor()
+        public void HoldingRightWalksRightAndAJumpLandsBackOnTheFloor()
         {
             var game = NewGame();
             AddStage(game);
-            var ctrl = new ComputerController(0);
-            var fighter = AddFighter(game, 0, new Vector2(-4f, 3f), ctrl);
+            var pad = new ComputerController(0);
+            var fighter = AddFighter(game, 0, new Vector2(-4f, 3f), pad);
             fighter.TryGetMovement(out var move);
 
-            ctrl.Set(new ComputerController.State { Joystick = Vector2.right });
+            pad.Set(new ComputerController.State { Joystick = Vector2.right });
             Run(game, 60);
 
             Assert.True(move.MovementState.grounded);
@@ -192,6 +128,14 @@ namespace Game.Tests
             Assert.Equal(0f, fighter.GetPosition().y, 3);
             Assert.True(fighter.GetPosition().x > -2f);
             Assert.True(move.moveVel.x > 0f);
+
+            Press(game, pad, new ComputerController.State { Jump = true }, 20);
+            Assert.Equal("jump", State(fighter));
+            Assert.True(fighter.GetPosition().y > 2f);
+            Run(game, 40);
+            Assert.Equal("idle", State(fighter));
+            Assert.True(move.MovementState.grounded);
+            Assert.Equal(0f, fighter.GetPosition().y, 3);
         }
 
         [Fact]
@@ -199,81 +143,93 @@ namespace Game.Tests
         {
             var game = NewGame();
             AddStage(game);
-            var ctrl = new ComputerController(0);
-            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), ctrl);
+            var pad = new ComputerController(0);
+            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), pad);
             var target = AddFighter(game, 1, new Vector2(1.2f, 0f), new ComputerController(1));
             Run(game, 2);
             target.TryGetCombat(out var combat);
-            target.TryGetStateMachine(out var sm);
             float x0 = target.GetPosition().x;
 
-            ctrl.Set(new ComputerController.State { Attack = true });
-            Run(game, 2);
+            Press(game, pad, new ComputerController.State { Attack = true }, 4);
 
-            Assert.Equal(Jab().dmgtot(game), combat.DamageTaken);
-            Assert.Equal(sm.GetStateId(GameAgentStateMachine.FlyMoveID), sm.CurrentStateId);
+            Assert.Equal(PropDamage(attacker, "jab"), combat.DamageTaken);
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, State(target));
             Assert.Equal(0, combat.launchedByPlayerIndex);
-            ctrl.Set(new ComputerController.State());
             Run(game, 10);
             Assert.True(target.GetPosition().x > x0 + 0.5f);
             Assert.True(target.GetPosition().y > 0.1f);
-            Assert.Equal(Jab().dmgtot(game), combat.DamageTaken);
+            Assert.Equal(PropDamage(attacker, "jab"), combat.DamageTaken);
         }
 
         [Fact]
-        public void AFighterPastTheBottomBlastzoneLosesAStock()
+        public void AFighterPastTheBottomBlastzoneLosesAStockAndAsksToRespawn()
         {
             var game = NewGame();
             AddStage(game);
             var fighter = AddFighter(game, 0, new Vector2(20f, -25f), new ComputerController(0));
-            fighter.TryGetStateMachine(out var sm);
 
             Run(game, 1);
 
             Assert.Equal(2, game.stockindex.GetStockCount(0));
-            Assert.Equal(sm.GetStateId(GameAgentStateMachine.DieBottomMoveID), sm.CurrentStateId);
-            Run(game, 5);
+            Assert.Equal(GameAgentStateMachine.DieBottomMoveID, State(fighter));
+            Assert.False(fighter.pleaseRespawn);
+            Run(game, 60);
             Assert.Equal(2, game.stockindex.GetStockCount(0));
+            Assert.True(fighter.pleaseRespawn);
         }
 
         [Fact]
-        public void ABlockedAttackDealsNoDamageAndPushesTheBlockerBack()
+        public void AnAttackOnAShieldDealsNoDamageAndPushesTheBlockerBack()
         {
             var game = NewGame();
             AddStage(game);
-            var ctrl = new ComputerController(0);
-            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), ctrl);
-            var target = AddFighter(game, 1, new Vector2(1.2f, 0f), new ComputerController(1), HurtBox.HurtType.Block);
-            Run(game, 2);
-            target.TryGetCombat(out var combat);
+            var pad = new ComputerController(0);
+            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), pad);
+            var blockerPad = new ComputerController(1);
+            var target = AddFighter(game, 1, new Vector2(1.2f, 0f), blockerPad);
             target.TryGetMovement(out var move);
             attacker.TryGetCombat(out var attackerCombat);
-
-            ctrl.Set(new ComputerController.State { Attack = true });
+            blockerPad.Set(new ComputerController.State { Defend = true });
             Run(game, 2);
+            Assert.Equal("Block", State(target));
 
-            Assert.Equal(0f, combat.DamageTaken);
+            Press(game, pad, new ComputerController.State { Attack = true }, 4);
+
+            Assert.Equal(0f, Damage(target));
             Assert.True(attackerCombat.onhit_lastHitBlock);
             Assert.True(move.moveVel.x > 0f);
+            blockerPad.Set(new ComputerController.State());
+            Run(game, 2);
+            Assert.Equal("idle", State(target));
         }
 
         [Fact]
-        public void AGrabHitboxThatMeetsTheOtherFighterHoldsIt()
+        public void AGrabHoldsTheOtherFighterAndTheThrowLaunchesIt()
         {
             var game = NewGame();
             AddStage(game);
-            var ctrl = new ComputerController(0);
-            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), ctrl, attackProp: "grab");
+            var pad = new ComputerController(0);
+            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), pad);
             var target = AddFighter(game, 1, new Vector2(1.2f, 0f), new ComputerController(1));
             Run(game, 2);
 
-            ctrl.Set(new ComputerController.State { Attack = true });
+            // Defend, then attack while defend is held: the grab.
+            pad.Set(new ComputerController.State { Defend = true });
             Run(game, 1);
+            Press(game, pad, new ComputerController.State { Defend = true, Attack = true }, 4);
 
             Assert.True(game.grabindex.TryGetGrabbed(attacker.addedToContextOrder, out int held));
             Assert.Equal(target.addedToContextOrder, held);
-            target.TryGetCombat(out var combat);
-            Assert.Equal(0f, combat.DamageTaken);
+            Assert.Equal(GameAgentStateMachine.GrabbingMoveId, State(attacker));
+            Assert.Equal(GameAgentStateMachine.GrabbedMoveId, State(target));
+            Assert.Equal(0f, Damage(target));
+
+            Run(game, 10);
+            Press(game, pad, new ComputerController.State { Attack = true });
+            Assert.Equal("throw", State(attacker));
+            Assert.False(game.grabindex.InGrab(target.addedToContextOrder));
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, State(target));
+            Assert.Equal(PropDamage(attacker, "throw"), Damage(target));
         }
 
         [Fact]
@@ -292,8 +248,7 @@ namespace Game.Tests
 
             mode.UpdateMode(null, game);
 
-            a.TryGetStateMachine(out var sm);
-            Assert.Equal(sm.GetStateId(GameAgentStateMachine.RespawnMoveId), sm.CurrentStateId);
+            Assert.Equal(GameAgentStateMachine.RespawnMoveId, State(a));
             Assert.Equal(Vector3.zero, a.GetPosition());
             Assert.Equal(0f, combat.DamageTaken);
             Assert.False(a.pleaseRespawn);
@@ -302,6 +257,71 @@ namespace Game.Tests
             game.stockindex.SetStock(1, 0);
             mode.UpdateMode(null, game);
             Assert.True(mode.Done(null, game));
+        }
+
+        [Fact]
+        public void WithItemsOnAnItemSpawnsAndThrownItHitsTheOtherFighter()
+        {
+            var items = new GameModeSetup.ItemConfig { frequency = 10 };
+            for (int i = 0; i < (int)GameModeSetup.Items._ItemCount; i++)
+                items.SetItem(i, true);
+            var game = NewGame(items);
+            AddStage(game);
+            // GameRunner.PrepareAgentRecycling registers the item table's agent, which GameItems spawns.
+            var prop = game.items.itemMeta.items[0].agent;
+            prop.SetupGameUID();
+            game.agentrecycling.RegisterPrefab(prop.GameUID, prop);
+            var pad = new ComputerController(0);
+            var thrower = AddFighter(game, 0, new Vector2(-8f, 0f), pad);
+            var target = AddFighter(game, 1, new Vector2(8f, 0f), new ComputerController(1));
+
+            GameAgent item = null;
+            for (int i = 0; i < 300 && item == null; i++)
+            {
+                Run(game, 1);
+                for (int k = 0; k < game.AgentCount; k++)
+                    if (game.GetAgent(k).TryGetItemInfo(out _))
+                        item = game.GetAgent(k);
+            }
+            Assert.NotNull(item);
+            Run(game, 30);
+
+            // The thrower stands behind the item, within the grab's reach, facing it; the target further on.
+            thrower.TryGetMovement(out var tm);
+            tm.TeleportTo(item.GetPosition() + new Vector3(-2f, 0.5f));
+            tm.EffectTeleport();
+            tm.SetDirection(1f);
+            target.TryGetMovement(out var gm);
+            gm.TeleportTo(item.GetPosition() + new Vector3(4f, 0.5f));
+            gm.EffectTeleport();
+            Run(game, 20);
+            pad.Set(new ComputerController.State { Defend = true });
+            Run(game, 1);
+            Press(game, pad, new ComputerController.State { Defend = true, Attack = true }, 4);
+            Assert.True(game.grabindex.TryGetGrabbed(thrower.addedToContextOrder, out int held));
+            Assert.Equal(item.addedToContextOrder, held);
+
+            Run(game, 10);
+            Press(game, pad, new ComputerController.State { Attack = true });
+            for (int i = 0; i < 40 && Damage(target) == 0f; i++)
+                Run(game, 1);
+            Assert.Equal(PropDamage(item, "prophit"), Damage(target));
+            Assert.Equal(0f, Damage(thrower));
+        }
+
+        [Fact]
+        public void ALevel5CPUComesOverAndAttacksOnItsOwn()
+        {
+            var game = NewGame();
+            AddStage(game);
+            var player = AddFighter(game, 0, new Vector2(-5f, 0f), new ComputerController(0));
+            var cpu = AddFighter(game, 1, new Vector2(5f, 0f), ComputerController.GetCPUCtrl(1, 5), 5);
+
+            for (int i = 0; i < 600 && Damage(player) == 0f; i++)
+                Run(game, 1);
+
+            Assert.True(Damage(player) > 0f);
+            Assert.True(cpu.GetPosition().x < 4f);
         }
     }
 }

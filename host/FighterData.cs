@@ -1,0 +1,266 @@
+// The data of the test fighter and of the plain prop (the item and the ball), in their plainest working form: the
+// movesets written with BulkSerialize, the attack props, the data floats, and the CPU's moveset and tactics.
+using System.Collections.Generic;
+using Melvorio;
+using Melvorio.BulkSerialize;
+using UnityEngine;
+using Moves = Melvorio.GameAgentStandardInput.StandardInputTrigger.Config.CheckMoves;
+
+namespace Host
+{
+    public static class FighterData
+    {
+        // The standard moves the fighter's GameAgentStandardInput enters, and their states.
+        public static readonly (Moves move, string state)[] MoveStates =
+        {
+            (Moves.AttackMid, "attack"), (Moves.AttackUp, "attack"), (Moves.AttackDown, "attack"),
+            (Moves.AirAtkMid, "attack"), (Moves.AirAtkUp, "attack"), (Moves.AirAtkDown, "attack"),
+            (Moves.Jump, "jump"), (Moves.Grab, "Grab"),
+        };
+
+        static readonly string[] DieMoves =
+        {
+            GameAgentStateMachine.DieTopMoveID, GameAgentStateMachine.DieLeftMoveID, GameAgentStateMachine.DieRightMoveID,
+            GameAgentStateMachine.DieBottomMoveID, GameAgentStateMachine.DieBoxMoveID,
+        };
+
+        // The fighter: entrance → idle; idle walks (the movement reads the stick), turns to the stick, opens the
+        // attack, jump and grab, and shields while defend is held; the attack's hitbox, the grab, the hold that
+        // throws on attack (or by itself), hitstun and launch for the stun frames the combat wrote, and the KO
+        // states, which lose the stock, stop the fighter and ask the mode to respawn it.
+        public static TextAsset FighterMoveset()
+        {
+            var states = new List<(string, AgentState)>
+            {
+                ("entrance", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (30, Go("idle")))),
+                ("idle", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()),
+                    (0, Open(Moves.Attack, Moves.AttackMid, Moves.AttackUp, Moves.AttackDown, Moves.Jump, Moves.Grab)),
+                    (0, Every(Set(new FSMovement { attr = FSMovement.Attributes.direction }, new FSInput { input = FSInput.CheckInput.ctrlXRaw }))),
+                    (0, Every(When(FSInput.CheckInput.defend, CheckThing.CheckWay.Larger, Go("Block")))),
+                    (0, new SAOnLeaveEdge { action = Go("fall") }))),
+                ("jump", Move((0, new SAJump { jumpid = "jump", jump = new HoldJump { height = Fs(3.5f), autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(4f) } }),
+                    (0, Open(Moves.AirAtk, Moves.AirAtkMid, Moves.AirAtkUp, Moves.AirAtkDown)), (0, new SAOnLand { action = Go("idle") }))),
+                ("fall", Move((0, Open(Moves.AirAtk, Moves.AirAtkMid, Moves.AirAtkUp, Moves.AirAtkDown)), (0, new SAOnLand { action = Go("idle") }))),
+                ("attack", Move((0, NoControl()), (2, new SASetHitboxCount { hitboxes = 1 }), (2, Hitbox("jab", 1f, new Vector3(2.2f, 0f, 0f))),
+                    (6, new SAEndAttack()), (18, Go("idle")))),
+                ("Block", Move((0, Hurtboxes(HurtBox.HurtType.Block)), (0, NoControl()), (0, Open(Moves.Grab)),
+                    (0, Every(When(FSInput.CheckInput.defend, CheckThing.CheckWay.Less, Go("idle")))))),
+                ("Grab", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (2, new SASetHitboxCount { hitboxes = 1 }),
+                    (2, Hitbox("grab", 1f, new Vector3(2.2f, 0f, 0f))), (8, new SAEndAttack()), (24, Go("idle")))),
+                (GameAgentStateMachine.GrabbingMoveId, Move((0, new SAEndAttack()), (0, NoControl()),
+                    (10, Every(When(FSInput.CheckInput.attack, CheckThing.CheckWay.Larger, Go("throw")))), (90, Go("throw")))),
+                ("throw", Move((0, NoControl()), (0, new SALaunchGrabbed { atkprop = "throw" }), (20, Go("idle")))),
+                (GameAgentStateMachine.GrabbedMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()), (0, NoControl()),
+                    (120, new SAGrabNotifyEscape()), (120, Go("idle")))),
+                (GameAgentStateMachine.ReboundMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (15, Go("idle")))),
+                (GameAgentStateMachine.FlinchMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, AfterStun(Go("idle"))))),
+                (GameAgentStateMachine.FlyMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, Knockback()), (0, AfterStun(Go("idle"))))),
+                (GameAgentStateMachine.RespawnMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()),
+                    (0, Set(new FSCombat { attr = FSCombat.Attributes.respawnInvincibleFrames }, 90f)), (20, Go("idle")))),
+            };
+            for (int i = 0; i < DieMoves.Length; i++)
+            {
+                states.Add((DieMoves[i], Move((0, new SAEventKO { ko = (SAEventKO.KO)i }), (0, new SAEndAttack()),
+                    (0, Set(new FSMovement { attr = FSMovement.Attributes.disableMovement }, 1f)),
+                    (60, Set(new FSAgent { attr = FSAgent.Attributes.pleaseRespawn }, 1f)))));
+            }
+            return Moveset(states);
+        }
+
+        // The prop that items and balls are: it can be grabbed, thrown and hit; launched, it takes the thrower's
+        // team and its hitbox hits the others until it lands a hit or its stun runs out.
+        public static TextAsset PropMoveset()
+        {
+            return Moveset(new List<(string, AgentState)>
+            {
+                (GameAgentStateMachine.OnInitiateKey, Move((0, Go("idle")))),
+                ("idle", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()))),
+                (GameAgentStateMachine.GrabbedMoveId, Move((0, new SAEndAttack()))),
+                (GameAgentStateMachine.FlinchMoveID, Move((0, AfterStun(Go("idle"))))),
+                (GameAgentStateMachine.FlyMoveID, Move((0, Knockback()),
+                    (0, Set(new FSAgent { attr = FSAgent.Attributes.attackteam }, new FSCombat { attr = FSCombat.Attributes.launchedByTeam })),
+                    (0, new SASetHitboxCount { hitboxes = 1 }), (0, Hitbox("prophit", 0.5f, Vector3.zero)),
+                    (0, new SAOnHit { action = Go("idle") }), (0, AfterStun(Go("idle"))))),
+            });
+        }
+
+        // The ball's layer over the prop: past a blastzone it asks the sports mode to put it back.
+        public static TextAsset BallLayer()
+        {
+            var states = new List<(string, AgentState)>();
+            foreach (var die in DieMoves)
+            {
+                states.Add((die, Move((0, Set(new FSSports { attr = FSSports.Attributes.respawnBall }, 1f)), (1, Go("idle")))));
+            }
+            return Moveset(states);
+        }
+
+        public static AtkPropBank AttackProps()
+        {
+            var bank = ScriptableObject.CreateInstance<AtkPropBank>();
+            bank.props = new[]
+            {
+                new AtkPropBank.IdProp { id = "jab", prop = new AtkProp { dmg = 8f, angle = 45f, knockback = 40f, kbgain = 100f, launcher = true, stun = 20 } },
+                new AtkPropBank.IdProp { id = "grab", prop = new AtkProp { type = AtkProp.AtkType.Grab } },
+                new AtkPropBank.IdProp { id = "throw", prop = new AtkProp { dmg = 6f, angle = 20f, knockback = 50f, kbgain = 100f, launcher = true, stun = 40 } },
+                new AtkPropBank.IdProp { id = "prophit", prop = new AtkProp { dmg = 10f, angle = 45f, knockback = 50f, kbgain = 100f, launcher = true, stun = 20 } },
+            };
+            return bank;
+        }
+
+        // The hitstun frames that GameAgentCombat writes and the hitstun and launch states read.
+        public static AgentDataLayer DataFloats()
+        {
+            var data = ScriptableObject.CreateInstance<AgentDataLayer>();
+            data.floatData = new[] { new AgentDataLayer.FloatData { id = GameRules.Keys.Stun } };
+            return data;
+        }
+
+        // What the CPU may do: the attack on the ground and in the air, and the grab (defend, then attack while
+        // defend is held), each with the box it reaches from the fighter's centre (left, bottom, right, top).
+        public static CPUMovesetData CPUMoves()
+        {
+            var moves = ScriptableObject.CreateInstance<CPUMovesetData>();
+            moves.characterHeight = 2f;
+            moves.characterWidth = 1f;
+            moves.characterCenterHeight = 1f;
+            var reach = new Vector4(1.2f, -1f, 3.2f, 1f);
+            moves._moves = new List<CPUMovesetData._Move>
+            {
+                CPUMove("jab", Moves.AttackMid, reach, new[] { CPUMovesetData.Tag.Normal, CPUMovesetData.Tag.Fast, CPUMovesetData.Tag.Grounded },
+                    new CPUMovesetData._Move.Input { attack = true }, new CPUMovesetData._Move.Input { atFrame = 18 }),
+                CPUMove("air", Moves.AirAtkMid, reach, new[] { CPUMovesetData.Tag.Normal, CPUMovesetData.Tag.Aerial },
+                    new CPUMovesetData._Move.Input { attack = true }, new CPUMovesetData._Move.Input { atFrame = 18 }),
+                CPUMove("grab", Moves.Grab, reach, new[] { CPUMovesetData.Tag.Grab, CPUMovesetData.Tag.Grounded },
+                    new CPUMovesetData._Move.Input { defend = true }, new CPUMovesetData._Move.Input { atFrame = 1, defend = true, attack = true },
+                    new CPUMovesetData._Move.Input { atFrame = 24 }),
+            };
+            return moves;
+        }
+
+        // The tactics of every CPU level (Resources "cpustandardtactics"): all on.
+        public static CPUStandardTactics Tactics()
+        {
+            var tactics = ScriptableObject.CreateInstance<CPUStandardTactics>();
+            MenuScene.Set(tactics, "levelTactics", new[] { ScriptableObject.CreateInstance<CPUTactics>() });
+            return tactics;
+        }
+
+        static CPUMovesetData._Move CPUMove(string id, Moves move, Vector4 reach, CPUMovesetData.Tag[] tags, params CPUMovesetData._Move.Input[] inputs)
+        {
+            return new CPUMovesetData._Move
+            {
+                comment = id, repeatPreventionId = id, standardMove = move, hitboxStartup = 2, attackArea = reach, attackSend = new Vector2(1f, 1f),
+                tags = new List<CPUMovesetData.Tag>(tags), inputs = new List<CPUMovesetData._Move.Input>(inputs),
+                fromStates = new List<CPUMovesetData._Move.FromState>(), dataRequisites = new List<CPUMovesetData._Move.DataRequisite>(),
+            };
+        }
+
+        static TextAsset Moveset(List<(string id, AgentState state)> states)
+        {
+            var w = new Writer();
+            w.AddInt(states.Count);
+            foreach (var (id, state) in states)
+            {
+                new GameAgentStateMachine.IdState { id = id, state = state }.WriteSerial(w);
+            }
+            return new TextAsset(w.GetString());
+        }
+
+        // A move: its actions, each at a frame counted from entering it (0: on entry).
+        static AgentState Move(params (float frame, StateAction action)[] timeline)
+        {
+            var s = new AgentState { timeline = new AgentState.TimedAction[timeline.Length] };
+            for (int i = 0; i < timeline.Length; i++)
+            {
+                s.timeline[i] = new AgentState.TimedAction { frame = timeline[i].frame, action = timeline[i].action };
+            }
+            return s;
+        }
+
+        static FloatSourceContainer Fs(FloatSource fs)
+        {
+            return new FloatSourceContainer(fs);
+        }
+
+        static FloatSourceContainer Fs(float value)
+        {
+            return new FloatSourceContainer(new FloatSource(value));
+        }
+
+        static StateAction Go(string state)
+        {
+            return new SAStateCancel { toState = state };
+        }
+
+        static StateAction Set(FloatSource target, FloatSource value)
+        {
+            return new SASetFloat { target = Fs(target), value = Fs(value) };
+        }
+
+        static StateAction Set(FloatSource target, float value)
+        {
+            return Set(target, new FloatSource(value));
+        }
+
+        static StateAction NoControl()
+        {
+            return Set(new FSMovement { attr = FSMovement.Attributes.allowCtrl }, 0f);
+        }
+
+        // Runs the action every frame until the state is left.
+        static StateAction Every(StateAction action)
+        {
+            return new SAActiveAction { fsc = Fs(0f), a = action };
+        }
+
+        static StateAction When(FSInput.CheckInput input, CheckThing.CheckWay way, StateAction action)
+        {
+            return new SACheckThing { ct = new CTInput { input = input, way = way, value = 0.5f }, action = action };
+        }
+
+        static StateAction AfterStun(StateAction action)
+        {
+            return new SATimedAction { fsc = Fs(new FSData { id = GameRules.Keys.Stun }), action = action };
+        }
+
+        static StateAction Open(params Moves[] moves)
+        {
+            var cfg = new GameAgentStandardInput.StandardInputTrigger.Config();
+            foreach (var m in moves)
+            {
+                cfg.moves |= 1 << (int)m;
+            }
+            return new SAStandardInput { cfg = cfg };
+        }
+
+        static StateAction Hurtboxes(HurtBox.HurtType type)
+        {
+            return new SASetupHurtboxes { hss = new HurtSetSetup { hurtbones = new[] { new HurtSetSetup.HurtBone { bone_a = "body", type = type, radius = 0.6f } } } };
+        }
+
+        static StateAction Hitbox(string prop, float radius, Vector3 forward)
+        {
+            return new SAConfigHitbox { hitbox = 0, prop = prop, bone = "body", radius = radius, worldoffset = forward };
+        }
+
+        // The launch: flies along the direction and distance the combat worked out, for the stun frames.
+        static StateAction Knockback()
+        {
+            return new SAJump
+            {
+                jumpid = "kb",
+                jump = new KnockbackJump
+                {
+                    xDir = Fs(new FSCombat { attr = FSCombat.Attributes.lastRedirectX }),
+                    yDir = Fs(new FSCombat { attr = FSCombat.Attributes.lastRedirectY }),
+                    launchDist = Fs(new FSOnHit { param = FSOnHit.OnHitParam.hurtknockback }),
+                    frames = Fs(new FSData { id = GameRules.Keys.Stun }),
+                    diType = Fs(0f),
+                    diAngleIn = Fs(0f),
+                    diAngleOut = Fs(0f),
+                },
+            };
+        }
+    }
+}
