@@ -213,7 +213,7 @@ namespace Melvorio
 			int dir = s.Vertical > 0 ? 2 : s.Vertical < 0 ? 3 : 1;
 			if (Pressed(s.jump))
 				return grounded ? StandardInputTrigger.Config.CheckMoves.Jump : StandardInputTrigger.Config.CheckMoves.AirJump;
-			if (Pressed(s.grabmacro) || (Pressed(s.attack) && s.defend == GameInputState.btnState.HOLD))
+			if (Pressed(s.grabmacro) || (Pressed(s.attack) && s.defend > GameInputState.btnState.UP))
 				return grounded ? StandardInputTrigger.Config.CheckMoves.Grab : StandardInputTrigger.Config.CheckMoves.AirGrab;
 			if (Pressed(s.strong))
 				return (StandardInputTrigger.Config.CheckMoves)((grounded ? 5 : 17) + dir);
