@@ -116,8 +116,9 @@ namespace Host
             return data;
         }
 
-        // What the CPU may do: the attack on the ground and in the air, and the grab (defend, then attack while
-        // defend is held), each with the box it reaches from the fighter's centre (left, bottom, right, top).
+        // What the CPU may do: the attack on the ground and in the air, and the grab (attack with defend, as the
+        // keyboard's grab macro presses them), each with the box it reaches from the fighter's centre (left, bottom,
+        // right, top).
         public static CPUMovesetData CPUMoves()
         {
             var moves = ScriptableObject.CreateInstance<CPUMovesetData>();
@@ -132,8 +133,7 @@ namespace Host
                 CPUMove("air", Moves.AirAtkMid, reach, new[] { CPUMovesetData.Tag.Normal, CPUMovesetData.Tag.Aerial },
                     new CPUMovesetData._Move.Input { attack = true }, new CPUMovesetData._Move.Input { atFrame = 18 }),
                 CPUMove("grab", Moves.Grab, reach, new[] { CPUMovesetData.Tag.Grab, CPUMovesetData.Tag.Grounded },
-                    new CPUMovesetData._Move.Input { defend = true }, new CPUMovesetData._Move.Input { atFrame = 1, defend = true, attack = true },
-                    new CPUMovesetData._Move.Input { atFrame = 24 }),
+                    new CPUMovesetData._Move.Input { defend = true, attack = true }, new CPUMovesetData._Move.Input { atFrame = 24 }),
             };
             return moves;
         }

@@ -173,6 +173,85 @@ namespace Game.Tests
             });
         }
 
+        static string State(GameAgent agent)
+        {
+            agent.TryGetStateMachine(out var sm);
+            return sm.GetStateName(sm.CurrentStateId);
+        }
+
+        static float Damage(GameAgent agent)
+        {
+            agent.TryGetCombat(out var combat);
+            return combat.DamageTaken;
+        }
+
+        /// <summary>
+        /// A key held for some frames, then let go.
+        /// </summary>
+        static void Tap(KeyCode key, int frames = 2)
+        {
+            InputFeed.SetKey(key, true);
+            for (int i = 0; i < frames; i++)
+                Frame();
+            InputFeed.SetKey(key, false);
+        }
+
+        /// <summary>
+        /// Puts the CPU on the floor a little in front of the keyboard's fighter, in its reach.
+        /// </summary>
+        static void BringOver(GameAgent cpu, GameAgent fighter)
+        {
+            RunUntil(() => State(cpu) == "idle", 300);
+            cpu.TryGetMovement(out var move);
+            move.TeleportTo(fighter.GetPosition() + new Vector3(2f, 0.2f));
+            move.EffectTeleport();
+            RunUntil(() => move.MovementState.grounded, 60);
+        }
+
+        [Fact]
+        public void AKeyboardFighterWalksJumpsShieldsGrabsAndThrowsAndAttacks()
+        {
+            var m = NewMatch();
+            var mode = GameModeSetup.ModeConfig.Default;
+            Play(m, mode, () =>
+            {
+                GameAgent fighter = m.runner.SpawnedMode.GetPlayerAgent(0), cpu = m.runner.SpawnedMode.GetPlayerAgent(1);
+                float x0 = fighter.GetPosition().x;
+
+                // The keyboard's default keys: the arrows walk, Space jumps, C shields, D (the grab macro) grabs,
+                // Z attacks and, holding, throws.
+                Tap(KeyCode.RightArrow, 20);
+                Assert.True(fighter.GetPosition().x > x0 + 1f);
+
+                Tap(KeyCode.Space);
+                Assert.Equal("jump", State(fighter));
+                RunUntil(() => fighter.GetPosition().y > 2f, 30);
+                RunUntil(() => State(fighter) == "idle", 60);
+
+                InputFeed.SetKey(KeyCode.C, true);
+                RunUntil(() => State(fighter) == "Block", 5);
+                InputFeed.SetKey(KeyCode.C, false);
+                RunUntil(() => State(fighter) == "idle", 5);
+
+                BringOver(cpu, fighter);
+                Tap(KeyCode.D);
+                RunUntil(() => State(fighter) == GameAgentStateMachine.GrabbingMoveId, 10);
+                Assert.Equal(GameAgentStateMachine.GrabbedMoveId, State(cpu));
+                for (int i = 0; i < 12; i++)
+                    Frame();
+                Tap(KeyCode.Z);
+                Assert.Equal("throw", State(fighter));
+                Assert.Equal(GameAgentStateMachine.FlyMoveID, State(cpu));
+                float thrown = Damage(cpu);
+                Assert.True(thrown > 0f);
+
+                BringOver(cpu, fighter);
+                Tap(KeyCode.Z);
+                RunUntil(() => Damage(cpu) > thrown, 10);
+                Assert.Equal(GameAgentStateMachine.FlyMoveID, State(cpu));
+            });
+        }
+
         [Fact]
         public void AThreeStockMatchEndsWithAWinnerWhenAFighterHasWalkedOffThreeTimes()
         {

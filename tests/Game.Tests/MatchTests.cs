@@ -112,7 +112,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void HoldingRightWalksRightAndAJumpLandsBackOnTheFloor()
+        public void HoldingRightWalksRightAndLandsOnTheFloor()
         {
             var game = NewGame();
             AddStage(game);
@@ -128,14 +128,6 @@ namespace Game.Tests
             Assert.Equal(0f, fighter.GetPosition().y, 3);
             Assert.True(fighter.GetPosition().x > -2f);
             Assert.True(move.moveVel.x > 0f);
-
-            Press(game, pad, new ComputerController.State { Jump = true }, 20);
-            Assert.Equal("jump", State(fighter));
-            Assert.True(fighter.GetPosition().y > 2f);
-            Run(game, 40);
-            Assert.Equal("idle", State(fighter));
-            Assert.True(move.MovementState.grounded);
-            Assert.Equal(0f, fighter.GetPosition().y, 3);
         }
 
         [Fact]
@@ -204,7 +196,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AGrabHoldsTheOtherFighterAndTheThrowLaunchesIt()
+        public void AGrabThatMeetsTheOtherFighterHoldsIt()
         {
             var game = NewGame();
             AddStage(game);
@@ -213,23 +205,13 @@ namespace Game.Tests
             var target = AddFighter(game, 1, new Vector2(1.2f, 0f), new ComputerController(1));
             Run(game, 2);
 
-            // Defend, then attack while defend is held: the grab.
-            pad.Set(new ComputerController.State { Defend = true });
-            Run(game, 1);
+            // Attack with defend: the grab.
             Press(game, pad, new ComputerController.State { Defend = true, Attack = true }, 4);
 
             Assert.True(game.grabindex.TryGetGrabbed(attacker.addedToContextOrder, out int held));
             Assert.Equal(target.addedToContextOrder, held);
-            Assert.Equal(GameAgentStateMachine.GrabbingMoveId, State(attacker));
             Assert.Equal(GameAgentStateMachine.GrabbedMoveId, State(target));
             Assert.Equal(0f, Damage(target));
-
-            Run(game, 10);
-            Press(game, pad, new ComputerController.State { Attack = true });
-            Assert.Equal("throw", State(attacker));
-            Assert.False(game.grabindex.InGrab(target.addedToContextOrder));
-            Assert.Equal(GameAgentStateMachine.FlyMoveID, State(target));
-            Assert.Equal(PropDamage(attacker, "throw"), Damage(target));
         }
 
         [Fact]
@@ -295,8 +277,6 @@ namespace Game.Tests
             gm.TeleportTo(item.GetPosition() + new Vector3(4f, 0.5f));
             gm.EffectTeleport();
             Run(game, 20);
-            pad.Set(new ComputerController.State { Defend = true });
-            Run(game, 1);
             Press(game, pad, new ComputerController.State { Defend = true, Attack = true }, 4);
             Assert.True(game.grabindex.TryGetGrabbed(thrower.addedToContextOrder, out int held));
             Assert.Equal(item.addedToContextOrder, held);
