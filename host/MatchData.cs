@@ -179,7 +179,8 @@ namespace Host
         }
 
         // The stage: a solid block whose top, x -10..10 at y 0, is the floor; a platform at y 4 over x -2..2; spawn
-        // points left on the floor and above the platform; the ground and platform as the CPU sees them.
+        // points (of the first player or team, and of the second) left on the floor and above the platform; the ground
+        // and platform as the CPU sees them.
         static GameAgent StagePrefab(GameObject holder)
         {
             var go = Child(holder, StageId);
@@ -195,10 +196,13 @@ namespace Host
             var stage = go.AddComponent<GameAgentStage>();
             MenuScene.Set(stage, "stageSources", new MonoStageSource[] { block });
             MenuScene.Set(stage, "parts", new[] { new GameAgentStage.StagePart { id = "platform", sources = new MonoStageSource[] { plat } } });
+            var spawns = new[] { Child(go, "spawn0", new Vector3(-6f, 0.5f, 0f)).transform, Child(go, "spawn1", new Vector3(0f, 5f, 0f)).transform };
             stage.SpawnPoints = new[]
             {
-                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 0, spawns = new[] { Child(go, "spawn0", new Vector3(-6f, 0.5f, 0f)).transform } },
-                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 1, spawns = new[] { Child(go, "spawn1", new Vector3(0f, 5f, 0f)).transform } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 0, spawns = new[] { spawns[0] } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 1, spawns = new[] { spawns[1] } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Team, index = 0, spawns = new[] { spawns[0] } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Team, index = 1, spawns = new[] { spawns[1] } },
                 new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Respawn, spawns = new[] { Child(go, "respawn", new Vector3(0f, 2f, 0f)).transform } },
             };
             MenuScene.Set(stage, "cpuInfos", new[] { CPUInfo(go, StageCPUInfo.Type.Ground, -10f, 0f, 10f, -2f), CPUInfo(platform, StageCPUInfo.Type.Platform, -2f, 0f, 2f, 0f) });
