@@ -1,4 +1,3 @@
-using System;
 using Melvorio;
 using UnityEngine;
 using Xunit;
