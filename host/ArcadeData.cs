@@ -16,12 +16,12 @@ namespace Host
         // What clearing the arcade with the host's fighter unlocks: a render of it.
         public const string UnlockKey = "arcade_clear_" + MatchData.CharId;
 
-        // The ladder: one match a node, each against a one-stock CPU a little stronger than the last; one stock for
+        // The ladder: one match a node, each against a one-stock CPU a little stronger than the last; three stocks for
         // the player; no items.
         public static ArcadeSeries Series()
         {
             var series = ScriptableObject.CreateInstance<ArcadeSeries>();
-            series.playerStocks = 1;
+            series.playerStocks = 3;
             series.challengeNodes = new ArcadeSeries.ChallengeNode[Matches];
             for (int i = 0; i < Matches; i++)
             {
@@ -31,7 +31,8 @@ namespace Host
             return series;
         }
 
-        // Very easy to very hard: the CPU's level moves by the offset; the medals (blank) by difficulty and continues.
+        // Very easy to very hard: the CPU's level moves by the offset; the medals and medal tags (blank) by difficulty
+        // and continues.
         public static ArcadeDifficultySettings DifficultySettings()
         {
             var settings = ScriptableObject.CreateInstance<ArcadeDifficultySettings>();
@@ -47,6 +48,7 @@ namespace Host
             settings.NormalMedals = new Sprite[3];
             settings.HardMedals = new Sprite[3];
             settings.VeryHardMedals = new Sprite[3];
+            settings.MedalTagSprites = new Sprite[Difficulties];
             return settings;
         }
 
@@ -122,12 +124,14 @@ namespace Host
             return ui;
         }
 
-        // The scene's arcade objects: the arcade mode beside the others; the match UI, which the dialogue UI adds once
-        // it is done; what the host's fighter unlocks by clearing the arcade; and, now that the scene's metadata
+        // The scene's arcade objects: the arcade mode beside the others, its matches a minute long (more stocks left
+        // wins when the time is up); the match UI, which the dialogue UI adds once it is done; what the host's fighter unlocks by clearing the arcade; and, now that the scene's metadata
         // exists, the arcade screen's roster and a render of each stage on its ladder cards.
         public static void AddTo(MenuSystem menu, GameStartScript start)
         {
-            start.modesetup.arcade = new GameObject("arcade").AddComponent<GameModeArcade>();
+            var arcade = start.modesetup.arcade = new GameObject("arcade").AddComponent<GameModeArcade>();
+            arcade.timed = true;
+            arcade.playForTimeFrames = 60 * 60;
             Resources.Load<ArcadeDialogueUI>("Prefabs/ArcadeDialogueUI").spawnUIarr = start.spawnUIarr;
             start.gmd.characterMetas[0].arcadeUnlocks = new[] { UnlockKey };
             var screen = Resources.Load<ArcadeProgressScreen>("Menus/arcade");
