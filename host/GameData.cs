@@ -1,7 +1,8 @@
 // The game's data assets that Unity would load from its Resources folder, built here from the files that the game
 // ships under src/Resources: one LocalizationLanguage and its text a file of src/Resources/Languages; and the
-// plainest data that the systems load at the start: the shop's item list and the local rankings' settings; and the
-// UI sounds and announcer lines that the scene's metadata names, each with a blank clip (no sound ships here).
+// plainest data that the systems load at the start: the shop's item list, the music and the local rankings'
+// settings; and the UI sounds and announcer lines that the scene's metadata names, each with a blank clip (no sound
+// ships here).
 using System;
 using System.IO;
 using System.Linq;
@@ -15,7 +16,11 @@ namespace Host
 {
     public static class GameData
     {
+        public const string GalleryRender = "gallery_render_test", GallerySnapshot = "gallery_snapshot_test", MusicId = "music_test";
+
         static int soundIds;
+
+        public static MusicMetaData Music { get; private set; }
 
         public static void Register()
         {
@@ -33,12 +38,29 @@ namespace Host
             }).ToArray();
             Player.RegisterResource("LocalizeFiles", files);
 
-            // Every item sold in the shop, the one place that lists them (the shop stand-in owns none of them).
+            // Every item sold in the shop, the one place that lists them (the shop stand-in owns none of them): the
+            // gallery's render (unlocked from the start) and snapshot, and the jukebox's track (unlocked from the start).
             var shopItems = ScriptableObject.CreateInstance<ShopItemList>();
-            MenuScene.Set(shopItems, "_items", new ShopItem[0]);
+            MenuScene.Set(shopItems, "_items", new[] { ShopItem(GalleryRender, true), ShopItem(GallerySnapshot, false), ShopItem(MusicId, true) });
             Player.RegisterResource("Unlocks/AllShopItems", shopItems);
+            // The music that the music player's bank and the jukebox list: one track, its clip blank.
+            var track = ScriptableObject.CreateInstance<GameMusic>();
+            track.clip = AudioClip.Create(MusicId, 60 * 44100, 2, 44100, false);
+            Player.RegisterResource("Music/" + MusicId, track);
+            Music = ScriptableObject.CreateInstance<MusicMetaData>();
+            Music.music = new[] { new MusicMetaData.MusicItem { id = MusicId, locName = MusicId, originalName = MusicId, resLocation = "Music/" + MusicId } };
             // The local rankings' scores, at their defaults.
             Player.RegisterResource("Ranking/LocalRankingData", ScriptableObject.CreateInstance<LocalRankingSystemData>());
+        }
+
+        // A shop item of this name, unlocked by the key of the same name.
+        static ShopItem ShopItem(string name, bool defaultUnlock)
+        {
+            var item = ScriptableObject.CreateInstance<ShopItem>();
+            item.name = name;
+            MenuScene.Set(item, "_unlockKeys", new[] { name });
+            MenuScene.Set(item, "_itemInfo", new ShopItem.Info { name = name, defaultUnlock = defaultUnlock });
+            return item;
         }
 
         // The UI sounds of these ids: a UISoundItem each at UISFX/<id>, its clip blank.

@@ -1,0 +1,192 @@
+using System;
+using System.IO;
+using System.Linq;
+using Melvorio;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The extras and options screens of the menu scene, as the program starts it, driven by the keyboard.
+    public class ExtrasTests
+    {
+        static MenuSystem sys;
+
+        // The program's start in a fresh data folder, run to the main menu.
+        static void Start()
+        {
+            Player.Reset();
+            InputFeed.Reset();
+            Controllers.ClearControllers();
+            KeyboardController.controlKeysChosen = 0;
+            Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
+            Host.Program.Start();
+            Player.Frame();
+            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+            Until(() => sys.CurrentScreen() == "mainmenu");
+        }
+
+        static void Until(Func<bool> done, int frames = 300)
+        {
+            for (int i = 0; i < frames && !done(); i++)
+            {
+                Player.Frame();
+            }
+            Assert.True(done());
+        }
+
+        static MenuScreen Present(string id)
+        {
+            MenuScreen screen = null;
+            Until(() => (screen = sys.GetPresentScreen()) != null && screen.name.StartsWith(id + "(") && screen.CurrentState == MenuScreen.State.Present);
+            return screen;
+        }
+
+        // A key down for a frame, then up for two.
+        static void Press(KeyCode key)
+        {
+            InputFeed.SetKey(key, true);
+            Player.Frame();
+            InputFeed.SetKey(key, false);
+            Player.Frame();
+            Player.Frame();
+        }
+
+        // Focuses the named item of the screen's first flow and presses Yes on it.
+        static void Choose(MenuScreen screen, string item)
+        {
+            var flow = screen.GetComponentInChildren<MenuInputFlow>();
+            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+            Press(KeyCode.Space);
+        }
+
+        [Fact]
+        public void TheGalleryShowsTheUnlockedPictureFirstOpensItAndKeepsTheLockedOneLocked()
+        {
+            Start();
+            Choose(Present("mainmenu"), "extras");
+            Choose(Present("extras"), "gallery");
+            var screen = Present("gallery");
+            Player.Frame();
+            var slots = screen.GetComponentsInChildren<GallerySlot>();
+            Assert.Equal(new[] { Host.GameData.GalleryRender, Host.GameData.GallerySnapshot }, slots.Select(s => s.galleryPictureData.ID));
+            Assert.False(slots[0].transform.Find("Lock").gameObject.activeSelf);
+            Assert.True(slots[1].transform.Find("Lock").gameObject.activeSelf);
+            var picture = screen.transform.Find("Picture").GetComponent<SetSlotPortrait>();
+            var flow = slots[0].GetComponentInParent<MenuInputFlow>();
+
+            flow.SetFocus(slots[1].GetComponent<MenuUpdatable>());
+            Press(KeyCode.Space);
+            Assert.False(picture.gameObject.activeSelf);
+            flow.SetFocus(slots[0].GetComponent<MenuUpdatable>());
+            Press(KeyCode.Space);
+            Assert.True(picture.gameObject.activeSelf);
+            Assert.Same(Resources.Load<Texture2D>("Gallery/" + Host.GameData.GalleryRender), picture.rawImage.texture);
+            Press(KeyCode.Backspace);
+            Assert.False(picture.gameObject.activeSelf);
+            Assert.Equal("gallery", sys.CurrentScreen());
+            Press(KeyCode.Backspace);
+            Present("extras");
+        }
+
+        [Fact]
+        public void TheCreditsRollUpAndGoBackToTheExtras()
+        {
+            Start();
+            sys.RequestSwitchScreen("credits");
+            var roll = (RectTransform)Present("credits").transform.Find("Canvas/Credits");
+            float y = roll.localPosition.y;
+            Player.Frame();
+            Assert.True(roll.localPosition.y > y);
+            Until(() => sys.CurrentScreen() == "extras");
+        }
+
+        [Fact]
+        public void TheJukeboxPlaysAndStopsATrackOnTheMusicPlayer()
+        {
+            Start();
+            sys.RequestSwitchScreen("jukebox");
+            var row = Present("jukebox").GetComponentInChildren<JukeboxButton>();
+            Assert.Equal(Host.GameData.MusicId, row.transform.Find("Name").GetComponent<TMPro.TMP_Text>().text);
+            Assert.True(GameMusicSystem.TryGetInstance(out GameMusicSystem music));
+            Press(KeyCode.Space);
+            Assert.Equal(Host.GameData.MusicId, music.CurrentMusicID);
+            AudioSource source = music.GetComponentsInChildren<AudioSource>()[0];
+            Assert.Same(Resources.Load<GameMusic>("Music/" + Host.GameData.MusicId).clip, source.clip);
+            Assert.True(source.isPlaying);
+            Assert.True(row.IsPlaying());
+            Press(KeyCode.Space);
+            Assert.Equal("", music.CurrentMusicID);
+            Assert.False(source.isPlaying);
+            Press(KeyCode.Backspace);
+            Present("extras");
+        }
+
+        [Fact]
+        public void TheTutorialPagesThroughItsSlides()
+        {
+            Start();
+            sys.RequestSwitchScreen("newtutorial");
+            var page = Present("newtutorial").transform.Find("_pageNumberText").GetComponent<TMPro.TMP_Text>();
+            Assert.Equal("1/2", page.text);
+            Press(KeyCode.RightArrow);
+            Assert.Equal("2/2", page.text);
+            Press(KeyCode.RightArrow);
+            Assert.Equal("1/2", page.text);
+        }
+
+        // The options screen: the master volume and the quality changed and saved on No are in opts.dat, and shown
+        // again when the program starts afresh; the keyboard's next key set is saved at once.
+        [Fact]
+        public void OptionsChangedAreSavedAndShownAgainAfterARestart()
+        {
+            Start();
+            string data = Player.PersistentDataPath;
+            Choose(Present("mainmenu"), "OptionsPC");
+            var screen = Present("options");
+            var flow = screen.GetComponentInChildren<MenuInputFlow>();
+            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVolume"));
+            Press(KeyCode.LeftArrow);
+            Press(KeyCode.LeftArrow);
+            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
+            Press(KeyCode.LeftArrow);
+            Choose(screen, "KeyboardKeys");
+            Assert.Equal(1, KeyboardController.controlKeysChosen);
+            Press(KeyCode.Backspace);
+            Present("mainmenu");
+            Assert.True(File.Exists(Path.Combine(data, "opts.dat")));
+
+            // A new process: the options not loaded yet, the quality at the player's default.
+            QualitySettings.SetQualityLevel(2, true);
+            typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+            Player.Reset();
+            Player.PersistentDataPath = data;
+            Host.Program.Start();
+            Player.Frame();
+            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+            Until(() => sys.CurrentScreen() == "mainmenu");
+            sys.RequestSwitchScreen("options");
+            screen = Present("options");
+            Assert.Equal(0.8f, screen.transform.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
+            Assert.Equal(1, QualitySettings.GetQualityLevel());
+            Assert.Equal(1, screen.transform.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
+            Assert.True(SaveFile.Instance.TryReadObject("controls", "statickeyboard", out object keys));
+            Assert.Equal(1, GameParse.GetInt(((System.Collections.Generic.Dictionary<string, object>)keys)["kc"]));
+        }
+
+        [Fact]
+        public void EachExtrasScreenOpensAndGoesBack()
+        {
+            Start();
+            Choose(Present("mainmenu"), "extras");
+            foreach (var id in new[] { "gallery", "credits", "jukebox", "newtutorial" })
+            {
+                Choose(Present("extras"), id);
+                Present(id);
+                Press(KeyCode.Backspace);
+            }
+            Present("extras");
+        }
+    }
+}
