@@ -83,12 +83,15 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>
+        /// The keyboard's player against a level 0 CPU, which stands still on the ground.
+        /// </summary>
         static void Start(Match m, GameModeSetup.ModeConfig mode)
         {
             var players = new[]
             {
                 new GameSetup.PlayerData(m.keyboard, m.character, 0, 0, 0, null),
-                new GameSetup.PlayerData(ComputerController.GetCPUCtrl(1, 1), m.character, Host.MatchData.SkinId, 1, 1, null),
+                new GameSetup.PlayerData(ComputerController.GetCPUCtrl(1, 0), m.character, Host.MatchData.SkinId, 1, 1, null),
             };
             m.start.StartGame(new GameStartScript.Config(mode, default, 42, true), new GameSetup.StageData(m.stage), players, m.events);
             RunUntil(() => m.events.started != null && m.runner.SpawnedMode.AllowControl, 600);
@@ -170,27 +173,126 @@ namespace Game.Tests
             });
         }
 
+        static string State(GameAgent agent)
+        {
+            agent.TryGetStateMachine(out var sm);
+            return sm.GetStateName(sm.CurrentStateId);
+        }
+
+        static float Damage(GameAgent agent)
+        {
+            agent.TryGetCombat(out var combat);
+            return combat.DamageTaken;
+        }
+
+        /// <summary>
+        /// Puts the CPU on the floor a little in front of the keyboard's fighter, in its reach.
+        /// </summary>
+        static void BringOver(GameAgent cpu, GameAgent fighter)
+        {
+            RunUntil(() => State(cpu) == "idle", 300);
+            cpu.TryGetMovement(out var move);
+            move.TeleportTo(fighter.GetPosition() + new Vector3(2f, 0.2f));
+            move.EffectTeleport();
+            RunUntil(() => move.MovementState.grounded, 60);
+        }
+
         [Fact]
-        public void AStockMatchEndsWhenAFighterWalksOffTheStageWithItsLastStock()
+        public void AKeyboardFighterWalksJumpsShieldsGrabsAndThrowsAndAttacks()
         {
             var m = NewMatch();
             var mode = GameModeSetup.ModeConfig.Default;
-            mode.stockLimit = 1;
+            var errors = Errors(() => Play(m, mode, () =>
+            {
+                GameAgent fighter = m.runner.SpawnedMode.GetPlayerAgent(0), cpu = m.runner.SpawnedMode.GetPlayerAgent(1);
+                float x0 = fighter.GetPosition().x;
+
+                // The keyboard's default keys: the arrows walk, Space jumps, C shields, D (the grab macro) grabs,
+                // Z attacks and, holding, throws.
+                InputFeed.SetKey(KeyCode.RightArrow, true);
+                RunUntil(() => fighter.GetPosition().x > x0 + 1f, 20);
+                InputFeed.SetKey(KeyCode.RightArrow, false);
+
+                Press(KeyCode.Space);
+                Assert.Equal("jump", State(fighter));
+                RunUntil(() => fighter.GetPosition().y > 2f, 30);
+                RunUntil(() => State(fighter) == "idle", 60);
+
+                InputFeed.SetKey(KeyCode.C, true);
+                RunUntil(() => State(fighter) == "Block", 5);
+                InputFeed.SetKey(KeyCode.C, false);
+                RunUntil(() => State(fighter) == "idle", 5);
+
+                BringOver(cpu, fighter);
+                Press(KeyCode.D);
+                RunUntil(() => State(fighter) == GameAgentStateMachine.GrabbingMoveId, 10);
+                Assert.Equal(GameAgentStateMachine.GrabbedMoveId, State(cpu));
+                for (int i = 0; i < 12; i++)
+                    Frame();
+                Press(KeyCode.Z);
+                Assert.Equal("throw", State(fighter));
+                Assert.Equal(GameAgentStateMachine.FlyMoveID, State(cpu));
+                float thrown = Damage(cpu);
+                Assert.True(thrown > 0f);
+
+                BringOver(cpu, fighter);
+                Press(KeyCode.Z);
+                RunUntil(() => Damage(cpu) > thrown, 10);
+                Assert.Equal(GameAgentStateMachine.FlyMoveID, State(cpu));
+            }));
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void AThreeStockMatchEndsWithAWinnerWhenAFighterHasWalkedOffThreeTimes()
+        {
+            var m = NewMatch();
+            var mode = GameModeSetup.ModeConfig.Default;
+            mode.stockLimit = 3;
             InputFeed.SetKey(KeyCode.RightArrow, true);
-            Play(m, mode, () =>
+            var errors = Errors(() => Play(m, mode, () =>
             {
                 GameInstance game = m.runner.SpawnedGame;
+                GameAgent walker = m.runner.SpawnedMode.GetPlayerAgent(0);
 
-                RunUntil(() => m.events.ended != null, 600);
+                // Each KO respawns the walker above the stage, and it walks off again.
+                RunUntil(() => game.stockindex.GetStockCount(0) == 2, 600);
+                RunUntil(() => walker.GetPosition().y > 0f && walker.GetPosition().x < 1f, 120);
+                RunUntil(() => m.events.ended != null, 900);
 
                 Assert.Equal(0, game.stockindex.GetStockCount(0));
-                Assert.Equal(1, game.stockindex.GetStockCount(1));
+                Assert.Equal(3, game.stockindex.GetStockCount(1));
                 var results = m.events.ended;
                 Assert.Equal(GameRunner.EndMode.Normal, results.EndMode);
                 Assert.Equal(1, results.WinnerIndex());
                 Assert.Equal(0, results.FullResults.players[0].stocksLeft);
                 Assert.False(results.FullResults.draw);
-            });
+            }));
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void ASportsMatchRunsWithItsBallUntilItsTimeIsUp()
+        {
+            var m = NewMatch();
+            var mode = GameModeSetup.ModeConfig.Default;
+            mode.mode = GameModeSetup.Mode.Sports;
+            mode.sportsEndCondition = GameModeSports.EndCondition.Timed;
+            mode.timeFrames = 120;
+            var errors = Errors(() => Play(m, mode, () =>
+            {
+                GameInstance game = m.runner.SpawnedGame;
+                var ball = game.GetComponentInChildren<GameAgentSports>();
+                Assert.NotNull(ball);
+                Assert.True(ball.isBall);
+                RunUntil(() => m.events.ended != null, 600);
+
+                ball.Agent.TryGetMovement(out var move);
+                Assert.True(move.MovementState.grounded);
+                Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
+                Assert.Equal(GameModeSetup.Mode.Sports, m.events.ended.FullResults.mode.mode);
+            }));
+            Assert.Empty(errors);
         }
 
         /// <summary>Runs the part of a test and returns the errors and exceptions that it logged.</summary>
