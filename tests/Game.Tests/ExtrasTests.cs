@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using FileSystem;
 using Melvorio;
 using UnityEngine;
 using UnityStandIn;
@@ -13,7 +15,8 @@ namespace Game.Tests
     {
         static MenuSystem sys;
 
-        // The program's start in a fresh data folder, run to the main menu.
+        // The program's start in a fresh data folder, run to the main menu. The files are made once a process: the
+        // options that other tests wrote go first, and none are loaded yet.
         static void Start()
         {
             Player.Reset();
@@ -21,6 +24,11 @@ namespace Game.Tests
             Controllers.ClearControllers();
             KeyboardController.controlKeysChosen = 0;
             Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
+            if (Filesystem.Current.Exists("opts.dat"))
+            {
+                Filesystem.Current.Delete("opts.dat");
+            }
+            typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
             Host.Program.Start();
             Player.Frame();
             sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
@@ -142,37 +150,48 @@ namespace Game.Tests
         public void OptionsChangedAreSavedAndShownAgainAfterARestart()
         {
             Start();
-            string data = Player.PersistentDataPath;
-            Choose(Present("mainmenu"), "OptionsPC");
-            var screen = Present("options");
-            var flow = screen.GetComponentInChildren<MenuInputFlow>();
-            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVolume"));
-            Press(KeyCode.LeftArrow);
-            Press(KeyCode.LeftArrow);
-            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
-            Press(KeyCode.LeftArrow);
-            Choose(screen, "KeyboardKeys");
-            Assert.Equal(1, KeyboardController.controlKeysChosen);
-            Press(KeyCode.Backspace);
-            Present("mainmenu");
-            Assert.True(File.Exists(Path.Combine(data, "opts.dat")));
+            try
+            {
+                string data = Player.PersistentDataPath;
+                Choose(Present("mainmenu"), "OptionsPC");
+                var screen = Present("options");
+                var flow = screen.GetComponentInChildren<MenuInputFlow>();
+                flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVolume"));
+                Press(KeyCode.LeftArrow);
+                Press(KeyCode.LeftArrow);
+                flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
+                Press(KeyCode.LeftArrow);
+                Assert.Equal(0, KeyboardController.controlKeysChosen);
+                Choose(screen, "KeyboardKeys");
+                Assert.Equal(1, KeyboardController.controlKeysChosen);
+                Press(KeyCode.Backspace);
+                Present("mainmenu");
+                Assert.True(Filesystem.Current.Exists("opts.dat"));
 
-            // A new process: the options not loaded yet, the quality at the player's default.
-            QualitySettings.SetQualityLevel(2, true);
-            typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
-            Player.Reset();
-            Player.PersistentDataPath = data;
-            Host.Program.Start();
-            Player.Frame();
-            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
-            Until(() => sys.CurrentScreen() == "mainmenu");
-            sys.RequestSwitchScreen("options");
-            screen = Present("options");
-            Assert.Equal(0.8f, screen.transform.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
-            Assert.Equal(1, QualitySettings.GetQualityLevel());
-            Assert.Equal(1, screen.transform.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
-            Assert.True(SaveFile.Instance.TryReadObject("controls", "statickeyboard", out object keys));
-            Assert.Equal(1, GameParse.GetInt(((System.Collections.Generic.Dictionary<string, object>)keys)["kc"]));
+                // A new process: the options not loaded yet, the quality at the player's default.
+                QualitySettings.SetQualityLevel(2, true);
+                typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+                Player.Reset();
+                Player.PersistentDataPath = data;
+                Host.Program.Start();
+                Player.Frame();
+                sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+                Until(() => sys.CurrentScreen() == "mainmenu");
+                sys.RequestSwitchScreen("options");
+                screen = Present("options");
+                Assert.Equal(0.8f, screen.transform.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
+                Assert.Equal(1, QualitySettings.GetQualityLevel());
+                Assert.Equal(1, screen.transform.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
+                Assert.True(SaveFile.Instance.TryReadObject("controls", "statickeyboard", out object keys));
+                Assert.Equal(1, GameParse.GetInt(((Dictionary<string, object>)keys)["kc"]));
+            }
+            finally
+            {
+                // The next tests find the arrow keys and the default quality.
+                KeyboardController.controlKeysChosen = 0;
+                KeyboardController.SaveStaticKeyboardSettings();
+                QualitySettings.SetQualityLevel(2, true);
+            }
         }
 
         [Fact]
@@ -187,6 +206,37 @@ namespace Game.Tests
                 Press(KeyCode.Backspace);
             }
             Present("extras");
+        }
+
+        // The graphics, sound and language screens under the options write what changed when they close.
+        [Fact]
+        public void TheGraphicsSoundAndLanguageScreensWriteTheirChangesWhenClosed()
+        {
+            Start();
+            QualitySettings.SetQualityLevel(2, true);
+            sys.RequestSwitchScreen("options");
+            Choose(Present("options"), "soundoptions");
+            var sound = Present("soundoptions");
+            sound.GetComponentInChildren<MenuInputFlow>().SetFocus(sound.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVol"));
+            Press(KeyCode.LeftArrow);
+            Press(KeyCode.Backspace);
+            Choose(Present("options"), "graphicsoptions");
+            var graphics = Present("graphicsoptions");
+            graphics.GetComponentInChildren<MenuInputFlow>().SetFocus(graphics.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
+            Press(KeyCode.LeftArrow);
+            Press(KeyCode.Backspace);
+            Choose(Present("options"), "langoptions");
+            var lang = Present("langoptions");
+            Assert.Equal(new[] { "eng" }, lang.GetComponentsInChildren<LangListItem>().Select(l => l.Data.code));
+            Press(KeyCode.Space);
+            Press(KeyCode.Backspace);
+            Present("options");
+
+            QualitySettings.SetQualityLevel(2, true);
+            OptionsSystem.ForceOptionsReload();
+            Assert.Equal(0.9f, OptionsSystem.Instance.Sound.MasterVolume, 3);
+            Assert.Equal(1, QualitySettings.GetQualityLevel());
+            Assert.Equal("eng", OptionsSystem.Instance.Language.Language);
         }
     }
 }
