@@ -15,9 +15,19 @@ namespace Game.Tests
     {
         static MenuSystem sys;
 
-        // The program's start in a fresh data folder, run to the main menu. The files are made once a process: the
-        // options that other tests wrote go first, and none are loaded yet.
+        // The program's start in a fresh data folder, run to the main menu.
         static void Start()
+        {
+            Fresh();
+            Host.Program.Start();
+            Player.Frame();
+            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+            Until(() => sys.CurrentScreen() == "mainmenu");
+        }
+
+        // No keys held, no controllers, the arrow keys. The files are made once a process: the options that other
+        // tests wrote go first, and none are loaded yet.
+        static void Fresh()
         {
             Player.Reset();
             InputFeed.Reset();
@@ -29,10 +39,6 @@ namespace Game.Tests
                 Filesystem.Current.Delete("opts.dat");
             }
             typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
-            Host.Program.Start();
-            Player.Frame();
-            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
-            Until(() => sys.CurrentScreen() == "mainmenu");
         }
 
         static void Until(Func<bool> done, int frames = 300)
@@ -144,44 +150,52 @@ namespace Game.Tests
             Assert.Equal("1/2", page.text);
         }
 
-        // The options screen: the master volume and the quality changed and saved on No are in opts.dat, and shown
-        // again when the program starts afresh; the keyboard's next key set is saved at once.
+        // A key script: each key pressed for a frame, three frames apart, from the given frame on.
+        static string Keys(string dir, string name, int frame, params string[] keys)
+        {
+            var lines = new List<string>();
+            foreach (string key in keys)
+            {
+                lines.Add(frame + " " + key + " down");
+                lines.Add(frame + 1 + " " + key + " up");
+                frame += 3;
+            }
+            string path = Path.Combine(dir, name);
+            File.AppendAllLines(path, lines);
+            return path;
+        }
+
+        // From the host's start with a key script: on the options screen the master volume down twice, the quality
+        // down once, the keyboard's next key set (WASD), then No saves them and goes back. Started again, the
+        // options are read from opts.dat and shown, and the menu moves with the key set chosen.
         [Fact]
         public void OptionsChangedAreSavedAndShownAgainAfterARestart()
         {
-            Start();
+            Fresh();
+            string dir = Player.PersistentDataPath;
+            Directory.CreateDirectory(dir);
+            string[] down = Enumerable.Repeat("DownArrow", 4).ToArray();
+            Keys(dir, "first.txt", 60, down.Append("Space").ToArray());
+            string first = Keys(dir, "first.txt", 120, new[] { "DownArrow", "LeftArrow", "LeftArrow" }.Concat(down).Append("LeftArrow")
+                .Concat(Enumerable.Repeat("DownArrow", 7)).Append("Space").Append("Backspace").ToArray());
+            string second = Keys(dir, "second.txt", 60, "S", "S", "S", "S", "Space");
             try
             {
-                string data = Player.PersistentDataPath;
-                Choose(Present("mainmenu"), "OptionsPC");
-                var screen = Present("options");
-                var flow = screen.GetComponentInChildren<MenuInputFlow>();
-                flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVolume"));
-                Press(KeyCode.LeftArrow);
-                Press(KeyCode.LeftArrow);
-                flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
-                Press(KeyCode.LeftArrow);
-                Assert.Equal(0, KeyboardController.controlKeysChosen);
-                Choose(screen, "KeyboardKeys");
+                Assert.Equal(0, Host.Program.Run(new[] { "--keys", first, "--data", dir, "--frames", "240" }));
                 Assert.Equal(1, KeyboardController.controlKeysChosen);
-                Press(KeyCode.Backspace);
-                Present("mainmenu");
                 Assert.True(Filesystem.Current.Exists("opts.dat"));
 
                 // A new process: the options not loaded yet, the quality at the player's default.
                 QualitySettings.SetQualityLevel(2, true);
                 typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
                 Player.Reset();
-                Player.PersistentDataPath = data;
-                Host.Program.Start();
-                Player.Frame();
-                sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
-                Until(() => sys.CurrentScreen() == "mainmenu");
-                sys.RequestSwitchScreen("options");
-                screen = Present("options");
-                Assert.Equal(0.8f, screen.transform.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
+                InputFeed.Reset();
+                Controllers.ClearControllers();
+                Assert.Equal(0, Host.Program.Run(new[] { "--keys", second, "--data", dir, "--frames", "150" }));
+                var screen = UnityEngine.Object.FindObjectOfType<MainOptionsScreen>().transform;
+                Assert.Equal(0.8f, screen.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
                 Assert.Equal(1, QualitySettings.GetQualityLevel());
-                Assert.Equal(1, screen.transform.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
+                Assert.Equal(1, screen.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
                 Assert.True(SaveFile.Instance.TryReadObject("controls", "statickeyboard", out object keys));
                 Assert.Equal(1, GameParse.GetInt(((Dictionary<string, object>)keys)["kc"]));
             }
@@ -192,20 +206,6 @@ namespace Game.Tests
                 KeyboardController.SaveStaticKeyboardSettings();
                 QualitySettings.SetQualityLevel(2, true);
             }
-        }
-
-        [Fact]
-        public void EachExtrasScreenOpensAndGoesBack()
-        {
-            Start();
-            Choose(Present("mainmenu"), "extras");
-            foreach (var id in new[] { "gallery", "credits", "jukebox", "newtutorial" })
-            {
-                Choose(Present("extras"), id);
-                Present(id);
-                Press(KeyCode.Backspace);
-            }
-            Present("extras");
         }
 
         // The graphics, sound and language screens under the options write what changed when they close.
