@@ -56,19 +56,44 @@ namespace Host
             start.modesetup.timed = new GameObject("timed").AddComponent<GameModeTimed>();
             start.modesetup.stocks = new GameObject("stocks").AddComponent<GameModeStocks>();
 
-            var character = ScriptableObject.CreateInstance<CharacterMetaData>();
-            character.id = CharId;
-            character.skins = new[] { new CharacterMetaData.CharacterSkinMetaData { id = SkinId } };
-            var stage = ScriptableObject.CreateInstance<StageMetaData>();
-            stage.id = StageId;
-            stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
-            start.gmd = ScriptableObject.CreateInstance<GameMetaData>();
-            start.gmd.characterMetas = new[] { character };
-            start.gmd.stageMetas = new[] { stage };
+            start.gmd = Meta;
             start.uiColors = ScriptableObject.CreateInstance<UIColorsData>();
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
+        }
+
+        static GameMetaData meta;
+
+        // The game's metadata asset, which the start script and the menus share: the fighter with its skin (one
+        // colour: its name and portraits), and the stage.
+        public static GameMetaData Meta
+        {
+            get
+            {
+                if (meta == null)
+                {
+                    var character = ScriptableObject.CreateInstance<CharacterMetaData>();
+                    character.id = CharId;
+                    character.locName = CharId;
+                    character.skins = new[]
+                    {
+                        new CharacterMetaData.CharacterSkinMetaData
+                        {
+                            id = SkinId, locNames = new[] { SkinId }, resPortraits = new[] { "Portraits/" + SkinId },
+                            resMediumPortraits = new[] { "Portraits/" + SkinId }, resMiniPortraits = new[] { "Portraits/" + SkinId }
+                        }
+                    };
+                    var stage = ScriptableObject.CreateInstance<StageMetaData>();
+                    stage.id = StageId;
+                    stage.locName = StageId;
+                    stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
+                    meta = ScriptableObject.CreateInstance<GameMetaData>();
+                    meta.characterMetas = new[] { character };
+                    meta.stageMetas = new[] { stage };
+                }
+                return meta;
+            }
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at = default)

@@ -200,6 +200,10 @@ namespace Melvorio
                     ls.op.allowSceneActivation = true;
                     ls.phase = LoadPhase.Loading;
                 }
+                else if (ls != null && ls.phase == LoadPhase.Loaded) {
+                    // Still loaded from an earlier batch (the counter restarts at 0): the next entry may load.
+                    loadCounter++;
+                }
             }
             
             // Loads already in progress are not cancelled; if the id is dropped meanwhile, it

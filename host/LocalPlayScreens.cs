@@ -1,0 +1,655 @@
+// The screens of a local match, built the way the menu scene's prefabs hold them (blank art): character select
+// with its player slots, cursors and bindings windows, stage select, the loading versus screen, the results screen,
+// the save-replay and controller-disconnect popups; and the scene's results runner with the results view it loads.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Melvorio;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public static partial class MenuScene
+    {
+        // The id of the random picks on character and stage select.
+        public const string RandomId = "__random";
+
+        static CharacterMetaData randomCharacter;
+        static StageMetaData randomStage;
+
+        // The random tiles: a character and a stage with the random id, kept like the assets they are.
+        static CharacterMetaData RandomCharacter
+        {
+            get
+            {
+                if (randomCharacter == null)
+                {
+                    randomCharacter = ScriptableObject.CreateInstance<CharacterMetaData>();
+                    randomCharacter.id = RandomId;
+                    randomCharacter.locName = "menu_random";
+                }
+                return randomCharacter;
+            }
+        }
+
+        static StageMetaData RandomStage
+        {
+            get
+            {
+                if (randomStage == null)
+                {
+                    randomStage = ScriptableObject.CreateInstance<StageMetaData>();
+                    randomStage.id = RandomId;
+                    randomStage.locName = "menu_random";
+                }
+                return randomStage;
+            }
+        }
+
+        static partial void LocalPlayScreen(GameObject holder, MenuScreen screen, string id)
+        {
+            switch (id)
+            {
+                case "charselect":
+                    CharacterSelect(holder, screen);
+                    break;
+                case "stageselect":
+                    StageSelect(holder, screen);
+                    break;
+                case "loading":
+                    Loading(screen);
+                    break;
+                case "resultscreen":
+                    Results(screen);
+                    break;
+                case "savereplaypopup":
+                    Add<SaveReplayPopup>(screen, screen.gameObject);
+                    YesCloses(screen);
+                    break;
+                case "controllerdisconnectpopup":
+                    ControllerDisconnect(screen);
+                    break;
+            }
+        }
+
+        // The scene's objects that these screens use: the results runner with its places and the results view it
+        // loads, the button graphics that prompts and bindings read.
+        static partial void LocalPlayObjects(MenuSystem sys, GameStartScript start)
+        {
+            var view = new GameObject("ResultsPrefabs");
+            view.SetActive(false);
+            Player.RegisterResource("results view", Child(view, "results view"));
+            var go = new GameObject("GameResultsRunner");
+            var runner = go.AddComponent<GameResultsRunner>();
+            Set(runner, "cameraPosDefault", Place(go, "CameraDefault", new Vector3(0f, 2f, -10f)));
+            Set(runner, "winnerPlace", Place(go, "Winner", new Vector3(0f, 0f, 0f)));
+            var losers = new Transform[4];
+            for (int i = 0; i < losers.Length; i++)
+            {
+                losers[i] = Place(go, "Loser" + i, new Vector3(-3f - 2f * i, 0f, 2f));
+            }
+            Set(runner, "loserPlaces", losers);
+            Set(runner, "menuSystem", sys);
+            start.results = runner;
+            sys.sharedState.resultsrunner = runner;
+            var graphics = ScriptableObject.CreateInstance<MenuButtonGraphics>();
+            Set(graphics, "keyboardGraphics", ScriptableObject.CreateInstance<MenuKeyboardGraphics>());
+            sys.buttonGraphics = graphics;
+            // The results screen colours team placements with the scene's slot colours.
+            var results = Resources.Load<MenuScreen>("Menus/resultscreen");
+            if (results != null)
+            {
+                Set(results.GetComponent<ResultUImanager>(), "uicolors", start.uiColors);
+            }
+        }
+
+        static Transform Place(GameObject parent, string name, Vector3 at)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent.transform, false);
+            t.localPosition = at;
+            return t;
+        }
+
+        static GameObject At(GameObject parent, string name, float x, float y)
+        {
+            GameObject go = Child(parent, name);
+            go.transform.localPosition = new Vector3(x, y, 0f);
+            return go;
+        }
+
+        static TextMeshProUGUI LocalTmp(GameObject parent, string name)
+        {
+            return Child(parent, name).AddComponent<TextMeshProUGUI>();
+        }
+
+        static MenuTextContent LocalText(GameObject parent, string name)
+        {
+            var text = Child(parent, name).AddComponent<MenuTextContent>();
+            text._tmpText = text.gameObject.AddComponent<TextMeshProUGUI>();
+            return text;
+        }
+
+        static Image LocalImage(GameObject parent, string name)
+        {
+            return Child(parent, name).AddComponent<Image>();
+        }
+
+        static ButtonImage LocalButtonImage(GameObject parent, string name, MenuButtonGraphics.RequestButton button)
+        {
+            GameObject go = Child(parent, name);
+            var image = go.AddComponent<ButtonImage>();
+            Set(image, "buttonImage", go.AddComponent<RawImage>());
+            Set(image, "buttonType", button);
+            return image;
+        }
+
+        // A portrait: a raw image for textures by path, an image child for sprites.
+        static SetSlotPortrait LocalPortrait(GameObject parent, string name)
+        {
+            GameObject go = Child(parent, name);
+            go.AddComponent<RawImage>();
+            Child(go, "Image").AddComponent<Image>();
+            var portrait = go.AddComponent<SetSlotPortrait>();
+            portrait.resTex = go.AddComponent<ResourceTextureMB>();
+            portrait.SetNativeSize = false;
+            return portrait;
+        }
+
+        // A render visualizer with one render image for each character and stage that it can show, drawn from the
+        // UI metadata's sprites.
+        static RenderVisualizer LocalVisualizer(GameObject parent, string name, RenderVisualizer.RenderSize size)
+        {
+            GameObject go = Child(parent, name);
+            var visualizer = go.AddComponent<RenderVisualizer>();
+            Set(visualizer, "renderSize", size);
+            var characters = Child(go, "Characters");
+            var stages = Child(go, "Stages");
+            Set(visualizer, "charactersParent", characters.transform);
+            Set(visualizer, "stagesParent", stages.transform);
+            var metas = new List<CharacterMetaData>(MatchData.Meta.characterMetas) { RandomCharacter };
+            foreach (var character in metas)
+            {
+                RenderImage(characters, character.id).CharacterMetaData = character;
+            }
+            var stageMetas = new List<StageMetaData>(MatchData.Meta.stageMetas) { RandomStage };
+            foreach (var stage in stageMetas)
+            {
+                RenderImage(stages, stage.id).StageMetaData = stage;
+            }
+            return visualizer;
+        }
+
+        static RenderImage RenderImage(GameObject parent, string name)
+        {
+            GameObject go = Child(parent, name);
+            go.SetActive(false);
+            var image = go.AddComponent<RenderImage>();
+            Set(image, "rawImage", go.AddComponent<RawImage>());
+            Set(image, "image", go.AddComponent<Image>());
+            Set(image, "resourceTexture", go.AddComponent<ResourceTextureMB>());
+            return image;
+        }
+
+        // A square trigger area that the character select cursors hover and click.
+        static void CursorTarget(GameObject go, float half)
+        {
+            go.AddComponent<PolygonCollider2D>().points = new[]
+            {
+                new Vector2(-half, -half), new Vector2(half, -half), new Vector2(half, half), new Vector2(-half, half)
+            };
+        }
+
+        static ButtonSFXTrigger LocalSound(GameObject go)
+        {
+            var sound = go.AddComponent<ButtonSFXTrigger>();
+            sound.soundId = SettingSound;
+            return sound;
+        }
+
+        // A popup that Yes closes as well as No.
+        static void YesCloses(MenuScreen screen)
+        {
+            var yes = screen.standardActions[0];
+            yes.btn = MenuScreen.StandardMenuAction.MenuButton.Yes;
+            screen.standardActions = new[] { yes, screen.standardActions[0] };
+        }
+
+        // Character select: SetUpGame with four player slots and their cursors over a canvas of 1920×1080, the
+        // character tiles in three rows above the slots; Start on all ready goes on (to stage select unless a caller
+        // waits for the selection), holding No goes back.
+        static void CharacterSelect(GameObject holder, MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            screen.standardActions = new MenuScreen.StandardMenuAction[0];
+            var select = Add<CharacterSelectScreen>(screen, go);
+            var setup = Add<SetUpGame>(screen, go);
+            var canvasRect = (RectTransform)go.transform.Find("Canvas");
+            canvasRect.sizeDelta = new Vector2(1920f, 1080f);
+            GameObject canvas = canvasRect.gameObject;
+            setup.canvasRect = canvasRect;
+
+            var onDone = go.AddComponent<MenuActionFuncFallback>();
+            var toStages = go.AddComponent<SwitchMenuScreen>();
+            toStages.switchScreenId = "stageselect";
+            onDone._fallback = toStages;
+            Set(select, "setUpGame", setup);
+            Set(select, "_onDone", onDone);
+            Set(setup, "switchScreen", onDone);
+            Set(setup, "mainScreen", select);
+            Set(setup, "metadata", MatchData.Meta);
+            setup.randomChar = RandomCharacter;
+
+            var slots = Child(canvas, "CharacterSlots").AddComponent<SetCharacterSlots>();
+            for (int row = 1; row <= 3; row++)
+            {
+                Set(slots, "row" + row, At(slots.gameObject, "Row" + row, 0f, 250f - 100f * row).AddComponent<HorizontalLayoutGroup>());
+            }
+            slots.cs = CharacterTile(holder);
+            Set(setup, "setCharacterSlots", slots);
+
+            var header = go.AddComponent<CSHeaderModeSelect>();
+            Set(header, "modeText", LocalText(canvas, "Mode"));
+            Set(header, "modeDetailText", LocalText(canvas, "ModeDetail"));
+            Set(setup, "ModeSel", header);
+            foreach (var field in new[] { "battleModeText", "stocksText", "timeText", "ballText", "pointsText" })
+            {
+                Set(setup, field, LocalText(canvas, field));
+            }
+            var ready = Child(canvas, "Ready");
+            ready.SetActive(false);
+            Set(setup, "readyAnim", ready.AddComponent<Animator>());
+            var back = Child(canvas, "Back");
+            var filler = back.AddComponent<BackButtonFiller>();
+            Set(filler, "maskRectTransform", (RectTransform)Child(back, "Mask").transform);
+            Set(filler, "fillSpeed", 200f);
+            Set(filler, "drainSpeed", 400f);
+            Set(setup, "backButtonFiller", filler);
+            setup.BackButtonSound = LocalSound(back);
+            Set(setup, "rulesNavigationButton", Child(canvas, "RulesNavigation"));
+            Set(setup, "spectatorsNavigationButton", Child(canvas, "SpectatorsNavigation"));
+            Set(setup, "connectionChecker", Add<OnlineConnectionChecker>(screen, go));
+            Set(setup, "backButtonImage", LocalButtonImage(canvas, "BackButton", MenuButtonGraphics.RequestButton.no));
+            Set(setup, "rulesButtonImage", LocalButtonImage(canvas, "RulesButton", MenuButtonGraphics.RequestButton.opt1));
+            Set(setup, "spectatorsButtonImage", LocalButtonImage(canvas, "SpectatorsButton", MenuButtonGraphics.RequestButton.opt1));
+            Set(setup, "startButtonImage", LocalButtonImage(canvas, "StartButton", MenuButtonGraphics.RequestButton.start));
+            // The spectators window: shown online; its close action and flow are read in every mode.
+            var spectators = Child(canvas, "Spectators");
+            spectators.SetActive(false);
+            setup.SpectatorsObject = spectators;
+            Set(setup, "spectatorsInputFlow", spectators.AddComponent<MenuInputFlow>());
+            Set(setup, "onPressedCloseSpectatorsWindow", spectators.AddComponent<MenuActionFunc>());
+            // Arcade: the single slot's place, the difficulty and the hovered character's record.
+            Set(setup, "arcadePlayerSlotPosition", At(canvas, "ArcadeSlot", 0f, -250f).transform);
+            Set(setup, "arcadeDifficultyText", LocalTmp(canvas, "ArcadeDifficulty"));
+            setup.arcadeSelectedCharacterMedal = LocalImage(canvas, "ArcadeMedal");
+            setup.arcadeSelectedCharacterBestTimeLabel = Child(canvas, "ArcadeBestTime");
+            setup.arcadeSelectedCharacterBestTimeText = LocalTmp(setup.arcadeSelectedCharacterBestTimeLabel, "Text");
+
+            var slotObjects = new GameObject[4];
+            setup.PlayerSlots = new PlayerSlotContainer[4];
+            var cursors = new CursorMovement[4];
+            var bindingRow = BindingRow(holder);
+            for (int i = 0; i < 4; i++)
+            {
+                cursors[i] = Cursor(canvas, setup, i);
+                setup.PlayerSlots[i] = PlayerSlot(canvas, setup, cursors[i], bindingRow, i);
+                cursors[i].playerSlot = setup.PlayerSlots[i];
+                slotObjects[i] = setup.PlayerSlots[i].gameObject;
+            }
+            Set(setup, "playerCursors", cursors);
+
+            var mode = go.AddComponent<SetCharacterSelectMode>();
+            Set(mode, "headerText", LocalTmp(canvas, "Header"));
+            Set(mode, "playerSlots", slotObjects);
+            Set(mode, "localBattleObjects", slotObjects);
+            Set(mode, "arcadeBattleObjects", new[] { slotObjects[0] });
+            Set(mode, "trainingObjects", new[] { slotObjects[0], slotObjects[1] });
+            Set(mode, "onlineQuickObjects", new[] { slotObjects[0] });
+            Set(mode, "onlineCompObjects", new[] { slotObjects[0] });
+            Set(mode, "onlineLobbyObjects", new[] { slotObjects[0] });
+            Set(setup, "characterSelectMode", mode);
+        }
+
+        // A character tile, the prefab that SetCharacterSlots copies into its rows.
+        static CharacterSlotData CharacterTile(GameObject holder)
+        {
+            GameObject go = Child(holder, "CharacterSlot");
+            CursorTarget(go, 50f);
+            var tile = go.AddComponent<CharacterSlotData>();
+            Set(tile, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Small));
+            Set(tile, "backgroundSlotPortrait", LocalPortrait(go, "Background"));
+            var highlight = LocalImage(go, "Highlight");
+            highlight.gameObject.SetActive(false);
+            Set(tile, "highlight", highlight);
+            var medal = LocalImage(go, "ArcadeMedal");
+            medal.gameObject.SetActive(false);
+            Set(tile, "arcadeMedalTag", medal);
+            Set(tile, "_onHoverSound", LocalSound(go));
+            Player.RegisterResource("Prefabs/CharacterSlot", go);
+            return tile;
+        }
+
+        // A cursor: moved by its player's controller over the canvas, it carries the slot's token.
+        static CursorMovement Cursor(GameObject canvas, SetUpGame setup, int i)
+        {
+            GameObject go = Child(canvas, "Cursor" + i);
+            var cursor = go.AddComponent<CursorMovement>();
+            Set(cursor, "gs", setup);
+            Set(cursor, "cursorImage", go.AddComponent<Image>());
+            Set(cursor, "cursorTextContent", LocalText(go, "Label"));
+            Set(cursor, "cursorColoredText", LocalTmp(go, "ColoredLabel"));
+            Set(cursor, "tokenParent", Child(go, "Token").transform);
+            var area = go.AddComponent<CircleCollider2D>();
+            area.isTrigger = true;
+            area.radius = 10f;
+            Set(cursor, "collider", area);
+            Set(cursor, "startSpeed", 400f);
+            Set(cursor, "acceleration", 40f);
+            Set(cursor, "slowCursorSpeed", 600f);
+            Set(cursor, "fastCursorSpeed", 1200f);
+            cursor.stopShowingCharacterSlotBackgroundTime = 0.5f;
+            return cursor;
+        }
+
+        // A player slot in a row under the tiles: its state toggle above, the controls and appearance buttons
+        // below, its token, and the bindings window of its player.
+        static PlayerSlotContainer PlayerSlot(GameObject canvas, SetUpGame setup, CursorMovement cursor, EditBindingContainer bindingRow, int i)
+        {
+            GameObject go = At(canvas, "PlayerSlot" + i, -450f + 300f * i, -250f);
+            var slot = go.AddComponent<PlayerSlotContainer>();
+            slot.gs = setup;
+            slot.playerCursor = cursor;
+            slot.randomCharacterMetData = RandomCharacter;
+            slot.backgroundImage = LocalPortrait(go, "Background");
+            Set(slot, "slotStatusText", LocalTmp(go, "Status"));
+            Set(slot, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Large));
+            Set(slot, "playerTagText", LocalText(go, "PlayerTag"));
+            Set(slot, "animator", go.AddComponent<Animator>());
+            foreach (var field in new[] { "readyImage", "playerTag", "teamTag", "teamNavigation", "teamBorder" })
+            {
+                Set(slot, field, LocalImage(go, field));
+            }
+            foreach (var field in new[] { "teamTags", "teamButtons", "teamBorders", "teamNavigations" })
+            {
+                Set(slot, field, new Sprite[4]);
+            }
+            foreach (var field in new[] { "teamsNavigationButtons", "teamButton", "rankingLabel", "pTag" })
+            {
+                Set(slot, field, Child(go, field));
+            }
+            var level = Child(go, "LevelMenu");
+            Set(slot, "LevelMenu", level);
+            Set(slot, "cpuLevel", level.AddComponent<MenuIntSource>());
+            var levelTeams = Child(go, "LevelMenuTeams");
+            Set(slot, "LevelMenuTeams", levelTeams);
+            Set(slot, "cpuLevelTeam", levelTeams.AddComponent<MenuIntSource>());
+            Set(slot, "rankingText", LocalTmp(go, "Ranking"));
+            Set(slot, "onlineBadge", LocalPortrait(go, "Badge"));
+            Set(slot, "skinsButtonImage", LocalButtonImage(go, "SkinsButton", MenuButtonGraphics.RequestButton.opt2));
+            Set(slot, "controlsButtonImage", LocalButtonImage(go, "ControlsButton", MenuButtonGraphics.RequestButton.opt0));
+            Set(slot, "teamButtonImage", LocalButtonImage(go, "TeamButton", MenuButtonGraphics.RequestButton.opt3));
+
+            var toggle = At(go, "Toggle", 0f, 100f);
+            CursorTarget(toggle, 40f);
+            var toggleState = toggle.AddComponent<ToggleSlotState>();
+            Set(toggleState, "slotTypeList", new[] { PlayerSlotContainer.State.NoneSlot, PlayerSlotContainer.State.CPUSlot });
+            Set(toggleState, "playerSlot", slot);
+            Set(toggleState, "closedSignPunchScale", toggle.AddComponent<FocusPunchScale>());
+            Set(slot, "slotToggle", toggleState);
+
+            var token = At(go, "PlayerToken", 0f, 0f);
+            slot.playerToken = token.AddComponent<PlayerToken>();
+            var tokenArea = token.AddComponent<CircleCollider2D>();
+            tokenArea.radius = 10f;
+            slot.playerToken.circleCollider2D = tokenArea;
+            Set(slot.playerToken, "playerNumberText", LocalText(token, "Number"));
+
+            var skin = At(go, "Skin", -100f, -100f);
+            CursorTarget(skin, 40f);
+            Set(skin.AddComponent<SetAppreanceButton>(), "playerSlot", slot);
+            var cpuCharacter = At(go, "CpuCharacter", 100f, -100f);
+            CursorTarget(cpuCharacter, 40f);
+            Set(cpuCharacter.AddComponent<ChangeCPUChar>(), "_slot", slot);
+
+            var window = BindingsWindow(go, slot, bindingRow);
+            var controls = At(go, "Controls", 0f, -100f);
+            CursorTarget(controls, 40f);
+            var binding = controls.AddComponent<ControllerBindingButton>();
+            Set(binding, "bindingsWindow", window);
+            Set(binding, "inputFlow", window.GetComponent<MenuInputFlow>());
+            slot.bindingsWindow = window;
+            Set(slot, "inputFlow", window.GetComponent<MenuInputFlow>());
+            return slot;
+        }
+
+        // The bindings window of a slot: one row an action (a key pressed on a focused row binds it), then Done,
+        // Cancel and Default; its player's cursor sends its input here while it is open.
+        static SetBindingEditObjects BindingsWindow(GameObject slot, PlayerSlotContainer owner, EditBindingContainer row)
+        {
+            GameObject go = At(slot, "Bindings", 0f, 300f);
+            go.SetActive(false);
+            var window = go.AddComponent<SetBindingEditObjects>();
+            go.AddComponent<MenuInputFlow>();
+            Set(window, "playerSlot", owner);
+            Set(window, "root", Child(go, "Rows").transform);
+            Set(window, "editButtonObj", row);
+            var actions = new[] { "onDefault", "onDone", "onCancel" };
+            for (int i = 0; i < actions.Length; i++)
+            {
+                GameObject item = At(go, actions[i], -150f + 150f * i, -150f);
+                var button = item.AddComponent<MenuButton>();
+                button.button = MenuAction.ActionButton.Yes;
+                var func = item.AddComponent<MenuActionFunc>();
+                button.act = func;
+                item.AddComponent<MenuAutoFlowItem>()._updatable = button;
+                Set(window, actions[i], func);
+            }
+            return window;
+        }
+
+        // A bindings row, the prefab the window copies for each action: its name, the bound key, the catcher.
+        static EditBindingContainer BindingRow(GameObject holder)
+        {
+            GameObject go = Child(holder, "BindingRow");
+            var row = go.AddComponent<EditBindingContainer>();
+            Set(row, "buttonText", LocalTmp(go, "Action"));
+            Set(row, "buttonImg", Child(go, "Key").AddComponent<RawImage>());
+            var catcher = go.AddComponent<MenuRemapCatcher>();
+            Set(row, "catcher", catcher);
+            go.AddComponent<MenuAutoFlowItem>()._updatable = catcher;
+            Player.RegisterResource("Prefabs/BindingRow", go);
+            return row;
+        }
+
+        // Stage select: the stage tiles and the random tile in a grid; selecting one stores it and starts the
+        // match (or resolves the caller's selection); the preview shows the focused tile.
+        static void StageSelect(GameObject holder, MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            var select = Add<StageSelectScreen>(screen, go);
+            var slots = Add<SetStageSlots>(screen, go);
+            var flow = Flow(screen);
+            var grid = Child(flow.gameObject, "Grid");
+            ((RectTransform)grid.transform).sizeDelta = new Vector2(1000f, 400f);
+            var onDone = go.AddComponent<MenuActionFuncFallback>();
+            onDone._fallback = go.AddComponent<MenuActionGameStart>();
+            Set(select, "_onDone", onDone);
+            Set(select, "_slots", slots);
+            Set(select, "connectionChecker", Add<OnlineConnectionChecker>(screen, go));
+            Set(slots, "inputFlow", flow);
+            Set(slots, "ss", StageTile(holder));
+            Set(slots, "gmd", MatchData.Meta);
+            Set(slots, "onSelect", onDone);
+            Set(slots, "randomStage", RandomStage);
+            Set(slots, "menu", grid.AddComponent<FlexibleGridLayout>());
+            Set(slots, "menuScreen", screen);
+            Set(slots, "mainContainer", Child(go, "Main"));
+            Set(slots, "onlineMainContainerPosition", Child(go, "OnlineMain").transform);
+            foreach (var where in new[] { "Local", "Online" })
+            {
+                Set(slots, "largePreview" + where, LocalText(go, "Preview" + where));
+                Set(slots, "stageRenderVisualizer" + where, LocalVisualizer(go, "PreviewRender" + where, RenderVisualizer.RenderSize.Large));
+                Set(slots, "largePreviewText" + where, LocalText(go, "PreviewName" + where));
+            }
+        }
+
+        // A stage tile, the prefab SetStageSlots copies into its grid: Yes selects, focus shows the preview.
+        static StageSlotData StageTile(GameObject holder)
+        {
+            GameObject go = Child(holder, "StageSlot");
+            var tile = go.AddComponent<StageSlotData>();
+            Set(tile, "stagenametext", LocalTmp(go, "Name"));
+            Set(tile, "stageRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.StageSelectThumbnail));
+            Set(tile, "smallPreview", Child(go, "SmallPreview"));
+            var selection = go.AddComponent<StageSelection>();
+            Set(selection, "ssd", tile);
+            var button = go.AddComponent<MenuButton>();
+            button.button = MenuAction.ActionButton.Yes;
+            button.act = selection;
+            var preview = go.AddComponent<FocusSendAction>();
+            Set(preview, "_action", go.AddComponent<MenuActionFunc>());
+            button.focus = new MenuFocusable[] { preview };
+            go.AddComponent<MenuAutoFlowItem>()._updatable = button;
+            Player.RegisterResource("Prefabs/StageSlot", go);
+            return tile;
+        }
+
+        // The loading screen: the versus screens for two, three and four players, the arcade stage label.
+        static void Loading(MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            screen.standardActions = new MenuScreen.StandardMenuAction[0];
+            var load = Add<LoadScreen>(screen, go);
+            for (int n = 2; n <= 4; n++)
+            {
+                Set(load, "vsScreen" + n, Versus(go, n));
+            }
+            Set(load, "stageHolder", Child(go, "Stage"));
+            Set(load, "stageText", LocalText(go, "StageText"));
+            Set(load, "versusScreenAnimator", go.AddComponent<Animator>());
+        }
+
+        static VSScreen Versus(GameObject parent, int players)
+        {
+            GameObject go = Child(parent, "VS" + players);
+            var vs = go.AddComponent<VSScreen>();
+            vs.VersusIconAnimator = Child(go, "Icon").AddComponent<Animator>();
+            vs.versusPlayerSlots = new VersusPlayerSlot[players];
+            for (int i = 0; i < players; i++)
+            {
+                GameObject slotGo = Child(go, "Player" + i);
+                var slot = slotGo.AddComponent<VersusPlayerSlot>();
+                Set(slot, "playerName", LocalText(slotGo, "Name"));
+                Set(slot, "characterRenderVisualizer", LocalVisualizer(slotGo, "Render", RenderVisualizer.RenderSize.Large));
+                Set(slot, "characterBackground", LocalPortrait(slotGo, "Background"));
+                Set(slot, "playerInformation", Child(slotGo, "PlayerInformation").AddComponent<PlayerInformation>());
+                Set(slot, "statusText", LocalText(slotGo, "Status"));
+                vs.versusPlayerSlots[i] = slot;
+            }
+            return vs;
+        }
+
+        // The results screen: a placement panel a player in place order, and the buttons to play again, go back to
+        // character select or the main menu, and save the match's replay.
+        static void Results(MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            screen.standardActions = new MenuScreen.StandardMenuAction[0];
+            Add<ResultsMenuUpdate>(screen, go);
+            var ui = Add<ResultUImanager>(screen, go);
+            var content = Child(go, "Content");
+            var containers = new PlacementUIContainer[4];
+            for (int i = 0; i < containers.Length; i++)
+            {
+                containers[i] = Placement(content, i);
+            }
+            Set(ui, "containers", containers);
+            Set(ui, "menuScreen", screen);
+            foreach (var field in new[] { "placementAsset", "playerAsset", "playerNameAsset" })
+            {
+                Set(ui, field, new Sprite[4]);
+            }
+            var playerInformation = Child(go, "PlayerInformation").AddComponent<PlayerInformation>();
+            Set(playerInformation, "avatar", LocalPortrait(playerInformation.gameObject, "Avatar"));
+            Set(playerInformation, "playerName", LocalTmp(playerInformation.gameObject, "Name"));
+            Set(playerInformation, "playerRank", LocalTmp(playerInformation.gameObject, "Rank"));
+            Set(playerInformation, "rankingAnim", (RectTransform)Child(playerInformation.gameObject, "Ranking").transform);
+            Set(ui, "_playerInformation", playerInformation);
+            Set(ui, "_onlineNavBar", Child(go, "OnlineNavBar"));
+            Set(ui, "_onlineLobbiesPrompt", Child(go, "OnlineLobbiesPrompt"));
+            Set(ui, "_onlineManagePlayer", Child(go, "OnlineManagePlayer"));
+            var audio = go.AddComponent<ResultsAudioManager>();
+            audio.musicChanger = Add<MusicChanger>(screen, go);
+            Set(ui, "resultsAudioManager", audio);
+            var animation = go.AddComponent<GameResultsAnimationHandler>();
+            Set(animation, "_resultsAnimation", content.AddComponent<Animation>());
+            Set(animation, "_menuScreen", screen);
+            Set(ui, "resultsAnimationHandler", animation);
+
+            var nav = Flow(screen);
+            nav.transform.SetParent(content.transform);
+            Set(ui, "_navBar", nav.gameObject);
+            Set(ui, "menuInputFlow", nav);
+            var exits = new[] { ("Rematch", ResultsReturnMode.Rematch), ("CharacterSelect", ResultsReturnMode.SelectCharacter), ("MainMenu", ResultsReturnMode.GoToMenu) };
+            foreach (var (name, mode) in exits)
+            {
+                var exit = Button<ExitResultScreen>(nav, name);
+                Set(exit, "_mode", mode);
+                Set(exit, "_currentScreen", content);
+            }
+            Button<SaveReplay>(nav, "SaveReplay");
+        }
+
+        // A placement panel: the player's number, name, place, character, and KO stats.
+        static PlacementUIContainer Placement(GameObject parent, int i)
+        {
+            GameObject go = At(parent, "Placement" + i, -600f + 400f * i, 200f);
+            var panel = go.AddComponent<PlacementUIContainer>();
+            Set(panel, "playerIdText", LocalTmp(go, "PlayerId"));
+            foreach (var field in new[] { "playerName", "placementText", "charName" })
+            {
+                Set(panel, field, new TMP_Text[] { LocalTmp(go, field) });
+            }
+            var ready = Child(go, "Ready");
+            ready.SetActive(false);
+            Set(panel, "playerReady", ready);
+            Set(panel, "charBackground", LocalPortrait(go, "Background"));
+            Set(panel, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Medium));
+            foreach (var field in new[] { "statKos", "statKod", "statSds", "statTopText", "statMiddleText", "statBottomText" })
+            {
+                Set(panel, field, LocalTmp(go, field));
+            }
+            foreach (var field in new[] { "playerPlacement", "playerNameHolder", "playerHolder", "playerGlow" })
+            {
+                Set(panel, field, LocalImage(go, field));
+            }
+            Set(panel, "func", go.AddComponent<MenuActionFunc>());
+            Set(panel, "usernameHolder", Child(go, "Username"));
+            return panel;
+        }
+
+        // The controller-disconnect popup: its message and a root for each mode.
+        static void ControllerDisconnect(MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            var popup = Add<ControllerDisconnectPopup>(screen, go);
+            Set(popup, "_text", LocalText(go, "Text"));
+            Type perMode = typeof(ControllerDisconnectPopup).GetNestedType("PerModeData", BindingFlags.NonPublic);
+            var modeData = Array.CreateInstance(perMode, 3);
+            for (int i = 0; i < 3; i++)
+            {
+                object data = Activator.CreateInstance(perMode);
+                Set(data, "mode", (ControllerDisconnectPopup.Mode)i);
+                Set(data, "root", Child(go, ((ControllerDisconnectPopup.Mode)i).ToString()));
+                modeData.SetValue(data, i);
+            }
+            Set(popup, "_modeData", modeData);
+            YesCloses(screen);
+        }
+    }
+}
