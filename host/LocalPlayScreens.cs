@@ -82,7 +82,7 @@ namespace Host
         {
             var view = new GameObject("ResultsPrefabs");
             view.SetActive(false);
-            Player.RegisterResource("results view", Child(view, "results view"));
+            Player.RegisterResource("results view", Part(view, "results view"));
             var go = new GameObject("GameResultsRunner");
             var runner = go.AddComponent<GameResultsRunner>();
             Set(runner, "cameraPosDefault", Place(go, "CameraDefault", new Vector3(0f, 2f, -10f)));
@@ -115,6 +115,12 @@ namespace Host
             return t;
         }
 
+        // A part of a prefab, placed relative to its parent (at its origin unless given).
+        static GameObject Part(GameObject parent, string name)
+        {
+            return At(parent, name, 0f, 0f);
+        }
+
         static GameObject At(GameObject parent, string name, float x, float y)
         {
             GameObject go = Child(parent, name);
@@ -124,24 +130,24 @@ namespace Host
 
         static TextMeshProUGUI LocalTmp(GameObject parent, string name)
         {
-            return Child(parent, name).AddComponent<TextMeshProUGUI>();
+            return Part(parent, name).AddComponent<TextMeshProUGUI>();
         }
 
         static MenuTextContent LocalText(GameObject parent, string name)
         {
-            var text = Child(parent, name).AddComponent<MenuTextContent>();
+            var text = Part(parent, name).AddComponent<MenuTextContent>();
             text._tmpText = text.gameObject.AddComponent<TextMeshProUGUI>();
             return text;
         }
 
         static Image LocalImage(GameObject parent, string name)
         {
-            return Child(parent, name).AddComponent<Image>();
+            return Part(parent, name).AddComponent<Image>();
         }
 
         static ButtonImage LocalButtonImage(GameObject parent, string name, MenuButtonGraphics.RequestButton button)
         {
-            GameObject go = Child(parent, name);
+            GameObject go = Part(parent, name);
             var image = go.AddComponent<ButtonImage>();
             Set(image, "buttonImage", go.AddComponent<RawImage>());
             Set(image, "buttonType", button);
@@ -151,9 +157,9 @@ namespace Host
         // A portrait: a raw image for textures by path, an image child for sprites.
         static SetSlotPortrait LocalPortrait(GameObject parent, string name)
         {
-            GameObject go = Child(parent, name);
+            GameObject go = Part(parent, name);
             go.AddComponent<RawImage>();
-            Child(go, "Image").AddComponent<Image>();
+            Part(go, "Image").AddComponent<Image>();
             var portrait = go.AddComponent<SetSlotPortrait>();
             portrait.resTex = go.AddComponent<ResourceTextureMB>();
             portrait.SetNativeSize = false;
@@ -164,11 +170,11 @@ namespace Host
         // UI metadata's sprites.
         static RenderVisualizer LocalVisualizer(GameObject parent, string name, RenderVisualizer.RenderSize size)
         {
-            GameObject go = Child(parent, name);
+            GameObject go = Part(parent, name);
             var visualizer = go.AddComponent<RenderVisualizer>();
             Set(visualizer, "renderSize", size);
-            var characters = Child(go, "Characters");
-            var stages = Child(go, "Stages");
+            var characters = Part(go, "Characters");
+            var stages = Part(go, "Stages");
             Set(visualizer, "charactersParent", characters.transform);
             Set(visualizer, "stagesParent", stages.transform);
             var metas = new List<CharacterMetaData>(MatchData.Meta.characterMetas) { RandomCharacter };
@@ -186,7 +192,7 @@ namespace Host
 
         static RenderImage RenderImage(GameObject parent, string name)
         {
-            GameObject go = Child(parent, name);
+            GameObject go = Part(parent, name);
             go.SetActive(false);
             var image = go.AddComponent<RenderImage>();
             Set(image, "rawImage", go.AddComponent<RawImage>());
@@ -244,7 +250,7 @@ namespace Host
             Set(setup, "metadata", MatchData.Meta);
             setup.randomChar = RandomCharacter;
 
-            var slots = Child(canvas, "CharacterSlots").AddComponent<SetCharacterSlots>();
+            var slots = Part(canvas, "CharacterSlots").AddComponent<SetCharacterSlots>();
             for (int row = 1; row <= 3; row++)
             {
                 Set(slots, "row" + row, At(slots.gameObject, "Row" + row, 0f, 250f - 100f * row).AddComponent<HorizontalLayoutGroup>());
@@ -260,25 +266,25 @@ namespace Host
             {
                 Set(setup, field, LocalText(canvas, field));
             }
-            var ready = Child(canvas, "Ready");
+            var ready = Part(canvas, "Ready");
             ready.SetActive(false);
             Set(setup, "readyAnim", ready.AddComponent<Animator>());
-            var back = Child(canvas, "Back");
+            var back = Part(canvas, "Back");
             var filler = back.AddComponent<BackButtonFiller>();
-            Set(filler, "maskRectTransform", (RectTransform)Child(back, "Mask").transform);
+            Set(filler, "maskRectTransform", (RectTransform)Part(back, "Mask").transform);
             Set(filler, "fillSpeed", 200f);
             Set(filler, "drainSpeed", 400f);
             Set(setup, "backButtonFiller", filler);
             setup.BackButtonSound = LocalSound(back);
-            Set(setup, "rulesNavigationButton", Child(canvas, "RulesNavigation"));
-            Set(setup, "spectatorsNavigationButton", Child(canvas, "SpectatorsNavigation"));
+            Set(setup, "rulesNavigationButton", Part(canvas, "RulesNavigation"));
+            Set(setup, "spectatorsNavigationButton", Part(canvas, "SpectatorsNavigation"));
             Set(setup, "connectionChecker", Add<OnlineConnectionChecker>(screen, go));
             Set(setup, "backButtonImage", LocalButtonImage(canvas, "BackButton", MenuButtonGraphics.RequestButton.no));
             Set(setup, "rulesButtonImage", LocalButtonImage(canvas, "RulesButton", MenuButtonGraphics.RequestButton.opt1));
             Set(setup, "spectatorsButtonImage", LocalButtonImage(canvas, "SpectatorsButton", MenuButtonGraphics.RequestButton.opt1));
             Set(setup, "startButtonImage", LocalButtonImage(canvas, "StartButton", MenuButtonGraphics.RequestButton.start));
             // The spectators window: shown online; its close action and flow are read in every mode.
-            var spectators = Child(canvas, "Spectators");
+            var spectators = Part(canvas, "Spectators");
             spectators.SetActive(false);
             setup.SpectatorsObject = spectators;
             Set(setup, "spectatorsInputFlow", spectators.AddComponent<MenuInputFlow>());
@@ -287,7 +293,7 @@ namespace Host
             Set(setup, "arcadePlayerSlotPosition", At(canvas, "ArcadeSlot", 0f, -250f).transform);
             Set(setup, "arcadeDifficultyText", LocalTmp(canvas, "ArcadeDifficulty"));
             setup.arcadeSelectedCharacterMedal = LocalImage(canvas, "ArcadeMedal");
-            setup.arcadeSelectedCharacterBestTimeLabel = Child(canvas, "ArcadeBestTime");
+            setup.arcadeSelectedCharacterBestTimeLabel = Part(canvas, "ArcadeBestTime");
             setup.arcadeSelectedCharacterBestTimeText = LocalTmp(setup.arcadeSelectedCharacterBestTimeLabel, "Text");
 
             var slotObjects = new GameObject[4];
@@ -318,7 +324,7 @@ namespace Host
         // A character tile, the prefab that SetCharacterSlots copies into its rows.
         static CharacterSlotData CharacterTile(GameObject holder)
         {
-            GameObject go = Child(holder, "CharacterSlot");
+            GameObject go = Part(holder, "CharacterSlot");
             CursorTarget(go, 50f);
             var tile = go.AddComponent<CharacterSlotData>();
             Set(tile, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Small));
@@ -337,13 +343,13 @@ namespace Host
         // A cursor: moved by its player's controller over the canvas, it carries the slot's token.
         static CursorMovement Cursor(GameObject canvas, SetUpGame setup, int i)
         {
-            GameObject go = Child(canvas, "Cursor" + i);
+            GameObject go = Part(canvas, "Cursor" + i);
             var cursor = go.AddComponent<CursorMovement>();
             Set(cursor, "gs", setup);
             Set(cursor, "cursorImage", go.AddComponent<Image>());
             Set(cursor, "cursorTextContent", LocalText(go, "Label"));
             Set(cursor, "cursorColoredText", LocalTmp(go, "ColoredLabel"));
-            Set(cursor, "tokenParent", Child(go, "Token").transform);
+            Set(cursor, "tokenParent", Part(go, "Token").transform);
             var area = go.AddComponent<CircleCollider2D>();
             area.isTrigger = true;
             area.radius = 10f;
@@ -380,12 +386,12 @@ namespace Host
             }
             foreach (var field in new[] { "teamsNavigationButtons", "teamButton", "rankingLabel", "pTag" })
             {
-                Set(slot, field, Child(go, field));
+                Set(slot, field, Part(go, field));
             }
-            var level = Child(go, "LevelMenu");
+            var level = Part(go, "LevelMenu");
             Set(slot, "LevelMenu", level);
             Set(slot, "cpuLevel", level.AddComponent<MenuIntSource>());
-            var levelTeams = Child(go, "LevelMenuTeams");
+            var levelTeams = Part(go, "LevelMenuTeams");
             Set(slot, "LevelMenuTeams", levelTeams);
             Set(slot, "cpuLevelTeam", levelTeams.AddComponent<MenuIntSource>());
             Set(slot, "rankingText", LocalTmp(go, "Ranking"));
@@ -427,8 +433,8 @@ namespace Host
             return slot;
         }
 
-        // The bindings window of a slot: one row an action (a key pressed on a focused row binds it), then Done,
-        // Cancel and Default; its player's cursor sends its input here while it is open.
+        // The bindings window of a slot: the rows of the actions (a key pressed on the focused row binds it), Done,
+        // Cancel and Default under them; its player's cursor sends its input here while it is open.
         static SetBindingEditObjects BindingsWindow(GameObject slot, PlayerSlotContainer owner, EditBindingContainer row)
         {
             GameObject go = At(slot, "Bindings", 0f, 300f);
@@ -436,12 +442,12 @@ namespace Host
             var window = go.AddComponent<SetBindingEditObjects>();
             go.AddComponent<MenuInputFlow>();
             Set(window, "playerSlot", owner);
-            Set(window, "root", Child(go, "Rows").transform);
+            Set(window, "root", Part(go, "Rows").transform);
             Set(window, "editButtonObj", row);
-            var actions = new[] { "onDefault", "onDone", "onCancel" };
+            var actions = new[] { "onDone", "onCancel", "onDefault" };
             for (int i = 0; i < actions.Length; i++)
             {
-                GameObject item = At(go, actions[i], -150f + 150f * i, -150f);
+                GameObject item = At(go, actions[i], 150f * i, -150f);
                 var button = item.AddComponent<MenuButton>();
                 button.button = MenuAction.ActionButton.Yes;
                 var func = item.AddComponent<MenuActionFunc>();
@@ -455,10 +461,10 @@ namespace Host
         // A bindings row, the prefab the window copies for each action: its name, the bound key, the catcher.
         static EditBindingContainer BindingRow(GameObject holder)
         {
-            GameObject go = Child(holder, "BindingRow");
+            GameObject go = Part(holder, "BindingRow");
             var row = go.AddComponent<EditBindingContainer>();
             Set(row, "buttonText", LocalTmp(go, "Action"));
-            Set(row, "buttonImg", Child(go, "Key").AddComponent<RawImage>());
+            Set(row, "buttonImg", Part(go, "Key").AddComponent<RawImage>());
             var catcher = go.AddComponent<MenuRemapCatcher>();
             Set(row, "catcher", catcher);
             go.AddComponent<MenuAutoFlowItem>()._updatable = catcher;
@@ -474,7 +480,7 @@ namespace Host
             var select = Add<StageSelectScreen>(screen, go);
             var slots = Add<SetStageSlots>(screen, go);
             var flow = Flow(screen);
-            var grid = Child(flow.gameObject, "Grid");
+            var grid = Part(flow.gameObject, "Grid");
             ((RectTransform)grid.transform).sizeDelta = new Vector2(1000f, 400f);
             var onDone = go.AddComponent<MenuActionFuncFallback>();
             onDone._fallback = go.AddComponent<MenuActionGameStart>();
@@ -488,8 +494,8 @@ namespace Host
             Set(slots, "randomStage", RandomStage);
             Set(slots, "menu", grid.AddComponent<FlexibleGridLayout>());
             Set(slots, "menuScreen", screen);
-            Set(slots, "mainContainer", Child(go, "Main"));
-            Set(slots, "onlineMainContainerPosition", Child(go, "OnlineMain").transform);
+            Set(slots, "mainContainer", Part(go, "Main"));
+            Set(slots, "onlineMainContainerPosition", Part(go, "OnlineMain").transform);
             foreach (var where in new[] { "Local", "Online" })
             {
                 Set(slots, "largePreview" + where, LocalText(go, "Preview" + where));
@@ -501,11 +507,11 @@ namespace Host
         // A stage tile, the prefab SetStageSlots copies into its grid: Yes selects, focus shows the preview.
         static StageSlotData StageTile(GameObject holder)
         {
-            GameObject go = Child(holder, "StageSlot");
+            GameObject go = Part(holder, "StageSlot");
             var tile = go.AddComponent<StageSlotData>();
             Set(tile, "stagenametext", LocalTmp(go, "Name"));
             Set(tile, "stageRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.StageSelectThumbnail));
-            Set(tile, "smallPreview", Child(go, "SmallPreview"));
+            Set(tile, "smallPreview", Part(go, "SmallPreview"));
             var selection = go.AddComponent<StageSelection>();
             Set(selection, "ssd", tile);
             var button = go.AddComponent<MenuButton>();
@@ -529,25 +535,25 @@ namespace Host
             {
                 Set(load, "vsScreen" + n, Versus(go, n));
             }
-            Set(load, "stageHolder", Child(go, "Stage"));
+            Set(load, "stageHolder", Part(go, "Stage"));
             Set(load, "stageText", LocalText(go, "StageText"));
             Set(load, "versusScreenAnimator", go.AddComponent<Animator>());
         }
 
         static VSScreen Versus(GameObject parent, int players)
         {
-            GameObject go = Child(parent, "VS" + players);
+            GameObject go = Part(parent, "VS" + players);
             var vs = go.AddComponent<VSScreen>();
-            vs.VersusIconAnimator = Child(go, "Icon").AddComponent<Animator>();
+            vs.VersusIconAnimator = Part(go, "Icon").AddComponent<Animator>();
             vs.versusPlayerSlots = new VersusPlayerSlot[players];
             for (int i = 0; i < players; i++)
             {
-                GameObject slotGo = Child(go, "Player" + i);
+                GameObject slotGo = Part(go, "Player" + i);
                 var slot = slotGo.AddComponent<VersusPlayerSlot>();
                 Set(slot, "playerName", LocalText(slotGo, "Name"));
                 Set(slot, "characterRenderVisualizer", LocalVisualizer(slotGo, "Render", RenderVisualizer.RenderSize.Large));
                 Set(slot, "characterBackground", LocalPortrait(slotGo, "Background"));
-                Set(slot, "playerInformation", Child(slotGo, "PlayerInformation").AddComponent<PlayerInformation>());
+                Set(slot, "playerInformation", Part(slotGo, "PlayerInformation").AddComponent<PlayerInformation>());
                 Set(slot, "statusText", LocalText(slotGo, "Status"));
                 vs.versusPlayerSlots[i] = slot;
             }
@@ -562,7 +568,7 @@ namespace Host
             screen.standardActions = new MenuScreen.StandardMenuAction[0];
             Add<ResultsMenuUpdate>(screen, go);
             var ui = Add<ResultUImanager>(screen, go);
-            var content = Child(go, "Content");
+            var content = Part(go, "Content");
             var containers = new PlacementUIContainer[4];
             for (int i = 0; i < containers.Length; i++)
             {
@@ -574,15 +580,15 @@ namespace Host
             {
                 Set(ui, field, new Sprite[4]);
             }
-            var playerInformation = Child(go, "PlayerInformation").AddComponent<PlayerInformation>();
+            var playerInformation = Part(go, "PlayerInformation").AddComponent<PlayerInformation>();
             Set(playerInformation, "avatar", LocalPortrait(playerInformation.gameObject, "Avatar"));
             Set(playerInformation, "playerName", LocalTmp(playerInformation.gameObject, "Name"));
             Set(playerInformation, "playerRank", LocalTmp(playerInformation.gameObject, "Rank"));
-            Set(playerInformation, "rankingAnim", (RectTransform)Child(playerInformation.gameObject, "Ranking").transform);
+            Set(playerInformation, "rankingAnim", (RectTransform)Part(playerInformation.gameObject, "Ranking").transform);
             Set(ui, "_playerInformation", playerInformation);
-            Set(ui, "_onlineNavBar", Child(go, "OnlineNavBar"));
-            Set(ui, "_onlineLobbiesPrompt", Child(go, "OnlineLobbiesPrompt"));
-            Set(ui, "_onlineManagePlayer", Child(go, "OnlineManagePlayer"));
+            Set(ui, "_onlineNavBar", Part(go, "OnlineNavBar"));
+            Set(ui, "_onlineLobbiesPrompt", Part(go, "OnlineLobbiesPrompt"));
+            Set(ui, "_onlineManagePlayer", Part(go, "OnlineManagePlayer"));
             var audio = go.AddComponent<ResultsAudioManager>();
             audio.musicChanger = Add<MusicChanger>(screen, go);
             Set(ui, "resultsAudioManager", audio);
@@ -615,7 +621,7 @@ namespace Host
             {
                 Set(panel, field, new TMP_Text[] { LocalTmp(go, field) });
             }
-            var ready = Child(go, "Ready");
+            var ready = Part(go, "Ready");
             ready.SetActive(false);
             Set(panel, "playerReady", ready);
             Set(panel, "charBackground", LocalPortrait(go, "Background"));
@@ -629,7 +635,7 @@ namespace Host
                 Set(panel, field, LocalImage(go, field));
             }
             Set(panel, "func", go.AddComponent<MenuActionFunc>());
-            Set(panel, "usernameHolder", Child(go, "Username"));
+            Set(panel, "usernameHolder", Part(go, "Username"));
             return panel;
         }
 
@@ -645,7 +651,7 @@ namespace Host
             {
                 object data = Activator.CreateInstance(perMode);
                 Set(data, "mode", (ControllerDisconnectPopup.Mode)i);
-                Set(data, "root", Child(go, ((ControllerDisconnectPopup.Mode)i).ToString()));
+                Set(data, "root", Part(go, ((ControllerDisconnectPopup.Mode)i).ToString()));
                 modeData.SetValue(data, i);
             }
             Set(popup, "_modeData", modeData);
