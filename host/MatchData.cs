@@ -65,8 +65,8 @@ namespace Host
 
         static GameMetaData meta;
 
-        // The game's metadata asset, which the start script and the menus share: the fighter with its skin (one
-        // colour: its name and portraits), and the stage.
+        // The game's metadata asset, which the start script and the menus share: the fighter with its announcer
+        // names and its skin (one colour: its name and portraits), and the stage.
         public static GameMetaData Meta
         {
             get
@@ -76,6 +76,8 @@ namespace Host
                     var character = ScriptableObject.CreateInstance<CharacterMetaData>();
                     character.id = CharId;
                     character.locName = CharId;
+                    character.charNameAnnouncerId = "announcer_" + CharId;
+                    character.charNameAnnouncerExclamationId = "announcer_" + CharId + "_exclamation";
                     character.skins = new[]
                     {
                         new CharacterMetaData.CharacterSkinMetaData
