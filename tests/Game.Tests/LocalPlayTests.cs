@@ -64,6 +64,14 @@ namespace Game.Tests
             return screen;
         }
 
+        // The results screen, once it takes input: it waits while the results animation plays.
+        static MenuScreen Results()
+        {
+            MenuScreen results = Present("resultscreen");
+            Until(() => results.ConsumingInputs, 300);
+            return results;
+        }
+
         static void Press(KeyCode key)
         {
             InputFeed.SetKey(key, true);
@@ -128,7 +136,7 @@ namespace Game.Tests
             Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 5);
 
             // Results: a panel a player; the replay is saved from its popup; then a rematch.
-            MenuScreen results = Present("resultscreen");
+            MenuScreen results = Results();
             Assert.Equal(2, results.GetComponentsInChildren<PlacementUIContainer>().Length);
             var replays = new List<string>();
             ReplayFiles.GetReplayList(replays, new List<ReplayData.ReplaySaveHeader>());
@@ -152,7 +160,7 @@ namespace Game.Tests
             Present("loading");
             Until(() => sys.sharedState.isIngame, 900);
 
-            Present("resultscreen");
+            Results();
             Press(KeyCode.DownArrow);
             Press(KeyCode.DownArrow);
             Press(KeyCode.Space);
