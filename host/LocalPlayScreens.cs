@@ -100,11 +100,7 @@ namespace Host
             Set(graphics, "keyboardGraphics", ScriptableObject.CreateInstance<MenuKeyboardGraphics>());
             sys.buttonGraphics = graphics;
             // The results screen colours team placements with the scene's slot colours.
-            var results = Resources.Load<MenuScreen>("Menus/resultscreen");
-            if (results != null)
-            {
-                Set(results.GetComponent<ResultUImanager>(), "uicolors", start.uiColors);
-            }
+            Set(Resources.Load<MenuScreen>("Menus/resultscreen").GetComponent<ResultUImanager>(), "uicolors", start.uiColors);
         }
 
         static Transform Place(GameObject parent, string name, Vector3 at)
