@@ -61,12 +61,13 @@ namespace Host
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
+            MenuScene.MatchUI(start);
         }
 
         static GameMetaData meta;
 
         // The game's metadata asset, which the start script and the menus share: the fighter with its announcer
-        // names and its skin (one colour: its name and portraits), and the stage.
+        // names and its skin in four colours (names, and blank portraits), and the stage.
         public static GameMetaData Meta
         {
             get
@@ -82,8 +83,8 @@ namespace Host
                     {
                         new CharacterMetaData.CharacterSkinMetaData
                         {
-                            id = SkinId, locNames = new[] { SkinId }, resPortraits = new[] { "Portraits/" + SkinId },
-                            resMediumPortraits = new[] { "Portraits/" + SkinId }, resMiniPortraits = new[] { "Portraits/" + SkinId }
+                            id = SkinId, locNames = new[] { SkinId + "_0", SkinId + "_1", SkinId + "_2", SkinId + "_3" },
+                            resPortraits = new string[4], resMediumPortraits = new string[4], resMiniPortraits = new string[4]
                         }
                     };
                     var stage = ScriptableObject.CreateInstance<StageMetaData>();
