@@ -187,6 +187,10 @@ namespace Melvorio
                 if (kls.counter < 0) {
                     keepLoaded.RemoveAt(i);
                     keepCount--;
+                    // The entries after it move down a place, the one that may load next with them.
+                    if (i < loadCounter) {
+                        loadCounter--;
+                    }
                 } else {
                     keepIdsLoaded.Add(kls.id);
                     keepLoaded[i] = kls;
