@@ -107,6 +107,19 @@ namespace Game.Tests
         {
             StartProgram();
             var start = UnityEngine.Object.FindObjectOfType<GameStartScript>();
+            try
+            {
+                PlayToTheMainMenu(start);
+            }
+            finally
+            {
+                // A match left on drops its load requests, which AgentLoading keeps in static state.
+                start.runner.ClearRunner();
+            }
+        }
+
+        static void PlayToTheMainMenu(GameStartScript start)
+        {
             SetUpGame setup = ToCharacterSelect();
             PlayerSlotContainer player = setup.PlayerSlots[0], cpu = setup.PlayerSlots[1];
             Assert.Equal(PlayerSlotContainer.State.PlayerSlot, player.state);
