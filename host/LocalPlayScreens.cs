@@ -9,7 +9,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
-using Object = UnityEngine.Object;
 
 namespace Host
 {
@@ -176,17 +175,17 @@ namespace Host
             var metas = new List<CharacterMetaData>(MatchData.Meta.characterMetas) { RandomCharacter };
             foreach (var character in metas)
             {
-                RenderImage(characters, character.id).CharacterMetaData = character;
+                LocalRenderImage(characters, character.id).CharacterMetaData = character;
             }
             var stageMetas = new List<StageMetaData>(MatchData.Meta.stageMetas) { RandomStage };
             foreach (var stage in stageMetas)
             {
-                RenderImage(stages, stage.id).StageMetaData = stage;
+                LocalRenderImage(stages, stage.id).StageMetaData = stage;
             }
             return visualizer;
         }
 
-        static RenderImage RenderImage(GameObject parent, string name)
+        static RenderImage LocalRenderImage(GameObject parent, string name)
         {
             GameObject go = Part(parent, name);
             go.SetActive(false);
@@ -651,7 +650,6 @@ namespace Host
                 modeData.SetValue(data, i);
             }
             Set(popup, "_modeData", modeData);
-            YesCloses(screen);
         }
     }
 }
