@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using FileSystem;
+using Melvorio;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The extras and options screens of the menu scene, as the program starts it, driven by the keyboard.
+    public class ExtrasTests
+    {
+        static MenuSystem sys;
+
+        // The program's start in a fresh data folder, run to the main menu.
+        static void Start()
+        {
+            Fresh();
+            Host.Program.Start();
+            Player.Frame();
+            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+            Until(() => sys.CurrentScreen() == "mainmenu");
+        }
+
+        // No keys held, no controllers, the arrow keys. The files are made once a process: the options that other
+        // tests wrote go first, and none are loaded yet.
+        static void Fresh()
+        {
+            Player.Reset();
+            InputFeed.Reset();
+            Controllers.ClearControllers();
+            KeyboardController.controlKeysChosen = 0;
+            Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
+            if (Filesystem.Current.Exists("opts.dat"))
+            {
+                Filesystem.Current.Delete("opts.dat");
+            }
+            typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+        }
+
+        static void Until(Func<bool> done, int frames = 300)
+        {
+            for (int i = 0; i < frames && !done(); i++)
+            {
+                Player.Frame();
+            }
+            Assert.True(done());
+        }
+
+        static MenuScreen Present(string id)
+        {
+            MenuScreen screen = null;
+            Until(() => (screen = sys.GetPresentScreen()) != null && screen.name.StartsWith(id + "(") && screen.CurrentState == MenuScreen.State.Present);
+            return screen;
+        }
+
+        // A key down for a frame, then up for two.
+        static void Press(KeyCode key)
+        {
+            InputFeed.SetKey(key, true);
+            Player.Frame();
+            InputFeed.SetKey(key, false);
+            Player.Frame();
+            Player.Frame();
+        }
+
+        // Focuses the named item of the screen's first flow and presses Yes on it.
+        static void Choose(MenuScreen screen, string item)
+        {
+            var flow = screen.GetComponentInChildren<MenuInputFlow>();
+            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+            Press(KeyCode.Space);
+        }
+
+        [Fact]
+        public void TheGalleryShowsTheUnlockedPictureFirstOpensItAndKeepsTheLockedOneLocked()
+        {
+            Start();
+            Choose(Present("mainmenu"), "extras");
+            Choose(Present("extras"), "gallery");
+            var screen = Present("gallery");
+            Player.Frame();
+            var slots = screen.GetComponentsInChildren<GallerySlot>();
+            Assert.Equal(new[] { Host.GameData.GalleryRender, Host.GameData.GallerySnapshot }, slots.Select(s => s.galleryPictureData.ID));
+            Assert.False(slots[0].transform.Find("Lock").gameObject.activeSelf);
+            Assert.True(slots[1].transform.Find("Lock").gameObject.activeSelf);
+            var picture = screen.transform.Find("Picture").GetComponent<SetSlotPortrait>();
+            var flow = slots[0].GetComponentInParent<MenuInputFlow>();
+
+            flow.SetFocus(slots[1].GetComponent<MenuUpdatable>());
+            Press(KeyCode.Space);
+            Assert.False(picture.gameObject.activeSelf);
+            flow.SetFocus(slots[0].GetComponent<MenuUpdatable>());
+            Press(KeyCode.Space);
+            Assert.True(picture.gameObject.activeSelf);
+            Assert.Same(Resources.Load<Texture2D>("Gallery/" + Host.GameData.GalleryRender), picture.rawImage.texture);
+            Press(KeyCode.Backspace);
+            Assert.False(picture.gameObject.activeSelf);
+            Assert.Equal("gallery", sys.CurrentScreen());
+            Press(KeyCode.Backspace);
+            Present("extras");
+        }
+
+        [Fact]
+        public void TheCreditsRollUpAndGoBackToTheExtras()
+        {
+            Start();
+            sys.RequestSwitchScreen("credits");
+            var roll = (RectTransform)Present("credits").transform.Find("Canvas/Credits");
+            float y = roll.localPosition.y;
+            Player.Frame();
+            Assert.True(roll.localPosition.y > y);
+            Until(() => sys.CurrentScreen() == "extras");
+        }
+
+        [Fact]
+        public void TheJukeboxPlaysAndStopsATrackOnTheMusicPlayer()
+        {
+            Start();
+            sys.RequestSwitchScreen("jukebox");
+            var row = Present("jukebox").GetComponentInChildren<JukeboxButton>();
+            Assert.Equal(Host.GameData.MusicId, row.transform.Find("Name").GetComponent<TMPro.TMP_Text>().text);
+            Assert.True(GameMusicSystem.TryGetInstance(out GameMusicSystem music));
+            Press(KeyCode.Space);
+            Assert.Equal(Host.GameData.MusicId, music.CurrentMusicID);
+            AudioSource source = music.GetComponentsInChildren<AudioSource>()[0];
+            Assert.Same(Resources.Load<GameMusic>("Music/" + Host.GameData.MusicId).clip, source.clip);
+            Assert.True(source.isPlaying);
+            Assert.True(row.IsPlaying());
+            Press(KeyCode.Space);
+            Assert.Equal("", music.CurrentMusicID);
+            Assert.False(source.isPlaying);
+            Press(KeyCode.Backspace);
+            Present("extras");
+        }
+
+        [Fact]
+        public void TheTutorialPagesThroughItsSlides()
+        {
+            Start();
+            sys.RequestSwitchScreen("newtutorial");
+            var page = Present("newtutorial").transform.Find("_pageNumberText").GetComponent<TMPro.TMP_Text>();
+            Assert.Equal("1/2", page.text);
+            Press(KeyCode.RightArrow);
+            Assert.Equal("2/2", page.text);
+            Press(KeyCode.RightArrow);
+            Assert.Equal("1/2", page.text);
+        }
+
+        // A key script: each key pressed for a frame, three frames apart, from the given frame on.
+        static string Keys(string dir, string name, int frame, params string[] keys)
+        {
+            var lines = new List<string>();
+            foreach (string key in keys)
+            {
+                lines.Add(frame + " " + key + " down");
+                lines.Add(frame + 1 + " " + key + " up");
+                frame += 3;
+            }
+            string path = Path.Combine(dir, name);
+            File.AppendAllLines(path, lines);
+            return path;
+        }
+
+        // From the host's start with a key script: on the options screen the master volume down twice, the quality
+        // down once, the keyboard's next key set (WASD), then No saves them and goes back. Started again, the
+        // options are read from opts.dat and shown, and the menu moves with the key set chosen.
+        [Fact]
+        public void OptionsChangedAreSavedAndShownAgainAfterARestart()
+        {
+            Fresh();
+            string dir = Player.PersistentDataPath;
+            Directory.CreateDirectory(dir);
+            string[] down = Enumerable.Repeat("DownArrow", 4).ToArray();
+            Keys(dir, "first.txt", 60, down.Append("Space").ToArray());
+            string first = Keys(dir, "first.txt", 120, new[] { "DownArrow", "LeftArrow", "LeftArrow" }.Concat(down).Append("LeftArrow")
+                .Concat(Enumerable.Repeat("DownArrow", 7)).Append("Space").Append("Backspace").ToArray());
+            string second = Keys(dir, "second.txt", 60, "S", "S", "S", "S", "Space");
+            try
+            {
+                Assert.Equal(0, Host.Program.Run(new[] { "--keys", first, "--data", dir, "--frames", "240" }));
+                Assert.Equal(1, KeyboardController.controlKeysChosen);
+                Assert.True(Filesystem.Current.Exists("opts.dat"));
+
+                // A new process: the options not loaded yet, the quality at the player's default.
+                QualitySettings.SetQualityLevel(2, true);
+                typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+                Player.Reset();
+                InputFeed.Reset();
+                Controllers.ClearControllers();
+                Assert.Equal(0, Host.Program.Run(new[] { "--keys", second, "--data", dir, "--frames", "150" }));
+                var screen = UnityEngine.Object.FindObjectOfType<MainOptionsScreen>().transform;
+                Assert.Equal(0.8f, screen.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
+                Assert.Equal(1, QualitySettings.GetQualityLevel());
+                Assert.Equal(1, screen.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
+                Assert.True(SaveFile.Instance.TryReadObject("controls", "statickeyboard", out object keys));
+                Assert.Equal(1, GameParse.GetInt(((Dictionary<string, object>)keys)["kc"]));
+            }
+            finally
+            {
+                // The next tests find the arrow keys and the default quality.
+                KeyboardController.controlKeysChosen = 0;
+                KeyboardController.SaveStaticKeyboardSettings();
+                QualitySettings.SetQualityLevel(2, true);
+            }
+        }
+
+        // The graphics, sound and language screens under the options write what changed when they close.
+        [Fact]
+        public void TheGraphicsSoundAndLanguageScreensWriteTheirChangesWhenClosed()
+        {
+            Start();
+            QualitySettings.SetQualityLevel(2, true);
+            sys.RequestSwitchScreen("options");
+            Choose(Present("options"), "soundoptions");
+            var sound = Present("soundoptions");
+            sound.GetComponentInChildren<MenuInputFlow>().SetFocus(sound.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVol"));
+            Press(KeyCode.LeftArrow);
+            Press(KeyCode.Backspace);
+            Choose(Present("options"), "graphicsoptions");
+            var graphics = Present("graphicsoptions");
+            graphics.GetComponentInChildren<MenuInputFlow>().SetFocus(graphics.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
+            Press(KeyCode.LeftArrow);
+            Press(KeyCode.Backspace);
+            Choose(Present("options"), "langoptions");
+            var lang = Present("langoptions");
+            Assert.Equal(new[] { "eng" }, lang.GetComponentsInChildren<LangListItem>().Select(l => l.Data.code));
+            Press(KeyCode.Space);
+            Press(KeyCode.Backspace);
+            Present("options");
+
+            QualitySettings.SetQualityLevel(2, true);
+            OptionsSystem.ForceOptionsReload();
+            Assert.Equal(0.9f, OptionsSystem.Instance.Sound.MasterVolume, 3);
+            Assert.Equal(1, QualitySettings.GetQualityLevel());
+            Assert.Equal("eng", OptionsSystem.Instance.Language.Language);
+        }
+    }
+}
