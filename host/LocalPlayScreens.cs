@@ -357,8 +357,8 @@ namespace Host
             return cursor;
         }
 
-        // A player slot in a row under the tiles: its state toggle above, the controls and appearance buttons
-        // below, its token, and the bindings window of its player.
+        // A player slot in a row under the tiles: its state toggle above, the skin, colour, controls and CPU
+        // character buttons below, its token, and the bindings window of its player.
         static PlayerSlotContainer PlayerSlot(GameObject canvas, SetUpGame setup, CursorMovement cursor, EditBindingContainer bindingRow, int i)
         {
             GameObject go = At(canvas, "PlayerSlot" + i, -450f + 300f * i, -250f);
@@ -410,9 +410,14 @@ namespace Host
             slot.playerToken.circleCollider2D = tokenArea;
             Set(slot.playerToken, "playerNumberText", LocalText(token, "Number"));
 
-            var skin = At(go, "Skin", -100f, -100f);
-            CursorTarget(skin, 40f);
-            Set(skin.AddComponent<SetAppreanceButton>(), "playerSlot", slot);
+            foreach (var mode in new[] { SetAppreanceButton.Mode.Skin, SetAppreanceButton.Mode.Color })
+            {
+                var appearance = At(go, mode.ToString(), -100f, mode == SetAppreanceButton.Mode.Skin ? -100f : -200f);
+                CursorTarget(appearance, 40f);
+                var button = appearance.AddComponent<SetAppreanceButton>();
+                Set(button, "playerSlot", slot);
+                Set(button, "mode", mode);
+            }
             var cpuCharacter = At(go, "CpuCharacter", 100f, -100f);
             CursorTarget(cpuCharacter, 40f);
             Set(cpuCharacter.AddComponent<ChangeCPUChar>(), "_slot", slot);
