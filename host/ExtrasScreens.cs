@@ -27,6 +27,16 @@ namespace Host
                         Button<SwitchMenuScreen>(extras, item).switchScreenId = item;
                     }
                     break;
+                case "replays":
+                    Replays(holder, screen);
+                    break;
+                case "deletereplaypopup":
+                    var delete = Add<DeleteReplayPopup>(screen, go);
+                    var choice = Flow(screen);
+                    Set(delete, "menuInutFlow", choice);
+                    Set(delete, "onPressedCancel", Button<MenuActionFunc>(choice, "Cancel"));
+                    Set(delete, "onPressedConfirm", Button<MenuActionFunc>(choice, "Confirm"));
+                    break;
                 case "gallery":
                     Gallery(holder, screen);
                     break;
@@ -35,6 +45,12 @@ namespace Host
                     break;
                 case "jukebox":
                     Jukebox(holder, screen);
+                    break;
+                case "movesselect":
+                    MovesSelect(holder, screen);
+                    break;
+                case "moves":
+                    Moves(holder, screen);
                     break;
                 case "newtutorial":
                     Tutorial(screen);
@@ -74,6 +90,132 @@ namespace Host
                     Set(lang, "_listItem", Asset(listItem, "Menus/langoptions/LangListItem"));
                     break;
             }
+        }
+
+        // The replays: a row for each replay file, oldest first; Yes plays it back behind the versus screen with
+        // the screen's own runner, Opt1 asks to delete the focused one.
+        static void Replays(GameObject holder, MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            var replays = Add<ReplaysScreen>(screen, go);
+            replays.GameMetaData = MatchData.Meta;
+            var list = Flow(screen);
+            Set(replays, "replayButtonsParent", list.transform);
+            Set(replays, "menuInputFlow", list);
+            Set(replays, "menuScreen", screen);
+            Set(replays, "menuUI", go.transform.Find("Canvas").gameObject);
+            var ingame = Part(go, "ReplayMenu");
+            ingame.SetActive(false);
+            Set(replays, "replayIngameMenu", ingame);
+            Set(replays, "loadScreenPrefab", Resources.Load<LoadScreen>("Menus/loading"));
+            Set(replays, "loadScreenParent", Part(go, "LoadScreen").transform);
+            var delete = go.AddComponent<MenuActionFunc>();
+            Set(replays, "onPressedDelete", delete);
+            screen.standardActions = new[]
+            {
+                screen.standardActions[0],
+                new MenuScreen.StandardMenuAction
+                {
+                    btn = MenuScreen.StandardMenuAction.MenuButton.Opt1, act = MenuScreen.StandardMenuAction.MenuAction.MenuAction,
+                    action = delete
+                }
+            };
+            Set(replays, "musicChanger", Add<MusicChanger>(screen, go));
+            Set(replays, "replaysGO", Part(go, "Replays"));
+            Set(replays, "noReplaysGO", Part(go, "NoReplays"));
+
+            // The runner the replays play on, with the camera and anchors of its UI, as the scene's runner has.
+            var runnerGo = Part(go, "ReplayRunner");
+            var runner = runnerGo.AddComponent<GameRunner>();
+            Set(runner, "spawnGame", Resources.Load<GameInstance>("Prefabs/game"));
+            Set(runner, "setup", runnerGo.AddComponent<GameSetup>());
+            runner.ui = Part(runnerGo, "GameUI").AddComponent<GameUI>();
+            Set(runner.ui, "uiCam", Part(runner.ui.gameObject, "UICamera").AddComponent<Camera>());
+            foreach (string anchor in System.Enum.GetNames(typeof(GameUI.Anchor)))
+            {
+                Set(runner.ui, anchor, Part(runner.ui.gameObject, anchor).transform);
+            }
+            runner.gameSettings = ScriptableObject.CreateInstance<GPSHolder>();
+            Set(replays, "replayRunner", runner);
+
+            var row = Child(holder, "ReplayButton");
+            var button = row.AddComponent<ReplayButton>();
+            Set(button, "onPressed", FlowButton(row));
+            Set(button, "modeText", LocalTmp(row, "Mode"));
+            Set(button, "dateText", LocalTmp(row, "Date"));
+            Set(button, "stageRenderVisualizer", LocalVisualizer(row, "Stage", RenderVisualizer.RenderSize.Small));
+            Set(button, "characterPortraitsParent", Part(row, "Portraits").transform);
+            var portrait = Child(holder, "ReplayCharacterPortrait").AddComponent<ReplayCharacterPortrait>();
+            Set(portrait, "characterRenderVisualizer", LocalVisualizer(portrait.gameObject, "Render", RenderVisualizer.RenderSize.Small));
+            Set(portrait, "characterBackgroundSlotPortrait", LocalPortrait(portrait.gameObject, "Background"));
+            Set(button, "replayCharacterPortraitPrefab", Asset(portrait, "Menus/replays/ReplayCharacterPortrait"));
+            Set(replays, "replayButtonPrefab", Asset(button, "Menus/replays/ReplayButton"));
+        }
+
+        // The moves list's character choice: a slot for each playable character in rows of four, and the focused
+        // one's render, background and name; Yes shows its moves.
+        static void MovesSelect(GameObject holder, MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            var select = Add<MovesCharacterSelect>(screen, go);
+            Set(select, "gameMetaData", MatchData.Meta);
+            var grid = Flow(screen);
+            var rows = new System.Collections.Generic.List<HorizontalLayoutGroup>();
+            for (int i = 0; i < 2; i++)
+            {
+                rows.Add(At(grid.gameObject, "Row" + i, 0f, -200f * i).AddComponent<HorizontalLayoutGroup>());
+            }
+            Set(select, "rowsList", rows);
+            Set(select, "rowConstraintCount", 4);
+            Set(select, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Large));
+            Set(select, "characterBackground", LocalPortrait(go, "Background"));
+            Set(select, "characterNameText", LocalTmp(go, "Name"));
+
+            var slotGo = Child(holder, "MovesCharacterSlot");
+            var slot = slotGo.AddComponent<MovesCharacterSlot>();
+            Set(slot, "onPressed", FlowButton(slotGo));
+            slotGo.GetComponent<MenuButton>().focus = new MenuFocusable[] { slot };
+            Set(slot, "characterRenderVisualizer", LocalVisualizer(slotGo, "Render", RenderVisualizer.RenderSize.Small));
+            Set(slot, "characterBackground", LocalPortrait(slotGo, "Background"));
+            Set(select, "movesCharacterSlot", Asset(slot, "Menus/movesselect/MovesCharacterSlot"));
+        }
+
+        // The moves list of the character chosen: a row for each of its moves, with the input's icon, picture, name
+        // and description. The fighter's moves: its attack on the ground and in the air (the game's move texts are
+        // not part of these scripts).
+        static void Moves(GameObject holder, MenuScreen screen)
+        {
+            GameObject go = screen.gameObject;
+            var moves = Add<MovesScreen>(screen, go);
+            Set(moves, "gameMetaData", MatchData.Meta);
+            var data = ScriptableObject.CreateInstance<MovesMetaData>();
+            data.CharacterMovesDataList = new[]
+            {
+                new MovesMetaData.CharacterMovesData
+                {
+                    CharacterId = MatchData.CharId,
+                    MovesList = new[] { MovesMetaData.MoveInput.LightNeutral, MovesMetaData.MoveInput.LightNeutralAir }.Select(input =>
+                        new MovesMetaData.MoveMetaData { Input = input, ImagePath = "", LocalizationName = "", LocalizationDescription = "" }).ToArray()
+                }
+            };
+            Set(moves, "movesMetaData", data);
+            Set(moves, "movesParent", Part(go, "Moves").transform);
+            Set(moves, "characterNameText", LocalTmp(go, "Name"));
+
+            var button = Child(holder, "MoveButton").AddComponent<MoveButton>();
+            var control = Part(button.gameObject, "Input").AddComponent<MoveButtonControl>();
+            foreach (string input in System.Enum.GetNames(typeof(MovesMetaData.MoveInput)))
+            {
+                var icon = Part(control.gameObject, input);
+                icon.SetActive(false);
+                Set(control, input, icon);
+            }
+            Set(button, "moveButtonControl", control);
+            Set(button, "movePortrait", LocalPortrait(button.gameObject, "Picture"));
+            Set(button, "nameText", LocalTmp(button.gameObject, "Name"));
+            Set(button, "nameDescription", LocalTmp(button.gameObject, "Description"));
+            Set(button, "descriptionlessNamePosition", Part(button.gameObject, "NameOnly").transform);
+            Set(moves, "moveButton", Asset(button, "Menus/moves/MoveButton"));
         }
 
         // The gallery: pages of 3 rows of 5 slots, the render and snapshot lists of the shop's items with a picture

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FileSystem;
 using Melvorio;
 using UnityEngine;
@@ -41,10 +43,20 @@ namespace Game.Tests
             typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
         }
 
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        static double lastFrame;
+
+        // Frames at 60 a second of the wall clock, as the player runs them: GameRunner paces a match by it, and the
+        // replays screen waits a second of it before a replay.
         static void Until(Func<bool> done, int frames = 300)
         {
             for (int i = 0; i < frames && !done(); i++)
             {
+                while (clock.Elapsed.TotalSeconds < lastFrame + 1.0 / 60.0)
+                {
+                    Thread.Sleep(1);
+                }
+                lastFrame = clock.Elapsed.TotalSeconds;
                 Player.Frame();
             }
             Assert.True(done());
@@ -55,6 +67,13 @@ namespace Game.Tests
             MenuScreen screen = null;
             Until(() => (screen = sys.GetPresentScreen()) != null && screen.name.StartsWith(id + "(") && screen.CurrentState == MenuScreen.State.Present);
             return screen;
+        }
+
+        sealed class Events : IGameEvents
+        {
+            public IGameResult ended;
+            public void GameStarted(GameRunner runner) { }
+            public void GameEnded(IGameResult results) { ended = results; }
         }
 
         // A key down for a frame, then up for two.
@@ -73,6 +92,66 @@ namespace Game.Tests
             var flow = screen.GetComponentInChildren<MenuInputFlow>();
             flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
             Press(KeyCode.Space);
+        }
+
+        // A timed match recorded, the keyboard's fighter walking right; its replay saved by the save-replay popup is
+        // listed, played back with the replays screen's runner to the same places, and deleted through the delete
+        // popup.
+        [Fact]
+        public void AReplaySavedAfterAMatchIsListedPlayedBackToTheSameResultAndDeleted()
+        {
+            Start();
+            // The files are made once a process: the replays that other tests left go first.
+            var names = new List<string>();
+            ReplayFiles.GetReplayList(names, new List<ReplayData.ReplaySaveHeader>());
+            names.ForEach(ReplayFiles.DeleteReplay);
+            var start = UnityEngine.Object.FindObjectOfType<GameStartScript>();
+            var keyboard = Controllers.GetControllers().OfType<KeyboardController>().Single();
+            keyboard.AssignDefaults();
+            var mode = GameModeSetup.ModeConfig.Default;
+            mode.mode = GameModeSetup.Mode.Timed;
+            mode.timeFrames = 90;
+            var players = new[]
+            {
+                new GameSetup.PlayerData(keyboard, start.gmd.characterMetas[0], 0, 0, 0, null),
+                new GameSetup.PlayerData(ComputerController.GetCPUCtrl(1, 1), start.gmd.characterMetas[0], Host.MatchData.SkinId, 1, 1, null),
+            };
+            var events = new Events();
+            InputFeed.SetKey(KeyCode.RightArrow, true);
+            start.StartGameLoadScreen(new GameStartScript.Config(mode, default, 42, true), new GameSetup.StageData(start.gmd.stageMetas[0]), players, events);
+            GameRunner match = start.runner;
+            Until(() => match.SpawnedGame != null && match.SpawnedMode.Done(match, match.SpawnedGame), 900);
+            var recorded = new[] { match.SpawnedMode.GetPlayerAgent(0).GetPosition(), match.SpawnedMode.GetPlayerAgent(1).GetPosition() };
+            Assert.True(recorded[0].x > -5f);
+            Until(() => events.ended != null, 300);
+            InputFeed.SetKey(KeyCode.RightArrow, false);
+            events.ended.Clear();
+            // The match's replay saved as the results screen saves it, over the extras menu.
+            sys.RequestSwitchScreen("extras");
+            Present("extras");
+            sys.RequestPopupScreen("savereplaypopup");
+            Present("savereplaypopup");
+            Press(KeyCode.Backspace);
+            Choose(Present("extras"), "replays");
+            var screen = Present("replays");
+            var row = screen.GetComponentsInChildren<ReplayButton>().Single();
+            Assert.Equal(GameModeSetup.Mode.Timed, row.Mode);
+            Assert.True(screen.transform.Find("Replays").gameObject.activeSelf);
+            Press(KeyCode.Space);
+            var runner = screen.GetComponentInChildren<GameRunner>();
+            Until(() => runner.SpawnedGame != null && runner.SpawnedMode.Done(runner, runner.SpawnedGame), 1200);
+            Assert.Equal(recorded, new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() });
+            Until(() => runner.SpawnedGame == null && screen.ConsumingInputs, 300);
+
+            Press(KeyCode.V);
+            Present("deletereplaypopup");
+            Choose(sys.GetPresentScreen(), "Confirm");
+            Present("replays");
+            Assert.Empty(screen.GetComponentsInChildren<ReplayButton>());
+            Assert.True(screen.transform.Find("NoReplays").gameObject.activeSelf);
+            names.Clear();
+            ReplayFiles.GetReplayList(names, new List<ReplayData.ReplaySaveHeader>());
+            Assert.Empty(names);
         }
 
         [Fact]
@@ -135,6 +214,24 @@ namespace Game.Tests
             Assert.False(source.isPlaying);
             Press(KeyCode.Backspace);
             Present("extras");
+        }
+
+        [Fact]
+        public void TheMovesListShowsTheMovesOfTheCharacterChosen()
+        {
+            Start();
+            sys.RequestSwitchScreen("movesselect");
+            var select = Present("movesselect");
+            var slot = select.GetComponentsInChildren<MovesCharacterSlot>().Single();
+            Choose(select, slot.name);
+            var moves = Present("moves");
+            Assert.Equal(Host.MatchData.CharId, sys.sharedState.MovesMenuChosenCharacter.id);
+            var buttons = moves.GetComponentsInChildren<MoveButton>();
+            Assert.Equal(2, buttons.Length);
+            Assert.True(buttons[0].transform.Find("Input/LightNeutral").gameObject.activeSelf);
+            Assert.True(buttons[1].transform.Find("Input/LightNeutralAir").gameObject.activeSelf);
+            Press(KeyCode.Backspace);
+            Present("movesselect");
         }
 
         [Fact]
