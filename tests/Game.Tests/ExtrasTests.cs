@@ -94,6 +94,23 @@ namespace Game.Tests
             Press(KeyCode.Space);
         }
 
+        // The fighters' places. At its end a match runs on in slow motion (each frame's step 0.95 of the last) for the
+        // two seconds before its results, so the places there are the same within a hundredth whatever the frames
+        // that the wall clock gave it.
+        static Vector3[] EndPlaces(GameRunner runner, Func<bool> over)
+        {
+            Vector3[] places = null;
+            Until(() =>
+            {
+                if (runner.SpawnedGame != null && runner.SpawnedMode.Done(runner, runner.SpawnedGame))
+                {
+                    places = new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() };
+                }
+                return places != null && over();
+            }, 1500);
+            return places;
+        }
+
         // A timed match recorded, the keyboard's fighter walking right; its replay saved by the save-replay popup is
         // listed, played back with the replays screen's runner to the same places, and deleted through the delete
         // popup.
@@ -120,10 +137,8 @@ namespace Game.Tests
             InputFeed.SetKey(KeyCode.RightArrow, true);
             start.StartGameLoadScreen(new GameStartScript.Config(mode, default, 42, true), new GameSetup.StageData(start.gmd.stageMetas[0]), players, events);
             GameRunner match = start.runner;
-            Until(() => match.SpawnedGame != null && match.SpawnedMode.Done(match, match.SpawnedGame), 900);
-            var recorded = new[] { match.SpawnedMode.GetPlayerAgent(0).GetPosition(), match.SpawnedMode.GetPlayerAgent(1).GetPosition() };
+            Vector3[] recorded = EndPlaces(match, () => events.ended != null);
             Assert.True(recorded[0].x > -5f);
-            Until(() => events.ended != null, 300);
             InputFeed.SetKey(KeyCode.RightArrow, false);
             events.ended.Clear();
             // The match's replay saved as the results screen saves it, over the extras menu.
@@ -139,9 +154,12 @@ namespace Game.Tests
             Assert.True(screen.transform.Find("Replays").gameObject.activeSelf);
             Press(KeyCode.Space);
             var runner = screen.GetComponentInChildren<GameRunner>();
-            Until(() => runner.SpawnedGame != null && runner.SpawnedMode.Done(runner, runner.SpawnedGame), 1200);
-            Assert.Equal(recorded, new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() });
-            Until(() => runner.SpawnedGame == null && screen.ConsumingInputs, 300);
+            Vector3[] played = EndPlaces(runner, () => runner.SpawnedGame == null && screen.ConsumingInputs);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(recorded[i].x, played[i].x, 2);
+                Assert.Equal(recorded[i].y, played[i].y, 2);
+            }
 
             Press(KeyCode.V);
             Present("deletereplaypopup");
