@@ -67,15 +67,7 @@ namespace Host
             start.modesetup.stocks = new GameObject("stocks").AddComponent<GameModeStocks>();
             start.modesetup.sports = new GameObject("sports").AddComponent<GameModeSports>();
 
-            var character = ScriptableObject.CreateInstance<CharacterMetaData>();
-            character.id = CharId;
-            character.skins = new[] { new CharacterMetaData.CharacterSkinMetaData { id = SkinId, resMiniPortraits = new string[4] } };
-            var stage = ScriptableObject.CreateInstance<StageMetaData>();
-            stage.id = StageId;
-            stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
-            start.gmd = ScriptableObject.CreateInstance<GameMetaData>();
-            start.gmd.characterMetas = new[] { character };
-            start.gmd.stageMetas = new[] { stage };
+            start.gmd = Meta;
             start.gmd.itemMeta = Items;
             start.uiColors = ScriptableObject.CreateInstance<UIColorsData>();
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
@@ -84,6 +76,41 @@ namespace Host
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
             MenuScene.MatchUI(start);
             ArcadeData.AddTo(menu, start);
+        }
+
+        static GameMetaData meta;
+
+        // The game's metadata asset, which the start script and the menus share: the fighter with its announcer
+        // names and its skin in four colours (names, and blank portraits), and the stage.
+        public static GameMetaData Meta
+        {
+            get
+            {
+                if (meta == null)
+                {
+                    var character = ScriptableObject.CreateInstance<CharacterMetaData>();
+                    character.id = CharId;
+                    character.locName = CharId;
+                    character.charNameAnnouncerId = "announcer_" + CharId;
+                    character.charNameAnnouncerExclamationId = "announcer_" + CharId + "_exclamation";
+                    character.skins = new[]
+                    {
+                        new CharacterMetaData.CharacterSkinMetaData
+                        {
+                            id = SkinId, locNames = new[] { SkinId + "_0", SkinId + "_1", SkinId + "_2", SkinId + "_3" },
+                            resPortraits = new string[4], resMediumPortraits = new string[4], resMiniPortraits = new string[4]
+                        }
+                    };
+                    var stage = ScriptableObject.CreateInstance<StageMetaData>();
+                    stage.id = StageId;
+                    stage.locName = StageId;
+                    stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
+                    meta = ScriptableObject.CreateInstance<GameMetaData>();
+                    meta.characterMetas = new[] { character };
+                    meta.stageMetas = new[] { stage };
+                }
+                return meta;
+            }
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at = default)

@@ -187,6 +187,10 @@ namespace Melvorio
                 if (kls.counter < 0) {
                     keepLoaded.RemoveAt(i);
                     keepCount--;
+                    // The entries after it move down a place, the one that may load next with them.
+                    if (i < loadCounter) {
+                        loadCounter--;
+                    }
                 } else {
                     keepIdsLoaded.Add(kls.id);
                     keepLoaded[i] = kls;
@@ -199,6 +203,10 @@ namespace Melvorio
                     ls.op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive);
                     ls.op.allowSceneActivation = true;
                     ls.phase = LoadPhase.Loading;
+                }
+                else if (ls != null && ls.phase == LoadPhase.Loaded) {
+                    // Still loaded from an earlier batch (the counter restarts at 0): the next entry may load.
+                    loadCounter++;
                 }
             }
             
