@@ -125,28 +125,15 @@ namespace Host
         }
 
         // The scene's arcade objects: the arcade mode beside the others, its matches a minute long (more stocks left
-        // wins when the time is up); the match UI, which the dialogue UI adds once it is done; what the host's fighter unlocks by clearing the arcade; and, now that the scene's metadata
-        // exists, the arcade screen's roster and a render of each stage on its ladder cards.
-        public static void AddTo(MenuSystem menu, GameStartScript start)
+        // wins when the time is up); the match UI, which the dialogue UI adds once it is done; and what the host's
+        // fighter unlocks by clearing the arcade.
+        public static void AddTo(GameStartScript start)
         {
             var arcade = start.modesetup.arcade = new GameObject("arcade").AddComponent<GameModeArcade>();
             arcade.timed = true;
             arcade.playForTimeFrames = 60 * 60;
             Resources.Load<ArcadeDialogueUI>("Prefabs/ArcadeDialogueUI").spawnUIarr = start.spawnUIarr;
             start.gmd.characterMetas[0].arcadeUnlocks = new[] { UnlockKey };
-            var screen = Resources.Load<ArcadeProgressScreen>("Menus/arcade");
-            MenuScene.Set(screen, "_metadata", Roster(start.gmd));
-            foreach (var card in screen.GetComponentsInChildren<ArcadeChallenge>())
-            {
-                foreach (var stage in start.gmd.stageMetas)
-                {
-                    var render = MenuScene.Child(card.stage.transform.Find("Stages").gameObject, stage.id).AddComponent<RenderImage>();
-                    render.StageMetaData = stage;
-                    MenuScene.Set(render, "rawImage", render.gameObject.AddComponent<RawImage>());
-                    MenuScene.Set(render, "image", render.gameObject.AddComponent<Image>());
-                    MenuScene.Set(render, "resourceTexture", render.gameObject.AddComponent<ResourceTextureMB>());
-                }
-            }
         }
 
         // What the arcade results list as just unlocked: the render of the host's fighter, unlocked by UnlockKey.

@@ -1,9 +1,12 @@
 // The arcade's screens, built the way MenuScene builds the others: the arcade run (its ladder of cards, a timeline,
-// the player's portrait), the arcade results and the game over screen, with the widgets and data their classes read
-// and no art. The roster that the run reads comes with the scene's metadata (ArcadeData.AddTo).
+// the player's portrait), the arcade parts of character select, the arcade results and the game over screen, with
+// the widgets and data their classes read and no art.
+using System.Linq;
+using System.Reflection;
 using Melvorio;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityStandIn;
 using Object = UnityEngine.Object;
@@ -37,15 +40,16 @@ namespace Host
                     Set(positioner, "markOffset", new Vector3(400f, 0f, 0f));
                     Set(positioner, "panTime", 0.5f);
                     Set(progress, "_markPositioner", positioner);
+                    Set(progress, "_metadata", ArcadeData.Roster(MatchData.Meta));
                     var mark = Child(marks, "Mark").AddComponent<ArcadeProgressMark>();
                     foreach (var field in new[] { "singleChallenge", "choiceChallenge0", "choiceChallenge1" })
                     {
-                        Set(mark, field, Card(mark.gameObject, field, progress));
+                        Set(mark, field, Card(mark.gameObject, field, progress, MatchData.Meta.stageMetas));
                     }
                     Set(progress, "_markBase", mark);
                     var player = Child(main, "Player");
                     progress.PlayerTransform = player.transform;
-                    Set(progress, "_playerPortait", Visualizer(player));
+                    Set(progress, "_playerPortait", Visualizer(player, new StageMetaData[0]));
                     var timeline = Child(main, "Timeline");
                     Set(progress, "timelineNodesParent", timeline.transform);
                     Set(progress, "timelineNodesHorizontalLayout", timeline.AddComponent<HorizontalLayoutGroup>());
@@ -64,6 +68,24 @@ namespace Host
                     Player.RegisterResource("Prefabs/ArcadeDialogueUI", dialogue);
                     Set(progress, "spawnArcadeDialogueUI", dialogue);
                     Set(progress, "_endGameUI", Resources.Load<GameUIObject>("Prefabs/GameEndUI"));
+                    break;
+                case "charselect":
+                    // In arcade, character select shows the difficulty, and two arrows, shown only in arcade, change it.
+                    var setup = go.GetComponent<SetUpGame>();
+                    setup.ArcadeDifficultySettings = ArcadeData.DifficultySettings();
+                    var arrows = Child(go.transform.Find("Canvas").gameObject, "ArcadeDifficultyArrows");
+                    arrows.SetActive(false);
+                    var modeObjects = go.GetComponent<SetCharacterSelectMode>();
+                    var arcadeObjects = typeof(SetCharacterSelectMode).GetField("arcadeBattleObjects", BindingFlags.Instance | BindingFlags.NonPublic);
+                    arcadeObjects.SetValue(modeObjects, ((GameObject[])arcadeObjects.GetValue(modeObjects)).Append(arrows).ToArray());
+                    foreach (var (name, x, change) in new[] { ("Easier", -150f, (UnityAction)setup.DecreaseArcadeDifficulty), ("Harder", 150f, setup.IncreaseArcadeDifficulty) })
+                    {
+                        var arrow = At(arrows, name, x, -350f);
+                        CursorTarget(arrow, 40f);
+                        var clicked = new UnityEvent();
+                        clicked.AddListener(change);
+                        Set(arrow.AddComponent<MenuActionSendEvent>(), "_event", clicked);
+                    }
                     break;
                 case "arcaderesultscreen":
                     var results = Add<ResultsArcadeUIManager>(screen, go);
@@ -113,9 +135,9 @@ namespace Host
             }
         }
 
-        // A ladder card: its button, the stage and opponent it shows, the marks of its state, a place for the player's
-        // marker.
-        static ArcadeChallenge Card(GameObject parent, string name, ArcadeProgressScreen progress)
+        // A ladder card: its button, the stage (a render of each) and opponent it shows, the marks of its state, a place
+        // for the player's marker.
+        static ArcadeChallenge Card(GameObject parent, string name, ArcadeProgressScreen progress, StageMetaData[] stages)
         {
             var go = Child(parent, name);
             var card = go.AddComponent<ArcadeChallenge>();
@@ -124,8 +146,8 @@ namespace Host
             card.onSelect = go.AddComponent<MenuActionFunc>();
             card.button.act = card.onSelect;
             card.hide = Child(go, "Card");
-            card.stage = Visualizer(Child(card.hide, "Stage"));
-            card.opponent = Visualizer(Child(card.hide, "Opponent"));
+            card.stage = Visualizer(Child(card.hide, "Stage"), stages);
+            card.opponent = Visualizer(Child(card.hide, "Opponent"), new StageMetaData[0]);
             card.playerTransform = Child(card.hide, "Player").transform;
             card.TrophyTag = Child(card.hide, "Trophy");
             card.Gradient = Child(card.hide, "Gradient");
@@ -133,14 +155,24 @@ namespace Host
             return card;
         }
 
-        // Shows a character or stage render by resource path; the renders go under Characters and Stages.
-        static RenderVisualizer Visualizer(GameObject go)
+        // Shows a character or stage render by resource path: the renders of these stages go under Stages, none under
+        // Characters.
+        static RenderVisualizer Visualizer(GameObject go, StageMetaData[] stages)
         {
             var visualizer = go.AddComponent<RenderVisualizer>();
             Set(visualizer, "renderSize", RenderVisualizer.RenderSize.Medium);
             Set(visualizer, "charactersParent", Child(go, "Characters").transform);
-            Set(visualizer, "stagesParent", Child(go, "Stages").transform);
+            var renders = Child(go, "Stages");
+            Set(visualizer, "stagesParent", renders.transform);
             Set(visualizer, "usesPath", true);
+            foreach (var stage in stages)
+            {
+                var render = Child(renders, stage.id).AddComponent<RenderImage>();
+                render.StageMetaData = stage;
+                Set(render, "rawImage", render.gameObject.AddComponent<RawImage>());
+                Set(render, "image", render.gameObject.AddComponent<Image>());
+                Set(render, "resourceTexture", render.gameObject.AddComponent<ResourceTextureMB>());
+            }
             return visualizer;
         }
 

@@ -75,7 +75,7 @@ namespace Host
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
             MenuScene.MatchUI(start);
-            ArcadeData.AddTo(menu, start);
+            ArcadeData.AddTo(start);
         }
 
         static GameMetaData meta;

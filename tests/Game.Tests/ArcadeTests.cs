@@ -1,0 +1,152 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Melvorio;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// Arcade mode as the program starts it (Host.Program.Start: the menu scene, the match and arcade data), played
+    /// from the main menu with the keyboard: character select in arcade mode, the ladder, its matches against the CPU,
+    /// the game over screen, the arcade results and the record in arcaderecords.dat.
+    /// </summary>
+    public class ArcadeTests
+    {
+        static MenuSystem sys;
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        static double lastFrame;
+
+        // One frame of the player loop, 1/60 s after the last, as the match paces itself by the clock.
+        static void Frame()
+        {
+            while (clock.Elapsed.TotalSeconds < lastFrame + 1.0 / 60.0)
+            {
+                Thread.Sleep(1);
+            }
+            lastFrame = clock.Elapsed.TotalSeconds;
+            Player.Frame();
+        }
+
+        static void Until(Func<bool> done, int maxFrames)
+        {
+            for (int n = 0; !done(); n++)
+            {
+                Assert.True(n < maxFrames, "gave up after " + maxFrames + " frames");
+                Frame();
+            }
+        }
+
+        static void Present(string id)
+        {
+            Until(() => sys.GetPresentScreen() is MenuScreen s && s.name == id + "(Clone)" && s.CurrentState == MenuScreen.State.Present, 900);
+        }
+
+        static void Press(KeyCode key)
+        {
+            InputFeed.SetKey(key, true);
+            Frame();
+            InputFeed.SetKey(key, false);
+            Frame();
+            Frame();
+        }
+
+        static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                Frame();
+            }
+        }
+
+        // Holds the key until the keyboard's cursor on character select is there.
+        static void Move(KeyCode key, Func<Vector3, bool> there)
+        {
+            InputFeed.SetKey(key, true);
+            Until(() => UnityEngine.Object.FindObjectsOfType<CursorMovement>().Any(c => c.cursorActive && there(c.transform.localPosition)), 120);
+            InputFeed.SetKey(key, false);
+            Frame();
+        }
+
+        // From the ladder (its card takes input a second after it opens): the next match, until the fight begins.
+        static GameRunner Fight(GameStartScript start)
+        {
+            Present("arcade");
+            Frames(70);
+            Press(KeyCode.Space);
+            Until(() => start.runner.SpawnedMode is GameModeArcade arcade && arcade.dialogueFinished && arcade.AllowControl, 900);
+            return start.runner;
+        }
+
+        // The CPU knocked below the stage loses its one stock, and the match.
+        static void Win(GameRunner runner)
+        {
+            runner.SpawnedMode.GetPlayerAgent(1).TryGetMovement(out var movement);
+            movement.TeleportTo(new Vector2(0f, -30f));
+            Until(() => runner.SpawnedGame.gameEnded, 60);
+        }
+
+        [Fact]
+        public void ALadderIsClearedAfterALossAndARetryAndItsRecordIsSaved()
+        {
+            Player.Reset();
+            InputFeed.Reset();
+            Controllers.ClearControllers();
+            KeyboardController.controlKeysChosen = 0;
+            Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
+            Host.Program.Start();
+            Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu", 300);
+            var start = UnityEngine.Object.FindObjectOfType<GameStartScript>();
+            try
+            {
+                // Main menu → arcade opens character select in arcade mode: the keyboard joins, picks the fighter, makes
+                // it one step harder, starts.
+                Press(KeyCode.DownArrow);
+                Press(KeyCode.DownArrow);
+                Press(KeyCode.Space);
+                Present("charselect");
+                Move(KeyCode.UpArrow, at => at.y >= 150f);
+                Press(KeyCode.Space);
+                Move(KeyCode.RightArrow, at => at.x >= 150f);
+                Move(KeyCode.DownArrow, at => at.y <= -350f);
+                Press(KeyCode.Space);
+                Press(KeyCode.Return);
+                Present("arcade");
+                var run = (ArcadeProgressScreen.Data)sys.sharedState.GetData(ArcadeProgressScreen.DataKey);
+                Assert.Equal((Host.MatchData.CharId, 1), (run.character.id, run.difficultyIndex));
+                Assert.Equal(Host.ArcadeData.Matches, run.builtNodes.Length);
+                Assert.All(run.builtNodes, n => Assert.Equal((Host.MatchData.CharId, Host.MatchData.StageId, 3, 1),
+                    (n.match0.opponentChar, n.match0.stage, n.match0.playerStocks, n.match0.opponentStocks)));
+
+                // The first match is won: back to the ladder, at its second match.
+                Win(Fight(start));
+                Present("arcade");
+                Assert.Equal(1, run.currStage);
+
+                // The second is lost, walking off three times: game over; Retry plays it again.
+                var runner = Fight(start);
+                InputFeed.SetKey(KeyCode.LeftArrow, true);
+                Until(() => runner.SpawnedGame.gameEnded, 900);
+                InputFeed.SetKey(KeyCode.LeftArrow, false);
+                Present("arcadegameover");
+                Assert.Equal(1, run.retries);
+                Press(KeyCode.Space);
+
+                // Won, it clears the ladder: the arcade results, and the record (easy, one continue) on disk.
+                Win(Fight(start));
+                Present("arcaderesultscreen");
+                Assert.Null(sys.sharedState.GetData(ArcadeProgressScreen.DataKey));
+                var record = new BinaryReader(File.OpenRead(Path.Combine(Player.PersistentDataPath, "arcaderecords.dat")));
+                Assert.Equal((0, 1, run.character.achievementIndex, 1, 1), (record.ReadInt32(), record.ReadInt32(), record.ReadInt32(), record.ReadInt32(), record.ReadInt32()));
+            }
+            finally
+            {
+                start.runner.ClearRunner();
+            }
+        }
+    }
+}
