@@ -135,6 +135,8 @@ namespace Melvorio
             foreach (string key in idScenes.IdDict.Keys) {
                 loadStates[key] = new LoadState();
             }
+            // The position is in this instance's keepLoaded, which starts empty.
+            loadCounter = 0;
         }
         
         void Update() {

@@ -136,12 +136,14 @@ namespace Game.Tests
                 Assert.Equal(1, run.retries);
                 Press(KeyCode.Space);
 
-                // Won, it clears the ladder: the arcade results, and the record (easy, one continue) on disk.
+                // Won, it clears the ladder: the arcade results, and the record (easy, one continue) in arcaderecords.dat.
                 Win(Fight(start));
                 Present("arcaderesultscreen");
                 Assert.Null(sys.sharedState.GetData(ArcadeProgressScreen.DataKey));
-                var record = new BinaryReader(File.OpenRead(Path.Combine(Player.PersistentDataPath, "arcaderecords.dat")));
-                Assert.Equal((0, 1, run.character.achievementIndex, 1, 1), (record.ReadInt32(), record.ReadInt32(), record.ReadInt32(), record.ReadInt32(), record.ReadInt32()));
+                var records = ArcadeRecords.Instance;
+                records.ReloadRecordsFromFile();
+                Assert.True(records.TryGetRecord(run.character.achievementIndex, out ArcadeRecords.Record saved));
+                Assert.Equal((1, 1), (saved.difficulty, saved.continues));
             }
             finally
             {
