@@ -25,7 +25,10 @@ namespace Host
             series.challengeNodes = new ArcadeSeries.ChallengeNode[Matches];
             for (int i = 0; i < Matches; i++)
             {
-                var challenge = new ArcadeSeries.MatchChallenge { baseOpponentCPULevel = 3 + 2 * i, baseOpponentStocks = 1, possibleItems = new GameModeSetup.Items[0] };
+                var challenge = new ArcadeSeries.MatchChallenge
+                {
+                    baseOpponentCPULevel = 3 + 2 * i, baseOpponentStocks = 1, possibleItems = new GameModeSetup.Items[0]
+                };
                 series.challengeNodes[i] = new ArcadeSeries.ChallengeNode { challenge0 = challenge };
             }
             return series;
@@ -68,7 +71,8 @@ namespace Host
         {
             var dialogue = ScriptableObject.CreateInstance<ArcadeDialogue>();
             dialogue.resPortraitPaths = new[] { "", "" };
-            dialogue.dialogueScript = new TextAsset("SETPORTRAIT 0 0\nSETPORTRAIT 1 1\nNAMETAGRAW CPU\nTARGETAGENT 1\nTALKRAW Ready?\nWAIT_INPUT\nEND_DIALOGUE\n");
+            dialogue.dialogueScript = new TextAsset(
+                "SETPORTRAIT 0 0\nSETPORTRAIT 1 1\nNAMETAGRAW CPU\nTARGETAGENT 1\nTALKRAW Ready?\nWAIT_INPUT\nEND_DIALOGUE\n");
             return dialogue;
         }
 

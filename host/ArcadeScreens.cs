@@ -78,7 +78,8 @@ namespace Host
                     var modeObjects = go.GetComponent<SetCharacterSelectMode>();
                     var arcadeObjects = typeof(SetCharacterSelectMode).GetField("arcadeBattleObjects", BindingFlags.Instance | BindingFlags.NonPublic);
                     arcadeObjects.SetValue(modeObjects, ((GameObject[])arcadeObjects.GetValue(modeObjects)).Append(arrows).ToArray());
-                    foreach (var (name, x, change) in new[] { ("Easier", -150f, (UnityAction)setup.DecreaseArcadeDifficulty), ("Harder", 150f, setup.IncreaseArcadeDifficulty) })
+                    var changes = new[] { ("Easier", -150f, (UnityAction)setup.DecreaseArcadeDifficulty), ("Harder", 150f, setup.IncreaseArcadeDifficulty) };
+                    foreach (var (name, x, change) in changes)
                     {
                         var arrow = At(arrows, name, x, -350f);
                         CursorTarget(arrow, 40f);
