@@ -79,6 +79,12 @@ namespace Host
         public static void Start()
         {
             Player.RunInitializeOnLoadMethods(typeof(FileSystem.Filesystem).Assembly);
+            // The STUN server that the network code asks at its "stun-server" setting: a stand-in, when it is on this machine.
+            var stun = System.Net.IPEndPoint.Parse(SlapNetwork.NetworkSettings.Get("stun-server", "127.0.0.1:3478"));
+            if (System.Net.IPAddress.IsLoopback(stun.Address))
+            {
+                Stun.StunServerStandIn.Start(stun);
+            }
             GameData.Register();
             MenuScene.Register();
             MatchData.Register();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Lidgren.Network;
@@ -46,54 +45,13 @@ namespace Game.Tests
             return buffer;
         }
 
-        // A STUN server on this machine's port 3478 (where the "stun-server" setting points by default): it answers
-        // each binding request with the sender's address in XOR-MAPPED-ADDRESS.
-        static Socket StartStunServer()
-        {
-            var stun = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            stun.Bind(new IPEndPoint(IPAddress.Loopback, 3478));
-            new Thread(() =>
-            {
-                var request = new byte[1500];
-                try
-                {
-                    while (true)
-                    {
-                        EndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                        stun.ReceiveFrom(request, ref from);
-                        var sender = (IPEndPoint)from;
-                        var reply = new byte[32];
-                        reply[1] = 1;
-                        reply[0] = 1;
-                        reply[3] = 12;
-                        Buffer.BlockCopy(request, 4, reply, 4, 16);
-                        reply[21] = 0x20;
-                        reply[23] = 8;
-                        reply[25] = 1;
-                        reply[26] = (byte)((sender.Port >> 8) ^ 0x21);
-                        reply[27] = (byte)(sender.Port ^ 0x12);
-                        var address = sender.Address.GetAddressBytes();
-                        for (int i = 0; i < 4; i++)
-                        {
-                            reply[28 + i] = (byte)(address[i] ^ request[4 + i]);
-                        }
-                        stun.SendTo(reply, sender);
-                    }
-                }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-                {
-                    // Closed at the end of the test.
-                }
-            }) { IsBackground = true }.Start();
-            return stun;
-        }
-
         [Fact]
         public void StunPeersConnectAndExchangeMessagesBothWays()
         {
             UnityStandIn.Player.Reset();
             SlapNetMessagePump.EnsureInstance();
-            using var stun = StartStunServer();
+            // The STUN server on this machine's port 3478, where the "stun-server" setting points by default.
+            Stun.StunServerStandIn.Start(new IPEndPoint(IPAddress.Loopback, 3478));
             var net = new DummyNetwork();
             IUser userA = null, userB = null;
             net.Connect(new DummyPlatform(), new ConnectParams()).Then(c => { userA = c.User; });
