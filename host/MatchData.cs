@@ -69,6 +69,7 @@ namespace Host
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
+            MenuScene.AddOnline(menu, start);
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at = default)

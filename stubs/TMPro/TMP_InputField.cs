@@ -1,5 +1,5 @@
 // Stand-in for TextMesh Pro's input field and dropdown (Unity is not available here): they hold their values and raise
-// their change events when the value changes.
+// their change events when the value changes; a focused input field takes what is typed on the keyboard.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
@@ -32,9 +32,33 @@ namespace TMPro
             }
         }
 
-        // There is no keyboard focus here.
+        public UnityEvent<string> onEndEdit = new UnityEvent<string>();
+
+        bool focused;
+
+        // Takes the keyboard: from now on the characters typed (Input.inputString) edit the text, Backspace deletes the
+        // last one, Return ends the edit.
         public void ActivateInputField()
         {
+            focused = true;
+        }
+
+        void Update()
+        {
+            if (!focused)
+            {
+                return;
+            }
+            foreach (char c in Input.inputString)
+            {
+                if (c == '\n')
+                {
+                    focused = false;
+                    onEndEdit.Invoke(text);
+                    return;
+                }
+                text = c == '\b' ? text.Substring(0, System.Math.Max(0, text.Length - 1)) : text + c;
+            }
         }
     }
 
