@@ -350,8 +350,8 @@ namespace Host
             return list;
         }
 
-        // The scene's online objects, beside the match objects: the online runner with the same game prefab and settings as
-        // the GameRunner, the invites listener, the badges; the match wait screen reads the scene's metadata.
+        // The scene's online objects, beside the match objects: the online runner with the same game prefab, UI, pause menu
+        // and settings as the GameRunner, the invites listener, the badges; the match wait screen reads the scene's metadata.
         public static void AddOnline(MenuSystem menu, GameStartScript start)
         {
             var runnerGo = new GameObject("OnlineGameRunner");
@@ -359,7 +359,8 @@ namespace Host
             var runner = runnerGo.AddComponent<OnlineGameRunner>();
             Set(runner, "spawnGame", Resources.Load<GameInstance>("Prefabs/game"));
             Set(runner, "setup", runnerGo.AddComponent<GameSetup>());
-            runner.ui = Child(runnerGo, "GameUI").AddComponent<GameUI>();
+            runner.ui = start.runner.ui;
+            runner.SetPausePrefab(Resources.Load<GamePause>("Prefabs/PauseMenu"));
             runner.gameSettings = start.runner.gameSettings;
             runner.enableRollbacks = true;
             runner.rollbackMaxFrames = 6;
