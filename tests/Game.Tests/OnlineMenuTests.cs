@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Melvorio;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The online screens of the host's menu scene, from the host's start, driven by key presses; the network is the
+    // Photon stand-in of this process, where the local player is alone.
+    public class OnlineMenuTests : IDisposable
+    {
+        static MenuSystem sys;
+        readonly List<string> exceptions = new List<string>();
+        readonly Application.LogCallback onLog;
+
+        public OnlineMenuTests()
+        {
+            onLog = (text, stack, type) =>
+            {
+                if (type == LogType.Exception)
+                {
+                    exceptions.Add(text);
+                }
+            };
+            Application.logMessageReceivedThreaded += onLog;
+        }
+
+        // Logs out, so that the next test logs in anew; no exception was logged.
+        public void Dispose()
+        {
+            Application.logMessageReceivedThreaded -= onLog;
+            LogOut();
+            Assert.Empty(exceptions);
+        }
+
+        // The program ends, then its login: the game's searches and lobby closes, queued process-wide, end first.
+        static void LogOut()
+        {
+            bool idle = false;
+            OnlineMenuContent.WaitForSearch(null).Then(() => idle = true, e => idle = true);
+            Until(() => idle);
+            Player.Reset();
+            if (PhotonNetwork.IsConnected)
+            {
+                PhotonNetwork.Disconnect();
+                Until(() => !PhotonNetwork.IsConnected);
+            }
+        }
+
+        // The host's start, at the main menu. Filesystem.Current is made once per process: a fresh start removes the
+        // options and block list files first; the options and block list are read again, as a new process reads them.
+        static void Start(bool fresh = true)
+        {
+            LogOut();
+            InputFeed.Reset();
+            Controllers.ClearControllers();
+            KeyboardController.controlKeysChosen = 0;
+            foreach (var file in fresh ? new[] { "opts.dat", "blocklist.dat" } : new string[0])
+            {
+                if (FileSystem.Filesystem.Current.Exists(file))
+                {
+                    FileSystem.Filesystem.Current.Delete(file);
+                }
+            }
+            Host.Program.Start();
+            OptionsSystem.ForceOptionsReload();
+            OnlineBlockListLoader.ReloadBlockListFromFile();
+            Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu");
+        }
+
+        // From the main menu to the online menu, logged in.
+        MenuScreen Online()
+        {
+            Focus(Present("mainmenu"), "onlinemenu");
+            Press(KeyCode.Space);
+            Until(() => OnlineMenuContent.GetData(sys.sharedState) != null);
+            return Present("onlinemenu");
+        }
+
+        // From the online menu: lobbies, create a lobby (closed or open, competitive or not), its lobby screen.
+        MenuScreen CreateLobby(bool closed, bool competitive)
+        {
+            Focus(Online(), "Lobbies");
+            Press(KeyCode.Space);
+            Focus(Present("onlinelobbies"), "CreateLobby");
+            Press(KeyCode.Space);
+            var popup = Present("onlinecreatelobby");
+            foreach (var (row, on) in new[] { ("Privacy", closed), ("Competitive", competitive) })
+            {
+                Focus(popup, row);
+                if (on)
+                {
+                    Press(KeyCode.RightArrow);
+                }
+            }
+            Focus(popup, "Confirm");
+            Press(KeyCode.Space);
+            return Present("onlinelobbieslobby");
+        }
+
+        static OnlineLobby Lobby => sys.sharedState.GetData<OnlineLobbyContent.Data>(OnlineLobbyContent.DataKey).lobby;
+
+        static void Until(Func<bool> done, int frames = 900)
+        {
+            for (int i = 0; i < frames && !done(); i++)
+            {
+                Player.Frame();
+                System.Threading.Thread.Sleep(1);
+            }
+            Assert.True(done());
+        }
+
+        static void Press(KeyCode key)
+        {
+            InputFeed.SetKey(key, true);
+            Player.Frame();
+            InputFeed.SetKey(key, false);
+            Player.Frame();
+            Player.Frame();
+        }
+
+        static void Type(string text)
+        {
+            foreach (char c in text)
+            {
+                Press(char.IsDigit(c) ? KeyCode.Alpha0 + (c - '0') : (KeyCode)c);
+            }
+        }
+
+        // The screen open with its buttons shown (the online screens hide them while they log in or search).
+        static MenuScreen Present(string id)
+        {
+            MenuScreen screen = null;
+            Until(() => (screen = sys.GetPresentScreen()) != null && screen.name.StartsWith(id + "(") && screen.CurrentState == MenuScreen.State.Present
+                && screen.GetComponentInChildren<MenuInputFlow>() != null);
+            return screen;
+        }
+
+        static void Focus(MenuScreen screen, string item)
+        {
+            var flow = screen.GetComponentInChildren<MenuInputFlow>();
+            flow.SetFocus(flow.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+        }
+
+        static string Text(MenuScreen screen, string name)
+        {
+            return screen.GetComponentsInChildren<TMP_Text>().First(t => t.name == name).text;
+        }
+
+        [Fact]
+        public void OnlineMenuLogsInAndShowsThePlayersRating()
+        {
+            Start();
+            var online = Online();
+            var data = OnlineMenuContent.GetData(sys.sharedState);
+            Assert.Equal(SlapNetwork.ConnectionStatus.Connected, data.client.ConnectionStatus);
+            Assert.Equal(PhotonNetwork.LocalPlayer.UserId, data.client.User.UserId);
+            long score = -1;
+            data.GetRankings().Then(r => score = r.OwnScore);
+            Until(() => Text(online, "Rank") == Localization.online_rating + " " + score);
+        }
+
+        [Fact]
+        public void ClosedLobbyIsFoundWithItsPasswordAndNotWithAnother()
+        {
+            Start();
+            var lobbyScreen = CreateLobby(true, false);
+            string pass = Lobby.LobbySettings.pass;
+            Assert.Equal(Localization.online_lobby_id + ": " + pass, Text(lobbyScreen, "LobbyId"));
+
+            // The lobby browser's search by password, over the lobby that is still open.
+            OnlineLobbySearcher.LobbyResult found = null;
+            OnlineSearchSpecificLobbyContent.Show(sys, OnlineMenuContent.GetData(sys.sharedState).lobbySearcher).Then(r => found = r);
+            var search = Present("onlinelobbiespassword");
+            Frames(30);
+            Type("aaaaa");
+            Press(KeyCode.Return);
+            Until(() => Text(search, "Subtitle") == Localization.online_lobbies_password_error);
+            for (int i = 0; i < 5; i++)
+            {
+                Press(KeyCode.Backspace);
+            }
+            Frames(30);
+            Type(pass);
+            Press(KeyCode.Return);
+            Until(() => found != null);
+            Assert.Equal(Lobby.LobbyId.Id, found.Id);
+        }
+
+        [Fact]
+        public void LobbyMatchSettingsAreChangedAndReadBack()
+        {
+            Start();
+            var lobbyScreen = CreateLobby(false, false);
+            Focus(lobbyScreen, "LobbyOptions");
+            Press(KeyCode.Space);
+            Focus(Present("onlinelobbiesmatchsettings"), "MaxPlayers");
+            Press(KeyCode.RightArrow);
+            Press(KeyCode.X);
+            Present("onlinelobbieslobby");
+            Assert.Equal(3, Lobby.Rules.players);
+            Until(() => Text(lobbyScreen, "maxPlayersText") == "menu_players: 3");
+
+            // The rules as others read them: from the lobby's data in a search.
+            OnlineLobbySearcher.LobbyResult[] found = null;
+            OnlineMenuContent.GetData(sys.sharedState).lobbySearcher.SearchLobbies(OnlineLobbySearcher.SearchModeAll).Then(r => found = r);
+            Until(() => found != null);
+            var rules = new OnlineLobby.MatchRules();
+            rules.Read(FastInStream.FromBase64(found.Single().GetData(OnlineLobby.Keys.LobbyRules)));
+            Assert.Equal(3, rules.players);
+        }
+
+        [Fact]
+        public void CompetitiveSearchWaitsAndIsCancelledBackToTheOnlineMenu()
+        {
+            Start();
+            Focus(Online(), "Competitive");
+            Press(KeyCode.Space);
+            var wait = Present("onlinewait");
+            Assert.Equal(Localization.online_searching, Text(wait, "Title"));
+            Frames(60);
+            Assert.Same(wait, sys.GetPresentScreen());
+            Press(KeyCode.Space);
+            Present("onlinemenu");
+            Until(() => PhotonNetwork.CurrentRoom == null);
+        }
+
+        [Fact]
+        public void CompetitiveLobbyShowsTheLocalRanking()
+        {
+            Start();
+            var lobbyScreen = CreateLobby(false, true);
+            Assert.True(Lobby.IsCompetitive);
+            Assert.Equal("1", Text(lobbyScreen, "Rank"));
+            Assert.Equal(Lobby.RankingInfo.OwnScore.ToString(), Text(lobbyScreen, "Score"));
+        }
+
+        // Blocking is reached from a lobby member's panel (OnlineManagePlayer.Show); the list is saved and read again by the
+        // next start, and the online options clear it.
+        [Fact]
+        public void BlockedUserIsKeptAcrossARestartUntilTheOptionsClearIt()
+        {
+            Start();
+            CreateLobby(false, false);
+            var user = Lobby.LocalUser;
+            Until(() => user.UserHash != null);
+            OnlineManagePlayer.Show(sys, user, OnlineMenuContent.GetData(sys.sharedState).localBlocklist);
+            Focus(Present("onlinemanageplayer"), "Block");
+            Press(KeyCode.Space);
+            Assert.True(OnlineBlockListLoader.LocalBlockList.IsBlocked(user));
+
+            Start(false);
+            Assert.True(OnlineBlockListLoader.LocalBlockList.IsBlocked(user));
+            Focus(Online(), "LargeProfile");
+            Press(KeyCode.Space);
+            Focus(Present("onlineoptions"), "ClearBlockList");
+            Press(KeyCode.Space);
+            Assert.False(OnlineBlockListLoader.LocalBlockList.IsBlocked(user));
+            Start(false);
+            Assert.False(OnlineBlockListLoader.LocalBlockList.IsBlocked(user));
+        }
+
+        static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                Player.Frame();
+            }
+        }
+    }
+}
