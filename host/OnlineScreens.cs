@@ -282,8 +282,8 @@ namespace Host
             Set(avatar.AddComponent<MenuPlatformImageReplacer>(), "_image", avatar.AddComponent<RawImage>());
             item._userAvatar = avatar.GetComponent<MenuPlatformImageReplacer>();
             item._charText = Text(user, "Character");
-            item._charPort = Portrait(user, "Portrait");
-            item._versusBackground = Portrait(user, "Background");
+            item._charPort = SpritePortrait(user, "Portrait");
+            item._versusBackground = SpritePortrait(user, "Background");
             Set(item, "onlineWaitMatchScreen", wait);
             Set(matchInfo, "_listItem", item);
             Set(wait, "_matchInfo", matchInfo);
@@ -297,7 +297,7 @@ namespace Host
                     var slot = vs.versusPlayerSlots[i] = slotGo.AddComponent<VersusPlayerSlot>();
                     Set(slot, "playerName", Text(slotGo, "Name"));
                     Set(slot, "statusText", Text(slotGo, "Status"));
-                    Set(slot, "characterBackground", Portrait(slotGo, "Background"));
+                    Set(slot, "characterBackground", SpritePortrait(slotGo, "Background"));
                     Set(slot, "playerInformation", PlayerInfo(slotGo));
                     var render = Child(slotGo, "Render").AddComponent<RenderVisualizer>();
                     Set(render, "charactersParent", Child(render.gameObject, "Characters").transform);
@@ -479,14 +479,11 @@ namespace Host
             return window;
         }
 
-        // A portrait: a raw image for textures, an image for sprites.
-        static SetSlotPortrait Portrait(GameObject parent, string name)
+        // A portrait that also shows sprites: an image under it.
+        static SetSlotPortrait SpritePortrait(GameObject parent, string name)
         {
-            GameObject go = Child(parent, name);
-            go.AddComponent<RawImage>();
-            Child(go, "Image").AddComponent<Image>();
-            var portrait = go.AddComponent<SetSlotPortrait>();
-            portrait.resTex = go.AddComponent<ResourceTextureMB>();
+            var portrait = Portrait(parent, name);
+            Child(portrait.gameObject, "Image").AddComponent<Image>();
             return portrait;
         }
 
