@@ -160,6 +160,46 @@ namespace Host
                     Set(inviteItem, "_info", Text(invite.gameObject, "Info"));
                     Set(list, "_listItem", Prefab(inviteItem));
                     break;
+                case "charselect":
+                    // The online parts of character select: the match's users, the place of the local player's slot, a
+                    // tab for each opponent (up to three), the spectators' list.
+                    var select = go.GetComponent<SetUpGame>();
+                    var users = MatchInfo(go);
+                    Set(go.GetComponent<SetCharacterSelectMode>(), "onlineMatchInfo", users);
+                    Set(select, "onlineMatchInfo", users);
+                    Set(select, "onlinePlayerSlotPosition", Child(go, "OnlinePlayerSlot").transform);
+                    var tabs = Child(go, "OnlineOpponents");
+                    tabs.SetActive(false);
+                    Set(select, "onlineOpponents", tabs);
+                    var tabList = new System.Collections.Generic.List<OnlineOpponentTab>();
+                    for (int i = 1; i < 4; i++)
+                    {
+                        tabList.Add(OpponentTab(tabs, "Opponent" + i));
+                    }
+                    Set(select, "onlineOpponentSlotsList", tabList);
+                    Set(select, "spectatorsButtonParent", Child(go, "Spectators").transform);
+                    Set(select, "noSpectatorsMessage", Child(go, "NoSpectators"));
+                    var spectator = Press(holder, "Spectator", Vector3.zero);
+                    var spectatorButton = spectator.gameObject.AddComponent<SpectatorButton>();
+                    Set(spectatorButton, "onPressed", spectator);
+                    Set(spectatorButton, "menuButton", spectator.GetComponent<MenuButton>());
+                    Set(spectatorButton, "nameText", Child(spectator.gameObject, "Name").AddComponent<TextMeshProUGUI>());
+                    Set(select, "spectatorButtonPrefab", Prefab(spectatorButton));
+                    break;
+                case "stageselect":
+                    // The online parts of stage select: the match's users, and the opponents' tabs.
+                    var stages = go.GetComponent<StageSelectScreen>();
+                    Set(stages, "_matchInfo", MatchInfo(go));
+                    var opponents = Child(go, "OnlineOpponents");
+                    opponents.SetActive(false);
+                    Set(stages, "onlineOpponents", opponents);
+                    var slots = new System.Collections.Generic.List<GameObject>();
+                    for (int i = 1; i < 4; i++)
+                    {
+                        slots.Add(OpponentTab(opponents, "Opponent" + i).gameObject);
+                    }
+                    Set(stages, "onlineOpponentSlotsList", slots);
+                    break;
                 case "invitespopup":
                     var popup = Add<InvitesPopup>(screen, go);
                     var answer = Flow(screen);
@@ -267,25 +307,14 @@ namespace Host
             GameObject go = screen.gameObject;
             var wait = Add<OnlineWaitMatchScreen>(screen, go);
             Set(wait, "_onCancel", Button<MenuActionFunc>(Flow(screen), "Cancel"));
+            Set(wait, "_gameMeta", MatchData.Meta);
             var checker = Add<OnlineConnectionChecker>(screen, go);
             Set(wait, "connectionChecker", checker);
             Set(wait, "waitingForOtherPlayersText", Child(go, "Waiting").AddComponent<TextMeshProUGUI>());
             Set(wait, "versusScreenAnimator", go.AddComponent<Animator>());
 
-            var matchInfo = Child(go, "MatchInfo").AddComponent<OnlineMatchInfo>();
-            var user = Child(matchInfo.gameObject, "User");
-            user.SetActive(false);
-            var item = user.AddComponent<OnlineMatchInfoListItem>();
-            item._nameText = Child(user, "Name").AddComponent<MenuPlatformTextDecorator>();
-            item._nameText._text = item._nameText.gameObject.AddComponent<TextMeshProUGUI>();
-            var avatar = Child(user, "Avatar");
-            Set(avatar.AddComponent<MenuPlatformImageReplacer>(), "_image", avatar.AddComponent<RawImage>());
-            item._userAvatar = avatar.GetComponent<MenuPlatformImageReplacer>();
-            item._charText = Text(user, "Character");
-            item._charPort = SpritePortrait(user, "Portrait");
-            item._versusBackground = SpritePortrait(user, "Background");
-            Set(item, "onlineWaitMatchScreen", wait);
-            Set(matchInfo, "_listItem", item);
+            var matchInfo = MatchInfo(go);
+            Set(matchInfo.GetComponentInChildren<OnlineMatchInfoListItem>(true), "onlineWaitMatchScreen", wait);
             Set(wait, "_matchInfo", matchInfo);
             for (int players = 2; players <= 4; players++)
             {
@@ -299,13 +328,56 @@ namespace Host
                     Set(slot, "statusText", Text(slotGo, "Status"));
                     Set(slot, "characterBackground", SpritePortrait(slotGo, "Background"));
                     Set(slot, "playerInformation", PlayerInfo(slotGo));
-                    var render = Child(slotGo, "Render").AddComponent<RenderVisualizer>();
-                    Set(render, "charactersParent", Child(render.gameObject, "Characters").transform);
-                    Set(render, "stagesParent", Child(render.gameObject, "Stages").transform);
-                    Set(slot, "characterRenderVisualizer", render);
+                    Set(slot, "characterRenderVisualizer", Visualizer(slotGo));
                 }
                 Set(wait, "vsScreen" + players, vs);
             }
+        }
+
+        // The users of a match, one row each: name, avatar, the character of their first player.
+        static OnlineMatchInfo MatchInfo(GameObject parent)
+        {
+            var matchInfo = Child(parent, "MatchInfo").AddComponent<OnlineMatchInfo>();
+            var user = Child(matchInfo.gameObject, "User");
+            user.SetActive(false);
+            var item = user.AddComponent<OnlineMatchInfoListItem>();
+            item._nameText = Child(user, "Name").AddComponent<MenuPlatformTextDecorator>();
+            item._nameText._text = item._nameText.gameObject.AddComponent<TextMeshProUGUI>();
+            var avatar = Child(user, "Avatar");
+            Set(avatar.AddComponent<MenuPlatformImageReplacer>(), "_image", avatar.AddComponent<RawImage>());
+            item._userAvatar = avatar.GetComponent<MenuPlatformImageReplacer>();
+            item._charText = Text(user, "Character");
+            item._charPort = SpritePortrait(user, "Portrait");
+            item._versusBackground = SpritePortrait(user, "Background");
+            Set(matchInfo, "_listItem", item);
+            Set(matchInfo, "_metadata", MatchData.Meta);
+            return matchInfo;
+        }
+
+        // An opponent's tab: name, character, status, ping, rating and badge.
+        static OnlineOpponentTab OpponentTab(GameObject parent, string name)
+        {
+            var tab = Child(parent, name).AddComponent<OnlineOpponentTab>();
+            GameObject go = tab.gameObject;
+            Set(tab, "backgroundImage", go.AddComponent<Image>());
+            Set(tab, "backgroundSlotPortrait", SpritePortrait(go, "Background"));
+            Set(tab, "characterRenderVisualizer", Visualizer(go));
+            Set(tab, "playerNameText", Child(go, "Name").AddComponent<TextMeshProUGUI>());
+            Set(tab, "statusText", Child(go, "Status").AddComponent<TextMeshProUGUI>());
+            Set(tab, "pingText", Child(go, "Ping").AddComponent<TextMeshProUGUI>());
+            Set(tab, "rankingText", Child(go, "Ranking").AddComponent<TextMeshProUGUI>());
+            Set(tab, "readyImage", Child(go, "Ready").AddComponent<Image>());
+            Set(tab, "badgeImage", Portrait(go, "Badge"));
+            return tab;
+        }
+
+        // A character render: no renders of characters or stages here.
+        static RenderVisualizer Visualizer(GameObject parent)
+        {
+            var render = Child(parent, "Render").AddComponent<RenderVisualizer>();
+            Set(render, "charactersParent", Child(render.gameObject, "Characters").transform);
+            Set(render, "stagesParent", Child(render.gameObject, "Stages").transform);
+            return render;
         }
 
         // The online options: player information, avatars and regions to pick, clearing the block list.
@@ -351,7 +423,7 @@ namespace Host
         }
 
         // The scene's online objects, beside the match objects: the online runner with the same game prefab, UI, pause menu
-        // and settings as the GameRunner, the invites listener, the badges; the match wait screen reads the scene's metadata.
+        // and settings as the GameRunner, the invites listener, the badges.
         public static void AddOnline(MenuSystem menu, GameStartScript start)
         {
             var runnerGo = new GameObject("OnlineGameRunner");
@@ -372,9 +444,7 @@ namespace Host
             Set(invites.AddComponent<MainInvitesListener>(), "_menusys", menu);
             invites.SetActive(true);
             menu.BadgeUnlocks = badges;
-            var wait = Resources.Load<MenuScreen>("Menus/onlinematchwait").GetComponent<OnlineWaitMatchScreen>();
-            Set(wait, "_gameMeta", start.gmd);
-            Set(wait.GetComponentInChildren<OnlineMatchInfo>(true), "_metadata", start.gmd);
+
         }
 
         // A prefab asset that a screen instantiates, held outside the scene as Unity holds it.

@@ -231,7 +231,7 @@ namespace Melvorio
                 {
                     var currItem = realUsers[i];
 
-                    sss.onlineOpponentSlotsList[i].GetComponentInChildren<OnlineOpponentTab>().Setup(currItem);
+                    sss.onlineOpponentSlotsList[i].GetComponentInChildren<OnlineOpponentTab>(true).Setup(currItem);
                 }
             }
         }
@@ -240,7 +240,7 @@ namespace Melvorio
         {
             foreach (var item in this.onlineOpponentSlotsList)
             {
-                item.GetComponentInChildren<OnlineOpponentTab>().Clear();
+                item.GetComponentInChildren<OnlineOpponentTab>(true).Clear();
             }
         }
     }

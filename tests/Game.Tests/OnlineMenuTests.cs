@@ -80,7 +80,7 @@ namespace Game.Tests
             Focus(Present("mainmenu"), "onlinemenu");
             Press(KeyCode.Space);
             Until(() => OnlineMenuContent.GetData(sys.sharedState) != null);
-            return Present("onlinemenu");
+            return Shown("onlinemenu");
         }
 
         // From the online menu: lobbies, create a lobby (closed or open, competitive or not), its lobby screen.
@@ -88,7 +88,7 @@ namespace Game.Tests
         {
             Focus(Online(), "Lobbies");
             Press(KeyCode.Space);
-            Focus(Present("onlinelobbies"), "CreateLobby");
+            Focus(Shown("onlinelobbies"), "CreateLobby");
             Press(KeyCode.Space);
             var popup = Present("onlinecreatelobby");
             foreach (var (row, on) in new[] { ("Privacy", closed), ("Competitive", competitive) })
@@ -133,13 +133,18 @@ namespace Game.Tests
             }
         }
 
-        // The screen open with its buttons shown (the online screens hide them while they log in or search).
-        static MenuScreen Present(string id)
+        static MenuScreen Present(string id, bool buttonsShown = false)
         {
             MenuScreen screen = null;
             Until(() => (screen = sys.GetPresentScreen()) != null && screen.name.StartsWith(id + "(") && screen.CurrentState == MenuScreen.State.Present
-                && screen.GetComponentInChildren<MenuInputFlow>() != null);
+                && (!buttonsShown || screen.GetComponentInChildren<MenuInputFlow>() != null));
             return screen;
+        }
+
+        // The online menu and the lobby browser hide their buttons while they log in or search, then open again.
+        static MenuScreen Shown(string id)
+        {
+            return Present(id, true);
         }
 
         static void Focus(MenuScreen screen, string item)
@@ -191,6 +196,8 @@ namespace Game.Tests
             Press(KeyCode.Return);
             Until(() => found != null);
             Assert.Equal(Lobby.LobbyId.Id, found.Id);
+            // The popup closes itself, and gives Backspace back to the menus.
+            Present("onlinelobbieslobby");
         }
 
         [Fact]
@@ -216,6 +223,33 @@ namespace Game.Tests
             Assert.Equal(3, rules.players);
         }
 
+        // Quick play starts a lobby and a match in it; the player picks a character and a stage, then waits for the
+        // others at the match wait, where Cancel goes back to the online menu.
+        [Fact]
+        public void QuickPlayWaitsForTheMatchAndIsCancelledBackToTheOnlineMenu()
+        {
+            Start();
+            Focus(Online(), "QuickPlay");
+            Press(KeyCode.Space);
+            Present("charselect");
+            InputFeed.SetKey(KeyCode.UpArrow, true);
+            Until(() => UnityEngine.Object.FindObjectsOfType<CursorMovement>().Any(c => c.cursorActive && c.transform.localPosition.y >= 150f));
+            InputFeed.SetKey(KeyCode.UpArrow, false);
+            Press(KeyCode.Space);
+            Press(KeyCode.Return);
+            Present("stageselect");
+            Press(KeyCode.Space);
+            var wait = Present("onlinematchwait");
+            var match = Lobby.LocalUser.Match;
+            Assert.Equal(1, match.NumUsers);
+            Frames(60);
+            Assert.Same(wait, sys.GetPresentScreen());
+            Assert.Null(match.RealMatch);
+            Press(KeyCode.Space);
+            Shown("onlinemenu");
+            Assert.True(match.IsClosed);
+        }
+
         [Fact]
         public void CompetitiveSearchWaitsAndIsCancelledBackToTheOnlineMenu()
         {
@@ -227,7 +261,7 @@ namespace Game.Tests
             Frames(60);
             Assert.Same(wait, sys.GetPresentScreen());
             Press(KeyCode.Space);
-            Present("onlinemenu");
+            Shown("onlinemenu");
             Until(() => PhotonNetwork.CurrentRoom == null);
         }
 
