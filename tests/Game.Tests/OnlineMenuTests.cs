@@ -179,7 +179,7 @@ namespace Game.Tests
             string pass = Lobby.LobbySettings.pass;
             Assert.Equal(Localization.online_lobby_id + ": " + pass, Text(lobbyScreen, "LobbyId"));
 
-            // The lobby browser's search by password, over the lobby that is still open.
+            // The lobby browser's search by password, over the lobby while it is open (it closes when its one member leaves).
             OnlineLobbySearcher.LobbyResult found = null;
             OnlineSearchSpecificLobbyContent.Show(sys, OnlineMenuContent.GetData(sys.sharedState).lobbySearcher).Then(r => found = r);
             var search = Present("onlinelobbiespassword");
@@ -275,8 +275,8 @@ namespace Game.Tests
             Assert.Equal(Lobby.RankingInfo.OwnScore.ToString(), Text(lobbyScreen, "Score"));
         }
 
-        // Blocking is reached from a lobby member's panel (OnlineManagePlayer.Show); the list is saved and read again by the
-        // next start, and the online options clear it.
+        // The popup that blocks a user, opened as the game opens it (OnlineManagePlayer.Show), for the lobby's one member:
+        // the list is saved, read again by the next start, and the online options clear it.
         [Fact]
         public void BlockedUserIsKeptAcrossARestartUntilTheOptionsClearIt()
         {
