@@ -76,6 +76,7 @@ namespace Host
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
             MenuScene.MatchUI(start);
             MenuScene.AddOnline(menu, start);
+            ArcadeData.AddTo(start);
         }
 
         static GameMetaData meta;
