@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using FileSystem;
 using Melvorio;
@@ -27,10 +28,11 @@ namespace Game.Tests
             Until(() => sys.CurrentScreen() == "mainmenu");
         }
 
-        // No keys held, no controllers, the arrow keys. The files are made once a process: the options that other
-        // tests wrote go first, and none are loaded yet.
+        // No keys held, no controllers, the arrow keys, the player's default quality. The files are made once a
+        // process: the options that other tests wrote go first, and none are loaded yet.
         static void Fresh()
         {
+            QualitySettings.SetQualityLevel(2, true);
             Player.Reset();
             InputFeed.Reset();
             Controllers.ClearControllers();
@@ -94,20 +96,20 @@ namespace Game.Tests
             Press(KeyCode.Space);
         }
 
-        // The fighters' places. At its end a match runs on in slow motion (each frame's step 0.95 of the last) for the
-        // two seconds before its results, so the places there are the same within a hundredth whatever the frames
-        // that the wall clock gave it.
+        // The fighters' places at the sim frame where the mode is first done: the runner calls its end callback there,
+        // before the slow-motion frames that run until the results, as many as the wall clock gives.
         static Vector3[] EndPlaces(GameRunner runner, Func<bool> over)
         {
+            var gameEnd = typeof(GameRunner).GetField("gameEnd", BindingFlags.NonPublic | BindingFlags.Instance);
+            Until(() => gameEnd.GetValue(runner) != null, 600);
+            var end = (Action<GameRunner.EndMode>)gameEnd.GetValue(runner);
             Vector3[] places = null;
-            Until(() =>
+            gameEnd.SetValue(runner, (Action<GameRunner.EndMode>)(reason =>
             {
-                if (runner.SpawnedGame != null && runner.SpawnedMode.Done(runner, runner.SpawnedGame))
-                {
-                    places = new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() };
-                }
-                return places != null && over();
-            }, 1500);
+                places = new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() };
+                end(reason);
+            }));
+            Until(() => places != null && over(), 1500);
             return places;
         }
 
@@ -155,6 +157,7 @@ namespace Game.Tests
             Press(KeyCode.Space);
             var runner = screen.GetComponentInChildren<GameRunner>();
             Vector3[] played = EndPlaces(runner, () => runner.SpawnedGame == null && screen.ConsumingInputs);
+            // The same inputs on the same sim frames give the same places; a frame of walking moves the walker 0.13.
             for (int i = 0; i < 2; i++)
             {
                 Assert.Equal(recorded[i].x, played[i].x, 2);
@@ -328,7 +331,6 @@ namespace Game.Tests
         public void TheGraphicsSoundAndLanguageScreensWriteTheirChangesWhenClosed()
         {
             Start();
-            QualitySettings.SetQualityLevel(2, true);
             sys.RequestSwitchScreen("options");
             Choose(Present("options"), "soundoptions");
             var sound = Present("soundoptions");
