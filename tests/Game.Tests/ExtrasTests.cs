@@ -29,7 +29,8 @@ namespace Game.Tests
         }
 
         // No keys held, no controllers, the arrow keys, the player's default quality. The files are made once a
-        // process: the options that other tests wrote go first, and none are loaded yet.
+        // process: the options that other tests wrote go first, and none are loaded yet, nor the language list (read
+        // once a process; another test registers a second language).
         static void Fresh()
         {
             QualitySettings.SetQualityLevel(2, true);
@@ -43,6 +44,7 @@ namespace Game.Tests
                 Filesystem.Current.Delete("opts.dat");
             }
             typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+            typeof(OptionsSystem).GetField("currentLangData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         static readonly Stopwatch clock = Stopwatch.StartNew();
