@@ -296,11 +296,17 @@ namespace Quatevik.Async
             public void Handle(Action<T> resolve, Action<Exception> reject, Action<Exception> finalReject)
             {
                 // Swapping the state under the lock that guards handlers makes Handle calls that
-                // reach the new state run at once instead of being queued.
+                // reach the new state run at once instead of being queued; so does a call that took
+                // this state just before another thread swapped it.
                 lock (handlers)
                 {
-                    handlers.Add(new Handler(resolve, reject, finalReject));
+                    if (owner.state == this)
+                    {
+                        handlers.Add(new Handler(resolve, reject, finalReject));
+                        return;
+                    }
                 }
+                owner.state.Handle(resolve, reject, finalReject);
             }
             
             public void Resolve(T value)

@@ -43,8 +43,13 @@ namespace Quatevik.Async {
 			
 			public void Handle(Action resolve, Action<Exception> reject, Action<Exception> finalReject) {
 				lock (handlers) {
-					handlers.Add(new Handler(resolve, reject, finalReject));
+					if (owner.state == this) {
+						handlers.Add(new Handler(resolve, reject, finalReject));
+						return;
+					}
 				}
+				// Settled by another thread since this state was taken: the new state runs the handler.
+				owner.state.Handle(resolve, reject, finalReject);
 			}
 			/// <summary>
 			/// The state is swapped under the lock, so later Handle calls go to the new state;
