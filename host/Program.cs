@@ -9,7 +9,7 @@ namespace Host
 {
     public static class Program
     {
-        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [key value ...]";
+        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [--scene NAME] [key value ...]";
 
         public static int Main(string[] args)
         {
@@ -19,6 +19,7 @@ namespace Host
         public static int Run(string[] args)
         {
             int frames = -1;
+            string scene = MenuScene.Name;
             var keys = new List<(int frame, KeyCode key, bool down)>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -37,6 +38,10 @@ namespace Host
                         return 2;
                     }
                 }
+                else if (args[i] == "--scene" && i + 1 < args.Length)
+                {
+                    scene = args[++i];
+                }
                 else if (!args[i].StartsWith("--") && i + 1 < args.Length)
                 {
                     // A game setting, "key value", that the game reads from the command line itself.
@@ -49,7 +54,7 @@ namespace Host
                 }
             }
 
-            Start();
+            Start(scene);
             // Frames run at 60 a second of real time, as the player shows them; the game paces its match by a clock.
             var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int frame = 0; frame != frames && !Player.QuitRequested; frame++)
@@ -75,14 +80,16 @@ namespace Host
             return 0;
         }
 
-        // What the player does at the start: the game's load-time methods, its data, then the first scene.
-        public static void Start()
+        // What the player does at the start: the game's load-time methods, its data, then the first scene (the menu
+        // scene, or a developer scene named by --scene).
+        public static void Start(string scene = MenuScene.Name)
         {
             Player.RunInitializeOnLoadMethods(typeof(FileSystem.Filesystem).Assembly);
             GameData.Register();
             MenuScene.Register();
             MatchData.Register();
-            UnityEngine.SceneManagement.SceneManager.LoadScene(MenuScene.Name);
+            TestScenes.Register();
+            UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
         }
 
         // A key script: one "frame key down|up" a line (frame from 0, key a KeyCode name), applied
