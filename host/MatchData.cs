@@ -35,7 +35,8 @@ namespace Host
         }
 
         // The scene's match objects: AgentLoading with the id → scene table, the runner with its setup and UI, the
-        // mode setup with one object per mode, the metadata, slot colours, and the menu's transition.
+        // mode setup with one object per mode, the metadata, slot colours, and the menu's transition (a developer
+        // scene has no menu).
         public static void AddTo(MenuSystem menu, GameStartScript start)
         {
             var ids = ScriptableObject.CreateInstance<AgentIdsToScene>();
@@ -68,7 +69,10 @@ namespace Host
             start.uiColors = ScriptableObject.CreateInstance<UIColorsData>();
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
-            menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
+            if (menu != null)
+            {
+                menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
+            }
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at = default)

@@ -11,9 +11,12 @@ namespace Host
     {
         const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [--scene NAME] [key value ...]";
 
+        // The process ends when the player quits, as Unity's does, whatever threads the game left running.
         public static int Main(string[] args)
         {
-            return Run(args);
+            int code = Run(args);
+            Environment.Exit(code);
+            return code;
         }
 
         public static int Run(string[] args)

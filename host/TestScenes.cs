@@ -3,6 +3,7 @@
 using System;
 using System.Net;
 using System.Reflection;
+using Melvorio;
 using SlapNetwork.Impl;
 using SlapNetwork.STUN.Test;
 using UnityEngine;
@@ -13,11 +14,49 @@ namespace Host
 {
     public static class TestScenes
     {
-        public const string P2PTester = "P2PTester";
+        public const string P2PTester = "P2PTester", TestOnline = "TestOnline";
 
         public static void Register()
         {
             Player.RegisterScene(P2PTester, () => BuildP2PTester());
+            Player.RegisterScene(TestOnline, () => BuildTestOnline());
+        }
+
+        // The match objects that a scene holds, as the menu scene holds them beside its GameStartScript (runners,
+        // mode setup, metadata, the in-match and game-end UI, the results runner): built by the same builders and
+        // handed on from a GameStartScript that stays inactive, since these scenes start their matches themselves.
+        public static GameStartScript MatchObjects()
+        {
+            var holder = new GameObject("GameStartScript");
+            holder.SetActive(false);
+            var start = holder.AddComponent<GameStartScript>();
+            start.modesetup = new GameObject("GameModeSetup").AddComponent<GameModeSetup>();
+            start.modesetup.modeCfg = start.modeConfigDefault = GameModeSetup.ModeConfig.Default;
+            MatchData.AddTo(null, start);
+            return start;
+        }
+
+        // TestOnline: TestOnline and its TestOnlineLobby, which connects through the game's network service, the
+        // left and right text of its menu under the visible root, a background, and the match objects.
+        public static TestOnline BuildTestOnline()
+        {
+            var match = MatchObjects();
+            var go = new GameObject("TestOnline");
+            go.SetActive(false);
+            var test = go.AddComponent<TestOnline>();
+            test.lobby = go.AddComponent<TestOnlineLobby>();
+            test.runner = match.onlineRunner;
+            test.modesetup = match.modesetup;
+            test.gmd = match.gmd;
+            test.visibility = MenuScene.Child(go, "Visibility");
+            test.setupTextLeftHand = MenuScene.Child(test.visibility, "LeftHand").AddComponent<TextMesh>();
+            test.setupTextRightHand = MenuScene.Child(test.visibility, "RightHand").AddComponent<TextMesh>();
+            test.background = MenuScene.Child(go, "Background");
+            test.spawnUI = match.spawnUIarr;
+            test.spawnGameEndUI = match.spawnGameEndUI;
+            test.results = match.results;
+            go.SetActive(true);
+            return test;
         }
 
         // P2PTester: P2PTestRunner with its log text, and the message pump that times out its connection requests.
@@ -35,7 +74,6 @@ namespace Host
             go.SetActive(false);
             var runner = go.AddComponent<P2PTestRunner>();
             MenuScene.Set(runner, "_texts", MenuScene.Child(go, "Text").AddComponent<UnityEngine.UI.Text>());
-            go.AddComponent<UnloadOnQuit>();
             go.SetActive(true);
             return runner;
         }
@@ -47,16 +85,6 @@ namespace Host
                 return false;
             }
             return uri.IsLoopback || (IPAddress.TryParse(uri.Host, out IPAddress ip) && IPAddress.IsLoopback(ip));
-        }
-
-        // What the player does to a scene's objects when it quits: they are destroyed, so OnDestroy runs (the
-        // P2P runner stops its peer there).
-        class UnloadOnQuit : MonoBehaviour
-        {
-            void OnApplicationQuit()
-            {
-                Object.DestroyImmediate(gameObject);
-            }
         }
     }
 }

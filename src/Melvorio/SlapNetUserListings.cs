@@ -19,12 +19,14 @@ namespace Melvorio
         }
 
         private OnlineConnections connections;
+        private IUser self;
         private Dictionary<IUser, OnlineConnections.Connection> links = new Dictionary<IUser, OnlineConnections.Connection>();
         private HashSet<OnlineConnections.Connection> failed = new HashSet<OnlineConnections.Connection>();
 
         public SlapNetUserListings(IClient client)
         {
             connections = new OnlineConnections(client);
+            self = client.User;
         }
 
         private OnlineConnections.Connection Open(IUser user)
@@ -48,10 +50,14 @@ namespace Melvorio
         }
 
         /// <summary>
-        /// Drops the user's link and opens a new one.
+        /// Drops the user's link and opens a new one; there is no link to the local user.
         /// </summary>
         public void RefreshConnection(IUser user)
         {
+            if (user == self)
+            {
+                return;
+            }
             Close(user);
             Open(user);
         }
