@@ -14,10 +14,12 @@ namespace Host
 {
     public static class TestScenes
     {
-        public const string P2PTester = "P2PTester", TestOnline = "TestOnline";
+        public const string TestGame = "TestGame", TestReplays = "TestReplays", TestOnline = "TestOnline", P2PTester = "P2PTester";
 
         public static void Register()
         {
+            Player.RegisterScene(TestGame, () => BuildTestGame());
+            Player.RegisterScene(TestReplays, () => BuildTestReplays());
             Player.RegisterScene(P2PTester, () => BuildP2PTester());
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
         }
@@ -29,11 +31,83 @@ namespace Host
         {
             var holder = new GameObject("GameStartScript");
             holder.SetActive(false);
+            // The data that the menu scene registers from Resources: the match's sounds and announcer read it too.
+            MenuScene.RegisterMenuData(holder);
             var start = holder.AddComponent<GameStartScript>();
             start.modesetup = new GameObject("GameModeSetup").AddComponent<GameModeSetup>();
             start.modesetup.modeCfg = start.modeConfigDefault = GameModeSetup.ModeConfig.Default;
             MatchData.AddTo(null, start);
             return start;
+        }
+
+        // TestGame: TestGame with its setup menu text, the background behind it, a portrait a player, and the
+        // match objects; it starts from the default mode and item rules.
+        public static TestGame BuildTestGame()
+        {
+            var match = MatchObjects();
+            var go = new GameObject("TestGame");
+            go.SetActive(false);
+            var test = go.AddComponent<TestGame>();
+            test.gmd = match.gmd;
+            test.runner = match.runner;
+            test.modesetup = match.modesetup;
+            test.setupmenu = MenuScene.Child(go, "SetupMenu");
+            test.setupText = MenuScene.Child(test.setupmenu, "SetupText").AddComponent<TMPro.TextMeshPro>();
+            test.background = MenuScene.Child(go, "Background");
+            test.portraits = new TestingPortrait[test.playerCount];
+            for (int i = 0; i < test.portraits.Length; i++)
+            {
+                test.portraits[i] = Portrait(test.setupmenu, "Portrait" + i);
+            }
+            test.spawnUI = match.spawnUIarr;
+            test.spawnGameEndUI = match.spawnGameEndUI;
+            test.results = match.results;
+            test.modeConfigDefault = GameModeSetup.ModeConfig.Default;
+            test.itemConfigDefault = GameModeSetup.ItemConfig.Default;
+            go.SetActive(true);
+            return test;
+        }
+
+        // TestReplays: TestReplays with its list text, the preview view (its texts, a portrait a player and the
+        // stage's), and the match objects.
+        public static TestReplays BuildTestReplays()
+        {
+            var match = MatchObjects();
+            var go = new GameObject("TestReplays");
+            go.SetActive(false);
+            var test = go.AddComponent<TestReplays>();
+            test.gmd = match.gmd;
+            test.runner = match.runner;
+            test.modesetup = match.modesetup;
+            test.setupmenu = MenuScene.Child(go, "SetupMenu");
+            test.setupText = MenuScene.Child(test.setupmenu, "SetupText").AddComponent<TextMesh>();
+            test.spawnUI = match.spawnUIarr;
+            test.spawnGameEndUI = match.spawnGameEndUI;
+            var view = MenuScene.Child(test.setupmenu, "View");
+            test.view = view.AddComponent<TestReplaysView>();
+            test.view.characterIds = MenuScene.Child(view, "CharacterIds").AddComponent<TextMesh>();
+            test.view.onlineNames = MenuScene.Child(view, "OnlineNames").AddComponent<TextMesh>();
+            test.view.stage = MenuScene.Child(view, "Stage").AddComponent<TextMesh>();
+            test.view.time = MenuScene.Child(view, "Time").AddComponent<TextMesh>();
+            test.view.portraits = new TestingPortrait[4];
+            for (int i = 0; i < 4; i++)
+            {
+                test.view.portraits[i] = Portrait(view, "Portrait" + i);
+            }
+            test.view.stageportrait = Portrait(view, "StagePortrait");
+            go.SetActive(true);
+            return test;
+        }
+
+        // A portrait: the texture it loads from Resources, shown on a renderer's main texture.
+        static TestingPortrait Portrait(GameObject parent, string name)
+        {
+            var go = MenuScene.Child(parent, name);
+            var portrait = go.AddComponent<TestingPortrait>();
+            portrait.resTex = go.AddComponent<ResourceTextureMB>();
+            portrait.r = go.AddComponent<MeshRenderer>();
+            portrait.texId = "_MainTex";
+            return portrait;
         }
 
         // TestOnline: TestOnline and its TestOnlineLobby, which connects through the game's network service, the

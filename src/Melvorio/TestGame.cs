@@ -317,8 +317,8 @@ namespace Melvorio
                             if (index >= 7)
                                 index = 0;
                             // Don't allow stage viewer when not editor
-                            if (!Application.isEditor && index == 3)
-                                index = 4;
+                            if (!Application.isEditor && index == 4)
+                                index = 5;
                             modeConfigDefault.mode = (GameModeSetup.Mode)index;
 
                             changed = true;
@@ -329,8 +329,8 @@ namespace Melvorio
                             if (index < 0)
                                 index = 6;
                             // Don't allow stage viewer when not editor
-                            if (!Application.isEditor && index == 3)
-                                index = 2;
+                            if (!Application.isEditor && index == 4)
+                                index = 3;
                             modeConfigDefault.mode = (GameModeSetup.Mode)index;
 
                             changed = true;
