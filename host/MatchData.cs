@@ -45,8 +45,7 @@ namespace Host
         }
 
         // The scene's match objects: AgentLoading with the id → scene table, the runner with its setup and UI, the
-        // mode setup with one object per mode, the metadata, slot and team colours, and the menu's transition (a
-        // developer scene has no menu).
+        // mode setup with one object per mode, the metadata, slot and team colours, and the menu's transition.
         public static void AddTo(MenuSystem menu, GameStartScript start)
         {
             var ids = ScriptableObject.CreateInstance<AgentIdsToScene>();
@@ -82,10 +81,7 @@ namespace Host
             MenuScene.Set(start.uiColors, "slotcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             MenuScene.Set(start.uiColors, "teamcolors", new[] { Color.red, Color.blue, Color.green, Color.yellow });
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
-            if (menu != null)
-            {
-                menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
-            }
+            menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
             MenuScene.MatchUI(start);
         }
 

@@ -24,20 +24,18 @@ namespace Host
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
         }
 
-        // The match objects that a scene holds, as the menu scene holds them beside its GameStartScript (runners,
-        // mode setup, metadata, the in-match and game-end UI, the results runner): built by the same builders and
-        // handed on from a GameStartScript that stays inactive, since these scenes start their matches themselves.
+        // The match objects that a scene holds (runners, mode setup, metadata, the in-match and game-end UI, the
+        // results runner), the systems and the data it loads from Resources: those of the menu scene, built by its
+        // builders, with the menu's own behaviours switched off before they start, since these scenes start their
+        // matches themselves.
         public static GameStartScript MatchObjects()
         {
-            var holder = new GameObject("GameStartScript");
-            holder.SetActive(false);
-            // The data that the menu scene registers from Resources: the match's sounds and announcer read it too.
-            MenuScene.RegisterMenuData(holder);
-            var start = holder.AddComponent<GameStartScript>();
-            start.modesetup = new GameObject("GameModeSetup").AddComponent<GameModeSetup>();
-            start.modesetup.modeCfg = start.modeConfigDefault = GameModeSetup.ModeConfig.Default;
-            MatchData.AddTo(null, start);
-            return start;
+            MenuSystem menu = MenuScene.Build();
+            foreach (var behaviour in menu.GetComponents<MonoBehaviour>())
+            {
+                behaviour.enabled = false;
+            }
+            return menu.sharedState.gameStartScript;
         }
 
         // TestGame: TestGame with its setup menu text, the background behind it, a portrait a player, and the
