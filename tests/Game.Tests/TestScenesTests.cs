@@ -17,11 +17,11 @@ namespace Game.Tests
     /// </summary>
     public class TestScenesTests
     {
-        static void Open(string scene)
+        static void Open(string scene, string data = null)
         {
             Player.Reset();
             InputFeed.Reset();
-            Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
+            Player.PersistentDataPath = data ?? Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             Controllers.ClearControllers();
             Host.Program.Start(scene);
             // The scene loads on the first frame.
@@ -51,6 +51,82 @@ namespace Game.Tests
             Player.Frame();
             InputFeed.SetKey(key, false);
             Player.Frame();
+        }
+
+        // Runs the frames of a match until done; gives the frame at which the match ended and player 1's place then.
+        static (int frame, Vector3 place) PlayMatch(GameRunner runner, Func<bool> done)
+        {
+            var end = (frame: -1, place: Vector3.zero);
+            bool ended = false;
+            RunUntil(() =>
+            {
+                if (!ended && runner.SpawnedGame != null && runner.SpawnedGame.NextFrameIndex > 0)
+                {
+                    end = (runner.SpawnedGame.NextFrameIndex, runner.SpawnedMode.GetPlayerAgent(0).GetPosition());
+                    ended = runner.SpawnedGame.gameEnded;
+                }
+                return done();
+            }, 30);
+            Assert.True(ended);
+            return end;
+        }
+
+        // The agent loader lets go of a cleared match's scenes a second later; its load order is static, so the next
+        // scene's loader starts from where this one's ends.
+        static void LetGoOfTheMatchScenes()
+        {
+            for (int i = 0; i < 120; i++)
+                Player.Frame();
+        }
+
+        [Fact]
+        public void TestGamePlaysATimedMatchAndSavesItsReplayWhichTestReplaysPlaysBackToTheSameEnd()
+        {
+            Open(Host.TestScenes.TestGame);
+            string data = Player.PersistentDataPath;
+            var game = UnityEngine.Object.FindObjectOfType<TestGame>();
+            Func<string> text = () => game.setupText.text;
+            // The scene's mode rules: a timed match of two seconds.
+            game.modeConfigDefault.mode = GameModeSetup.Mode.Timed;
+            game.modeConfigDefault.timeFrames = 120;
+            Press(KeyCode.RightArrow);
+            Assert.Contains("P1 Controller: Keyboard", text());
+            foreach (var next in new[] { "SETUP MODE", "SETUP ITEMS", "SETUP TEAMS", "SELECT STAGE", "SELECT CHARACTER" })
+            {
+                Press(KeyCode.Return);
+                Assert.StartsWith(next, text());
+            }
+            Press(KeyCode.Return);
+            // Player 1 walks right once the match takes control; the others are CPUs.
+            RunUntil(() => game.runner.SpawnedGame != null && game.runner.SpawnedGame.NextFrameIndex > 0 && game.runner.SpawnedMode.AllowControl, 15);
+            int control = game.runner.SpawnedGame.NextFrameIndex;
+            InputFeed.SetKey(KeyCode.RightArrow, true);
+            var recorded = PlayMatch(game.runner, () =>
+            {
+                if (game.runner.SpawnedGame.NextFrameIndex > control + 40)
+                    InputFeed.SetKey(KeyCode.RightArrow, false);
+                return text().StartsWith("SAVE REPLAY?");
+            });
+            Assert.True(recorded.place.x > -5f, "player 1 walked from its spawn point at x -6");
+            Assert.Contains("MenuNo: save replay", text());
+            string frames = text().Substring("SAVE REPLAY? (".Length).Split(' ')[0];
+            Press(KeyCode.X);
+            Assert.Contains("Saved replay!", text());
+            // Continue: the runner is cleared and the scene is back at the start.
+            Press(KeyCode.Return);
+            Assert.StartsWith("ASSIGN CONTROLLERS", text());
+            LetGoOfTheMatchScenes();
+
+            Open(Host.TestScenes.TestReplays, data);
+            var replays = UnityEngine.Object.FindObjectOfType<TestReplays>();
+            Assert.StartsWith("1/1", replays.setupText.text);
+            Assert.Equal(Host.MatchData.StageId, replays.view.stage.text);
+            Assert.Equal(frames + " frames", replays.view.time.text);
+            Press(KeyCode.Space);
+            Assert.Equal(TestReplays.State.Running, replays.state);
+            var played = PlayMatch(replays.runner, () => replays.state == TestReplays.State.PickReplay);
+            Assert.Equal(recorded, played);
+            LetGoOfTheMatchScenes();
         }
 
         [Fact]
