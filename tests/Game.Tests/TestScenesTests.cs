@@ -41,16 +41,21 @@ namespace Game.Tests
             }
         }
 
-        // A key pressed for two frames, after a few frames of none: the menus take a press from a frame of none.
+        // n frames at the player's pace.
+        static void Frames(int n)
+        {
+            RunUntil(() => n-- <= 0, n);
+        }
+
+        // A key pressed for two frames, after a few frames of none: the menus take a press from a frame of none. The
+        // frames run at the player's pace, as the match's frames and its UI follow the clock.
         static void Press(KeyCode key)
         {
-            for (int i = 0; i < 5; i++)
-                Player.Frame();
+            Frames(5);
             InputFeed.SetKey(key, true);
-            Player.Frame();
-            Player.Frame();
+            Frames(2);
             InputFeed.SetKey(key, false);
-            Player.Frame();
+            Frames(1);
         }
 
         // Runs the frames of a match until done; gives the frame at which the match ended and player 1's place then.
@@ -75,8 +80,7 @@ namespace Game.Tests
         // scene's loader starts from where this one's ends.
         static void LetGoOfTheMatchScenes()
         {
-            for (int i = 0; i < 120; i++)
-                Player.Frame();
+            Frames(120);
         }
 
         [Fact]
