@@ -75,6 +75,7 @@ namespace Host
             start.spawnGameEndUI = Resources.Load<GameUIObject>("Prefabs/GameEndUI");
             menu.slimeTransition = MenuScene.Child(menu.gameObject, "SlimeTransition").AddComponent<Animator>();
             MenuScene.MatchUI(start);
+            MenuScene.AddOnline(menu, start);
         }
 
         static GameMetaData meta;
