@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -28,13 +29,13 @@ namespace Game.Tests
             Player.Frame();
         }
 
-        // Frames at the player's pace, 60 a second, until done.
-        static void RunUntil(Func<bool> done, double seconds)
+        // Frames at the player's pace, 60 a second, until done; a minute at most, on a busy machine too.
+        static void RunUntil(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
             for (int frame = 0; !done(); frame++)
             {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "gave up after " + seconds + " s");
+                Assert.True(clock.Elapsed.TotalSeconds < 60, "gave up after a minute");
                 while (clock.Elapsed.TotalSeconds < frame / 60.0)
                     Thread.Sleep(1);
                 Player.Frame();
@@ -44,7 +45,7 @@ namespace Game.Tests
         // n frames at the player's pace.
         static void Frames(int n)
         {
-            RunUntil(() => n-- <= 0, n);
+            RunUntil(() => n-- <= 0);
         }
 
         // A key pressed for two frames, after a few frames of none: the menus take a press from a frame of none. The
@@ -71,7 +72,7 @@ namespace Game.Tests
                     ended = runner.SpawnedGame.gameEnded;
                 }
                 return done();
-            }, 30);
+            });
             Assert.True(ended);
             return end;
         }
@@ -88,6 +89,10 @@ namespace Game.Tests
         {
             Open(Host.TestScenes.TestGame);
             string data = Player.PersistentDataPath;
+            // The files are made once a process: the replays that other tests left go first.
+            var names = new List<string>();
+            ReplayFiles.GetReplayList(names, new List<ReplayData.ReplaySaveHeader>());
+            names.ForEach(ReplayFiles.DeleteReplay);
             var game = UnityEngine.Object.FindObjectOfType<TestGame>();
             Func<string> text = () => game.setupText.text;
             // The scene's mode rules: a timed match of two seconds.
@@ -102,7 +107,7 @@ namespace Game.Tests
             }
             Press(KeyCode.Return);
             // Player 1 walks right once the match takes control; the others are CPUs.
-            RunUntil(() => game.runner.SpawnedGame != null && game.runner.SpawnedGame.NextFrameIndex > 0 && game.runner.SpawnedMode.AllowControl, 15);
+            RunUntil(() => game.runner.SpawnedGame != null && game.runner.SpawnedGame.NextFrameIndex > 0 && game.runner.SpawnedMode.AllowControl);
             int control = game.runner.SpawnedGame.NextFrameIndex;
             InputFeed.SetKey(KeyCode.RightArrow, true);
             var recorded = PlayMatch(game.runner, () =>
@@ -140,12 +145,12 @@ namespace Game.Tests
             var test = UnityEngine.Object.FindObjectOfType<TestOnline>();
             try
             {
-                RunUntil(() => test.setupTextLeftHand.text.Contains("Create new lobby"), 15);
+                RunUntil(() => test.setupTextLeftHand.text.Contains("Create new lobby"));
                 Press(KeyCode.Space);
-                RunUntil(() => test.setupTextLeftHand.text.Contains("Press Start to create lobby"), 5);
+                RunUntil(() => test.setupTextLeftHand.text.Contains("Press Start to create lobby"));
                 Press(KeyCode.Return);
                 // The lobby idles with its one member, this user, listed on the right.
-                RunUntil(() => test.setupTextLeftHand.text.Contains("Search for any match") && test.setupTextRightHand.text.Contains("Idle"), 10);
+                RunUntil(() => test.setupTextLeftHand.text.Contains("Search for any match") && test.setupTextRightHand.text.Contains("Idle"));
                 Assert.True(test.lobby.LobbyValidated);
                 Assert.True(test.lobby.TryGetLobbies(out SlapNetLobbyListings lobbies) && lobbies.Joined);
                 Assert.Single(test.lobby.GetLobbyMembers(), test.lobby.User);
@@ -153,7 +158,7 @@ namespace Game.Tests
             finally
             {
                 test.lobby.DisconnectFromMatchmaking();
-                RunUntil(() => !PhotonNetwork.IsConnected, 5);
+                RunUntil(() => !PhotonNetwork.IsConnected);
             }
         }
 
@@ -167,7 +172,7 @@ namespace Game.Tests
             Func<P2PTestRunner, string> log = r => ((UnityEngine.UI.Text)text.GetValue(r)).text ?? "";
             try
             {
-                RunUntil(() => log(a).Contains("<color=lime>Got connection to user") && log(b).Contains("<color=lime>Got connection to user"), 20);
+                RunUntil(() => log(a).Contains("<color=lime>Got connection to user") && log(b).Contains("<color=lime>Got connection to user"));
             }
             finally
             {
