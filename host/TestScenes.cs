@@ -14,12 +14,14 @@ namespace Host
 {
     public static class TestScenes
     {
-        public const string TestGame = "TestGame", TestReplays = "TestReplays", TestOnline = "TestOnline", P2PTester = "P2PTester";
+        public const string TestGame = "TestGame", TestReplays = "TestReplays", TestArcade = "TestArcade", TestOnline = "TestOnline",
+            P2PTester = "P2PTester";
 
         public static void Register()
         {
             Player.RegisterScene(TestGame, () => BuildTestGame());
             Player.RegisterScene(TestReplays, () => BuildTestReplays());
+            Player.RegisterScene(TestArcade, () => BuildTestArcade());
             Player.RegisterScene(P2PTester, () => BuildP2PTester());
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
         }
@@ -93,6 +95,27 @@ namespace Host
                 test.view.portraits[i] = Portrait(view, "Portrait" + i);
             }
             test.view.stageportrait = Portrait(view, "StagePortrait");
+            go.SetActive(true);
+            return test;
+        }
+
+        // TestArcade: TestArcade with the arcade's matches, its list text, the arcade dialogue UI (which adds the match
+        // UI once its dialogue is done) and the match objects, whose mode setup holds the arcade mode.
+        public static TestArcade BuildTestArcade()
+        {
+            var match = MatchObjects();
+            var go = new GameObject("TestArcade");
+            go.SetActive(false);
+            var test = go.AddComponent<TestArcade>();
+            test.arcadeMatches = ArcadeData.MatchAssets(match.gmd);
+            test.gmd = match.gmd;
+            test.runner = match.runner;
+            test.modesetup = match.modesetup;
+            test.setupmenu = MenuScene.Child(go, "SetupMenu");
+            test.setupText = MenuScene.Child(test.setupmenu, "SetupText").AddComponent<TextMesh>();
+            test.spawnUI = new GameUIObject[0];
+            test.spawnArcadeDialogueUI = Resources.Load<ArcadeDialogueUI>("Prefabs/ArcadeDialogueUI");
+            test.spawnGameEndUI = match.spawnGameEndUI;
             go.SetActive(true);
             return test;
         }

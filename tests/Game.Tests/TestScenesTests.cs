@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Melvorio;
 using Photon.Pun;
@@ -135,6 +136,38 @@ namespace Game.Tests
             Assert.Equal(TestReplays.State.Running, replays.state);
             var played = PlayMatch(replays.runner, () => replays.state == TestReplays.State.PickReplay);
             Assert.Equal(recorded, played);
+            LetGoOfTheMatchScenes();
+        }
+
+        [Fact]
+        public void TestArcadePlaysThePickedMatchAfterItsDialogueAndListsTheMatchesAgain()
+        {
+            Open(Host.TestScenes.TestArcade);
+            var arcade = UnityEngine.Object.FindObjectOfType<TestArcade>();
+            // The arcade mode's matches, cut to two seconds.
+            arcade.modesetup.arcade.playForTimeFrames = 120;
+            Assert.Contains(" --> arcade_match_0", arcade.setupText.text);
+            Assert.Contains("arcade_match_1", arcade.setupText.text);
+            // The second match: a CPU of level 5 with one stock against the player's three.
+            Press(KeyCode.DownArrow);
+            Assert.Contains(" --> arcade_match_1", arcade.setupText.text);
+            Press(KeyCode.Space);
+            Assert.False(arcade.setupmenu.activeSelf);
+            // The match waits for its dialogue, which waits for a press.
+            RunUntil(() => UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Any(t => t.name == "Text" && t.text == "Ready?"));
+            var mode = (GameModeArcade)arcade.runner.SpawnedMode;
+            Assert.False(mode.dialogueFinished);
+            Assert.Equal(new[] { 3, 1 }, new[] { 0, 1 }.Select(arcade.runner.SpawnedGame.stockindex.GetStockCount));
+            Press(KeyCode.Space);
+            RunUntil(() => mode.dialogueFinished && mode.AllowControl);
+            Assert.Equal(GameModeSetup.Mode.Arcade, arcade.modesetup.modeCfg.mode);
+            Assert.True(arcade.runner.Setup.TryGetPlayer(1, out var cpu));
+            Assert.Equal(5, ((ComputerController)cpu.controller).skillLevel);
+            // The time runs out, and two seconds later the list is back.
+            RunUntil(() => arcade.runner.SpawnedGame.gameEnded);
+            Assert.Equal(0, mode.timerSeconds);
+            RunUntil(() => arcade.setupmenu.activeSelf);
+            Assert.Null(arcade.runner.SpawnedMode);
             LetGoOfTheMatchScenes();
         }
 
