@@ -80,7 +80,7 @@ namespace Host
                     Set(lang, "_inputFlow", langList);
                     Set(lang, "_listRoot", langList.transform);
                     var langItem = Child(holder, "LangListItem");
-                    var select = FlowButton(langItem);
+                    var select = Button<MenuActionFunc>(langItem);
                     var langText = langItem.AddComponent<MenuTextContent>();
                     langText._tmpText = langItem.AddComponent<TextMeshProUGUI>();
                     var listItem = langItem.AddComponent<LangListItem>();
@@ -140,7 +140,7 @@ namespace Host
 
             var row = Child(holder, "ReplayButton");
             var button = row.AddComponent<ReplayButton>();
-            Set(button, "onPressed", FlowButton(row));
+            Set(button, "onPressed", Button<MenuActionFunc>(row));
             Set(button, "modeText", LocalTmp(row, "Mode"));
             Set(button, "dateText", LocalTmp(row, "Date"));
             Set(button, "stageRenderVisualizer", LocalVisualizer(row, "Stage", RenderVisualizer.RenderSize.Small));
@@ -173,7 +173,7 @@ namespace Host
 
             var slotGo = Child(holder, "MovesCharacterSlot");
             var slot = slotGo.AddComponent<MovesCharacterSlot>();
-            Set(slot, "onPressed", FlowButton(slotGo));
+            Set(slot, "onPressed", Button<MenuActionFunc>(slotGo));
             slotGo.GetComponent<MenuButton>().focus = new MenuFocusable[] { slot };
             Set(slot, "characterRenderVisualizer", LocalVisualizer(slotGo, "Render", RenderVisualizer.RenderSize.Small));
             Set(slot, "characterBackground", LocalPortrait(slotGo, "Background"));
@@ -269,7 +269,7 @@ namespace Host
             var slotGo = Child(holder, "GallerySlot");
             var slot = slotGo.AddComponent<GallerySlot>();
             var selected = slotGo.AddComponent<GallerySlotSelectedAction>();
-            var pressed = FlowButton(slotGo);
+            var pressed = Button<MenuActionFunc>(slotGo);
             slotGo.GetComponent<MenuButton>().focus = new MenuFocusable[] { selected };
             Set(slot, "lockIcon", Child(slotGo, "Lock"));
             var thumbnail = Portrait(slotGo, "Thumbnail");
@@ -330,7 +330,7 @@ namespace Host
 
             var row = Child(holder, "JukeboxButton");
             var button = row.AddComponent<JukeboxButton>();
-            Set(button, "onPressed", FlowButton(row));
+            Set(button, "onPressed", Button<MenuActionFunc>(row));
             row.GetComponent<MenuButton>().focus = new MenuFocusable[] { button };
             Set(button, "nameText", Child(row, "Name").AddComponent<TextMeshProUGUI>());
             var icons = Child(row, "Icons");
@@ -445,17 +445,6 @@ namespace Host
             Set(applier, "_list", list);
             Set(applier, "_updater", go.GetComponent<MenuUpdateInt>());
             return applier;
-        }
-
-        // A Yes button on an object that a screen instantiates into its flow, which it joins when enabled.
-        static MenuActionFunc FlowButton(GameObject go)
-        {
-            var button = go.AddComponent<MenuButton>();
-            button.button = MenuAction.ActionButton.Yes;
-            go.AddComponent<MenuAutoFlowItem>()._updatable = button;
-            var act = go.AddComponent<MenuActionFunc>();
-            button.act = act;
-            return act;
         }
 
         // A picture that shows a texture loaded from Resources.

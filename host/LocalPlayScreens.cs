@@ -128,13 +128,6 @@ namespace Host
             return Part(parent, name).AddComponent<TextMeshProUGUI>();
         }
 
-        static MenuTextContent LocalText(GameObject parent, string name)
-        {
-            var text = Part(parent, name).AddComponent<MenuTextContent>();
-            text._tmpText = text.gameObject.AddComponent<TextMeshProUGUI>();
-            return text;
-        }
-
         static Image LocalImage(GameObject parent, string name)
         {
             return Part(parent, name).AddComponent<Image>();
@@ -205,21 +198,6 @@ namespace Host
             };
         }
 
-        static ButtonSFXTrigger LocalSound(GameObject go)
-        {
-            var sound = go.AddComponent<ButtonSFXTrigger>();
-            sound.soundId = SettingSound;
-            return sound;
-        }
-
-        // A popup that Yes closes as well as No.
-        static void YesCloses(MenuScreen screen)
-        {
-            var yes = screen.standardActions[0];
-            yes.btn = MenuScreen.StandardMenuAction.MenuButton.Yes;
-            screen.standardActions = new[] { yes, screen.standardActions[0] };
-        }
-
         // Character select: SetUpGame with four player slots and their cursors over a canvas of 1920×1080, the
         // character tiles in three rows above the slots; Start on all ready goes on (to stage select unless a caller
         // waits for the selection), holding No goes back.
@@ -254,12 +232,12 @@ namespace Host
             Set(setup, "setCharacterSlots", slots);
 
             var header = go.AddComponent<CSHeaderModeSelect>();
-            Set(header, "modeText", LocalText(canvas, "Mode"));
-            Set(header, "modeDetailText", LocalText(canvas, "ModeDetail"));
+            Set(header, "modeText", Text(canvas, "Mode"));
+            Set(header, "modeDetailText", Text(canvas, "ModeDetail"));
             Set(setup, "ModeSel", header);
             foreach (var field in new[] { "battleModeText", "stocksText", "timeText", "ballText", "pointsText" })
             {
-                Set(setup, field, LocalText(canvas, field));
+                Set(setup, field, Text(canvas, field));
             }
             var ready = Part(canvas, "Ready");
             ready.SetActive(false);
@@ -270,7 +248,7 @@ namespace Host
             Set(filler, "fillSpeed", 200f);
             Set(filler, "drainSpeed", 400f);
             Set(setup, "backButtonFiller", filler);
-            setup.BackButtonSound = LocalSound(back);
+            setup.BackButtonSound = Sound(back);
             Set(setup, "rulesNavigationButton", Part(canvas, "RulesNavigation"));
             Set(setup, "spectatorsNavigationButton", Part(canvas, "SpectatorsNavigation"));
             Set(setup, "connectionChecker", Add<OnlineConnectionChecker>(screen, go));
@@ -330,7 +308,7 @@ namespace Host
             var medal = LocalImage(go, "ArcadeMedal");
             medal.gameObject.SetActive(false);
             Set(tile, "arcadeMedalTag", medal);
-            Set(tile, "_onHoverSound", LocalSound(go));
+            Set(tile, "_onHoverSound", Sound(go));
             Player.RegisterResource("Prefabs/CharacterSlot", go);
             return tile;
         }
@@ -342,7 +320,7 @@ namespace Host
             var cursor = go.AddComponent<CursorMovement>();
             Set(cursor, "gs", setup);
             Set(cursor, "cursorImage", go.AddComponent<Image>());
-            Set(cursor, "cursorTextContent", LocalText(go, "Label"));
+            Set(cursor, "cursorTextContent", Text(go, "Label"));
             Set(cursor, "cursorColoredText", LocalTmp(go, "ColoredLabel"));
             Set(cursor, "tokenParent", Part(go, "Token").transform);
             var area = go.AddComponent<CircleCollider2D>();
@@ -369,7 +347,7 @@ namespace Host
             slot.backgroundImage = LocalPortrait(go, "Background");
             Set(slot, "slotStatusText", LocalTmp(go, "Status"));
             Set(slot, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Large));
-            Set(slot, "playerTagText", LocalText(go, "PlayerTag"));
+            Set(slot, "playerTagText", Text(go, "PlayerTag"));
             Set(slot, "animator", go.AddComponent<Animator>());
             foreach (var field in new[] { "readyImage", "playerTag", "teamTag", "teamNavigation", "teamBorder" })
             {
@@ -408,7 +386,7 @@ namespace Host
             var tokenArea = token.AddComponent<CircleCollider2D>();
             tokenArea.radius = 10f;
             slot.playerToken.circleCollider2D = tokenArea;
-            Set(slot.playerToken, "playerNumberText", LocalText(token, "Number"));
+            Set(slot.playerToken, "playerNumberText", Text(token, "Number"));
 
             foreach (var mode in new[] { SetAppreanceButton.Mode.Skin, SetAppreanceButton.Mode.Color })
             {
@@ -498,9 +476,9 @@ namespace Host
             Set(slots, "onlineMainContainerPosition", Part(go, "OnlineMain").transform);
             foreach (var where in new[] { "Local", "Online" })
             {
-                Set(slots, "largePreview" + where, LocalText(go, "Preview" + where));
+                Set(slots, "largePreview" + where, Text(go, "Preview" + where));
                 Set(slots, "stageRenderVisualizer" + where, LocalVisualizer(go, "PreviewRender" + where, RenderVisualizer.RenderSize.Large));
-                Set(slots, "largePreviewText" + where, LocalText(go, "PreviewName" + where));
+                Set(slots, "largePreviewText" + where, Text(go, "PreviewName" + where));
             }
         }
 
@@ -536,7 +514,7 @@ namespace Host
                 Set(load, "vsScreen" + n, Versus(go, n));
             }
             Set(load, "stageHolder", Part(go, "Stage"));
-            Set(load, "stageText", LocalText(go, "StageText"));
+            Set(load, "stageText", Text(go, "StageText"));
             Set(load, "versusScreenAnimator", go.AddComponent<Animator>());
         }
 
@@ -550,11 +528,11 @@ namespace Host
             {
                 GameObject slotGo = Part(go, "Player" + i);
                 var slot = slotGo.AddComponent<VersusPlayerSlot>();
-                Set(slot, "playerName", LocalText(slotGo, "Name"));
+                Set(slot, "playerName", Text(slotGo, "Name"));
                 Set(slot, "characterRenderVisualizer", LocalVisualizer(slotGo, "Render", RenderVisualizer.RenderSize.Large));
                 Set(slot, "characterBackground", LocalPortrait(slotGo, "Background"));
                 Set(slot, "playerInformation", Part(slotGo, "PlayerInformation").AddComponent<PlayerInformation>());
-                Set(slot, "statusText", LocalText(slotGo, "Status"));
+                Set(slot, "statusText", Text(slotGo, "Status"));
                 vs.versusPlayerSlots[i] = slot;
             }
             return vs;
@@ -644,17 +622,8 @@ namespace Host
         {
             GameObject go = screen.gameObject;
             var popup = Add<ControllerDisconnectPopup>(screen, go);
-            Set(popup, "_text", LocalText(go, "Text"));
-            Type perMode = typeof(ControllerDisconnectPopup).GetNestedType("PerModeData", BindingFlags.NonPublic);
-            var modeData = Array.CreateInstance(perMode, 3);
-            for (int i = 0; i < 3; i++)
-            {
-                object data = Activator.CreateInstance(perMode);
-                Set(data, "mode", (ControllerDisconnectPopup.Mode)i);
-                Set(data, "root", Part(go, ((ControllerDisconnectPopup.Mode)i).ToString()));
-                modeData.SetValue(data, i);
-            }
-            Set(popup, "_modeData", modeData);
+            Set(popup, "_text", Text(go, "Text"));
+            Set(popup, "_modeData", ModeRoots(typeof(ControllerDisconnectPopup), typeof(ControllerDisconnectPopup.Mode), mode => Part(go, mode)));
         }
     }
 }

@@ -45,28 +45,15 @@ namespace Host
             Set(pause, "_inputFlow", flow);
             Set(pause, "_mainRoot", main);
             Set(pause, "_confirmationRoot", confirmation);
-            Set(pause, "_onClose", RowButton(main, "Close", 0));
-            Set(pause, "_onQuit", RowButton(main, "Quit", 1));
-            var toMenu = RowButton(main, "QuitToMenu", 2);
+            Set(pause, "_onClose", Press(main, "Close", new Vector3(0, 0)));
+            Set(pause, "_onQuit", Press(main, "Quit", new Vector3(0, -100)));
+            var toMenu = Press(main, "QuitToMenu", new Vector3(0, -200));
             Set(pause, "_onQuitToMenu", toMenu);
             Set(pause, "_quitMenuText", Child(toMenu.gameObject, "Text").AddComponent<TextMeshProUGUI>());
-            Set(pause, "_onConfirm", RowButton(confirmation, "Confirm", 0));
-            Set(pause, "_onCancel", RowButton(confirmation, "Cancel", 1));
+            Set(pause, "_onConfirm", Press(confirmation, "Confirm", new Vector3(0, 0)));
+            Set(pause, "_onCancel", Press(confirmation, "Cancel", new Vector3(0, -100)));
             Player.RegisterResource("Prefabs/PauseMenu", pause);
             return pause;
-        }
-
-        // A Yes button of the flow above it, on the given row.
-        static MenuActionFunc RowButton(GameObject parent, string name, int row)
-        {
-            GameObject go = Child(parent, name);
-            go.transform.localPosition = new Vector3(0, -100 * row);
-            var button = go.AddComponent<MenuButton>();
-            button.button = MenuAction.ActionButton.Yes;
-            go.AddComponent<MenuAutoFlowItem>()._updatable = button;
-            var act = go.AddComponent<MenuActionFunc>();
-            button.act = act;
-            return act;
         }
 
         // The players' panels along the bottom; above them the timer, and the two sides' scores of a Sports match.

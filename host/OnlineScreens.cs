@@ -454,27 +454,6 @@ namespace Host
             return built;
         }
 
-        // A text: a MenuTextContent over a TextMeshPro text.
-        static MenuTextContent Text(GameObject parent, string name)
-        {
-            var text = Child(parent, name).AddComponent<MenuTextContent>();
-            text._tmpText = text.gameObject.AddComponent<TextMeshProUGUI>();
-            return text;
-        }
-
-        // A button outside a screen's own flow items, at the given place: it joins the flow above it when enabled.
-        static MenuActionFunc Press(GameObject parent, string name, Vector3 at)
-        {
-            GameObject go = Child(parent, name);
-            go.transform.localPosition = at;
-            var button = go.AddComponent<MenuButton>();
-            button.button = MenuAction.ActionButton.Yes;
-            var act = go.AddComponent<MenuActionFunc>();
-            button.act = act;
-            go.AddComponent<MenuAutoFlowItem>()._updatable = button;
-            return act;
-        }
-
         // A text field: the flow item focuses it; the field ends its edit into MenuTextInput.EditDone and trims its
         // value through OnValueChanged, as the prefab's events are wired.
         static MenuTextInput TextInput(MenuInputFlow flow, string name)
