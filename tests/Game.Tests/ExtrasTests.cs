@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using FileSystem;
 using Melvorio;
@@ -27,10 +28,12 @@ namespace Game.Tests
             Until(() => sys.CurrentScreen() == "mainmenu");
         }
 
-        // No keys held, no controllers, the arrow keys. The files are made once a process: the options that other
-        // tests wrote go first, and none are loaded yet.
+        // No keys held, no controllers, the arrow keys, the player's default quality. The files are made once a
+        // process: the options that other tests wrote go first, and none are loaded yet, nor the language list (read
+        // once a process; another test registers a second language).
         static void Fresh()
         {
+            QualitySettings.SetQualityLevel(2, true);
             Player.Reset();
             InputFeed.Reset();
             Controllers.ClearControllers();
@@ -41,6 +44,7 @@ namespace Game.Tests
                 Filesystem.Current.Delete("opts.dat");
             }
             typeof(OptionsSystem).GetProperty("Instance").SetValue(null, null);
+            typeof(OptionsSystem).GetField("currentLangData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         static readonly Stopwatch clock = Stopwatch.StartNew();
@@ -94,20 +98,20 @@ namespace Game.Tests
             Press(KeyCode.Space);
         }
 
-        // The fighters' places. At its end a match runs on in slow motion (each frame's step 0.95 of the last) for the
-        // two seconds before its results, so the places there are the same within a hundredth whatever the frames
-        // that the wall clock gave it.
+        // The fighters' places at the sim frame where the mode is first done: the runner calls its end callback there,
+        // before the slow-motion frames that run until the results, as many as the wall clock gives.
         static Vector3[] EndPlaces(GameRunner runner, Func<bool> over)
         {
+            var gameEnd = typeof(GameRunner).GetField("gameEnd", BindingFlags.NonPublic | BindingFlags.Instance);
+            Until(() => gameEnd.GetValue(runner) != null, 600);
+            var end = (Action<GameRunner.EndMode>)gameEnd.GetValue(runner);
             Vector3[] places = null;
-            Until(() =>
+            gameEnd.SetValue(runner, (Action<GameRunner.EndMode>)(reason =>
             {
-                if (runner.SpawnedGame != null && runner.SpawnedMode.Done(runner, runner.SpawnedGame))
-                {
-                    places = new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() };
-                }
-                return places != null && over();
-            }, 1500);
+                places = new[] { runner.SpawnedMode.GetPlayerAgent(0).GetPosition(), runner.SpawnedMode.GetPlayerAgent(1).GetPosition() };
+                end(reason);
+            }));
+            Until(() => places != null && over(), 1500);
             return places;
         }
 
@@ -155,6 +159,7 @@ namespace Game.Tests
             Press(KeyCode.Space);
             var runner = screen.GetComponentInChildren<GameRunner>();
             Vector3[] played = EndPlaces(runner, () => runner.SpawnedGame == null && screen.ConsumingInputs);
+            // The same inputs on the same sim frames give the same places; a frame of walking moves the walker 0.13.
             for (int i = 0; i < 2; i++)
             {
                 Assert.Equal(recorded[i].x, played[i].x, 2);
@@ -328,7 +333,6 @@ namespace Game.Tests
         public void TheGraphicsSoundAndLanguageScreensWriteTheirChangesWhenClosed()
         {
             Start();
-            QualitySettings.SetQualityLevel(2, true);
             sys.RequestSwitchScreen("options");
             Choose(Present("options"), "soundoptions");
             var sound = Present("soundoptions");
