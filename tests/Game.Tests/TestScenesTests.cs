@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Melvorio;
 using Photon.Pun;
@@ -60,21 +61,22 @@ namespace Game.Tests
             Frames(1);
         }
 
-        // Runs the frames of a match until done; gives the frame at which the match ended and player 1's place then.
+        // Runs the frames of a match until done; gives the frame at which the match ended and player 1's place then, as
+        // the runner's end callback sees them: a frame of the player may run two of the match's when it comes late, so a
+        // look after it could find the first slow-motion frame past the end too.
         static (int frame, Vector3 place) PlayMatch(GameRunner runner, Func<bool> done)
         {
+            var gameEnd = typeof(GameRunner).GetField("gameEnd", BindingFlags.NonPublic | BindingFlags.Instance);
+            RunUntil(() => gameEnd.GetValue(runner) != null);
+            var onEnd = (Action<GameRunner.EndMode>)gameEnd.GetValue(runner);
             var end = (frame: -1, place: Vector3.zero);
-            bool ended = false;
-            RunUntil(() =>
+            gameEnd.SetValue(runner, (Action<GameRunner.EndMode>)(reason =>
             {
-                if (!ended && runner.SpawnedGame != null && runner.SpawnedGame.NextFrameIndex > 0)
-                {
-                    end = (runner.SpawnedGame.NextFrameIndex, runner.SpawnedMode.GetPlayerAgent(0).GetPosition());
-                    ended = runner.SpawnedGame.gameEnded;
-                }
-                return done();
-            });
-            Assert.True(ended);
+                end = (runner.SpawnedGame.NextFrameIndex, runner.SpawnedMode.GetPlayerAgent(0).GetPosition());
+                onEnd(reason);
+            }));
+            RunUntil(done);
+            Assert.NotEqual(-1, end.frame);
             return end;
         }
 
