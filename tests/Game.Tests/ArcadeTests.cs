@@ -18,19 +18,8 @@ namespace Game.Tests
     public class ArcadeTests
     {
         static MenuSystem sys;
-        static readonly Stopwatch clock = Stopwatch.StartNew();
-        static double lastFrame;
-
-        // One frame of the player loop, 1/60 s after the last, as the match paces itself by the clock.
-        static void Frame()
-        {
-            while (clock.Elapsed.TotalSeconds < lastFrame + 1.0 / 60.0)
-            {
-                Thread.Sleep(1);
-            }
-            lastFrame = clock.Elapsed.TotalSeconds;
-            Player.Frame();
-        }
+        // One frame of the player loop, paced as the match tests pace it.
+        static void Frame() => MatchStartTests.Frame();
 
         static void Until(Func<bool> done, int maxFrames)
         {

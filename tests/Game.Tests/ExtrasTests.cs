@@ -81,7 +81,7 @@ namespace Game.Tests
         }
 
         // A key down for a frame, then up for two.
-        static void Press(KeyCode key)
+        internal static void Press(KeyCode key)
         {
             InputFeed.SetKey(key, true);
             Player.Frame();

@@ -65,7 +65,7 @@ namespace Game.Tests
         /// One frame of the player loop. GameRunner paces the match by the wall clock, as Unity's
         /// player runs at the display's 60 Hz, so each frame starts 1/60 s after the last.
         /// </summary>
-        static void Frame()
+        internal static void Frame()
         {
             while (clock.Elapsed.TotalSeconds < lastFrame + 1.0 / 60.0)
                 Thread.Sleep(1);

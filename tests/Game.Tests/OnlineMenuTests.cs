@@ -116,14 +116,7 @@ namespace Game.Tests
             Assert.True(done());
         }
 
-        static void Press(KeyCode key)
-        {
-            InputFeed.SetKey(key, true);
-            Player.Frame();
-            InputFeed.SetKey(key, false);
-            Player.Frame();
-            Player.Frame();
-        }
+        static void Press(KeyCode key) => ExtrasTests.Press(key);
 
         static void Type(string text)
         {
