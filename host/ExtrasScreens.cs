@@ -100,6 +100,7 @@ namespace Host
             var replays = Add<ReplaysScreen>(screen, go);
             replays.GameMetaData = MatchData.Meta;
             var list = Flow(screen);
+            Group<VerticalLayoutGroup>(list.gameObject);
             Set(replays, "replayButtonsParent", list.transform);
             Set(replays, "menuInputFlow", list);
             Set(replays, "menuScreen", screen);
@@ -163,7 +164,7 @@ namespace Host
             var rows = new System.Collections.Generic.List<HorizontalLayoutGroup>();
             for (int i = 0; i < 2; i++)
             {
-                rows.Add(At(grid.gameObject, "Row" + i, 0f, -200f * i).AddComponent<HorizontalLayoutGroup>());
+                rows.Add(Group<HorizontalLayoutGroup>(At(grid.gameObject, "Row" + i, 0f, -200f * i)));
             }
             Set(select, "rowsList", rows);
             Set(select, "rowConstraintCount", 4);
@@ -258,7 +259,7 @@ namespace Host
             var rows = new HorizontalLayoutGroup[3];
             for (int i = 0; i < rows.Length; i++)
             {
-                rows[i] = Child(flow.gameObject, "Row" + i).AddComponent<HorizontalLayoutGroup>();
+                rows[i] = Group<HorizontalLayoutGroup>(Child(flow.gameObject, "Row" + i));
                 rows[i].transform.localPosition = new Vector3(0, -200 * i);
             }
             Set(page, "maxSlotsPerRow", 5);

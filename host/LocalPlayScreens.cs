@@ -226,7 +226,7 @@ namespace Host
             var slots = Part(canvas, "CharacterSlots").AddComponent<SetCharacterSlots>();
             for (int row = 1; row <= 3; row++)
             {
-                Set(slots, "row" + row, At(slots.gameObject, "Row" + row, 0f, 250f - 100f * row).AddComponent<HorizontalLayoutGroup>());
+                Set(slots, "row" + row, Group<HorizontalLayoutGroup>(At(slots.gameObject, "Row" + row, 0f, 250f - 100f * row)));
             }
             slots.cs = CharacterTile(holder);
             Set(setup, "setCharacterSlots", slots);

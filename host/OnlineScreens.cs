@@ -136,6 +136,7 @@ namespace Host
                 case "onlineregions":
                     var regions = Add<OnlineRegionsContent>(screen, go);
                     var regionList = Flow(screen);
+                    Group<VerticalLayoutGroup>(regionList.gameObject);
                     Set(regions, "_currRegion", RegionInfo(go, "Current"));
                     Set(regions, "_listRoot", regionList.transform);
                     Set(regions, "_listItem", RegionItem(holder, "Region"));
@@ -236,11 +237,11 @@ namespace Host
             var players = Item(flow, "Players");
             players.AddComponent<LobbyOpenableButtonsParent>();
             Set(lobby, "playerButtonsParent", players.transform);
-            Set(lobby, "playersMenuScrollView", ScrollView(players.transform));
+            Set(lobby, "playersMenuScrollView", ScrollView(players.transform, flow));
             var matches = Item(flow, "Matches");
             matches.AddComponent<LobbyOpenableButtonsParent>();
             Set(lobby, "matchButtonsParent", matches.transform);
-            var matchesScroll = ScrollView(matches.transform);
+            var matchesScroll = ScrollView(matches.transform, flow);
             Set(lobby, "matchesMenuScrollView", matchesScroll);
 
             // A player of the lobby: name and ping; its entry is not selectable and its profile button is hidden.
@@ -395,7 +396,7 @@ namespace Host
             // The screen puts each list back at its place (anchoredPosition 0): the places are their parents'.
             var avatars = (RectTransform)Child(Item(flow, "Avatars"), "List").transform;
             Set(options, "_avatarHolder", avatars);
-            Set(options, "_avatarScroll", ScrollView(avatars));
+            Set(options, "_avatarScroll", ScrollView(Group<VerticalLayoutGroup>(avatars.gameObject).transform, flow));
             var avatar = Child(holder, "Avatar").AddComponent<AvatarData>();
             var pick = Press(avatar.gameObject, "avatar", Vector3.zero);
             avatar.menuButton = pick.GetComponent<MenuButton>();
@@ -406,7 +407,7 @@ namespace Host
             var regions = (RectTransform)Child(Item(flow, "Regions"), "List").transform;
             regions.parent.localPosition += new Vector3(400, 0);
             Set(options, "_regionHolder", regions);
-            Set(options, "_regionScroll", ScrollView(regions));
+            Set(options, "_regionScroll", ScrollView(Group<VerticalLayoutGroup>(regions.gameObject).transform, flow));
             Set(options, "_baseRegion", RegionItem(holder, "Region"));
         }
 
@@ -496,13 +497,14 @@ namespace Host
             return entry;
         }
 
-        // A scroll view over the screen flow's focus; its box holds every item, so nothing scrolls.
-        static MenuScrollView ScrollView(Transform scroll)
+        // A scroll view beside the list it scrolls, over the focus of the screen's flow; its box holds every item, so
+        // nothing scrolls.
+        static MenuScrollView ScrollView(Transform scroll, MenuInputFlow flow)
         {
-            GameObject go = Child(scroll.gameObject, "ScrollView");
+            GameObject go = Child(scroll.parent.gameObject, "ScrollView");
             var view = go.AddComponent<MenuScrollView>();
             var focus = go.AddComponent<ScrollViewFocusInputFlow>();
-            focus.focusOn = scroll.GetComponentInParent<MenuInputFlow>();
+            focus.focusOn = flow;
             view.scrollFocus = focus;
             view.scroll = scroll;
             var topLeft = Child(go, "TopLeft").transform;

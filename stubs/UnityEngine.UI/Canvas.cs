@@ -24,10 +24,7 @@ namespace UnityEngine
             {
                 if (g.isActiveAndEnabled)
                 {
-                    g.CalculateLayoutInputHorizontal();
-                    g.SetLayoutHorizontal();
-                    g.CalculateLayoutInputVertical();
-                    g.SetLayoutVertical();
+                    g.Rebuild();
                 }
             }
         }

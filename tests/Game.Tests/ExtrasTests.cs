@@ -90,11 +90,10 @@ namespace Game.Tests
             Player.Frame();
         }
 
-        // Focuses the named item of the screen's first flow and presses Yes on it.
+        // Moves the focus to the named item of the screen's flow with the arrow keys and presses Yes on it.
         static void Choose(MenuScreen screen, string item)
         {
-            var flow = screen.GetComponentInChildren<MenuInputFlow>();
-            flow.SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+            MenuKeys.Walk(screen, item, Press);
             Press(KeyCode.Space);
         }
 
@@ -115,9 +114,9 @@ namespace Game.Tests
             return places;
         }
 
-        // A timed match recorded, the keyboard's fighter walking right; its replay saved by the save-replay popup is
-        // listed, played back with the replays screen's runner to the same places, and deleted through the delete
-        // popup.
+        // A timed match recorded, the keyboard's fighter walking right; its replay saved by the save-replay popup, and a
+        // copy of it, are listed; Down goes from the first row to the second, which Yes plays back with the replays
+        // screen's runner to the same places, and which is deleted through the delete popup.
         [Fact]
         public void AReplaySavedAfterAMatchIsListedPlayedBackToTheSameResultAndDeleted()
         {
@@ -151,11 +150,22 @@ namespace Game.Tests
             sys.RequestPopupScreen("savereplaypopup");
             Present("savereplaypopup");
             Press(KeyCode.Backspace);
+            names.Clear();
+            ReplayFiles.GetReplayList(names, new List<ReplayData.ReplaySaveHeader>());
+            Filesystem.Current.WriteFileBytes("/replays/copy_" + names[0], Filesystem.Current.ReadFileBytes("/replays/" + names[0]));
+            names.Clear();
+            ReplayFiles.GetReplayList(names, new List<ReplayData.ReplaySaveHeader>());
             Choose(Present("extras"), "replays");
             var screen = Present("replays");
-            var row = screen.GetComponentsInChildren<ReplayButton>().Single();
-            Assert.Equal(GameModeSetup.Mode.Timed, row.Mode);
+            Player.Frame();
+            var rows = screen.GetComponentsInChildren<ReplayButton>().OrderBy(r => r.transform.GetSiblingIndex()).ToArray();
+            Assert.Equal(2, rows.Length);
+            string kept = names[rows[0].ReplayIndex];
+            Assert.All(rows, row => Assert.Equal(GameModeSetup.Mode.Timed, row.Mode));
             Assert.True(screen.transform.Find("Replays").gameObject.activeSelf);
+            MenuKeys.Walk(screen, rows[0].gameObject, Press);
+            Press(KeyCode.DownArrow);
+            Assert.Same(rows[1].gameObject, MenuKeys.Focused(screen).gameObject);
             Press(KeyCode.Space);
             var runner = screen.GetComponentInChildren<GameRunner>();
             Vector3[] played = EndPlaces(runner, () => runner.SpawnedGame == null && screen.ConsumingInputs);
@@ -170,11 +180,10 @@ namespace Game.Tests
             Present("deletereplaypopup");
             Choose(sys.GetPresentScreen(), "Confirm");
             Present("replays");
-            Assert.Empty(screen.GetComponentsInChildren<ReplayButton>());
-            Assert.True(screen.transform.Find("NoReplays").gameObject.activeSelf);
+            Assert.Single(screen.GetComponentsInChildren<ReplayButton>());
             names.Clear();
             ReplayFiles.GetReplayList(names, new List<ReplayData.ReplaySaveHeader>());
-            Assert.Empty(names);
+            Assert.Equal(new[] { kept }, names);
         }
 
         [Fact]
@@ -190,12 +199,11 @@ namespace Game.Tests
             Assert.False(slots[0].transform.Find("Lock").gameObject.activeSelf);
             Assert.True(slots[1].transform.Find("Lock").gameObject.activeSelf);
             var picture = screen.transform.Find("Picture").GetComponent<SetSlotPortrait>();
-            var flow = slots[0].GetComponentInParent<MenuInputFlow>();
 
-            flow.SetFocus(slots[1].GetComponent<MenuUpdatable>());
+            MenuKeys.Walk(screen, slots[1].gameObject, Press);
             Press(KeyCode.Space);
             Assert.False(picture.gameObject.activeSelf);
-            flow.SetFocus(slots[0].GetComponent<MenuUpdatable>());
+            MenuKeys.Walk(screen, slots[0].gameObject, Press);
             Press(KeyCode.Space);
             Assert.True(picture.gameObject.activeSelf);
             Assert.Same(Resources.Load<Texture2D>("Gallery/" + Host.GameData.GalleryRender), picture.rawImage.texture);
@@ -336,12 +344,12 @@ namespace Game.Tests
             sys.RequestSwitchScreen("options");
             Choose(Present("options"), "soundoptions");
             var sound = Present("soundoptions");
-            sound.GetComponentInChildren<MenuInputFlow>().SetFocus(sound.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "masterVol"));
+            MenuKeys.Walk(sound, "masterVol", Press);
             Press(KeyCode.LeftArrow);
             Press(KeyCode.Backspace);
             Choose(Present("options"), "graphicsoptions");
             var graphics = Present("graphicsoptions");
-            graphics.GetComponentInChildren<MenuInputFlow>().SetFocus(graphics.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == "Quality"));
+            MenuKeys.Walk(graphics, "Quality", Press);
             Press(KeyCode.LeftArrow);
             Press(KeyCode.Backspace);
             Choose(Present("options"), "langoptions");

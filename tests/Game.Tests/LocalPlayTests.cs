@@ -148,15 +148,18 @@ namespace Game.Tests
             Assert.True(start.runner.Setup.TryGetPlayer(0, out var first) && first.controller is KeyboardController);
             Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 5);
 
-            // Results: a panel a player; the replay is saved from its popup; then a rematch.
+            // Results: a panel a player; Down and Up each visit the buttons in turn; the replay is saved from its popup;
+            // then a rematch.
             MenuScreen results = Results();
             Assert.Equal(2, results.GetComponentsInChildren<PlacementUIContainer>().Length);
             var replays = new List<string>();
             ReplayFiles.GetReplayList(replays, new List<ReplayData.ReplaySaveHeader>());
             int saved = replays.Count;
-            for (int i = 0; i < 3; i++)
+            string[] buttons = { "Rematch", "CharacterSelect", "MainMenu", "SaveReplay" };
+            for (int i = 1; i < buttons.Length; i++)
             {
                 Press(KeyCode.DownArrow);
+                Assert.Equal(buttons[i], MenuKeys.Focused(results).name);
             }
             Press(KeyCode.Space);
             Present("savereplaypopup");
@@ -165,9 +168,10 @@ namespace Game.Tests
             Assert.Equal(saved + 1, replays.Count);
             Press(KeyCode.Escape);
             Present("resultscreen");
-            for (int i = 0; i < 3; i++)
+            for (int i = buttons.Length - 2; i >= 0; i--)
             {
                 Press(KeyCode.UpArrow);
+                Assert.Equal(buttons[i], MenuKeys.Focused(results).name);
             }
             Press(KeyCode.Space);
             Present("loading");

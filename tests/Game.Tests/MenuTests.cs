@@ -120,10 +120,10 @@ namespace Game.Tests
             Frames(2);
         }
 
-        // Focuses the named item of the screen's flow, as the arrow keys would.
+        // Moves the focus to the named item of the screen's flow with the arrow keys.
         static void Focus(MenuScreen screen, string item)
         {
-            screen.GetComponentInChildren<MenuInputFlow>().SetFocus(screen.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+            MenuKeys.Walk(screen, item, Press);
         }
 
         [Fact]

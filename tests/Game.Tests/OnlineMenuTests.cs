@@ -142,8 +142,7 @@ namespace Game.Tests
 
         static void Focus(MenuScreen screen, string item)
         {
-            var flow = screen.GetComponentInChildren<MenuInputFlow>();
-            flow.SetFocus(flow.GetComponentsInChildren<MenuUpdatable>().First(u => u.name == item));
+            MenuKeys.Walk(screen, item, Press);
         }
 
         static string Text(MenuScreen screen, string name)
@@ -256,6 +255,33 @@ namespace Game.Tests
             Press(KeyCode.Space);
             Shown("onlinemenu");
             Until(() => PhotonNetwork.CurrentRoom == null);
+        }
+
+        // On the regions screen Down goes from "any" to the service's region, and Yes saves it: the online menu connects
+        // again, there. The online options' avatar and regions are reached by keys too, and log nothing while focused.
+        [Fact]
+        public void ARegionPickedByKeysIsSavedAndTheOnlineMenuReconnectsThere()
+        {
+            Start();
+            Focus(Online(), "Region");
+            Press(KeyCode.Space);
+            var regions = Present("onlineregions");
+            var rows = regions.GetComponentsInChildren<OnlineRegionListItem>().OrderBy(r => r.transform.GetSiblingIndex()).ToArray();
+            MenuKeys.Walk(regions, rows[0].gameObject, Press);
+            Press(KeyCode.DownArrow);
+            Assert.Same(rows[1].gameObject, MenuKeys.Focused(regions).gameObject);
+            Press(KeyCode.Space);
+            Until(() => OnlineMenuContent.GetData(sys.sharedState) is { } data && data.client.CurrentRegion(out var region) && region.token == "local");
+            OptionsSystem.ForceOptionsReload();
+            Assert.Equal("local", OptionsSystem.Instance.Online.PreferredRegion.token);
+
+            Focus(Shown("onlinemenu"), "LargeProfile");
+            Press(KeyCode.Space);
+            var options = Present("onlineoptions");
+            MenuKeys.Walk(options, options.GetComponentInChildren<AvatarData>().menuButton.gameObject, Press);
+            Frames(10);
+            MenuKeys.Walk(options, options.GetComponentsInChildren<OnlineRegionListItem>().Last().gameObject, Press);
+            Frames(10);
         }
 
         [Fact]

@@ -62,8 +62,9 @@ namespace UnityStandIn
         }
 
         // One frame in Unity's order: operations due (scene loads, resource loads), AfterSceneLoad methods still queued,
-        // Start, the fixed step (2D triggers), Update, Invoke timers, coroutines, animators, LateUpdate, destroys,
-        // WaitForEndOfFrame, destroys again; then Time advances by 1/60 s (scaled by timeScale).
+        // Start, the fixed step (2D triggers), Update, Invoke timers, coroutines, animators, LateUpdate, destroys, the
+        // layout of the UI before drawing, WaitForEndOfFrame, destroys again; then Time advances by 1/60 s (scaled by
+        // timeScale).
         public static void Frame()
         {
             inFrame = true;
@@ -88,6 +89,7 @@ namespace UnityStandIn
                 Animator.Step();
                 Loop.RunUpdates(true);
                 Loop.FlushDestroys();
+                UnityEngine.UI.LayoutGroup.RebuildChanged();
                 Coroutines.EndOfFrame();
                 Loop.FlushDestroys();
                 if (quitPending)
