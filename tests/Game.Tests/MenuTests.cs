@@ -204,6 +204,10 @@ namespace Game.Tests
             var items = Present("itemrules");
             Focus(items, "ToggleAll");
             Press(KeyCode.Space);
+            // The second item of the first row, right of the first, turned off again.
+            var second = items.GetComponentsInChildren<ItemRulesListItem>()[1];
+            MenuKeys.Walk(items, second.gameObject, Press);
+            Press(KeyCode.Space);
             Focus(items, "Done");
             Press(KeyCode.Space);
             Focus(Present("battlerules"), "Done");
@@ -212,6 +216,7 @@ namespace Game.Tests
             Assert.True(result.Value.changed);
             Assert.Equal(7 * 60 * 60, result.Value.mode.timeFrames);
             Assert.True(result.Value.items.GetItem((int)GameModeSetup.Items.Helicopter));
+            Assert.False(result.Value.items.GetItem((int)second.CurrItem.item));
             Assert.Equal(GameModeSetup.ModeConfig.Default.stockLimit, sys.sharedState.gameStartScript.modesetup.modeCfg.stockLimit);
         }
 
