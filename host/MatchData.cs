@@ -21,6 +21,7 @@ namespace Host
         // local match.
         public static void Register()
         {
+            otherIds = "";
             var holder = new GameObject("Prefabs");
             holder.SetActive(false);
             var achievements = ScriptableObject.CreateInstance<AchievementTracking>();
@@ -44,12 +45,25 @@ namespace Host
             Player.RegisterScene(StageId, () => Inactive<LoadedAgent>("LoadedAgent", la => { la.agentId = StageId; la.agentPrefab = stage; }));
         }
 
+        // The ids that the fighter and a blank skin also load under (a developer scene names its fighters by its own
+        // list), each its own scene, listed for the agent loader.
+        static string otherIds = "";
+
+        public static void RegisterFighterAs(string charId, string skinId)
+        {
+            var fighter = Resources.Load<GameAgent>("Agents/" + CharId);
+            var skin = ScriptableObject.CreateInstance<SkinData>();
+            Player.RegisterScene(charId, () => Inactive<LoadedAgent>("LoadedAgent", la => { la.agentId = charId; la.agentPrefab = fighter; }));
+            Player.RegisterScene(skinId, () => Inactive<LoadedSkin>("LoadedSkin", ls => { ls.skinId = skinId; ls.skin = skin; }));
+            otherIds += $"{charId}: {charId}\n{skinId}: {skinId}\n";
+        }
+
         // The scene's match objects: AgentLoading with the id → scene table, the runner with its setup and UI, the
         // mode setup with one object per mode, the metadata, slot and team colours, and the menu's transition.
         public static void AddTo(MenuSystem menu, GameStartScript start)
         {
             var ids = ScriptableObject.CreateInstance<AgentIdsToScene>();
-            ids.scenesConfigFile = new TextAsset($"{CharId}: {CharId}\n{SkinId}: {SkinId}\n{StageId}: {StageId}\n");
+            ids.scenesConfigFile = new TextAsset($"{CharId}: {CharId}\n{SkinId}: {SkinId}\n{StageId}: {StageId}\n" + otherIds);
             Inactive<AgentLoading>("AgentLoading", al => al.idScenes = ids);
 
             var runnerGo = new GameObject("GameRunner");

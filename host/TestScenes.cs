@@ -1,12 +1,14 @@
 // The game's developer scenes, opened with --scene NAME, built in code the way each scene holds them: the scene's
 // MonoBehaviour with the fields it reads, the objects they point at, and no art.
 using System;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using Melvorio;
 using SlapNetwork.Impl;
 using SlapNetwork.STUN.Test;
 using UnityEngine;
+using UnityEngine.UI;
 using UnityStandIn;
 using Object = UnityEngine.Object;
 
@@ -15,7 +17,7 @@ namespace Host
     public static class TestScenes
     {
         public const string TestGame = "TestGame", TestReplays = "TestReplays", TestArcade = "TestArcade", TestOnline = "TestOnline",
-            P2PTester = "P2PTester";
+            P2PTester = "P2PTester", PerformanceScene = "PerformanceScene";
 
         public static void Register()
         {
@@ -24,6 +26,12 @@ namespace Host
             Player.RegisterScene(TestArcade, () => BuildTestArcade());
             Player.RegisterScene(P2PTester, () => BuildP2PTester());
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
+            Player.RegisterScene(PerformanceScene, () => BuildPerformanceScene());
+            // The fighters that PerformanceScene plays are named by its own list: each id loads the match's fighter.
+            foreach (string id in PerformanceFighters(new PerformanceScene()))
+            {
+                MatchData.RegisterFighterAs("char_" + id, "skin_" + id + "_default");
+            }
         }
 
         // The match objects that a scene holds (runners, mode setup, metadata, the in-match and game-end UI, the
@@ -118,6 +126,112 @@ namespace Host
             test.spawnGameEndUI = match.spawnGameEndUI;
             go.SetActive(true);
             return test;
+        }
+
+        // PerformanceScene: PerformanceScene with its setup canvas (the settings rows, each with its highlight and its
+        // buttons or selector; the fighters' four selectors; a stage button, with its highlight, for each stage, which
+        // starts the test there; the loading panel), the FPS and results panels with their texts, and the match objects.
+        public static PerformanceScene BuildPerformanceScene()
+        {
+            var match = MatchObjects();
+            var go = new GameObject("PerformanceScene");
+            go.SetActive(false);
+            var test = go.AddComponent<PerformanceScene>();
+            // Its metadata, which the match's HUD reads too: the match's, with the fighter also under each id of the
+            // scene's list.
+            test.gmd = Object.Instantiate(match.gmd);
+            test.gmd.characterMetas = match.gmd.characterMetas.Concat(PerformanceFighters(test).Select(id => FighterAs(match.gmd.characterMetas[0], id))).ToArray();
+            MenuScene.Set(match.spawnUIarr.OfType<InGameUIScript>().Single(), "metadata", test.gmd);
+            test.runner = match.runner;
+            test.modesetup = match.modesetup;
+            test.spawnUI = match.spawnUIarr;
+            test.spawnGameEndUI = match.spawnGameEndUI;
+            test.results = match.results;
+            test.stage = match.gmd.stageMetas[0];
+            test.modeConfigDefault = GameModeSetup.ModeConfig.Default;
+            var canvas = MenuScene.Child(go, "SetupCanvas");
+            test.setupCanvas = canvas.AddComponent<Canvas>();
+            test.SettingsPanel = MenuScene.Child(canvas, "SettingsPanel");
+            test.SettingsOptions = MenuScene.Child(test.SettingsPanel, "SettingsOptions");
+            var rows = Array.ConvertAll(new[] { "Characters", "CPU", "MinuteTest", "AA", "PauseFPS", "TVResolution", "HandheldResolution" }, name =>
+            {
+                var row = MenuScene.Child(test.SettingsOptions, name);
+                MenuScene.Child(row, "Highlight");
+                return row;
+            });
+            test.AmountCharactersButtons = MenuScene.Child(rows[0], "AmountCharactersButtons");
+            for (int i = 0; i <= 4; i++)
+            {
+                MenuScene.Child(test.AmountCharactersButtons, i.ToString()).AddComponent<Image>();
+            }
+            test.CPUActiveButton1 = PerformanceButton(rows[1], "On");
+            test.CPUActiveButton2 = PerformanceButton(rows[1], "Off");
+            test.MinuteTestButton1 = PerformanceButton(rows[2], "On");
+            test.MinuteTestButton2 = PerformanceButton(rows[2], "Off");
+            test.AAButton1 = PerformanceButton(rows[3], "Off");
+            test.AAButton2 = PerformanceButton(rows[3], "2x");
+            test.AAButton3 = PerformanceButton(rows[3], "4x");
+            test.AAButton4 = PerformanceButton(rows[3], "8x");
+            test.PauseFPSSelector = Selector(rows[4], "PauseFPSSelector");
+            test.TVResolutionSelector = Selector(rows[5], "TVResolutionSelector");
+            test.HandheldResolutionSelector = Selector(rows[6], "HandheldResolutionSelector");
+            test.CharactersPanel = MenuScene.Child(canvas, "CharactersPanel");
+            test.CharacterSelectors = MenuScene.Child(test.CharactersPanel, "CharacterSelectors");
+            for (int i = 0; i < 4; i++)
+            {
+                Selector(test.CharacterSelectors, "CharacterSelector" + i);
+            }
+            test.StagesPanel = MenuScene.Child(canvas, "StagesPanel");
+            test.StageButtons = MenuScene.Child(test.StagesPanel, "StageButtons");
+            foreach (StageMetaData stage in match.gmd.stageMetas)
+            {
+                var button = PerformanceButton(test.StageButtons, stage.id);
+                MenuScene.Child(button.gameObject, "Highlight");
+                button.onClick.AddListener(() => test.StartTest(stage.id));
+            }
+            test.LoadingPanel = MenuScene.Child(canvas, "LoadingPanel");
+            test.FPSMenu = MenuScene.Child(go, "FPSMenu");
+            test.FPSText = MenuScene.Child(test.FPSMenu, "FPSText").AddComponent<Text>();
+            test.FPSLowestText = MenuScene.Child(test.FPSMenu, "FPSLowestText").AddComponent<Text>();
+            test.TimeLeftText = MenuScene.Child(test.FPSMenu, "TimeLeftText").AddComponent<Text>();
+            test.ResultsPanel = MenuScene.Child(go, "ResultsPanel");
+            test.ResultsText = MenuScene.Child(test.ResultsPanel, "ResultsText").AddComponent<Text>();
+            go.SetActive(true);
+            return test;
+        }
+
+        // The ids of the fighters that PerformanceScene plays, from its own list.
+        static string[] PerformanceFighters(PerformanceScene scene)
+        {
+            return (string[])typeof(PerformanceScene).GetField("CharactersID", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene);
+        }
+
+        // A fighter's metadata under the list's id and its default skin's.
+        static CharacterMetaData FighterAs(CharacterMetaData fighter, string id)
+        {
+            var meta = Object.Instantiate(fighter);
+            meta.id = "char_" + id;
+            meta.skins[0].id = "skin_" + id + "_default";
+            return meta;
+        }
+
+        // A button tinted by its image.
+        static Button PerformanceButton(GameObject parent, string name)
+        {
+            var go = MenuScene.Child(parent, name);
+            var button = go.AddComponent<Button>();
+            button.image = go.AddComponent<Image>();
+            return button;
+        }
+
+        // A selector: its image, holding the text that shows the choice.
+        static GameObject Selector(GameObject parent, string name)
+        {
+            var go = MenuScene.Child(parent, name);
+            var image = MenuScene.Child(go, "Image");
+            image.AddComponent<Image>();
+            MenuScene.Child(image, "Text").AddComponent<Text>();
+            return go;
         }
 
         // A portrait: the texture it loads from Resources, shown on a renderer's main texture.

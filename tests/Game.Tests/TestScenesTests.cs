@@ -174,6 +174,44 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void PerformanceScenePlaysTheCPUsOfThePickedFightersAndShowsTheFPSAfterItsWarmUp()
+        {
+            Open(Host.TestScenes.PerformanceScene);
+            var test = UnityEngine.Object.FindObjectOfType<PerformanceScene>();
+            Func<int, string> selector = i => test.CharacterSelectors.transform.GetChild(i).GetComponentInChildren<UnityEngine.UI.Text>().text;
+            // Settings: four fighters down to two, the CPUs off and on again, the minute test off and on again.
+            foreach (var key in new[] { KeyCode.LeftArrow, KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.LeftArrow })
+                Press(key);
+            Assert.Equal(Color.cyan, test.AmountCharactersButtons.transform.GetChild(2).GetComponent<UnityEngine.UI.Image>().color);
+            Assert.Equal(Color.cyan, test.CPUActiveButton1.image.color);
+            Assert.Equal(Color.cyan, test.MinuteTestButton1.image.color);
+            Press(KeyCode.Return);
+            Assert.True(test.CharactersPanel.activeSelf);
+            Assert.False(test.CharacterSelectors.transform.GetChild(2).gameObject.activeSelf);
+            // The first fighter one to the right, the second one to the left, then the stage.
+            foreach (var key in new[] { KeyCode.RightArrow, KeyCode.DownArrow, KeyCode.LeftArrow })
+                Press(key);
+            Assert.Equal(new[] { "Helga", "Nigel Thornberry" }, new[] { selector(0), selector(1) });
+            Press(KeyCode.Return);
+            Assert.True(test.StagesPanel.activeSelf);
+            Press(KeyCode.Space);
+            Assert.True(test.runner.Setup.TryGetPlayer(1, out var second));
+            Assert.Equal(("char_narrator", "skin_narrator_default"), (second.agentId, second.skinId));
+            Assert.IsType<ComputerController>(second.controller);
+            // The CPUs' match runs; the FPS shows once its 7 s of warm-up are past.
+            RunUntil(() => test.runner.SpawnedGame != null && test.runner.SpawnedGame.NextFrameIndex > 6 * 60);
+            Assert.False(test.setupCanvas.gameObject.activeSelf);
+            Assert.False(test.FPSMenu.activeSelf);
+            RunUntil(() => test.FPSText.text.StartsWith("FPS: "));
+            Assert.True(test.runner.SpawnedGame.NextFrameIndex > 7 * 60);
+            Assert.StartsWith("Time left: 59s", test.TimeLeftText.text);
+            // Yes reloads the scene; the match is cleared.
+            Press(KeyCode.Space);
+            Assert.True(UnityEngine.Object.FindObjectOfType<PerformanceScene>().SettingsPanel.activeSelf);
+            LetGoOfTheMatchScenes();
+        }
+
+        [Fact]
         public void TestOnlineConnectsAndOpensALobbyOfItsOwn()
         {
             Open(Host.TestScenes.TestOnline);
