@@ -178,7 +178,6 @@ namespace Game.Tests
         {
             Open(Host.TestScenes.PerformanceScene);
             var test = UnityEngine.Object.FindObjectOfType<PerformanceScene>();
-            Func<int, string> selector = i => test.CharacterSelectors.transform.GetChild(i).GetComponentInChildren<UnityEngine.UI.Text>().text;
             // Settings: four fighters down to two, the CPUs off and on again, the minute test off and on again.
             foreach (var key in new[] { KeyCode.LeftArrow, KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.LeftArrow })
                 Press(key);
@@ -191,12 +190,12 @@ namespace Game.Tests
             // The first fighter one to the right, the second one to the left, then the stage.
             foreach (var key in new[] { KeyCode.RightArrow, KeyCode.DownArrow, KeyCode.LeftArrow })
                 Press(key);
-            Assert.Equal(new[] { "Helga", "Nigel Thornberry" }, new[] { selector(0), selector(1) });
             Press(KeyCode.Return);
             Assert.True(test.StagesPanel.activeSelf);
             Press(KeyCode.Space);
+            Assert.True(test.runner.Setup.TryGetPlayer(0, out var first));
             Assert.True(test.runner.Setup.TryGetPlayer(1, out var second));
-            Assert.Equal(("char_narrator", "skin_narrator_default"), (second.agentId, second.skinId));
+            Assert.Equal(("char_rival", "char_narrator", "skin_narrator_default"), (first.agentId, second.agentId, second.skinId));
             Assert.IsType<ComputerController>(second.controller);
             // The CPUs' match runs; the FPS shows once its 7 s of warm-up are past.
             RunUntil(() => test.runner.SpawnedGame != null && test.runner.SpawnedGame.NextFrameIndex > 6 * 60);
