@@ -304,6 +304,10 @@ namespace Game.Tests
                 Assert.Equal(0, Host.Program.Run(new[] { "--keys", first, "--data", dir, "--frames", "240" }));
                 Assert.Equal(1, KeyboardController.controlKeysChosen);
                 Assert.True(Filesystem.Current.Exists("opts.dat"));
+                // The mixer holds the master volume chosen, in decibels: 0.8 is -0.74 dB.
+                object mixer = typeof(GameSound).GetField("mixer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var mixerValues = (Dictionary<string, float>)mixer.GetType().GetField("floats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mixer);
+                Assert.Equal(-0.74f, mixerValues["MasterVolume"], 3);
 
                 // A new process: the options not loaded yet, the quality at the player's default.
                 QualitySettings.SetQualityLevel(2, true);

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's AudioSource, AudioClip, AudioMixer and AudioMixerGroup (Unity is not available here):
-// nothing is heard. A source keeps what the code sets, and its play position follows the unscaled game clock, so
-// time, timeSamples and isPlaying end with the clip as they would in Unity.
+// nothing is heard. A source and a mixer keep what the code sets, and a source's play position follows the unscaled
+// game clock, so time, timeSamples and isPlaying end with the clip as they would in Unity.
 using System.Collections.Generic;
 using UnityEngine.Audio;
 
@@ -100,6 +100,7 @@ namespace UnityEngine.Audio
     public class AudioMixer : Object
     {
         readonly List<AudioMixerGroup> groups = new List<AudioMixerGroup>();
+        internal readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
         {
@@ -113,9 +114,10 @@ namespace UnityEngine.Audio
             return found.ToArray();
         }
 
-        // Every exposed parameter the code names exists; nothing is heard, so the value has no further effect.
+        // Every exposed parameter the code names exists and keeps the value set; nothing is heard.
         public bool SetFloat(string name, float value)
         {
+            floats[name] = value;
             return true;
         }
     }
