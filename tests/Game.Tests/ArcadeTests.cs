@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Melvorio;
+using TMPro;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -128,6 +129,9 @@ namespace Game.Tests
                 // Won, it clears the ladder: the arcade results, and the record (easy, one continue) in arcaderecords.dat.
                 Win(Fight(start));
                 Present("arcaderesultscreen");
+                var texts = sys.GetPresentScreen().GetComponentsInChildren<TMP_Text>();
+                Assert.Equal(Host.MatchData.CharId, texts.Single(t => t.name == "characterText").text);
+                Assert.Equal(Localization.menu_arcade_difficulty_title + ": arcade_difficulty_1", texts.Single(t => t.name == "difficultyText").text);
                 Assert.Null(sys.sharedState.GetData(ArcadeProgressScreen.DataKey));
                 var records = ArcadeRecords.Instance;
                 records.ReloadRecordsFromFile();

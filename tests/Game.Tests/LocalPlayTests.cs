@@ -151,6 +151,8 @@ namespace Game.Tests
             // Results: a panel a player; the replay is saved from its popup; then a rematch.
             MenuScreen results = Results();
             Assert.Equal(2, results.GetComponentsInChildren<PlacementUIContainer>().Length);
+            Assert.Equal(new[] { Host.MatchData.CharId, Host.MatchData.CharId },
+                results.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == "charName").Select(t => t.text));
             var replays = new List<string>();
             ReplayFiles.GetReplayList(replays, new List<ReplayData.ReplaySaveHeader>());
             int saved = replays.Count;

@@ -162,6 +162,8 @@ namespace Game.Tests
             long score = -1;
             data.GetRankings().Then(r => score = r.OwnScore);
             Until(() => Text(online, "Rank") == Localization.online_rating + " " + score);
+            // The region of this machine's Photon stand-in, by name.
+            Assert.Equal("online_region_local", online.transform.Find("RegionInfo/Text").GetComponent<TMP_Text>().text);
         }
 
         [Fact]
@@ -206,6 +208,7 @@ namespace Game.Tests
             Present("onlinelobbieslobby");
             Assert.Equal(3, Lobby.Rules.players);
             Until(() => Text(lobbyScreen, "maxPlayersText") == "menu_players: 3");
+            Assert.Equal(("rules_mode_format", "rules_stocks: 3"), (Text(lobbyScreen, "modeText"), Text(lobbyScreen, "stocksText")));
 
             // The rules as others read them: from the lobby's data in a search.
             OnlineLobbySearcher.LobbyResult[] found = null;
