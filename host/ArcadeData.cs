@@ -129,8 +129,8 @@ namespace Host
         }
 
         // The scene's arcade objects: the arcade mode beside the others, its matches a minute long (more stocks left
-        // wins when the time is up); the match UI, which the dialogue UI adds once it is done; and what the host's
-        // fighter unlocks by clearing the arcade.
+        // wins when the time is up); the match UI, which the dialogue UI adds once it is done; what the host's fighter
+        // unlocks by clearing the arcade, and its line in the dialogue before a match of the ladder.
         public static void AddTo(GameStartScript start)
         {
             var arcade = start.modesetup.arcade = new GameObject("arcade").AddComponent<GameModeArcade>();
@@ -138,6 +138,7 @@ namespace Host
             arcade.playForTimeFrames = 60 * 60;
             Resources.Load<ArcadeDialogueUI>("Prefabs/ArcadeDialogueUI").spawnUIarr = start.spawnUIarr;
             start.gmd.characterMetas[0].arcadeUnlocks = new[] { UnlockKey };
+            start.gmd.characterMetas[0].locArcadeDialogues = new[] { MatchData.CharId + "_arcade_line" };
         }
 
         // What the arcade results list as just unlocked: the render of the host's fighter, unlocked by UnlockKey.

@@ -62,12 +62,24 @@ namespace Game.Tests
             Frame();
         }
 
-        // From the ladder (its card takes input a second after it opens): the next match, until the fight begins.
+        // From the ladder (its card takes input a second after it opens): the next match, its dialogue, until the fight
+        // begins. The dialogue shows the player's line, then the CPU's, each waiting for a press.
         static GameRunner Fight(GameStartScript start)
         {
             Present("arcade");
             Frames(70);
             Press(KeyCode.Space);
+            foreach (var side in new[] { "playerHolder", "otherHolder" })
+            {
+                Transform box = null;
+                Until(() => (box = UnityEngine.Object.FindObjectsOfType<ArcadeDialogueUI>().SelectMany(ui => ui.GetComponentsInChildren<Transform>())
+                    .FirstOrDefault(t => t.name == side && t.Find("TalkBlip").gameObject.activeSelf)) != null, 900);
+                Frames(30);
+                Assert.True(box.Find("TalkBlip").gameObject.activeInHierarchy);
+                Assert.False(((GameModeArcade)start.runner.SpawnedMode).dialogueFinished);
+                Assert.Equal(Host.MatchData.CharId + "_arcade_line", box.Find("Text").GetComponent<TMP_Text>().text);
+                Press(KeyCode.Space);
+            }
             Until(() => start.runner.SpawnedMode is GameModeArcade arcade && arcade.dialogueFinished && arcade.AllowControl, 900);
             return start.runner;
         }
