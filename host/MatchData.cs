@@ -82,7 +82,7 @@ namespace Host
         static GameMetaData meta;
 
         // The game's metadata asset, which the start script and the menus share: the fighter with its announcer
-        // names and its skin in four colours (names, and blank portraits), and the stage.
+        // names and its skin in four colours (names, and blank portraits), and the stage with its music.
         public static GameMetaData Meta
         {
             get
@@ -105,6 +105,7 @@ namespace Host
                     var stage = ScriptableObject.CreateInstance<StageMetaData>();
                     stage.id = StageId;
                     stage.locName = StageId;
+                    stage.musicIdDefault = GameData.MusicId;
                     stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
                     meta = ScriptableObject.CreateInstance<GameMetaData>();
                     meta.characterMetas = new[] { character };

@@ -120,6 +120,8 @@ namespace Game.Tests
 
         static void PlayToTheMainMenu(GameStartScript start)
         {
+            // The main menu plays the one track; the stage plays it too, in the match.
+            Assert.True(GameMusicSystem.TryGetInstance(out var music) && music.CurrentMusicID == Host.GameData.MusicId);
             SetUpGame setup = ToCharacterSelect();
             PlayerSlotContainer player = setup.PlayerSlots[0], cpu = setup.PlayerSlots[1];
             Assert.Equal(PlayerSlotContainer.State.PlayerSlot, player.state);
@@ -147,6 +149,7 @@ namespace Game.Tests
             Assert.Equal(2, start.runner.Setup.PlayerCount);
             Assert.True(start.runner.Setup.TryGetPlayer(0, out var first) && first.controller is KeyboardController);
             Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 5);
+            Assert.Equal(Host.GameData.MusicId, music.CurrentMusicID);
 
             // Results: a panel a player; the replay is saved from its popup; then a rematch.
             MenuScreen results = Results();
