@@ -7,6 +7,7 @@ using System.Reflection;
 using Melvorio;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityStandIn;
 
@@ -336,7 +337,7 @@ namespace Host
         }
 
         // A player slot in a row under the tiles: its state toggle above, the skin, colour, controls and CPU
-        // character buttons below, its token, and the bindings window of its player.
+        // character buttons below, the CPU's level menus, its token, and the bindings window of its player.
         static PlayerSlotContainer PlayerSlot(GameObject canvas, SetUpGame setup, CursorMovement cursor, EditBindingContainer bindingRow, int i)
         {
             GameObject go = At(canvas, "PlayerSlot" + i, -450f + 300f * i, -250f);
@@ -363,10 +364,10 @@ namespace Host
             }
             var level = Part(go, "LevelMenu");
             Set(slot, "LevelMenu", level);
-            Set(slot, "cpuLevel", level.AddComponent<MenuIntSource>());
+            Set(slot, "cpuLevel", LevelMenu(level));
             var levelTeams = Part(go, "LevelMenuTeams");
             Set(slot, "LevelMenuTeams", levelTeams);
-            Set(slot, "cpuLevelTeam", levelTeams.AddComponent<MenuIntSource>());
+            Set(slot, "cpuLevelTeam", LevelMenu(levelTeams));
             Set(slot, "rankingText", LocalTmp(go, "Ranking"));
             Set(slot, "onlineBadge", LocalPortrait(go, "Badge"));
             Set(slot, "skinsButtonImage", LocalButtonImage(go, "SkinsButton", MenuButtonGraphics.RequestButton.opt2));
@@ -409,6 +410,29 @@ namespace Host
             slot.bindingsWindow = window;
             Set(slot, "inputFlow", window.GetComponent<MenuInputFlow>());
             return slot;
+        }
+
+        // A CPU slot's level menu: the level (1 to 9) and its text, and two arrows under the slot that the cursor clicks
+        // to lower or raise it.
+        static MenuIntSource LevelMenu(GameObject menu)
+        {
+            var source = menu.AddComponent<MenuIntSource>();
+            var updater = menu.AddComponent<MenuUpdateInt>();
+            Set(updater, "_source", source);
+            Set(updater, "_maxValue", 9);
+            var text = menu.AddComponent<MenuIntStringContent>();
+            Set(text, "_source", source);
+            Set(text, "_text", Text(menu, "Level"));
+            var changes = new[] { ("Lower", 0f, (UnityAction)updater.StepBackward), ("Raise", 100f, updater.StepForward) };
+            foreach (var (name, x, change) in changes)
+            {
+                var arrow = At(menu, name, x, -200f);
+                CursorTarget(arrow, 40f);
+                var clicked = new UnityEvent();
+                clicked.AddListener(change);
+                Set(arrow.AddComponent<MenuActionSendEvent>(), "_event", clicked);
+            }
+            return source;
         }
 
         // The bindings window of a slot: the rows of the actions (a key pressed on the focused row binds it), Done,

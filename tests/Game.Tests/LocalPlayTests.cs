@@ -138,6 +138,13 @@ namespace Game.Tests
             Move(KeyCode.RightArrow, at => at.x >= 0f);
             Press(KeyCode.Space);
             Assert.Equal(Host.MatchData.CharId, cpu.CurrentCharMeta.id);
+            // The arrow that raises the CPU's level is under its slot, right of its middle: 5 raised to 8.
+            Move(KeyCode.DownArrow, at => at.y <= -420f);
+            Move(KeyCode.LeftArrow, at => at.x <= -30f);
+            for (int i = 0; i < 3; i++)
+            {
+                Press(KeyCode.Space);
+            }
 
             // A match of one second keeps the test short; the rules screen sets whole minutes.
             start.modesetup.modeCfg.timeFrames = 60;
@@ -148,7 +155,7 @@ namespace Game.Tests
             Assert.Equal(Host.MatchData.StageId, sys.sharedState.RetrieveStageSelection().id);
             Assert.Equal(2, start.runner.Setup.PlayerCount);
             Assert.True(start.runner.Setup.TryGetPlayer(0, out var first) && first.controller is KeyboardController);
-            Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 5);
+            Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 8);
             Assert.Equal(Host.GameData.MusicId, music.CurrentMusicID);
 
             // Results: a panel a player; the replay is saved from its popup; then a rematch.
