@@ -30,6 +30,8 @@ namespace Host
             {
                 var lang = ScriptableObject.CreateInstance<LocalizationLanguage>();
                 lang.name = Path.GetFileNameWithoutExtension(f);
+                // Its name on the options screens is its code too, shown by the text of "language_" and the name.
+                MenuScene.Set(lang, "_name", lang.name);
                 Player.RegisterResource("Languages/" + lang.name, lang);
                 return new LocalizeFiles.Language
                 {

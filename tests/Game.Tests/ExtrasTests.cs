@@ -351,6 +351,7 @@ namespace Game.Tests
             Choose(Present("options"), "langoptions");
             var lang = Present("langoptions");
             Assert.Equal(new[] { "eng" }, lang.GetComponentsInChildren<LangListItem>().Select(l => l.Data.code));
+            Assert.Equal("language_eng", lang.GetComponentInChildren<LangListItem>().GetComponent<TMPro.TMP_Text>().text);
             Press(KeyCode.Space);
             Press(KeyCode.Backspace);
             Present("options");
