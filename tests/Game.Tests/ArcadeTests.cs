@@ -101,6 +101,8 @@ namespace Game.Tests
             KeyboardController.controlKeysChosen = 0;
             Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             Host.Program.Start();
+            // The options and their language read anew, as a new process reads them: another test leaves its own in use.
+            OptionsSystem.ForceOptionsReload();
             Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu", 300);
             var start = UnityEngine.Object.FindObjectOfType<GameStartScript>();
             try
