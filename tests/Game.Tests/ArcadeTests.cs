@@ -78,7 +78,13 @@ namespace Game.Tests
                 Assert.True(box.Find("TalkBlip").gameObject.activeInHierarchy);
                 Assert.False(((GameModeArcade)start.runner.SpawnedMode).dialogueFinished);
                 Assert.Equal(Host.MatchData.CharId + "_arcade_line", box.Find("Text").GetComponent<TMP_Text>().text);
-                Press(KeyCode.Space);
+                // Pressed until the dialogue takes it: the runner reads the dialogue's input on the match's frames, which
+                // follow the clock, so a press may fall on a frame without one.
+                for (int n = 0; box.Find("TalkBlip").gameObject.activeSelf; n++)
+                {
+                    Assert.True(n < 10, "the press was not taken");
+                    Press(KeyCode.Space);
+                }
             }
             Until(() => start.runner.SpawnedMode is GameModeArcade arcade && arcade.dialogueFinished && arcade.AllowControl, 900);
             return start.runner;
