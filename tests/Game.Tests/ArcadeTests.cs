@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Melvorio;
+using TMPro;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -61,12 +62,30 @@ namespace Game.Tests
             Frame();
         }
 
-        // From the ladder (its card takes input a second after it opens): the next match, until the fight begins.
+        // From the ladder (its card takes input a second after it opens): the next match, its dialogue, until the fight
+        // begins. The dialogue shows the player's line, then the CPU's, each waiting for a press.
         static GameRunner Fight(GameStartScript start)
         {
             Present("arcade");
             Frames(70);
             Press(KeyCode.Space);
+            foreach (var side in new[] { "playerHolder", "otherHolder" })
+            {
+                Transform box = null;
+                Until(() => (box = UnityEngine.Object.FindObjectsOfType<ArcadeDialogueUI>().SelectMany(ui => ui.GetComponentsInChildren<Transform>())
+                    .FirstOrDefault(t => t.name == side && t.Find("TalkBlip").gameObject.activeSelf)) != null, 900);
+                Frames(30);
+                Assert.True(box.Find("TalkBlip").gameObject.activeInHierarchy);
+                Assert.False(((GameModeArcade)start.runner.SpawnedMode).dialogueFinished);
+                Assert.Equal(Host.MatchData.CharId + "_arcade_line", box.Find("Text").GetComponent<TMP_Text>().text);
+                // Pressed until the dialogue takes it: the runner reads the dialogue's input on the match's frames, which
+                // follow the clock, so a press may fall on a frame without one.
+                for (int n = 0; box.Find("TalkBlip").gameObject.activeSelf; n++)
+                {
+                    Assert.True(n < 10, "the press was not taken");
+                    Press(KeyCode.Space);
+                }
+            }
             Until(() => start.runner.SpawnedMode is GameModeArcade arcade && arcade.dialogueFinished && arcade.AllowControl, 900);
             return start.runner;
         }
@@ -88,6 +107,8 @@ namespace Game.Tests
             KeyboardController.controlKeysChosen = 0;
             Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             Host.Program.Start();
+            // The options and their language read anew, as a new process reads them: another test leaves its own in use.
+            OptionsSystem.ForceOptionsReload();
             Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu", 300);
             var start = UnityEngine.Object.FindObjectOfType<GameStartScript>();
             try
@@ -128,6 +149,9 @@ namespace Game.Tests
                 // Won, it clears the ladder: the arcade results, and the record (easy, one continue) in arcaderecords.dat.
                 Win(Fight(start));
                 Present("arcaderesultscreen");
+                var texts = sys.GetPresentScreen().GetComponentsInChildren<TMP_Text>();
+                Assert.Equal(Host.MatchData.CharId, texts.Single(t => t.name == "characterText").text);
+                Assert.Equal(Localization.menu_arcade_difficulty_title + ": arcade_difficulty_1", texts.Single(t => t.name == "difficultyText").text);
                 Assert.Null(sys.sharedState.GetData(ArcadeProgressScreen.DataKey));
                 var records = ArcadeRecords.Instance;
                 records.ReloadRecordsFromFile();

@@ -312,6 +312,10 @@ namespace Game.Tests
                 Assert.Equal(0, Host.Program.Run(new[] { "--keys", first, "--data", dir, "--frames", "240" }));
                 Assert.Equal(1, KeyboardController.controlKeysChosen);
                 Assert.True(Filesystem.Current.Exists("opts.dat"));
+                // The mixer holds the master volume chosen, in decibels: 0.8 is -0.74 dB.
+                object mixer = typeof(GameSound).GetField("mixer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var mixerValues = (Dictionary<string, float>)mixer.GetType().GetField("floats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mixer);
+                Assert.Equal(-0.74f, mixerValues["MasterVolume"], 3);
 
                 // A new process: the options not loaded yet, the quality at the player's default.
                 QualitySettings.SetQualityLevel(2, true);
@@ -355,6 +359,7 @@ namespace Game.Tests
             Choose(Present("options"), "langoptions");
             var lang = Present("langoptions");
             Assert.Equal(new[] { "eng" }, lang.GetComponentsInChildren<LangListItem>().Select(l => l.Data.code));
+            Assert.Equal("language_eng", lang.GetComponentInChildren<LangListItem>().GetComponent<TMPro.TMP_Text>().text);
             Press(KeyCode.Space);
             Press(KeyCode.Backspace);
             Present("options");

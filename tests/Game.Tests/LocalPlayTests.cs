@@ -31,6 +31,8 @@ namespace Game.Tests
             KeyboardController.controlKeysChosen = 0;
             Player.PersistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             Host.Program.Start();
+            // The options and their language read anew, as a new process reads them: another test leaves its own in use.
+            OptionsSystem.ForceOptionsReload();
             Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu", 300);
         }
 
@@ -120,6 +122,8 @@ namespace Game.Tests
 
         static void PlayToTheMainMenu(GameStartScript start)
         {
+            // The main menu plays the one track; the stage plays it too, in the match.
+            Assert.True(GameMusicSystem.TryGetInstance(out var music) && music.CurrentMusicID == Host.GameData.MusicId);
             SetUpGame setup = ToCharacterSelect();
             PlayerSlotContainer player = setup.PlayerSlots[0], cpu = setup.PlayerSlots[1];
             Assert.Equal(PlayerSlotContainer.State.PlayerSlot, player.state);
@@ -136,6 +140,13 @@ namespace Game.Tests
             Move(KeyCode.RightArrow, at => at.x >= 0f);
             Press(KeyCode.Space);
             Assert.Equal(Host.MatchData.CharId, cpu.CurrentCharMeta.id);
+            // The arrow that raises the CPU's level is under its slot, right of its middle: 5 raised to 8.
+            Move(KeyCode.DownArrow, at => at.y <= -420f);
+            Move(KeyCode.LeftArrow, at => at.x <= -30f);
+            for (int i = 0; i < 3; i++)
+            {
+                Press(KeyCode.Space);
+            }
 
             // A match of one second keeps the test short; the rules screen sets whole minutes.
             start.modesetup.modeCfg.timeFrames = 60;
@@ -146,12 +157,15 @@ namespace Game.Tests
             Assert.Equal(Host.MatchData.StageId, sys.sharedState.RetrieveStageSelection().id);
             Assert.Equal(2, start.runner.Setup.PlayerCount);
             Assert.True(start.runner.Setup.TryGetPlayer(0, out var first) && first.controller is KeyboardController);
-            Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 5);
+            Assert.True(start.runner.Setup.TryGetPlayer(1, out var second) && ((ComputerController)second.controller).skillLevel == 8);
+            Assert.Equal(Host.GameData.MusicId, music.CurrentMusicID);
 
             // Results: a panel a player; Down and Up each visit the buttons in turn; the replay is saved from its popup;
             // then a rematch.
             MenuScreen results = Results();
             Assert.Equal(2, results.GetComponentsInChildren<PlacementUIContainer>().Length);
+            Assert.Equal(new[] { Host.MatchData.CharId, Host.MatchData.CharId },
+                results.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == "charName").Select(t => t.text));
             var replays = new List<string>();
             ReplayFiles.GetReplayList(replays, new List<ReplayData.ReplaySaveHeader>());
             int saved = replays.Count;
