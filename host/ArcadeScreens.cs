@@ -6,7 +6,6 @@ using System.Reflection;
 using Melvorio;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityStandIn;
 using Object = UnityEngine.Object;
@@ -78,15 +77,7 @@ namespace Host
                     var modeObjects = go.GetComponent<SetCharacterSelectMode>();
                     var arcadeObjects = typeof(SetCharacterSelectMode).GetField("arcadeBattleObjects", BindingFlags.Instance | BindingFlags.NonPublic);
                     arcadeObjects.SetValue(modeObjects, ((GameObject[])arcadeObjects.GetValue(modeObjects)).Append(arrows).ToArray());
-                    var changes = new[] { ("Easier", -150f, (UnityAction)setup.DecreaseArcadeDifficulty), ("Harder", 150f, setup.IncreaseArcadeDifficulty) };
-                    foreach (var (name, x, change) in changes)
-                    {
-                        var arrow = At(arrows, name, x, -350f);
-                        CursorTarget(arrow, 40f);
-                        var clicked = new UnityEvent();
-                        clicked.AddListener(change);
-                        Set(arrow.AddComponent<MenuActionSendEvent>(), "_event", clicked);
-                    }
+                    ClickArrows(arrows, -350f, ("Easier", -150f, setup.DecreaseArcadeDifficulty), ("Harder", 150f, setup.IncreaseArcadeDifficulty));
                     break;
                 case "arcaderesultscreen":
                     var results = Add<ResultsArcadeUIManager>(screen, go);

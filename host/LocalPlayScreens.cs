@@ -199,6 +199,19 @@ namespace Host
             };
         }
 
+        // Arrows under a parent that the cursors click, each at its place, each making its change.
+        static void ClickArrows(GameObject parent, float y, params (string name, float x, UnityAction change)[] arrows)
+        {
+            foreach (var (name, x, change) in arrows)
+            {
+                var arrow = At(parent, name, x, y);
+                CursorTarget(arrow, 40f);
+                var clicked = new UnityEvent();
+                clicked.AddListener(change);
+                Set(arrow.AddComponent<MenuActionSendEvent>(), "_event", clicked);
+            }
+        }
+
         // Character select: SetUpGame with four player slots and their cursors over a canvas of 1920×1080, the
         // character tiles in three rows above the slots; Start on all ready goes on (to stage select unless a caller
         // waits for the selection), holding No goes back.
@@ -423,15 +436,7 @@ namespace Host
             var text = menu.AddComponent<MenuIntStringContent>();
             Set(text, "_source", source);
             Set(text, "_text", Text(menu, "Level"));
-            var changes = new[] { ("Lower", 0f, (UnityAction)updater.StepBackward), ("Raise", 100f, updater.StepForward) };
-            foreach (var (name, x, change) in changes)
-            {
-                var arrow = At(menu, name, x, -200f);
-                CursorTarget(arrow, 40f);
-                var clicked = new UnityEvent();
-                clicked.AddListener(change);
-                Set(arrow.AddComponent<MenuActionSendEvent>(), "_event", clicked);
-            }
+            ClickArrows(menu, -200f, ("Lower", 0f, updater.StepBackward), ("Raise", 100f, updater.StepForward));
             return source;
         }
 
