@@ -160,8 +160,16 @@ namespace Game.Tests
             var mode = (GameModeArcade)arcade.runner.SpawnedMode;
             Assert.False(mode.dialogueFinished);
             Assert.Equal(new[] { 3, 1 }, new[] { 0, 1 }.Select(arcade.runner.SpawnedGame.stockindex.GetStockCount));
-            Press(KeyCode.Space);
-            RunUntil(() => mode.dialogueFinished && mode.AllowControl);
+            // Pressed until the dialogue takes it: it reads its input on the match's frames, which follow the clock, so a
+            // press may fall on a frame without one.
+            for (int n = 0; !mode.dialogueFinished; n++)
+            {
+                Assert.True(n < 10, "the press was not taken");
+                Press(KeyCode.Space);
+                int wait = 30;
+                RunUntil(() => mode.dialogueFinished || wait-- <= 0);
+            }
+            RunUntil(() => mode.AllowControl);
             Assert.Equal(GameModeSetup.Mode.Arcade, arcade.modesetup.modeCfg.mode);
             Assert.True(arcade.runner.Setup.TryGetPlayer(1, out var cpu));
             Assert.Equal(5, ((ComputerController)cpu.controller).skillLevel);
