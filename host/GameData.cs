@@ -17,6 +17,8 @@ namespace Host
     public static class GameData
     {
         public const string GalleryRender = "gallery_render_test", GallerySnapshot = "gallery_snapshot_test", MusicId = "music_test";
+        // The track that the versus screen's VersusMusicHandler plays.
+        public const string VersusMusicId = "Versus";
 
         static int soundIds;
 
@@ -45,12 +47,16 @@ namespace Host
             var shopItems = ScriptableObject.CreateInstance<ShopItemList>();
             MenuScene.Set(shopItems, "_items", new[] { ShopItem(GalleryRender, true), ShopItem(GallerySnapshot, false), ShopItem(MusicId, true) });
             Player.RegisterResource("Unlocks/AllShopItems", shopItems);
-            // The music that the music player's bank and the jukebox list: one track, its clip blank.
-            var track = ScriptableObject.CreateInstance<GameMusic>();
-            track.clip = AudioClip.Create(MusicId, 60 * 44100, 2, 44100, false);
-            Player.RegisterResource("Music/" + MusicId, track);
+            // The music that the music player's bank and the jukebox list: one track, and the versus screen's, their
+            // clips blank.
             Music = ScriptableObject.CreateInstance<MusicMetaData>();
-            Music.music = new[] { new MusicMetaData.MusicItem { id = MusicId, locName = MusicId, originalName = MusicId, resLocation = "Music/" + MusicId } };
+            Music.music = Array.ConvertAll(new[] { MusicId, VersusMusicId }, id =>
+            {
+                var track = ScriptableObject.CreateInstance<GameMusic>();
+                track.clip = AudioClip.Create(id, 60 * 44100, 2, 44100, false);
+                Player.RegisterResource("Music/" + id, track);
+                return new MusicMetaData.MusicItem { id = id, locName = id, originalName = id, resLocation = "Music/" + id };
+            });
             // The local rankings' scores, at their defaults.
             Player.RegisterResource("Ranking/LocalRankingData", ScriptableObject.CreateInstance<LocalRankingSystemData>());
         }

@@ -501,6 +501,10 @@ namespace Host
             Set(slots, "randomStage", RandomStage);
             Set(slots, "menu", grid.AddComponent<FlexibleGridLayout>());
             Set(slots, "menuScreen", screen);
+            // The announcer says stage select's line as the screen opens.
+            var line = Add<UIVoiceOverTrigger>(screen, go);
+            Set(line, "triggerType", UIVoiceOverTrigger.TriggerType.Event);
+            Set(line, "_soundId", nameof(GameVOEventsTrigger.OnStageSelect));
             Set(slots, "mainContainer", Part(go, "Main"));
             Set(slots, "onlineMainContainerPosition", Part(go, "OnlineMain").transform);
             foreach (var where in new[] { "Local", "Online" })
@@ -545,6 +549,8 @@ namespace Host
             Set(load, "stageHolder", Part(go, "Stage"));
             Set(load, "stageText", Text(go, "StageText"));
             Set(load, "versusScreenAnimator", go.AddComponent<Animator>());
+            // The versus track plays while the screen is up; the stage's track starts when it closes.
+            go.AddComponent<VersusMusicHandler>().musicId = GameData.VersusMusicId;
         }
 
         static VSScreen Versus(GameObject parent, int players)
