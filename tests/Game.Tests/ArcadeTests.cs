@@ -109,7 +109,7 @@ namespace Game.Tests
             Host.Program.Start();
             // The options and their language read anew, as a new process reads them: another test leaves its own in use.
             OptionsSystem.ForceOptionsReload();
-            Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu", 300);
+            sys = MenuKeys.PassTheStart(Press, Frame);
             var start = UnityEngine.Object.FindObjectOfType<GameStartScript>();
             try
             {

@@ -23,9 +23,7 @@ namespace Game.Tests
         {
             Fresh();
             Host.Program.Start();
-            Player.Frame();
-            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
-            Until(() => sys.CurrentScreen() == "mainmenu");
+            sys = MenuKeys.PassTheStart(Press, Player.Frame);
         }
 
         // No keys held, no controllers, the arrow keys, the player's default quality. The files are made once a
@@ -293,7 +291,7 @@ namespace Game.Tests
             return path;
         }
 
-        // From the host's start with a key script: on the options screen the master volume down twice, the quality
+        // From the host's start with a key script, past the first screens: on the options screen the master volume down twice, the quality
         // down once, the keyboard's next key set (WASD), then No saves them and goes back. Started again, the
         // options are read from opts.dat and shown, and the menu moves with the key set chosen.
         [Fact]
@@ -303,13 +301,15 @@ namespace Game.Tests
             string dir = Player.PersistentDataPath;
             Directory.CreateDirectory(dir);
             string[] down = Enumerable.Repeat("DownArrow", 4).ToArray();
-            Keys(dir, "first.txt", 60, down.Append("Space").ToArray());
-            string first = Keys(dir, "first.txt", 120, new[] { "DownArrow", "LeftArrow", "LeftArrow" }.Concat(down).Append("LeftArrow")
+            File.WriteAllLines(Path.Combine(dir, "first.txt"), MenuKeys.StartScript);
+            File.WriteAllLines(Path.Combine(dir, "second.txt"), MenuKeys.StartScript);
+            Keys(dir, "first.txt", MenuKeys.StartFrames + 60, down.Append("Space").ToArray());
+            string first = Keys(dir, "first.txt", MenuKeys.StartFrames + 120, new[] { "DownArrow", "LeftArrow", "LeftArrow" }.Concat(down).Append("LeftArrow")
                 .Concat(Enumerable.Repeat("DownArrow", 7)).Append("Space").Append("Backspace").ToArray());
-            string second = Keys(dir, "second.txt", 60, "S", "S", "S", "S", "Space");
+            string second = Keys(dir, "second.txt", MenuKeys.StartFrames + 60, "S", "S", "S", "S", "Space");
             try
             {
-                Assert.Equal(0, Host.Program.Run(new[] { "--keys", first, "--data", dir, "--frames", "240" }));
+                Assert.Equal(0, Host.Program.Run(new[] { "--keys", first, "--data", dir, "--frames", (MenuKeys.StartFrames + 240).ToString() }));
                 Assert.Equal(1, KeyboardController.controlKeysChosen);
                 Assert.True(Filesystem.Current.Exists("opts.dat"));
                 // The mixer holds the master volume chosen, in decibels: 0.8 is -0.74 dB.
@@ -323,7 +323,7 @@ namespace Game.Tests
                 Player.Reset();
                 InputFeed.Reset();
                 Controllers.ClearControllers();
-                Assert.Equal(0, Host.Program.Run(new[] { "--keys", second, "--data", dir, "--frames", "150" }));
+                Assert.Equal(0, Host.Program.Run(new[] { "--keys", second, "--data", dir, "--frames", (MenuKeys.StartFrames + 150).ToString() }));
                 var screen = UnityEngine.Object.FindObjectOfType<MainOptionsScreen>().transform;
                 Assert.Equal(0.8f, screen.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
                 Assert.Equal(1, QualitySettings.GetQualityLevel());

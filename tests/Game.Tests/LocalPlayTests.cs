@@ -33,7 +33,7 @@ namespace Game.Tests
             Host.Program.Start();
             // The options and their language read anew, as a new process reads them: another test leaves its own in use.
             OptionsSystem.ForceOptionsReload();
-            Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu", 300);
+            sys = MenuKeys.PassTheStart(Press, Frame);
         }
 
         // One frame; while a match is on, frames follow the wall clock at 60 a second, which GameRunner paces by.
@@ -152,7 +152,10 @@ namespace Game.Tests
             start.modesetup.modeCfg.timeFrames = 60;
             Press(KeyCode.Return);
             Present("stageselect");
+            // Stage select's announcer line plays on a source; the versus screen plays its track until the match begins.
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<GameVOSource>(), vo => vo.source.clip?.name == "stage_select");
             Press(KeyCode.Space);
+            Until(() => music.CurrentMusicID == Host.GameData.VersusMusicId, 120);
             Until(() => sys.sharedState.isIngame, 900);
             Assert.Equal(Host.MatchData.StageId, sys.sharedState.RetrieveStageSelection().id);
             Assert.Equal(2, start.runner.Setup.PlayerCount);

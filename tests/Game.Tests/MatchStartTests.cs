@@ -47,8 +47,8 @@ namespace Game.Tests
             Player.PersistentDataPath = Path.Combine(Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             Controllers.ClearControllers();
             Host.Program.Start();
-            // The menu scene loads and starts the controllers on its first frames.
-            RunUntil(() => Controllers.GetControllers().Any(c => c is KeyboardController), 10);
+            // The menu scene starts the controllers on its first frames; the player passes the first screens.
+            MenuKeys.PassTheStart(Press, Frame);
             var m = new Match { start = UnityEngine.Object.FindObjectOfType<GameStartScript>() };
             m.runner = m.start.runner;
             m.character = m.start.gmd.characterMetas[0];

@@ -41,5 +41,37 @@ namespace Game.Tests
             }
             Assert.Fail("the arrow keys don't reach " + target.name + "; the focus is on " + Focused(screen)?.name);
         }
+
+        // The game's first screens as a player passes them, for every test that starts the program's menu scene: a key
+        // pressed on the logo, the title and the save warning, each once it is there, then the main menu, whose menu
+        // system it returns.
+        internal static MenuSystem PassTheStart(Action<KeyCode> press, Action frame)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                MenuSystem sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+                MenuScreen screen = sys?.GetPresentScreen();
+                if (screen != null && screen.CurrentState == MenuScreen.State.Present)
+                {
+                    if (sys.CurrentScreen() == "mainmenu")
+                    {
+                        return sys;
+                    }
+                    if (Host.MenuScene.StartScreens.Any(id => screen.name == id + "(Clone)"))
+                    {
+                        press(KeyCode.Space);
+                        continue;
+                    }
+                }
+                frame();
+            }
+            Assert.Fail("the start doesn't reach the main menu");
+            return null;
+        }
+
+        // The same in a key script: Space on the logo, the title and the save warning; the main menu takes keys from the
+        // frame StartFrames on.
+        internal const int StartFrames = 60;
+        internal static readonly string[] StartScript = { "20 Space down", "21 Space up", "40 Space down", "41 Space up", "60 Space down", "61 Space up" };
     }
 }

@@ -74,7 +74,7 @@ namespace Game.Tests
                 Player.RegisterResource("Tests/" + id, screen);
             }
             sys.screenLoader.screens = loadables.ToArray();
-            Until(() => sys.CurrentScreen() == "mainmenu");
+            MenuKeys.PassTheStart(Press, Player.Frame);
         }
 
         // Makes each button of a created screen log its presses.
@@ -132,19 +132,39 @@ namespace Game.Tests
             Fresh();
             var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(dir);
-            // Five times down from the first item to Quit, Yes; in the popup down to Confirm, Yes.
-            var keys = new List<string>();
+            // Past the first screens, five times down from the first item to Quit, Yes; in the popup down to Confirm, Yes.
+            var keys = new List<string>(MenuKeys.StartScript);
             foreach (var (frame, key) in new[] { (60, "DownArrow"), (63, "DownArrow"), (66, "DownArrow"), (69, "DownArrow"),
                 (72, "DownArrow"), (75, "Space"), (120, "DownArrow"), (123, "Space") })
             {
-                keys.Add(frame + " " + key + " down");
-                keys.Add(frame + 1 + " " + key + " up");
+                keys.Add(MenuKeys.StartFrames + frame + " " + key + " down");
+                keys.Add(MenuKeys.StartFrames + frame + 1 + " " + key + " up");
             }
             var script = System.IO.Path.Combine(dir, "keys.txt");
             System.IO.File.WriteAllLines(script, keys);
             Assert.Equal(0, Host.Program.Run(new[] { "--frames", "1000", "--data", dir, "--keys", script }));
-            Assert.InRange(Time.frameCount, 124, 200);
+            Assert.InRange(Time.frameCount, MenuKeys.StartFrames + 124, MenuKeys.StartFrames + 200);
             Assert.Equal("mainmenu", UnityEngine.Object.FindObjectOfType<MenuSystem>().CurrentScreen());
+        }
+
+        // The program's start: the logo goes on by itself to the title, which shows its text, says its line and waits for
+        // a key; then the save warning shows its text and goes on by itself to the main menu.
+        [Fact]
+        public void TheStartShowsTheLogoThenTheTitleUntilAKeyThenTheSaveWarningThenTheMainMenu()
+        {
+            Fresh();
+            Host.Program.Start();
+            Player.Frame();
+            sys = UnityEngine.Object.FindObjectOfType<MenuSystem>();
+            Present("logos");
+            MenuScreen title = Present("titlescreen");
+            Assert.Equal(string.Format(Localization.titlescreen_info, " "), title.GetComponentInChildren<TMPro.TMP_Text>().text);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<GameVOSource>(), vo => vo.source.clip?.name == "title_screen");
+            Frames(600);
+            Assert.Same(title, sys.GetPresentScreen());
+            Press(KeyCode.Space);
+            Assert.Equal(Localization.save_warning_pc, Present("savewarning").GetComponentInChildren<TMPro.TMP_Text>().text);
+            Present("mainmenu");
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace Game.Tests
             Host.Program.Start();
             OptionsSystem.ForceOptionsReload();
             OnlineBlockListLoader.ReloadBlockListFromFile();
-            Until(() => (sys = UnityEngine.Object.FindObjectOfType<MenuSystem>()) != null && sys.CurrentScreen() == "mainmenu");
+            sys = MenuKeys.PassTheStart(Press, Player.Frame);
         }
 
         // From the main menu to the online menu, logged in.

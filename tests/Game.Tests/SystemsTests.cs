@@ -135,7 +135,7 @@ namespace Game.Tests
         }
 
         // The start's OptionsLoader loads the options, then localizes the loading texts; a change that the options
-        // write reads back when the program starts again.
+        // write shows the saving icon while the file is written, and reads back when the program starts again.
         [Fact]
         public void TheStartLoadsTheOptionsAndAWrittenChangeReadsBackAfterARestart()
         {
@@ -146,6 +146,15 @@ namespace Game.Tests
             Assert.Equal(Localization.loading, GameObject.Find("MenuBG").GetComponentInChildren<TMPro.TMP_Text>().text);
             opts.Sound.MusicVolume = 0.25f;
             opts.Flush();
+            GameObject icon = GameObject.Find("SavingPopup").transform.Find("IconRoot").gameObject;
+            Player.Frame();
+            Assert.True(icon.activeSelf);
+            Assert.Equal(Localization.save_saving, icon.GetComponentInChildren<TMPro.TMP_Text>().text);
+            for (int i = 0; i < 30; i++)
+            {
+                Player.Frame();
+            }
+            Assert.False(icon.activeSelf);
 
             Restart(dir);
             Assert.NotSame(opts, OptionsSystem.Instance);
@@ -188,13 +197,13 @@ namespace Game.Tests
             Player.RegisterResource("Achievements", asset);
         }
 
+        // The minute played is counted by the start's PlaytimeCounter.
         [Fact]
         public void AchievementCountersReachTheirGoalAndStayAfterReload()
         {
-            Fresh("achieve.dat");
+            Restart(Fresh("achieve.dat"));
             RegisterAchievements();
             AchievementTracking.ReloadAchievementProgressFromFile();
-            new GameObject("playtime").AddComponent<PlaytimeCounter>();
             for (int i = 0; i < 61 * 60; i++)
             {
                 Player.Frame();
