@@ -256,6 +256,11 @@ namespace Host
             var ready = Part(canvas, "Ready");
             ready.SetActive(false);
             Set(setup, "readyAnim", ready.AddComponent<Animator>());
+            // The banner's texts, filled from their keys when it first shows.
+            var banner = ready.AddComponent<SetCharSelText>();
+            banner.setLocText = ready.AddComponent<SetTextFromKey>();
+            banner.readyBannerText = LocalTmp(ready, "ReadyText");
+            banner.startBannerText = LocalTmp(ready, "StartText");
             var back = Part(canvas, "Back");
             var filler = back.AddComponent<BackButtonFiller>();
             Set(filler, "maskRectTransform", (RectTransform)Part(back, "Mask").transform);

@@ -62,13 +62,16 @@ namespace Game.Tests
             Frame();
         }
 
-        // From the ladder (its card takes input a second after it opens): the next match, its dialogue, until the fight
-        // begins. The dialogue shows the player's line, then the CPU's, each waiting for a press.
-        static GameRunner Fight(GameStartScript start)
+        // From the ladder (its card takes input a second after it opens): the next match, the stage's number on the loading
+        // screen, its dialogue, until the fight begins. The dialogue shows the player's line, then the CPU's, each waiting
+        // for a press.
+        static GameRunner Fight(GameStartScript start, int stage)
         {
             Present("arcade");
             Frames(70);
             Press(KeyCode.Space);
+            Until(() => UnityEngine.Object.FindObjectOfType<LoadScreen>() is LoadScreen load
+                && load.transform.Find("StageText").GetComponent<TMP_Text>().text == "menu_arcade_stage " + stage, 300);
             foreach (var side in new[] { "playerHolder", "otherHolder" })
             {
                 Transform box = null;
@@ -133,12 +136,12 @@ namespace Game.Tests
                     (n.match0.opponentChar, n.match0.stage, n.match0.playerStocks, n.match0.opponentStocks)));
 
                 // The first match is won: back to the ladder, at its second match.
-                Win(Fight(start));
+                Win(Fight(start, 1));
                 Present("arcade");
                 Assert.Equal(1, run.currStage);
 
                 // The second is lost, walking off three times: game over; Retry plays it again.
-                var runner = Fight(start);
+                var runner = Fight(start, 2);
                 InputFeed.SetKey(KeyCode.LeftArrow, true);
                 Until(() => runner.SpawnedGame.gameEnded, 900);
                 InputFeed.SetKey(KeyCode.LeftArrow, false);
@@ -147,7 +150,7 @@ namespace Game.Tests
                 Press(KeyCode.Space);
 
                 // Won, it clears the ladder: the arcade results, and the record (easy, one continue) in arcaderecords.dat.
-                Win(Fight(start));
+                Win(Fight(start, 2));
                 Present("arcaderesultscreen");
                 var texts = sys.GetPresentScreen().GetComponentsInChildren<TMP_Text>();
                 Assert.Equal(Host.MatchData.CharId, texts.Single(t => t.name == "characterText").text);
@@ -157,6 +160,7 @@ namespace Game.Tests
                 records.ReloadRecordsFromFile();
                 Assert.True(records.TryGetRecord(run.character.achievementIndex, out ArcadeRecords.Record saved));
                 Assert.Equal((1, 1), (saved.difficulty, saved.continues));
+                Assert.Equal("menu_arcade_time " + TextUtility.FormatTimer(saved.seconds, false), texts.Single(t => t.name == "timeText").text);
             }
             finally
             {

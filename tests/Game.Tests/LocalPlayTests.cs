@@ -140,6 +140,10 @@ namespace Game.Tests
             Move(KeyCode.RightArrow, at => at.x >= 0f);
             Press(KeyCode.Space);
             Assert.Equal(Host.MatchData.CharId, cpu.CurrentCharMeta.id);
+            // All are ready: the ready banner shows, with its texts.
+            Transform banner = setup.transform.Find("Canvas/Ready");
+            Assert.True(banner.gameObject.activeInHierarchy);
+            Assert.Equal(new[] { "charsel_banner_ready", "charsel_banner_start" }, banner.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
             // The arrow that raises the CPU's level is under its slot, right of its middle: 5 raised to 8.
             Move(KeyCode.DownArrow, at => at.y <= -420f);
             Move(KeyCode.LeftArrow, at => at.x <= -30f);
@@ -210,6 +214,8 @@ namespace Game.Tests
                 // C opens the controls of the player's slot on its first row, Attack: G is bound to it, Done saves.
                 Press(KeyCode.C);
                 Assert.True(slot.bindingsWindow.Opened);
+                Assert.Equal(new[] { "attack", "strong", "special", "jump", "defend", "grabmacro", "fun", "taunt" }.Select(a => "action_" + a),
+                    slot.bindingsWindow.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == "Action").Select(t => t.text));
                 Press(KeyCode.G);
                 Press(KeyCode.DownArrow);
                 Press(KeyCode.Space);
