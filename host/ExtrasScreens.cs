@@ -62,7 +62,10 @@ namespace Host
                     var graphics = Add<GraphicsOptionsScreen>(screen, go);
                     var graphicsRows = Flow(screen);
                     Set(graphics, "_qualityList", StringListRow(graphicsRows, "Quality"));
-                    Set(graphics, "_resolutionList", StringListRow(graphicsRows, "Resolution"));
+                    var resolutions = StringListRow(graphicsRows, "Resolution");
+                    // The resolutions are shown as the screen formats them, not as keys.
+                    Set(resolutions.GetComponent<MenuIntStringListContent>(), "_localize", false);
+                    Set(graphics, "_resolutionList", resolutions);
                     Set(graphics, "_fullscreen", BoolRow(graphicsRows, "Fullscreen"));
                     Set(graphics, "_hideQualities", new string[0]);
                     break;
@@ -346,8 +349,8 @@ namespace Host
             Set(jukebox, "jukeboxButtonPrefab", Asset(button, "Menus/jukebox/JukeboxButton"));
         }
 
-        // The tutorial: its slides, paged with Left/Right (or Opt2/Opt3), which the screen polls itself. The slides
-        // have no texts or pictures: the game's tutorial texts are not part of these scripts.
+        // The tutorial: its slides, paged with Left/Right (or Opt2/Opt3), which the screen polls itself. Each slide has
+        // a title key and a text key and no picture: the game's tutorial texts and pictures are not part of these scripts.
         static void Tutorial(MenuScreen screen)
         {
             GameObject go = screen.gameObject;
@@ -369,7 +372,7 @@ namespace Host
             var slides = ScriptableObject.CreateInstance<TutorialMetaData>();
             slides.slideMetaData = new[] { "slide_1", "slide_2" }.Select(slideId => new TutorialMetaData.SlideMetaData
             {
-                id = slideId, localizationTitle = "", localizationText = "", texturePath = ""
+                id = slideId, localizationTitle = "tutorial_" + slideId + "_title", localizationText = "tutorial_" + slideId + "_text", texturePath = ""
             }).ToArray();
             Set(tutorial, "_tutorialMetaData", slides);
         }
@@ -421,7 +424,7 @@ namespace Host
             Set(Button<MenuActionSendEvent>(rows, "KeyboardKeys"), "_event", keys);
         }
 
-        // A volume row: Left/Right step the value by 0.1 within 0..1.
+        // A volume row: Left/Right step the value by 0.1 within 0..1, and its text shows it.
         static MenuFloatSource FloatRow(MenuInputFlow flow, string name)
         {
             GameObject go = Item(flow, name);
@@ -429,6 +432,10 @@ namespace Host
             var updater = go.AddComponent<MenuUpdateFloat>();
             Set(updater, "_source", source);
             go.AddComponent<MenuAutoFlowItem>()._updatable = updater;
+            // Its text: the value in hundredths, 0.8 as 80.
+            var shown = go.AddComponent<MenuFloatStringContent>();
+            Set(shown, "_source", source);
+            Set(shown, "_text", Text(go, "Value"));
             return source;
         }
 

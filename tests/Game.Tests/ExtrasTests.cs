@@ -270,12 +270,14 @@ namespace Game.Tests
         {
             Start();
             sys.RequestSwitchScreen("newtutorial");
-            var page = Present("newtutorial").transform.Find("_pageNumberText").GetComponent<TMPro.TMP_Text>();
-            Assert.Equal("1/2", page.text);
+            var tutorial = Present("newtutorial").transform;
+            // The page number, the slide's title after the tutorial's own and the slide's text.
+            string[] Slide() => new[] { "_pageNumberText", "_slideTitle", "_slideText" }.Select(t => tutorial.Find(t).GetComponent<TMPro.TMP_Text>().text).ToArray();
+            Assert.Equal(new[] { "1/2", Localization.crumb_how_to_play + " - tutorial_slide_1_title", "tutorial_slide_1_text" }, Slide());
             Press(KeyCode.RightArrow);
-            Assert.Equal("2/2", page.text);
+            Assert.Equal(new[] { "2/2", Localization.crumb_how_to_play + " - tutorial_slide_2_title", "tutorial_slide_2_text" }, Slide());
             Press(KeyCode.RightArrow);
-            Assert.Equal("1/2", page.text);
+            Assert.Equal("1/2", Slide()[0]);
         }
 
         // A key script: each key pressed for a frame, three frames apart, from the given frame on.
@@ -326,8 +328,11 @@ namespace Game.Tests
                 Assert.Equal(0, Host.Program.Run(new[] { "--keys", second, "--data", dir, "--frames", "150" }));
                 var screen = UnityEngine.Object.FindObjectOfType<MainOptionsScreen>().transform;
                 Assert.Equal(0.8f, screen.Find("Flow/masterVolume").GetComponent<MenuFloatSource>().CurrentValue, 3);
+                Assert.Equal("80", screen.Find("Flow/masterVolume/Value").GetComponent<TMPro.TMP_Text>().text);
                 Assert.Equal(1, QualitySettings.GetQualityLevel());
                 Assert.Equal(1, screen.Find("Flow/Quality").GetComponent<MenuIntSource>().CurrentValue);
+                // The quality's name makes the key of its text.
+                Assert.Equal(Localization.gfx_quality + ": gfx_quality_format_medium", screen.Find("Flow/Quality").GetComponent<TMPro.TMP_Text>().text);
                 Assert.True(SaveFile.Instance.TryReadObject("controls", "statickeyboard", out object keys));
                 Assert.Equal(1, GameParse.GetInt(((Dictionary<string, object>)keys)["kc"]));
             }
@@ -350,11 +355,15 @@ namespace Game.Tests
             var sound = Present("soundoptions");
             MenuKeys.Walk(sound, "masterVol", Press);
             Press(KeyCode.LeftArrow);
+            Assert.Equal("90", sound.transform.Find("Flow/masterVol/Value").GetComponent<TMPro.TMP_Text>().text);
             Press(KeyCode.Backspace);
             Choose(Present("options"), "graphicsoptions");
             var graphics = Present("graphicsoptions");
             MenuKeys.Walk(graphics, "Quality", Press);
             Press(KeyCode.LeftArrow);
+            // The quality by the key that its name makes, the resolution as the screen formats it.
+            Assert.Equal(new[] { "gfx_quality_format_medium", "gfx_res_format " + OptionsSystem.Instance.Graphics.Resolution.width + " " + OptionsSystem.Instance.Graphics.Resolution.height },
+                new[] { "Quality", "Resolution" }.Select(row => graphics.transform.Find("Flow/" + row).GetComponent<TMPro.TMP_Text>().text));
             Press(KeyCode.Backspace);
             Choose(Present("options"), "langoptions");
             var lang = Present("langoptions");

@@ -167,27 +167,43 @@ namespace Game.Tests
             Press(KeyCode.Space);
             Focus(Present("battlemenu"), "Timed");
             Press(KeyCode.Space);
-            Present("charselect");
+            var select = Present("charselect");
             Assert.Equal(GameModeSetup.Mode.Timed, sys.sharedState.gameStartScript.modesetup.modeCfg.mode);
             Assert.Equal(CharacterSelectScreen.Mode.LocalBattle, sys.sharedState.retrieveCharacterSelectMode());
+            // The header and the mode line with the time limit in minutes.
+            Assert.Equal(("local_battle", "mode_timed", "mode_timed_condition_format 6"), (Shown(select, "Canvas/Header"), Shown(select, "Canvas/Mode"),
+                Shown(select, "Canvas/ModeDetail")));
+        }
+
+        // The text that a screen's widget shows.
+        static string Shown(MenuScreen screen, string path)
+        {
+            return screen.transform.Find(path).GetComponent<TMPro.TMP_Text>().text;
         }
 
         [Fact]
-        public void RulesScreenWritesTheChangedStocksAndTeamsIntoTheSetup()
+        public void RulesScreenShowsEachValueAsItChangesAndWritesItIntoTheSetup()
         {
             Scene();
             sys.sharedState.StoreCharacterSelectMode(CharacterSelectScreen.Mode.LocalBattle);
             sys.RequestSwitchScreen("battlerules");
             var rules = Present("battlerules");
-            Focus(rules, "Stocks");
-            Press(KeyCode.RightArrow);
-            Focus(rules, "Teams");
-            Press(KeyCode.RightArrow);
+            // Each row shows its value as it changes: a number, or the text of the value's name.
+            foreach (var (row, before, after) in new[] { ("Stocks", "3", "4"), ("Score", "15", "16"), ("Ball", "rules_ball_type_0", "rules_ball_type_1"),
+                ("Teams", "menu_off", "menu_on"), ("Mode", "mode_stock", "mode_timed") })
+            {
+                Focus(rules, row);
+                Assert.Equal(before, Shown(rules, "Flow/" + row + "/Value"));
+                Press(KeyCode.RightArrow);
+                Assert.Equal(after, Shown(rules, "Flow/" + row + "/Value"));
+            }
             Focus(rules, "Done");
             Press(KeyCode.Space);
             Present("mainmenu");
             Assert.Equal(4, sys.sharedState.gameStartScript.modesetup.modeCfg.stockLimit);
             Assert.True(sys.sharedState.gameStartScript.modesetup.modeCfg.teams);
+            Assert.Equal((GameModeSetup.Mode.Timed, 16, GameModeSports.Ball.Rugby), (sys.sharedState.gameStartScript.modesetup.modeCfg.mode,
+                sys.sharedState.gameStartScript.modesetup.modeCfg.sportsScoreLimit, sys.sharedState.gameStartScript.modesetup.modeCfg.sportsBallType));
         }
 
         [Fact]
@@ -197,8 +213,10 @@ namespace Game.Tests
             sys.sharedState.StoreCharacterSelectMode(CharacterSelectScreen.Mode.LocalBattle);
             RulesScreen.Result? result = null;
             RulesScreen.Show(sys, GameModeSetup.ModeConfig.Default, GameModeSetup.ItemConfig.Default).Then(r => { result = r; });
-            Focus(Present("battlerules"), "Time");
+            var rules = Present("battlerules");
+            Focus(rules, "Time");
             Press(KeyCode.RightArrow);
+            Assert.Equal("7", Shown(rules, "Flow/Time/Value"));
             Focus(Present("battlerules"), "Items");
             Press(KeyCode.Space);
             var items = Present("itemrules");
