@@ -3,6 +3,7 @@
 // options, regions, the player popup and the invites popups; each with its class and the widgets that class reads,
 // blank art. Also the scene's online objects: the online runner beside the GameRunner, the invites listener and the
 // badges (player avatars) that the menus show.
+using System.Linq;
 using Melvorio;
 using Melvorio.Unlocks;
 using TMPro;
@@ -411,15 +412,19 @@ namespace Host
             Set(options, "_baseRegion", RegionItem(holder, "Region"));
         }
 
-        // The badges (player avatars): one, unlocked from the start, with no image.
+        // The badges (player avatars): two, unlocked from the start, each with its blank picture.
         static ShopItemList Badges()
         {
-            var badge = ScriptableObject.CreateInstance<ShopItem>();
-            badge.name = "avatar_default";
-            Set(badge, "_unlockKeys", new[] { "avatar_default" });
-            Set(badge, "_itemInfo", new ShopItem.Info { name = badge.name, imagePath = "", defaultUnlock = true });
             var list = ScriptableObject.CreateInstance<ShopItemList>();
-            Set(list, "_items", new[] { badge });
+            Set(list, "_items", new[] { "avatar_default", "avatar_second" }.Select(name =>
+            {
+                var badge = ScriptableObject.CreateInstance<ShopItem>();
+                badge.name = name;
+                Set(badge, "_unlockKeys", new[] { name });
+                Set(badge, "_itemInfo", new ShopItem.Info { name = name, imagePath = "Badges/" + name, defaultUnlock = true });
+                Player.RegisterResource("Badges/" + name, new Texture2D(1, 1));
+                return badge;
+            }).ToArray());
             return list;
         }
 
@@ -554,7 +559,10 @@ namespace Host
         {
             var info = Child(parent, name).AddComponent<OnlineRegionInfo>();
             Set(info, "_text", Text(info.gameObject, "Text"));
-            Set(info, "_selectedRegion", Child(info.gameObject, "Selected"));
+            // The mark of the preferred region: Apply shows it on that region's row only.
+            var selected = Child(info.gameObject, "Selected");
+            selected.SetActive(false);
+            Set(info, "_selectedRegion", selected);
             return info;
         }
 

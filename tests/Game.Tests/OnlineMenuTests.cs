@@ -207,7 +207,7 @@ namespace Game.Tests
             Present("onlinelobbieslobby");
             Assert.Equal(3, Lobby.Rules.players);
             Until(() => Text(lobbyScreen, "maxPlayersText") == "menu_players: 3");
-            Assert.Equal(("rules_mode_format", "rules_stocks: 3"), (Text(lobbyScreen, "modeText"), Text(lobbyScreen, "stocksText")));
+            Assert.Equal(("rules_mode_format mode_stock", "rules_stocks: 3"), (Text(lobbyScreen, "modeText"), Text(lobbyScreen, "stocksText")));
 
             // The rules as others read them: from the lobby's data in a search.
             OnlineLobbySearcher.LobbyResult[] found = null;
@@ -216,6 +216,14 @@ namespace Game.Tests
             var rules = new OnlineLobby.MatchRules();
             rules.Read(FastInStream.FromBase64(found.Single().GetData(OnlineLobby.Keys.LobbyRules)));
             Assert.Equal(3, rules.players);
+
+            // The lobby browser, opened as the online menu opens it, lists it: the lobby's default name and its player count
+            // (one of the default lobby's 12).
+            OnlineLobbiesContent.ShowLobbies(sys, OnlineMenuContent.GetData(sys.sharedState).lobbySearcher);
+            var browser = Shown("onlinelobbies");
+            Until(() => browser.GetComponentsInChildren<OnlineLobbyListItem>().Length == 1);
+            Assert.Equal(("online_lobbies_player_name_lobby " + found.Single().Title, "online_lobbies_players_format 1 12"),
+                (Text(browser, "Title"), Text(browser, "Players")));
         }
 
         // Quick play starts a lobby and a match in it; the player picks a character and a stage, then waits for the
@@ -270,6 +278,8 @@ namespace Game.Tests
             Press(KeyCode.Space);
             var regions = Present("onlineregions");
             var rows = regions.GetComponentsInChildren<OnlineRegionListItem>().OrderBy(r => r.transform.GetSiblingIndex()).ToArray();
+            // Only the preferred region, "any" at first, is marked.
+            Assert.Equal(new[] { true, false }, rows.Select(r => r.transform.Find("Info/Selected").gameObject.activeSelf));
             MenuKeys.Walk(regions, rows[0].gameObject, Press);
             Press(KeyCode.DownArrow);
             Assert.Same(rows[1].gameObject, MenuKeys.Focused(regions).gameObject);
@@ -285,6 +295,18 @@ namespace Game.Tests
             Frames(10);
             MenuKeys.Walk(options, options.GetComponentsInChildren<OnlineRegionListItem>().Last().gameObject, Press);
             Frames(10);
+
+            // The second avatar picked is the player's, shown on the online menu and on the options when they open again.
+            MenuKeys.Walk(options, options.GetComponentsInChildren<AvatarData>().Single(a => a.badgeName == "avatar_second").menuButton.gameObject, Press);
+            Press(KeyCode.Space);
+            Press(KeyCode.Backspace);
+            var online = Shown("onlinemenu");
+            Focus(online, "LargeProfile");
+            Assert.Equal("Badges/avatar_second", online.GetComponentInChildren<PlayerInformation>().Avatar.resTex.ResourcePath);
+            Press(KeyCode.Space);
+            Assert.Equal("Badges/avatar_second", Present("onlineoptions").GetComponentInChildren<PlayerInformation>().Avatar.resTex.ResourcePath);
+            OptionsSystem.ForceOptionsReload();
+            Assert.Equal(1, OptionsSystem.Instance.Profile.SpriteId);
         }
 
         [Fact]
