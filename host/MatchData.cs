@@ -47,7 +47,7 @@ namespace Host
 
         // The ids that the fighter and a blank skin also load under (a developer scene names its fighters by its own
         // list), each its own scene, listed for the agent loader.
-        static string otherIds = "";
+        internal static string otherIds = "";
 
         public static void RegisterFighterAs(string charId, string skinId)
         {
@@ -123,7 +123,7 @@ namespace Host
                     stage.blastzoneDistDown = stage.blastzoneDistUp = stage.blastzoneDistLeft = stage.blastzoneDistRight = 5f;
                     meta = ScriptableObject.CreateInstance<GameMetaData>();
                     meta.characterMetas = new[] { character };
-                    meta.stageMetas = new[] { stage };
+                    meta.stageMetas = new[] { stage, ModelViewerScenes.StageMeta };
                 }
                 return meta;
             }
@@ -162,6 +162,7 @@ namespace Host
             go.AddComponent<GameAgentGrabs>();
             go.AddComponent<GameAgentSkins>();
             MenuScene.Set(go.AddComponent<GameAgentCPU>(), "moveset", FighterData.CPUMoves());
+            ModelViewerScenes.AddToFighter(go);
             return agent;
         }
 

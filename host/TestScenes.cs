@@ -27,6 +27,7 @@ namespace Host
             Player.RegisterScene(P2PTester, () => BuildP2PTester());
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
             Player.RegisterScene(PerformanceScene, () => BuildPerformanceScene());
+            ModelViewerScenes.Register();
             // The fighters that PerformanceScene plays are named by its own list: each id loads the match's fighter.
             foreach (string id in PerformanceFighters(new PerformanceScene()))
             {
@@ -41,6 +42,7 @@ namespace Host
         public static GameStartScript MatchObjects()
         {
             MenuSystem menu = MenuScene.Build();
+            ModelViewerScenes.AddTo(menu.sharedState.gameStartScript.modesetup);
             foreach (var behaviour in menu.GetComponents<MonoBehaviour>())
             {
                 behaviour.enabled = false;
@@ -72,6 +74,7 @@ namespace Host
             test.results = match.results;
             test.modeConfigDefault = GameModeSetup.ModeConfig.Default;
             test.itemConfigDefault = GameModeSetup.ItemConfig.Default;
+            DeveloperTools.AddTo(test, match);
             go.SetActive(true);
             return test;
         }

@@ -107,7 +107,8 @@ public class TestModelViewer : MonoBehaviour
         skinDropdown.ClearOptions ();
         skinDropdown.AddOptions (options);
         options = new List<String>();
-        for (int j = 0; j < currentCharacter.colors.Length; j++) {
+        // The colours of the skin picked: colors holds each skin's colour count.
+        for (int j = 0; j < currentCharacter.colors[skinDropdown.value]; j++) {
             // Entries are numbered from 0, so the dropdown value is used directly as the colour
             // index.
             options.Add ("Color " + j);

@@ -1,8 +1,11 @@
 // Stand-in for TextMesh Pro's input field and dropdown (Unity is not available here): they hold their values and raise
-// their change events when the value changes; a focused input field takes what is typed on the keyboard.
+// their change events when the value changes; a focused input field takes what is typed on the keyboard; where the
+// scene holds an EventSystem, a submit opens a dropdown's list, Up/Down move through it, a submit picks the option and
+// a cancel closes it.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -62,7 +65,7 @@ namespace TMPro
         }
     }
 
-    public class TMP_Dropdown : Selectable
+    public class TMP_Dropdown : Selectable, ISubmitHandler, ICancelHandler
     {
         public class OptionData
         {
@@ -112,5 +115,58 @@ namespace TMPro
         }
 
         private int Clamp(int v) => Mathf.Clamp(v, 0, Mathf.Max(0, options.Count - 1));
+
+        // The open list and its option under the selection.
+        private bool m_Expanded;
+        private int m_Highlighted;
+
+        public bool IsExpanded => m_Expanded;
+
+        public void Show()
+        {
+            if (IsInteractable() && options.Count > 0)
+            {
+                m_Expanded = true;
+                m_Highlighted = value;
+            }
+        }
+
+        public void Hide()
+        {
+            m_Expanded = false;
+        }
+
+        public override void OnMove(AxisEventData eventData)
+        {
+            if (!m_Expanded)
+            {
+                base.OnMove(eventData);
+            }
+            else if (eventData.moveDir == MoveDirection.Up || eventData.moveDir == MoveDirection.Down)
+            {
+                m_Highlighted = Mathf.Clamp(m_Highlighted + (eventData.moveDir == MoveDirection.Down ? 1 : -1), 0, options.Count - 1);
+            }
+        }
+
+        public void OnSubmit(BaseEventData eventData)
+        {
+            if (!m_Expanded)
+            {
+                Show();
+                return;
+            }
+            Hide();
+            value = m_Highlighted;
+        }
+
+        public void OnCancel(BaseEventData eventData)
+        {
+            Hide();
+        }
+
+        void OnDisable()
+        {
+            Hide();
+        }
     }
 }

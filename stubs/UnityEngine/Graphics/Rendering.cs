@@ -1,6 +1,9 @@
-// Stand-in for UnityEngine's renderers, Material, MaterialPropertyBlock, Shader, Mesh and Graphics (Unity is not
-// available here): nothing is drawn; each holds the values that the code sets so they can be read back.
+// Stand-in for UnityEngine's renderers, Material, MaterialPropertyBlock, Shader, Mesh, Graphics and ScreenCapture (Unity
+// is not available here): nothing is drawn; each holds the values that the code sets so they can be read back; a
+// screenshot is a blank picture of the screen's size.
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 
 namespace UnityEngine
 {
@@ -161,11 +164,63 @@ namespace UnityEngine
         public static float reflectionIntensity = 1f;
     }
 
-    // Nothing is drawn, so there is no picture to save.
+    // Nothing is drawn, so the screenshot is a blank PNG (black, RGB) of the screen's size, written at the path given.
     public static class ScreenCapture
     {
         public static void CaptureScreenshot(string filename)
         {
+            int w = Screen.width, h = Screen.height;
+            var pixels = new MemoryStream();
+            using (var z = new ZLibStream(pixels, CompressionLevel.Optimal, true))
+            {
+                var row = new byte[1 + w * 3];
+                for (int y = 0; y < h; y++)
+                {
+                    z.Write(row, 0, row.Length);
+                }
+            }
+            var header = new byte[13];
+            BigEndian(header, 0, w);
+            BigEndian(header, 4, h);
+            header[8] = 8;
+            header[9] = 2;
+            using (var file = File.Create(filename))
+            {
+                file.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+                Chunk(file, "IHDR", header);
+                Chunk(file, "IDAT", pixels.ToArray());
+                Chunk(file, "IEND", new byte[0]);
+            }
+        }
+
+        static void BigEndian(byte[] to, int at, uint v)
+        {
+            to[at] = (byte)(v >> 24);
+            to[at + 1] = (byte)(v >> 16);
+            to[at + 2] = (byte)(v >> 8);
+            to[at + 3] = (byte)v;
+        }
+
+        static void BigEndian(byte[] to, int at, int v) => BigEndian(to, at, (uint)v);
+
+        // A chunk: its length, type, data and the CRC-32 of type and data.
+        static void Chunk(Stream to, string type, byte[] data)
+        {
+            var chunk = new byte[data.Length + 12];
+            BigEndian(chunk, 0, data.Length);
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, chunk, 4);
+            data.CopyTo(chunk, 8);
+            uint crc = 0xFFFFFFFF;
+            for (int i = 4; i < chunk.Length - 4; i++)
+            {
+                crc ^= chunk[i];
+                for (int k = 0; k < 8; k++)
+                {
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+                }
+            }
+            BigEndian(chunk, chunk.Length - 4, ~crc);
+            to.Write(chunk, 0, chunk.Length);
         }
     }
 
