@@ -18,7 +18,7 @@ namespace Game.Tests
     /// The game's developer scenes, opened as the program opens them with --scene (Host.Program.Start with the
     /// scene's name) and driven by the keyboard the way their MonoBehaviours read it.
     /// </summary>
-    public class TestScenesTests
+    public partial class TestScenesTests
     {
         static void Open(string scene, string data = null)
         {

@@ -83,8 +83,9 @@ namespace UnityEngine.SceneManagement
             {
                 return exact;
             }
+            // A path names the scene by its last part, whose case does not matter.
             string last = sceneName.Substring(sceneName.LastIndexOf('/') + 1);
-            return scenes.FindIndex(s => s.Key.Substring(s.Key.LastIndexOf('/') + 1) == last);
+            return scenes.FindIndex(s => string.Equals(s.Key.Substring(s.Key.LastIndexOf('/') + 1), last, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
