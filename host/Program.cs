@@ -94,11 +94,26 @@ namespace Host
             {
                 Stun.StunServerStandIn.Start(stun);
             }
+            ServeRooms();
             GameData.Register();
             MenuScene.Register();
             MatchData.Register();
             TestScenes.Register();
             UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
+        }
+
+        // The Photon room server that every process's Photon stand-in shares, at the "photon-server" setting (the
+        // address its server settings name); the first process that finds none answering there on this machine serves it.
+        public static void ServeRooms()
+        {
+            var rooms = System.Net.IPEndPoint.Parse(SlapNetwork.NetworkSettings.Get("photon-server", "127.0.0.1:4530"));
+            var settings = Photon.Pun.PhotonNetwork.PhotonServerSettings.AppSettings;
+            settings.Server = rooms.Address.ToString();
+            settings.Port = rooms.Port;
+            if (System.Net.IPAddress.IsLoopback(rooms.Address) && Photon.Pun.RoomServer.Start(rooms) != null)
+            {
+                Debug.Log("Photon room server stand-in serves " + rooms);
+            }
         }
 
         // A key script: one "frame key down|up" a line (frame from 0, key a KeyCode name), applied

@@ -1,9 +1,9 @@
 // Stand-in for PUN2's PhotonNetwork and MonoBehaviourPunCallbacks (the Photon cloud is not available here): one client
-// with a name server, master server, lobby and room server of its own in this process, one region for this machine.
-// Requests are answered through callbacks delivered the way Photon delivers them: on the main thread, in a later frame,
-// pumped by a hidden MonoBehaviour.
+// a process, with a name server of its own (one region, this machine's) and the master, lobby and room servers of the
+// room server stand-in (RoomServer.cs) at PhotonServerSettings.AppSettings.Server and Port, which every process on this
+// machine shares. Requests are answered through callbacks delivered the way Photon delivers them: on the main thread,
+// in a later frame, pumped by a hidden MonoBehaviour.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -33,17 +33,14 @@ namespace Photon.Pun
         }
 
         const string RegionCode = "local";
-        const short GameIdAlreadyExists = 32766;
-        const short GameFull = 32765;
-        const short GameGone = 32758; // a game that is missing or closed: the code src reads as "lobby closed"
 
         static readonly Region region = new Region(RegionCode);
         static readonly List<object> targets = new List<object>();
         static readonly List<KeyValuePair<int, Action>> queue = new List<KeyValuePair<int, Action>>();
-        static readonly Dictionary<string, Room> rooms = new Dictionary<string, Room>();
-        static readonly List<Room> changedListings = new List<Room>();
         static State state;
         static string lobby;
+        static RoomLink link;
+        static object session;
         static PhotonHandler handler;
 
         public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
@@ -88,6 +85,8 @@ namespace Photon.Pun
             return true;
         }
 
+        // The region's master server is the room server: the client says hello with its application id and version
+        // (clients of another id or version don't see each other's rooms) and its user id.
         public static bool ConnectToRegion(string region)
         {
             if (state != State.NameServer && !Ready(State.Disconnected, "ConnectToRegion"))
@@ -100,19 +99,25 @@ namespace Photon.Pun
                 Debug.LogError("ConnectToRegion() failed: there is no region \"" + region + "\", only \"" + RegionCode + "\" on this machine.");
                 return false;
             }
-            state = State.ToMaster;
-            Post(() =>
+            AppSettings settings = PhotonServerSettings.AppSettings;
+            var mine = new object();
+            RoomLink opened = RoomLink.Connect(settings.Server ?? "", settings.Port, message => Received(mine, message));
+            if (opened == null)
             {
-                if (state == State.ToMaster)
-                {
-                    string id = AuthValues == null ? null : AuthValues.UserId;
-                    LocalPlayer.UserId = string.IsNullOrEmpty(id) ? Guid.NewGuid().ToString() : id;
-                    CloudRegion = code;
-                    state = State.Master;
-                    Callbacks(c => c.OnConnected());
-                    Callbacks(c => c.OnConnectedToMaster());
-                }
-            });
+                Debug.LogError("ConnectToRegion() failed: no Photon room server answers at " + settings.Server + ":" + settings.Port + ".");
+                return false;
+            }
+            lock (queue)
+            {
+                session = mine;
+                link = opened;
+            }
+            string id = AuthValues == null ? null : AuthValues.UserId;
+            LocalPlayer.UserId = string.IsNullOrEmpty(id) ? Guid.NewGuid().ToString() : id;
+            LocalPlayer.ActorNumber = -1;
+            state = State.ToMaster;
+            Handler();
+            link.Send("hello", NetworkingClient.AppId ?? "", NetworkingClient.AppVersion ?? "", LocalPlayer.UserId);
             return true;
         }
 
@@ -123,22 +128,8 @@ namespace Photon.Pun
                 return;
             }
             state = State.Disconnecting;
-            Post(() =>
-            {
-                bool inRoom = CurrentRoom != null;
-                if (inRoom)
-                {
-                    Exit();
-                }
-                state = State.Disconnected;
-                lobby = null;
-                CloudRegion = null;
-                if (inRoom)
-                {
-                    Callbacks(c => c.OnLeftRoom());
-                }
-                Callbacks(c => c.OnDisconnected(DisconnectCause.DisconnectByClientLogic));
-            });
+            Close();
+            Post(() => Lost(DisconnectCause.DisconnectByClientLogic));
         }
 
         // The lobby's room list comes in full after joining it, then as updates whenever a room of the lobby changes.
@@ -149,60 +140,21 @@ namespace Photon.Pun
             {
                 return false;
             }
-            string name = typedLobby.name;
-            Post(() =>
-            {
-                if (state != State.Master)
-                {
-                    return;
-                }
-                lobby = name;
-                Callbacks(c => c.OnJoinedLobby());
-                Post(() =>
-                {
-                    if (lobby == name)
-                    {
-                        var list = new List<RoomInfo>();
-                        foreach (Room room in rooms.Values)
-                        {
-                            if (room.lobby == name && room.IsVisible)
-                            {
-                                list.Add(room.Listing(false));
-                            }
-                        }
-                        Callbacks(c => c.OnRoomListUpdate(list));
-                    }
-                });
-            });
+            link.Send("lobby", typedLobby.name);
             return true;
         }
 
+        // The local player's properties go with it into the room.
         public static bool CreateRoom(string roomName, RoomOptions roomOptions)
         {
             if (!Ready(State.Master, "CreateRoom"))
             {
                 return false;
             }
+            var options = roomOptions ?? new RoomOptions();
             string name = string.IsNullOrEmpty(roomName) ? Guid.NewGuid().ToString() : roomName;
-            var room = new Room(name, roomOptions ?? new RoomOptions(), lobby ?? "");
             state = State.Joining;
-            Post(() =>
-            {
-                if (state != State.Joining)
-                {
-                    return;
-                }
-                if (rooms.ContainsKey(name))
-                {
-                    state = State.Master;
-                    Callbacks(c => c.OnCreateRoomFailed(GameIdAlreadyExists, "A game with the specified id already exist."));
-                    return;
-                }
-                rooms[name] = room;
-                Enter(room);
-                Callbacks(c => c.OnCreatedRoom());
-                Callbacks(c => c.OnJoinedRoom());
-            });
+            link.Send("create", name, (int)options.MaxPlayers, options.IsVisible, options.CustomRoomPropertiesForLobby ?? new string[0], LocalPlayer.CustomProperties);
             return true;
         }
 
@@ -213,25 +165,7 @@ namespace Photon.Pun
                 return false;
             }
             state = State.Joining;
-            Post(() =>
-            {
-                if (state != State.Joining)
-                {
-                    return;
-                }
-                rooms.TryGetValue(roomName ?? "", out Room room);
-                short code = room == null || !room.IsOpen ? GameGone
-                    : room.MaxPlayers > 0 && room.PlayerCount >= room.MaxPlayers ? GameFull : (short)0;
-                if (code != 0)
-                {
-                    state = State.Master;
-                    string message = room == null ? "Game does not exist" : code == GameFull ? "Game full" : "Game closed";
-                    Callbacks(c => c.OnJoinRoomFailed(code, message));
-                    return;
-                }
-                Enter(room);
-                Callbacks(c => c.OnJoinedRoom());
-            });
+            link.Send("join", roomName ?? "", LocalPlayer.CustomProperties);
             return true;
         }
 
@@ -243,29 +177,11 @@ namespace Photon.Pun
                 return false;
             }
             state = State.Leaving;
-            Post(() =>
-            {
-                if (state != State.Leaving)
-                {
-                    return;
-                }
-                Exit();
-                state = State.ToMaster;
-                Callbacks(c => c.OnLeftRoom());
-                Post(() =>
-                {
-                    if (state == State.ToMaster)
-                    {
-                        state = State.Master;
-                        Callbacks(c => c.OnConnectedToMaster());
-                    }
-                });
-            });
+            link.Send("leave");
             return true;
         }
 
-        // This process hosts one player, the local one: it receives an event when it is among the TargetActors
-        // (without them an event goes to the other players only).
+        // An event goes to the TargetActors, the sender too when it is among them, else to the other players.
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (state != State.Joined)
@@ -273,33 +189,8 @@ namespace Photon.Pun
                 Debug.LogWarning("RaiseEvent(" + eventCode + ") failed. Your event is not being sent! Check if your are in a Room");
                 return false;
             }
-            Room room = CurrentRoom;
-            int sender = LocalPlayer.ActorNumber;
-            int[] to = raiseEventOptions == null ? null : raiseEventOptions.TargetActors;
-            if (to != null && Array.IndexOf(to, sender) >= 0)
-            {
-                var data = new EventData { Code = eventCode, Sender = sender, CustomData = Copy(eventContent) };
-                Post(() =>
-                {
-                    if (CurrentRoom == room && LocalPlayer.ActorNumber == sender)
-                    {
-                        Each<IOnEventCallback>(c => c.OnEvent(data));
-                    }
-                });
-            }
+            link.Send("event", eventCode, eventContent, raiseEventOptions == null ? null : raiseEventOptions.TargetActors);
             return true;
-        }
-
-        // Test-facing (one client per process): the room server seats another client's player in the current room.
-        public static Player SeatOtherPlayer(string userId)
-        {
-            Room room = CurrentRoom;
-            var player = new Player(userId) { ActorNumber = ++room.lastActor };
-            room.Players[player.ActorNumber] = player;
-            room.PlayerCount = room.Players.Count;
-            Listed(room);
-            Post(() => Callbacks(c => c.OnPlayerEnteredRoom(player)));
-            return player;
         }
 
         // Properties travel to the room server and come back to everyone in the room, the setter too, as a property
@@ -310,49 +201,57 @@ namespace Photon.Pun
             {
                 return false;
             }
-            var changed = (Hashtable)Copy(propertiesToSet);
             Room target = CurrentRoom;
             if (player != null && (target == null || !target.Players.ContainsValue(player)))
             {
-                Merge(player.CustomProperties, changed);
+                RoomServer.Merge(player.CustomProperties, propertiesToSet);
                 return true;
             }
             if (room != null && (state != State.Joined || room != target))
             {
                 return false;
             }
-            Post(() =>
+            if (player == null)
             {
-                if (CurrentRoom != target)
-                {
-                    return;
-                }
-                if (player == null)
-                {
-                    Merge(room.CustomProperties, changed);
-                    Listed(room);
-                    Callbacks(c => c.OnRoomPropertiesUpdate(changed));
-                }
-                else
-                {
-                    Merge(player.CustomProperties, changed);
-                    Callbacks(c => c.OnPlayerPropertiesUpdate(player, changed));
-                }
-            });
+                link.Send("roomprops", propertiesToSet);
+            }
+            else
+            {
+                link.Send("playerprops", player.ActorNumber, propertiesToSet);
+            }
             return true;
         }
 
-        internal static void Listed(Room room)
+        // The master client opens, closes, shows or hides the room and sets its player limit for everyone.
+        internal static void RoomStateChanged(Room room)
         {
-            if (!changedListings.Contains(room))
+            if (room == CurrentRoom && state == State.Joined)
             {
-                changedListings.Add(room);
+                link.Send("roomstate", room.IsOpen, room.IsVisible, (int)room.MaxPlayers);
+            }
+        }
+
+        static void Close()
+        {
+            lock (queue)
+            {
+                link?.Close();
+                link = null;
+                session = null;
             }
         }
 
         internal static void Post(Action action)
         {
-            queue.Add(new KeyValuePair<int, Action>(Time.frameCount, action));
+            lock (queue)
+            {
+                queue.Add(new KeyValuePair<int, Action>(Time.frameCount, action));
+            }
+            Handler();
+        }
+
+        static void Handler()
+        {
             if (handler == null)
             {
                 var go = new GameObject("PhotonMono");
@@ -361,11 +260,28 @@ namespace Photon.Pun
             }
         }
 
+        // What the room server sends, on the link's thread: handled on the main thread, in the frame after it came;
+        // what a closed link still sends is dropped.
+        static void Received(object from, object[] message)
+        {
+            lock (queue)
+            {
+                if (from == session)
+                {
+                    queue.Add(new KeyValuePair<int, Action>(Time.frameCount, () => Handle(message)));
+                }
+            }
+        }
+
         internal static void Pump()
         {
             int frame = Time.frameCount;
-            var due = queue.FindAll(item => item.Key != frame);
-            queue.RemoveAll(item => item.Key != frame);
+            List<KeyValuePair<int, Action>> due;
+            lock (queue)
+            {
+                due = queue.FindAll(item => item.Key != frame);
+                queue.RemoveAll(item => item.Key != frame);
+            }
             foreach (KeyValuePair<int, Action> item in due)
             {
                 try
@@ -377,22 +293,104 @@ namespace Photon.Pun
                     Debug.LogException(e);
                 }
             }
-            if (changedListings.Count == 0)
+        }
+
+        static void Handle(object[] m)
+        {
+            if (m == null)
             {
+                if (state != State.Disconnected && state != State.Disconnecting)
+                {
+                    Debug.LogError("The Photon room server closed the connection.");
+                    Close();
+                    Lost(DisconnectCause.Exception);
+                }
                 return;
             }
-            var update = new List<RoomInfo>();
-            foreach (Room room in changedListings)
+            Room room = CurrentRoom;
+            switch ((string)m[0])
             {
-                if (lobby != null && room.lobby == lobby)
-                {
-                    update.Add(room.Listing(!rooms.TryGetValue(room.Name, out Room live) || live != room));
-                }
-            }
-            changedListings.Clear();
-            if (update.Count > 0)
-            {
-                Callbacks(c => c.OnRoomListUpdate(update));
+                case "welcome" when state == State.ToMaster:
+                    CloudRegion = RegionCode;
+                    state = State.Master;
+                    Callbacks(c => c.OnConnected());
+                    Callbacks(c => c.OnConnectedToMaster());
+                    break;
+                case "lobbyjoined":
+                    lobby = "";
+                    Callbacks(c => c.OnJoinedLobby());
+                    break;
+                case "roomlist" when lobby != null:
+                    var list = Array.ConvertAll((object[])m[1], listing => new RoomInfo((object[])listing));
+                    Callbacks(c => c.OnRoomListUpdate(new List<RoomInfo>(list)));
+                    break;
+                case "joined" when state == State.Joining:
+                    Enter(m);
+                    if ((bool)m[1])
+                    {
+                        Callbacks(c => c.OnCreatedRoom());
+                    }
+                    Callbacks(c => c.OnJoinedRoom());
+                    break;
+                case "createfailed" when state == State.Joining:
+                    state = State.Master;
+                    Callbacks(c => c.OnCreateRoomFailed((short)(int)m[1], (string)m[2]));
+                    break;
+                case "joinfailed" when state == State.Joining:
+                    state = State.Master;
+                    Callbacks(c => c.OnJoinRoomFailed((short)(int)m[1], (string)m[2]));
+                    break;
+                case "left" when state == State.Leaving:
+                    Exit();
+                    state = State.ToMaster;
+                    Callbacks(c => c.OnLeftRoom());
+                    Post(() =>
+                    {
+                        if (state == State.ToMaster)
+                        {
+                            state = State.Master;
+                            Callbacks(c => c.OnConnectedToMaster());
+                        }
+                    });
+                    break;
+                case "entered" when room != null:
+                    var entered = new Player((string)m[2]) { ActorNumber = (int)m[1] };
+                    RoomServer.Merge(entered.CustomProperties, (Hashtable)m[3]);
+                    room.Players[entered.ActorNumber] = entered;
+                    room.PlayerCount = room.Players.Count;
+                    Callbacks(c => c.OnPlayerEnteredRoom(entered));
+                    break;
+                case "playerleft" when room != null && room.Players.ContainsKey((int)m[1]):
+                    Player left = room.Players[(int)m[1]];
+                    room.Players.Remove(left.ActorNumber);
+                    room.PlayerCount = room.Players.Count;
+                    bool switched = room.masterClientId != (int)m[2];
+                    room.masterClientId = (int)m[2];
+                    Callbacks(c => c.OnPlayerLeftRoom(left));
+                    if (switched && room.GetPlayer(room.masterClientId) is Player master)
+                    {
+                        Callbacks(c => c.OnMasterClientSwitched(master));
+                    }
+                    break;
+                case "roomprops" when room != null:
+                    var changed = (Hashtable)m[1];
+                    RoomServer.Merge(room.CustomProperties, changed);
+                    Callbacks(c => c.OnRoomPropertiesUpdate(changed));
+                    break;
+                case "playerprops" when room != null && room.GetPlayer((int)m[1]) is Player player:
+                    var playerChanged = (Hashtable)m[2];
+                    RoomServer.Merge(player.CustomProperties, playerChanged);
+                    Callbacks(c => c.OnPlayerPropertiesUpdate(player, playerChanged));
+                    break;
+                case "roomstate" when room != null:
+                    room.isOpen = (bool)m[1];
+                    room.isVisible = (bool)m[2];
+                    room.maxPlayers = (byte)(int)m[3];
+                    break;
+                case "event" when room != null:
+                    var data = new EventData { Code = (byte)m[1], Sender = (int)m[2], CustomData = m[3] };
+                    Each<IOnEventCallback>(c => c.OnEvent(data));
+                    break;
             }
         }
 
@@ -406,74 +404,49 @@ namespace Photon.Pun
             return false;
         }
 
-        static void Enter(Room room)
+        // The room as the server sent it: its state, properties and players, the local one among them.
+        static void Enter(object[] m)
         {
-            int actor = ++room.lastActor;
-            LocalPlayer.ActorNumber = actor;
-            room.Players[actor] = LocalPlayer;
-            if (!room.Players.ContainsKey(room.masterClientId))
+            var room = new Room((string)m[2], (bool)m[5], (bool)m[6], (byte)(int)m[7]);
+            LocalPlayer.ActorNumber = (int)m[3];
+            room.masterClientId = (int)m[4];
+            RoomServer.Merge(room.CustomProperties, (Hashtable)m[9]);
+            foreach (object[] seat in (object[])m[10])
             {
-                room.masterClientId = actor;
+                var player = (int)seat[0] == LocalPlayer.ActorNumber ? LocalPlayer : new Player((string)seat[1]) { ActorNumber = (int)seat[0] };
+                if (player != LocalPlayer)
+                {
+                    RoomServer.Merge(player.CustomProperties, (Hashtable)seat[2]);
+                }
+                room.Players[player.ActorNumber] = player;
             }
             room.PlayerCount = room.Players.Count;
             CurrentRoom = room;
             state = State.Joined;
-            Listed(room);
         }
 
         static void Exit()
         {
-            Room room = CurrentRoom;
             CurrentRoom = null;
-            room.Players.Remove(LocalPlayer.ActorNumber);
             LocalPlayer.ActorNumber = -1;
-            room.PlayerCount = room.Players.Count;
-            if (room.PlayerCount == 0)
-            {
-                rooms.Remove(room.Name);
-            }
-            Listed(room);
         }
 
-        static void Merge(Hashtable into, Hashtable changed)
+        // The link is closed, by this client or the server: out of the room and disconnected.
+        static void Lost(DisconnectCause cause)
         {
-            foreach (DictionaryEntry entry in changed)
+            bool inRoom = CurrentRoom != null;
+            if (inRoom)
             {
-                if (entry.Value == null)
-                {
-                    into.Remove(entry.Key);
-                }
-                else
-                {
-                    into[entry.Key] = entry.Value;
-                }
+                Exit();
             }
-        }
-
-        // What goes over the wire is serialized: the receiver gets its own arrays and tables.
-        static object Copy(object value)
-        {
-            switch (value)
+            state = State.Disconnected;
+            lobby = null;
+            CloudRegion = null;
+            if (inRoom)
             {
-                case Hashtable table:
-                    var tableCopy = new Hashtable();
-                    foreach (DictionaryEntry entry in table)
-                    {
-                        tableCopy[entry.Key] = Copy(entry.Value);
-                    }
-                    return tableCopy;
-                case object[] items:
-                    var itemsCopy = (object[])items.Clone();
-                    for (int i = 0; i < itemsCopy.Length; i++)
-                    {
-                        itemsCopy[i] = Copy(itemsCopy[i]);
-                    }
-                    return itemsCopy;
-                case Array array:
-                    return array.Clone();
-                default:
-                    return value;
+                Callbacks(c => c.OnLeftRoom());
             }
+            Callbacks(c => c.OnDisconnected(cause));
         }
 
         static void Callbacks(Action<MonoBehaviourPunCallbacks> call) => Each(call);

@@ -1,5 +1,5 @@
 // Stand-in for Photon.Realtime (the Photon cloud is not available here): players, rooms and their lobby listings,
-// options and regions as the in-process room server in PhotonNetwork keeps them.
+// options and regions as the client in PhotonNetwork mirrors them from the room server stand-in.
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
@@ -33,6 +33,20 @@ namespace Photon.Realtime
             Name = name;
         }
 
+        // A room as the lobby lists it: its name and removal, then whether it is open, its player limit, its players'
+        // count and its listed properties.
+        internal RoomInfo(object[] listing) : this((string)listing[0])
+        {
+            RemovedFromList = (bool)listing[1];
+            if (!RemovedFromList)
+            {
+                isOpen = (bool)listing[2];
+                maxPlayers = (byte)(int)listing[3];
+                PlayerCount = (int)listing[4];
+                RoomServer.Merge(CustomProperties, (Hashtable)listing[5]);
+            }
+        }
+
         public string Name { get; }
         public bool RemovedFromList { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
@@ -45,16 +59,12 @@ namespace Photon.Realtime
     public class Room : RoomInfo
     {
         public int masterClientId;
-        internal readonly string lobby;
-        internal readonly string[] listedKeys;
-        internal int lastActor;
 
-        internal Room(string name, RoomOptions options, string lobby) : base(name)
+        internal Room(string name, bool open, bool visible, byte maxPlayers) : base(name)
         {
-            this.lobby = lobby;
-            listedKeys = options.CustomRoomPropertiesForLobby ?? new string[0];
-            isVisible = options.IsVisible;
-            maxPlayers = options.MaxPlayers;
+            isOpen = open;
+            isVisible = visible;
+            this.maxPlayers = maxPlayers;
         }
 
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
@@ -65,7 +75,7 @@ namespace Photon.Realtime
             set
             {
                 isOpen = value;
-                PhotonNetwork.Listed(this);
+                PhotonNetwork.RoomStateChanged(this);
             }
         }
 
@@ -75,7 +85,7 @@ namespace Photon.Realtime
             set
             {
                 isVisible = value;
-                PhotonNetwork.Listed(this);
+                PhotonNetwork.RoomStateChanged(this);
             }
         }
 
@@ -85,35 +95,13 @@ namespace Photon.Realtime
             set
             {
                 maxPlayers = value;
-                PhotonNetwork.Listed(this);
+                PhotonNetwork.RoomStateChanged(this);
             }
         }
 
         public Player GetPlayer(int id) => Players.TryGetValue(id, out Player player) ? player : null;
 
         public bool SetCustomProperties(Hashtable propertiesToSet) => PhotonNetwork.SetProperties(this, null, propertiesToSet);
-
-        // What the lobby sees of this room: the listed properties, or a removal once it is gone or hidden.
-        internal RoomInfo Listing(bool removed)
-        {
-            var info = new RoomInfo(Name);
-            if (removed || !isVisible)
-            {
-                info.RemovedFromList = true;
-                return info;
-            }
-            info.isOpen = isOpen;
-            info.maxPlayers = maxPlayers;
-            info.PlayerCount = PlayerCount;
-            foreach (string key in listedKeys)
-            {
-                if (CustomProperties.TryGetValue(key, out object value))
-                {
-                    info.CustomProperties[key] = value;
-                }
-            }
-            return info;
-        }
     }
 
     public class RoomOptions
@@ -163,7 +151,8 @@ namespace Photon.Realtime
 
     public enum DisconnectCause
     {
-        DisconnectByClientLogic
+        DisconnectByClientLogic,
+        Exception
     }
 
     public interface IOnEventCallback
@@ -208,9 +197,12 @@ namespace Photon.Realtime
         public bool ConnectToNameServer() => PhotonNetwork.ConnectToNameServer();
     }
 
+    // Server and Port: where the room server stand-in answers (a self-hosted server's address).
     public class AppSettings
     {
         public string AppIdRealtime = "";
         public string AppVersion = "";
+        public string Server;
+        public int Port;
     }
 }

@@ -11,6 +11,9 @@ namespace Game.Tests
         internal static void Fresh()
         {
             UnityStandIn.Player.PersistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gametests-" + System.Guid.NewGuid().ToString("N"));
+            // The Photon room server may be another process's, shared with other runs: this run's own application
+            // version keeps its rooms and searches apart from theirs, as Photon keeps versions apart.
+            Photon.Pun.PhotonNetwork.PhotonServerSettings.AppSettings.AppVersion = "tests-" + System.Guid.NewGuid().ToString("N");
         }
     }
 }

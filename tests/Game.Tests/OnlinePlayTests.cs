@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
@@ -42,10 +43,12 @@ namespace Game.Tests
             return result;
         }
 
-        // Logs in through SlapNet's default back end, after logging out a client an earlier test left.
+        // Logs in through SlapNet's default back end, after logging out a client an earlier test left; the room server
+        // is the one at the start's setting, this process's or another's.
         static IClient Login()
         {
             UnityStandIn.Player.Reset();
+            Host.Program.ServeRooms();
             if (lastClient != null)
             {
                 lastClient.Disconnect();
@@ -66,13 +69,40 @@ namespace Game.Tests
             return Encoding.UTF8.GetString(buffer, 0, length);
         }
 
-        // What another client's OnlineLobby posts to the room: key "/u/<its id>/<key>", value a four-hex-digit version
-        // and the data in base64.
-        static void PostAs(Photon.Realtime.Player player, string key, int version, string base64)
+        // The test's second player: another client of the room server, which joins the local player's room with its
+        // name in its properties; what the server sends it is kept, its actor number first.
+        class Rival
         {
-            var props = new ExitGames.Client.Photon.Hashtable();
-            props["/u/" + player.UserId + "/" + key] = version.ToString("x4") + base64;
-            PhotonNetwork.CurrentRoom.SetCustomProperties(props);
+            public readonly RoomLink link;
+            public readonly ConcurrentQueue<object[]> heard = new ConcurrentQueue<object[]>();
+            public readonly string id = "rival-" + Guid.NewGuid().ToString("N");
+            public readonly object[] joined;
+            public readonly int actor;
+
+            public Rival()
+            {
+                var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
+                link = RoomLink.Connect(settings.Server, settings.Port, m => heard.Enqueue(m));
+                link.Send("hello", settings.AppIdRealtime, settings.AppVersion, id);
+                link.Send("join", PhotonNetwork.CurrentRoom.Name, new ExitGames.Client.Photon.Hashtable { [SlapnetPhotonUser.NameKey] = "Rival" });
+                joined = Heard("joined");
+                actor = (int)joined[3];
+                PumpUntil(() => PhotonNetwork.CurrentRoom.Players.ContainsKey(actor));
+            }
+
+            public object[] Heard(string what)
+            {
+                object[] message = null;
+                PumpUntil(() => heard.TryDequeue(out message) && (string)message[0] == what);
+                return message;
+            }
+
+            // What another client's OnlineLobby posts to the room: key "/u/<its id>/<key>", value a four-hex-digit
+            // version and the data in base64.
+            public void Post(string key, int version, string base64)
+            {
+                link.Send("roomprops", new ExitGames.Client.Photon.Hashtable { ["/u/" + id + "/" + key] = version.ToString("x4") + base64 });
+            }
         }
 
         static List<LobbyListResult> Search(IClient client, string version)
@@ -191,13 +221,13 @@ namespace Game.Tests
             lobby.OnMatchOpened += match => rivalMatch = match;
             PumpUntil(() => lobby.LocalUser.UserHash != null);
 
-            var rival = PhotonNetwork.SeatOtherPlayer("rival");
+            var rival = new Rival();
             var rivalBlocks = new OnlineBlockList();
             rivalBlocks.BlockUser(lobby.LocalUser);
             var request = new FastOutStream(32);
             new OnlineLobby.Match.RequestData { requestMode = OnlineLobby.Match.RequestMode.Requesting }.Write(request);
-            PostAs(rival, OnlineLobby.Keys.UserBlockList, 1, rivalBlocks.Serialize());
-            PostAs(rival, OnlineLobby.Keys.UserMatchRequest, 1, request.ToBase64String());
+            rival.Post(OnlineLobby.Keys.UserBlockList, 1, rivalBlocks.Serialize());
+            rival.Post(OnlineLobby.Keys.UserMatchRequest, 1, request.ToBase64String());
             PumpUntil(() => rivalMatch != null);
 
             var join = new OnlineLobby.MatchRequestBuilder().SpecificMatch(rivalMatch.MatchId);
@@ -205,12 +235,12 @@ namespace Game.Tests
             Assert.Equal(OnlineLobby.JoinErrorMode.Blocked, refused.Error);
             Assert.Equal(1, rivalMatch.NumUsers);
 
-            PostAs(rival, OnlineLobby.Keys.UserBlockList, 2, new OnlineBlockList().Serialize());
-            var rivalUser = SlapNet.GetNetwork().GetUserForId("rival");
+            rival.Post(OnlineLobby.Keys.UserBlockList, 2, new OnlineBlockList().Serialize());
+            var rivalUser = SlapNet.GetNetwork().GetUserForId(rival.id);
             PumpUntil(() => lobby.BaseLobby.GetUserData(rivalUser, OnlineLobby.Keys.UserBlockList).StartsWith("0002"));
             Assert.Same(rivalMatch, Await(lobby.RequestMatch(join).Job));
             Assert.Equal(2, rivalMatch.NumUsers);
-            PhotonNetwork.CurrentRoom.Players.Remove(rival.ActorNumber);
+            rival.link.Close();
         }
 
         [Fact]
@@ -231,21 +261,41 @@ namespace Game.Tests
             Assert.Equal(matches + 1, after.MatchCount);
         }
 
-        // The stand-in's room holds this process's player only: a Photon peer link to it loops back.
+        // Two clients of the shared room server meet in a room: each sees the other's name, set in its player
+        // properties, and the game's Photon peer link to the other carries events both ways, in the order sent.
         [Fact]
-        public void PeerConnectionDeliversMessagesInArrivalOrder()
+        public void TwoClientsMeetInARoomAndExchangeEventsAndProperties()
         {
             var client = Login();
-            Await(client.StartLobby(new LobbyStartParams(2, "")));
-            var network = (SlapNetwork.Impl.Photon.Network)SlapNet.GetNetwork();
-            IPeerConnection conn = network.GetOrStartPeerConn((SlapnetPhotonUser)client.User);
+            var lobby = Await(client.StartLobby(new LobbyStartParams(2, "")));
+            var rival = new Rival();
+            var seated = (object[])((object[])rival.joined[10])[0];
+            Assert.Equal(client.User.UserId, seated[1]);
+            Assert.Equal(Await(client.User.GetUsername()), ((ExitGames.Client.Photon.Hashtable)seated[2])[SlapnetPhotonUser.NameKey]);
+            var rivalUser = SlapNet.GetNetwork().GetUserForId(rival.id);
+            var members = new List<IUser>();
+            lobby.GetMembers(members);
+            Assert.Contains(rivalUser, members);
+            Assert.Equal("Rival", Await(rivalUser.GetUsername()));
+
+            IPeerConnection conn = ((SlapNetwork.Impl.Photon.Network)SlapNet.GetNetwork()).GetOrStartPeerConn((SlapnetPhotonUser)rivalUser);
             conn.Send(Encoding.UTF8.GetBytes("first"));
             conn.Send(Encoding.UTF8.GetBytes("second"));
+            foreach (string sent in new[] { "first", "second" })
+            {
+                var ev = rival.Heard("event");
+                Assert.Equal(((byte)SlapnetPhotonPeerConn.EventId, PhotonNetwork.LocalPlayer.ActorNumber, sent), (ev[1], ev[2], Encoding.UTF8.GetString((byte[])ev[3])));
+            }
+            rival.link.Send("event", (byte)SlapnetPhotonPeerConn.EventId, Encoding.UTF8.GetBytes("reply"), new[] { PhotonNetwork.LocalPlayer.ActorNumber });
             PumpUntil(() => conn.PeekMessage(out PeerMessageData _));
-            UnityStandIn.Player.Frame();
-            Assert.Equal("first", Read(conn));
-            Assert.Equal("second", Read(conn));
+            Assert.Equal("reply", Read(conn));
             Assert.Null(Read(conn));
+
+            rival.link.Close();
+            PumpUntil(() => conn.Status == ConnectionStatus.Disconnected);
+            members.Clear();
+            lobby.GetMembers(members);
+            Assert.Equal(new[] { client.User }, members);
         }
 
         // A user standing for another player, seated on this process's player: its requests go out as Photon
