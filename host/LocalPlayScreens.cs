@@ -616,6 +616,21 @@ namespace Host
                 Set(exit, "_currentScreen", content);
             }
             Button<SaveReplay>(nav, "SaveReplay");
+
+            // The standard actions: Yes picks a button of the bar; No goes back to the main menu. Online, where the bar
+            // is hidden, ResultUImanager makes Yes a hint and gives No Yes's action, which leaves the results.
+            var leave = Part(go, "Leave").AddComponent<ExitResultScreen>();
+            Set(leave, "_mode", ResultsReturnMode.GoToMenu);
+            Set(leave, "_currentScreen", content);
+            var back = Part(go, "Back").AddComponent<ExitResultScreen>();
+            Set(back, "_mode", ResultsReturnMode.GoToMenu);
+            Set(back, "_currentScreen", content);
+            screen.standardActions = new[]
+            {
+                new MenuScreen.StandardMenuAction { btn = MenuScreen.StandardMenuAction.MenuButton.Yes, act = MenuScreen.StandardMenuAction.MenuAction.Inform, action = leave },
+                new MenuScreen.StandardMenuAction { btn = MenuScreen.StandardMenuAction.MenuButton.Start, act = MenuScreen.StandardMenuAction.MenuAction.Inform, hide = true },
+                new MenuScreen.StandardMenuAction { btn = MenuScreen.StandardMenuAction.MenuButton.No, act = MenuScreen.StandardMenuAction.MenuAction.MenuAction, loc_name = "menu_back", action = back },
+            };
         }
 
         // A placement panel: the player's number, name, place, character, and KO stats.

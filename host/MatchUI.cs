@@ -130,6 +130,8 @@ namespace Host
             }).ToArray();
             Set(markers, "uicolors", start.uiColors);
             markers.indicatorLimit = new Vector2(800, 400);
+            // Online, they follow the fighters of the game that is shown.
+            markers.alwaysGetPresentedGameInstanceOnline = true;
             Player.RegisterResource("Prefabs/PlayerIndicators", markers);
             return markers;
         }

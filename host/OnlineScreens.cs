@@ -234,11 +234,16 @@ namespace Host
             Set(lobby, "noMatchesLabel", Child(go, "NoMatches"));
             Set(lobby, "maxMatches", 4);
 
+            // The players' column beside the lobby's buttons, the matches under them: each a list, one row under the
+            // other, a match's opened buttons between its row and the next.
             var players = Item(flow, "Players");
+            players.transform.localPosition += new Vector3(-600, 0);
+            Group<VerticalLayoutGroup>(players);
             players.AddComponent<LobbyOpenableButtonsParent>();
             Set(lobby, "playerButtonsParent", players.transform);
             Set(lobby, "playersMenuScrollView", ScrollView(players.transform, flow));
             var matches = Item(flow, "Matches");
+            Group<VerticalLayoutGroup>(matches).spacing = 220;
             matches.AddComponent<LobbyOpenableButtonsParent>();
             Set(lobby, "matchButtonsParent", matches.transform);
             var matchesScroll = ScrollView(matches.transform, flow);
@@ -483,6 +488,7 @@ namespace Host
         static T Openable<T>(GameObject parent, string name, out GameObject opened) where T : LobbyOpenableButton
         {
             GameObject go = Child(parent, name);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(100, 80);
             var entry = go.AddComponent<T>();
             var button = go.AddComponent<MenuButton>();
             button.button = MenuAction.ActionButton.Yes;

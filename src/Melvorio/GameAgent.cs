@@ -217,8 +217,19 @@ namespace Melvorio
 			FindComponents();
 		}
 
+		// An agent spawned into an inactive game (the online runner's hidden copy) has not woken yet when GameMode
+		// reaches its components.
+		private bool componentsFound;
+
+		private void FindComponentsOnce()
+		{
+			if (!componentsFound)
+				FindComponents();
+		}
+
 		private void FindComponents()
 		{
+			componentsFound = true;
 			movement = GetComponent<GameAgentMovement>();
 			bones = GetComponent<GameAgentBones>();
 			combat = GetComponent<GameAgentCombat>();
@@ -635,7 +646,7 @@ namespace Melvorio
 		}
 
 		public bool TryGetMovement(out GameAgentMovement c) { c = movement; return c != null; }
-		public bool TryGetBones(out GameAgentBones c) { c = bones; return c != null; }
+		public bool TryGetBones(out GameAgentBones c) { FindComponentsOnce(); c = bones; return c != null; }
 		public bool TryGetCombat(out GameAgentCombat c) { c = combat; return c != null; }
 		public bool TryGetGrabs(out GameAgentGrabs c) { c = grabs; return c != null; }
 		public bool TryGetSports(out GameAgentSports c) { c = sports; return c != null; }
@@ -650,11 +661,11 @@ namespace Melvorio
 		public bool TryGetJumps(out GameAgentJumps c) { c = jumps; return c != null; }
 		public bool TryGetFX(out GameAgentFX c) { c = fx; return c != null; }
 		public bool TryGetSFX(out GameAgentSFX c) { c = sfx; return c != null; }
-		public bool TryGetColors(out GameAgentColors c) { c = colors; return c != null; }
+		public bool TryGetColors(out GameAgentColors c) { FindComponentsOnce(); c = colors; return c != null; }
 		public bool TryGetCustomCalls(out GameAgentCustomCalls c) { c = customCalls; return c != null; }
 		public bool TryGetCameraInfo(out GameAgentCameraInfo c) { c = cameraInfo; return c != null; }
-		public bool TryGetControls(out GameAgentControls c) { c = controls; return c != null; }
-		public bool TryGetCPU(out GameAgentCPU c) { c = cpu; return c != null; }
+		public bool TryGetControls(out GameAgentControls c) { FindComponentsOnce(); c = controls; return c != null; }
+		public bool TryGetCPU(out GameAgentCPU c) { FindComponentsOnce(); c = cpu; return c != null; }
 		public bool TryGetDecor(out GameAgentPhysicsDecor c) { c = decor; return c != null; }
 		public bool TryGetItemInfo(out GameAgentItemInfo c) { c = itemInfo; return c != null; }
 	}
