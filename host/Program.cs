@@ -9,7 +9,7 @@ namespace Host
 {
     public static class Program
     {
-        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [--scene NAME] [key value ...]";
+        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [--scene NAME] [--editor] [key value ...]";
 
         // The process ends when the player quits, as Unity's does, whatever threads the game left running.
         public static int Main(string[] args)
@@ -44,6 +44,11 @@ namespace Host
                 else if (args[i] == "--scene" && i + 1 < args.Length)
                 {
                     scene = args[++i];
+                }
+                else if (args[i] == "--editor")
+                {
+                    // The editor's copy of a two-copy test scene, which drives the player's copy.
+                    Player.IsEditor = true;
                 }
                 else if (!args[i].StartsWith("--") && i + 1 < args.Length)
                 {

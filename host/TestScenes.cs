@@ -27,6 +27,7 @@ namespace Host
             Player.RegisterScene(P2PTester, () => BuildP2PTester());
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
             Player.RegisterScene(PerformanceScene, () => BuildPerformanceScene());
+            OnlineTestScenes.Register();
             // The fighters that PerformanceScene plays are named by its own list: each id loads the match's fighter.
             foreach (string id in PerformanceFighters(new PerformanceScene()))
             {

@@ -568,7 +568,8 @@ namespace Melvorio.Test
         int broadcastPort;
 
         static uint Header = 873727557;
-        static string Address = "239.0.0.222";
+        // The address the requests go to: a multicast group of the local network, or by default this machine.
+        static string Address = SlapNetwork.NetworkSettings.Get("test-broadcast", "127.0.0.1");
         
         public TestBroadcaster(int broadcastPort, int listenPort)
         {
@@ -582,7 +583,8 @@ namespace Melvorio.Test
             
             // Bind to list for requests for server address
             var multicast = IPAddress.Parse(Address);
-            client.JoinMulticastGroup(multicast);
+            if (multicast.IsIPv6Multicast || (multicast.GetAddressBytes()[0] & 0xF0) == 0xE0)
+                client.JoinMulticastGroup(multicast);
             
             client.BeginReceive(Received, this);
         }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Application (Unity is not available here): a Linux player whose persistent data folder the
-// host chooses, Quit ending the frame loop, and the threaded log event.
+// host chooses (and which the host may start as the editor's copy), Quit ending the frame loop, and the threaded log event.
 using System;
 using System.IO;
 
@@ -23,7 +23,7 @@ namespace UnityEngine
 
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
 
-        public static bool isEditor => false;
+        public static bool isEditor => UnityStandIn.Player.IsEditor;
 
         public static bool isPlaying => true;
 

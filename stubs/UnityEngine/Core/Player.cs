@@ -21,6 +21,9 @@ namespace UnityStandIn
 
         public static bool QuitRequested { get; private set; }
 
+        // Set by the host's start setting: this process plays the editor's copy of a two-copy test scene.
+        public static bool IsEditor { get; set; }
+
         // Set by the host or a test; otherwise $GAME_DATA_DIR, otherwise ./PersistentData.
         public static string PersistentDataPath
         {
