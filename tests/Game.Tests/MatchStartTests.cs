@@ -331,6 +331,50 @@ namespace Game.Tests
             Assert.Equal(3, music.GetComponentsInChildren<AudioSource>().Length);
         }
 
+        // The remote players' side of an online match that is always ready and sends nothing.
+        sealed class ReadyRemote : OnlineRemoteInput
+        {
+            public override bool AllPlayersLoadedReady() => true;
+        }
+
+        // A player of an online match, named, as the lobby describes it.
+        sealed class Online : GameSetup.IPlayerExtData, GameSetup.IOnlinePlayerData
+        {
+            public bool Local { get; set; }
+            public string Name => Local ? "local" : "remote";
+            public GameSetup.IOnlinePlayerData OnlineData => this;
+            public string Platform => "dummy";
+            public int Ping => 0;
+        }
+
+        // An online match starts on the OnlineGameRunner with its in-match UI: the fighters of both of its games, the
+        // shown one and the hidden one that confirms inputs, take their controllers, the local one and the remote one.
+        [Fact]
+        public void AnOnlineMatchStartsOnTheOnlineRunnerWithBothOfItsGamesControlled()
+        {
+            var m = NewMatch();
+            var runner = m.start.onlineRunner;
+            var errors = Errors(() =>
+            {
+                var players = new[]
+                {
+                    new GameSetup.PlayerData(m.keyboard, m.character, 0, 0, 0, new Online { Local = true }),
+                    new GameSetup.PlayerData(new OnlineController(), m.character, Host.MatchData.SkinId, 1, 1, new Online()),
+                };
+                m.start.StartOnlineGame(new GameStartScript.Config(GameModeSetup.ModeConfig.Default, default, 42, true), new GameSetup.StageData(m.stage), players, new ReadyRemote(), m.events);
+                RunUntil(() => m.events.started == runner, 600);
+                foreach (GameInstance game in new[] { runner.SpawnedGame, runner.DelaySpawnedGame })
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        Assert.True(game.GetAgentFromPlayerIndex(i, out GameAgent fighter) && fighter.TryGetControls(out GameAgentControls controls) && controls.controller != null);
+                    }
+                }
+                runner.ClearRunner();
+            });
+            Assert.Empty(errors);
+        }
+
         static void Press(KeyCode key)
         {
             InputFeed.SetKey(key, true);

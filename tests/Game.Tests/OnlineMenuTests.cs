@@ -322,6 +322,35 @@ namespace Game.Tests
             Assert.False(OnlineBlockListLoader.LocalBlockList.IsBlocked(user));
         }
 
+        // Another process's player comes into the lobby and opens a match there: its row is listed with Join, which the
+        // arrow keys reach; Yes joins the match, and both go on to pick their fighters.
+        [Fact]
+        public void AnotherPlayersMatchIsJoinedFromTheLobbyByKeys()
+        {
+            Start();
+            var lobbyScreen = CreateLobby(false, false);
+            var rival = new OnlinePlayTests.Rival();
+            var request = new FastOutStream(32);
+            new OnlineLobby.Match.RequestData { requestMode = OnlineLobby.Match.RequestMode.Requesting }.Write(request);
+            rival.Post(OnlineLobby.Keys.UserMatchRequest, 1, request.ToBase64String());
+            try
+            {
+                Until(() => Text(lobbyScreen, "MatchesCounter") == "1/4");
+                for (int i = 0; i < 5 && MenuKeys.Focused(lobbyScreen).name != "Join"; i++)
+                {
+                    Press(KeyCode.DownArrow);
+                }
+                Assert.Equal("Join", MenuKeys.Focused(lobbyScreen).name);
+                Press(KeyCode.Space);
+                Present("charselect");
+                Assert.Equal(2, Lobby.LocalUser.Match.NumUsers);
+            }
+            finally
+            {
+                rival.link.Close();
+            }
+        }
+
         static void Frames(int n)
         {
             for (int i = 0; i < n; i++)

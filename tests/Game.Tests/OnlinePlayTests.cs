@@ -18,7 +18,7 @@ namespace Game.Tests
     {
         static IClient lastClient;
 
-        static void PumpUntil(Func<bool> done, double seconds = 15)
+        internal static void PumpUntil(Func<bool> done, double seconds = 15)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
@@ -71,7 +71,7 @@ namespace Game.Tests
 
         // The test's second player: another client of the room server, which joins the local player's room with its
         // name in its properties; what the server sends it is kept, its actor number first.
-        class Rival
+        internal class Rival
         {
             public readonly RoomLink link;
             public readonly ConcurrentQueue<object[]> heard = new ConcurrentQueue<object[]>();
