@@ -9,7 +9,7 @@ namespace Host
 {
     public static class Program
     {
-        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [--scene NAME] [key value ...]";
+        const string Usage = "usage: Host [--frames N] [--data DIR] [--keys FILE] [--scene NAME] [--editor] [key value ...]";
 
         // The process ends when the player quits, as Unity's does, whatever threads the game left running.
         public static int Main(string[] args)
@@ -44,6 +44,11 @@ namespace Host
                 else if (args[i] == "--scene" && i + 1 < args.Length)
                 {
                     scene = args[++i];
+                }
+                else if (args[i] == "--editor")
+                {
+                    // The editor's copy of a two-copy test scene, which drives the player's copy.
+                    Player.IsEditor = true;
                 }
                 else if (!args[i].StartsWith("--") && i + 1 < args.Length)
                 {
@@ -94,11 +99,26 @@ namespace Host
             {
                 Stun.StunServerStandIn.Start(stun);
             }
+            ServeRooms();
             GameData.Register();
             MenuScene.Register();
             MatchData.Register();
             TestScenes.Register();
             UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
+        }
+
+        // The Photon room server that every process's Photon stand-in shares, at the "photon-server" setting (the
+        // address its server settings name); the first process that finds none answering there on this machine serves it.
+        public static void ServeRooms()
+        {
+            var rooms = System.Net.IPEndPoint.Parse(SlapNetwork.NetworkSettings.Get("photon-server", "127.0.0.1:4530"));
+            var settings = Photon.Pun.PhotonNetwork.PhotonServerSettings.AppSettings;
+            settings.Server = rooms.Address.ToString();
+            settings.Port = rooms.Port;
+            if (System.Net.IPAddress.IsLoopback(rooms.Address) && Photon.Pun.RoomServer.Start(rooms) != null)
+            {
+                Debug.Log("Photon room server stand-in serves " + rooms);
+            }
         }
 
         // A key script: one "frame key down|up" a line (frame from 0, key a KeyCode name), applied

@@ -28,6 +28,7 @@ namespace Host
             Player.RegisterScene(TestOnline, () => BuildTestOnline());
             Player.RegisterScene(PerformanceScene, () => BuildPerformanceScene());
             ModelViewerScenes.Register();
+            OnlineTestScenes.Register();
             // The fighters that PerformanceScene plays are named by its own list: each id loads the match's fighter.
             foreach (string id in PerformanceFighters(new PerformanceScene()))
             {
