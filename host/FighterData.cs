@@ -16,7 +16,22 @@ namespace Host
             (Moves.AttackMid, "attack"), (Moves.AttackUp, "attack"), (Moves.AttackDown, "attack"),
             (Moves.AirAtkMid, "attack"), (Moves.AirAtkUp, "attack"), (Moves.AirAtkDown, "attack"),
             (Moves.Jump, "jump"), (Moves.Grab, "Grab"),
+            (Moves.StrongMid, "strong"), (Moves.StrongUp, "strong"), (Moves.StrongDown, "strong"),
+            (Moves.AirStrMid, "strongair"), (Moves.AirStrUp, "strongair"), (Moves.AirStrDown, "strongair"),
+            (Moves.SpecialMid, "special"), (Moves.SpecialUp, "special"), (Moves.SpecialDown, "special"),
+            (Moves.AirJump, "airjump"), (Moves.AirDash, "airdash"),
         };
+
+        // What the fighter may do in the air: the air attack, the air strong and the special.
+        static readonly Moves[] AirMoves =
+        {
+            Moves.AirAtk, Moves.AirAtkMid, Moves.AirAtkUp, Moves.AirAtkDown, Moves.AirStr, Moves.AirStrMid, Moves.AirStrUp,
+            Moves.AirStrDown, Moves.Special, Moves.SpecialMid, Moves.SpecialUp, Moves.SpecialDown,
+        };
+
+        // The same, with the air jump and the air dash, which a jump or fall opens once the press that led to it has
+        // left the input assist's frames, so that the press isn't read again.
+        static readonly Moves[] AirMovesAndJumps = new List<Moves>(AirMoves) { Moves.AirJump, Moves.AirDash }.ToArray();
 
         static readonly string[] DieMoves =
         {
@@ -25,25 +40,58 @@ namespace Host
         };
 
         // The fighter: entrance → idle; idle walks (the movement reads the stick), turns to the stick, opens the
-        // attack, jump and grab, and shields while defend is held; the attack's hitbox, the grab, the hold that
-        // throws on attack (or by itself), hitstun and launch for the stun frames the combat wrote, and the KO
-        // states, which lose the stock, stop the fighter and ask the mode to respawn it.
+        // attack, strong, special, jump and grab, refills the air jump and air dash, and shields while defend is
+        // held (BlockCC times the shield from the press); the attack's and the strong's hitboxes, the special that
+        // throws the projectile of the "special" bank, the jump that opens the air moves, the air jump and the air
+        // dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by itself), hitstun and
+        // launch for the stun frames the combat wrote (TechingCC opens the tech window, and landing with defend
+        // pressed in it techs), and the KO states, which lose the stock, stop the fighter and ask the mode to
+        // respawn it.
         public static TextAsset FighterMoveset()
         {
             var states = new List<(string, AgentState)>
             {
                 ("entrance", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (30, Go("idle")))),
                 ("idle", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()),
-                    (0, Open(Moves.Attack, Moves.AttackMid, Moves.AttackUp, Moves.AttackDown, Moves.Jump, Moves.Grab)),
+                    (0, Open(Moves.Attack, Moves.AttackMid, Moves.AttackUp, Moves.AttackDown, Moves.Jump, Moves.Grab,
+                        Moves.Strong, Moves.StrongMid, Moves.StrongUp, Moves.StrongDown, Moves.Special, Moves.SpecialMid, Moves.SpecialUp, Moves.SpecialDown)),
+                    (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirJumpsLeft }, 9f)),
+                    (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirDashesLeft }, 9f)),
                     (0, Every(Set(new FSMovement { attr = FSMovement.Attributes.direction }, new FSInput { input = FSInput.CheckInput.ctrlXRaw }))),
                     (0, Every(When(FSInput.CheckInput.defend, CheckThing.CheckWay.Larger, Go("Block")))),
                     (0, new SAOnLeaveEdge { action = Go("fall") }))),
                 ("jump", Move((0, new SAJump { jumpid = "jump", jump = new HoldJump { height = Fs(3.5f), autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(4f) } }),
-                    (0, Open(Moves.AirAtk, Moves.AirAtkMid, Moves.AirAtkUp, Moves.AirAtkDown)), (0, new SAOnLand { action = Go("idle") }))),
-                ("fall", Move((0, Open(Moves.AirAtk, Moves.AirAtkMid, Moves.AirAtkUp, Moves.AirAtkDown)), (0, new SAOnLand { action = Go("idle") }))),
+                    (0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }))),
+                ("fall", Move((0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }))),
+                // The air jump rises by the air jumps left (none: it doesn't rise) and spends one.
+                ("airjump", Move((0, new SAJump { jumpid = "airjump", jump = new HoldJump
+                    {
+                        height = Fs(new FSFunc { func = FSFunc.Func.Multiply, a = Fs(3f), b = Fs(new FSJumps { attr = FSJumps.Attributes.totalAirJumpsLeft }) }),
+                        autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(4f),
+                    } }),
+                    (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirJumpsLeft }, 0f)),
+                    (0, Open(new List<Moves>(AirMoves) { Moves.AirDash }.ToArray())), (0, new SAOnLand { action = Go("idle") }))),
+                // The air dash: with none left it falls on; else AirDashCC puts the stick's direction in scratch 0 and 1,
+                // and the dash flies that way.
+                ("airdash", Move((0, NoControl()),
+                    (0, new SATimedAction { fsc = Fs(new FSFunc { func = FSFunc.Func.Multiply, a = Fs(1000f), b = Fs(new FSJumps { attr = FSJumps.Attributes.totalAirDashesLeft }) }), action = Go("fall") }),
+                    (0, new SACustomCall { callid = "airdash_FindFirstDir" }),
+                    (1, Set(new FSJumps { attr = FSJumps.Attributes.totalAirDashesLeft }, 0f)),
+                    (1, new SAJump { jumpid = "airdash", jump = new AirDashJump
+                    {
+                        xDir = Fs(new FSScratch { index = 0 }), yDir = Fs(new FSScratch { index = 1 }), speedStart = Fs(16f), speedEnd = Fs(6f),
+                        speedUpMult = Fs(1f), speedDownMult = Fs(1f), frames = Fs(10f), redirectFrames = Fs(0f),
+                    } }),
+                    (0, new SAOnLand { action = Go("idle") }), (14, Go("fall")))),
                 ("attack", Move((0, NoControl()), (2, new SASetHitboxCount { hitboxes = 1 }), (2, Hitbox("jab", 1f, new Vector3(2.2f, 0f, 0f))),
                     (6, new SAEndAttack()), (18, Go("idle")))),
+                ("strong", Move((0, NoControl()), (5, new SASetHitboxCount { hitboxes = 1 }), (5, Hitbox("strong", 1.2f, new Vector3(2.4f, 0f, 0f))),
+                    (10, new SAEndAttack()), (30, Go("idle")))),
+                ("strongair", Move((0, new SAOnLand { action = Go("idle") }), (4, new SASetHitboxCount { hitboxes = 1 }),
+                    (4, Hitbox("strong", 1.2f, new Vector3(2.2f, 0f, 0f))), (10, new SAEndAttack()), (26, Go("fall")))),
+                ("special", Move((0, NoControl()), (6, Throw("special", "orb")), (30, Go("idle")))),
                 ("Block", Move((0, Hurtboxes(HurtBox.HurtType.Block)), (0, NoControl()), (0, Open(Moves.Grab)),
+                    (0, new SACustomCall { callid = "block_setuptimingframes" }),
                     (0, Every(When(FSInput.CheckInput.defend, CheckThing.CheckWay.Less, Go("idle")))))),
                 ("Grab", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (2, new SASetHitboxCount { hitboxes = 1 }),
                     (2, Hitbox("grab", 1f, new Vector3(2.2f, 0f, 0f))), (8, new SAEndAttack()), (24, Go("idle")))),
@@ -54,7 +102,11 @@ namespace Host
                     (120, new SAGrabNotifyEscape()), (120, Go("idle")))),
                 (GameAgentStateMachine.ReboundMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (15, Go("idle")))),
                 (GameAgentStateMachine.FlinchMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, AfterStun(Go("idle"))))),
-                (GameAgentStateMachine.FlyMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, Knockback()), (0, AfterStun(Go("idle"))))),
+                (GameAgentStateMachine.FlyMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, Knockback()), (0, AfterStun(Go("idle"))),
+                    (0, new SACustomCall { callid = "tech_windowbegin" }), (0, new SACustomCall { callid = "tech_beginlockoutcheck" }),
+                    (0, new SAOnLand { action = new SACheckThing { ct = new CTCheckTech { techTimerID = TechTimer }, action = Go("tech") } }))),
+                ("tech", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, 0f)),
+                    (10, Go("idle")))),
                 (GameAgentStateMachine.RespawnMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()),
                     (0, Set(new FSCombat { attr = FSCombat.Attributes.respawnInvincibleFrames }, 90f)), (20, Go("idle")))),
             };
@@ -84,6 +136,20 @@ namespace Host
             });
         }
 
+        // The special's projectile: from its first frame (the thrower has turned it then) it flies straight ahead,
+        // turned along its flight by ProjectileCC, its hitbox on, and is gone when it hits or after a second.
+        public static TextAsset ProjectileMoveset()
+        {
+            return Moveset(new List<(string, AgentState)>
+            {
+                (GameAgentStateMachine.OnInitiateKey, Move((0, Go("fly")))),
+                ("fly", Move((1, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, 12f)), (1, Every(new SACustomCall { callid = "proj_rotation" })),
+                    (1, new SASetHitboxCount { hitboxes = 1 }), (1, Hitbox("orb", 0.5f, Vector3.zero)),
+                    (1, new SAOnHit { action = Set(new FSAgent { attr = FSAgent.Attributes.destroyAfterFrame }, 1f) }),
+                    (60, Set(new FSAgent { attr = FSAgent.Attributes.destroyAfterFrame }, 1f)))),
+            });
+        }
+
         // The ball's layer over the prop: past a blastzone it asks the sports mode to put it back.
         public static TextAsset BallLayer()
         {
@@ -103,22 +169,28 @@ namespace Host
                 new AtkPropBank.IdProp { id = "jab", prop = new AtkProp { dmg = 8f, angle = 45f, knockback = 40f, kbgain = 100f, launcher = true, stun = 20 } },
                 new AtkPropBank.IdProp { id = "grab", prop = new AtkProp { type = AtkProp.AtkType.Grab } },
                 new AtkPropBank.IdProp { id = "throw", prop = new AtkProp { dmg = 6f, angle = 20f, knockback = 50f, kbgain = 100f, launcher = true, stun = 40 } },
+                new AtkPropBank.IdProp { id = "strong", prop = new AtkProp { dmg = 15f, angle = 40f, knockback = 60f, kbgain = 120f, launcher = true, stun = 30 } },
+                new AtkPropBank.IdProp { id = "orb", prop = new AtkProp { dmg = 5f, angle = 30f, knockback = 20f, kbgain = 60f, launcher = true, stun = 15 } },
                 new AtkPropBank.IdProp { id = "prophit", prop = new AtkProp { dmg = 10f, angle = 45f, knockback = 50f, kbgain = 100f, launcher = true, stun = 20 } },
             };
             return bank;
         }
 
-        // The hitstun frames that GameAgentCombat writes and the hitstun and launch states read.
+        // The timer of the tech window that TechingCC opens and CTCheckTech reads.
+        public const string TechTimer = "tech";
+
+        // The hitstun frames that GameAgentCombat writes and the hitstun and launch states read; the tech timer.
         public static AgentDataLayer DataFloats()
         {
             var data = ScriptableObject.CreateInstance<AgentDataLayer>();
             data.floatData = new[] { new AgentDataLayer.FloatData { id = GameRules.Keys.Stun } };
+            data.timerData = new[] { new AgentDataLayer.TimerData { id = TechTimer } };
             return data;
         }
 
-        // What the CPU may do: the attack on the ground and in the air, and the grab (attack with defend, as the
-        // keyboard's grab macro presses them), each with the box it reaches from the fighter's centre (left, bottom,
-        // right, top).
+        // What the CPU may do: the attack and the strong on the ground and in the air, the special, whose projectile
+        // reaches far ahead, and the grab (attack with defend, as the keyboard's grab macro presses them), each with
+        // the box it reaches from the fighter's centre (left, bottom, right, top).
         public static CPUMovesetData CPUMoves()
         {
             var moves = ScriptableObject.CreateInstance<CPUMovesetData>();
@@ -132,6 +204,12 @@ namespace Host
                     new CPUMovesetData._Move.Input { attack = true }, new CPUMovesetData._Move.Input { atFrame = 18 }),
                 CPUMove("air", Moves.AirAtkMid, reach, new[] { CPUMovesetData.Tag.Normal, CPUMovesetData.Tag.Aerial },
                     new CPUMovesetData._Move.Input { attack = true }, new CPUMovesetData._Move.Input { atFrame = 18 }),
+                CPUMove("strong", Moves.StrongMid, reach, new[] { CPUMovesetData.Tag.Kill, CPUMovesetData.Tag.Grounded },
+                    new CPUMovesetData._Move.Input { strong = true }, new CPUMovesetData._Move.Input { atFrame = 30 }),
+                CPUMove("airstrong", Moves.AirStrMid, reach, new[] { CPUMovesetData.Tag.Kill, CPUMovesetData.Tag.Aerial },
+                    new CPUMovesetData._Move.Input { strong = true }, new CPUMovesetData._Move.Input { atFrame = 26 }),
+                CPUMove("special", Moves.SpecialMid, new Vector4(1.5f, -0.5f, 12f, 0.5f), new[] { CPUMovesetData.Tag.Projectile, CPUMovesetData.Tag.Grounded },
+                    new CPUMovesetData._Move.Input { special = true }, new CPUMovesetData._Move.Input { atFrame = 30 }),
                 CPUMove("grab", Moves.Grab, reach, new[] { CPUMovesetData.Tag.Grab, CPUMovesetData.Tag.Grounded },
                     new CPUMovesetData._Move.Input { defend = true, attack = true }, new CPUMovesetData._Move.Input { atFrame = 24 }),
             };
@@ -232,6 +310,19 @@ namespace Host
                 cfg.moves |= 1 << (int)m;
             }
             return new SAStandardInput { cfg = cfg };
+        }
+
+        // Spawns the bank's agent at the body, a little ahead, on the thrower's player, teams and facing.
+        static StateAction Throw(string bank, string id)
+        {
+            return new SASpawnAgent2
+            {
+                bank = bank, id = id, bone = "body", worldoffset = new Vector3(1f, 0f, 0f), exactSpawn = true,
+                setPlayerIndex = true, setAttackTeam = true, setDefendTeam = true, setDirection = true,
+                playerIndex = Fs(new FSAgent { attr = FSAgent.Attributes.playerIndex }), attackTeam = Fs(new FSAgent { attr = FSAgent.Attributes.attackteam }),
+                defendTeam = Fs(new FSAgent { attr = FSAgent.Attributes.defendteam }), direction = Fs(new FSMovement { attr = FSMovement.Attributes.direction }),
+                spawnedAgentDataSetValue = Fs(0f), resultOrderAdded = Fs(0f), projectileLevel = Fs(0f), redirectX = Fs(0f), redirectY = Fs(0f),
+            };
         }
 
         static StateAction Hurtboxes(HurtBox.HurtType type)

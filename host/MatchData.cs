@@ -149,7 +149,8 @@ namespace Host
         }
 
         // The fighter: bones (the hand holds what it grabs), movement (walks off ledges instead of stopping at them),
-        // controls, the standard moves, grabs, jumps, skins, and the CPU that drives it in a CPU slot.
+        // controls, the standard moves, grabs, jumps, skins, the CPU that drives it in a CPU slot, the custom calls of
+        // its air dash, tech and block, and the bank of what its special throws.
         static GameAgent FighterPrefab(GameObject holder)
         {
             var go = Child(holder, CharId);
@@ -162,6 +163,28 @@ namespace Host
             go.AddComponent<GameAgentGrabs>();
             go.AddComponent<GameAgentSkins>();
             MenuScene.Set(go.AddComponent<GameAgentCPU>(), "moveset", FighterData.CPUMoves());
+            go.AddComponent<AirDashCC>();
+            MenuScene.Set(go.AddComponent<TechingCC>(), "TechTimerID", FighterData.TechTimer);
+            go.AddComponent<BlockCC>();
+            MenuScene.Set(go.AddComponent<GameAgentCustomCalls>(), "customCallObjects", new[] { go });
+            var bank = ScriptableObject.CreateInstance<GameAgentBank>();
+            bank.ags = new[] { new GameAgentBank.IdAgent { id = "orb", ga = ProjectilePrefab(holder) } };
+            agent.spawnAgents.banks = new[] { new GameAgentBankBank.IdBank { id = "special", bank = bank } };
+            return agent;
+        }
+
+        // The special's projectile (an asset, as the other agents): no gravity or drag, so it keeps the speed its move
+        // gives it; ProjectileCC turns it.
+        static GameAgent ProjectilePrefab(GameObject holder)
+        {
+            var go = Child(holder, "proj_test");
+            var agent = Agent(go, "proj_test", 0.25f, new[] { FighterData.ProjectileMoveset() });
+            MenuScene.Set(go.GetComponent<GameAgentMovement>(), "config",
+                new GameAgentMovement.Config { gravity = 0f, airDec = 0f, airFriction = 0f, minColH = 0.5f, minColW = 0.5f });
+            MenuScene.Set(go.GetComponent<GameAgentCombat>(), "projectile", true);
+            go.AddComponent<ProjectileCC>();
+            MenuScene.Set(go.AddComponent<GameAgentCustomCalls>(), "customCallObjects", new[] { go });
+            Player.RegisterResource("Agents/proj_test", agent);
             return agent;
         }
 
@@ -225,7 +248,8 @@ namespace Host
 
         // The stage: a solid block whose top, x -10..10 at y 0, is the floor; a platform at y 4 over x -2..2; spawn
         // points (of the first player or team, and of the second) left on the floor and above the platform; the ground
-        // and platform as the CPU sees them.
+        // and platform as the CPU sees them; the sports goals, lines from under the floor to y 5 at x -9 (the left-hand
+        // team's) and x 9 (the right-hand team's), each scored through from the middle.
         static GameAgent StagePrefab(GameObject holder)
         {
             var go = Child(holder, StageId);
@@ -251,7 +275,19 @@ namespace Host
                 new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Respawn, spawns = new[] { Child(go, "respawn", new Vector3(0f, 2f, 0f)).transform } },
             };
             MenuScene.Set(stage, "cpuInfos", new[] { CPUInfo(go, StageCPUInfo.Type.Ground, -10f, 0f, 10f, -2f), CPUInfo(platform, StageCPUInfo.Type.Platform, -2f, 0f, 2f, 0f) });
+            go.AddComponent<GameAgentSports>();
+            Goal(go, false, new Vector3(-9f, -1f, 0f), new Vector3(-9f, 5f, 0f));
+            Goal(go, true, new Vector3(9f, 5f, 0f), new Vector3(9f, -1f, 0f));
             return agent;
+        }
+
+        // A goal from edge a to edge b: a ball crossing it leftwards of the way from a to b scores.
+        static void Goal(GameObject stage, bool rightHandTeam, Vector3 a, Vector3 b)
+        {
+            var hoop = Child(stage, rightHandTeam ? "goalRight" : "goalLeft").AddComponent<SportsHoop>();
+            hoop.rightHandTeam = rightHandTeam;
+            hoop.hoopEdgeA = Child(hoop.gameObject, "a", a).transform;
+            hoop.hoopEdgeB = Child(hoop.gameObject, "b", b).transform;
         }
 
         static StageCPUInfo CPUInfo(GameObject part, StageCPUInfo.Type type, float left, float top, float right, float bottom)
@@ -263,7 +299,7 @@ namespace Host
         }
 
         // The GameInstance: FX and SFX banks, a camera point, the item table, the ball of every sport, a place for
-        // recycled agents.
+        // recycled agents, and the blank visuals that training's hitbox view shows.
         static GameInstance GamePrefab(GameObject holder, GameAgent ball)
         {
             var go = Child(holder, "game");
@@ -279,6 +315,19 @@ namespace Host
             cam.renderCam = cam.punchPt.gameObject.AddComponent<Camera>();
             MenuScene.Set(game.camerasystem, "camPt", cam);
             game.agentrecycling.hideAgents = Child(go, "hidden").transform;
+            game.hitboxvisuals.parent = Child(go, "hitboxes").transform;
+            var hitbox = Child(holder, "HitboxVisual").AddComponent<HitboxVisual>();
+            hitbox.ren = hitbox.gameObject.AddComponent<SkinnedMeshRenderer>();
+            game.hitboxvisuals.hv_prefab = hitbox;
+            var rect = Child(holder, "RectVisual").AddComponent<RectVisual>();
+            rect.ren = rect.gameObject.AddComponent<MeshRenderer>();
+            game.hitboxvisuals.rv_prefab = rect;
+            var text = Child(holder, "TextVisual").AddComponent<TextVisual>();
+            text.text = text.gameObject.AddComponent<TMPro.TextMeshPro>();
+            game.hitboxvisuals.tv_prefab = text;
+            Player.RegisterResource("Prefabs/HitboxVisual", hitbox);
+            Player.RegisterResource("Prefabs/RectVisual", rect);
+            Player.RegisterResource("Prefabs/TextVisual", text);
             return game;
         }
     }

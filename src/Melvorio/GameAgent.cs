@@ -604,22 +604,23 @@ namespace Melvorio
 
 		/// <summary>
 		/// Releases what the agent holds in its context. With recycle set the agent is kept
-		/// (hidden) for reuse; otherwise its object is destroyed.
+		/// (hidden) for reuse, and its moveset's registrations (state actions, jumps, custom calls),
+		/// which a recycled Initiate keeps, stay; otherwise its object is destroyed.
 		/// </summary>
 		public void DestroyCleanUp(bool recycle)
 		{
 			if (stageAgent != null) stageAgent.DestroyCleanUp();
 			if (context != null && addedToContextOrder >= 0)
 				context.grabindex.UnGrab(addedToContextOrder);
-			if (stateMachine != null) stateMachine.DestroyCleanUp();
+			if (stateMachine != null && !recycle) stateMachine.DestroyCleanUp();
 			if (controls != null && !recycle) controls.DestroyCleanUp();
 			if (attack != null) attack.DestroyCleanUp();
 			if (hurtset != null) hurtset.DestroyCleanUp();
-			if (jumps != null) jumps.DestroyCleanUp();
+			if (jumps != null && !recycle) jumps.DestroyCleanUp();
 			if (fx != null) fx.DestroyCleanup();
 			if (sfx != null) sfx.DestroyCleanUp();
 			if (anim != null) anim.DestroyCleanup();
-			if (customCalls != null) customCalls.DestroyCleanup();
+			if (customCalls != null && !recycle) customCalls.DestroyCleanup();
 			if (cameraInfo != null) cameraInfo.DestroyCleanUp();
 			for (int i = 0; i < attached.Length; i++)
 				attached[i].DereferenceAgentAndContext();

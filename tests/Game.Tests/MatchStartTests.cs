@@ -282,15 +282,50 @@ namespace Game.Tests
             var errors = Errors(() => Play(m, mode, () =>
             {
                 GameInstance game = m.runner.SpawnedGame;
-                var ball = game.GetComponentInChildren<GameAgentSports>();
-                Assert.NotNull(ball);
-                Assert.True(ball.isBall);
+                // The ball beside the stage's goals.
+                var ball = game.GetComponentsInChildren<GameAgentSports>().Single(s => s.isBall);
                 RunUntil(() => m.events.ended != null, 600);
 
                 ball.Agent.TryGetMovement(out var move);
                 Assert.True(move.MovementState.grounded);
                 Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
                 Assert.Equal(GameModeSetup.Mode.Sports, m.events.ended.FullResults.mode.mode);
+            }));
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void InSportsTheBallKnockedIntoTheRightGoalScoresForTheLeftAndTheScoreLimitEndsTheMatch()
+        {
+            var m = NewMatch();
+            var mode = GameModeSetup.ModeConfig.Default;
+            mode.mode = GameModeSetup.Mode.Sports;
+            mode.sportsEndCondition = GameModeSports.EndCondition.Score;
+            mode.sportsScoreLimit = 1;
+            var errors = Errors(() => Play(m, mode, () =>
+            {
+                GameInstance game = m.runner.SpawnedGame;
+                GameAgent fighter = m.runner.SpawnedMode.GetPlayerAgent(0);
+                GameAgentSports ball = game.GetComponentsInChildren<GameAgentSports>().Single(s => s.isBall);
+                RunUntil(() => ball.Agent.Grounded, 120);
+
+                // The ball on the floor before the right goal (x 9), the keyboard's fighter behind it: Z knocks it in.
+                ball.Agent.TryGetMovement(out var bm);
+                bm.TeleportTo(new Vector3(7.5f, 0.1f));
+                bm.EffectTeleport();
+                fighter.TryGetMovement(out var fm);
+                fm.TeleportTo(new Vector3(6.3f, 0.1f));
+                fm.EffectTeleport();
+                RunUntil(() => ball.Agent.Grounded && fighter.Grounded, 60);
+                Assert.Equal(0, game.sports.leftHandScore);
+                Press(KeyCode.Z);
+                RunUntil(() => game.sports.leftHandScore == 1, 60);
+                Assert.Equal(0, game.sports.rightHandScore);
+
+                // At the limit, the match is over, won by the left-hand team.
+                RunUntil(() => m.events.ended != null, 120);
+                Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
+                Assert.Equal(1, m.events.ended.FullResults.players.Single(p => p.team == 0 && p.active).place);
             }));
             Assert.Empty(errors);
         }
@@ -400,6 +435,51 @@ namespace Game.Tests
                 Assert.False(m.start.menushared.isIngame);
             });
             Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void InTrainingTheHitboxesRowShowsTheFightersBoxesWithoutErrors()
+        {
+            var m = NewMatch();
+            var errors = Errors(() =>
+            {
+                m.start.menushared.StoreCharacterSelectMode(CharacterSelectScreen.Mode.Training);
+                var players = new[] { new GameSetup.PlayerData(m.keyboard, m.character, 0, 0, 0, null) };
+                var mode = GameModeSetup.ModeConfig.Default;
+                mode.mode = GameModeSetup.Mode.Endless;
+                m.start.StartGame(new GameStartScript.Config(mode, default, 42, false), new GameSetup.StageData(m.stage), players);
+                try
+                {
+                    Hitboxes(m);
+                }
+                finally
+                {
+                    m.runner.ClearRunner();
+                }
+            });
+            Assert.Empty(errors);
+        }
+
+        static void Hitboxes(Match m)
+        {
+            RunUntil(() => m.start.menushared.isIngame && m.runner.SpawnedMode.AllowControl, 600);
+            GameInstance game = m.runner.SpawnedGame;
+            GameAgent fighter = m.runner.SpawnedMode.GetPlayerAgent(0);
+            HitboxVisual[] Shown() => game.GetComponentsInChildren<HitboxVisual>().Where(v => v.ren.enabled).ToArray();
+            Assert.Empty(Shown());
+
+            // Return opens the menu, Down to Hitboxes, Right turns it on, Return plays on.
+            Press(KeyCode.Return);
+            Press(KeyCode.DownArrow);
+            Press(KeyCode.RightArrow);
+            Press(KeyCode.Return);
+            Frame();
+            // The fighter's hurtbox, on its body; attacking, its hitbox too.
+            Assert.Single(Shown());
+            Assert.Equal(fighter.GetCenter().x, Shown()[0].transform.position.x, 2);
+            InputFeed.SetKey(KeyCode.Z, true);
+            RunUntil(() => Shown().Length == 2, 10);
+            InputFeed.SetKey(KeyCode.Z, false);
         }
     }
 }

@@ -289,6 +289,229 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheStrongOnTheGroundAndInTheAirDealsMoreThanTheJab()
+        {
+            var game = NewGame();
+            AddStage(game);
+            var pad = new ComputerController(0);
+            var attacker = AddFighter(game, 0, new Vector2(0f, 0f), pad);
+            var target = AddFighter(game, 1, new Vector2(1.5f, 0f), new ComputerController(1));
+            Run(game, 2);
+
+            Press(game, pad, new ComputerController.State { Strong = true });
+            Assert.Equal("strong", State(attacker));
+            Run(game, 6);
+            float strong = PropDamage(attacker, "strong");
+            Assert.True(strong > PropDamage(attacker, "jab"));
+            Assert.Equal(strong, Damage(target));
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, State(target));
+
+            // In the air, from a jump beside the target, back on its feet.
+            Run(game, 60);
+            target.TryGetMovement(out var tm);
+            tm.TeleportTo(attacker.GetPosition() + new Vector3(1.5f, 0f));
+            tm.EffectTeleport();
+            Run(game, 30);
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 4);
+            tm.TeleportTo(attacker.GetPosition() + new Vector3(1.5f, 0f));
+            tm.EffectTeleport();
+            Press(game, pad, new ComputerController.State { Strong = true });
+            Assert.Equal("strongair", State(attacker));
+            Run(game, 6);
+            Assert.Equal(2 * strong, Damage(target));
+        }
+
+        [Fact]
+        public void TheSpecialThrowsAProjectileThatFliesOnAndHitsAtRangeAgainAndAgain()
+        {
+            var game = NewGame();
+            AddStage(game);
+            var pad = new ComputerController(0);
+            var thrower = AddFighter(game, 0, new Vector2(-6f, 0f), pad);
+            var target = AddFighter(game, 1, new Vector2(4f, 0f), new ComputerController(1));
+            Run(game, 2);
+
+            for (int thrown = 1; thrown <= 2; thrown++)
+            {
+                Press(game, pad, new ComputerController.State { Special = true });
+                Assert.Equal("special", State(thrower));
+                Run(game, 8);
+                GameAgent orb = null;
+                for (int k = 0; k < game.AgentCount; k++)
+                    if (game.GetAgent(k).TryGetCombat(out var c) && c.IsProjectile)
+                        orb = game.GetAgent(k);
+                Assert.NotNull(orb);
+                Assert.Equal(0, orb.attackteam);
+                float x0 = orb.GetPosition().x;
+                Run(game, 10);
+                Assert.True(orb.GetPosition().x > x0 + 1f);
+                for (int i = 0; i < 60 && Damage(target) < thrown * PropDamage(thrower, "orb"); i++)
+                    Run(game, 1);
+                Assert.Equal(thrown * PropDamage(thrower, "orb"), Damage(target));
+                Run(game, 2);
+                Assert.Equal(3, game.AgentCount);
+
+                // Back on its place for the next throw.
+                Run(game, 60);
+                target.TryGetMovement(out var tm);
+                tm.TeleportTo(new Vector3(4f, 0.2f));
+                tm.EffectTeleport();
+                Run(game, 30);
+            }
+        }
+
+        [Fact]
+        public void InTheAirJumpJumpsOnceMoreAndDefendDashesOnceInTheStickDirection()
+        {
+            var game = NewGame();
+            AddStage(game);
+            var pad = new ComputerController(0);
+            var fighter = AddFighter(game, 0, new Vector2(8f, 0f), pad);
+            fighter.TryGetMovement(out var move);
+            void Land()
+            {
+                for (int i = 0; i < 120 && !move.MovementState.grounded; i++)
+                    Run(game, 1);
+                Run(game, 2);
+            }
+            Run(game, 2);
+
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 20);
+            Assert.Equal("jump", State(fighter));
+            Assert.True(move.moveVel.y < 0f);
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Assert.Equal("airjump", State(fighter));
+            Run(game, 2);
+            Assert.True(move.moveVel.y > 0f);
+            // None left: the next press doesn't rise.
+            Run(game, 16);
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 2);
+            Assert.True(move.moveVel.y < 0f);
+            Land();
+
+            // Defend with the stick left, high up: a fast dash left, once.
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 8);
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 8);
+            Press(game, pad, new ComputerController.State { Defend = true, Joystick = Vector2.left });
+            Assert.Equal("airdash", State(fighter));
+            float x0 = fighter.GetPosition().x;
+            Run(game, 6);
+            Assert.True(move.moveVel.x < -6f);
+            Assert.True(fighter.GetPosition().x < x0 - 0.8f);
+            Run(game, 10);
+            Assert.Equal("fall", State(fighter));
+            Run(game, 4);
+            Press(game, pad, new ComputerController.State { Defend = true, Joystick = Vector2.right });
+            Run(game, 4);
+            Assert.Equal("fall", State(fighter));
+            Assert.True(move.moveVel.x <= 0f);
+
+            // Landed, both are back.
+            Land();
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 8);
+            Press(game, pad, new ComputerController.State { Defend = true, Joystick = Vector2.right });
+            Run(game, 6);
+            Assert.True(move.moveVel.x > 6f);
+            Run(game, 12);
+            Press(game, pad, new ComputerController.State { Jump = true });
+            Run(game, 2);
+            Assert.Equal("airjump", State(fighter));
+            Assert.True(move.moveVel.y > 0f);
+        }
+
+        /// <summary>
+        /// A match where fighter 0 grabs fighter 1 and throws it; returns after the throw.
+        /// </summary>
+        static GameInstance Thrown(ComputerController targetPad, out GameAgent target)
+        {
+            var game = NewGame();
+            AddStage(game);
+            var pad = new ComputerController(0);
+            AddFighter(game, 0, new Vector2(0f, 0f), pad);
+            target = AddFighter(game, 1, new Vector2(1.2f, 0f), targetPad);
+            Run(game, 2);
+            Press(game, pad, new ComputerController.State { Defend = true, Attack = true }, 4);
+            Run(game, 12);
+            Press(game, pad, new ComputerController.State { Attack = true });
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, State(target));
+            return game;
+        }
+
+        /// <summary>
+        /// The state a thrown fighter lands in when its pad presses Defend the given number of
+        /// frames before it lands (found by a first throw the same way), or never (-1).
+        /// </summary>
+        static string LandAfterAThrow(int defendFramesBeforeLanding)
+        {
+            var game = Thrown(new ComputerController(1), out var target);
+            target.TryGetMovement(out var move);
+            int air = 0;
+            for (; !move.MovementState.grounded; air++)
+                Run(game, 1);
+            var pad = new ComputerController(1);
+            game = Thrown(pad, out target);
+            target.TryGetMovement(out move);
+            if (defendFramesBeforeLanding >= 0)
+            {
+                Run(game, air - defendFramesBeforeLanding - 1);
+                Press(game, pad, new ComputerController.State { Defend = true });
+            }
+            while (!move.MovementState.grounded)
+                Run(game, 1);
+            return State(target);
+        }
+
+        [Fact]
+        public void ALaunchedFighterThatPressesDefendAsItLandsTechsAndOneThatDoesntOrTooEarlyLandsLaunched()
+        {
+            Assert.Equal("tech", LandAfterAThrow(3));
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, LandAfterAThrow(-1));
+            // Pressed too early, the window has closed by the landing.
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, LandAfterAThrow(24));
+        }
+
+        /// <summary>
+        /// The blocker presses Defend, during its strong's recovery when late, and the jab meets
+        /// its shield; whether the block counted as timed.
+        /// </summary>
+        static bool BlockWellTimed(bool late)
+        {
+            var game = NewGame();
+            AddStage(game);
+            var pad = new ComputerController(0);
+            var blockerPad = new ComputerController(1);
+            AddFighter(game, 0, new Vector2(0f, 0f), pad);
+            var blocker = AddFighter(game, 1, new Vector2(1.2f, 0f), blockerPad);
+            blocker.TryGetCombat(out var combat);
+            Run(game, 2);
+            if (late)
+            {
+                Press(game, blockerPad, new ComputerController.State { Strong = true });
+                Run(game, 10);
+            }
+            blockerPad.Set(new ComputerController.State { Defend = true });
+            for (int i = 0; i < 40 && State(blocker) != "Block"; i++)
+                Run(game, 1);
+            Assert.Equal("Block", State(blocker));
+            Press(game, pad, new ComputerController.State { Attack = true }, 4);
+            Assert.Equal(0f, Damage(blocker));
+            return combat.onhit_lastHurtWellBlock;
+        }
+
+        [Fact]
+        public void AShieldRaisedAtThePressBlocksTimedAndOneRaisedLateAfterThePressDoesNot()
+        {
+            Assert.True(BlockWellTimed(false));
+            Assert.False(BlockWellTimed(true));
+        }
+
+        [Fact]
         public void ALevel5CPUComesOverAndAttacksOnItsOwn()
         {
             var game = NewGame();
