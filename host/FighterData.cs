@@ -45,8 +45,8 @@ namespace Host
         // throws the projectile of the "special" bank, the jump that opens the air moves, the air jump and the air
         // dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by itself), hitstun and
         // launch for the stun frames the combat wrote (TechingCC opens the tech window, and landing with defend
-        // pressed in it techs), and the KO states, which lose the stock, stop the fighter and ask the mode to
-        // respawn it.
+        // pressed in it techs; a CPU knows it is launched, to tech and DI), and the KO states, which lose the stock,
+        // stop the fighter and ask the mode to respawn it.
         public static TextAsset FighterMoveset()
         {
             var states = new List<(string, AgentState)>
@@ -104,7 +104,9 @@ namespace Host
                 (GameAgentStateMachine.FlinchMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, AfterStun(Go("idle"))))),
                 (GameAgentStateMachine.FlyMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, Knockback()), (0, AfterStun(Go("idle"))),
                     (0, new SACustomCall { callid = "tech_windowbegin" }), (0, new SACustomCall { callid = "tech_beginlockoutcheck" }),
-                    (0, new SAOnLand { action = new SACheckThing { ct = new CTCheckTech { techTimerID = TechTimer }, action = Go("tech") } }))),
+                    (0, new SAOnLand { action = new SACheckThing { ct = new CTCheckTech { techTimerID = TechTimer }, action = Go("tech") } }),
+                    (0, Set(new FSCPUHelp { attr = FSCPUHelp.Attributes.Launched }, 1f)),
+                    (0, new SAOnCancel { id = "launched", action = Set(new FSCPUHelp { attr = FSCPUHelp.Attributes.Launched }, 0f) }))),
                 ("tech", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, 0f)),
                     (10, Go("idle")))),
                 (GameAgentStateMachine.RespawnMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()),

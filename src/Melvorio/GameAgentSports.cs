@@ -87,11 +87,14 @@ namespace Melvorio
 		}
 
 		/// <summary>
-		/// Puts the ball at pos, at rest, and clears the respawn request.
+		/// Puts the ball at pos, at rest (the flight it was on ended), and clears the respawn request.
 		/// </summary>
 		public void Spawn(Vector2 pos)
 		{
 			liveconfig.respawnBall = false;
+			GameAgentJumps jumps;
+			if (agent.TryGetJumps(out jumps))
+				jumps.StopAllJumps();
 			GameAgentMovement move;
 			if (agent.TryGetMovement(out move))
 			{

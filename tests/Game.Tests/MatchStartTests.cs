@@ -322,8 +322,9 @@ namespace Game.Tests
                 RunUntil(() => game.sports.leftHandScore == 1, 60);
                 Assert.Equal(0, game.sports.rightHandScore);
 
-                // At the limit, the match is over, won by the left-hand team.
+                // The ball is put back in the middle, at rest; at the limit, the match is over, won by the left-hand team.
                 RunUntil(() => m.events.ended != null, 120);
+                Assert.Equal(0f, ball.Agent.GetPosition().x, 2);
                 Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
                 Assert.Equal(1, m.events.ended.FullResults.players.Single(p => p.team == 0 && p.active).place);
             }));

@@ -428,13 +428,13 @@ namespace Game.Tests
         /// <summary>
         /// A match where fighter 0 grabs fighter 1 and throws it; returns after the throw.
         /// </summary>
-        static GameInstance Thrown(ComputerController targetPad, out GameAgent target)
+        static GameInstance Thrown(ComputerController targetPad, out GameAgent target, int cpuLevel = -1)
         {
             var game = NewGame();
             AddStage(game);
             var pad = new ComputerController(0);
             AddFighter(game, 0, new Vector2(0f, 0f), pad);
-            target = AddFighter(game, 1, new Vector2(1.2f, 0f), targetPad);
+            target = AddFighter(game, 1, new Vector2(1.2f, 0f), targetPad, cpuLevel);
             Run(game, 2);
             Press(game, pad, new ComputerController.State { Defend = true, Attack = true }, 4);
             Run(game, 12);
@@ -474,6 +474,13 @@ namespace Game.Tests
             Assert.Equal(GameAgentStateMachine.FlyMoveID, LandAfterAThrow(-1));
             // Pressed too early, the window has closed by the landing.
             Assert.Equal(GameAgentStateMachine.FlyMoveID, LandAfterAThrow(24));
+
+            // A level 9 CPU knows it is launched and presses Defend as it lands.
+            var game = Thrown(ComputerController.GetCPUCtrl(1, 9), out var cpu, 9);
+            cpu.TryGetMovement(out var move);
+            for (int i = 0; i < 60 && !move.MovementState.grounded; i++)
+                Run(game, 1);
+            Assert.Equal("tech", State(cpu));
         }
 
         /// <summary>
