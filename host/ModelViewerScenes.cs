@@ -125,7 +125,7 @@ namespace Host
 
         // The fighter's moves in the viewer, each with the state it is listed in and its input by frame (the last
         // entry's frame is the move's length): from idle a still frame, the jab, a turn, the jump, the grab (pressed
-        // once a fighter that the viewer moved has landed again), the guard and the winner pose; the throw from the
+        // once a fighter that the viewer moved has landed again), the guard, the strong, the special and the winner pose; the throw from the
         // hold; and the techs (defend while launched) that the viewer plays by itself.
         static MVMovesetData Moves()
         {
@@ -139,6 +139,8 @@ namespace Host
                 Move("jump", "idle", In(0, jump: true), In(8), In(60)),
                 Move("grab", "idle", In(0), In(8, attack: true, defend: true), In(12), In(32)),
                 Move("guard", "idle", In(0, defend: true), In(30)),
+                Move("strong", "idle", In(0, strong: true), In(2), In(30)),
+                Move("special", "idle", In(0, special: true), In(2), In(30)),
                 Move("throw", GameAgentStateMachine.GrabbingMoveId, In(0, attack: true), In(2), In(24)),
                 new MVMovesetData.Move { name = "winner", fromState = "idle", specialState = GameAgentStateMachine.WinnerId },
                 Move("int tech", GameAgentStateMachine.FlyMoveID, In(0, defend: true), In(2), In(20)),
@@ -153,9 +155,10 @@ namespace Host
             return new MVMovesetData.Move { name = name, fromState = from, inputs = inputs.ToList() };
         }
 
-        static MVMovesetData.Move.Input In(int frame, int dir = 5, bool attack = false, bool jump = false, bool defend = false)
+        static MVMovesetData.Move.Input In(int frame, int dir = 5, bool attack = false, bool jump = false, bool defend = false,
+            bool strong = false, bool special = false)
         {
-            return new MVMovesetData.Move.Input { atFrame = frame, dir = dir, attack = attack, jump = jump, defend = defend };
+            return new MVMovesetData.Move.Input { atFrame = frame, dir = dir, attack = attack, jump = jump, defend = defend, strong = strong, special = special };
         }
 
         // The mode setup's ModelViewer mode, with its UI prefab.

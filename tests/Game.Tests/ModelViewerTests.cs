@@ -35,7 +35,7 @@ namespace Game.Tests
             Assert.Equal(2, game.runner.SpawnedMode.PlayerAgents);
             Assert.True(game.runner.Setup.TryGetStage(0, out var stage));
             Assert.Equal("stage_modelviewer", stage.agentId);
-            Assert.Equal(new[] { "idle", "jab", "turn around", "jump", "grab", "guard", "winner" }, ui.DropdownAnimation.options.Select(o => o.text));
+            Assert.Equal(new[] { "idle", "jab", "turn around", "jump", "grab", "guard", "strong", "special", "winner" }, ui.DropdownAnimation.options.Select(o => o.text));
             GameAgent fighter = game.runner.SpawnedMode.GetPlayerAgent(0);
             fighter.TryGetStateMachine(out var machine);
             // The fighter's states, from a press until the move is over and Play can be pressed again.
@@ -72,7 +72,7 @@ namespace Game.Tests
             // The winner pose holds until Cancel, below the move panel, ends it.
             Press(KeyCode.UpArrow);
             Press(KeyCode.Return);
-            for (int i = 1; i < 6; i++)
+            for (int i = 1; i < 8; i++)
                 Press(KeyCode.DownArrow);
             Press(KeyCode.Return);
             Frames(30);
