@@ -46,8 +46,11 @@ namespace Game.Tests
         static void Scene(params (string id, bool popup, Vector2[] buttons)[] screens)
         {
             Fresh();
+            Player.PersistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gametests-" + Guid.NewGuid().ToString("N"));
             GameData.Register();
             MatchData.Register();
+            // The options and their language read anew, as a new process reads them: another test leaves its own in use.
+            OptionsSystem.ForceOptionsReload();
             log.Clear();
             var holder = new GameObject("TestPrefabs");
             holder.SetActive(false);
