@@ -317,7 +317,9 @@ namespace Host
         static CharacterSlotData CharacterTile(GameObject holder)
         {
             GameObject go = Part(holder, "CharacterSlot");
-            CursorTarget(go, 50f);
+            // Wider apart than the cursor's area from the tiles of the next row, so that the cursor leaves one before
+            // it enters the other.
+            CursorTarget(go, 38f);
             var tile = go.AddComponent<CharacterSlotData>();
             Set(tile, "characterRenderVisualizer", LocalVisualizer(go, "Render", RenderVisualizer.RenderSize.Small));
             Set(tile, "backgroundSlotPortrait", LocalPortrait(go, "Background"));

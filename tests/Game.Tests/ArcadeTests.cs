@@ -123,6 +123,10 @@ namespace Game.Tests
                 Press(KeyCode.Space);
                 Present("charselect");
                 Move(KeyCode.UpArrow, at => at.y >= 150f);
+                // Over the fighter's tile, reached from the random tile below it, its best time shows: none yet.
+                var setup = UnityEngine.Object.FindObjectOfType<SetUpGame>();
+                Assert.True(setup.arcadeSelectedCharacterBestTimeLabel.activeInHierarchy);
+                Assert.Equal("menu_arcade_best_time --:--", setup.arcadeSelectedCharacterBestTimeText.text);
                 Press(KeyCode.Space);
                 Move(KeyCode.RightArrow, at => at.x >= 150f);
                 Move(KeyCode.DownArrow, at => at.y <= -350f);
