@@ -117,7 +117,7 @@ namespace Host
             return At(parent, name, 0f, 0f);
         }
 
-        static GameObject At(GameObject parent, string name, float x, float y)
+        internal static GameObject At(GameObject parent, string name, float x, float y)
         {
             GameObject go = Child(parent, name);
             go.transform.localPosition = new Vector3(x, y, 0f);

@@ -129,7 +129,7 @@ namespace Host
             }
         }
 
-        static GameObject Child(GameObject parent, string name, Vector3 at = default)
+        internal static GameObject Child(GameObject parent, string name, Vector3 at = default)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
@@ -138,7 +138,7 @@ namespace Host
         }
 
         // Adds components while the object is inactive, so Awake/OnEnable see the fields set.
-        static T Inactive<T>(string name, Action<T> fill) where T : Component
+        internal static T Inactive<T>(string name, Action<T> fill) where T : Component
         {
             var go = new GameObject(name);
             go.SetActive(false);

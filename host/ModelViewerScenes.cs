@@ -33,15 +33,7 @@ namespace Host
             holder.SetActive(false);
             var stage = StagePrefab(holder);
             Player.RegisterResource("Agents/" + StageId, stage);
-            Player.RegisterScene(StageId, () =>
-            {
-                var go = new GameObject("LoadedAgent");
-                go.SetActive(false);
-                var loaded = go.AddComponent<LoadedAgent>();
-                loaded.agentId = StageId;
-                loaded.agentPrefab = stage;
-                go.SetActive(true);
-            });
+            Player.RegisterScene(StageId, () => MatchData.Inactive<LoadedAgent>("LoadedAgent", la => { la.agentId = StageId; la.agentPrefab = stage; }));
             MatchData.otherIds += $"{StageId}: {StageId}\n";
         }
 
@@ -73,12 +65,12 @@ namespace Host
         // viewer parks the helper, and the two fighters' spawn points.
         static GameAgent StagePrefab(GameObject holder)
         {
-            var go = Part(holder, StageId, Vector3.zero);
+            var go = MatchData.Child(holder, StageId);
             go.AddComponent<PolygonCollider2D>().points = new[] { new Vector2(-17f, 0f), new Vector2(17f, 0f), new Vector2(17f, -2f), new Vector2(-17f, -2f) };
             var floor = go.AddComponent<PolygonStageSource>();
             floor.pcss = new PolygonColliderStageSource { type = StageLine.WallType.ANY };
-            Part(go, "MainPlatform", Vector3.zero).AddComponent<MeshRenderer>();
-            var wait = Part(go, "HelperWait", new Vector3(0f, -8f, 0f));
+            MatchData.Child(go, "MainPlatform").AddComponent<MeshRenderer>();
+            var wait = MatchData.Child(go, "HelperWait", new Vector3(0f, -8f, 0f));
             wait.AddComponent<PolygonCollider2D>().points = new[] { new Vector2(-3f, 0f), new Vector2(3f, 0f), new Vector2(3f, -1f), new Vector2(-3f, -1f) };
             var ledge = wait.AddComponent<PolygonStageSource>();
             ledge.pcss = new PolygonColliderStageSource { type = StageLine.WallType.ANY };
@@ -88,20 +80,11 @@ namespace Host
             MenuScene.Set(stage, "stageSources", new MonoStageSource[] { floor, ledge });
             stage.SpawnPoints = new[]
             {
-                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 0, spawns = new[] { Part(go, "spawn0", new Vector3(-3f, 0.5f, 0f)).transform } },
-                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 1, spawns = new[] { Part(go, "spawn1", new Vector3(3f, 0.5f, 0f)).transform } },
-                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Respawn, spawns = new[] { Part(go, "respawn", new Vector3(0f, 2f, 0f)).transform } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 0, spawns = new[] { MatchData.Child(go, "spawn0", new Vector3(-3f, 0.5f, 0f)).transform } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 1, spawns = new[] { MatchData.Child(go, "spawn1", new Vector3(3f, 0.5f, 0f)).transform } },
+                new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Respawn, spawns = new[] { MatchData.Child(go, "respawn", new Vector3(0f, 2f, 0f)).transform } },
             };
             return agent;
-        }
-
-        // An object at its place under the parent, or at the root without one.
-        static GameObject Part(GameObject parent, string name, Vector3 at)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent?.transform, false);
-            go.transform.localPosition = at;
-            return go;
         }
 
         // What the viewer reads on the fighter: its moves (GameAgentCPU.modelViewerData), its camera info, and the
@@ -180,10 +163,10 @@ namespace Host
             var root = MenuScene.Child(holder, "ModelViewerUI");
             root.AddComponent<Canvas>();
             var ui = root.AddComponent<ModelViewerUI>();
-            ui.container = At(root, "Container", -700, 0).GetComponent<RectTransform>();
+            ui.container = MenuScene.At(root, "Container", -700, 0).GetComponent<RectTransform>();
             GameObject container = ui.container.gameObject;
 
-            ui.MoveSelectUI = At(container, "MoveSelectUI", 0, 300);
+            ui.MoveSelectUI = MenuScene.At(container, "MoveSelectUI", 0, 300);
             ui.DropdownAnimation = Dropdown(ui.MoveSelectUI, "MoveDropdown", 0, 0);
             ui.DropdownAnimation.onValueChanged.AddListener(ui.DropdownChanged);
             Click(ui.MoveSelectUI, "Prev", -150, -80, ui.SelectPrev);
@@ -193,7 +176,7 @@ namespace Host
             ui.animationStatusLabel = Tmp(ui.MoveSelectUI, "AnimationStatusLabel", 0, 80);
             ui.animationStatusText = Tmp(ui.MoveSelectUI, "AnimationStatus", 0, 120);
 
-            var sub = At(container, "SubContainer", 0, 0);
+            var sub = MenuScene.At(container, "SubContainer", 0, 0);
             ui.subContainer = sub.GetComponent<RectTransform>();
             ui.cancelButton = Click(sub, "Cancel", 0, 0, ui.Cancel);
             ui.DropdownMode = Dropdown(sub, "ModeDropdown", 0, -80, "Stand", "Edge", "Down", "Grabbed", "Grab");
@@ -210,10 +193,10 @@ namespace Host
             var customList = Click(sub, "CustomList", 150, -240, null);
             customList.onClick.AddListener(Wired(customList, ShowCustomList));
 
-            ui.RunAllAnimationsUI = At(container, "RunAllAnimationsUI", 0, 300);
+            ui.RunAllAnimationsUI = MenuScene.At(container, "RunAllAnimationsUI", 0, 300);
             Click(ui.RunAllAnimationsUI, "CancelRunAll", 0, 0, ui.CancelRunAll);
 
-            ui.CustomListUI = At(container, "CustomListUI", 0, 300);
+            ui.CustomListUI = MenuScene.At(container, "CustomListUI", 0, 300);
             ui.DropdownCustomList = Dropdown(ui.CustomListUI, "CustomDropdown", 0, 0);
             ui.DropdownModeCustomList = Dropdown(ui.CustomListUI, "CustomModeDropdown", 300, 0, "Stand", "Edge", "Down", "Grabbed", "Grab");
             ui.DropdownModeCustomList.onValueChanged.AddListener(Wired<TMP_Dropdown, int>(ui.DropdownModeCustomList, ModeChanged));
@@ -223,9 +206,9 @@ namespace Host
             Click(ui.CustomListUI, "Run", -75, -160, ui.RunCustomList);
             var back = Click(ui.CustomListUI, "Back", 75, -160, null);
             back.onClick.AddListener(Wired(back, HideCustomList));
-            ui.AnimationListText = At(ui.CustomListUI, "AnimationList", 0, 100).AddComponent<Text>();
+            ui.AnimationListText = MenuScene.At(ui.CustomListUI, "AnimationList", 0, 100).AddComponent<Text>();
 
-            ui.SettingsPanel = At(root, "SettingsPanel", 400, 0);
+            ui.SettingsPanel = MenuScene.At(root, "SettingsPanel", 400, 0);
             Switch(ui.SettingsPanel, "AutoPlay", 0, 80, true, AutoPlay);
             Switch(ui.SettingsPanel, "HideUI", 0, 0, true, HideUI);
             Switch(ui.SettingsPanel, "HidePlatform", 0, -80, false, HidePlatform);
@@ -235,21 +218,14 @@ namespace Host
             return ui;
         }
 
-        static GameObject At(GameObject parent, string name, float x, float y)
-        {
-            var go = MenuScene.Child(parent, name);
-            go.transform.localPosition = new Vector3(x, y, 0f);
-            return go;
-        }
-
         static TMP_Text Tmp(GameObject parent, string name, float x, float y)
         {
-            return At(parent, name, x, y).AddComponent<TextMeshProUGUI>();
+            return MenuScene.At(parent, name, x, y).AddComponent<TextMeshProUGUI>();
         }
 
         static Button Click(GameObject parent, string name, float x, float y, UnityAction call)
         {
-            var go = At(parent, name, x, y);
+            var go = MenuScene.At(parent, name, x, y);
             var button = go.AddComponent<Button>();
             button.image = go.AddComponent<Image>();
             if (call != null)
@@ -261,14 +237,14 @@ namespace Host
 
         static TMP_Dropdown Dropdown(GameObject parent, string name, float x, float y, params string[] options)
         {
-            var dropdown = At(parent, name, x, y).AddComponent<TMP_Dropdown>();
+            var dropdown = MenuScene.At(parent, name, x, y).AddComponent<TMP_Dropdown>();
             dropdown.AddOptions(options.ToList());
             return dropdown;
         }
 
         static void Switch(GameObject parent, string name, float x, float y, bool on, Action<Toggle, bool> call)
         {
-            var toggle = At(parent, name, x, y).AddComponent<Toggle>();
+            var toggle = MenuScene.At(parent, name, x, y).AddComponent<Toggle>();
             toggle.isOn = on;
             toggle.onValueChanged.AddListener(Wired(toggle, call));
         }
@@ -321,7 +297,7 @@ namespace Host
             test.results = match.results;
             test.stage = StageMeta;
             test.modeConfigDefault = GameModeSetup.ModeConfig.Default;
-            var canvas = At(go, "SetupCanvas", 0, 0);
+            var canvas = MenuScene.At(go, "SetupCanvas", 0, 0);
             test.setupCanvas = canvas.AddComponent<Canvas>();
             test.characterDropdown = Dropdown(canvas, "Character", 0, 200);
             test.characterDropdown.onValueChanged.AddListener(test.CharacterChanges);
@@ -333,8 +309,8 @@ namespace Host
             return test;
         }
 
-        // A model of each colour of each fighter's skins, named by the colour, in a container of its own: the
-        // fighter's prefab, with an animation holding the clips that ModelViewer2's animations play.
+        // A model of each colour of each fighter's skins, named by the colour, in a container of its own (at the root
+        // without a parent): the fighter's prefab, with an animation holding the clips that ModelViewer2's animations play.
         static Transform[] Models(GameObject parent)
         {
             var models = new List<Transform>();
@@ -343,7 +319,7 @@ namespace Host
                 var prefab = Resources.Load<GameAgent>("Agents/" + fighter.id).gameObject;
                 foreach (var colour in fighter.skins.SelectMany(s => s.locNames))
                 {
-                    var container = Part(parent, colour, Vector3.zero);
+                    var container = parent == null ? new GameObject(colour) : MatchData.Child(parent, colour);
                     var model = Object.Instantiate(prefab, container.transform);
                     var animation = model.AddComponent<Animation>();
                     foreach (var clip in Animations)
@@ -380,13 +356,13 @@ namespace Host
             var characters = new GameObject("Characters");
             Models(characters);
             var backdrops = new GameObject("Backdrops");
-            Part(backdrops, "Plain", Vector3.zero);
-            Part(backdrops, "Night", Vector3.zero);
+            MatchData.Child(backdrops, "Plain");
+            MatchData.Child(backdrops, "Night");
             var pose = new GameObject("PoseMode");
             var animations = new GameObject("Animations");
             foreach (var clip in Animations)
             {
-                Part(animations, clip, Vector3.zero).AddComponent<MV_Animator>();
+                MatchData.Child(animations, clip).AddComponent<MV_Animator>();
             }
 
             var go = new GameObject("ModelViewer2");
@@ -396,7 +372,7 @@ namespace Host
             MenuScene.Set(viewer, "characterContainer", characters.transform);
             MenuScene.Set(viewer, "backdropContainer", backdrops);
             MenuScene.Set(viewer, "poseModeContainer", pose);
-            var canvas = At(go, "Canvas", 0, 0);
+            var canvas = MenuScene.At(go, "Canvas", 0, 0);
             MenuScene.Set(viewer, "canvas", canvas.AddComponent<Canvas>());
             var switchMode = Click(canvas, "SwitchMode", 0, 400, viewer.SwitchMode);
             Click(canvas, "ReplayAnimation", 0, 320, viewer.ReplayAnimation);
@@ -408,7 +384,7 @@ namespace Host
             };
             for (int i = 0; i < cyclers.Length; i++)
             {
-                var cycler = Part(go, cyclers[i].name, Vector3.zero).AddComponent<MV_Cycler>();
+                var cycler = MatchData.Child(go, cyclers[i].name).AddComponent<MV_Cycler>();
                 MenuScene.Set(cycler, "container", cyclers[i].container.transform);
                 MenuScene.Set(cycler, "nextKey", cyclers[i].next);
                 MenuScene.Set(cycler, "previousKey", cyclers[i].previous);

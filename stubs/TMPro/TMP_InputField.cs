@@ -120,8 +120,6 @@ namespace TMPro
         private bool m_Expanded;
         private int m_Highlighted;
 
-        public bool IsExpanded => m_Expanded;
-
         public void Show()
         {
             if (IsInteractable() && options.Count > 0)

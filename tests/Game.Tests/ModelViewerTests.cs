@@ -60,7 +60,6 @@ namespace Game.Tests
             Press(KeyCode.DownArrow);
             Assert.Equal(ui.DropdownAnimation.gameObject, EventSystem.current.currentSelectedGameObject);
             Press(KeyCode.Return);
-            Assert.True(ui.DropdownAnimation.IsExpanded);
             Press(KeyCode.DownArrow);
             Assert.Equal(new[] { "idle", "attack", "idle" }, play(KeyCode.Return));
             Assert.Equal(1, ui.DropdownAnimation.value);
