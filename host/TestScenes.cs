@@ -187,7 +187,8 @@ namespace Host
             }
             test.StagesPanel = MenuScene.Child(canvas, "StagesPanel");
             test.StageButtons = MenuScene.Child(test.StagesPanel, "StageButtons");
-            foreach (StageMetaData stage in match.gmd.stageMetas)
+            // The stages that the game offers; hidden ones, such as the model viewer's, stay off the list.
+            foreach (StageMetaData stage in match.gmd.GetValidStages())
             {
                 var button = PerformanceButton(test.StageButtons, stage.id);
                 MenuScene.Child(button.gameObject, "Highlight");

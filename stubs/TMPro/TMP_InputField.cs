@@ -87,8 +87,9 @@ namespace TMPro
             get => m_Value;
             set
             {
+                // A value set while the list has no options is ignored.
                 int v = Clamp(value);
-                if (v != m_Value)
+                if (v != m_Value && options.Count > 0)
                 {
                     m_Value = v;
                     onValueChanged.Invoke(v);
@@ -112,6 +113,7 @@ namespace TMPro
         public void ClearOptions()
         {
             options.Clear();
+            m_Value = 0;
         }
 
         private int Clamp(int v) => Mathf.Clamp(v, 0, Mathf.Max(0, options.Count - 1));

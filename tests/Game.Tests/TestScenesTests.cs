@@ -200,6 +200,8 @@ namespace Game.Tests
                 Press(key);
             Press(KeyCode.Return);
             Assert.True(test.StagesPanel.activeSelf);
+            // The stages that the game offers, without the model viewer's hidden one.
+            Assert.Equal(new[] { "stage_test" }, test.StageButtons.transform.Cast<Transform>().Select(b => b.name));
             Press(KeyCode.Space);
             Assert.True(test.runner.Setup.TryGetPlayer(0, out var first));
             Assert.True(test.runner.Setup.TryGetPlayer(1, out var second));
@@ -212,6 +214,8 @@ namespace Game.Tests
             RunUntil(() => test.FPSText.text.StartsWith("FPS: "));
             Assert.True(test.runner.SpawnedGame.NextFrameIndex > 7 * 60);
             Assert.StartsWith("Time left: 59s", test.TimeLeftText.text);
+            // The CPUs fight: one of them takes damage.
+            RunUntil(() => Enumerable.Range(0, 2).Any(i => test.runner.SpawnedMode.GetPlayerAgent(i).TryGetCombat(out var combat) && combat.DamageTaken > 0));
             // Yes reloads the scene; the match is cleared.
             Press(KeyCode.Space);
             Assert.True(UnityEngine.Object.FindObjectOfType<PerformanceScene>().SettingsPanel.activeSelf);
