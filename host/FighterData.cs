@@ -43,10 +43,12 @@ namespace Host
         // attack, strong, special, jump and grab, refills the air jump and air dash, and shields while defend is
         // held (BlockCC times the shield from the press); the attack's and the strong's hitboxes, the special that
         // throws the projectile of the "special" bank, the jump that opens the air moves, the air jump and the air
-        // dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by itself), hitstun and
-        // launch for the stun frames the combat wrote (TechingCC opens the tech window, and landing with defend
-        // pressed in it techs; a CPU knows it is launched, to tech and DI), and the KO states, which lose the stock,
-        // stop the fighter and ask the mode to respawn it.
+        // dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by itself), being held (jump
+        // escapes), hitstun and launch for the stun frames the combat wrote, then a tumble while still in the air
+        // (TechingCC opens the tech window, and landing with defend pressed in it techs, else the fighter is down and
+        // gets up; a CPU knows it is launched, to tech and DI), the ledge that idle and the air states reach for (the
+        // stage hands it over; up or forward climbs on, down or back lets go), and the KO states, which lose the
+        // stock, stop the fighter and ask the mode to respawn it.
         public static TextAsset FighterMoveset()
         {
             var states = new List<(string, AgentState)>
@@ -59,10 +61,10 @@ namespace Host
                     (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirDashesLeft }, 9f)),
                     (0, Every(Set(new FSMovement { attr = FSMovement.Attributes.direction }, new FSInput { input = FSInput.CheckInput.ctrlXRaw }))),
                     (0, Every(When(FSInput.CheckInput.defend, CheckThing.CheckWay.Larger, Go("Block")))),
-                    (0, new SAOnLeaveEdge { action = Go("fall") }))),
+                    (0, new SAOnLeaveEdge { action = Go("fall") }), (0, GrabEdges()))),
                 ("jump", Move((0, new SAJump { jumpid = "jump", jump = new HoldJump { height = Fs(3.5f), autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(4f) } }),
-                    (0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }))),
-                ("fall", Move((0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }))),
+                    (0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }), (0, GrabEdges()))),
+                ("fall", Move((0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }), (0, GrabEdges()))),
                 // The air jump rises by the air jumps left (none: it doesn't rise) and spends one.
                 ("airjump", Move((0, new SAJump { jumpid = "airjump", jump = new HoldJump
                     {
@@ -70,7 +72,7 @@ namespace Host
                         autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(4f),
                     } }),
                     (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirJumpsLeft }, 0f)),
-                    (0, Open(new List<Moves>(AirMoves) { Moves.AirDash }.ToArray())), (0, new SAOnLand { action = Go("idle") }))),
+                    (0, Open(new List<Moves>(AirMoves) { Moves.AirDash }.ToArray())), (0, new SAOnLand { action = Go("idle") }), (0, GrabEdges()))),
                 // The air dash: with none left it falls on; else AirDashCC puts the stick's direction in scratch 0 and 1,
                 // and the dash flies that way.
                 ("airdash", Move((0, NoControl()),
@@ -82,7 +84,7 @@ namespace Host
                         xDir = Fs(new FSScratch { index = 0 }), yDir = Fs(new FSScratch { index = 1 }), speedStart = Fs(16f), speedEnd = Fs(6f),
                         speedUpMult = Fs(1f), speedDownMult = Fs(1f), frames = Fs(10f), redirectFrames = Fs(0f),
                     } }),
-                    (0, new SAOnLand { action = Go("idle") }), (14, Go("fall")))),
+                    (0, new SAOnLand { action = Go("idle") }), (0, GrabEdges()), (14, Go("fall")))),
                 ("attack", Move((0, NoControl()), (2, new SASetHitboxCount { hitboxes = 1 }), (2, Hitbox("jab", 1f, new Vector3(2.2f, 0f, 0f))),
                     (6, new SAEndAttack()), (18, Go("idle")))),
                 ("strong", Move((0, NoControl()), (5, new SASetHitboxCount { hitboxes = 1 }), (5, Hitbox("strong", 1.2f, new Vector3(2.4f, 0f, 0f))),
@@ -99,16 +101,40 @@ namespace Host
                     (10, Every(When(FSInput.CheckInput.attack, CheckThing.CheckWay.Larger, Go("throw")))), (90, Go("throw")))),
                 ("throw", Move((0, NoControl()), (0, new SALaunchGrabbed { atkprop = "throw" }), (20, Go("idle")))),
                 (GameAgentStateMachine.GrabbedMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()), (0, NoControl()),
-                    (120, new SAGrabNotifyEscape()), (120, Go("idle")))),
+                    (10, Every(When(FSInput.CheckInput.jump, CheckThing.CheckWay.Larger, Go("escape")))), (120, Go("escape")))),
+                ("escape", Move((0, new SAGrabNotifyEscape()), (0, NoControl()), (1, Go("idle")))),
                 (GameAgentStateMachine.ReboundMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (15, Go("idle")))),
                 (GameAgentStateMachine.FlinchMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, AfterStun(Go("idle"))))),
-                (GameAgentStateMachine.FlyMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, Knockback()), (0, AfterStun(Go("idle"))),
-                    (0, new SACustomCall { callid = "tech_windowbegin" }), (0, new SACustomCall { callid = "tech_beginlockoutcheck" }),
-                    (0, new SAOnLand { action = new SACheckThing { ct = new CTCheckTech { techTimerID = TechTimer }, action = Go("tech") } }),
-                    (0, Set(new FSCPUHelp { attr = FSCPUHelp.Attributes.Launched }, 1f)),
-                    (0, new SAOnCancel { id = "launched", action = Set(new FSCPUHelp { attr = FSCPUHelp.Attributes.Launched }, 0f) }))),
+                (GameAgentStateMachine.FlyMoveID, Knockdown((0, Knockback()), (0, AfterStun(Go("tumble"))))),
+                // After the stun, a fighter still in the air tumbles until it lands (one already on the ground stands).
+                ("tumble", Knockdown((0, GrabEdges()),
+                    (0, new SATimedAction { fsc = Fs(new FSFunc { func = FSFunc.Func.Multiply, a = Fs(1000f), b = Fs(new FSFunc { func = FSFunc.Func.Subtract,
+                        a = Fs(1f), b = Fs(new FSMovement { attr = FSMovement.Attributes.grounded }) }) }), action = Go("idle") }))),
                 ("tech", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, 0f)),
                     (10, Go("idle")))),
+                // Knocked down: it gets up at a press of jump or up, or by itself after a while.
+                ("down", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()), (0, NoControl()),
+                    (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, 0f)),
+                    (10, Every(When(FSInput.CheckInput.jump, CheckThing.CheckWay.Larger, Go("getup")))),
+                    (10, Every(When(FSInput.CheckInput.ctrlY, CheckThing.CheckWay.Larger, Go("getup")))), (90, Go("getup")))),
+                ("getup", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (20, Go("idle")))),
+                // On the ledge (the stage put it there and keeps the hold while its movement asks for it): up or toward
+                // the stage climbs on, down or away lets go.
+                (GameAgentStateMachine.GrabEdgeMoveID, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()), (0, NoControl()),
+                    (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirJumpsLeft }, 9f)),
+                    (0, Set(new FSJumps { attr = FSJumps.Attributes.totalAirDashesLeft }, 9f)),
+                    (6, Every(When(FSInput.CheckInput.ctrlY, CheckThing.CheckWay.Larger, Go("getoff-edge")))),
+                    (6, Every(When(FSInput.CheckInput.ctrlX, CheckThing.CheckWay.Larger, Go("getoff-edge")))),
+                    (6, Every(When(FSInput.CheckInput.ctrlY, CheckThing.CheckWay.Less, Go("letgo-edge"), -0.5f))),
+                    (6, Every(When(FSInput.CheckInput.ctrlX, CheckThing.CheckWay.Less, Go("letgo-edge"), -0.5f))))),
+                // The climb: up over the ledge and forward onto the floor.
+                ("getoff-edge", Move((0, NoControl()),
+                    (0, new SAJump { jumpid = "getoff-edge", jump = new HoldJump { height = Fs(2.5f), autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(20f) } }),
+                    (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, new FSFunc { func = FSFunc.Func.Multiply, a = Fs(6f),
+                        b = Fs(new FSMovement { attr = FSMovement.Attributes.direction }) })),
+                    (0, new SAOnLand { action = Go("idle") }), (40, Go("fall")))),
+                // Let go: falls, not reaching for the ledge it left until it is past it.
+                ("letgo-edge", Move((0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }), (20, Go("fall")))),
                 (GameAgentStateMachine.RespawnMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()),
                     (0, Set(new FSCombat { attr = FSCombat.Attributes.respawnInvincibleFrames }, 90f)), (20, Go("idle")))),
             };
@@ -294,9 +320,31 @@ namespace Host
             return new SAActiveAction { fsc = Fs(0f), a = action };
         }
 
-        static StateAction When(FSInput.CheckInput input, CheckThing.CheckWay way, StateAction action)
+        static StateAction When(FSInput.CheckInput input, CheckThing.CheckWay way, StateAction action, float value = 0.5f)
         {
-            return new SACheckThing { ct = new CTInput { input = input, way = way, value = 0.5f }, action = action };
+            return new SACheckThing { ct = new CTInput { input = input, way = way, value = value }, action = action };
+        }
+
+        // Reaches for a ledge (within the reach of the fighter's movement config), which the stage then hands it.
+        static StateAction GrabEdges()
+        {
+            return Set(new FSMovement { attr = FSMovement.Attributes.grabEdge }, 1f);
+        }
+
+        // The launch and the tumble, beside their own actions: no control, the tech window (TechingCC), landing in a
+        // tech with defend pressed in it, else down; a CPU knows it is launched, to tech and DI.
+        static AgentState Knockdown(params (float frame, StateAction action)[] own)
+        {
+            var timeline = new List<(float, StateAction)> { (0, new SAEndAttack()), (0, NoControl()) };
+            timeline.AddRange(own);
+            timeline.AddRange(new (float, StateAction)[]
+            {
+                (0, new SACustomCall { callid = "tech_windowbegin" }), (0, new SACustomCall { callid = "tech_beginlockoutcheck" }),
+                (0, new SAOnLand { action = new SACheckThing { ct = new CTCheckTech { techTimerID = TechTimer }, action = Go("tech"), Else = true, elseAction = Go("down") } }),
+                (0, Set(new FSCPUHelp { attr = FSCPUHelp.Attributes.Launched }, 1f)),
+                (0, new SAOnCancel { id = "launched", action = Set(new FSCPUHelp { attr = FSCPUHelp.Attributes.Launched }, 0f) }),
+            });
+            return Move(timeline.ToArray());
         }
 
         static StateAction AfterStun(StateAction action)

@@ -148,7 +148,9 @@ namespace Host
             return c;
         }
 
-        // The fighter: bones (the hand holds what it grabs), movement (walks off ledges instead of stopping at them),
+        // The fighter: bones (the hand holds what it grabs, and hangs from a ledge), movement (walks off ledges instead of
+        // stopping at them; reaches for a ledge up to 2 ahead and above, 1 behind and 0.5 below its middle, which a ledge at its feet,
+        // as it stands, is not),
         // controls, the standard moves, grabs, jumps, skins, the CPU that drives it in a CPU slot, the custom calls of
         // its air dash, tech and block, and the bank of what its special throws.
         static GameAgent FighterPrefab(GameObject holder)
@@ -157,6 +159,8 @@ namespace Host
             var agent = Agent(go, CharId, 1f, new[] { FighterData.FighterMoveset() });
             var bones = go.GetComponent<GameAgentBones>();
             bones.syncBone = Child(bones.rotateBone.gameObject, "hand", new Vector3(0.8f, 1f, 0f)).transform;
+            MenuScene.Set(go.GetComponent<GameAgentMovement>(), "config",
+                new GameAgentMovement.Config { grabEdgeExtendFwd = 2f, grabEdgeExtendBack = 1f, grabEdgeExtendUp = 2f, grabEdgeExtendDown = 0.5f });
             go.AddComponent<GameAgentControls>();
             MenuScene.Set(go.AddComponent<GameAgentStandardInput>(), "moveStates",
                 Array.ConvertAll(FighterData.MoveStates, m => new GameAgentStandardInput.MoveState { move = m.move, state = m.state }));
@@ -247,7 +251,7 @@ namespace Host
             return table;
         }
 
-        // The stage: a solid block whose top, x -10..10 at y 0, is the floor; a platform at y 4 over x -2..2; spawn
+        // The stage: a solid block whose top, x -10..10 at y 0, is the floor, with a ledge at each end; a platform at y 4 over x -2..2; spawn
         // points (of the first player or team, and of the second) left on the floor and above the platform; the ground
         // and platform as the CPU sees them; the sports goals, lines from under the floor to y 5 at x -9 (the left-hand
         // team's) and x 9 (the right-hand team's), each scored through from the middle.
@@ -265,6 +269,7 @@ namespace Host
             agent.GameUniqueIdentifier = StageId;
             var stage = go.AddComponent<GameAgentStage>();
             MenuScene.Set(stage, "stageSources", new MonoStageSource[] { block });
+            MenuScene.Set(stage, "edges", Ledges(go, -10f, 10f));
             MenuScene.Set(stage, "parts", new[] { new GameAgentStage.StagePart { id = "platform", sources = new MonoStageSource[] { plat } } });
             var spawns = new[] { Child(go, "spawn0", new Vector3(-6f, 0.5f, 0f)).transform, Child(go, "spawn1", new Vector3(0f, 5f, 0f)).transform };
             stage.SpawnPoints = new[]
@@ -280,6 +285,16 @@ namespace Host
             Goal(go, false, new Vector3(-9f, -1f, 0f), new Vector3(-9f, 5f, 0f));
             Goal(go, true, new Vector3(9f, 5f, 0f), new Vector3(9f, -1f, 0f));
             return agent;
+        }
+
+        // The ledges at the two ends of a floor at y 0: the left end's is the left-hand ledge, the right end's the
+        // right-hand one.
+        internal static StageEdge[] Ledges(GameObject stage, float left, float right)
+        {
+            var ledges = new[] { Child(stage, "ledgeLeft", new Vector3(left, 0f, 0f)).AddComponent<StageEdge>(), Child(stage, "ledgeRight", new Vector3(right, 0f, 0f)).AddComponent<StageEdge>() };
+            ledges[0].edgedirection = StageEdge.EdgeDirection.Left;
+            ledges[1].edgedirection = StageEdge.EdgeDirection.Right;
+            return ledges;
         }
 
         // A goal from edge a to edge b: a ball crossing it leftwards of the way from a to b scores.

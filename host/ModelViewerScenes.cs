@@ -60,7 +60,7 @@ namespace Host
             }
         }
 
-        // The stage: a floor from x -17 to 17 at y 0 (its ends the edges that the viewer's Edge mode goes to), the
+        // The stage: a floor from x -17 to 17 at y 0 (its ends the ledges that the viewer's Edge mode goes to), the
         // platform's model (MainPlatform, which the Hide Platform toggle hides), a ledge at y -8 under it where the
         // viewer parks the helper, and the two fighters' spawn points.
         static GameAgent StagePrefab(GameObject holder)
@@ -78,6 +78,7 @@ namespace Host
             agent.GameUniqueIdentifier = StageId;
             var stage = go.AddComponent<GameAgentStage>();
             MenuScene.Set(stage, "stageSources", new MonoStageSource[] { floor, ledge });
+            MenuScene.Set(stage, "edges", MatchData.Ledges(go, -17f, 17f));
             stage.SpawnPoints = new[]
             {
                 new GameStage.StageSpawn { spawnType = GameStage.SpawnPointType.Single, index = 0, spawns = new[] { MatchData.Child(go, "spawn0", new Vector3(-3f, 0.5f, 0f)).transform } },
@@ -109,7 +110,8 @@ namespace Host
         // The fighter's moves in the viewer, each with the state it is listed in and its input by frame (the last
         // entry's frame is the move's length): from idle a still frame, the jab, a turn, the jump, the grab (pressed
         // once a fighter that the viewer moved has landed again), the guard, the strong, the special and the winner pose; the throw from the
-        // hold; and the techs (defend while launched) that the viewer plays by itself.
+        // hold; the escape (jump) from being held; from the ledge, getting up (up) and letting go (down); getting up
+        // (up) when down; and the techs (defend while launched) that the viewer plays by itself.
         static MVMovesetData Moves()
         {
             var moves = ScriptableObject.CreateInstance<MVMovesetData>();
@@ -125,6 +127,10 @@ namespace Host
                 Move("strong", "idle", In(0, strong: true), In(2), In(30)),
                 Move("special", "idle", In(0, special: true), In(2), In(30)),
                 Move("throw", GameAgentStateMachine.GrabbingMoveId, In(0, attack: true), In(2), In(24)),
+                Move("escape", GameAgentStateMachine.GrabbedMoveId, In(0, jump: true), In(12), In(20)),
+                Move("get up", GameAgentStateMachine.GrabEdgeMoveID, In(0, dir: 8), In(2), In(45)),
+                Move("let go", GameAgentStateMachine.GrabEdgeMoveID, In(0, dir: 2), In(2), In(30)),
+                Move("get up", "down", In(0, dir: 8), In(2), In(24)),
                 new MVMovesetData.Move { name = "winner", fromState = "idle", specialState = GameAgentStateMachine.WinnerId },
                 Move("int tech", GameAgentStateMachine.FlyMoveID, In(0, defend: true), In(2), In(20)),
                 Move("int tech forward", GameAgentStateMachine.FlyMoveID, In(0, dir: 6, defend: true), In(2), In(20)),

@@ -284,7 +284,11 @@ namespace Melvorio
 		{
 			Vector2 start = MovementState.worldPos;
 			framesSinceTeleport += 1;
-			if (liveconfig.disableMovement)
+			// An agent on a ledge hangs where the stage put it; asking for its ledge each frame keeps the hold.
+			bool hanging = context.stage.TryGetCurrentEdge(agent.addedToContextOrder, out _, out _);
+			if (hanging)
+				moveVel = Vector2.zero;
+			if (liveconfig.disableMovement || hanging)
 			{
 				lastFrameMovement = Vector2.zero;
 				forcedMovement = Vector2.zero;

@@ -80,6 +80,46 @@ namespace Game.Tests
             Assert.Equal(ui.cancelButton.gameObject, EventSystem.current.currentSelectedGameObject);
             Press(KeyCode.Space);
             Assert.Equal("idle", machine.GetStateName(machine.CurrentStateId));
+
+            // Below Cancel, the mode dropdown: Edge hangs the fighter from the ledge that it faces, its ledge moves
+            // listed; Play (up twice) plays the first, the get up, which climbs onto the stage, and the viewer stands
+            // the fighter in the middle again.
+            fighter.TryGetMovement(out var move);
+            Func<string> state = () => machine.GetStateName(machine.CurrentStateId);
+            Action<int> mode = n =>
+            {
+                Press(KeyCode.Return);
+                for (int i = 0; i < n; i++)
+                    Press(KeyCode.DownArrow);
+                Press(KeyCode.Return);
+            };
+            Action playFirst = () =>
+            {
+                Press(KeyCode.UpArrow);
+                Press(KeyCode.UpArrow);
+                Assert.Equal(ui.playButton.gameObject, EventSystem.current.currentSelectedGameObject);
+                Press(KeyCode.Space);
+            };
+            Press(KeyCode.DownArrow);
+            Assert.Equal(ui.DropdownMode.gameObject, EventSystem.current.currentSelectedGameObject);
+            mode(1);
+            RunUntil(() => state() == GameAgentStateMachine.GrabEdgeMoveID && ui.DropdownAnimation.options.Count > 0);
+            Assert.Equal(new[] { "get up", "let go" }, ui.DropdownAnimation.options.Select(o => o.text));
+            Assert.True(Math.Abs(fighter.GetPosition().x) > 17f && fighter.GetPosition().y < 0f);
+            playFirst();
+            RunUntil(() => state() == "idle" && move.MovementState.grounded);
+            Assert.True(Math.Abs(fighter.GetPosition().x) < 17f && fighter.GetPosition().y == 0f);
+            RunUntil(() => fighter.GetPosition() == Vector3.zero && ui.playButton.interactable);
+
+            // Down knocks the fighter down from above the middle: down, with the get up listed, which gets it up.
+            Press(KeyCode.DownArrow);
+            Press(KeyCode.DownArrow);
+            mode(2);
+            RunUntil(() => state() == "down" && ui.DropdownAnimation.options.Count > 0);
+            Assert.Equal(new[] { "get up" }, ui.DropdownAnimation.options.Select(o => o.text));
+            playFirst();
+            RunUntil(() => state() == "getup");
+            RunUntil(() => state() == "idle" && ui.playButton.interactable);
             LetGoOfTheMatchScenes();
         }
 
