@@ -130,8 +130,7 @@ namespace Host
                 // The climb: up over the ledge and forward onto the floor.
                 ("getoff-edge", Move((0, NoControl()),
                     (0, new SAJump { jumpid = "getoff-edge", jump = new HoldJump { height = Fs(2.5f), autoHoldFrames = Fs(8f), yVelMaxOnRelease = Fs(20f) } }),
-                    (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, new FSFunc { func = FSFunc.Func.Multiply, a = Fs(6f),
-                        b = Fs(new FSMovement { attr = FSMovement.Attributes.direction }) })),
+                    (0, Set(new FSMovement { attr = FSMovement.Attributes.vel_X }, 6f)),
                     (0, new SAOnLand { action = Go("idle") }), (40, Go("fall")))),
                 // Let go: falls, not reaching for the ledge it left until it is past it.
                 ("letgo-edge", Move((0, Open(AirMoves)), (4, Open(AirMovesAndJumps)), (0, new SAOnLand { action = Go("idle") }), (20, Go("fall")))),

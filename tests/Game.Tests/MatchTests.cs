@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Melvorio;
 using UnityEngine;
 using Xunit;
@@ -468,12 +469,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ALaunchedFighterThatPressesDefendAsItLandsTechsAndOneThatDoesntOrTooEarlyLandsLaunched()
+        public void ALaunchedFighterThatPressesDefendAsItLandsTechsAndOneThatDoesntOrTooEarlyIsDown()
         {
             Assert.Equal("tech", LandAfterAThrow(3));
-            Assert.Equal(GameAgentStateMachine.FlyMoveID, LandAfterAThrow(-1));
+            Assert.Equal("down", LandAfterAThrow(-1));
             // Pressed too early, the window has closed by the landing.
-            Assert.Equal(GameAgentStateMachine.FlyMoveID, LandAfterAThrow(24));
+            Assert.Equal("down", LandAfterAThrow(24));
 
             // A level 9 CPU knows it is launched and presses Defend as it lands.
             var game = Thrown(ComputerController.GetCPUCtrl(1, 9), out var cpu, 9);
@@ -481,6 +482,105 @@ namespace Game.Tests
             for (int i = 0; i < 60 && !move.MovementState.grounded; i++)
                 Run(game, 1);
             Assert.Equal("tech", State(cpu));
+        }
+
+        /// <summary>
+        /// A match where fighter 0's strong launches fighter 1, which stands beside it; returns as
+        /// the launch begins.
+        /// </summary>
+        static GameInstance Struck(ComputerController targetPad, out GameAgent target)
+        {
+            var game = NewGame();
+            AddStage(game);
+            var pad = new ComputerController(0);
+            AddFighter(game, 0, new Vector2(-3f, 0f), pad);
+            target = AddFighter(game, 1, new Vector2(-1.8f, 0f), targetPad);
+            Run(game, 2);
+            pad.Set(new ComputerController.State { Strong = true });
+            for (int i = 0; i < 20 && State(target) != GameAgentStateMachine.FlyMoveID; i++)
+                Run(game, 1);
+            pad.Set(new ComputerController.State());
+            Assert.Equal(GameAgentStateMachine.FlyMoveID, State(target));
+            return game;
+        }
+
+        /// <summary>
+        /// The states that a fighter launched by a strong goes through until it stands (or 300
+        /// frames), its pad pressing the given state from the given frame after the launch.
+        /// </summary>
+        static List<string> AfterAStrong(int pressAt = -1, ComputerController.State press = default)
+        {
+            var pad = new ComputerController(1);
+            var game = Struck(pad, out var target);
+            var states = new List<string> { State(target) };
+            for (int i = 0; i < 300 && State(target) != "idle"; i++)
+            {
+                if (i == pressAt)
+                    pad.Set(press);
+                if (i == pressAt + 2)
+                    pad.Set(new ComputerController.State());
+                Run(game, 1);
+                if (states[states.Count - 1] != State(target))
+                    states.Add(State(target));
+            }
+            return states;
+        }
+
+        [Fact]
+        public void AFighterLaunchedByAStrongTumblesAfterItsStunLandsDownAndGetsUpOrTechsWithDefend()
+        {
+            var states = AfterAStrong();
+            Assert.Equal(new[] { GameAgentStateMachine.FlyMoveID, "tumble", "down", "getup", "idle" }, states);
+            var pad = new ComputerController(1);
+            var game = Struck(pad, out var target);
+            int down = 0;
+            for (; State(target) != "down"; down++)
+                Run(game, 1);
+            // Down, it gets up by itself after a while, or at once when up is pressed.
+            Run(game, 20);
+            Assert.Equal("down", State(target));
+            Press(game, pad, new ComputerController.State { Joystick = Vector2.up }, 2);
+            Assert.Equal("getup", State(target));
+            // Defend pressed just before the tumble lands techs.
+            Assert.Equal(new[] { GameAgentStateMachine.FlyMoveID, "tumble", "tech", "idle" }, AfterAStrong(down - 3, new ComputerController.State { Defend = true }));
+        }
+
+        [Fact]
+        public void AFighterTumblingPastALedgeHangsFromItUntilItClimbsOnOrLetsGo()
+        {
+            foreach (var climb in new[] { true, false })
+            {
+                var game = NewGame();
+                AddStage(game);
+                var pad = new ComputerController(0);
+                var fighter = AddFighter(game, 0, new Vector2(11f, 3f), pad);
+                fighter.TryGetStateMachine(out var sm);
+                sm.CancelToState(sm.GetStateId("tumble"));
+                for (int i = 0; i < 60 && State(fighter) != GameAgentStateMachine.GrabEdgeMoveID; i++)
+                    Run(game, 1);
+                Assert.Equal(GameAgentStateMachine.GrabEdgeMoveID, State(fighter));
+                // It hangs with its hand on the ledge at the floor's right end, facing the stage, as long as it holds.
+                Vector3 hang = fighter.GetPosition();
+                Run(game, 60);
+                Assert.Equal(GameAgentStateMachine.GrabEdgeMoveID, State(fighter));
+                Assert.Equal(hang, fighter.GetPosition());
+                Assert.True(hang.x > 10f && hang.y < 0f && fighter.ForwardDir < 0f);
+
+                Press(game, pad, new ComputerController.State { Joystick = climb ? Vector2.up : Vector2.down }, 2);
+                Run(game, 60);
+                if (climb)
+                {
+                    Assert.Equal("idle", State(fighter));
+                    Assert.True(fighter.GetPosition().x < 10f);
+                    Assert.Equal(0f, fighter.GetPosition().y, 3);
+                }
+                else
+                {
+                    // Let go, it falls past the ledge without taking it again.
+                    Assert.Equal("fall", State(fighter));
+                    Assert.True(fighter.GetPosition().y < -3f);
+                }
+            }
         }
 
         /// <summary>
