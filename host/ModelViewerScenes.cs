@@ -110,8 +110,8 @@ namespace Host
         // The fighter's moves in the viewer, each with the state it is listed in and its input by frame (the last
         // entry's frame is the move's length): from idle a still frame, the jab, a turn, the jump, the grab (pressed
         // once a fighter that the viewer moved has landed again), the guard, the strong, the special and the winner pose; the throw from the
-        // hold; the escape (jump) from being held; from the ledge, getting up (up) and letting go (down); getting up
-        // (up) when down; and the techs (defend while launched) that the viewer plays by itself.
+        // hold; the escape (jump) from being held; getting up (up) from the ledge (letting go
+        // isn't listed: the viewer's stage has nothing below to land on) and when down; and the techs (defend while launched) that the viewer plays by itself.
         static MVMovesetData Moves()
         {
             var moves = ScriptableObject.CreateInstance<MVMovesetData>();
@@ -127,9 +127,8 @@ namespace Host
                 Move("strong", "idle", In(0, strong: true), In(2), In(30)),
                 Move("special", "idle", In(0, special: true), In(2), In(30)),
                 Move("throw", GameAgentStateMachine.GrabbingMoveId, In(0, attack: true), In(2), In(24)),
-                Move("escape", GameAgentStateMachine.GrabbedMoveId, In(0, jump: true), In(12), In(20)),
+                Move("escape", GameAgentStateMachine.GrabbedMoveId, In(0, jump: true), In(2), In(20)),
                 Move("get up", GameAgentStateMachine.GrabEdgeMoveID, In(0, dir: 8), In(2), In(45)),
-                Move("let go", GameAgentStateMachine.GrabEdgeMoveID, In(0, dir: 2), In(2), In(30)),
                 Move("get up", "down", In(0, dir: 8), In(2), In(24)),
                 new MVMovesetData.Move { name = "winner", fromState = "idle", specialState = GameAgentStateMachine.WinnerId },
                 Move("int tech", GameAgentStateMachine.FlyMoveID, In(0, defend: true), In(2), In(20)),

@@ -82,7 +82,7 @@ namespace Game.Tests
             Assert.Equal("idle", machine.GetStateName(machine.CurrentStateId));
 
             // Below Cancel, the mode dropdown: Edge hangs the fighter from the ledge that it faces, its ledge moves
-            // listed; Play (up twice) plays the first, the get up, which climbs onto the stage, and the viewer stands
+            // listed; Play (up twice) plays it, the get up, which climbs onto the stage, and the viewer stands
             // the fighter in the middle again.
             fighter.TryGetMovement(out var move);
             Func<string> state = () => machine.GetStateName(machine.CurrentStateId);
@@ -104,7 +104,7 @@ namespace Game.Tests
             Assert.Equal(ui.DropdownMode.gameObject, EventSystem.current.currentSelectedGameObject);
             mode(1);
             RunUntil(() => state() == GameAgentStateMachine.GrabEdgeMoveID && ui.DropdownAnimation.options.Count > 0);
-            Assert.Equal(new[] { "get up", "let go" }, ui.DropdownAnimation.options.Select(o => o.text));
+            Assert.Equal(new[] { "get up" }, ui.DropdownAnimation.options.Select(o => o.text));
             Assert.True(Math.Abs(fighter.GetPosition().x) > 17f && fighter.GetPosition().y < 0f);
             playFirst();
             RunUntil(() => state() == "idle" && move.MovementState.grounded);
