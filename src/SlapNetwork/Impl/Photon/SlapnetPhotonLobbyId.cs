@@ -8,7 +8,7 @@ using Quatevik.Async;
 namespace SlapNetwork.Impl.Photon {
     /// <summary>
     /// A Photon room by name. Its full data comes from the room itself while it is the current room,
-    /// else from the last lobby listing of it, which names no owner or members.
+    /// else from the last lobby listing of it, which counts its members (unknown, null) and names no owner.
     /// </summary>
     public class SlapnetPhotonLobbyId : ILobbyId {
         private Network network;
@@ -37,6 +37,8 @@ namespace SlapNetwork.Impl.Photon {
                 foreach (var ply in room.Players.Values) {
                     data.members.Add(network.GetUserForId(ply.UserId));
                 }
+            } else {
+                data.members.AddRange(new IUser[info.PlayerCount]);
             }
             data.maxMembers = info.MaxPlayers;
             foreach (DictionaryEntry entry in info.CustomProperties) {
