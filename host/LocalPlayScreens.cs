@@ -607,7 +607,10 @@ namespace Host
             Set(playerInformation, "rankingAnim", (RectTransform)Part(playerInformation.gameObject, "Ranking").transform);
             Set(ui, "_playerInformation", playerInformation);
             Set(ui, "_onlineNavBar", Part(go, "OnlineNavBar"));
-            Set(ui, "_onlineLobbiesPrompt", Part(go, "OnlineLobbiesPrompt"));
+            // The prompt's text names where the online view's results go back to.
+            var lobbiesPrompt = Part(go, "OnlineLobbiesPrompt");
+            LocalTmp(lobbiesPrompt, "Text");
+            Set(ui, "_onlineLobbiesPrompt", lobbiesPrompt);
             Set(ui, "_onlineManagePlayer", Part(go, "OnlineManagePlayer"));
             var audio = go.AddComponent<ResultsAudioManager>();
             audio.musicChanger = Add<MusicChanger>(screen, go);
