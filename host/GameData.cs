@@ -57,8 +57,13 @@ namespace Host
                 Player.RegisterResource("Music/" + id, track);
                 return new MusicMetaData.MusicItem { id = id, locName = id, originalName = id, resLocation = "Music/" + id };
             });
-            // The local rankings' scores, at their defaults.
-            Player.RegisterResource("Ranking/LocalRankingData", ScriptableObject.CreateInstance<LocalRankingSystemData>());
+            // The local rankings' data as the inspector holds it: the match's stage is the one legal stage of a
+            // competitive lobby; the rules and scores at their defaults.
+            var ranking = ScriptableObject.CreateInstance<LocalRankingSystemData>();
+            var rankingData = OnlineRankingSystem.SystemData.Default;
+            rankingData.legalStages = new[] { MatchData.Meta.stageMetas[0] };
+            MenuScene.Set(ranking, "_data", rankingData);
+            Player.RegisterResource("Ranking/LocalRankingData", ranking);
         }
 
         // A shop item of this name, unlocked by the key of the same name.
