@@ -224,6 +224,38 @@ namespace Game.Tests
             Until(() => browser.GetComponentsInChildren<OnlineLobbyListItem>().Length == 1);
             Assert.Equal(("online_lobbies_player_name_lobby " + found.Single().Title, "online_lobbies_players_format 1 12"),
                 (Text(browser, "Title"), Text(browser, "Players")));
+
+            // Another process's lobby, known to the browser from the lobby listing alone, shows its players: its owner,
+            // then two once another player joins it.
+            var listed = new ExitGames.Client.Photon.Hashtable();
+            foreach (System.Collections.DictionaryEntry entry in PhotonNetwork.CurrentRoom.CustomProperties)
+            {
+                if (!((string)entry.Key).StartsWith("/u/"))
+                {
+                    listed[entry.Key] = entry.Value;
+                }
+            }
+            var owner = new OnlinePlayTests.Rival("rival-lobby", listed);
+            OnlinePlayTests.Rival guest = null;
+            try
+            {
+                Until(() => RowsPlayers(browser) == "1 12, 1 12");
+                guest = new OnlinePlayTests.Rival("rival-lobby");
+                Until(() => RowsPlayers(browser) == "1 12, 2 12");
+            }
+            finally
+            {
+                owner.link.Close();
+                guest?.link.Close();
+            }
+        }
+
+        // The player counts of the browser's rows, in order.
+        static string RowsPlayers(MenuScreen browser)
+        {
+            return string.Join(", ", browser.GetComponentsInChildren<OnlineLobbyListItem>()
+                .Select(row => row.GetComponentsInChildren<TMP_Text>().First(t => t.name == "Players").text.Replace("online_lobbies_players_format ", ""))
+                .OrderBy(t => t));
         }
 
         // Quick play starts a lobby and a match in it; the player picks a character and a stage, then waits for the

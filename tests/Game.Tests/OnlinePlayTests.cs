@@ -70,7 +70,8 @@ namespace Game.Tests
         }
 
         // The test's second player: another client of the room server, which joins the local player's room with its
-        // name in its properties; what the server sends it is kept, its actor number first.
+        // name in its properties, or the named room, or opens a room of its own in the game's lobby with these listed
+        // properties; what the server sends it is kept, its actor number first.
         internal class Rival
         {
             public readonly RoomLink link;
@@ -79,15 +80,28 @@ namespace Game.Tests
             public readonly object[] joined;
             public readonly int actor;
 
-            public Rival()
+            public Rival(string room = null, ExitGames.Client.Photon.Hashtable listed = null)
             {
                 var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
                 link = RoomLink.Connect(settings.Server, settings.Port, m => heard.Enqueue(m));
                 link.Send("hello", settings.AppIdRealtime, settings.AppVersion, id);
-                link.Send("join", PhotonNetwork.CurrentRoom.Name, new ExitGames.Client.Photon.Hashtable { [SlapnetPhotonUser.NameKey] = "Rival" });
+                var name = new ExitGames.Client.Photon.Hashtable { [SlapnetPhotonUser.NameKey] = "Rival" };
+                if (listed == null)
+                {
+                    link.Send("join", room ?? PhotonNetwork.CurrentRoom.Name, name);
+                }
+                else
+                {
+                    link.Send("lobby", SlapNet.GetPlatform().PlatformName);
+                    link.Send("create", room, 12, true, new List<object>(listed.Keys).ConvertAll(key => (string)key).ToArray(), name);
+                    link.Send("roomprops", listed);
+                }
                 joined = Heard("joined");
                 actor = (int)joined[3];
-                PumpUntil(() => PhotonNetwork.CurrentRoom.Players.ContainsKey(actor));
+                if (room == null)
+                {
+                    PumpUntil(() => PhotonNetwork.CurrentRoom.Players.ContainsKey(actor));
+                }
             }
 
             public object[] Heard(string what)
