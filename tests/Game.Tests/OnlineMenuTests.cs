@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Melvorio;
 using Photon.Pun;
 using TMPro;
@@ -264,16 +268,23 @@ namespace Game.Tests
         public void QuickPlayWaitsForTheMatchAndIsCancelledBackToTheOnlineMenu()
         {
             Start();
+            string version = OwnRoomServer();
+            try
+            {
+                QuickPlayWaitsAndPlaysWithAnotherProcess();
+            }
+            finally
+            {
+                PhotonNetwork.PhotonServerSettings.AppSettings.AppVersion = version;
+            }
+        }
+
+        void QuickPlayWaitsAndPlaysWithAnotherProcess()
+        {
             Focus(Online(), "QuickPlay");
             Press(KeyCode.Space);
             Present("charselect");
-            InputFeed.SetKey(KeyCode.UpArrow, true);
-            Until(() => UnityEngine.Object.FindObjectsOfType<CursorMovement>().Any(c => c.cursorActive && c.transform.localPosition.y >= 150f));
-            InputFeed.SetKey(KeyCode.UpArrow, false);
-            Press(KeyCode.Space);
-            Press(KeyCode.Return);
-            Present("stageselect");
-            Press(KeyCode.Space);
+            PickFighterAndStage();
             var wait = Present("onlinematchwait");
             var match = Lobby.LocalUser.Match;
             Assert.Equal(1, match.NumUsers);
@@ -281,14 +292,115 @@ namespace Game.Tests
             Assert.Same(wait, sys.GetPresentScreen());
             Assert.Null(match.RealMatch);
             Press(KeyCode.Space);
-            Shown("onlinemenu");
+            var online = Shown("onlinemenu");
             Assert.True(match.IsClosed);
+
+            // Searched again, now with another process's player, whose quick play starts once this one's lobby is up
+            // and joins it: the match is played to both results screens.
+            Focus(online, "QuickPlay");
+            Press(KeyCode.Space);
+            Present("charselect");
+            var other = OtherPlayer(true);
+            PickFighterAndStage();
+            PlayToResults(other);
+        }
+
+        // A room server of the test's own, on a free port of this machine, and the application version of a host started
+        // without settings, so that another process's player (OtherPlayer) meets this one there, and no other run does;
+        // the test's version is returned, to be set back.
+        static string OwnRoomServer()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Assert.NotNull(RoomServer.Start(new IPEndPoint(IPAddress.Loopback, port)));
+            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
+            settings.Port = port;
+            string version = settings.AppVersion;
+            settings.AppVersion = "";
+            return version;
+        }
+
+        // Up held until the cursor is on the fighter's tile, Yes on it, Start; Yes on the stage select's first tile.
+        static void PickFighterAndStage()
+        {
+            InputFeed.SetKey(KeyCode.UpArrow, true);
+            Until(() => UnityEngine.Object.FindObjectsOfType<CursorMovement>().Any(c => c.cursorActive && c.transform.localPosition.y >= 150f));
+            InputFeed.SetKey(KeyCode.UpArrow, false);
+            Press(KeyCode.Space);
+            Press(KeyCode.Return);
+            Present("stageselect");
+            Press(KeyCode.Space);
+        }
+
+        // Another process's player: the host, on its own data folder, this process's room server and its key script,
+        // which after the start goes to the online menu (Down, Yes), to quick play (Down) or competitive, searches
+        // (Yes), picks the fighter and the stage as PickFighterAndStage does, then holds Left, so that its fighter walks
+        // off the stage until its stocks are gone; it quits after 2100 frames. Its error output is kept.
+        static (Process process, StringBuilder errors) OtherPlayer(bool quickPlay)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "online-other-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string keys = Path.Combine(dir, "keys");
+            var presses = new List<string> { "80 DownArrow", "90 Space", quickPlay ? "150 DownArrow" : null, "160 Space", "310 Space", "325 Return", "345 Space" };
+            var script = MenuKeys.StartScript.Concat(presses.Where(p => p != null).SelectMany(p =>
+            {
+                var f = p.Split(' ');
+                return new[] { p + " down", (int.Parse(f[0]) + 1) + " " + f[1] + " up" };
+            }));
+            File.WriteAllLines(keys, script.Concat(new[] { "280 UpArrow down", "297 UpArrow up", "450 LeftArrow down" }));
+            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--frames", "2100", "--data", Path.Combine(dir, "data"),
+                "--keys", keys, "photon-server", settings.Server + ":" + settings.Port })
+            {
+                info.ArgumentList.Add(arg);
+            }
+            var errors = new StringBuilder();
+            var process = Process.Start(info);
+            process.OutputDataReceived += (sender, e) => { };
+            process.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return (process, errors);
+        }
+
+        // The match runs on the OnlineGameRunner up to the results screen, whose placing panels show the winner first
+        // and the other second; the other process ends by itself, having thrown nothing.
+        void PlayToResults((Process process, StringBuilder errors) other)
+        {
+            using (other.process)
+            {
+                OnlinePlayTests.PumpUntil(() => sys.sharedState.runner is OnlineGameRunner runner && runner.SpawnedGame != null, 60);
+                MenuScreen results = null;
+                OnlinePlayTests.PumpUntil(() => (results = sys.GetPresentScreen()) != null && results.name.StartsWith("resultscreen(")
+                    && results.CurrentState == MenuScreen.State.Present, 60);
+                Frames(30);
+                Assert.Equal(new[] { "1", "2" }, results.GetComponentsInChildren<TMP_Text>().Where(t => t.name == "placementText" && t.gameObject.activeInHierarchy).Select(t => t.text));
+                Assert.True(other.process.WaitForExit(60000));
+                other.process.WaitForExit();
+                Assert.DoesNotContain("Exception", other.errors.ToString());
+            }
         }
 
         [Fact]
         public void CompetitiveSearchWaitsAndIsCancelledBackToTheOnlineMenu()
         {
             Start();
+            string version = OwnRoomServer();
+            try
+            {
+                CompetitiveWaitsAndPlaysWithAnotherProcess();
+            }
+            finally
+            {
+                PhotonNetwork.PhotonServerSettings.AppSettings.AppVersion = version;
+            }
+        }
+
+        void CompetitiveWaitsAndPlaysWithAnotherProcess()
+        {
             Focus(Online(), "Competitive");
             Press(KeyCode.Space);
             var wait = Present("onlinewait");
@@ -296,8 +408,25 @@ namespace Game.Tests
             Frames(60);
             Assert.Same(wait, sys.GetPresentScreen());
             Press(KeyCode.Space);
-            Shown("onlinemenu");
+            var online = Shown("onlinemenu");
             Until(() => PhotonNetwork.CurrentRoom == null);
+
+            // Searched again, now with another process's player searching after this one's lobby is up: the two are
+            // paired, the stage select offers the legal stage, whose Yes starts the match; the winner's score rises.
+            long before = 0;
+            OnlineMenuContent.GetData(sys.sharedState).GetRankings().Then(r => before = r.OwnScore);
+            Until(() => before > 0);
+            Focus(online, "Competitive");
+            Press(KeyCode.Space);
+            Present("onlinewait");
+            var other = OtherPlayer(false);
+            OnlinePlayTests.PumpUntil(() => sys.GetPresentScreen() is { } screen && screen.name.StartsWith("charselect(") && screen.CurrentState == MenuScreen.State.Present, 60);
+            Assert.True(Lobby.IsCompetitive);
+            PickFighterAndStage();
+            PlayToResults(other);
+            long after = 0;
+            OnlineMenuContent.GetData(sys.sharedState).GetRankings().Then(r => after = r.OwnScore);
+            Until(() => after > before);
         }
 
         // On the regions screen Down goes from "any" to the service's region, and Yes saves it: the online menu connects
