@@ -254,7 +254,7 @@ namespace Game.Tests
             }
         }
 
-        // The player counts of the browser's rows, in order.
+        // The player counts of the browser's rows, sorted.
         static string RowsPlayers(MenuScreen browser)
         {
             return string.Join(", ", browser.GetComponentsInChildren<OnlineLobbyListItem>()
