@@ -268,14 +268,16 @@ namespace Game.Tests
         public void QuickPlayWaitsForTheMatchAndIsCancelledBackToTheOnlineMenu()
         {
             Start();
-            string version = OwnRoomServer();
+            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
+            (string version, int port) = (settings.AppVersion, settings.Port);
+            OwnRoomServer();
             try
             {
                 QuickPlayWaitsAndPlaysWithAnotherProcess();
             }
             finally
             {
-                PhotonNetwork.PhotonServerSettings.AppSettings.AppVersion = version;
+                (settings.AppVersion, settings.Port) = (version, port);
             }
         }
 
@@ -307,8 +309,8 @@ namespace Game.Tests
 
         // A room server of the test's own, on a free port of this machine, and the application version of a host started
         // without settings, so that another process's player (OtherPlayer) meets this one there, and no other run does;
-        // the test's version is returned, to be set back.
-        static string OwnRoomServer()
+        // the test sets the server and version back.
+        static void OwnRoomServer()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -317,9 +319,7 @@ namespace Game.Tests
             Assert.NotNull(RoomServer.Start(new IPEndPoint(IPAddress.Loopback, port)));
             var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
             settings.Port = port;
-            string version = settings.AppVersion;
             settings.AppVersion = "";
-            return version;
         }
 
         // Up held until the cursor is on the fighter's tile, Yes on it, Start; Yes on the stage select's first tile.
@@ -388,14 +388,16 @@ namespace Game.Tests
         public void CompetitiveSearchWaitsAndIsCancelledBackToTheOnlineMenu()
         {
             Start();
-            string version = OwnRoomServer();
+            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
+            (string version, int port) = (settings.AppVersion, settings.Port);
+            OwnRoomServer();
             try
             {
                 CompetitiveWaitsAndPlaysWithAnotherProcess();
             }
             finally
             {
-                PhotonNetwork.PhotonServerSettings.AppSettings.AppVersion = version;
+                (settings.AppVersion, settings.Port) = (version, port);
             }
         }
 
