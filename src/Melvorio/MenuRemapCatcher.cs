@@ -16,7 +16,8 @@ namespace Melvorio
         public void Setup(GameController ctrl, Action<string> onPress)
         {
             this.currCtrl = ctrl;
-            this.prevRealBtn = null;
+            // A button already held here, such as the one that opened the window, is not a new press.
+            this.prevRealBtn = ctrl.GetFirstRealButton();
             this.onPress = onPress;
         }
 

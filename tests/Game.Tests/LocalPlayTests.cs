@@ -214,7 +214,11 @@ namespace Game.Tests
             try
             {
                 PlayerSlotContainer slot = ToCharacterSelect().PlayerSlots[0];
-                // C opens the controls of the player's slot on its first row, Attack: G is bound to it, Done saves.
+                // C, held a few frames as a player holds it, opens the controls of the player's slot on its first row,
+                // Attack: G is bound to it, Done saves.
+                InputFeed.SetKey(KeyCode.C, true);
+                Frame();
+                Frame();
                 Press(KeyCode.C);
                 Assert.True(slot.bindingsWindow.Opened);
                 Assert.Equal(new[] { "attack", "strong", "special", "jump", "defend", "grabmacro", "fun", "taunt" }.Select(a => "action_" + a),
@@ -224,6 +228,8 @@ namespace Game.Tests
                 Press(KeyCode.Space);
                 Assert.False(slot.bindingsWindow.Opened);
                 Assert.Contains("\"G\":\"Attack\"", Filesystem.Current.ReadFileText("controls.json"));
+                // The C that opened the window was held before the rows listened: it stays on Defend alone.
+                Assert.Equal(new[] { GIA.Defend }, keyboard.Bindings.Where(b => b.slotName == "C").Select(b => b.action));
 
                 // A restart: a new keyboard with the default keys, the saves and the controls read again.
                 keyboard.AssignDefaults();
