@@ -327,6 +327,11 @@ namespace Game.Tests
                 Assert.Equal(0f, ball.Agent.GetPosition().x, 2);
                 Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
                 Assert.Equal(1, m.events.ended.FullResults.players.Single(p => p.team == 0 && p.active).place);
+                // While the match slows to its end the ball scores no more: the results' goals are the final score.
+                for (int i = 0; i < 120; i++)
+                    Frame();
+                Assert.Equal((1, 0), (game.sports.leftHandScore, game.sports.rightHandScore));
+                Assert.Equal(1, m.events.ended.FullResults.stats[0].sportsScored);
             }));
             Assert.Empty(errors);
         }
