@@ -87,11 +87,13 @@ namespace Melvorio
 		}
 
 		/// <summary>
-		/// Puts the ball at pos, at rest (the flight it was on ended), and clears the respawn request.
+		/// Puts the ball at pos, at rest (the flight it was on ended, and a holder lets go of it, else
+		/// its hold would pull the ball back over the goal line), and clears the respawn request.
 		/// </summary>
 		public void Spawn(Vector2 pos)
 		{
 			liveconfig.respawnBall = false;
+			context.grabindex.UnGrab(agent.addedToContextOrder);
 			GameAgentJumps jumps;
 			if (agent.TryGetJumps(out jumps))
 				jumps.StopAllJumps();

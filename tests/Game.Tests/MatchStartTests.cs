@@ -295,43 +295,56 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void InSportsTheBallKnockedIntoTheRightGoalScoresForTheLeftAndTheScoreLimitEndsTheMatch()
+        public void InSportsTheBallKnockedOrCarriedIntoTheRightGoalScoresForTheLeftAndTheScoreLimitEndsTheMatch()
         {
             var m = NewMatch();
             var mode = GameModeSetup.ModeConfig.Default;
             mode.mode = GameModeSetup.Mode.Sports;
             mode.sportsEndCondition = GameModeSports.EndCondition.Score;
-            mode.sportsScoreLimit = 1;
+            mode.sportsScoreLimit = 2;
             var errors = Errors(() => Play(m, mode, () =>
             {
                 GameInstance game = m.runner.SpawnedGame;
                 GameAgent fighter = m.runner.SpawnedMode.GetPlayerAgent(0);
                 GameAgentSports ball = game.GetComponentsInChildren<GameAgentSports>().Single(s => s.isBall);
                 RunUntil(() => ball.Agent.Grounded, 120);
-
-                // The ball on the floor before the right goal (x 9), the keyboard's fighter behind it: Z knocks it in.
                 ball.Agent.TryGetMovement(out var bm);
-                bm.TeleportTo(new Vector3(7.5f, 0.1f));
-                bm.EffectTeleport();
                 fighter.TryGetMovement(out var fm);
-                fm.TeleportTo(new Vector3(6.3f, 0.1f));
-                fm.EffectTeleport();
-                RunUntil(() => ball.Agent.Grounded && fighter.Grounded, 60);
-                Assert.Equal(0, game.sports.leftHandScore);
+                // The ball on the floor before the right goal (x 9), the keyboard's fighter behind it.
+                Action beforeTheGoal = () =>
+                {
+                    bm.TeleportTo(new Vector3(7.5f, 0.1f));
+                    bm.EffectTeleport();
+                    fm.TeleportTo(new Vector3(6.3f, 0.1f));
+                    fm.EffectTeleport();
+                    RunUntil(() => ball.Agent.Grounded && fighter.Grounded, 60);
+                };
+
+                // Z knocks it in; the ball is put back in the middle, at rest.
+                beforeTheGoal();
                 Press(KeyCode.Z);
                 RunUntil(() => game.sports.leftHandScore == 1, 60);
                 Assert.Equal(0, game.sports.rightHandScore);
-
-                // The ball is put back in the middle, at rest; at the limit, the match is over, won by the left-hand team.
-                RunUntil(() => m.events.ended != null, 120);
+                RunUntil(() => ball.Agent.Grounded, 120);
                 Assert.Equal(0f, ball.Agent.GetPosition().x, 2);
+
+                // Grabbed (Z with C), it is carried over the goal line by its holder, as a launch carries a fighter: the
+                // holder lets go of the ball put back. At the limit, the match is over, won by the left-hand team.
+                beforeTheGoal();
+                InputFeed.SetKey(KeyCode.C, true);
+                Press(KeyCode.Z);
+                InputFeed.SetKey(KeyCode.C, false);
+                Assert.True(game.grabindex.TryGetGrabbed(fighter.addedToContextOrder, out int held) && held == ball.Agent.addedToContextOrder);
+                fm.TeleportTo(new Vector3(9.6f, 3f));
+                fm.EffectTeleport();
+                RunUntil(() => m.events.ended != null, 240);
                 Assert.Equal(GameRunner.EndMode.Normal, m.events.ended.EndMode);
                 Assert.Equal(1, m.events.ended.FullResults.players.Single(p => p.team == 0 && p.active).place);
                 // While the match slows to its end the ball scores no more: the results' goals are the final score.
                 for (int i = 0; i < 120; i++)
                     Frame();
-                Assert.Equal((1, 0), (game.sports.leftHandScore, game.sports.rightHandScore));
-                Assert.Equal(1, m.events.ended.FullResults.stats[0].sportsScored);
+                Assert.Equal((2, 0), (game.sports.leftHandScore, game.sports.rightHandScore));
+                Assert.Equal(2, m.events.ended.FullResults.stats[0].sportsScored);
             }));
             Assert.Empty(errors);
         }
