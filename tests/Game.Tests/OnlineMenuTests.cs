@@ -268,17 +268,7 @@ namespace Game.Tests
         public void QuickPlayWaitsForTheMatchAndIsCancelledBackToTheOnlineMenu()
         {
             Start();
-            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
-            (string version, int port) = (settings.AppVersion, settings.Port);
-            OwnRoomServer();
-            try
-            {
-                QuickPlayWaitsAndPlaysWithAnotherProcess();
-            }
-            finally
-            {
-                (settings.AppVersion, settings.Port) = (version, port);
-            }
+            OnOwnRoomServer(QuickPlayWaitsAndPlaysWithAnotherProcess);
         }
 
         void QuickPlayWaitsAndPlaysWithAnotherProcess()
@@ -309,8 +299,8 @@ namespace Game.Tests
 
         // A room server of the test's own, on a free port of this machine, and the application version of a host started
         // without settings, so that another process's player (OtherPlayer) meets this one there, and no other run does;
-        // the test sets the server and version back.
-        static void OwnRoomServer()
+        // the test's part runs there, and the server and version are set back after it.
+        static void OnOwnRoomServer(Action part)
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -318,8 +308,16 @@ namespace Game.Tests
             free.Stop();
             Assert.NotNull(RoomServer.Start(new IPEndPoint(IPAddress.Loopback, port)));
             var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
-            settings.Port = port;
-            settings.AppVersion = "";
+            (string version, int shared) = (settings.AppVersion, settings.Port);
+            (settings.AppVersion, settings.Port) = ("", port);
+            try
+            {
+                part();
+            }
+            finally
+            {
+                (settings.AppVersion, settings.Port) = (version, shared);
+            }
         }
 
         // Up held until the cursor is on the fighter's tile, Yes on it, Start; Yes on the stage select's first tile.
@@ -388,17 +386,7 @@ namespace Game.Tests
         public void CompetitiveSearchWaitsAndIsCancelledBackToTheOnlineMenu()
         {
             Start();
-            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
-            (string version, int port) = (settings.AppVersion, settings.Port);
-            OwnRoomServer();
-            try
-            {
-                CompetitiveWaitsAndPlaysWithAnotherProcess();
-            }
-            finally
-            {
-                (settings.AppVersion, settings.Port) = (version, port);
-            }
+            OnOwnRoomServer(CompetitiveWaitsAndPlaysWithAnotherProcess);
         }
 
         void CompetitiveWaitsAndPlaysWithAnotherProcess()
