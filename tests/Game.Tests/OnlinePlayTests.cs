@@ -14,9 +14,20 @@ using Xunit;
 
 namespace Game.Tests
 {
-    public class OnlinePlayTests
+    public class OnlinePlayTests : IDisposable
     {
         static IClient lastClient;
+
+        // Logs out the test's client, so that the next test, of this class or another, logs in anew.
+        public void Dispose()
+        {
+            if (lastClient != null)
+            {
+                lastClient.Disconnect();
+                lastClient = null;
+                PumpUntil(() => !PhotonNetwork.IsConnected);
+            }
+        }
 
         internal static void PumpUntil(Func<bool> done, double seconds = 15)
         {
@@ -43,18 +54,12 @@ namespace Game.Tests
             return result;
         }
 
-        // Logs in through SlapNet's default back end, after logging out a client an earlier test left; the room server
-        // is the one at the start's setting, this process's or another's.
+        // Logs in through SlapNet's default back end; the room server is the one at the start's setting, this process's or
+        // another's.
         static IClient Login()
         {
             UnityStandIn.Player.Reset();
             Host.Program.ServeRooms();
-            if (lastClient != null)
-            {
-                lastClient.Disconnect();
-                lastClient = null;
-                PumpUntil(() => !PhotonNetwork.IsConnected);
-            }
             return lastClient = Await(SlapNet.GetNetwork().Connect(SlapNet.GetPlatform(), new ConnectParams()));
         }
 
