@@ -148,11 +148,11 @@ namespace Host
             return c;
         }
 
-        // The fighter: bones (the hand holds what it grabs, and hangs from a ledge), movement (walks off ledges instead of
-        // stopping at them; reaches for a ledge up to 2 ahead and above, 1 behind and 0.5 below its middle, which a ledge at its feet,
-        // as it stands, is not),
-        // controls, the standard moves, grabs, jumps, skins, the CPU that drives it in a CPU slot, the custom calls of
-        // its air dash, tech and block, and the bank of what its special throws.
+        // The fighter: bones (the hand holds what it grabs, and hangs from a ledge), movement (walks off ledges instead
+        // of stopping at them; reaches for a ledge up to 2 ahead and above, 1 behind and 0.5 below its middle, which a
+        // ledge at its feet, as it stands, is not), controls, the standard moves, grabs, jumps, skins, the CPU that
+        // drives it in a CPU slot, the custom calls of its air dash, tech and block, and the bank of what its special
+        // throws.
         static GameAgent FighterPrefab(GameObject holder)
         {
             var go = Child(holder, CharId);
@@ -251,10 +251,10 @@ namespace Host
             return table;
         }
 
-        // The stage: a solid block whose top, x -10..10 at y 0, is the floor, with a ledge at each end; a platform at y 4 over x -2..2; spawn
-        // points (of the first player or team, and of the second) left on the floor and above the platform; the ground
-        // and platform as the CPU sees them; the sports goals, lines from under the floor to y 5 at x -9 (the left-hand
-        // team's) and x 9 (the right-hand team's), each scored through from the middle.
+        // The stage: a solid block whose top, x -10..10 at y 0, is the floor, with a ledge at each end; a platform at y
+        // 4 over x -2..2; spawn points (of the first player or team, and of the second) left on the floor and above the
+        // platform; the ground and platform as the CPU sees them; the sports goals, lines from under the floor to y 5
+        // at x -9 (the left-hand team's) and x 9 (the right-hand team's), each scored through from the middle.
         static GameAgent StagePrefab(GameObject holder)
         {
             var go = Child(holder, StageId);

@@ -109,9 +109,10 @@ namespace Host
 
         // The fighter's moves in the viewer, each with the state it is listed in and its input by frame (the last
         // entry's frame is the move's length): from idle a still frame, the jab, a turn, the jump, the grab (pressed
-        // once a fighter that the viewer moved has landed again), the guard, the strong, the special and the winner pose; the throw from the
-        // hold; the escape (jump) from being held; getting up (up) from the ledge (letting go
-        // isn't listed: the viewer's stage has nothing below to land on) and when down; and the techs (defend while launched) that the viewer plays by itself.
+        // once a fighter that the viewer moved has landed again), the guard, the strong, the special and the winner
+        // pose; the throw from the hold; the escape (jump) from being held; getting up (up) from the ledge (letting go
+        // isn't listed: the viewer's stage has nothing below to land on) and when down; and the techs (defend while
+        // launched) that the viewer plays by itself.
         static MVMovesetData Moves()
         {
             var moves = ScriptableObject.CreateInstance<MVMovesetData>();
