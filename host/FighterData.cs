@@ -39,16 +39,16 @@ namespace Host
             GameAgentStateMachine.DieBottomMoveID, GameAgentStateMachine.DieBoxMoveID,
         };
 
-        // The fighter: entrance → idle; idle walks (the movement reads the stick), turns to the stick, opens the
-        // attack, strong, special, jump and grab, refills the air jump and air dash, and shields while defend is
-        // held (BlockCC times the shield from the press); the attack's and the strong's hitboxes, the special that
-        // throws the projectile of the "special" bank, the jump that opens the air moves, the air jump and the air
-        // dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by itself), being held (jump
-        // escapes), hitstun and launch for the stun frames the combat wrote, then a tumble while still in the air
-        // (TechingCC opens the tech window, and landing with defend pressed in it techs, else the fighter is down and
-        // gets up; a CPU knows it is launched, to tech and DI), the ledge that idle and the air states reach for (the
-        // stage hands it over; up or forward climbs on, down or back lets go), and the KO states, which lose the
-        // stock, stop the fighter and ask the mode to respawn it.
+        // The fighter: entrance → idle; idle walks (the movement reads the stick), falls when it leaves the ground,
+        // turns to the stick, opens the attack, strong, special, jump and grab, refills the air jump and air dash, and
+        // shields while defend is held (BlockCC times the shield from the press); the attack's and the strong's
+        // hitboxes, the special that throws the projectile of the "special" bank, the jump that opens the air moves,
+        // the air jump and the air dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by
+        // itself), being held, then held in grabbedidle (jump escapes), hitstun and launch for the stun frames the
+        // combat wrote, then a tumble while still in the air (TechingCC opens the tech window, and landing with defend
+        // pressed in it techs, else the fighter is down and gets up; a CPU knows it is launched, to tech and DI), the
+        // ledge that idle and the air states reach for (the stage hands it over; up or forward climbs on, down or back
+        // lets go), and the KO states, which lose the stock, stop the fighter and ask the mode to respawn it.
         public static TextAsset FighterMoveset()
         {
             var states = new List<(string, AgentState)>
@@ -97,15 +97,20 @@ namespace Host
                     (0, Every(When(FSInput.CheckInput.defend, CheckThing.CheckWay.Less, Go("idle")))))),
                 ("Grab", Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, NoControl()), (2, new SASetHitboxCount { hitboxes = 1 }),
                     (2, Hitbox("grab", 1f, new Vector3(2.2f, 0f, 0f))), (8, new SAEndAttack()), (24, Go("idle")))),
+                // The hold throws by itself after 10 s, past the model viewer's wait of about 7 s in grabbedidle.
                 (GameAgentStateMachine.GrabbingMoveId, Move((0, new SAEndAttack()), (0, NoControl()),
-                    (10, Every(When(FSInput.CheckInput.attack, CheckThing.CheckWay.Larger, Go("throw")))), (180, Go("throw")))),
+                    (10, Every(When(FSInput.CheckInput.attack, CheckThing.CheckWay.Larger, Go("throw")))), (600, Go("throw")))),
                 ("throw", Move((0, NoControl()), (0, new SALaunchGrabbed { atkprop = "throw" }), (20, Go("idle")))),
                 (GameAgentStateMachine.GrabbedMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()), (0, NoControl()),
-                    (10, Every(When(FSInput.CheckInput.jump, CheckThing.CheckWay.Larger, Go("escape")))), (240, Go("escape")))),
+                    (10, Go("grabbedidle")))),
+                ("grabbedidle", Move((0, NoControl()), (0, Every(When(FSInput.CheckInput.jump, CheckThing.CheckWay.Larger, Go("escape")))), (660, Go("escape")))),
                 ("escape", Move((0, new SAGrabNotifyEscape()), (0, NoControl()), (1, Go("idle")))),
                 (GameAgentStateMachine.ReboundMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (15, Go("idle")))),
                 (GameAgentStateMachine.FlinchMoveID, Move((0, new SAEndAttack()), (0, NoControl()), (0, AfterStun(Go("idle"))))),
-                (GameAgentStateMachine.FlyMoveID, Knockdown((0, Knockback()), (0, AfterStun(Go("tumble"))))),
+                // A launch flies for 15 frames at least, so one without stun can still be teched.
+                (GameAgentStateMachine.FlyMoveID, Knockdown((0, Set(new FSData { id = GameRules.Keys.Stun },
+                    new FSFunc { func = FSFunc.Func.Max, a = Fs(new FSData { id = GameRules.Keys.Stun }), b = Fs(15f) })),
+                    (0, Knockback()), (0, AfterStun(Go("tumble"))))),
                 // After the stun, a fighter still in the air tumbles until it lands (one already on the ground stands).
                 ("tumble", Knockdown((0, GrabEdges()),
                     (0, new SATimedAction { fsc = Fs(new FSFunc { func = FSFunc.Func.Multiply, a = Fs(1000f), b = Fs(new FSFunc { func = FSFunc.Func.Subtract,

@@ -128,7 +128,7 @@ namespace Host
                 Move("strong", "idle", In(0, strong: true), In(2), In(30)),
                 Move("special", "idle", In(0, special: true), In(2), In(30)),
                 Move("throw", GameAgentStateMachine.GrabbingMoveId, In(0, attack: true), In(2), In(24)),
-                Move("escape", GameAgentStateMachine.GrabbedMoveId, In(0, jump: true), In(2), In(20)),
+                Move("escape", "grabbedidle", In(0, jump: true), In(2), In(20)),
                 Move("get up", GameAgentStateMachine.GrabEdgeMoveID, In(0, dir: 8), In(2), In(45)),
                 Move("get up", "down", In(0, dir: 8), In(2), In(24)),
                 new MVMovesetData.Move { name = "winner", fromState = "idle", specialState = GameAgentStateMachine.WinnerId },

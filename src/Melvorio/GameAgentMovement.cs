@@ -182,15 +182,21 @@ namespace Melvorio
 		}
 
 		/// <summary>
-		/// Puts the agent at pos in the air, with its quad rebuilt around it.
+		/// Puts the agent at pos in the air, with its quad rebuilt around it. One taken off its floor has left it, as
+		/// at an edge, so a state that falls when it leaves the ground (idle) falls.
 		/// </summary>
 		public void TeleportTo(Vector2 pos)
 		{
+			bool leftFloor = MovementState.grounded;
 			MovementState.SetNewParent(StageLine.Default);
+			// Put elsewhere, it lands on the floor it stood on as on any other.
+			MovementState.prevparent = StageLine.Default;
 			MovementState.atRatio = 0f;
 			MovementState.worldPos = pos;
 			SetQuad();
 			MovementState.prevQuad.CopyPts(MovementState.currentQuad);
+			if (leftFloor)
+				MovementCallback(GameStage.MovementEvent.LeftEdge);
 		}
 
 		/// <summary>

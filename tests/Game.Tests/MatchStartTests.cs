@@ -192,7 +192,7 @@ namespace Game.Tests
         {
             RunUntil(() => State(cpu) == "idle", 300);
             cpu.TryGetMovement(out var move);
-            move.TeleportTo(fighter.GetPosition() + new Vector3(2f, 0.2f));
+            move.TeleportTo(fighter.GetPosition() + new Vector3(2f, 0f));
             move.EffectTeleport();
             RunUntil(() => move.MovementState.grounded, 60);
         }

@@ -120,6 +120,33 @@ namespace Game.Tests
             playFirst();
             RunUntil(() => state() == "getup");
             RunUntil(() => state() == "idle" && ui.playButton.interactable);
+
+            // Run all, below the mode dropdown, plays each mode's moves, the techs (main launched from above the middle
+            // techs neutral, backward and forward) and the grabbed test (held in grabbedidle, the status Grabbed, until
+            // the escape that it plays), then closes its panel.
+            for (int i = 0; i < 3; i++)
+                Press(KeyCode.DownArrow);
+            Assert.Equal("RunAll", EventSystem.current.currentSelectedGameObject.name);
+            Press(KeyCode.Space);
+            Assert.True(ui.RunAllAnimationsUI.activeSelf);
+            var seen = new List<string>();
+            var launchedFrom = new List<float>();
+            bool grabbedLabel = false;
+            RunUntil(() =>
+            {
+                if (seen.Count == 0 || seen[seen.Count - 1] != state())
+                {
+                    seen.Add(state());
+                    if (state() == GameAgentStateMachine.FlyMoveID)
+                        launchedFrom.Add(fighter.GetPosition().y);
+                }
+                grabbedLabel |= state() == "grabbedidle" && ui.status.text == "Grabbed";
+                return !ui.RunAllAnimationsUI.activeSelf;
+            });
+            Assert.Equal(3, seen.Count(s => s == "tech"));
+            Assert.All(launchedFrom, y => Assert.InRange(y, 9.5f, 10f));
+            Assert.Contains("grabbed grabbedidle escape", string.Join(" ", seen));
+            Assert.True(grabbedLabel);
             LetGoOfTheMatchScenes();
         }
 
