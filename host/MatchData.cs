@@ -330,7 +330,10 @@ namespace Host
             cam.punchPt = Child(cam.gameObject, "punch").transform;
             cam.renderCam = cam.punchPt.gameObject.AddComponent<Camera>();
             MenuScene.Set(game.camerasystem, "camPt", cam);
-            game.agentrecycling.hideAgents = Child(go, "hidden").transform;
+            // The pool's holder: off, so that the agents parked in it are hidden.
+            var hidden = Child(go, "hidden");
+            hidden.SetActive(false);
+            game.agentrecycling.hideAgents = hidden.transform;
             game.hitboxvisuals.parent = Child(go, "hitboxes").transform;
             var hitbox = Child(holder, "HitboxVisual").AddComponent<HitboxVisual>();
             hitbox.ren = hitbox.gameObject.AddComponent<SkinnedMeshRenderer>();

@@ -614,9 +614,10 @@ namespace Melvorio
 		}
 
 		/// <summary>
-		/// Releases what the agent holds in its context. With recycle set the agent is kept
-		/// (hidden) for reuse, and its moveset's registrations (state actions, jumps, custom calls),
-		/// which a recycled Initiate keeps, stay; otherwise its object is destroyed.
+		/// Releases what the agent holds in its context. With recycle set the agent is kept for
+		/// reuse, on, as a new one is (the pool's holder hides it), and its moveset's registrations
+		/// (state actions, jumps, custom calls), which a recycled Initiate keeps, stay; otherwise
+		/// its object is switched off and destroyed.
 		/// </summary>
 		public void DestroyCleanUp(bool recycle)
 		{
@@ -635,9 +636,11 @@ namespace Melvorio
 			if (cameraInfo != null) cameraInfo.DestroyCleanUp();
 			for (int i = 0; i < attached.Length; i++)
 				attached[i].DereferenceAgentAndContext();
-			gameObject.SetActive(false);
 			if (!recycle)
+			{
+				gameObject.SetActive(false);
 				Destroy(gameObject);
+			}
 		}
 
 		public void RemovedFromContext()

@@ -343,6 +343,8 @@ namespace Game.Tests
                     if (game.GetAgent(k).TryGetCombat(out var c) && c.IsProjectile)
                         orb = game.GetAgent(k);
                 Assert.NotNull(orb);
+                // The second is the first taken back from the pool: shown as a new one.
+                Assert.True(orb.gameObject.activeInHierarchy);
                 Assert.Equal(0, orb.attackteam);
                 float x0 = orb.GetPosition().x;
                 Run(game, 10);
