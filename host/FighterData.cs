@@ -39,16 +39,16 @@ namespace Host
             GameAgentStateMachine.DieBottomMoveID, GameAgentStateMachine.DieBoxMoveID,
         };
 
-        // The fighter: entrance → idle; idle walks (the movement reads the stick), falls when it leaves the ground,
-        // turns to the stick, opens the attack, strong, special, jump and grab, refills the air jump and air dash, and
-        // shields while defend is held (BlockCC times the shield from the press); the attack's and the strong's
-        // hitboxes, the special that throws the projectile of the "special" bank, the jump that opens the air moves,
-        // the air jump and the air dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by
-        // itself), being held, then held in grabbedidle (jump escapes), hitstun and launch for the stun frames the
-        // combat wrote, then a tumble while still in the air (TechingCC opens the tech window, and landing with defend
-        // pressed in it techs, else the fighter is down and gets up; a CPU knows it is launched, to tech and DI), the
-        // ledge that idle and the air states reach for (the stage hands it over; up or forward climbs on, down or back
-        // lets go), and the KO states, which lose the stock, stop the fighter and ask the mode to respawn it.
+        // The fighter: entrance → idle; idle walks (the movement reads the stick), turns to the stick, opens the
+        // attack, strong, special, jump and grab, refills the air jump and air dash, and shields while defend is
+        // held (BlockCC times the shield from the press); the attack's and the strong's hitboxes, the special that
+        // throws the projectile of the "special" bank, the jump that opens the air moves, the air jump and the air
+        // dash (AirDashCC reads the stick), the grab, the hold that throws on attack (or by itself), being held (jump
+        // escapes), hitstun and launch for the stun frames the combat wrote, then a tumble while still in the air
+        // (TechingCC opens the tech window, and landing with defend pressed in it techs, else the fighter is down and
+        // gets up; a CPU knows it is launched, to tech and DI), the ledge that idle and the air states reach for (the
+        // stage hands it over; up or forward climbs on, down or back lets go), and the KO states, which lose the
+        // stock, stop the fighter and ask the mode to respawn it.
         public static TextAsset FighterMoveset()
         {
             var states = new List<(string, AgentState)>
@@ -101,6 +101,7 @@ namespace Host
                 (GameAgentStateMachine.GrabbingMoveId, Move((0, new SAEndAttack()), (0, NoControl()),
                     (10, Every(When(FSInput.CheckInput.attack, CheckThing.CheckWay.Larger, Go("throw")))), (600, Go("throw")))),
                 ("throw", Move((0, NoControl()), (0, new SALaunchGrabbed { atkprop = "throw" }), (20, Go("idle")))),
+                // Held: grabbed, then grabbedidle, where jump escapes.
                 (GameAgentStateMachine.GrabbedMoveId, Move((0, Hurtboxes(HurtBox.HurtType.Normal)), (0, new SAEndAttack()), (0, NoControl()),
                     (10, Go("grabbedidle")))),
                 ("grabbedidle", Move((0, NoControl()), (0, Every(When(FSInput.CheckInput.jump, CheckThing.CheckWay.Larger, Go("escape")))), (660, Go("escape")))),
