@@ -24,7 +24,7 @@ public class AlienShipScreenBehaviour : MonoBehaviour
             this.orderIndex++;
             // After the last clip, the logo returns for a random whole-second wait; int Range
             // excludes the maximum, e.g. 3..6 gives 3, 4 or 5.
-            if (this.orderIndex >= this.Animations.Length)
+            if (this.orderIndex >= this.currentOrder.Length)
             {
                 this.animator.Play(this.LogoAnimation, -1, 0f);
                 this.logoSecondsWait = UnityEngine.Random.Range(this.LogoMinDuration, this.LogoMaxDuration);
