@@ -18,8 +18,9 @@ public class AppleShipGlow : MonoBehaviour
 
     void LateUpdate()
     {
-        // Uses the main camera when no silhouette camera is assigned.
-        var cam = silhouetteCam == null ? Camera.main : silhouetteCam.gameCam;
+        // Uses the main camera when no silhouette camera is assigned, or it found no game camera,
+        // as the silhouette camera itself does.
+        var cam = silhouetteCam == null || silhouetteCam.gameCam == null ? Camera.main : silhouetteCam.gameCam;
 
         var distance = (transform.position - cam.transform.position).magnitude;
         // Frustum height at this distance is 2·tan(fov/2)·d; e.g. fov 60° at d 10 gives about
