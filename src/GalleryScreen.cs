@@ -84,7 +84,7 @@ public class GalleryScreen : MenuUpdatable
         // state.
         foreach (ShopItem rItem in _renderUnlocks.GetItems())
         {
-            if (menuSharedState.unlockAll)
+            if (rItem != null && menuSharedState.unlockAll)
             {
                 _unlockedImages.Add(rItem);
             }
@@ -113,7 +113,7 @@ public class GalleryScreen : MenuUpdatable
 
         foreach (ShopItem rItem in _snapshotUnlocks.GetItems())
         {
-            if (menuSharedState.unlockAll)
+            if (rItem != null && menuSharedState.unlockAll)
             {
                 _unlockedImages.Add(rItem);
             }
