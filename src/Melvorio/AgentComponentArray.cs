@@ -30,7 +30,7 @@ namespace Melvorio
 				byte b = this.occupied[i];
 				if (b < byte.MaxValue)
 				{
-					for (int j = 0; j < 8; j++)
+					for (int j = 0; j < 8 && i * 8 + j < this.cap; j++)
 					{
 						if (!ByteUtility.GetBit(b, j))
 						{
