@@ -110,8 +110,9 @@ namespace Melvorio
 
         private static Dictionary<string, LoadState> loadStates = new Dictionary<string, LoadState>();
         /// <summary>
-        /// Position in keepLoaded of the only entry that may start loading this tick. It advances
-        /// whenever any load finishes, so scenes start one at a time, in keepLoaded order.
+        /// Position in keepLoaded of the only entry that may start loading this tick. Each tick it is
+        /// set to the first entry that is still unloaded or loading, so scenes start one at a time,
+        /// in keepLoaded order.
         /// </summary>
         private static int loadCounter = 0;
         
@@ -189,26 +190,22 @@ namespace Melvorio
                 if (kls.counter < 0) {
                     keepLoaded.RemoveAt(i);
                     keepCount--;
-                    // The entries after it move down a place, the one that may load next with them.
-                    if (i < loadCounter) {
-                        loadCounter--;
-                    }
                 } else {
                     keepIdsLoaded.Add(kls.id);
                     keepLoaded[i] = kls;
                 }
             }
 
+            loadCounter = 0;
+            while (loadCounter < keepCount && !(loadStates.TryGetValue(keepLoaded[loadCounter].id, out LoadState cs) && (cs.phase == LoadPhase.Unloaded || cs.phase == LoadPhase.Loading))) {
+                loadCounter++;
+            }
             if(loadCounter < keepCount) {
                 string id = keepLoaded[loadCounter].id;
                 if (loadStates.TryGetValue(id, out LoadState ls) && ls.phase == LoadPhase.Unloaded && idScenes.IdDict.TryGetValue(id, out string sceneName)) {
                     ls.op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive);
                     ls.op.allowSceneActivation = true;
                     ls.phase = LoadPhase.Loading;
-                }
-                else if (ls != null && ls.phase == LoadPhase.Loaded) {
-                    // Still loaded from an earlier batch (the counter restarts at 0): the next entry may load.
-                    loadCounter++;
                 }
             }
             
