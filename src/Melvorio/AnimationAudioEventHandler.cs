@@ -24,13 +24,16 @@ namespace Melvorio
 
         private float _curEventTime;
 
+        private bool _eventPlayed;
+
         private void Update()
         {
             CheckAnimationEvents();
             _curEventTime += Time.deltaTime;
-            // The sound replays on every frame inside the ±0.08 s window, not just once.
-            if (IsCorrectTime(_lastActiveEvent.timeToPlay))
+            // The sound plays once inside the ±0.08 s window.
+            if (!_eventPlayed && IsCorrectTime(_lastActiveEvent.timeToPlay))
             {
+                _eventPlayed = true;
                 PlayEventAudio(_lastActiveEvent.audioToPlay);
             }
         }
@@ -56,6 +59,7 @@ namespace Melvorio
                 {
                     _lastActiveEvent = _animationEvents[i];
                     _curEventTime = 0f;
+                    _eventPlayed = false;
                 }
             }
         }
