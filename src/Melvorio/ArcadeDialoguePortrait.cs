@@ -56,7 +56,8 @@ namespace Melvorio
             }
             else
             {
-                image.enabled = false;
+                if (image != null)
+                    image.enabled = false;
                 seekTex = true;
             }
         }
