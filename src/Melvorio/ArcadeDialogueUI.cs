@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using UnityEngine;
 
 namespace Melvorio
@@ -155,7 +156,7 @@ namespace Melvorio
                                 // OFFSETPORTRAIT slot offset [snap]: snap is on only when a fourth
                                 // word parses to a value above 0.
                                 if (p.Length > 2 && int.TryParse(p[1], out tmp)
-                                    && float.TryParse(p[2], out float offset))
+                                    && float.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float offset))
                                 {
                                     if (p.Length > 3 && int.TryParse(p[3], out tmp2))
                                     {
@@ -264,7 +265,7 @@ namespace Melvorio
                                 }
                                 break;
                             case "AGENTSTATE":
-                                if(p.Length > 2 && int.TryParse(p[1], out tmp) && 
+                                if(p.Length > 2 && int.TryParse(p[1], out tmp) && tmp > -1 && tmp < players.Length &&
                                     players[tmp].TryGetStateMachine(out GameAgentStateMachine sm))
                                 {
                                     // The state is looked up by name, and the agent is cancelled
@@ -273,7 +274,7 @@ namespace Melvorio
                                 }
                                 break;
                             case "AGENTSTATEPROXY":
-                                if (p.Length > 2 && int.TryParse(p[1], out tmp) &&
+                                if (p.Length > 2 && int.TryParse(p[1], out tmp) && tmp > -1 && tmp < players.Length &&
                                     players[tmp].TryGetStateMachine(out GameAgentStateMachine sm2))
                                 {
                                     // Runs the named state's actions through DoAllActionsInState
@@ -292,14 +293,14 @@ namespace Melvorio
                                 }
                                 break;
                             case "MYAGENTSTATE":
-                                if (p.Length > 1 &&
+                                if (p.Length > 1 && targetAgent > -1 && targetAgent < players.Length &&
                                     players[targetAgent].TryGetStateMachine(out GameAgentStateMachine sm3))
                                 {
                                     sm3.CancelToState(sm3.GetStateId(p[1]));
                                 }
                                 break;
                             case "MYAGENTSTATEPROXY":
-                                if (p.Length > 1 &&
+                                if (p.Length > 1 && targetAgent > -1 && targetAgent < players.Length &&
                                     players[targetAgent].TryGetStateMachine(out GameAgentStateMachine sm4))
                                 {
                                     sm4.DoAllActionsInState(sm4.GetStateId(p[1]));
