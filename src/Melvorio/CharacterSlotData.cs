@@ -104,7 +104,7 @@ namespace Melvorio
                 {
                     setUpGame.arcadeSelectedCharacterMedal.gameObject.SetActive(false);
                     // With no record the best time shows the placeholder.
-                    setUpGame.arcadeSelectedCharacterBestTimeText.text = string.Format(Localization.GetText("menu_arcade_best_time"), DEFAULT_TIME_TEXT);
+                    setUpGame.arcadeSelectedCharacterBestTimeText.text = TextUtility.ReplaceStringParameterValues(Localization.GetText("menu_arcade_best_time"), DEFAULT_TIME_TEXT);
                     setUpGame.arcadeSelectedCharacterBestTimeLabel.SetActive(true);
                 }
             }
