@@ -50,7 +50,7 @@ namespace Melvorio
         State cur, prev;
         public void Set(State state)
         {
-            // Keeps the previous state, though polling below reads only the current one.
+            // Keeps the previous state so polling below can report press and release edges.
             prev = cur;
             cur = state;
         }
@@ -58,11 +58,6 @@ namespace Melvorio
         {
             // Edge-aware mapping: off to on is DOWN, on to on HOLD, on to off UP, off to off NOT.
             return (!prev && cur) ? GameInputState.btnState.DOWN : ((prev && cur) ? GameInputState.btnState.HOLD : ((prev && !cur) ? GameInputState.btnState.UP : GameInputState.btnState.NOT));
-        }
-        GameInputState.btnState getButtonState(bool cur)
-        {
-            // Without a previous value a pressed button always reports HOLD, never DOWN or UP.
-            return (!cur) ? GameInputState.btnState.NOT : GameInputState.btnState.HOLD;
         }
         public override void PollIntoState(ref GameInputState sis)
         {
@@ -82,13 +77,13 @@ namespace Melvorio
             else
                 sis.Vertical = 0;
 
-            sis.attack = getButtonState(cur.Attack);
-            sis.strong = getButtonState(cur.Strong);
-            sis.special = getButtonState(cur.Special);
-            sis.jump = getButtonState(cur.Jump);
-            sis.defend = getButtonState(cur.Defend);
-            sis.fun = getButtonState(cur.Fun);
-            sis.taunt = getButtonState(cur.Taunt);
+            sis.attack = getButtonState(prev.Attack, cur.Attack);
+            sis.strong = getButtonState(prev.Strong, cur.Strong);
+            sis.special = getButtonState(prev.Special, cur.Special);
+            sis.jump = getButtonState(prev.Jump, cur.Jump);
+            sis.defend = getButtonState(prev.Defend, cur.Defend);
+            sis.fun = getButtonState(prev.Fun, cur.Fun);
+            sis.taunt = getButtonState(prev.Taunt, cur.Taunt);
         }
     }
 }
