@@ -37,8 +37,7 @@ namespace Melvorio
         static string cancelString;
 
         /// <summary>
-        /// Untimed variant leaves the cancel handler alone, so MenuOpen fills in a plain close when
-        /// none is set.
+        /// Untimed variant clears the cancel handler, so MenuOpen fills in a plain close.
         /// </summary>
         public void Initialize(string title, string message, string cancel, string confirm, Action<object> action)
         {
@@ -51,6 +50,7 @@ namespace Melvorio
             // drops any handler from an earlier Initialize.
             onPressedConfirm.Func += _ => OnPressedCancel();
             timedPopup = false;
+            onPressedCancel.Func = null;
         }
 
         /// <summary>
@@ -72,6 +72,7 @@ namespace Melvorio
             onPressedCancel.Func += _ => OnPressedCancel();
             timedPopup = true;
             _cancelTime = cancelTime;
+            _cancelTimer = 0f;
         }
 
         public override void MenuOpen(MenuSystem sys, MenuSharedState sharedState)
