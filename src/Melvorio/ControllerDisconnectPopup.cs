@@ -47,6 +47,10 @@ namespace Melvorio
         public override void MenuClose()
         {
             Debug.Log("Closed popup from MenuClose");
+            if (!popupInitialized)
+            {
+                return;
+            }
             // Each close lowers the display level and starts the next display that was waiting in
             // the queue.
             gDisplayLevel--;
@@ -137,10 +141,10 @@ namespace Melvorio
                     logQueue.Dequeue()();
                 }
 
-                // RequestBack closes the popup screen. The flag is cleared afterwards so Display
-                // can open a new one.
-                sys.RequestBack();
+                // RequestBack closes the popup screen. The flag is cleared first so Display
+                // can open a new one and MenuClose does not lower the level again.
                 popupInitialized = false;
+                sys.RequestBack();
 
                 // Don't unpause the game if it is game over screen
                 if (sys.sharedState.runner.SpawnedGame != null &&
