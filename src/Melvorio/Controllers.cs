@@ -171,6 +171,8 @@ namespace Melvorio
             // which holds right after UpdateArray.
             for(int i=0;i<inputsArray.Length;++i)
             {
+                if (inputs[i].controller == null)
+                    continue;
                 // Reset per controller, so each one is judged only on its own input.
                 gis.reset();
                 inputs[i].controller.PollMenuIntoState(ref gis);
@@ -215,6 +217,8 @@ namespace Melvorio
             Vector2 dirsum = Vector2.zero;
             for (int i = 0; i < ctrlcount; ++i)
             {
+                if (inputs[i].controller == null)
+                    continue;
                 inputs[i].controller.PollMenuIntoState(ref gis);
                 dirsum += gis.ControlDir;
             }
@@ -249,6 +253,8 @@ namespace Melvorio
             int ctrlcount = inputsArray.Length;
             for (int i = 0; i < ctrlcount; ++i)
             {
+                if (inputs[i].controller == null)
+                    continue;
                 int startbtns = gis.MenuButtonMask;
                 inputs[i].controller.PollMenuIntoState(ref gis);
                 dirsum += gis.ControlDir;
