@@ -7,11 +7,11 @@ namespace Melvorio {
     public class DefaultVoiceOverEvent : BaseVoiceOverEvent {
         public string announcerLineId;
         /// <summary>
-        /// Reports RANDOM_CLIP, the same as VoiceOverRandomClipEvent, not DEFAULT.
+        /// Reports DEFAULT.
         /// </summary>
         public override EventType eventType {
             get {
-                return EventType.RANDOM_CLIP;
+                return EventType.DEFAULT;
             }
         }
 
