@@ -42,8 +42,8 @@ namespace Melvorio
                 // columns; each later row shifts left by rowOffset.
                 columnCount = i / rows;
 
-                float xPos = (cellSize.x * rowCount) + (spacing.x * rowCount) - (rowOffset * columnCount);
-                float yPos = (cellSize.y * columnCount) + (spacing.y * columnCount);
+                float xPos = (cellSize.x * rowCount) + (spacing.x * rowCount) - (rowOffset * columnCount) + padding.left;
+                float yPos = (cellSize.y * columnCount) + (spacing.y * columnCount) + padding.top;
 
                 var child = rectChildren[i];
                 SetChildAlongAxis(child, 0, xPos, cellSize.x);
