@@ -208,16 +208,16 @@ namespace Melvorio
                             StageLine.StageLayer.None
                         )) {
                             // Leaves a gap of 2 units above the floor hit, so the downward
-                            // look-ahead is capped there. E.g. center y 10, floor y 3 gives v = 5,
-                            // so a raw offset of -12 is clamped up to 5.
-                            float v = agentCenter.y -
+                            // look-ahead is capped there. E.g. center y 10, floor y 3 gives v = -5,
+                            // so a raw offset of -12 is clamped up to -5.
+                            float v = Mathf.Min(0f, floorPoint.y +
                                 2f - // not skin dud
-                                floorPoint.y;
+                                agentCenter.y);
                             Vector2 toget = liveconfig.addYDownMovement *
                                 agentMovement.y * Vector2.up;
                             // The offset and v are compared as signed values, so a downward offset
                             // smaller than v is raised to v. If the agent is within 2 units of the
-                            // floor, v is negative or zero.
+                            // floor, v is zero.
                             if (toget.y < v) {
                                 toget.y = v;
                             }
