@@ -166,6 +166,9 @@ namespace Melvorio
                 runForTime = other.runForTime;
                 activeFor = other.activeFor;
                 running.CopyFrom(other.running);
+                running.reset();
+                running.upd(other.running.elapsed);
+                running.color = other.running.color;
             }
         }
 
@@ -419,7 +422,7 @@ namespace Melvorio
             rtg.activeFor = time;
             // Replays from zero, so the loop position becomes time mod the gradient length.
             rtg.running.reset();
-            rtg.upd(time);
+            rtg.running.upd(time);
         }
 
         /// <summary>
