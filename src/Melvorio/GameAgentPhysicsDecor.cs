@@ -172,7 +172,7 @@ namespace Melvorio
 								{
 									Vector3 lhs = vector - hitline.p0;
 									Vector3 vector7 = hitline.p1 - hitline.p0;
-									float d5 = Vector3.Dot(lhs, vector7);
+									float d5 = Vector3.Dot(lhs, vector7.normalized);
 									f = (hitline.p0 + vector7.normalized * d5 - vector).magnitude;
 								}
 								// A single push never exceeds the box radius.
@@ -398,7 +398,7 @@ namespace Melvorio
 							{
 								Vector3 lhs = lastPosition2 - hitline.p0;
 								Vector3 vector4 = hitline.p1 - hitline.p0;
-								float d = Vector3.Dot(lhs, vector4);
+								float d = Vector3.Dot(lhs, vector4.normalized);
 								f = (hitline.p0 + vector4.normalized * d - lastPosition2).magnitude;
 							}
 							float d2 = Mathf.Min(hitline.radius, hitline.radius - f);
