@@ -682,6 +682,7 @@ namespace Melvorio
             }
             else
             {
+                this.NeedClip(this.lastSample);
                 AnimationState lastSampledAnima = this.anim[this.lastSample];
                 if (lastSampledAnima != null)
                 {
