@@ -36,7 +36,7 @@ namespace Melvorio
 
             /// <summary>
             /// Vector from the line toward pos along the zone's axis, clamped at zero; Left and
-            /// Right share a sign convention, so for Left with position.x = -10 and pos.x = 4 the
+            /// Right mirror each other's sign, so for Left with position.x = -10 and pos.x = 4 the
             /// length is 14.
             /// </summary>
             public Vector2 Dist(Vector2 pos)
@@ -46,9 +46,9 @@ namespace Melvorio
                     case Blastzone.ZoneType.Left:
                         return Vector2.left * Mathf.Clamp(pos.x - position.x, 0f, float.MaxValue);
                     case Blastzone.ZoneType.Right:
-                        return Vector2.right * Mathf.Clamp(pos.x - position.x, 0f, float.MaxValue);
+                        return Vector2.right * Mathf.Clamp(position.x - pos.x, 0f, float.MaxValue);
                     case Blastzone.ZoneType.Top:
-                        return Vector2.up * Mathf.Clamp(pos.y - position.y, 0f, float.MaxValue);
+                        return Vector2.up * Mathf.Clamp(position.y - pos.y, 0f, float.MaxValue);
                     // Bottom and any unlisted zone type fall through to the downward case.
                     default:
                         return Vector2.down * Mathf.Clamp(pos.y - position.y, 0f, float.MaxValue);
@@ -178,13 +178,13 @@ namespace Melvorio
                 switch(x.zone)
                 {
                     case Blastzone.ZoneType.Top:
-                        t = pos.y - x.position.y;
+                        t = x.position.y - pos.y;
                         break;
                     case Blastzone.ZoneType.Left:
                         t = pos.x - x.position.x;
                         break;
                     case Blastzone.ZoneType.Right:
-                        t = pos.x - x.position.x;
+                        t = x.position.x - pos.x;
                         break;
                     default:
                         t = pos.y - x.position.y;
@@ -243,13 +243,13 @@ namespace Melvorio
                 switch (x.zone)
                 {
                     case Blastzone.ZoneType.Top:
-                        t = Mathf.Clamp(pos.y - x.position.y, 0f, float.MaxValue);
+                        t = Mathf.Clamp(x.position.y - pos.y, 0f, float.MaxValue);
                         break;
                     case Blastzone.ZoneType.Left:
                         t = Mathf.Clamp(pos.x - x.position.x, 0f, float.MaxValue);
                         break;
                     case Blastzone.ZoneType.Right:
-                        t = Mathf.Clamp(pos.x - x.position.x, 0f, float.MaxValue);
+                        t = Mathf.Clamp(x.position.x - pos.x, 0f, float.MaxValue);
                         break;
                     default:
                         t = Mathf.Clamp(pos.y - x.position.y, 0f, float.MaxValue);

@@ -171,6 +171,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheBlastzoneNearestAPointOnTheStageIsFoundWithItsDistance()
+        {
+            var game = NewGame();
+            // The zones are at x -30 and 30 and at y -20 and 20, as the CPU reads them to come back.
+            var nearLeft = new Vector2(-25f, 0f);
+            Assert.Equal(Blastzone.ZoneType.Left, game.blastzones.GetClosest(nearLeft).zone);
+            Assert.Equal(5f, game.blastzones.GetClosestDist(nearLeft), 3);
+            var nearTop = new Vector2(0f, 18f);
+            Assert.Equal(Blastzone.ZoneType.Top, game.blastzones.GetClosest(nearTop).zone);
+            Assert.Equal(2f, game.blastzones.GetClosest(nearTop).Dist(nearTop).magnitude, 3);
+        }
+
+        [Fact]
         public void AnAttackOnAShieldDealsNoDamageAndPushesTheBlockerBack()
         {
             var game = NewGame();
