@@ -37,6 +37,8 @@ namespace Melvorio
 			for(int i=0; i<n; ++i)
 			{
 				var sub_ps = ps.subEmitters.GetSubEmitterSystem(i);
+				if(sub_ps == null)
+					continue;
 				// Depth-first, so nested sub-emitters follow their parent in the list. The list is
 				// built once and cached.
 				pl.Add(sub_ps);
@@ -401,9 +403,9 @@ namespace Melvorio
 		public Material[] materials;
 
 		/// <summary>
-		/// Always reports done, since its only work is the single material pick.
+		/// Reports done once the single material pick has happened, since that is its only work.
 		/// </summary>
-		public override bool Done { get { return true; } }
+		public override bool Done { get { return happened; } }
 
 		bool happened = false;
 
