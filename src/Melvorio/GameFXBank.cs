@@ -50,12 +50,12 @@ namespace Melvorio
         public void SetFX(string id, GameFX fx)
         {
             EntryDict[id] = fx;
+            storedFxList = null;
         }
         GameFX[] storedFxList = null;
         private GameFX[] GetStoredFxList()
         {
-            // The cache is rebuilt only when the count changes. Replacing an fx under an existing
-            // id in SetFX leaves the cached array stale.
+            // The cache is rebuilt when SetFX clears it or when the count changes.
             if (storedFxList == null || storedFxList.Length != EntryDict.Count)
             {
                 ICollection<GameFX> values = EntryDict.Values;
