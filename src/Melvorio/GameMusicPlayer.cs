@@ -75,11 +75,12 @@ namespace Melvorio
             if (sm.IsAdvanced)
             {
                 int trackcount = sm.linkedTracks.Length;
-                // Logs an error when there are too many linked tracks. The loop below still
-                // indexes past the parts array.
+                // Logs an error when there are too many linked tracks. Only as many linked tracks
+                // as there are spare sources are set up.
                 if (trackcount > this.parts.Length - 1)
                 {
                     Debug.LogError("Need more music sources!");
+                    trackcount = this.parts.Length - 1;
                 }
                 for (int i = 0; i < trackcount; i++)
                 {
