@@ -521,13 +521,13 @@ namespace Melvorio {
 		}
 
 		/// <summary>
-		/// Only teams 0 to 2 are checked, so tied players on team 3 keep place 1 and are never
-		/// demoted.
+		/// Teams 0 to 3 are checked, and tied players on every team but the best one drop to
+		/// place 2.
 		/// </summary>
 		void ResolveDrawTeams(GameStats.PlayerStats[] stats)
 		{
 			List<ResolveDrawTeamsHelper> teamsTied = new List<ResolveDrawTeamsHelper>();
-			for(int j=0; j<3; j++)
+			for(int j=0; j<4; j++)
 			{
 				List<ResolveDrawFFAHelper> tied = new List<ResolveDrawFFAHelper>();
 				for(int i=0; i<4; i++)
