@@ -279,7 +279,7 @@ namespace Melvorio {
                     if (inputDir.y != 0)
                         diType2 = AtkProp.DIType.Vertical;
                 }
-                if (Mathf.Abs(launchDir.x) * 1.5f > Mathf.Abs(launchDir.y))
+                else if (Mathf.Abs(launchDir.x) * 1.5f > Mathf.Abs(launchDir.y))
                     diType2 = AtkProp.DIType.Vertical;
                 else
                     diType2 = AtkProp.DIType.Horizontal;
