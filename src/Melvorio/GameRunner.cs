@@ -581,8 +581,8 @@ namespace Melvorio {
                 GameVOSystem.Instance.EventsHandler.OnGamePaused();
                 return;
             }
-            // Unpausing needs spawnedPause to exist, because it is used here without a null check.
-            spawnedPause.ClosePause(this);
+            // Unpausing closes the pause menu only when one was spawned.
+            if (spawnedPause != null) { spawnedPause.ClosePause(this); }
             state = GameRunner.State.Running;
             TimescalePausing.UnpauseTimescale();
             GameVOSystem.Instance.EventsHandler.OnGameResumed();
