@@ -215,19 +215,19 @@ namespace Melvorio
 				} else {
 					// project edgePt onto the movement direction
 					Vector2 mdir = movement.normalized;
-					float projlength = Vector2.Dot(diff, movement);
+					float projlength = Vector2.Dot(diff, mdir);
 					Vector2 mproj = start + (mdir * projlength);
 					float p = (edgePt - mproj).magnitude;
-					float togoalsize = (radius * radius) - (p * p);
+					float togoalsize = Mathf.Sqrt(Mathf.Max(0f, (radius * radius) - (p * p)));
 					reposition = (projlength > 0f ? (mproj - (mdir * togoalsize) - (mdir * (0.01f))) : (mproj + (mdir * togoalsize) + (mdir * (0.01f))));
 					return true;
 				}
 			}
 			Vector2 movedir = movement.normalized;
-			float len = Vector2.Dot(diff, movement);
+			float len = Vector2.Dot(diff, movedir);
 			Vector2 proj = start + (movedir * len);
 			float dist = (edgePt - proj).magnitude;
-			float radSqrd = (radius * radius) - (dist * dist);
+			float radSqrd = Mathf.Sqrt((radius * radius) - (dist * dist));
 			Vector2 re = proj - (movedir * radSqrd) - (movedir * (0.01f));
 			// Contact counts only if it happens within this frame's movement.
 			if ((re - start).magnitude < movement.magnitude) {
