@@ -394,8 +394,8 @@ namespace Melvorio {
 							float dist = (tmpPt - start).sqrMagnitude;
 							// A line takes over the hit only when it is at least as close and of
 							// strictly higher priority: floor, then roof, then walls. Among lines
-							// of the same type, the first one found is kept.
-							if (dist <= mindist && prioType(l.type, hitType) < 0) {
+							// of the same type, the nearer one is kept, and on a tie the first.
+							if (dist <= mindist && (prioType(l.type, hitType) < 0 || (dist < mindist && prioType(l.type, hitType) == 0))) {
 								mindist = dist;
 								iline = i;
 								hitPt = tmpPt;
@@ -409,7 +409,7 @@ namespace Melvorio {
 					if (intr > 0) {
 						tmpPt = hitAt;
 						float dist = (tmpPt - start).sqrMagnitude;
-						if (dist <= mindist && prioType(l.type, hitType) < 0) {
+						if (dist <= mindist && (prioType(l.type, hitType) < 0 || (dist < mindist && prioType(l.type, hitType) == 0))) {
 							mindist = dist;
 							iline = i;
 							hitPt = tmpPt;
