@@ -556,6 +556,7 @@ namespace Melvorio
                         case GameModeSetup.Mode.Endless:
                         case GameModeSetup.Mode.Stock:
                         case GameModeSetup.Mode.Timed:
+                        case GameModeSetup.Mode.Sports:
                             // record characters player
                             var players = r.FullResults.players;
                             bool playerWin = false;
@@ -618,8 +619,8 @@ namespace Melvorio
                                 }
                             }
 
-                            // This sits inside the Endless/Stock/Timed case, so the Sports check
-                            // here is never true when the case runs.
+                            // Sports crush achievements need one player team against one CPU team
+                            // and a score lead above nine.
                             if (playerWin 
                                 && r.FullResults.mode.mode == GameModeSetup.Mode.Sports 
                                 && playerTeams.Count == 1 
