@@ -10,6 +10,9 @@ namespace Melvorio {
         /// <summary> The current size of the queue for processing UI objects. </summary>
         private int uicount;
 
+        /// <summary> True while updates are stopped, so added objects wait for a resume. </summary>
+        private bool uiStopped;
+
         /// <summary> All of the objects that are currently being displayed. </summary>
         private List<GameUIObject> holdingUI = new List<GameUIObject>();
 
@@ -58,6 +61,7 @@ namespace Melvorio {
 
         /// <summary> Stops updating any of the ui. </summary>
         public void StopUIUpdates() {
+            uiStopped = true;
             uicount = 0;
         }
 
@@ -65,6 +69,7 @@ namespace Melvorio {
         public void ResumeUIUpdates() {
             // Resuming always updates every held object, including those added while updates were
             // stopped.
+            uiStopped = false;
             uicount = holdingUI.Count;
         }
 
@@ -104,7 +109,8 @@ namespace Melvorio {
             // offset is local to the anchor, so it is applied after parenting.
             obj.transform.localPosition = obj.offset;
             holdingUI.Add(obj);
-            ++uicount;
+            if (!uiStopped)
+                ++uicount;
         }
 
         public void UpdateUI() {
