@@ -93,6 +93,11 @@ namespace Melvorio
         /// </summary>
         void Update()
         {
+            if(sources == null)
+            {
+                return;
+            }
+
             //Go through one source per frame to compatimentalize
             if(!sources[_curSourceCheck].source.isPlaying 
             && sources[_curSourceCheck].source.clip != null)
