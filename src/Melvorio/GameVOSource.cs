@@ -18,9 +18,9 @@ namespace Melvorio
         
         private bool _usedForConcatenation;
         /// <summary>
-        /// Starts false, so a fresh source refuses StartConcatenation until Stop has run once.
+        /// Starts true, so a fresh source accepts StartConcatenation.
         /// </summary>
-        private bool _concatenationFinished;
+        private bool _concatenationFinished = true;
 
         public GameVO curVoItem;
         public AudioSource source;
