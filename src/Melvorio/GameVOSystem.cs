@@ -110,6 +110,7 @@ namespace Melvorio
             {
                 preloadedVOs.Add(GetSound(voiceOverMetadata.characterElements[i].id));
             }
+            preloadedVOs.RemoveAll(vo => vo == null);
         }
 
         //-------------------
