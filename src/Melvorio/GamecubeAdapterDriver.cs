@@ -224,7 +224,7 @@ namespace Melvorio
                             // so the last report repeats.
                             reader.Read(bufff, 10, out bytesRead);
                             GameCubeAdapterState.ReceiveData(ref bufff);
-                            if (bufff[0] == 0)
+                            if (bufff[0] == 0 && writer != null)
                             {
                                 int secretPunch = 0;
                                 writer.Write(buffRumble, 10, out secretPunch);
