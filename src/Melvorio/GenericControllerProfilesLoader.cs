@@ -355,7 +355,7 @@ namespace Melvorio
 								item.active = !GenericControllerProfilesLoader.profileblacklist.Contains(item.filename);
 								GenericControllerProfilesLoader.profilefiles.Add(item);
 							}
-							else
+							else if (list3 != null)
 							{
 								int count = list3.Count;
 								for (int j = 0; j < count; j++)
