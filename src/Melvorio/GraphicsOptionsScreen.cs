@@ -139,8 +139,8 @@ namespace Melvorio {
             _resolutionList.Apply(GetResStrings(Localization.GetText(_resRefStr), this.resolutions));
             _resolutionList.Source.PushAndRegister(ValidIndex(gfxSys.Resolution, resolutions), ResolutionUpdated);
 
-            // Any mode other than exclusive full screen shows as off, and is saved back as
-            // windowed if anything else changes.
+            // Any mode other than exclusive full screen shows as off, and is kept unless the
+            // toggle is changed.
             this.fullscreen = (gfxSys.Fullscreen == FullScreenMode.ExclusiveFullScreen) ? true : false;
             _fullscreen.PushAndRegister(this.fullscreen, FullscreenUpdated);
         }
@@ -159,7 +159,9 @@ namespace Melvorio {
                     gfxSys.Resolution = resolutions[selectedRes];
                 }
 
-                gfxSys.Fullscreen = fullscreen ? FullScreenMode.ExclusiveFullScreen : FullScreenMode.Windowed;
+                if (fullscreen != (gfxSys.Fullscreen == FullScreenMode.ExclusiveFullScreen)) {
+                    gfxSys.Fullscreen = fullscreen ? FullScreenMode.ExclusiveFullScreen : FullScreenMode.Windowed;
+                }
 
                 OptionsSystem.Instance.Flush();
             }
