@@ -234,6 +234,10 @@ namespace Melvorio
 				{
 					return;
 				}
+				player1Color = uicolors.GetSlotColor(0, 0, mode.teams);
+				player2Color = uicolors.GetSlotColor(1, 1, mode.teams);
+				player3Color = uicolors.GetSlotColor(2, 2, mode.teams);
+				player4Color = uicolors.GetSlotColor(3, 3, mode.teams);
 				SetupUI();
 			}
 
