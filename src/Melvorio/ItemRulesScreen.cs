@@ -124,9 +124,11 @@ namespace Melvorio
 		{
 			// With no job, changes are written to the game setup only if something changed, and
 			// the screen goes back. With a job, the caller applies the result.
-			if (jobTag != null)
-				jobTag.Resolve(new Result(currCfg, changed));
-			else {
+			if (jobTag != null) {
+				var tag = jobTag;
+				jobTag = null;
+				tag.Resolve(new Result(currCfg, changed));
+			} else {
 				if (changed) {
 					// send value in any case...
 					currState.retrieveGameStartScript().modesetup.itemCfg = currCfg;
