@@ -28,7 +28,7 @@ namespace Melvorio
         {
             MusicItem = musicItem;
             // Locked rows show "???", hide both icons and get no press handler.
-            if (Unlocks.UnlocksSystem.Current.IsUnlocked(song.GetUnlockKeys()[0]) || unlockAll)
+            if (unlockAll || Unlocks.UnlocksSystem.Current.IsUnlocked(song.GetUnlockKeys()[0]))
             {
                 
                 nameText.text = MusicItem.originalName;
