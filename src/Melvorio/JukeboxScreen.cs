@@ -60,6 +60,13 @@ namespace Melvorio
         {
             _unlockedSongs = new List<Unlocks.ShopItem>();
             _lockedSongs = new List<Unlocks.ShopItem>();
+
+            foreach (var oldButton in jukeboxButtonsList)
+            {
+                if (oldButton != null)
+                    Destroy(oldButton.gameObject);
+            }
+            jukeboxButtonsList.Clear();
             
             foreach (var song in musicUnlocks.GetItems())
             {
