@@ -307,10 +307,11 @@ namespace Melvorio
                         {
                             FinishedLoadingScreen = false;
 
-                            // Unloads the screen's GameObject asset; a screen needed again later
-                            // goes back through the full Unloaded path.
-                            Resources.UnloadAsset(assets[i].gameObject);
+                            // Releases the screen's asset and unloads unused assets; a screen needed
+                            // again later goes back through the full Unloaded path.
                             assets[i] = null;
+                            rr[i] = null;
+                            Resources.UnloadUnusedAssets();
 
                             status[i] = LoadStatus.Unloaded;
                         }
