@@ -129,7 +129,7 @@ namespace Melvorio
 
         public static Quatevik.Async.Job Show(MenuSystem sys, Func<Quatevik.Async.Job> waitFunc, GameSetup.PlayerData[] _players = null)
         {
-            players = _players;
+            players = _players ?? new GameSetup.PlayerData[0];
             return sys.SwitchAndFetch<LoadScreen>("loading")
                 .Then(ls => ls.Init(sys, waitFunc));
         }
