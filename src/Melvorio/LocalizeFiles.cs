@@ -179,9 +179,9 @@ namespace Melvorio
                     {
                         string theKey = item.Key.Trim();
                         string theVal = RunReplacements(item.Value.GetStringValue(theKey, null), theKey, r, ign).Trim();
-                        // Real line breaks become backslash-n text so a value stays on one line of
-                        // the generated file.
-                        theVal = theVal.Replace("\n", "\\n");
+                        // Real line breaks become '|', which BuildContentString emits as \n, so a
+                        // value stays on one line of the generated file.
+                        theVal = theVal.Replace("\n", "|");
                         locs[theKey] = theVal;
                         LocOptions loc;
                         if (this.TryGetLoc(theKey, out loc))
@@ -445,7 +445,7 @@ namespace Melvorio
                             else {
                                 // Index i is valid in every language array because all were built
                                 // from the same keys list.
-                                sb.AppendLine(GetterDef.Replace("<name>", keys[i]).Replace("<index>", i.ToString()));
+                                sb.AppendLine(GetterDef.Replace("<name>", "@" + keys[i]).Replace("<index>", i.ToString()));
                             }
 
 
