@@ -86,8 +86,8 @@ namespace Melvorio
         {
             if (_changed)
             {
-                // Cleared before the popup opens; CancelExit sets it again from _langChanged so a
-                // later exit still saves the language.
+                // Cleared before the popup opens; CancelExit sets it again so a later exit still
+                // saves the language and the other edits.
                 _changed = false;
                 if (_resChanged)
                 {
@@ -147,9 +147,9 @@ namespace Melvorio
             // SetupGraphicOptions also re-reads Graphics.Resolution into _originalResolution, so
             // after reverting, the original is the reverted value.
             SetupGraphicOptions();
-            // Only a pending language change keeps the screen dirty; volume, quality and
-            // anti-aliasing edits made before this point are not re-marked.
-            _changed = _langChanged;
+            // The screen stays dirty so language, volume, quality and anti-aliasing edits made
+            // before this point are still saved on exit.
+            _changed = true;
             _resChanged = false;
         }
         #region Language
