@@ -19,6 +19,7 @@ public class ToggleSlotState : MonoBehaviour, ICursorEvent
 	public void Setup(PlayerSlotContainer slot, PlayerSlotContainer.State[] states)
 	{
 		playerSlot = slot;
+		slotTypeList = states;
 	}
 
 	public void SwitchPlayerState(CursorMovement clicker)

@@ -134,6 +134,9 @@ namespace Game.Tests
             Assert.Equal(Host.MatchData.CharId, player.CurrentCharMeta.id);
             Move(KeyCode.DownArrow, at => at.y <= -150f);
             Move(KeyCode.LeftArrow, at => at.x <= -150f);
+            // The toggle steps through the slot's states in versus: closed, player, CPU.
+            Press(KeyCode.Space);
+            Assert.Equal(PlayerSlotContainer.State.PlayerSlot, cpu.state);
             Press(KeyCode.Space);
             Assert.Equal(PlayerSlotContainer.State.CPUSlot, cpu.state);
             Move(KeyCode.UpArrow, at => at.y >= 150f);
