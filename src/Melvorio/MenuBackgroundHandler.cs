@@ -18,6 +18,7 @@ namespace Melvorio
         public GameObject loadingImage;
 
         private float videoLength;
+        private Coroutine loopCoroutine;
         public float loopOffset = 0.5f;
 
         void Start()
@@ -27,6 +28,9 @@ namespace Melvorio
                 Debug.LogError("MenuBackgroundHandler: Player or clip is null");
                 return;
             }
+
+            videoPlayer.prepareCompleted += PrepareCompleted;
+            videoPlayer.loopPointReached += OnLoopReached;
 
             // Disabled after validation so that Update-driven logic does not run; playback is
             // driven by the video player callbacks.
@@ -44,7 +48,7 @@ namespace Melvorio
         private void OnLoopReached(VideoPlayer vp)
         {
             videoPlayer.Stop();
-            StartCoroutine(loopRoutine());
+            loopCoroutine = StartCoroutine(loopRoutine());
         }
 
         IEnumerator loopRoutine()
@@ -55,7 +59,11 @@ namespace Melvorio
 
         public void StopVideo()
         {
-            StopCoroutine(loopRoutine());
+            if (loopCoroutine != null)
+            {
+                StopCoroutine(loopCoroutine);
+                loopCoroutine = null;
+            }
         }
     }
 }

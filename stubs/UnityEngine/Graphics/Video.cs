@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Video's VideoPlayer and VideoClip (Unity is not available here): nothing is shown;
-// the player holds its clip.
+// the player holds its clip and its handlers.
 namespace UnityEngine.Video
 {
     public class VideoClip : Object
@@ -8,6 +8,9 @@ namespace UnityEngine.Video
 
     public class VideoPlayer : Behaviour
     {
+        public delegate void EventHandler(VideoPlayer source);
+        public event EventHandler prepareCompleted;
+        public event EventHandler loopPointReached;
         public VideoClip clip;
         public void Play()
         {
