@@ -112,7 +112,7 @@ namespace Melvorio
         /// </summary>
         public void UpdateBar()
         {
-            if (displayBar != currentlyDisplayingBar) {
+            if (displayBar != currentlyDisplayingBar || barParent.localPosition != (displayBar ? barIn : barOut).localPosition) {
                 Vector3 aim, position;
                 if (displayBar) {
                     aim = barIn.localPosition;
