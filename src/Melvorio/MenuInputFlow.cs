@@ -164,6 +164,8 @@ namespace Melvorio
             if (rememberPosition)
             {
                 var idx = sharedState.RetrieveMenuPosition(this.positionId, this.positionDefault);
+                // Every child has just lost focus, so the selection is cleared before it is set.
+                currSelection = null;
                 SelectIndex(idx);
             }
         }
@@ -171,6 +173,18 @@ namespace Melvorio
         public override void MenuClose()
         {
             isOpen = false;
+            for (int i = 0; i < flowchart.Count; ++i)
+            {
+                var item = flowchart[i];
+                try
+                {
+                    item.MenuClose();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e, item);
+                }
+            }
             if (rememberPosition)
             {
                 var idx = flowchart.IndexOf(currSelection);
