@@ -169,6 +169,8 @@ namespace Melvorio
 				if ( specialTransition )
 				{
 					GameObject.Instantiate( specialTransitionPrefab, this.transform.parent ).SetActive( true );
+					for ( int i = 0; i < update.Count; ++i )
+						update[ i ].MenuClose();
 				}
 				else
 				{
