@@ -78,9 +78,9 @@ namespace Melvorio
         }
 
         /// <summary>
-        /// The fallback extents are x right, y up, z left, w down, in the order top-right,
-        /// top-left, bottom-left, bottom-right. For example, pos (0,0) with extents (2,1,3,1) gives
-        /// (2,1), (-3,1), (-3,-1), (2,-1).
+        /// The fallback extents are x right, y up, z left, w down, in the order bottom-left,
+        /// top-left, top-right, bottom-right. For example, pos (0,0) with extents (2,1,3,1) gives
+        /// (-3,-1), (-3,1), (2,1), (2,-1).
         /// </summary>
         private Vector3[] GetCorners()
         {
@@ -96,9 +96,9 @@ namespace Melvorio
             Vector3 up = Vector3.up * extentsXYXY.y;
             Vector3 down = Vector3.down * extentsXYXY.w;
 
-            gWorldCorners[0] = pos + right + up;
+            gWorldCorners[0] = pos + left + down;
             gWorldCorners[1] = pos + left + up;
-            gWorldCorners[2] = pos + left + down;
+            gWorldCorners[2] = pos + right + up;
             gWorldCorners[3] = pos + right + down;
             return gWorldCorners;
         }
