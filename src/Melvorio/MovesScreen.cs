@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 
@@ -15,6 +16,9 @@ namespace Melvorio
         [SerializeField] MoveButton moveButton = null;
         [SerializeField] TextMeshProUGUI characterNameText = null;
 
+        string baseCharacterNameText = null;
+        readonly List<MoveButton> spawnedMoveButtons = new List<MoveButton>();
+
         public override void MenuOpen(MenuSystem sys, MenuSharedState sharedState)
         {
             InitializeMoveButtons(sharedState);
@@ -25,14 +29,23 @@ namespace Melvorio
             CharacterMetaData chosenChar = sharedState.MovesMenuChosenCharacter;
             MovesMetaData.CharacterMovesData charData = movesMetaData.GetCharacterMovesDataWithId(chosenChar.id);
 
-            // Appends to the existing label, so reopening without a reset repeats the name.
-            characterNameText.text += " - " + Melvorio.Localization.GetText(chosenChar.locName);
+            // Appends to the original label captured on the first open.
+            if (baseCharacterNameText == null)
+                baseCharacterNameText = characterNameText.text;
+            characterNameText.text = baseCharacterNameText + " - " + Melvorio.Localization.GetText(chosenChar.locName);
             
-            // New buttons are added on each open without clearing the old ones.
+            // Buttons from a previous open are removed before new ones are added.
+            foreach (var oldButton in spawnedMoveButtons)
+            {
+                if (oldButton != null)
+                    Destroy(oldButton.gameObject);
+            }
+            spawnedMoveButtons.Clear();
             foreach (var move in charData.MovesList)
             {
                 MoveButton button = Instantiate(moveButton, movesParent, false);
                 button.Initialize(move);
+                spawnedMoveButtons.Add(button);
             }
         }
     }
