@@ -140,12 +140,14 @@ namespace Melvorio.Online.Impl
             }
 
             /// <summary>
-            /// Reads the local file inside a job, then hands this object back on the Unity thread.
+            /// Reads the local and top-score files inside a job, then hands this object back on the
+            /// Unity thread.
             /// </summary>
             public Job<OnlineRankingSystem.IRankingInfo> Load()
             {
                 return JobRunner.RunJob<OnlineRankingSystem.IRankingInfo>(() => {
                     ReadLocalScore();
+                    ReadMainScore();
                     return SlapNet.PushToUnityThread<OnlineRankingSystem.IRankingInfo>(this);
                 });
             }
@@ -153,6 +155,7 @@ namespace Melvorio.Online.Impl
             private void Flush()
             {
                 WriteLocalScore();
+                WriteMainScore();
             }
 
             /// <summary>
