@@ -89,10 +89,16 @@ namespace Melvorio {
 			string playerName = "";
 			long rankScore = 0;
 
-			// Both callbacks set locals after SetPlayerInformation has already read them, so
-			// unless they run synchronously the panel shows an empty name and a score of 0.
-			onlineData.client.User.GetUsername().Then(_name => playerName = _name);
-			onlineData.GetRankings().Then(rankings => rankScore = rankings.OwnScore);
+			// Both callbacks set locals and refresh the panel, so results that arrive after the
+			// first SetPlayerInformation call still reach it.
+			onlineData.client.User.GetUsername().Then(_name => {
+				playerName = _name;
+				_playerInformation.SetPlayerInformation(spriteId, playerName, rankScore, true, false, true, false);
+			});
+			onlineData.GetRankings().Then(rankings => {
+				rankScore = rankings.OwnScore;
+				_playerInformation.SetPlayerInformation(spriteId, playerName, rankScore, true, false, true, false);
+			});
 
 			_playerInformation.SetPlayerInformation(spriteId, playerName, rankScore, true, false, true, false);
 
@@ -245,9 +251,10 @@ namespace Melvorio {
 
 			yield return OnlineMenuContent.WaitForSearch(onCancel).WaitCoroutine();
 
-			// Returning here never settles the tag; the cancel path is expected to handle the job.
+			// A cancel before the search starts rejects the tag, so the job settles.
 			if (onCancel.Canceled) {
 				Debug.LogWarning("Rank search canceled early");
+				tag.Reject(new System.OperationCanceledException("User cancel"));
 				yield break;
 			}
 
