@@ -190,15 +190,11 @@ namespace Melvorio
 					// The searcher is cloned so that competitive settings never change the shared
 					// searcher stored under PrivDataKey.
 					OnlineLobbySearcher searcher = privData.searcher.Clone();
-					if (_showCompetitiveLobbies)
-					{
-						SetupCompetitiveSearcher(searcher, onlineData);
-					}
 
 					// Two searches run: the plain searcher and a clone that may carry competitive
 					// settings. Their results are concatenated without removing duplicates, so a
 					// lobby matched by both can appear twice.
-					return CombineSearches(LobbiesSearchMode, new OnlineLobbySearcher[] { privData.searcher, searcher }).Then((OnlineLobbySearcher.LobbyResult[] res) =>
+					Func<Job> search = () => CombineSearches(LobbiesSearchMode, new OnlineLobbySearcher[] { privData.searcher, searcher }).Then((OnlineLobbySearcher.LobbyResult[] res) =>
 					{
 						Debug.Log("We have " + res.Length + " lobbies");
 						sharedState.StoreData(DataKey, new Data(res));
@@ -207,6 +203,15 @@ namespace Melvorio
 					{
 						ErrorReturn(sys, err, client);
 					});
+					if (_showCompetitiveLobbies)
+					{
+						return onlineData.GetRankings().Then((IRankingInfo rankings) =>
+						{
+							ApplyCompetitiveFilters(searcher, rankings);
+							return search();
+						});
+					}
+					return search();
 
 				});
 				jobretval.Catch((Exception err) =>
@@ -311,17 +316,11 @@ namespace Melvorio
 			return min + (int)(BitConverter.ToUInt32(buf, 0) % (uint)(max - min));
 		}
 
-		private static void SetupCompetitiveSearcher(OnlineLobbySearcher searcher, OnlineMenuContent.OnlineData od)
+		private static void ApplyCompetitiveFilters(OnlineLobbySearcher searcher, IRankingInfo rankings)
 		{
-			// The competitive filters are applied only once the rankings job finishes. A search
-			// started immediately after this call may run before the clone has the exclusive id,
-			// rules and ranking info.
-			od.GetRankings().Then((IRankingInfo rankings) =>
-			{
-				searcher.AddExclusiveId("comp");
-				searcher.SetCustomRules(rankings.SystemData.rules);
-				searcher.SetRankingInfo(rankings);
-			});
+			searcher.AddExclusiveId("comp");
+			searcher.SetCustomRules(rankings.SystemData.rules);
+			searcher.SetRankingInfo(rankings);
 		}
 
 		private static Job<OnlineLobbySearcher.LobbyResult[]> CombineSearches(OnlineLobbySearcher.SearchMode mode, params OnlineLobbySearcher[] searchers)
@@ -367,13 +366,12 @@ namespace Melvorio
 					OnlineLobby.StartMode startMode = OnlineLobby.StartMode.None;
 					if (_mode)
 					{
-						SetupCompetitiveSearcher(searcher, od);
 						startMode |= OnlineLobby.StartMode.Competitive;
 					}
 					OnlineLobbySearcher.StartParams startParams = closed ?
 						OnlineLobbySearcher.DefaultClosedLobby(title, GenerateLobbyPassword(), startMode) :
 						OnlineLobbySearcher.DefaultStartMode(title, startMode);
-					return OnlineMenuContent.QueueSearch(() =>
+					Func<Job> start = () => OnlineMenuContent.QueueSearch(() =>
 					{
 						return searcher.StartLobby(startParams);
 					}, onCancel).Then((OnlineLobby lobby) =>
@@ -388,6 +386,15 @@ namespace Melvorio
 
 						OnlineLobbyContent.Show(sys, new OnlineLobbyContent.Data(lobby));
 					});
+					if (_mode)
+					{
+						return od.GetRankings().Then((IRankingInfo rankings) =>
+						{
+							ApplyCompetitiveFilters(searcher, rankings);
+							return start();
+						});
+					}
+					return start();
 				});
 			}).Catch((Exception err) =>
 			{
@@ -415,11 +422,7 @@ namespace Melvorio
 				OnlineMenuContent.OnlineData onlineData = OnlineMenuContent.GetData(currSys.sharedState);
 				SlapNetwork.IClient client = onlineData?.client ?? null;
 				OnlineLobbySearcher searcher = privData.searcher.Clone();
-				if (_showCompetitiveLobbies)
-				{
-					SetupCompetitiveSearcher(searcher, onlineData);
-				}
-				CombineSearches(LobbiesSearchMode, new OnlineLobbySearcher[] { privData.searcher, searcher }).Then((OnlineLobbySearcher.LobbyResult[] res) =>
+				Func<Job> search = () => CombineSearches(LobbiesSearchMode, new OnlineLobbySearcher[] { privData.searcher, searcher }).Then((OnlineLobbySearcher.LobbyResult[] res) =>
 				{
 					// Unity's overloaded equality makes this false once the component is
 					// destroyed. It stops a late search result from touching UI that is gone.
@@ -449,6 +452,18 @@ namespace Melvorio
 				{
 					ErrorReturn(currSys, err, client);
 				});
+				if (_showCompetitiveLobbies)
+				{
+					onlineData.GetRankings().Then((IRankingInfo rankings) =>
+					{
+						ApplyCompetitiveFilters(searcher, rankings);
+						return search();
+					});
+				}
+				else
+				{
+					search();
+				}
 			} else
             {
 				Debug.Log("Already refreshing");
