@@ -2589,9 +2589,9 @@ namespace Melvorio
 		private void HandleUserMessage(IUser userid, OnlineTransactions.Message msg)
 		{
 			var user = GetUser(userid);
-			// GetUser returns null for an id that is no longer in currentUsers, and this
-			// dereference does not check for it.
-			if (user.IsLocal)
+			// GetUser returns null for an id that is no longer in currentUsers; such messages are
+			// skipped.
+			if (user != null && user.IsLocal)
 			{
 				// MarkRead guards against handling twice, so a message seen again on a later read
 				// is not processed a second time.
