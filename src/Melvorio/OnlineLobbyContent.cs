@@ -420,6 +420,11 @@ namespace Melvorio
                     {
                         lobby.SetRules(res.rules);
                     }
+                    UnregEvents(lobby);
+                    if (lobby.IsCompetitive)
+                    {
+                        CleanupCompetitive(lobby);
+                    }
                     SetupOnlineDataStuff();
                 });
         }
