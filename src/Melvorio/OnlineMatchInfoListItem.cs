@@ -28,6 +28,10 @@ namespace Melvorio
 
         public void Apply(OnlineLobby lobby, OnlineLobby.User user, GameMetaData metadata, OnlineMatchInfo onlineMatchInfo)
         {
+            if (currLobby != null)
+            {
+                currLobby.OnUserUpdate -= UserUpdate;
+            }
             this.metadata = metadata;
             currLobby = lobby;
             currUser = user;
