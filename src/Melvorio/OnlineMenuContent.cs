@@ -266,6 +266,10 @@ namespace Melvorio
                            // calls take the cached path.
                            rankingJob = null;
                            return rankings = r;
+                       }, err =>
+                       {
+                           rankingJob = null;
+                           throw err;
                        });
 
                 }
@@ -413,7 +417,8 @@ namespace Melvorio
                 _largeProfileBtn.SetFunc(Profile, data);
                 _profileBtn.SetFunc(Profile, data);
 
-                _enableCrossplay.gameObject.SetActive(false);
+                if (_enableCrossplay != null)
+                    _enableCrossplay.gameObject.SetActive(false);
                 _profileBtn.gameObject.SetActive(false);
                 _largeProfileBtn.gameObject.SetActive(true);
 
