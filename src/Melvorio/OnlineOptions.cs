@@ -56,10 +56,18 @@ namespace Melvorio
             string name = "";
             long rank = 0;
 
-            // These callbacks only update locals; the info panel is filled right below with the
-            // starting empty name and zero rank.
-            user.GetUsername().Then(_name => name = _name);
-            _currData.GetRankings().Then(rankings => rank = rankings.OwnScore);
+            // The info panel is filled right below, then refreshed as each callback delivers the
+            // name or rank.
+            user.GetUsername().Then(_name =>
+            {
+                name = _name;
+                _playerInformation.SetPlayerInformation(profileId, name, rank, true, false, true, false);
+            });
+            _currData.GetRankings().Then(rankings =>
+            {
+                rank = rankings.OwnScore;
+                _playerInformation.SetPlayerInformation(profileId, name, rank, true, false, true, false);
+            });
             _playerInformation.SetPlayerInformation(profileId, name, rank, true, false, true, false);
         }
 
@@ -169,8 +177,8 @@ namespace Melvorio
 
         void SetUpRegions()
         {
-            // Regions are stored in a callback, but the code below reads the regions field right
-            // away.
+            // Regions are stored in a callback, and the region list is built there once they
+            // arrive.
             SlapNet.GetNetwork().GetAvailableRegions().Then(regs =>
             {
                 if (regs == null || regs.Length == 0)
@@ -183,32 +191,32 @@ namespace Melvorio
                 _currData.client.CurrentRegion(out cur);
                 
                 this.regions = regs;
-            });
 
-            List<RegionData> regionModels = new List<RegionData>();
-            // The first entry is a default RegionData placed ahead of the fetched regions.
-            regionModels.Add(new RegionData());
-            regionModels.AddRange(regions);
-            
-            // Entries named "tr" are left out of the list.
-            foreach (RegionData reg in this.regions)
-            {
-                if (reg.name == "tr")
+                List<RegionData> regionModels = new List<RegionData>();
+                // The first entry is a default RegionData placed ahead of the fetched regions.
+                regionModels.Add(new RegionData());
+                regionModels.AddRange(regions);
+                
+                // Entries named "tr" are left out of the list.
+                foreach (RegionData reg in this.regions)
                 {
-                    regionModels.Remove(reg);
+                    if (reg.name == "tr")
+                    {
+                        regionModels.Remove(reg);
+                    }
                 }
-            }
-            
-            ArrayUtility.MapComponentPool(_baseRegion, _regionList, regionModels, (item, data) =>
-            {
-                item.Apply(data, ClickedRegion);
-            }, _regionHolder);
-            
-            int lastregionIndex = _regionHolder.childCount - 1;
-            
-            // Down from the last region button stays on that button.
-            MenuButton lastRegion = _regionHolder.GetChild(lastregionIndex).GetComponent<MenuButton>();
-            lastRegion.ForcedDownMenuUpdatable = lastRegion;
+                
+                ArrayUtility.MapComponentPool(_baseRegion, _regionList, regionModels, (item, data) =>
+                {
+                    item.Apply(data, ClickedRegion);
+                }, _regionHolder);
+                
+                int lastregionIndex = _regionHolder.childCount - 1;
+                
+                // Down from the last region button stays on that button.
+                MenuButton lastRegion = _regionHolder.GetChild(lastregionIndex).GetComponent<MenuButton>();
+                lastRegion.ForcedDownMenuUpdatable = lastRegion;
+            });
         }
 
         void ClickedRegion(RegionData data)
