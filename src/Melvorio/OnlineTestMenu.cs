@@ -196,8 +196,8 @@ namespace Melvorio
             }
 
             /// <summary>
-            /// D is the move direction, for example (0,1) for up. C points from a candidate to the
-            /// current button, so a positive dot product means the candidate lies opposite D. The
+            /// D is the move direction, for example (0,1) for up. C points from the current button
+            /// to a candidate, so a positive dot product means the candidate lies along D. The
             /// smallest positive projection wins, which is the nearest button along that axis.
             /// Sideways distance is ignored.
             /// </summary>
@@ -207,7 +207,7 @@ namespace Melvorio
                     pos = activeButton.Pos;
                 } else {
                     // With no selection, the start point sits far above the layout. Every button
-                    // then has a positive projection when moving up, so the lowest positive one
+                    // then has a positive projection when moving down, so the lowest positive one
                     // (the top button) is chosen.
                     pos = Vector3.up * 10000f;
                 }
@@ -220,7 +220,7 @@ namespace Melvorio
 
                     var p = btn.Pos;
 
-                    var C = pos - p;
+                    var C = p - pos;
                     var d = Vector2.Dot(new Vector2(C.x, C.y), D);
                     // A projection of zero (the same position, or fully sideways) is never a
                     // candidate. That excludes the current button itself.
@@ -351,8 +351,8 @@ namespace Melvorio
                     var a = (Args)args;
 
 
-                    // The clones that MapButtons creates go into lobbyList but not into the
-                    // navigable set; there is no AddButtons call here.
+                    // The clones that MapButtons creates go into lobbyList; the pool joins the
+                    // navigable set below on every show.
                     MapButtons(a.lobbies, lobbyList, data.listBtn, (btn, l) => {
                         var text = btn.Root.GetComponentInChildren<Text>();
                         if (text != null) {
@@ -364,6 +364,7 @@ namespace Melvorio
                         };
                     });
                  }
+                base.AddButtons(lobbyList);
             }
 
             /// <summary>
