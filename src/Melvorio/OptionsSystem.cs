@@ -591,11 +591,11 @@ public class OptionsSystem {
 
 						// if current display resolution can't support the stored resolution and refresh rate
 						// then fallback to a resolution/refresh rate that is supported
-						if (displayWidth < res.width && displayHeight < res.height) {
+						if (displayWidth < res.width || displayHeight < res.height) {
 							var fitResList = GetResolutions();
 							for (var i = 0; i < fitResList.Length; i++) {
 								// compare to see if display can't match/fit resolution
-								if (fitResList[i].width > displayWidth && fitResList[i].height > displayHeight) break;
+								if (fitResList[i].width > displayWidth || fitResList[i].height > displayHeight) break;
 								res = fitResList[i];
 							}
 						}
