@@ -192,7 +192,7 @@ namespace Melvorio
 			if(cameraPostProcess == null)
 			{
 				PostProcessLayer[] cameraObj = FindObjectsOfType<PostProcessLayer>();
-				cameraPostProcess = cameraObj[0];
+				cameraPostProcess = cameraObj.Length > 0 ? cameraObj[0] : null;
 			}
 
 			if (specificValue && cameraPostProcess != null)
@@ -260,7 +260,7 @@ namespace Melvorio
 			{
 				AmbientOcclusion setting = null;
 
-				postProcressVolume.profile.TryGetSettings(out setting);
+				if (!postProcressVolume.profile.TryGetSettings(out setting)) { return; }
 
 				if(!toggle) 
 				{
@@ -279,7 +279,7 @@ namespace Melvorio
 			{
 				Bloom setting = null;
 
-				postProcressVolume.profile.TryGetSettings(out setting);
+				if (!postProcressVolume.profile.TryGetSettings(out setting)) { return; }
 
 				if (!toggle)
 				{
@@ -298,7 +298,7 @@ namespace Melvorio
 			{
 				ColorGrading setting = null;
 
-				postProcressVolume.profile.TryGetSettings(out setting);
+				if (!postProcressVolume.profile.TryGetSettings(out setting)) { return; }
 
 				if (!toggle)
 				{
@@ -317,7 +317,7 @@ namespace Melvorio
 			{
 				DepthOfField setting = null;
 
-				postProcressVolume.profile.TryGetSettings(out setting);
+				if (!postProcressVolume.profile.TryGetSettings(out setting)) { return; }
 
 				if (!toggle)
 				{
@@ -336,7 +336,7 @@ namespace Melvorio
 			{
 				UnityEngine.Rendering.PostProcessing.Vignette setting = null;
 
-				postProcressVolume.profile.TryGetSettings(out setting);
+				if (!postProcressVolume.profile.TryGetSettings(out setting)) { return; }
 
 				if (!toggle)
 				{
