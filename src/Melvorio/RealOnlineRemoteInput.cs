@@ -415,7 +415,7 @@ namespace Melvorio {
 
         private void HandleMessage(OnlineInputBuffer bfr, int playerIdx, byte[] data) {
             // The buffer is read from its start; the message type byte comes before the payload.
-            inStream.Assign(data, 0, 0);
+            inStream.Assign(data, 0, data.Length);
             var mt = (MessageType) inStream.ReadByte();
 
             switch (mt) {
