@@ -88,10 +88,6 @@ namespace Melvorio
 					string name = "";
 					long rank = 0;
 					
-					// Both values are filled by callbacks; if a job has not finished when
-					// SetPlayerInformation runs below, the panel gets the empty name or rank 0.
-					_currData.client.User.GetUsername().Then(_name => name = _name);
-					_currData.GetRankings().Then(rankings => rank = rankings.OwnScore);
 					bool win = false;
 					// Draw stays true unless some slot is an active local player. With several
 					// local players, the last one in slot order sets win.
@@ -106,6 +102,16 @@ namespace Melvorio
 						 }
 					}
 					_playerInformation.SetPlayerInformation(OptionsSystem.Instance.Profile.SpriteId,name ,rank ,runner.IsOnlineCompetetiveMatch , true, win, draw);
+					// Both values are filled by callbacks; each callback refreshes the panel once
+					// its value arrives, so it starts with the empty name or rank 0 until then.
+					_currData.client.User.GetUsername().Then(_name => {
+						name = _name;
+						_playerInformation.SetPlayerInformation(OptionsSystem.Instance.Profile.SpriteId,name ,rank ,runner.IsOnlineCompetetiveMatch , true, win, draw);
+					});
+					_currData.GetRankings().Then(rankings => {
+						rank = rankings.OwnScore;
+						_playerInformation.SetPlayerInformation(OptionsSystem.Instance.Profile.SpriteId,name ,rank ,runner.IsOnlineCompetetiveMatch , true, win, draw);
+					});
 					if (menuScreen != null) {
 						// The action of entry 0 is copied into entry 2 before entry 0 becomes
 						// Inform, so the original action stays reachable; menuScreen needs at
