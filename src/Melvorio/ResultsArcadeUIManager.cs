@@ -99,8 +99,15 @@ namespace Melvorio
 			medalImage.sprite = arcadeDifficultySettings.GetMedalSprite(record.difficulty, record.continues);
 			medalImage.SetNativeSize();
 			
-			// This list is never cleared, so each MenuOpen appends all items again. Rewards found
-			// earlier also stay in the lists.
+			// Lists and reward objects from an earlier open are cleared before rebuilding.
+			allUnlockablesList.Clear();
+			justUnlockedUnlockablesList.Clear();
+			foreach (ArcadeReward oldReward in arcadeRewardsList) {
+				if (oldReward != null) {
+					Destroy(oldReward.gameObject);
+				}
+			}
+			arcadeRewardsList.Clear();
 			SetupAllUnlockablesList();
 			SetupArcadeRewards();
 			var runner = sharedState.runner;
