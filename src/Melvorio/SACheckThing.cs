@@ -24,8 +24,15 @@ namespace Melvorio
 
 		public override void PrepareAction(GameAgent ga)
 		{
+			if (ct == null)
+			{
+				DefaultChecker();
+			}
 			ct.Prepare(ga);
-			action.PrepareAction(ga);
+			if (action != null)
+			{
+				action.PrepareAction(ga);
+			}
 			if (elseAction != null)
 			{
 				elseAction.PrepareAction(ga);
