@@ -345,6 +345,8 @@ namespace Melvorio
 			menuSys = sys;
 			this.sharedState = sharedState;
 			this.gameStartScript = sharedState.gameStartScript;
+			transitioningToStageSelect = false;
+			finishedPressingBack = false;
 
 			CharacterSelectScreen.Mode mode = sharedState.retrieveCharacterSelectMode();
 			GameVOSystem.Instance.EventsHandler.OnCharacterSelectScreen(mode);
