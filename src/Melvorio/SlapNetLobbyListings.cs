@@ -480,6 +480,7 @@ public class SlapNetLobbyListings
     // lobby search results from filter
     Quatevik.Async.Job lobbyrequest;
     bool searchdone;
+    int searchGeneration;
     
     // joined lobby status
     Lobby joinedlobby;
@@ -546,6 +547,7 @@ public class SlapNetLobbyListings
 
         // Temporary discard job - this is set to the current job so that it can be cleared
         // later to avoid running the Then/Catch handlers without messy null checks everywhere
+        int searchId = ++searchGeneration;
         lobbyrequest = Job.Resolved();
 
         // Start the request. This does a 3-step call:
@@ -558,7 +560,7 @@ public class SlapNetLobbyListings
             })
             .Then((LobbyDataRecord[] results) => {
                 // run on the main SlapNet thread
-                if(lobbyrequest == null)
+                if(lobbyrequest == null || searchId != searchGeneration)
                     return;
 
                 lock(localLock)
@@ -582,6 +584,8 @@ public class SlapNetLobbyListings
                 // cancel.
                 lock(localLock)
                 {
+                    if(searchId != searchGeneration)
+                        return;
                     searchdone = true;
                     lobbyrequest = null;
                     Debug.LogError("Error listing lobbies: " + err.Message);
