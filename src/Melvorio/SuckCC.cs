@@ -48,10 +48,10 @@ namespace Melvorio
         {
             AABB2D aABB2D = AABB2D.Default;
             Vector2 vector = (Vector2)agent.GetCenter() + suckOffset;
-            // The box is the square of half-size suckMaxRadius around the origin, not around the
-            // pull center, so only agents near the world origin pass the test below.
+            // The box is the square of half-size suckMaxRadius around the pull center, a cheap
+            // pre-test before the exact distance check below.
             Vector2 p = Vector2.one * suckMaxRadius;
-            aABB2D.Include(p, -p);
+            aABB2D.Include(vector + p, vector - p);
             int copiedAgents = context.CopiedAgents;
             for (int j = 0; j < copiedAgents; j++)
             {
