@@ -366,6 +366,8 @@ namespace Melvorio.Test
             NetworkStream stream;
             
             byte[] readBuffer = new byte[4096];
+            // Bytes of an incomplete message carried over to the next read
+            byte[] pendingBytes = new byte[0];
             FastInStream inStream = new FastInStream();
             FastOutStream outStream= new FastOutStream(4096);
             
@@ -397,7 +399,11 @@ namespace Melvorio.Test
                 if (readCount > 0) 
                 {
                     // Process them, can't do more reading until this goes through
-                    inStream.Assign(readBuffer, 0, readCount);
+                    byte[] buf = new byte[pendingBytes.Length + readCount];
+                    Buffer.BlockCopy(pendingBytes, 0, buf, 0, pendingBytes.Length);
+                    Buffer.BlockCopy(readBuffer, 0, buf, pendingBytes.Length, readCount);
+                    inStream.Assign(buf, 0, buf.Length);
+                    int consumed = 0;
                     while (inStream.Position < inStream.Length)
                     {
                         var msgLen = inStream.ReadVariableUInt32();
@@ -415,7 +421,10 @@ namespace Melvorio.Test
                                 messageQueue.Enqueue(new Message(type, data));
                             }
                         }
+                        consumed = inStream.Position;
                     }
+                    pendingBytes = new byte[buf.Length - consumed];
+                    Buffer.BlockCopy(buf, consumed, pendingBytes, 0, pendingBytes.Length);
                         
                 }
                 else
