@@ -49,7 +49,7 @@ namespace Melvorio
             if(testStepSize < 0.5f)
                 testStepSize = 0.5f;
             
-            Vector2 forward = move;
+            Vector2 forward = move.normalized * testStepSize;
             while(move != Vector2.zero)
             {
                 if(move.magnitude < testStepSize)
