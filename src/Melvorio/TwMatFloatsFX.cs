@@ -45,12 +45,14 @@ namespace Melvorio
 
 				foreach(MatFloat mf in matFloats)
 				{
-					// This picks segment v from elapsed/length, and clamping to Length - 2 keeps v
-					// + 1 in range. With 4 values at half length, v is 2, blending values[2] to
-					// values[3] by LerpVal.
-					int v = Mathf.Clamp(Mathf.FloorToInt(elapsed / length * mf.values.Length), 0, mf.values.Length - 2);
+					// This picks segment v from LerpVal over the Length - 1 segments, and blends it by
+					// the fraction within that segment. With 4 values at LerpVal 0.5, v is 1, blending
+					// values[1] to values[2] by 0.5.
+					int last = mf.values.Length - 1;
+					float p = LerpVal * last;
+					int v = Mathf.Clamp(Mathf.FloorToInt(p), 0, Mathf.Max(last - 1, 0));
 					meshRenderer.GetPropertyBlock(mpb);
-					mpb.SetFloat(mf.name, Mathf.LerpUnclamped(mf.values[v], mf.values[v + 1], LerpVal));
+					mpb.SetFloat(mf.name, Mathf.LerpUnclamped(mf.values[v], mf.values[Mathf.Min(v + 1, last)], p - v));
 					meshRenderer.SetPropertyBlock(mpb);
 				}
 			}
