@@ -125,9 +125,16 @@ namespace P2PTest
 					{
 						logger.Log("sending " + msg.message + " to " + msg.target);
 						string sendTxt = Head + msg.message;
-						// A SocketException here leaves the remaining queued messages in place,
-						// since Clear is never reached; they are sent again on the next Poll.
-						Socket.SendTo(System.Text.Encoding.UTF8.GetBytes(sendTxt), msg.target);
+						// A SocketException here is logged and the remaining queued messages are
+						// still sent; the queue is cleared afterwards either way.
+						try
+						{
+							Socket.SendTo(System.Text.Encoding.UTF8.GetBytes(sendTxt), msg.target);
+						}
+						catch (SocketException err)
+						{
+							logger.LogError("send to " + msg.target + " failed: " + err.SocketErrorCode);
+						}
 					}
 					outBound.Clear();
 				}
@@ -135,7 +142,14 @@ namespace P2PTest
 
 			public void Stop()
 			{
-				Socket.Shutdown(SocketShutdown.Both);
+				try
+				{
+					Socket.Shutdown(SocketShutdown.Both);
+				}
+				catch (SocketException err)
+				{
+					logger.LogError(err.SocketErrorCode.ToString());
+				}
 				Socket.Close();
 			}
 		}
@@ -447,6 +461,7 @@ namespace P2PTest
 				catch (SocketException err)
 				{
 					logger.LogError(err.SocketErrorCode.ToString());
+					Sleep(1);
 					continue;
 				}
 				catch (Exception err)
