@@ -28,9 +28,9 @@ namespace Quatevik.HTTP {
 
 		public static Job<JsonObject> RequestJson(RequestData data) {
 			return Request(data).Then<JsonObject>((resp) => {
-				// This needs an exact match, so a type with parameters such as "application/json;
-				// charset=utf-8" is rejected.
-				if (resp.ContentType == "application/json") {
+				// Only the media type is compared, so parameters such as "application/json;
+				// charset=utf-8" are accepted.
+				if (resp.ContentType != null && resp.ContentType.Split(';')[0].Trim().Equals("application/json", StringComparison.OrdinalIgnoreCase)) {
 					return JsonBase.Decode<JsonObject>(Encoding.UTF8.GetString(resp.GetData()), true);
 				} else {
 					throw new ArgumentException("Expected json content, got "+resp.ContentType);
