@@ -34,6 +34,7 @@ namespace RelayServer.Client
 		public void Close()
 		{
 			client.Disconnect ("bye");
+			client.Shutdown ("bye");
 		}
 
 		public void Send(byte[] data)
@@ -95,6 +96,7 @@ namespace RelayServer.Client
 						if (msg.SenderConnection.Status == NetConnectionStatus.Disconnected) {
 							Debug.Log ("relay client disconnected");
 							this.Active = false;
+							client.Shutdown ("bye");
 						}
 
 						break;
