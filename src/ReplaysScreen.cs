@@ -258,8 +258,11 @@ public class ReplaysScreen : MenuUpdatable {
                     break;
                 }
 
-            if(match == null)
+            if(match == null) {
+                HideLoadingScreen();
+                ToggleReplaysMenu(true);
                 return;
+            }
 
             st.active = true;
             st.agentId = match.id;
@@ -281,8 +284,8 @@ public class ReplaysScreen : MenuUpdatable {
             if(start.TryGetPlayer(i, out GameSetup.PlayerSetting pl)) {
                 ReplayData.PlayerSetup playerSetup = GameReplay.replayData.players[i];
                 pl.active = playerSetup.active;
-                // A missing character or skin id ends setup with no run started, leaving the load
-                // screen shown and the menu hidden.
+                // A missing character or skin id ends setup with no run started, hiding the load
+                // screen and showing the menu again.
                 if(playerSetup.active) {
 
                     string characterId = playerSetup.CharacterID;
@@ -301,8 +304,11 @@ public class ReplaysScreen : MenuUpdatable {
                             break;
                         }
                     }
-                    if(match == null || skin == null)
+                    if(match == null || skin == null) {
+                        HideLoadingScreen();
+                        ToggleReplaysMenu(true);
                         return;
+                    }
 
                     pl.agentId = characterId;
                     pl.skinId = skinId;
