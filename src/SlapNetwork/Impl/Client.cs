@@ -219,7 +219,7 @@ namespace SlapNetwork.Impl
                         return current.job.Job;
                     }
                 }
-                conn = new PendingConnection(user, null, StartTimer(10, () => { conn.Timeout(); }));
+                conn = new PendingConnection(user, null, StartTimer(10, () => { lock (pendingConns) { pendingConns.Remove(conn); } conn.Timeout(); }));
                 pendingConns.Add(conn);
             }
 
@@ -638,7 +638,7 @@ namespace SlapNetwork.Impl
                     return;
                 }
                 Debug.Log($"reserving client ip {userid}");
-                newConn = new PendingConnection(UserLookup.GetUser(userid, network), null, StartTimer(10, () => { newConn.Timeout(); }));
+                newConn = new PendingConnection(UserLookup.GetUser(userid, network), null, StartTimer(10, () => { lock (pendingConns) { pendingConns.Remove(newConn); } newConn.Timeout(); }));
                 newConn.prospectiveIPs.Add(ip);
                 pendingConns.Add(newConn);
             }
