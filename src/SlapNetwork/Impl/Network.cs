@@ -151,7 +151,7 @@ namespace SlapNetwork.Impl
 
         /// <summary>
         /// Returns a cached avatar at once; otherwise asks the first client. A second request for
-        /// the same user replaces the earlier waiting tag, which is then never resolved.
+        /// the same user shares the job of the earlier waiting tag.
         /// </summary>
         public Job<TextureData> RequestAvatar(long userid)
         {
@@ -160,6 +160,10 @@ namespace SlapNetwork.Impl
                 TextureData data;
                 if (knownAvatars.TryGetValue(userid, out data))
                     return Job<TextureData>.Resolved(data);
+
+                JobTag<TextureData> waiting;
+                if (waitingAvatars.TryGetValue(userid, out waiting))
+                    return waiting.Job;
 
                 var tag = new JobTag<TextureData>();
                 waitingAvatars[userid] = tag;
@@ -526,10 +530,14 @@ namespace SlapNetwork.Impl
                                                         run = false;
                                                         var decResp = pending.serverCryptor.Decrypt(resp.response);
 
-                                                        // Throws inside Then, so the failure goes to the job
-                                                        // chain rather than the reject path above.
+                                                        // A challenge mismatch closes the peer and rejects the
+                                                        // connect job.
                                                         if (!MessageUtils.BytesEqual(decResp, pending.secret))
-                                                            throw new Exception("Failed to verify server: challenge error");
+                                                        {
+                                                            client.Shutdown("close");
+                                                            reject(new Exception("Failed to verify server: challenge error"));
+                                                            return;
+                                                        }
 
                                                         Debug.Log("connected to verified server");
                                                         resolve(StartClient(client, platformUser, pending));
