@@ -641,18 +641,15 @@ namespace SlapNetwork.Impl.Photon
 		{
 			foreach (var info in roomList)
 			{
-				// Hidden or closed rooms are skipped entirely, so a removal reported only for a
-				// room that was closed leaves the old entry cached.
-				if (info.IsVisible && info.IsOpen)
+				// Hidden, closed or removed rooms are dropped from the cache; others are added or
+				// updated.
+				if (info.RemovedFromList || !info.IsVisible || !info.IsOpen)
 				{
-					if (info.RemovedFromList)
-					{
-						RemoveCachedRoom(info);
-					}
-					else
-					{
-						AddCachedRoom(info);
-					}
+					RemoveCachedRoom(info);
+				}
+				else
+				{
+					AddCachedRoom(info);
 				}
 			}
 			if (listRoomsJob != null)
