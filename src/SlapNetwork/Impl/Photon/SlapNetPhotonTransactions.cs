@@ -72,8 +72,7 @@ namespace SlapNetwork.Impl.Photon
 			opts.CachingOption = EventCaching.DoNotCache;
 			opts.TargetActors = new int[] {target.ActorNumber};
 
-			// Ids are unique only for this instance; a response is matched by id alone, not by
-			// sender.
+			// Ids are unique only for this instance; a response is matched by id and by sender.
 			int transId = System.Threading.Interlocked.Increment(ref nextTransId);
 
 			var job = new JobTag<object>();
@@ -97,13 +96,13 @@ namespace SlapNetwork.Impl.Photon
 			PhotonNetwork.RaiseEvent((byte)ResponseEventId, dat, opts, SendOptions.SendReliable);
 		}
 
-		private bool PopTransaction(int id, out Transaction result)
+		private bool PopTransaction(int id, PPlayer sender, out Transaction result)
 		{
 			int count = pendingTransactions.Count;
 			for (int i = 0; i < count; i++)
 			{
 				var trans = pendingTransactions[i];
-				if (trans.transId == id)
+				if (trans.transId == id && trans.target == sender)
 				{
 					pendingTransactions.RemoveAt(i);
 					result = trans;
@@ -140,7 +139,7 @@ namespace SlapNetwork.Impl.Photon
 			var code = (string)arr[1];
 
 			Transaction trans;
-			if (PopTransaction(transId, out trans))
+			if (PopTransaction(transId, player, out trans))
 			{
 				// An empty code counts as success, the same as "ok".
 				if (string.IsNullOrEmpty(code) || code == "ok")
