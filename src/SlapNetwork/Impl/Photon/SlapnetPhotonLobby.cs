@@ -308,9 +308,11 @@ namespace SlapNetwork.Impl.Photon {
             if (room != null) {
                 if (data.Count > 0) {
                     foreach(var pair in data) {
+                        if (!propsToPush.ContainsKey(pair.key)) {
+                            IncLocalSetProp(pair.key);
+                        }
                         propsToPush[pair.key] = pair.value;
                         localLobbyData[pair.key] = pair.value;
-                        IncLocalSetProp(pair.key);
                     }
                     updateSignal.Set();
                 }
