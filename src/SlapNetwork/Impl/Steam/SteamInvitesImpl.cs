@@ -198,6 +198,11 @@ namespace SlapNetwork.Impl.Steam
                             })
                                 .Then(()=> {
                                     SteamMatchmaking.LeaveLobby(pd.steamLobby);
+                                    PendingLobby cached;
+                                    if (lobbyLookup.TryGetValue(lobby, out cached) && cached == pd)
+                                    {
+                                        lobbyLookup.Remove(lobby);
+                                    }
                                     Debug.Log("Leaving invite lobby");
                                 });
 
