@@ -268,7 +268,7 @@ namespace SlapNetwork.Impl.Steam
 
         public Job<NetworkResult> SetVisible(bool visible)
         {
-            SteamMatchmaking.SetLobbyType(lobbyId, visible ? ELobbyType.k_ELobbyTypePrivate : ELobbyType.k_ELobbyTypeInvisible);
+            SteamMatchmaking.SetLobbyType(lobbyId, visible ? ELobbyType.k_ELobbyTypePublic : ELobbyType.k_ELobbyTypeInvisible);
             return Job<NetworkResult>.Resolved(NetworkResult.OK);
         }
 
