@@ -94,6 +94,16 @@ namespace SlapNetwork.Impl.Steam
             public void Register(SteamPeerConnectionImpl conn)
             {
                 realConns.Add(conn);
+
+                if (active && bufferQueue.Count > 0)
+                {
+                    foreach (var data in bufferQueue)
+                    {
+                        conn.PushData(data);
+                    }
+
+                    bufferQueue.Clear();
+                }
             }
 
             public void Unregister(SteamPeerConnectionImpl conn)
