@@ -16,7 +16,7 @@ namespace Smash.Localization.Strings
         private static char[] OpSearch = new char[]{'+', '&', '=', '!', '~', '|'};
         /// <summary>
         /// op is true only for real operators. Constants and parentheses carry op false and prec 0,
-        /// which is what stops operator popping at a '('.
+        /// which is what stops operator popping at a '('. Only parentheses carry rtl true with op false.
         /// </summary>
         private struct ExprTok
         {
@@ -97,7 +97,7 @@ namespace Smash.Localization.Strings
                             }
                             else
                             {
-                                res.Add(new ExprTok(op, 0, false, false));
+                                res.Add(new ExprTok(op, 0, false, true));
                             }
                         }
                         break;
@@ -190,14 +190,14 @@ namespace Smash.Localization.Strings
                 string arg = tok.value;
 
                 //Push if it's open
-                if(arg == "(")
+                if(arg == "(" && !tok.op && tok.rtl)
                 {
                     operStack.Push(tok);
                     continue;
                 }
 
                 //Collapse down when we hit close
-                if(arg == ")")
+                if(arg == ")" && !tok.op && tok.rtl)
                 {
                     while(operStack.Count > 0)
                     {
@@ -210,7 +210,7 @@ namespace Smash.Localization.Strings
 
                 //Otherwise, pop operators of higher/equal precedence until we encounter a lower one, then push this
                 //(values/constants are just pushed directly to the expression stack)
-                if(arg.Length == 1 && arg.IndexOfAny(OpSearch) != -1)
+                if(tok.op && arg.Length == 1 && arg.IndexOfAny(OpSearch) != -1)
                 {
                     while(operStack.Count > 0)
                     {
