@@ -1,3 +1,4 @@
+using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -131,7 +132,7 @@ namespace Melvorio
                     }
                     endText = feed.Length;
                     // Localized mode treats text[2] as an optional speed, not as more words.
-                    if (localized && text.Length > 2 && float.TryParse(text[2], out float dSpeed))
+                    if (localized && text.Length > 2 && float.TryParse(text[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float dSpeed))
                     {
                         TextSpeed = dSpeed;
                     }
@@ -159,7 +160,7 @@ namespace Melvorio
                         feed = x.ToCharArray();
                     }
                     endText = feed.Length;
-                    if (localized && text.Length > 2 && float.TryParse(text[2], out float dSpeed))
+                    if (localized && text.Length > 2 && float.TryParse(text[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float dSpeed))
                     {
                         TextSpeed = dSpeed;
                     }
@@ -215,7 +216,7 @@ namespace Melvorio
         /// </summary>
         public void SetTextSpeed(string[] value)
         {                
-            if (value.Length > 1 && float.TryParse(value[1], out float dSpeed))
+            if (value.Length > 1 && float.TryParse(value[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dSpeed))
             {
                 TextSpeed = dSpeed;
             }
