@@ -36,7 +36,7 @@ public class AlienShipScreenBehaviour : MonoBehaviour
         else if (this.animator.GetCurrentAnimatorStateInfo(0).IsName(this.LogoAnimation))
         {
             this.timer += 1f * Time.deltaTime;
-            if (this.timer > (float)this.logoSecondsWait)
+            if (this.timer > this.logoSecondsWait)
             {
                 this.timer = 0f;
                 this.currentOrder = this.ChooseNewOrder(this.currentOrder);
@@ -56,10 +56,10 @@ public class AlienShipScreenBehaviour : MonoBehaviour
         int i = array.Length;
         while (i > 1)
         {
-            int num = random.Next(i--);
-            int num2 = array[i];
-            array[i] = array[num];
-            array[num] = num2;
+            int pick = random.Next(i--);
+            int swapped = array[i];
+            array[i] = array[pick];
+            array[pick] = swapped;
         }
         return array;
     }

@@ -49,16 +49,16 @@ namespace Melvorio
 		/// </summary>
 		private int IncreaseCapacity()
 		{
-			int num = this.cap;
+			int oldCap = this.cap;
 			this.cap *= 2;
-			T[] array = this.cmps;
-			byte[] array2 = this.occupied;
+			T[] oldCmps = this.cmps;
+			byte[] oldOccupied = this.occupied;
 			this.cmps = new T[this.cap];
 			for (int i = 0; i < this.cap; i++)
 			{
-				if (i < num)
+				if (i < oldCap)
 				{
-					this.cmps[i] = array[i];
+					this.cmps[i] = oldCmps[i];
 				}
 				else
 				{
@@ -66,9 +66,9 @@ namespace Melvorio
 				}
 			}
 			this.occupied = new byte[this.cap / 8 + ((this.cap % 8 == 0) ? 0 : 1)];
-			for (int j = 0; j < array2.Length; j++)
+			for (int j = 0; j < oldOccupied.Length; j++)
 			{
-				this.occupied[j] = array2[j];
+				this.occupied[j] = oldOccupied[j];
 			}
 			for (int k = 0; k < this.occupied.Length; k++)
 			{

@@ -46,33 +46,33 @@ namespace Melvorio
 
         private void SuckUpAgents(GameAgent agent, GameInstance context)
         {
-            AABB2D aABB2D = AABB2D.Default;
-            Vector2 vector = (Vector2)agent.GetCenter() + suckOffset;
+            AABB2D pullBox = AABB2D.Default;
+            Vector2 pullCenter = (Vector2)agent.GetCenter() + suckOffset;
             // The box is the square of half-size suckMaxRadius around the pull center, a cheap
             // pre-test before the exact distance check below.
-            Vector2 p = Vector2.one * suckMaxRadius;
-            aABB2D.Include(vector + p, vector - p);
+            Vector2 halfSize = Vector2.one * suckMaxRadius;
+            pullBox.Include(pullCenter + halfSize, pullCenter - halfSize);
             int copiedAgents = context.CopiedAgents;
             for (int j = 0; j < copiedAgents; j++)
             {
-                GameAgent agent2 = context.GetAgent(j);
+                GameAgent other = context.GetAgent(j);
                 // Skips the pulling agent itself and any agent whose movement is disabled.
-                if (agent2.addedToContextOrder != agent.addedToContextOrder && agent2.TryGetMovement(out var agentMovement) && !agentMovement.liveconfig.disableMovement)
+                if (other.addedToContextOrder != agent.addedToContextOrder && other.TryGetMovement(out var agentMovement) && !agentMovement.liveconfig.disableMovement)
                 {
-                    Vector2 vector2 = (Vector2)agent2.GetCenter();
-                    if (aABB2D.Inside(vector2))
+                    Vector2 otherCenter = (Vector2)other.GetCenter();
+                    if (pullBox.Inside(otherCenter))
                     {
-                        Vector2 vector3 = vector - vector2;
-                        float magnitude = vector3.magnitude;
-                        if (magnitude < suckMaxRadius && magnitude > suckMinRadius)
+                        Vector2 toCenter = pullCenter - otherCenter;
+                        float distance = toCenter.magnitude;
+                        if (distance < suckMaxRadius && distance > suckMinRadius)
                         {
                             // Strength grows as the agent gets closer: at the max radius it is 0,
                             // at the min radius it is suckStrength. With 5/25/30, a distance of 15
                             // gives 15.
-                            float num = Mathf.Lerp(0f, suckStrength, Mathf.InverseLerp(suckMaxRadius, suckMinRadius, magnitude));
+                            float strength = Mathf.Lerp(0f, suckStrength, Mathf.InverseLerp(suckMaxRadius, suckMinRadius, distance));
                             // Scales by 1/60 and the target's own step time, so the pull is
                             // per-step at a 60 Hz baseline.
-                            Vector2 force = vector3.normalized * num * 0.016666668f * agent2.state_dt;
+                            Vector2 force = toCenter.normalized * strength * GameRules.frame * other.state_dt;
                             agentMovement.AddForcedMovement(force);
                         }
                     }
