@@ -263,42 +263,42 @@ namespace Melvorio
 			// Both lists are cleared before reading, so calling LoadProfiles again does not
 			// duplicate entries.
 			GenericControllerProfilesLoader.whitelist.Clear();
-			object obj;
-			bool flag = false;
-			if (SaveFile.Instance.TryReadObject("inputwhitelist", "whitelist", out obj))
+			object storedWhitelist;
+			bool hasWhitelist = false;
+			if (SaveFile.Instance.TryReadObject("inputwhitelist", "whitelist", out storedWhitelist))
 			{
-				List<object> list = obj as List<object>;
-				if (list != null)
+				List<object> whitelistEntries = storedWhitelist as List<object>;
+				if (whitelistEntries != null)
 				{
-					flag = true;
-					foreach (object current in list)
+					hasWhitelist = true;
+					foreach (object entry in whitelistEntries)
 					{
 						// Stored entries that are not strings are dropped.
-						if (current is string)
+						if (entry is string)
 						{
-							GenericControllerProfilesLoader.whitelist.Add(current as string);
+							GenericControllerProfilesLoader.whitelist.Add(entry as string);
 						}
 					}
 				}
 			}
 			// If no whitelist list was stored, an empty one is written, so the save file holds the
 			// key from then on.
-			if (!flag)
+			if (!hasWhitelist)
 			{
 				GenericControllerProfilesLoader.SaveWhitelist();
 			}
 			GenericControllerProfilesLoader.profileblacklist.Clear();
-			object obj2;
-			if (SaveFile.Instance.TryReadObject("inputwhitelist", "profileblacklist", out obj2))
+			object storedBlacklist;
+			if (SaveFile.Instance.TryReadObject("inputwhitelist", "profileblacklist", out storedBlacklist))
 			{
-				List<object> list2 = obj2 as List<object>;
-				if (list2 != null)
+				List<object> blacklistEntries = storedBlacklist as List<object>;
+				if (blacklistEntries != null)
 				{
-					foreach (object current2 in list2)
+					foreach (object blacklisted in blacklistEntries)
 					{
-						if (current2 is string)
+						if (blacklisted is string)
 						{
-							GenericControllerProfilesLoader.profileblacklist.Add(current2 as string);
+							GenericControllerProfilesLoader.profileblacklist.Add(blacklisted as string);
 						}
 					}
 				}
@@ -310,58 +310,58 @@ namespace Melvorio
 			string[] profileFolderFileList = GenericControllerProfilesLoader.ProfileFolderFileList;
 			for (int i = 0; i < profileFolderFileList.Length; i++)
 			{
-				string text = profileFolderFileList[i];
-				string[] array = text.Split(new char[]
+				string path = profileFolderFileList[i];
+				string[] pathParts = path.Split(new char[]
 				{
 					'/',
 					'\\'
 				});
 				// Only the last path segment is kept, splitting on either separator. The file is
 				// then opened again under ProfileFolderPath by that bare name.
-				string text2 = array[array.Length - 1];
-				if (filesystem.Exists(GenericControllerProfilesLoader.ProfileFolderPath + "/" + text2))
+				string fileName = pathParts[pathParts.Length - 1];
+				if (filesystem.Exists(GenericControllerProfilesLoader.ProfileFolderPath + "/" + fileName))
 				{
 					GenericControllerProfilesLoader.ProfileFile item = new GenericControllerProfilesLoader.ProfileFile();
 					item.profiles = new List<GenericControllerProfile>();
-					item.filename = text2;
-					object obj3 = Json.Deserialize(filesystem.ReadFileText(GenericControllerProfilesLoader.ProfileFolderPath + "/" + item.filename), true);
-					if (obj3 is Dictionary<string, object>)
+					item.filename = fileName;
+					object json = Json.Deserialize(filesystem.ReadFileText(GenericControllerProfilesLoader.ProfileFolderPath + "/" + item.filename), true);
+					if (json is Dictionary<string, object>)
 					{
-						Dictionary<string, object> dictionary = obj3 as Dictionary<string, object>;
-						List<object> list3 = null;
-						if (dictionary.ContainsKey("controllers") && dictionary["controllers"] is List<object>)
+						Dictionary<string, object> document = json as Dictionary<string, object>;
+						List<object> controllers = null;
+						if (document.ContainsKey("controllers") && document["controllers"] is List<object>)
 						{
-							list3 = (dictionary["controllers"] as List<object>);
+							controllers = (document["controllers"] as List<object>);
 						}
-						List<object> list4 = null;
-						if (dictionary.ContainsKey("mappings") && dictionary["mappings"] is List<object>)
+						List<object> mappings = null;
+						if (document.ContainsKey("mappings") && document["mappings"] is List<object>)
 						{
-							list4 = (dictionary["mappings"] as List<object>);
+							mappings = (document["mappings"] as List<object>);
 						}
 						// A file whose JSON is not an object, or that has no "mappings" list, is
 						// never added to profilefiles.
-						if (list4 != null)
+						if (mappings != null)
 						{
 							// A file can take two forms. Without a "controllers" list but with a
 							// top-level exactControllerName, the whole document becomes a single
 							// profile. Otherwise every entry in "controllers" becomes a profile,
 							// and all of them share the same "mappings" list.
-							if (list3 == null && dictionary.ContainsKey("exactControllerName"))
+							if (controllers == null && document.ContainsKey("exactControllerName"))
 							{
-								GenericControllerProfile genericControllerProfile = new GenericControllerProfile(obj3);
-								item.profiles.Add(genericControllerProfile);
+								GenericControllerProfile documentProfile = new GenericControllerProfile(json);
+								item.profiles.Add(documentProfile);
 								// A file starts active unless its filename appears in the saved
 								// profile blacklist.
 								item.active = !GenericControllerProfilesLoader.profileblacklist.Contains(item.filename);
 								GenericControllerProfilesLoader.profilefiles.Add(item);
 							}
-							else if (list3 != null)
+							else if (controllers != null)
 							{
-								int count = list3.Count;
+								int count = controllers.Count;
 								for (int j = 0; j < count; j++)
 								{
-									GenericControllerProfile genericControllerProfile2 = new GenericControllerProfile(list3[j], list4);
-									item.profiles.Add(genericControllerProfile2);
+									GenericControllerProfile controllerProfile = new GenericControllerProfile(controllers[j], mappings);
+									item.profiles.Add(controllerProfile);
 								}
 								item.active = !GenericControllerProfilesLoader.profileblacklist.Contains(item.filename);
 								GenericControllerProfilesLoader.profilefiles.Add(item);
