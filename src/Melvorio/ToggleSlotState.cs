@@ -26,12 +26,12 @@ public class ToggleSlotState : MonoBehaviour, ICursorEvent
 	{
 		// If the current state is not in the list, IndexOf gives -1 and the increment starts the
 		// cycle at the first entry.
-		int num = Array.IndexOf(slotTypeList, playerSlot.state);
-		if (++num >= slotTypeList.Length)
+		int next = Array.IndexOf(slotTypeList, playerSlot.state);
+		if (++next >= slotTypeList.Length)
 		{
-			num = 0;
+			next = 0;
 		}
-		PlayerSlotContainer.State state = slotTypeList[num];
+		PlayerSlotContainer.State state = slotTypeList[next];
 		List<PlayerSlotContainer> playerSlotsWithPlayers = playerSlot.gs.GetPlayerSlotsWithPlayers();
 		// A player cycling their own slot to CPU while at most one slot holds a player skips
 		// straight to closed.
