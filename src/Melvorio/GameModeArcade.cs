@@ -67,7 +67,7 @@ namespace Melvorio
 				{
 					return 0f;
 				}
-				return (float)(playForTimeFrames - frameTimer) * 0.016666668f;
+				return (playForTimeFrames - frameTimer) * GameRules.frame;
 			}
 		}
 

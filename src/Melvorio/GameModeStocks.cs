@@ -60,7 +60,7 @@ namespace Melvorio
 				{
 					return 0f;
 				}
-				return (float)(playForTimeFrames - frameTimer) * 0.016666668f;
+				return (playForTimeFrames - frameTimer) * GameRules.frame;
 			}
 		}
 

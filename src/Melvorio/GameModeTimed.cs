@@ -19,7 +19,7 @@ namespace Melvorio
 
 		public override int timerFrames => (playForTimeFrames - frameTimer) % 60;
 
-		public override float timeSecondsLeftExact => (float)(playForTimeFrames - frameTimer) * 0.016666668f;
+		public override float timeSecondsLeftExact => (playForTimeFrames - frameTimer) * GameRules.frame;
 
 		public override void StartMode(GameRunner gr, GameInstance game)
 		{

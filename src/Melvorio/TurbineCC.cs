@@ -47,7 +47,7 @@ namespace Melvorio
             context.grabindex.TryGetGrabbing(agent.addedToContextOrder, out var value);
             // Push is opposite the facing direction at 15 per second at 60 Hz, which is 0.25 per
             // step.
-            float num = agent.ForwardDir * -15f * 0.016666668f;
+            float num = agent.ForwardDir * -15f * GameRules.frame;
             for (int i = 0; i < copiedAgents; i++)
             {
                 GameAgent agent2 = context.GetAgent(i);
