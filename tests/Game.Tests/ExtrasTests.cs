@@ -345,6 +345,31 @@ namespace Game.Tests
             }
         }
 
+        // Left with a new resolution, the options ask to keep it; cancelled, the resolution goes back and the volume
+        // changed before it is still saved when the options are left again.
+        [Fact]
+        public void TheOptionsSaveTheirOtherChangesWhenANewResolutionIsCancelled()
+        {
+            Start();
+            sys.RequestSwitchScreen("options");
+            var options = Present("options");
+            MenuKeys.Walk(options, "masterVolume", Press);
+            Press(KeyCode.LeftArrow);
+            MenuKeys.Walk(options, "Resolution", Press);
+            Press(KeyCode.LeftArrow);
+            Press(KeyCode.Backspace);
+            var popup = Present("confirmationpopup");
+            Assert.Equal(1600, Screen.currentResolution.width);
+            MenuKeys.Walk(popup, "Cancel", Press);
+            Press(KeyCode.Space);
+            Present("options");
+            Assert.Equal(1920, Screen.currentResolution.width);
+            Press(KeyCode.Backspace);
+            Until(() => sys.CurrentScreen() != "options");
+            OptionsSystem.ForceOptionsReload();
+            Assert.Equal(0.9f, OptionsSystem.Instance.Sound.MasterVolume, 3);
+        }
+
         // The graphics, sound and language screens under the options write what changed when they close.
         [Fact]
         public void TheGraphicsSoundAndLanguageScreensWriteTheirChangesWhenClosed()
