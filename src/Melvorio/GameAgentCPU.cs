@@ -484,9 +484,9 @@ namespace Melvorio
             }
             else if (movesFound < maxFindMoves)
             {
-                // A score below the current lowest is appended at the end while there is still
-                // room.
-                if (score < potentialMoves[movesFound - 1].Score)
+                // A score not above the current lowest is appended at the end while there is
+                // still room.
+                if (score <= potentialMoves[movesFound - 1].Score)
                 {
                     potentialMoves[movesFound] = new moveScorePair { Index = index, Score = score, PotentialHit = couldHit, };
                     return ++movesFound;
@@ -499,10 +499,9 @@ namespace Melvorio
                 }
                 else
                 {
-                    // The scan stops before the last filled slot. A score equal to the first or
-                    // last slot, or one that matches no earlier slot, falls through and is not
-                    // inserted, and the count is unchanged.
-                    for (int i = 1; i < movesFound - 1; ++i)
+                    // The score lies between the first and the last filled slot, so it goes in
+                    // before the first lower one.
+                    for (int i = 1; i < movesFound; ++i)
                     {
                         if (score > potentialMoves[i].Score)
                         {
@@ -633,8 +632,8 @@ namespace Melvorio
                         int reqs = m.dataReqs;
                         bool reqsFailed = false;
                         // Every requisite must pass. The loop stops at the first failure. Each
-                        // compare is a condition that must hold: for Larger, the value must be
-                        // strictly greater than the stored float.
+                        // compare is a condition that must hold: for Larger, the stored float must
+                        // be strictly greater than the requisite's value, as in CanDoMove.
                         for (var j = 0; j < reqs && !reqsFailed; j++)
                         {
                             var dr = m.GetDataRequisite(j);
@@ -643,10 +642,10 @@ namespace Melvorio
                             {
                                 case CPUMovesetData.DataCompare.Equal: reqsFailed = dr.value != datafloat; break;
                                 case CPUMovesetData.DataCompare.NotEqual: reqsFailed = dr.value == datafloat; break;
-                                case CPUMovesetData.DataCompare.Larger: reqsFailed = dr.value <= datafloat; break;
-                                case CPUMovesetData.DataCompare.Smaller: reqsFailed = dr.value >= datafloat; break;
-                                case CPUMovesetData.DataCompare.EOLarger: reqsFailed = dr.value < datafloat; break;
-                                case CPUMovesetData.DataCompare.EOSmaller: reqsFailed = dr.value > datafloat; break;
+                                case CPUMovesetData.DataCompare.Larger: reqsFailed = dr.value >= datafloat; break;
+                                case CPUMovesetData.DataCompare.Smaller: reqsFailed = dr.value <= datafloat; break;
+                                case CPUMovesetData.DataCompare.EOLarger: reqsFailed = dr.value > datafloat; break;
+                                case CPUMovesetData.DataCompare.EOSmaller: reqsFailed = dr.value < datafloat; break;
                             }
                         }
                         if (reqsFailed) continue;
@@ -924,7 +923,7 @@ namespace Melvorio
 
                         // change in positioning relative to closest blastzone
                         var tozonedist_me = getVectorToClosestBlastzone().sqrMagnitude;
-                        var tozonedist_mv = getVectorToClosestBlastzone(myPos + m.move).sqrMagnitude;
+                        var tozonedist_mv = getVectorToClosestBlastzone(myPos + new Vector2(m.move.x * myDir, m.move.y)).sqrMagnitude;
                         // Moving closer to the nearest blast zone costs 40..120, and moving away
                         // gains up to 40. Both scale on the difference in squared distance, which
                         // saturates at 100.
@@ -2037,19 +2036,17 @@ namespace Melvorio
                         final = dl;
                     }
                 }
-                // Known quirk: when no option reaches the stage, the comparison takes the smallest
-                // distance to a blast zone, not the largest.
                 if (!final.toStage)
                 {
                     // determine from blastzones, the least bad option
                     float besbz = d0.distToBlastZone;
                     final = d0;
-                    if (dr.distToBlastZone < besbz)
+                    if (dr.distToBlastZone > besbz)
                     {
                         besbz = dr.distToBlastZone;
                         final = dr;
                     }
-                    if (dl.distToBlastZone < besbz)
+                    if (dl.distToBlastZone > besbz)
                     {
                         final = dl;
                     }
