@@ -231,11 +231,11 @@ namespace Melvorio
                 stage.agentId = match.stage;
                 stage.skinId = string.Empty;
 
-                // Every stage meta is read into the same slot and music is started for each one,
-                // so the last entry in stageMetas decides the final settings and track.
+                // The match's stage meta is read into the slot, and its music started.
                 for (int a = 0; a < gmd.stageMetas.Length; a++)
                 {
                     var meta = gmd.stageMetas[a];
+                    if (meta.id != match.stage) continue;
                     stage.ReadSettings(meta);
 
                     if (GameMusicSystem.TryGetInstance(out var m))

@@ -171,6 +171,9 @@ namespace Game.Tests
             }
             RunUntil(() => mode.AllowControl);
             Assert.Equal(GameModeSetup.Mode.Arcade, arcade.modesetup.modeCfg.mode);
+            // The match's stage with its own blast zones, not those of the stage listed after it.
+            Assert.True(arcade.runner.Setup.TryGetStage(0, out var stage));
+            Assert.Equal((Host.MatchData.StageId, 5f, 5f), (stage.agentId, stage.blastzoneDistUp, stage.blastzoneDistLeft));
             Assert.True(arcade.runner.Setup.TryGetPlayer(1, out var cpu));
             Assert.Equal(5, ((ComputerController)cpu.controller).skillLevel);
             // The time runs out, and two seconds later the list is back.
