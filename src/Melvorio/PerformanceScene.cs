@@ -184,14 +184,15 @@ namespace Melvorio {
 					stageSetting.agentId = stageID;
 					stageSetting.skinId = string.Empty;
 
-					stageSetting.ReadSettings(stage);
+					StageMetaData stageMeta = gmd.GetStageById(stageID);
+					stageSetting.ReadSettings(stageMeta);
 
-					replayCur.StageID = stage.id;
+					replayCur.StageID = stageMeta.id;
 					GameReplay.replayData.stage = replayCur;
 
 					GameMusicSystem music;
 					if (GameMusicSystem.TryGetInstance(out music)) {
-						music.StartMusic(stage.musicIdDefault);
+						music.StartMusic(stageMeta.musicIdDefault);
 					}
 					
 				}
