@@ -607,15 +607,16 @@ namespace Melvorio{
             }
 
             /// <summary>
-            /// Clears every slot holding the user. The accept and visit bits are cleared
-            /// afterwards, but those loops look for the user in the slots, which by then no longer
-            /// hold it, so the bits stay set.
+            /// Clears the accept and visit bits of every slot holding the user, while the slots
+            /// still hold it, then clears those slots.
             /// </summary>
             public void RemoveMatched(IUser uuid){
                 if(uuid == null){
                     return;
                 }
 
+                UnAcceptPlayer(uuid);
+                UnVisitPlayer(uuid);
                 if(ReferenceEquals(playerMatched0, uuid)){
                     playerMatched0 = null;
                 }
@@ -628,8 +629,6 @@ namespace Melvorio{
                 if(ReferenceEquals(playerMatched3, uuid)){
                     playerMatched3 = null;
                 }
-                UnAcceptPlayer(uuid);
-                UnVisitPlayer(uuid);
             }
 
             /// <summary>

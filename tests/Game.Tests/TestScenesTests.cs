@@ -250,6 +250,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TestOnlineLobbysMatchGivesAPlayerAddedInAFreedSlotNoAcceptOrVisitOfTheOneRemoved()
+        {
+            var match = new TestOnlineLobby.MatchSetup();
+            SlapNetwork.IUser left = new SlapNetwork.Impl.User(1, null), joined = new SlapNetwork.Impl.User(2, null);
+            match.AddMatched(left);
+            match.AcceptPlayer(left);
+            match.VisitPlayer(left);
+            match.RemoveMatched(left);
+            match.AddMatched(joined);
+            Assert.Equal(0, match.HasMatchedIndex(joined));
+            Assert.False(match.PlayerAccepted(joined) || match.PlayerVisited(joined));
+        }
+
+        [Fact]
         public void TwoP2PTestersFindEachOtherAtTheRendezvousServerAndConnect()
         {
             Open(Host.TestScenes.P2PTester);
