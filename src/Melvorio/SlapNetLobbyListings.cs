@@ -627,10 +627,10 @@ public class SlapNetLobbyListings
             return false;
         }
 
-        // Find returns null when no id matches, yet the method still returns true, so callers must
-        // check lobby themselves. Ids are compared by reference.
+        // Find returns null when no id matches, and then so does the method. Ids are compared by
+        // reference.
         lobby = lobbies.Find((Lobby l) => { return l.lobbyId == id; });
-        return true;
+        return lobby != null;
     }
 
     // Get the lobby data of the lobby at the index. This is constant per lobby,
