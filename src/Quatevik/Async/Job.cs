@@ -52,11 +52,13 @@ namespace Quatevik.Async {
 				owner.state.Handle(resolve, reject, finalReject);
 			}
 			/// <summary>
-			/// The state is swapped under the lock, so later Handle calls go to the new state;
-			/// handlers run outside the lock, on the thread that resolves.
+			/// The state is swapped under the lock, so later Handle calls go to the new state and
+			/// a second settle that took this state too does nothing; handlers run outside the
+			/// lock, on the thread that resolves.
 			/// </summary>
 			public void Resolve() {
 				lock (handlers) {
+					if (owner.state != this) return;
 					owner.state = new ResolvedState();
 				}
 				// If resolve throws, reject receives that error; if reject throws too, finalReject
@@ -77,6 +79,7 @@ namespace Quatevik.Async {
 			}
 			public void Reject(Exception e) {
 				lock (handlers) {
+					if (owner.state != this) return;
 					owner.state = new RejectedState(e);
 				}
 				foreach (var h in handlers) {

@@ -313,6 +313,8 @@ namespace Quatevik.Async
             {
                 lock (handlers)
                 {
+                    // A second settle that took this state too finds it swapped and does nothing.
+                    if (owner.state != this) return;
                     owner.state = new ResolvedState(value);
                 }
                 // Queued handlers run in registration order, outside the lock.
@@ -343,6 +345,8 @@ namespace Quatevik.Async
             {
                 lock (handlers)
                 {
+                    // A second settle that took this state too finds it swapped and does nothing.
+                    if (owner.state != this) return;
                     owner.state = new RejectedState(error);
                 }
                 foreach (var h in handlers)
