@@ -88,6 +88,8 @@ namespace Game.Tests
             obj.Add("n", new JsonValue(5));
             obj.Add("s", new JsonValue("1,000"));
             obj.Add("q", new JsonValue("say \"hi\""));
+            obj.Add("crlf", "line\r\nnext\u0001");
+            obj.Add("none", (string)null);
             var arr = new JsonArray();
             arr.Add(new JsonValue(1.5));
             obj.Add("a", arr);
@@ -96,8 +98,12 @@ namespace Game.Tests
             Assert.Equal("1,000", back.GetString("s"));
             Assert.Equal("say \"hi\"", back.GetString("q"));
             Assert.Equal(1.5, back.GetArray("a").GetDouble(0));
+            Assert.Equal("line\r\nnext\u0001", back.GetString("crlf"));
             using var doc = System.Text.Json.JsonDocument.Parse(JsonBase.Encode(obj, true));
             Assert.Equal("1,000", doc.RootElement.GetProperty("s").GetString());
+            Assert.Equal(System.Text.Json.JsonValueKind.Null, doc.RootElement.GetProperty("none").ValueKind);
+            // Escapes that other writers use: a unicode one and a carriage return.
+            Assert.Equal("caf\u00e9\r", JsonBase.Decode<JsonObject>("{\"s\": \"caf\\u00e9\\r\"}", false).GetString("s"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Quatevik.SmallJson
@@ -396,7 +397,11 @@ namespace Quatevik.SmallJson
 		public override string Print(bool indent, int level)
 		{
 			// A string that parses as a number or equals true/false/null prints without quotes, so
-			// the string "42" comes back as the number 42.
+			// the string "42" comes back as the number 42. A null string prints as null.
+			if (value == null)
+			{
+				return "null";
+			}
 			if (IsNumeric(value) || value == "true" || value == "false" || value == "null")
 			{
 				return value;
@@ -416,10 +421,10 @@ namespace Quatevik.SmallJson
 	public abstract class JsonBase
 	{
 		/// <summary>
-		/// The characters that make EscapeLiteral rewrite a value; the four Replace calls below
-		/// cover the same set.
+		/// The characters that make EscapeLiteral rewrite a value: the quote, the backslash and
+		/// every control character, which a JSON string holds only escaped.
 		/// </summary>
-		private static readonly char[] indents = { '\"', '\n', '\t', '\\' };
+		private static readonly char[] indents = "\"\\".Concat(Enumerable.Range(0, 32).Select(c => (char)c)).ToArray();
 		private const string Seps = ":,{}[]";
 		private struct Token
 		{
@@ -471,11 +476,12 @@ namespace Quatevik.SmallJson
 				return value;
 			}
 			// Backslash is replaced first so the backslashes added by the later replacements are
-			// not doubled again.
-			return value.Replace("\\", "\\\\")
+			// not doubled again. The other control characters are written as \u escapes.
+			return System.Text.RegularExpressions.Regex.Replace(value.Replace("\\", "\\\\")
 				.Replace("\"", "\\\"")
 				.Replace("\n", "\\n")
-				.Replace("\t", "\\t");
+				.Replace("\r", "\\r")
+				.Replace("\t", "\\t"), "[\u0000-\u001f]", c => "\\u" + ((int)c.Value[0]).ToString("x4"));
 		}
 
 		protected static void PrintLiteral(string value, StringBuilder result)
@@ -540,8 +546,8 @@ namespace Quatevik.SmallJson
 				if (c == '\\')
 				{
 					stream.Read();
-					// Only \n and \t are translated; any other escaped character, such as " or \,
-					// is kept as it is without the backslash.
+					// \n, \t, \r, \b, \f and \uXXXX are translated; any other escaped character,
+					// such as " or \, is kept as it is without the backslash.
 					c = (char)stream.Peek();
 					if (c == 'n')
 					{
@@ -550,6 +556,30 @@ namespace Quatevik.SmallJson
 					else if (c == 't')
 					{
 						c = '\t';
+					}
+					else if (c == 'r')
+					{
+						c = '\r';
+					}
+					else if (c == 'b')
+					{
+						c = '\b';
+					}
+					else if (c == 'f')
+					{
+						c = '\f';
+					}
+					else if (c == 'u')
+					{
+						// Each step eats the character before and reads the next hex digit; the
+						// last digit is eaten below, as any escaped character is.
+						int code = 0;
+						for (int i = 0; i < 4; i++)
+						{
+							stream.Read();
+							code = code * 16 + Convert.ToInt32(((char)stream.Peek()).ToString(), 16);
+						}
+						c = (char)code;
 					}
 				}
 				sb.Append(c);
