@@ -20,7 +20,10 @@ namespace Game.Tests
                 "greet: Hello [name]!\n" +
                 "who[$lang=fr]{s:3}: Qui|est la\n" +
                 "who{s:2}: Who\n" +
-                "ask: {greet;name=Ann} {who}\n");
+                "ask: {greet;name=Ann} {who}\n" +
+                "title[$name = \"\"]: Stranger\n" +
+                "title[= $name]: Short of an operand\n" +
+                "title: Friend\n");
 
             Assert.Equal("Hello Bo!", strings.GetFullString("greet", new Dictionary<string, string> { { "name", "Bo" } }).text);
             Assert.Equal("Hello Ann! Who", strings.GetFullString("ask").text);
@@ -32,6 +35,9 @@ namespace Game.Tests
             Assert.Equal("Who", en.text);
             Assert.Equal(2f, en.meta.scale.y);
             Assert.Equal(1f, strings.GetFullString("greet").meta.scale.x);
+            // A variable compared with an empty quoted string; a condition short of an operand is left out.
+            Assert.Equal("Stranger", strings.GetFullString("title", new Dictionary<string, string> { { "name", "" } }).text);
+            Assert.Equal("Friend", strings.GetFullString("title", new Dictionary<string, string> { { "name", "Bo" } }).text);
         }
 
         [Fact]

@@ -38,6 +38,8 @@ namespace Smash.Localization.Strings
         private static ExprTok[] TokenizeExpr(string str, System.Text.StringBuilder builder)
         {
             bool quoteMode = false;
+            // Set by a quote, so that an empty quoted pair still makes an (empty) token.
+            bool quoted = false;
             var res = new System.Collections.Generic.List<ExprTok>();
             // A null builder gets a fresh one. Either way it is cleared first, so earlier contents
             // are lost.
@@ -75,9 +77,10 @@ namespace Smash.Localization.Strings
                     switch(current)
                     {
                         // Quotes do not end a token. Quoted text joins what sits next to it and is
-                        // trimmed at the next flush, so an empty pair adds nothing.
+                        // trimmed at the next flush; an empty pair alone is an empty constant.
                         case '"':
                         quoteMode = true;
+                        quoted = true;
                         break;
 
                         case '(': case '+': case '&': case '=': case '!': case '~': case '|':
@@ -86,9 +89,10 @@ namespace Smash.Localization.Strings
                             // Unquoted spaces stay inside a token and only the ends are trimmed: a
                             // b + c yields the tokens a b, +, c.
                             string value = builder.ToString().Trim();
-                            if(value.Length > 0)
+                            if(value.Length > 0 || quoted)
                                 res.Add(new ExprTok(value, 0, false, false)); //Constants can't be an operator
                             builder.Length = 0;
+                            quoted = false;
                             //It's also an operator
                             string op = new string(current, 1);
                             if(current != '(' && current != ')')
@@ -112,7 +116,7 @@ namespace Smash.Localization.Strings
             //The very end also needs to be flushed
             string lastValue = builder.ToString().Trim();
             // An unclosed quote is not an error; its text still becomes the last token.
-            if(lastValue.Length > 0)
+            if(lastValue.Length > 0 || quoted)
             {
                 res.Add(new ExprTok(lastValue, 0, false, false));
             }
@@ -165,7 +169,7 @@ namespace Smash.Localization.Strings
         {
             // '!' takes one operand and all others take two. The right operand is popped first so
             // order is kept. Too few operands, as in = $a, makes Stack.Pop throw
-            // InvalidOperationException.
+            // InvalidOperationException, which the parse reports as an invalid expression.
             if(op.value == "!")
             {
                 var right = exprStack.Pop();
@@ -270,7 +274,15 @@ namespace Smash.Localization.Strings
         {
             //Have to tokenize the string into distinct strings, accounting for parentheses,
             //string and value expressions, etc. so I can send it to the parser function
-            return ParseStringExpr(TokenizeExpr(expr, ctx.buffer), ctx);
+            try
+            {
+                return ParseStringExpr(TokenizeExpr(expr, ctx.buffer), ctx);
+            }
+            catch(InvalidOperationException)
+            {
+                Debug.LogWarning("Invalid expression at line " + ctx.lineno);
+                return null;
+            }
         }
         
         private class ConstStringExpr : StringExpr
