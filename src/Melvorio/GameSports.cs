@@ -81,120 +81,120 @@ namespace Melvorio
 				// The combined goal box is only computed and grown by 2 here; the per-goal checks
 				// use each goal's own box.
 				goalBbox.Grow(2f);
-				for (int i=0; i<ballcount; i++) {
-					GameAgentSports sports = balls[i];
-					sports.lastBallPush = Vector2.zero; // always reset it
-					if (sports.liveconfig.activeBall) {
-						Vector2 move = sports.GetBallMove();
-						Vector2 oldpos = sports.lastCenter;
-						Vector2 newpos = oldpos + move;
-						float radius = sports.ballRadius;
-						AABB2D ballbox = AABB2D.Default;
-						// Box swept from old to new centre, padded by radius, so fast balls still
-						// meet goals they pass through.
-						ballbox.Include(oldpos, newpos);
-						ballbox.Grow(radius);
-						bool hit_rule = sports.liveconfig.activeBall;
-						bool bounce_on_edge = sports.liveconfig.bounceOnGoalEdge;
-						int addscore = sports.liveconfig.goalScore;
-						
-						for (int j=0; j<goalcount; j++) {
-							SportsHoop.HoopGoal g = goals[j];
-							if (ballbox.Intersects(g.bbox)) {
-								Vector2 reposition;
-								if (bounce_on_edge) {
-									if (ballbox.Inside(g.a) && HitEdge(g.a, oldpos, move, radius, out reposition)) {
-										GameAgentMovement movement;
-										if (sports.Agent.TryGetMovement(out movement)) {
-											Vector2 goalpos = movement.WorldPos;
-											goalpos += (reposition - newpos);
-											// Shifts the agent by the same offset that moves the
-											// ball centre to the edge-contact point.
-											movement.TeleportTo(goalpos);
-											movement.EffectTeleport();
-											sports.ResetCenter();
-											Vector2 bbdir = sports.lastCenter - g.a;
-											Vector2 bounce = bbdir.normalized;
-											// Near-vertical bounces are tilted 0.17453293 radians
-											// (10 degrees) toward the stage centre so the ball
-											// cannot balance on the edge.
-											if (Vector2.Angle(Vector2.up, bounce) < 10f) {
-												bounce = Vector3.RotateTowards(Vector2.up, (goalpos.x < 0f ? Vector2.right : Vector2.left), 0.17453293f * 1f,0f);
-											}
-											Vector2 movedir = movement.moveVel;
-											if (movedir == Vector2.zero) {
-												movedir = bounce;
-											} else {
-												// Keeps 70% of the speed in the bounce direction.
-												movedir = bounce * movedir.magnitude * 0.7f;
-											}
-											movement.moveVel = movedir;
+			}
+			for (int i=0; i<ballcount; i++) {
+				GameAgentSports sports = balls[i];
+				sports.lastBallPush = Vector2.zero; // always reset it
+				if (sports.liveconfig.activeBall) {
+					Vector2 move = sports.GetBallMove();
+					Vector2 oldpos = sports.lastCenter;
+					Vector2 newpos = oldpos + move;
+					float radius = sports.ballRadius;
+					AABB2D ballbox = AABB2D.Default;
+					// Box swept from old to new centre, padded by radius, so fast balls still
+					// meet goals they pass through.
+					ballbox.Include(oldpos, newpos);
+					ballbox.Grow(radius);
+					bool hit_rule = sports.liveconfig.activeBall;
+					bool bounce_on_edge = sports.liveconfig.bounceOnGoalEdge;
+					int addscore = sports.liveconfig.goalScore;
+					
+					for (int j=0; j<goalcount; j++) {
+						SportsHoop.HoopGoal g = goals[j];
+						if (ballbox.Intersects(g.bbox)) {
+							Vector2 reposition;
+							if (bounce_on_edge) {
+								if (ballbox.Inside(g.a) && HitEdge(g.a, oldpos, move, radius, out reposition)) {
+									GameAgentMovement movement;
+									if (sports.Agent.TryGetMovement(out movement)) {
+										Vector2 goalpos = movement.WorldPos;
+										goalpos += (reposition - newpos);
+										// Shifts the agent by the same offset that moves the
+										// ball centre to the edge-contact point.
+										movement.TeleportTo(goalpos);
+										movement.EffectTeleport();
+										sports.ResetCenter();
+										Vector2 bbdir = sports.lastCenter - g.a;
+										Vector2 bounce = bbdir.normalized;
+										// Near-vertical bounces are tilted 0.17453293 radians
+										// (10 degrees) toward the stage centre so the ball
+										// cannot balance on the edge.
+										if (Vector2.Angle(Vector2.up, bounce) < 10f) {
+											bounce = Vector3.RotateTowards(Vector2.up, (goalpos.x < 0f ? Vector2.right : Vector2.left), 0.17453293f * 1f,0f);
 										}
-									}
-									else if (ballbox.Inside(g.b) && HitEdge(g.b, oldpos, move, radius, out reposition)) {
-										GameAgentMovement movement;
-										if (sports.Agent.TryGetMovement(out movement)) {
-											Vector2 goalpos = movement.WorldPos;
-											goalpos += (reposition - newpos);
-											movement.TeleportTo(goalpos);
-											movement.EffectTeleport();
-											sports.ResetCenter();
-											Vector2 bbdir = sports.lastCenter - g.b;
-											Vector2 bounce = bbdir.normalized;
-											if (Vector2.Angle(Vector2.up, bounce) < 10f) {
-												bounce = Vector3.RotateTowards(Vector2.up, (goalpos.x < 0f ? Vector2.right : Vector2.left), 0.17453293f * 1f,0f);
-											}
-											Vector2 movedir = movement.moveVel;
-											if (movedir == Vector2.zero) {
-												movedir = bounce;
-											} else {
-												movedir = bounce * movedir.magnitude * 0.7f;
-											}
-											movement.moveVel = movedir;
-										}
-									}
-								}
-								// Scores only when moving along goalDir and crossing the goal
-								// line; a goal on a right-hand team's side scores for the left.
-								if (hit_rule && Vector2.Dot(move, g.goalDir) > 0f) {
-									Vector2 g_hit_point_a, g_hit_point_b;
-									if (LineMath.intersect2D_2Segments(oldpos, newpos, g.a, g.b, out g_hit_point_a, out g_hit_point_b) > 0) {
-										if (g.rightHandTeam) {
-											leftHandScore += addscore;
+										Vector2 movedir = movement.moveVel;
+										if (movedir == Vector2.zero) {
+											movedir = bounce;
 										} else {
-											rightHandScore += addscore;
+											// Keeps 70% of the speed in the bounce direction.
+											movedir = bounce * movedir.magnitude * 0.7f;
 										}
-										GameAgentCombat combat;
-										if (sports.Agent.TryGetCombat(out combat)) {
-											context.stats.Goal(combat.launchedByPlayerIndex, context.GetGameTeamForPlayerIndex(combat.launchedByPlayerIndex), (g.rightHandTeam ? 1 : 0), addscore);
+										movement.moveVel = movedir;
+									}
+								}
+								else if (ballbox.Inside(g.b) && HitEdge(g.b, oldpos, move, radius, out reposition)) {
+									GameAgentMovement movement;
+									if (sports.Agent.TryGetMovement(out movement)) {
+										Vector2 goalpos = movement.WorldPos;
+										goalpos += (reposition - newpos);
+										movement.TeleportTo(goalpos);
+										movement.EffectTeleport();
+										sports.ResetCenter();
+										Vector2 bbdir = sports.lastCenter - g.b;
+										Vector2 bounce = bbdir.normalized;
+										if (Vector2.Angle(Vector2.up, bounce) < 10f) {
+											bounce = Vector3.RotateTowards(Vector2.up, (goalpos.x < 0f ? Vector2.right : Vector2.left), 0.17453293f * 1f,0f);
 										}
-										sports.Goal();
-										context.fx.SpawnFX(context.fx.GetFxId(goalFXID), g_hit_point_a, Vector3.forward);
-										// At most one goal per ball per update.
-										break;
+										Vector2 movedir = movement.moveVel;
+										if (movedir == Vector2.zero) {
+											movedir = bounce;
+										} else {
+											movedir = bounce * movedir.magnitude * 0.7f;
+										}
+										movement.moveVel = movedir;
 									}
 								}
 							}
-						}
-						
-						GameAgentMovement move_agent;
-						if (sports.Agent.TryGetMovement(out move_agent) && move_agent.liveconfig.crowdPushing) {
-							for (int j=0; j<pushcount; j++) {
-								// A ball that is itself a pusher is not pushed by itself.
-								if (ball_idx[i] == pusher_idx[j]) {continue;}
-								GameAgentMovement pusher = pushers[j];
-								Vector2 pusher_dist = newpos - (Vector2)pusher.Agent.GetCenter();
-								float push_radius = radius + pusher.liveconfig.crowdPushRadius;
-								// Adds a pusher's velocity only if it is within reach and moving
-								// toward the ball.
-								if (pusher_dist.sqrMagnitude < push_radius * push_radius && Vector2.Dot(pusher.moveVel, pusher_dist) > 0f) {
-									sports.lastBallPush += pusher.moveVel;
+							// Scores only when moving along goalDir and crossing the goal
+							// line; a goal on a right-hand team's side scores for the left.
+							if (hit_rule && Vector2.Dot(move, g.goalDir) > 0f) {
+								Vector2 g_hit_point_a, g_hit_point_b;
+								if (LineMath.intersect2D_2Segments(oldpos, newpos, g.a, g.b, out g_hit_point_a, out g_hit_point_b) > 0) {
+									if (g.rightHandTeam) {
+										leftHandScore += addscore;
+									} else {
+										rightHandScore += addscore;
+									}
+									GameAgentCombat combat;
+									if (sports.Agent.TryGetCombat(out combat)) {
+										context.stats.Goal(combat.launchedByPlayerIndex, context.GetGameTeamForPlayerIndex(combat.launchedByPlayerIndex), (g.rightHandTeam ? 1 : 0), addscore);
+									}
+									sports.Goal();
+									context.fx.SpawnFX(context.fx.GetFxId(goalFXID), g_hit_point_a, Vector3.forward);
+									// At most one goal per ball per update.
+									break;
 								}
 							}
 						}
-						
-						sports.ResetCenter();
 					}
+					
+					GameAgentMovement move_agent;
+					if (sports.Agent.TryGetMovement(out move_agent) && move_agent.liveconfig.crowdPushing) {
+						for (int j=0; j<pushcount; j++) {
+							// A ball that is itself a pusher is not pushed by itself.
+							if (ball_idx[i] == pusher_idx[j]) {continue;}
+							GameAgentMovement pusher = pushers[j];
+							Vector2 pusher_dist = newpos - (Vector2)pusher.Agent.GetCenter();
+							float push_radius = radius + pusher.liveconfig.crowdPushRadius;
+							// Adds a pusher's velocity only if it is within reach and moving
+							// toward the ball.
+							if (pusher_dist.sqrMagnitude < push_radius * push_radius && Vector2.Dot(pusher.moveVel, pusher_dist) > 0f) {
+								sports.lastBallPush += pusher.moveVel;
+							}
+						}
+					}
+					
+					sports.ResetCenter();
 				}
 			}
 		}
